@@ -1,0 +1,9 @@
+using UnityEngine;
+
+/// <summary>
+/// Gives a source render texture.
+/// </summary>
+public interface IGetSourceTexture
+{
+    RenderTexture GetSourceTex();
+}

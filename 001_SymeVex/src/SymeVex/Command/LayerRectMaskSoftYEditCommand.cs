@@ -1,0 +1,71 @@
+using SymeVex.Layer;
+using SymeVex.SynapseDebug;
+using TMPro;
+using UnityEngine;
+
+namespace SymeVex.Command
+{
+    /// <summary>
+    /// Edits the Y component of the layer's rect mask softness. Undo restores preStr and Redo
+    /// applies newStr; X is kept.
+    /// </summary>
+    public class LayerRectMaskSoftYEditCommand : LayerPropertyEditCommandAbstract
+    {
+        public LayerRectMaskSoftYEditCommand(string tGUID,string ps, TogglePropertyGroup tpg, ILayerList ll, TMP_InputField inputF)
+        {
+            preStr = ps;
+            targetLayerGUID = tGUID;
+            togglePropertyGroup = tpg;
+            layerList = ll;
+            inputField = inputF;
+        }
+
+        /// <summary>
+        /// Text that does not parse as an int, including an empty string or a decimal such as
+        /// "1.5", sets Y to 0.
+        /// </summary>
+        public override void Undo()
+        {
+            LayerAbstract target = FindLayerAbstract();
+            // This is a struct copy. Changing it alone has no effect until it is assigned back to
+            // the property.
+            Vector2Int currentRectMaskSoftness = target.currentRectMaskSoftness.Value;
+            int tryParseNum = 0;
+
+            if (int.TryParse(preStr, out tryParseNum))
+            {
+                currentRectMaskSoftness.y = tryParseNum;
+            }
+            else
+            {
+                currentRectMaskSoftness.y = 0;
+            }
+
+            target.currentRectMaskSoftness.Value = currentRectMaskSoftness;
+            // Puts the caret at the end of the restored text.
+            inputField.stringPosition = preStr.Length;
+        }
+
+        /// <summary>
+        /// Uses the latest text that the handler recorded through UpdateNewStr.
+        /// </summary>
+        public override void Redo()
+        {
+            LayerAbstract target = FindLayerAbstract();
+            Vector2Int currentRectMaskSoftness = target.currentRectMaskSoftness.Value;
+            int tryParseNum = 0;
+
+            if (int.TryParse(newStr, out tryParseNum))
+            {
+                currentRectMaskSoftness.y = tryParseNum;
+            }
+            else
+            {
+                currentRectMaskSoftness.y = 0;
+            }
+
+            target.currentRectMaskSoftness.Value = currentRectMaskSoftness;
+            inputField.stringPosition = newStr.Length;
+        }
+    }
+}

@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UniRx;
+using RendaRo;
+using TMPro;
+using MRAS;
+using SymeVex.UIToolkit;
+
+namespace SymeVex.ModularSystem
+{
+    /// <summary>
+    /// Input that relays material list add and remove events and the effect enable flag from linked
+    /// outputs.
+    /// </summary>
+    public class MaterialListChangedInput : InputModuleAbstract, IInputMaterialListChanged
+    {
+        Subject<List<Material>> inputMatListAddSubject = new Subject<List<Material>>();
+        public IObservable<List<Material>> OnMaterialListAdd => inputMatListAddSubject;
+
+        Subject<List<Material>> inputMatListRemoveSubject = new Subject<List<Material>>();
+        public IObservable<List<Material>> OnMaterialListRemove => inputMatListRemoveSubject;
+
+        Subject<bool> boolSubject = new Subject<bool>();
+        public IObservable<bool> OnFxEnableChanged => boolSubject;
+
+        /// <summary>
+        /// Remove and enable subscriptions are kept in their own lists, each index-aligned with
+        /// connectionList.
+        /// </summary>
+        List<IDisposable> disposableList2 = new List<IDisposable>();
+        List<IDisposable> disposableList3 = new List<IDisposable>();
+        
+        [SerializeField] List<Material> inputMatCache = new List<Material>();
+
+        public override bool IsEnableCast(object obj)
+        {
+            if (obj is List<Material>) return true;
+            return false;
+        }
+
+        protected override void OnNodeConnect(UIC3_Connection uIC_Connection)
+        {
+            base.OnNodeConnect(uIC_Connection);
+
+            {
+                if (uIC_Connection.point0.TryGetComponent<IOutputMaterialListChanged>(out IOutputMaterialListChanged output))
+                {
+                    disposableList.Add(output.OnMaterialListAdd.Subscribe(value =>
+                    {
+                        inputMatListAddSubject.OnNext(value);
+                        // Cache collects every material added so far, duplicates included, so
+                        // disconnect can report them all as removed.
+                        inputMatCache.AddRange(value);
+                    }));
+
+                    disposableList2.Add(output.OnMaterialListRemove.Subscribe(value =>
+                    {
+                        inputMatListRemoveSubject.OnNext(value);
+                    }));
+
+                    disposableList3.Add(output.OnFxEnableChanged.Subscribe(value =>
+                    {
+                        boolSubject.OnNext(value);
+                    }));
+                }
+            }
+        }
+
+        protected override void OnNodeDisconnect(UIC3_Connection uIC_Connection)
+        {
+            // Sends the whole cache as removed, covering every connection, not just the one being
+            // disconnected.
+            inputMatListRemoveSubject.OnNext(inputMatCache);
+            // Cleared after sending; subscribers holding the sent list see it emptied.
+            inputMatCache.Clear();
+            Debug.Log("??f");
+            int a = connectionList.IndexOf(uIC_Connection);
+            connectionList.RemoveAt(a);
+            try
+            {
+                disposableList[a].Dispose();
+                disposableList.RemoveAt(a);
+                disposableList2[a].Dispose();
+                disposableList2.RemoveAt(a);
+                disposableList3[a].Dispose();
+                disposableList3.RemoveAt(a);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e);
+            }
+        }
+
+        protected override void OnDestroy()
+        {
+            inputMatListAddSubject.Dispose();
+            inputMatListRemoveSubject.Dispose();
+            boolSubject.Dispose();
+        }
+    }
+}

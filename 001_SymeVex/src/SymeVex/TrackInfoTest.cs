@@ -1,0 +1,13 @@
+using UnityEngine;
+using LibVLCSharp;
+using LibVLCSharp.Unity;
+
+namespace SymeVex
+{
+    /// <summary>
+    /// Holds no members, so adding it to an object has no effect.
+    /// </summary>
+    public class TrackInfoTest : MonoBehaviour
+    {
+    }
+}

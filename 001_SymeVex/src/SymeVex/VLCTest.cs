@@ -1,0 +1,13 @@
+using UnityEngine;
+using uWindowCapture;
+using LibVLCSharp;
+
+namespace SymeVex
+{
+    /// <summary>
+    /// Declares no members.
+    /// </summary>
+    public class VLCTest : MonoBehaviour
+    {
+    }
+}
