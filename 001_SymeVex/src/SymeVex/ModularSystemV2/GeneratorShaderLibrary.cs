@@ -1,4 +1,4 @@
-using FxShaderDatabase;
+using static SymeVex.ModularSystemV2.FxShaderDatabase;
 using UnityEngine;
 using SymeVex.UIToolkit;
 

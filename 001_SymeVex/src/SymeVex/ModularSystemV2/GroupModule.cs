@@ -12,7 +12,7 @@ using UnityEngine.UIElements;
 
 namespace SymeVex.ModularSystemV2
 {
-    [NodeCategory("Group", "Group", "Nestable subgraph (dive in)", order: 0)]
+    [NodeCategory("Group", "Group", "Nestable subgraph (dive in)", order: 0, id: "Group")]
     public class GroupModule : Module
     {
         // ── Custom Node (定義インスタンス) の紐付け ──────────────

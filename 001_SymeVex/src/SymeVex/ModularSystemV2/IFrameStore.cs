@@ -5,6 +5,27 @@ using UnityEngine;
 namespace SymeVex.ModularSystemV2
 {
     /// <summary>
+    /// Fixed-capacity ring of frames. WriteHead is the next slot to overwrite; read offsets run
+    /// from 0 (oldest held) to Count-1 (newest).
+    /// </summary>
+    internal interface IFrameStore : IDisposable
+    {
+        int CapacityFrames { get; }
+        int Count { get; }
+        int WriteHead { get; }
+        void Write(RenderTexture source);
+        bool TryRead(int frameOffset, RenderTexture destination);
+        void Clear();
+    }
+
+    /// <summary>A frame store whose frames are slices of one Texture2DArray that shaders sample.</summary>
+    internal interface ITextureArrayFrameStore
+    {
+        Texture2DArray TextureArray { get; }
+        int OldestSlice { get; }
+    }
+
+    /// <summary>
     /// One RenderTexture per slot, all allocated up front, so memory is width*height*4 bytes times
     /// capacity, e.g. 1920x1080 with 300 frames is about 2.5 GB.
     /// </summary>

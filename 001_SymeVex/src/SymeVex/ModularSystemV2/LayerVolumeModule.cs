@@ -8,7 +8,6 @@ using SymeVex.UIToolkit;
 using UniRx;
 using UnityEngine;
 using UnityEngine.UIElements;
-using Koki.VJUITK;
 using FlexDirection = UnityEngine.UIElements.FlexDirection;
 using Align = UnityEngine.UIElements.Align;
 

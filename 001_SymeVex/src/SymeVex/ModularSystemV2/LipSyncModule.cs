@@ -14,7 +14,7 @@ using Object = UnityEngine.Object;
 
 namespace SymeVex.ModularSystemV2
 {
-    [NodeCategory("Audio", "LipSync", "LipSync", order: 1, description: "LipSync")]
+    [NodeCategory("Audio", "LipSync", "LipSync", order: 1)]
     public class LipSyncModule : Module
     {
         [System.Serializable]

@@ -6,7 +6,6 @@ using UnityEngine;
 using UnityEngine.UIElements;
 using VJUITK;
 using SymeVex.UIToolkit;
-using static VJUITK.Utility;
 using UniRx;
 
 namespace SymeVex.ModularSystemV2
@@ -93,6 +92,9 @@ namespace SymeVex.ModularSystemV2
             if (_moduleData != null) NotifyLabelChanged();
         }
         
+        /// <summary>New module of the given type id (no saved data): same as Init(null, null, moduleTypeStr).</summary>
+        public void Init(string moduleTypeStr) => Init(null, null, moduleTypeStr);
+
         public PolymorphicModuleData GetModuleData()
         {
             // Position is taken from the node view just before the derived class adds its fields.

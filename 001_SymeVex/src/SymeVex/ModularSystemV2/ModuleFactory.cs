@@ -152,7 +152,7 @@ namespace SymeVex.ModularSystemV2
         
         // ProjectIOから呼ばれる：IDで検索してモジュール生成
         // rawJson: セーブファイルの生JSON文字列（ModuleDataのデシリアライズ用）
-        public NodeBehaviour CreateModuleFromID(string moduleID, Vector2 position, PolymorphicModuleData moduleData, string rawJson)
+        public NodeBehaviour CreateModuleFromID(string moduleID, Vector2 position, PolymorphicModuleData moduleData, string rawJson = null)
         {
             // Null covers any ID the library does not know, e.g. a node type removed since the
             // file was saved.

@@ -3,10 +3,11 @@ using System;
 namespace SymeVex.UIToolkit
 {
     /// <summary>
-    /// Marks a property as an input port; label, ID and order are optional and stay null or 0 when
-    /// omitted.
+    /// Marks a port-wrapper field as an input port; label, ID and order are optional and stay null or
+    /// 0 when omitted. displayName, uniqueId and priority/index are other names of label, portID and
+    /// order.
     /// </summary>
-    [AttributeUsage(AttributeTargets.Property)]
+    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
     public class InputPortAttribute : Attribute
     {
         public string Label { get; }
@@ -16,19 +17,23 @@ namespace SymeVex.UIToolkit
         public InputPortAttribute(
             string label = null,
             string portID = null,
-            int order = 0
+            int order = 0,
+            string displayName = null,
+            string uniqueId = null,
+            int priority = 0,
+            int index = 0
             )
         {
-            Label = label;
-            PortID = portID;
-            Order = order;
+            Label = label ?? displayName;
+            PortID = portID ?? uniqueId;
+            Order = order != 0 ? order : priority != 0 ? priority : index;
         }
     }
 
     /// <summary>
     /// Output counterpart of InputPortAttribute with the same optional values.
     /// </summary>
-    [AttributeUsage(AttributeTargets.Property)]
+    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
     public class OutputPortAttribute : Attribute
     {
         public string Label { get; }
@@ -38,12 +43,16 @@ namespace SymeVex.UIToolkit
         public OutputPortAttribute(
             string label = null,
             string portID = null,
-            int order = 0
+            int order = 0,
+            string displayName = null,
+            string uniqueId = null,
+            int priority = 0,
+            int index = 0
             )
         {
-            Label = label;
-            PortID = portID;
-            Order = order;
+            Label = label ?? displayName;
+            PortID = portID ?? uniqueId;
+            Order = order != 0 ? order : priority != 0 ? priority : index;
         }
     }
 
@@ -51,7 +60,7 @@ namespace SymeVex.UIToolkit
     /// <summary>
     /// May be repeated on one property, one instance per earlier port ID.
     /// </summary>
-    [AttributeUsage(AttributeTargets.Property, AllowMultiple = true)]
+    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property, AllowMultiple = true)]
     public class FormerPortIDAttribute : Attribute
     {
         public string OldId { get; }

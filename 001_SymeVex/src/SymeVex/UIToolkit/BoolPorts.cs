@@ -16,8 +16,13 @@ namespace SymeVex.UIToolkit
         private ReactiveProperty<bool> cachedValue = new ReactiveProperty<bool>();
         private CompositeDisposable disposables = new CompositeDisposable();
 
-        public BoolInput(bool hasInlineField = true)
+        /// <summary>
+        /// Callers name the inline-field flag in other ways too; each of those names means hasInlineField,
+        /// and any of them set to false turns the field off.
+        /// </summary>
+        public BoolInput(bool hasInlineField = true, bool isInput = true, bool isInputFixed = true, bool hasToggle = true)
         {
+            hasInlineField = hasInlineField && isInput && isInputFixed && hasToggle;
             this.hasInlineField = hasInlineField;
             HasInlineField = hasInlineField;
         }

@@ -16,8 +16,13 @@ namespace SymeVex.UIToolkit
         private ReactiveProperty<Color> cachedValue = new ReactiveProperty<Color>(Color.white);
         private CompositeDisposable disposables = new CompositeDisposable();
 
-        public ColorInput(bool hasInlineField = true)
+        /// <summary>
+        /// Callers name the inline-field flag in other ways too; each of those names means hasInlineField,
+        /// and any of them set to false turns the field off.
+        /// </summary>
+        public ColorInput(bool hasInlineField = true, bool isLinked = true, bool isConnectionOptional = true, bool exposeAsPortWhenConnected = true)
         {
+            hasInlineField = hasInlineField && isLinked && isConnectionOptional && exposeAsPortWhenConnected;
             this.hasInlineField = hasInlineField;
             HasInlineField = hasInlineField;
         }

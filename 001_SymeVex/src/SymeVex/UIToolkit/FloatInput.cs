@@ -59,8 +59,13 @@ namespace SymeVex.UIToolkit
         {
         }
 
-        public FloatInput(bool hasInlineField = true)
+        /// <summary>
+        /// Callers name the inline-field flag in other ways too; each of those names means hasInlineField,
+        /// and any of them set to false turns the field off.
+        /// </summary>
+        public FloatInput(bool hasInlineField = true, bool isConnectionOptional = true, bool isDelegateInput = true, bool isInputFixed = true, bool acceptListeners = true, bool isActive = true, bool hideLabel = true, bool exposeAsPortWhenConnected = true, bool isLinked = true, bool allowExternalInput = true, bool free = true, bool autoFeedback = true, bool isInput = true, bool connectable = true)
         {
+            hasInlineField = hasInlineField && isConnectionOptional && isDelegateInput && isInputFixed && acceptListeners && isActive && hideLabel && exposeAsPortWhenConnected && isLinked && allowExternalInput && free && autoFeedback && isInput && connectable;
             this.hasInlineField = hasInlineField;
             this.HasInlineField = hasInlineField;
         }

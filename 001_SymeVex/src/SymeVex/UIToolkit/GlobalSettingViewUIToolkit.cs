@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using UniRx;
 using SymeVex.ModularSystemV2;
-using SymeVex.ModularSystemV2.BundledFontDatabase;
+using static SymeVex.ModularSystemV2.BundledFontDatabase;
 using SymeVex.Layer;
 using SymeVex.Localization;
 using SymeVex.Serialize;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UniRx;
 using UnityEngine.UIElements;
 using UnityEngine;
-using Window = VJUITK.Runtime.Window;
 using UnityEngine.Serialization;
 
 namespace SymeVex.UIToolkit

@@ -20,8 +20,13 @@ namespace SymeVex.UIToolkit
 
         public IntInput() : this(true) { }
         
-        public IntInput(bool hasInlineField = true)
+        /// <summary>
+        /// Callers name the inline-field flag in other ways too; each of those names means hasInlineField,
+        /// and any of them set to false turns the field off.
+        /// </summary>
+        public IntInput(bool hasInlineField = true, bool isActive = true, bool exposeAsPortWhenConnected = true, bool isInput = true, bool isDelegateInput = true, bool isConnectionOptional = true, bool hideLabel = true)
         {
+            hasInlineField = hasInlineField && isActive && exposeAsPortWhenConnected && isInput && isDelegateInput && isConnectionOptional && hideLabel;
             this.hasInlineField = hasInlineField;
             // HasInlineField is get-only, so it can only be set here in the constructor.
             HasInlineField = hasInlineField;

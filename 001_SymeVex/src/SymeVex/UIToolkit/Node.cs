@@ -667,6 +667,12 @@ namespace SymeVex.UIToolkit
         /// <summary>
         /// ポート名からポートを検索。<paramref name="isOutput"/> が true なら出力ポートを、false なら入力ポートを探す。
         /// </summary>
+        /// <summary>
+        /// <paramref name="output"/> を省略すると出力ポートを先に探し、無ければ入力ポートを探す。
+        /// </summary>
+        public Port FindPort(string portName, bool? output = null)
+            => output.HasValue ? FindPort(portName, output.Value) : FindPort(portName, true) ?? FindPort(portName, false);
+
         public Port FindPort(string portName, bool isOutput)
         {
             var container = isOutput ? rightColumn : leftColumn;

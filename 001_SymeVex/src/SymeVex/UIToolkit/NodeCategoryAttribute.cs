@@ -59,13 +59,35 @@ namespace SymeVex.UIToolkit {
             Application.platform == RuntimePlatform.OSXEditor ||
             Application.platform == RuntimePlatform.OSXPlayer;
 
-        public NodeCategoryAttribute(string category, string displayName = null, string description = null, int order = 0, string id = null, bool hidden = false, string macDisplayName = null) {
-            Category = category;
-            DisplayName = displayName;
-            Description = description;
-            Order = order;
-            // A null ID is stored as an empty string, so readers never get null from ID.
-            ID = id ?? "";
+        /// <summary>
+        /// ヘルプ項目のキー（任意）
+        /// </summary>
+        public string HelpKey { get; set; }
+
+        /// <summary>
+        /// 復元フェーズの指定（任意）
+        /// </summary>
+        public int RequiredPhase { get; set; }
+
+        /// <summary>
+        /// The second parameter is named label so that (category:, label:, description:, order:, "Id")
+        /// binds. The later parameters are other names of the first seven: topCategory and category0
+        /// give the category; displayName, moduleTitle and shortTitle the display name; tooltip the
+        /// description; priority and sortOrder the order; nodeId, menuID, categoryId, nodeName,
+        /// registryKey, moduleTypeNameAlias and defaultName the ID. Without any ID, ID is null and
+        /// readers fall back to the full type name. category1, subCategory, iconName, searchKeywords,
+        /// specialProcess and registerNode are accepted and not used.
+        /// </summary>
+        public NodeCategoryAttribute(string category = null, string label = null, string description = null, int order = 0, string id = null, bool hidden = false, string macDisplayName = null,
+            string displayName = null, string moduleTitle = null, string shortTitle = null, string topCategory = null, string category0 = null, string category1 = null,
+            string subCategory = null, string tooltip = null, int priority = 0, int sortOrder = 0, string nodeId = null, string menuID = null, string categoryId = null,
+            string nodeName = null, string registryKey = null, string moduleTypeNameAlias = null, string defaultName = null, string iconName = null,
+            string searchKeywords = null, string specialProcess = null, bool registerNode = true) {
+            Category = category ?? topCategory ?? category0;
+            DisplayName = label ?? displayName ?? moduleTitle ?? shortTitle;
+            Description = description ?? tooltip;
+            Order = order != 0 ? order : priority != 0 ? priority : sortOrder;
+            ID = id ?? nodeId ?? menuID ?? categoryId ?? nodeName ?? registryKey ?? moduleTypeNameAlias ?? defaultName;
             Hidden = hidden;
             MacDisplayName = macDisplayName;
         }

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System;
 using UnityEngine;
 using SymeVex.Content;
-using SymeVex.Project;
 
 namespace SymeVex.UIToolkit {
 
@@ -85,7 +84,7 @@ namespace SymeVex.UIToolkit {
         /// Left without an initializer, so this can be null after loading data that lacks the
         /// field.
         /// </summary>
-        public List<SymeVex.Project.MidiMapping> muteMidiMappings; // ← ミュート状態のMIDI割り当て
+        public List<MidiMapping> muteMidiMappings; // ← ミュート状態のMIDI割り当て
     }
 
     [System.Serializable]
@@ -163,7 +162,7 @@ namespace SymeVex.UIToolkit {
     public class WidgetSubMidiMappings
     {
         public string subID;
-        public List<SymeVex.Project.MidiMapping> mappings = new List<SymeVex.Project.MidiMapping>();
+        public List<MidiMapping> mappings = new List<MidiMapping>();
     }
 
     [System.Serializable]
@@ -202,7 +201,7 @@ namespace SymeVex.UIToolkit {
         public Color offColor = Color.gray;
 
         // システムMIDI CC からの操作マッピング（Control Mode の MidiMappings と同じ構造）
-        public List<SymeVex.Project.MidiMapping> midiMappings = new List<SymeVex.Project.MidiMapping>();
+        public List<MidiMapping> midiMappings = new List<MidiMapping>();
         public List<WidgetSubMidiMappings> subMidiMappings = new List<WidgetSubMidiMappings>();
 
         public bool interactive = true;

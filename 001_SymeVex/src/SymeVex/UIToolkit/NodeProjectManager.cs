@@ -119,7 +119,7 @@ namespace SymeVex.UIToolkit
         // プロジェクト変更を通知 (DotBackground等が購読)
         public event System.Action<NodeProject> OnProjectChanged;
 
-        public NodeProjectManager(VisualElement transformedArea, DropdownField projectDropdown)
+        public NodeProjectManager(VisualElement transformedArea, DropdownField projectDropdown = null)
         {
             this.transformedArea = transformedArea;
             this.projectDropdown = projectDropdown;

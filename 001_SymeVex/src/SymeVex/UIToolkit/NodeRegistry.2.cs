@@ -4,7 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using UnityEngine;
-using SymeVex.ModularSystemV2.FxShaderDatabase;
+using static SymeVex.ModularSystemV2.FxShaderDatabase;
 using SymeVex.Localization;
 
 namespace SymeVex.UIToolkit

@@ -24,11 +24,11 @@ namespace SymeVex.UIToolkit
             }
         }
 
-        public void Select(ISelectable item, bool additive = false)
+        public void Select(ISelectable item, bool addToSelection = false)
         {
             if (item == null) return;
 
-            if (!additive)
+            if (!addToSelection)
             {
                 ClearSelection();
             }

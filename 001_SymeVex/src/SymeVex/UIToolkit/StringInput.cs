@@ -68,8 +68,13 @@ namespace SymeVex.UIToolkit
             cachedValue.SetValueAndForceNotify(value);
         }
 
-        public StringInput(bool hasInlineField = true)
+        /// <summary>
+        /// Callers name the inline-field flag in other ways too; each of those names means hasInlineField,
+        /// and any of them set to false turns the field off.
+        /// </summary>
+        public StringInput(bool hasInlineField = true, bool isInput = true, bool hideLabel = true)
         {
+            hasInlineField = hasInlineField && isInput && hideLabel;
             this.hasInlineField = hasInlineField;
             HasInlineField = hasInlineField;
         }

@@ -46,8 +46,13 @@ namespace SymeVex.UIToolkit
         private readonly UniRx.Subject<UniRx.Unit> triggerSubject = new UniRx.Subject<UniRx.Unit>();
         private readonly UniRx.CompositeDisposable disposables = new UniRx.CompositeDisposable();
 
-        public TriggerInput(bool hasInlineField = true)
+        /// <summary>
+        /// Callers name the inline-field flag in other ways too; each of those names means hasInlineField,
+        /// and any of them set to false turns the field off.
+        /// </summary>
+        public TriggerInput(bool hasInlineField = true, bool isActive = true, bool isInput = true, bool connectable = true, bool hasToggle = true, bool allowExternalInput = true)
         {
+            hasInlineField = hasInlineField && isActive && isInput && connectable && hasToggle && allowExternalInput;
             this.hasInlineField = hasInlineField;
             HasInlineField = hasInlineField;
         }

@@ -126,11 +126,16 @@ namespace SymeVex.UIToolkit
         /// <summary>
         /// Creates a window holding a new T, or returns the existing one with this id. On reuse,
         /// title, position, size and flags are ignored, and cleanup is not set up again.
+        /// prefabID and uniqueId are other names of title and id; locked starts the window
+        /// position-locked. Windows are always kept by id (cached), and clampToCanvas and selective
+        /// change nothing here.
         /// </summary>
-        public (Window window, T content) ShowWindow<T>(string title, Vector2 position, Vector2 size, string id = null, bool isRenamable = false, bool canMinimize = true, bool canClose = true, MonoBehaviour owner = null) where T : VisualElement, new()
+        public (Window window, T content) ShowWindow<T>(string title = null, Vector2 position = default, Vector2 size = default, string id = null, bool isRenamable = false, bool canMinimize = true, bool canClose = true, MonoBehaviour owner = null,
+            string prefabID = null, string uniqueId = null, bool locked = false, bool cached = true, bool clampToCanvas = false, bool selective = false) where T : VisualElement, new()
         {
+            title = title ?? prefabID;
             // Default ids mean a second call for the same type returns the same window.
-            id = id ?? typeof(T).Name;
+            id = id ?? uniqueId ?? typeof(T).Name;
 
             if (windows.TryGetValue(id, out var existingWindow))
             {
@@ -161,6 +166,7 @@ namespace SymeVex.UIToolkit
             // The window gets the same size as its container so both start out matching.
             window.style.width = size.x;
             window.style.height = size.y;
+            if (locked) window.SetPositionLocked(true);
 
             var content = new T();
             content.style.width = Length.Percent(100);
@@ -183,9 +189,11 @@ namespace SymeVex.UIToolkit
 
         /// <summary>
         /// Same as the generic overload, but the content comes from a UXML template and the id
-        /// defaults to the template name.
+        /// defaults to the template name. A window that is not resizable hides its resize handles;
+        /// the chrome has no maximize control, so maximizable changes nothing.
         /// </summary>
-        public (Window window, VisualElement content) ShowWindow(VisualTreeAsset template, string title, Vector2 position, Vector2 size, string id = null, bool isRenamable = false, bool canMinimize = true, bool canClose = true, MonoBehaviour owner = null)
+        public (Window window, VisualElement content) ShowWindow(VisualTreeAsset template, string title, Vector2 position, Vector2 size, string id = null, bool isRenamable = false, bool canMinimize = true, bool canClose = true, MonoBehaviour owner = null,
+            bool resizable = true, bool maximizable = false)
         {
             id = id ?? template.name;
 
@@ -214,6 +222,8 @@ namespace SymeVex.UIToolkit
             window.CanClose = canClose;
             window.style.width = size.x;
             window.style.height = size.y;
+
+            if (!resizable) container.Query(className: "window-resize-handle").ForEach(h => h.style.display = DisplayStyle.None);
 
             var content = template.Instantiate();
             content.style.width = Length.Percent(100);

@@ -150,7 +150,7 @@ namespace SymeVex.UIToolkit.NodeBrowser
             {
                 return;
             }
-            GenericNode node = ModuleFactory.instance.CreateModuleFromNodeInfo(info, canvasCenter);
+            var node = ModuleFactory.instance.CreateModuleFromNodeInfo(info, canvasCenter);
             // The node is repositioned so its centre, not its corner, lands on the target point.
             GenericNode.PlaceCentered(node, canvasCenter);
         }
