@@ -380,6 +380,7 @@ namespace SymeVex.ModularSystemV2
         {
             udpClient?.Close();
             Debug.Log("[ArtNet Output] Closed");
+            base.OnDestroy();
         }
     }
 }

@@ -422,6 +422,7 @@ namespace SymeVex.ModularSystemV2
             {
                 disposable?.Dispose();
             }
+            base.OnDestroy();
         }
     }
 }

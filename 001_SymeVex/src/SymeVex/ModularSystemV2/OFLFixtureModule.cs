@@ -212,6 +212,7 @@ namespace SymeVex.ModularSystemV2
         {
             // Removal uses the module ID that CreateLight registered the light under.
             DMX.DMXSimulatorManager.Instance?.RemoveLight(moduleDataInternal.moduleID);
+            base.OnDestroy();
         }
 
         private void LoadFixtureFromJson(string json)
