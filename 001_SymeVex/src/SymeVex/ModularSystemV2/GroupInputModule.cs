@@ -35,7 +35,6 @@ namespace SymeVex.ModularSystemV2
         /// <summary>Editable display name; the outer port of the group shows it.</summary>
         public ReactiveProperty<string> label = new ReactiveProperty<string>("In");
 
-        #region Data
 
         [System.Serializable]
         public class GroupInputModuleData : PolymorphicModuleData

@@ -5,6 +5,7 @@ using UniRx;
 using UnityEngine;
 using UnityEngine.UIElements;
 using SymeVex.Layer;
+using SymeVex.UIToolkit;
 
 namespace SymeVex.ModularSystemV2
 {

@@ -3,14 +3,11 @@ using Cysharp.Threading.Tasks;
 using DG.Tweening;
 using Lasp;
 using SymeVex;
-using SymeVex.DataStore;
-using SymeVex.MidiLearn;
 using SymeVex.UIToolkit;
 using UniRx;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Debug = UnityEngine.Debug;
-using VjUtil = SymeVex.Util;
 
 namespace SymeVex.ModularSystemV2
 {

@@ -1,4 +1,3 @@
-using SymeVex.TokenDefinition;
 using SymeVex.UIToolkit;
 using UnityEngine;
 using UniRx;

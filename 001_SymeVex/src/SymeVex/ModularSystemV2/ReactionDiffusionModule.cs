@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using UnityEngine.UIElements;
 using UnityEngine.Events;
-using Utils = SymeVex.Utils;
 using UIHierarchyAttributes = SymeVex.UIToolkit;
 using UniRx;
 using Cysharp.Threading.Tasks;

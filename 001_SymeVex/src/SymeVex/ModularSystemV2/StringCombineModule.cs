@@ -6,7 +6,6 @@ using UniRx;
 using UnityEngine;
 using UnityEngine.Playables;
 using UnityEngine.UIElements;
-using Utils;
 
 namespace SymeVex.ModularSystemV2
 {

@@ -5,7 +5,6 @@ using SymeVex.UIToolkit;
 using UniRx;
 using UnityEngine;
 using UnityEngine.UIElements;
-using Utils;
 
 namespace SymeVex.ModularSystemV2
 {

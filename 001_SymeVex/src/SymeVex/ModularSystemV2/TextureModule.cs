@@ -10,7 +10,6 @@ using UnityEngine.UIElements;
 using SymeVex.UIToolkit;
 using UnityEngine.Events;
 using UnityEngine.Rendering;
-using SymeVex.ModularSystem;
 
 namespace SymeVex.ModularSystemV2
 {
@@ -29,7 +28,7 @@ namespace SymeVex.ModularSystemV2
         private TextureModuleData textureModuleData;
 
         // バッファー
-        private CustomCanvasManager customCanvasManager;
+        private SymeVex.ModularSystem.CustomCanvasManager customCanvasManager;
         private RawImage rawImage;
         private RectTransform rawImageRect;
         private RenderTexture outputBuffer;
@@ -211,7 +210,7 @@ namespace SymeVex.ModularSystemV2
             GameObject instance = UnityEngine.Object.Instantiate(prefab);
 
             // CustomCanvasManagerコンポーネントを取得
-            customCanvasManager = instance.GetComponent<CustomCanvasManager>();
+            customCanvasManager = instance.GetComponent<SymeVex.ModularSystem.CustomCanvasManager>();
             if (customCanvasManager == null)
             {
                 Debug.LogError("CustomCanvasManager component not found on prefab");

@@ -1,5 +1,4 @@
 using System;
-using SymeVex.Util;
 using SymeVex.UIToolkit;
 using UniRx;
 using UnityEngine;

@@ -8,7 +8,6 @@ using UniRx;
 using System.Reflection;
 using UnityEngine.UIElements;
 using SymeVex.UIToolkit;
-using SymeVex.ModularSystem;
 
 namespace SymeVex.ModularSystemV2
 {

@@ -16,6 +16,8 @@ namespace SymeVex.UIToolkit
         private ReactiveProperty<bool> cachedValue = new ReactiveProperty<bool>();
         private CompositeDisposable disposables = new CompositeDisposable();
 
+        public BoolInput() : this(true) { }
+
         /// <summary>
         /// Callers name the inline-field flag in other ways too; each of those names means hasInlineField,
         /// and any of them set to false turns the field off.

@@ -1,5 +1,6 @@
 using UnityEngine;
 using UnityEngine.UIElements;
+using Module = SymeVex.ModularSystemV2.Module;
 
 namespace SymeVex.UIToolkit
 {
