@@ -1,0 +1,242 @@
+// Stand-in for the Unity engine (Mathf, Random) with Unity's formulas; Random is a seeded xorshift128 generator.
+using System;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public static partial class Mathf
+    {
+        public const float PI = (float)Math.PI;
+        public const float Infinity = float.PositiveInfinity;
+        public const float NegativeInfinity = float.NegativeInfinity;
+        public const float Deg2Rad = PI * 2f / 360f;
+        public const float Rad2Deg = 1f / Deg2Rad;
+        public static readonly float Epsilon = float.Epsilon;
+
+        public static float Sin(float f) => (float)Math.Sin(f);
+        public static float Cos(float f) => (float)Math.Cos(f);
+        public static float Tan(float f) => (float)Math.Tan(f);
+        public static float Asin(float f) => (float)Math.Asin(f);
+        public static float Acos(float f) => (float)Math.Acos(f);
+        public static float Atan(float f) => (float)Math.Atan(f);
+        public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
+        public static float Sqrt(float f) => (float)Math.Sqrt(f);
+        public static float Abs(float f) => Math.Abs(f);
+        public static int Abs(int value) => Math.Abs(value);
+        public static float Min(float a, float b) => a < b ? a : b;
+        public static float Min(params float[] values) => values.Length == 0 ? 0f : values.Min();
+        public static int Min(int a, int b) => a < b ? a : b;
+        public static int Min(params int[] values) => values.Length == 0 ? 0 : values.Min();
+        public static float Max(float a, float b) => a > b ? a : b;
+        public static float Max(params float[] values) => values.Length == 0 ? 0f : values.Max();
+        public static int Max(int a, int b) => a > b ? a : b;
+        public static int Max(params int[] values) => values.Length == 0 ? 0 : values.Max();
+        public static float Pow(float f, float p) => (float)Math.Pow(f, p);
+        public static float Exp(float power) => (float)Math.Exp(power);
+        public static float Log(float f, float p) => (float)Math.Log(f, p);
+        public static float Log(float f) => (float)Math.Log(f);
+        public static float Log10(float f) => (float)Math.Log10(f);
+        public static float Ceil(float f) => (float)Math.Ceiling(f);
+        public static float Floor(float f) => (float)Math.Floor(f);
+        public static float Round(float f) => (float)Math.Round(f);
+        public static int CeilToInt(float f) => (int)Math.Ceiling(f);
+        public static int FloorToInt(float f) => (int)Math.Floor(f);
+        public static int RoundToInt(float f) => (int)Math.Round(f);
+        public static float Sign(float f) => f >= 0f ? 1f : -1f;
+
+        public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
+        public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
+        public static float Clamp01(float value) => value < 0f ? 0f : value > 1f ? 1f : value;
+        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
+        public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
+        public static float LerpAngle(float a, float b, float t)
+        {
+            float d = Repeat(b - a, 360f);
+            if (d > 180f) d -= 360f;
+            return a + d * Clamp01(t);
+        }
+        public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
+        public static float MoveTowards(float current, float target, float maxDelta) =>
+            Math.Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
+        public static float MoveTowardsAngle(float current, float target, float maxDelta)
+        {
+            float d = DeltaAngle(current, target);
+            if (-maxDelta < d && d < maxDelta) return target;
+            return MoveTowards(current, current + d, maxDelta);
+        }
+        public static float SmoothStep(float from, float to, float t)
+        {
+            t = Clamp01(t);
+            t = -2f * t * t * t + 3f * t * t;
+            return to * t + from * (1f - t);
+        }
+        public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1E-06f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
+        public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
+        public static float PingPong(float t, float length)
+        {
+            t = Repeat(t, length * 2f);
+            return length - Math.Abs(t - length);
+        }
+        public static float DeltaAngle(float current, float target)
+        {
+            float d = Repeat(target - current, 360f);
+            if (d > 180f) d -= 360f;
+            return d;
+        }
+
+        public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed, float deltaTime)
+        {
+            smoothTime = Max(0.0001f, smoothTime);
+            float omega = 2f / smoothTime;
+            float x = omega * deltaTime;
+            float exp = 1f / (1f + x + 0.48f * x * x + 0.235f * x * x * x);
+            float change = current - target;
+            float originalTo = target;
+            float maxChange = maxSpeed * smoothTime;
+            change = Clamp(change, -maxChange, maxChange);
+            target = current - change;
+            float temp = (currentVelocity + omega * change) * deltaTime;
+            currentVelocity = (currentVelocity - omega * temp) * exp;
+            float output = target + (change + temp) * exp;
+            if (originalTo - current > 0f == output > originalTo)
+            {
+                output = originalTo;
+                currentVelocity = (output - originalTo) / deltaTime;
+            }
+            return output;
+        }
+        public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed) =>
+            SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, Time.deltaTime);
+        public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime) =>
+            SmoothDamp(current, target, ref currentVelocity, smoothTime, Infinity, Time.deltaTime);
+
+        public static bool IsPowerOfTwo(int value) => value > 0 && (value & (value - 1)) == 0;
+        public static int NextPowerOfTwo(int value)
+        {
+            if (value <= 0) return 0;
+            value--;
+            value |= value >> 1; value |= value >> 2; value |= value >> 4; value |= value >> 8; value |= value >> 16;
+            return value + 1;
+        }
+        public static int ClosestPowerOfTwo(int value)
+        {
+            int next = NextPowerOfTwo(value), prev = next >> 1;
+            return next - value <= value - prev ? next : prev;
+        }
+
+        public static float GammaToLinearSpace(float value) =>
+            value <= 0.04045f ? value / 12.92f : (float)Math.Pow((value + 0.055) / 1.055, 2.4);
+        public static float LinearToGammaSpace(float value) =>
+            value <= 0.0031308f ? value * 12.92f : (float)(1.055 * Math.Pow(value, 1.0 / 2.4) - 0.055);
+
+        // 2D gradient noise remapped to about 0..1.
+        public static float PerlinNoise(float x, float y)
+        {
+            int xi = (int)Math.Floor(x) & 255, yi = (int)Math.Floor(y) & 255;
+            float xf = x - (float)Math.Floor(x), yf = y - (float)Math.Floor(y);
+            float u = Fade(xf), v = Fade(yf);
+            int aa = s_Perm[s_Perm[xi] + yi], ab = s_Perm[s_Perm[xi] + yi + 1], ba = s_Perm[s_Perm[xi + 1] + yi], bb = s_Perm[s_Perm[xi + 1] + yi + 1];
+            float x1 = LerpUnclamped(Grad(aa, xf, yf), Grad(ba, xf - 1f, yf), u);
+            float x2 = LerpUnclamped(Grad(ab, xf, yf - 1f), Grad(bb, xf - 1f, yf - 1f), u);
+            return Clamp01((LerpUnclamped(x1, x2, v) + 1f) * 0.5f);
+        }
+        static float Fade(float t) => t * t * t * (t * (t * 6f - 15f) + 10f);
+        static float Grad(int hash, float x, float y)
+        {
+            switch (hash & 7)
+            {
+                case 0: return x + y;
+                case 1: return -x + y;
+                case 2: return x - y;
+                case 3: return -x - y;
+                case 4: return x;
+                case 5: return -x;
+                case 6: return y;
+                default: return -y;
+            }
+        }
+        static readonly int[] s_Perm = BuildPermutation();
+        static int[] BuildPermutation()
+        {
+            var p = new int[512];
+            var rng = new System.Random(1337);
+            var basePerm = new int[256];
+            for (int i = 0; i < 256; i++) basePerm[i] = i;
+            for (int i = 255; i > 0; i--) { int j = rng.Next(i + 1); (basePerm[i], basePerm[j]) = (basePerm[j], basePerm[i]); }
+            for (int i = 0; i < 512; i++) p[i] = basePerm[i & 255];
+            return p;
+        }
+    }
+
+    public static partial class Random
+    {
+        [Serializable]
+        public struct State
+        {
+            [SerializeField] internal uint s0, s1, s2, s3;
+        }
+
+        static State s_State = Seeded((int)(DateTime.UtcNow.Ticks ^ Environment.ProcessId));
+        static readonly object s_Lock = new object();
+
+        static State Seeded(int seed)
+        {
+            var s = new State { s0 = (uint)seed };
+            s.s1 = s.s0 * 1812433253u + 1u;
+            s.s2 = s.s1 * 1812433253u + 1u;
+            s.s3 = s.s2 * 1812433253u + 1u;
+            return s;
+        }
+
+        public static void InitState(int seed) { lock (s_Lock) s_State = Seeded(seed); }
+        public static State state { get { lock (s_Lock) return s_State; } set { lock (s_Lock) s_State = value; } }
+
+        static uint NextUInt()
+        {
+            lock (s_Lock)
+            {
+                uint t = s_State.s0 ^ (s_State.s0 << 11);
+                s_State.s0 = s_State.s1; s_State.s1 = s_State.s2; s_State.s2 = s_State.s3;
+                s_State.s3 = s_State.s3 ^ (s_State.s3 >> 19) ^ t ^ (t >> 8);
+                return s_State.s3;
+            }
+        }
+
+        // 0..1 inclusive.
+        public static float value => (NextUInt() & 0x7FFFFFu) / 8388607f;
+        // Inclusive of both ends.
+        public static float Range(float minInclusive, float maxInclusive) => Mathf.LerpUnclamped(minInclusive, maxInclusive, value);
+        // Max exclusive; the bounds may be given the other way round.
+        public static int Range(int minInclusive, int maxExclusive)
+        {
+            if (minInclusive < maxExclusive) return (int)(minInclusive + NextUInt() % (uint)((long)maxExclusive - minInclusive));
+            if (minInclusive > maxExclusive) return (int)(minInclusive - NextUInt() % (uint)((long)minInclusive - maxExclusive));
+            return minInclusive;
+        }
+        public static Vector2 insideUnitCircle
+        {
+            get
+            {
+                float angle = Range(0f, Mathf.PI * 2f), r = Mathf.Sqrt(value);
+                return new Vector2(Mathf.Cos(angle) * r, Mathf.Sin(angle) * r);
+            }
+        }
+        public static Vector3 onUnitSphere
+        {
+            get
+            {
+                float z = Range(-1f, 1f), angle = Range(0f, Mathf.PI * 2f), r = Mathf.Sqrt(1f - z * z);
+                return new Vector3(Mathf.Cos(angle) * r, Mathf.Sin(angle) * r, z);
+            }
+        }
+        public static Vector3 insideUnitSphere => onUnitSphere * (float)Math.Cbrt(value);
+        public static Quaternion rotation => Quaternion.Normalize(new Quaternion(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)));
+        public static Color ColorHSV() => ColorHSV(0f, 1f, 0f, 1f, 0f, 1f, 1f, 1f);
+        public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax, float valueMin, float valueMax, float alphaMin = 1f, float alphaMax = 1f)
+        {
+            var c = Color.HSVToRGB(Mathf.Lerp(hueMin, hueMax, value), Mathf.Lerp(saturationMin, saturationMax, value), Mathf.Lerp(valueMin, valueMax, value), true);
+            c.a = Mathf.Lerp(alphaMin, alphaMax, value);
+            return c;
+        }
+    }
+}
