@@ -1,8 +1,6 @@
 using System;
 using UniRx;
-using SymeVex.Common;
 using SymeVex.Layer;
-using SymeVex.LoadSave;
 using SymeVex.Render3D;
 using SymeVex.UIToolkit;
 using UnityEngine;

@@ -1,6 +1,5 @@
 using System;
 using UniRx;
-using SymeVex.Common;
 using SymeVex.Render3D;
 using SymeVex.UIToolkit;
 using UnityEngine;

@@ -6,7 +6,6 @@ using Cysharp.Threading.Tasks;
 using SymeVex.Content;
 using SymeVex.Content.FFmpeg;
 using SymeVex.Layer;
-using SymeVex.Scripts.Node;
 using SymeVex.SynapseApps;
 using SymeVex.UIToolkit;
 using UniRx;

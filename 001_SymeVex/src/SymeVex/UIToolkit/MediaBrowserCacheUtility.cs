@@ -4,13 +4,11 @@ using System.IO;
 using System.Threading;
 using System.Linq;
 using Cysharp.Threading.Tasks;
-using SymeVex.Common.Unitask.Extensions;
 using SymeVex.Content;
 using SymeVex.Content.FFmpeg;
 using SymeVex.Localization;
 using SymeVex.VirtualFileSystem;
 using UnityEngine;
-using SymeVex.Content.Cache;
 using SymeVex.Utility;
 
 namespace SymeVex.UIToolkit

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using SymeVex.Backend.Json;
 using UnityEngine;
 using UnityEngine.UIElements;
 using KeyCode = UnityEngine.KeyCode;
