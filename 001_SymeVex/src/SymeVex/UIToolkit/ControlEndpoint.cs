@@ -68,15 +68,14 @@ namespace SymeVex.UIToolkit
         public IObservable<T> Observe() => changes ?? Observable.Empty<T>();
     }
 
-    public class FloatEndpoint : ValueEndpoint<float>
+    /// <summary>A number endpoint; Min and Max bound it only when Max is above Min.</summary>
+    public abstract class RangedEndpoint<T> : ValueEndpoint<T>
     {
-        public float Min { get; }
-        public float Max { get; }
-        public bool HasRange => Max > Min;
-        public override ControlKind Kind => ControlKind.Float;
+        public T Min { get; }
+        public T Max { get; }
+        public bool HasRange => Comparer<T>.Default.Compare(Max, Min) > 0;
 
-        public FloatEndpoint(string id, string displayName, Func<float> get, Action<float> set, IObservable<float> changes,
-            bool showInUI = true, int order = 0, float min = 0f, float max = 0f)
+        protected RangedEndpoint(string id, string displayName, Func<T> get, Action<T> set, IObservable<T> changes, bool showInUI, int order, T min, T max)
             : base(id, displayName, get, set, changes, showInUI, order)
         {
             Min = min;
@@ -84,20 +83,22 @@ namespace SymeVex.UIToolkit
         }
     }
 
-    public class IntEndpoint : ValueEndpoint<int>
+    public class FloatEndpoint : RangedEndpoint<float>
     {
-        public int Min { get; }
-        public int Max { get; }
-        public bool HasRange => Max > Min;
+        public override ControlKind Kind => ControlKind.Float;
+
+        public FloatEndpoint(string id, string displayName, Func<float> get, Action<float> set, IObservable<float> changes,
+            bool showInUI = true, int order = 0, float min = 0f, float max = 0f)
+            : base(id, displayName, get, set, changes, showInUI, order, min, max) { }
+    }
+
+    public class IntEndpoint : RangedEndpoint<int>
+    {
         public override ControlKind Kind => ControlKind.Int;
 
         public IntEndpoint(string id, string displayName, Func<int> get, Action<int> set, IObservable<int> changes,
             bool showInUI = true, int order = 0, int min = 0, int max = 0)
-            : base(id, displayName, get, set, changes, showInUI, order)
-        {
-            Min = min;
-            Max = max;
-        }
+            : base(id, displayName, get, set, changes, showInUI, order, min, max) { }
     }
 
     public class BoolEndpoint : ValueEndpoint<bool>
