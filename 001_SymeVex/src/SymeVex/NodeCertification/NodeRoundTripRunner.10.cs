@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using Cysharp.Threading.Tasks;
 using SymeVex.ModularSystemV2;
+using Module = SymeVex.ModularSystemV2.Module;
 using SymeVex.UIToolkit;
 using UnityEngine;
 

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using SymeVex.ModularSystemV2;
+using Module = SymeVex.ModularSystemV2.Module;
 using SymeVex.UIToolkit;
 using TMPro;
 using UnityEngine;

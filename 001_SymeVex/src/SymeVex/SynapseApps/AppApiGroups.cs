@@ -9,6 +9,7 @@ using SymeVex.Content;
 using SymeVex.FilterGraph;
 using SymeVex.Layer;
 using SymeVex.ModularSystemV2;
+using Module = SymeVex.ModularSystemV2.Module;
 
 namespace SymeVex.SynapseApps
 {

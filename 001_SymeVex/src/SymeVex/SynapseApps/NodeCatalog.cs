@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using Newtonsoft.Json.Linq;
 using SymeVex.ModularSystemV2;
+using Module = SymeVex.ModularSystemV2.Module;
 using SymeVex.UIToolkit;
 using UnityEngine;
 

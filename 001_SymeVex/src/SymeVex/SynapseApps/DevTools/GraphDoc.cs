@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SymeVex.ModularSystemV2;
+using Module = SymeVex.ModularSystemV2.Module;
 using SymeVex.UIToolkit;
 using UnityEngine;
 using UnityEngine.UIElements;
