@@ -237,7 +237,7 @@ namespace SymeVex.ModularSystemV2
                         v[1] = new Vector2(right, bottom);
                         v[2] = new Vector2(right, top);
                         v[3] = new Vector2(left, top);
-                        path.Add(v, closed: true);
+                        path.Add(v, isClosed: true);
                         break;
                     }
                     case ShapeStyle.Corners:
@@ -276,7 +276,7 @@ namespace SymeVex.ModularSystemV2
                             float t = (float)s / CircleSegments * Mathf.PI * 2f;
                             v[s] = new Vector2(b.center.x + Mathf.Cos(t) * hw, b.center.y + Mathf.Sin(t) * hh);
                         }
-                        path.Add(v, closed: true);
+                        path.Add(v, isClosed: true);
                         break;
                     }
                     case ShapeStyle.Cross:

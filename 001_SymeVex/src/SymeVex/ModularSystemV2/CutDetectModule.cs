@@ -232,7 +232,7 @@ namespace SymeVex.ModularSystemV2
                 getValue: () => capturedThis.difference,
                 getThreshold: () => capturedThis.currentThreshold.Value,
                 setThreshold: v => capturedThis.currentThreshold.Value = Mathf.Clamp01(v),
-                getEvents: () => capturedThis.cutCount);
+                getFireCount: () => capturedThis.cutCount);
             wrapper.Add(meter);
             RegisterMidiControl("threshold", v => currentThreshold.Value = Mathf.Clamp01(v), meter);
 

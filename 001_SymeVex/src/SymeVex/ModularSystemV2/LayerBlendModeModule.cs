@@ -133,14 +133,14 @@ namespace SymeVex.ModularSystemV2
             foreach (var c in base.GetControlEndpoints()) yield return c;
             yield return LayerSelectionEndpoint.Create(
                 layerInput,
-                getLayer: () => targetLayerAPI,
-                select: LayerTargetPort.SelectByGuid(selectedLayerIndex, () =>
+                () => targetLayerAPI,
+                LayerTargetPort.SelectByGuid(selectedLayerIndex, () =>
                 {
                     UpdateLayerAPIs();
                     return layerApis;
                 }),
-                selectedIndex: selectedLayerIndex,
-                getCandidates: () => { UpdateLayerAPIs(); return layerApis; });
+                selectedLayerIndex,
+                () => { UpdateLayerAPIs(); return layerApis; });
         }
 
         void UpdateLayerAPIs()

@@ -14,7 +14,7 @@ namespace SymeVex.ModularSystemV2
         // Port wins over the stored dropdown selection while connected; reverts on disconnect.
         // Applies only when the ref resolves to a known layer; an unresolved ref stays pending
         // and is retried, and never overwrites the stored selection.
-        public static IDisposable Bind(LayerInput input, Func<List<ILayerAPI>> refreshAndGetApis, Action<string> selectByGuid, Func<VisualElement> dropdown)
+        public static IDisposable Bind(this LayerInput input, Func<List<ILayerAPI>> refreshAndGetApis, Action<string> selectByGuid, Func<VisualElement> dropdown = null)
         {
             // Disposing the returned composite ends the port subscription, the per-frame retry and
             // the dropdown-state subscription together.

@@ -519,7 +519,7 @@ namespace SymeVex.ModularSystemV2
             container.style.flexDirection = FlexDirection.Column;
             container.AddToClassList("non-draggable-node-ui");
 
-            container.Add(ModuleUIHelper.CreateBodyField(text, this, minHeight: 100f));
+            container.Add(ModuleUIHelper.CreateBodyField(text, this, height: 100f));
 
             statusLabel = new Label("");
             statusLabel.style.fontSize = 9;

@@ -280,7 +280,7 @@ namespace SymeVex.ModularSystemV2
             // Index 0 is only the initial pick; the value set just after it replaces it with
             // NoneLabel or the current name.
             sourceDropdown = new DropdownField("Source", choices, 0);
-            SourceDropdownChoices.ConfigureNoneDisplay(sourceDropdown, noneLabel: "None");
+            SourceDropdownChoices.ConfigureNoneDisplay(sourceDropdown, displayLabel: "None");
             sourceDropdown.SetValueWithoutNotify(
                 string.IsNullOrEmpty(currentNDIName.Value) ? NoneLabel : currentNDIName.Value);
             sourceDropdown.RegisterValueChangedCallback(evt =>

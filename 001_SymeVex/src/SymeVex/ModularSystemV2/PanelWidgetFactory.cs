@@ -378,7 +378,7 @@ namespace SymeVex.ModularSystemV2
         }
 
         /// <summary>パレットの一覧（widgetType, 表示名, 対応する種類, グループ）。</summary>
-        public static readonly (string widgetType, string label, string kinds, string group)[] Palette =
+        public static readonly (string widgetType, string label, string kinds, string Category)[] Palette =
         {
             ("Fader", "Fader", "Float / Int", "Value"),
             ("Knob", "Knob", "Float / Int", "Value"),

@@ -256,7 +256,7 @@ namespace SymeVex.ModularSystemV2
                     thumbnailPath = "",
                     thumFrame = 0,
                     isCrossfade = false,
-                    beat = 4.0f,
+                    beat = 4,
                 } as PolymorphicContentData,
                 ContentType.Hap => new HapContent()
                 {
@@ -267,7 +267,7 @@ namespace SymeVex.ModularSystemV2
                     thumbnailPath = "",
                     thumFrame = 0,
                     isCrossfade = false,
-                    beat = 4.0f,
+                    beat = 4,
                 } as PolymorphicContentData,
                 _ => new VLCContent()
                 {
@@ -283,7 +283,7 @@ namespace SymeVex.ModularSystemV2
                     durationMs = info.DurationMs,
                     fps = info.Fps,
                     isCrossfade = false,
-                    beat = 4.0f,
+                    beat = 4,
                 } as PolymorphicContentData,
             };
 

@@ -8,7 +8,7 @@ namespace SymeVex.ModularSystemV2
     // badged "Unbound" (or "Missing") so it stays visible instead of vanishing.
     public class PlaceholderWidget : PanelWidget
     {
-        public PlaceholderWidget(PanelWidgetData data, Module module, bool isMissing)
+        public PlaceholderWidget(PanelWidgetData data, Module module, bool isMissing = false)
             : base(data, module)
         {
             Body.style.backgroundColor = data.offColor;

@@ -84,7 +84,7 @@ namespace SymeVex.ModularSystemV2
         /// </summary>
         protected override bool TryLoadModuleData(PolymorphicModuleData baseData, string rawJson)
         {
-            if (baseData.TryCast<SliderModuleData>(rawJson, out var data))
+            if (PolymorphicModuleData.TryCast<SliderModuleData>(baseData, rawJson, out var data))
             {
                 sliderModuleData = data;
                 

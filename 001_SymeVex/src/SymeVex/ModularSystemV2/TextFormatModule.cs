@@ -139,7 +139,7 @@ namespace SymeVex.ModularSystemV2
             container.style.flexDirection = FlexDirection.Column;
             container.AddToClassList("non-draggable-node-ui");
 
-            container.Add(ModuleUIHelper.CreateBodyField(template, this, minHeight: 36f));
+            container.Add(ModuleUIHelper.CreateBodyField(template, this, height: 36f));
             container.Add(ModuleUIHelper.CreateToggle(currentUrlEncode, this, "URL encode"));
 
             GeneratedNode.AddContent(container);

@@ -53,7 +53,7 @@ namespace SymeVex.ModularSystemV2
                 return 0;
             // Flattening falls back to the unsimplified path when Simplify returns null.
             using (var simplified = combined.Simplify())
-                flattener.Flatten(simplified ?? combined, segments, worldSpace: false);
+                flattener.Flatten(simplified ?? combined, segments, keepOpenContours: false);
 
             var width = flattener.MaxX - flattener.MinX;
             var height = flattener.MaxY - flattener.MinY;

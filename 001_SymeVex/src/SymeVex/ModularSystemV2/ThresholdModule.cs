@@ -41,7 +41,7 @@ namespace SymeVex.ModularSystemV2
         public override void InitCustomUI()
         {
             GeneratedNode.AddContent(new ThresholdMeterUI(
-                getInput: () => inInput.Value,
+                getValue: () => inInput.Value,
                 getThreshold: () => thresholdInput.Value,
                 setThreshold: v => thresholdInput.Value = v,
                 getFireCount: () => fireCount));

@@ -407,7 +407,7 @@ namespace SymeVex.ModularSystemV2
                 var module = FindModuleByGUID(data.moduleGUID);
                 widget = module != null
                     ? (PanelWidget)new NodeViewWidget(data, module)
-                    : new PlaceholderWidget(data, null, resolveFailed: true);
+                    : new PlaceholderWidget(data, null, isMissing: true);
             }
             else
             {
@@ -415,7 +415,7 @@ namespace SymeVex.ModularSystemV2
                 var endpoint = module?.GetControlEndpoints().FirstOrDefault(e => e.Id == data.endpointID);
                 if (endpoint == null)
                 {
-                    widget = new PlaceholderWidget(data, module, resolveFailed: true);
+                    widget = new PlaceholderWidget(data, module, isMissing: true);
                 }
                 else
                 {

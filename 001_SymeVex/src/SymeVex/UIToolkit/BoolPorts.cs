@@ -22,9 +22,9 @@ namespace SymeVex.UIToolkit
         /// Callers name the inline-field flag in other ways too; each of those names means hasInlineField,
         /// and any of them set to false turns the field off.
         /// </summary>
-        public BoolInput(bool hasInlineField = true, bool isInput = true, bool isInputFixed = true, bool hasToggle = true)
+        public BoolInput(bool hasInlineField = true, bool isInput = true, bool isInputFixed = true, bool hasToggle = true, bool exposeField = true)
         {
-            hasInlineField = hasInlineField && isInput && isInputFixed && hasToggle;
+            hasInlineField = hasInlineField && isInput && isInputFixed && hasToggle && exposeField;
             this.hasInlineField = hasInlineField;
             HasInlineField = hasInlineField;
         }

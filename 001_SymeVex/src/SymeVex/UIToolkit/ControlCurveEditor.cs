@@ -336,9 +336,10 @@ namespace SymeVex.UIToolkit
         private readonly List<CurveScope> scopes = new List<CurveScope>();
         public bool HasAny => scopes.Count > 0;
 
-        public CurveScope Create(Func<float, float> shape, bool autoFit = false)
+        /// <summary>displayAsMultiGrid and showKnob are other names callers give autoFit.</summary>
+        public CurveScope Create(Func<float, float> shape, bool autoFit = false, bool displayAsMultiGrid = false, bool showKnob = false)
         {
-            return Track(new CurveScope { Shape = shape, AutoFit = autoFit });
+            return Track(new CurveScope { Shape = shape, AutoFit = autoFit || displayAsMultiGrid || showKnob });
         }
 
         public T Track<T>(T scope) where T : CurveScope

@@ -63,9 +63,9 @@ namespace SymeVex.UIToolkit
         /// Callers name the inline-field flag in other ways too; each of those names means hasInlineField,
         /// and any of them set to false turns the field off.
         /// </summary>
-        public FloatInput(bool hasInlineField = true, bool isConnectionOptional = true, bool isDelegateInput = true, bool isInputFixed = true, bool acceptListeners = true, bool isActive = true, bool hideLabel = true, bool exposeAsPortWhenConnected = true, bool isLinked = true, bool allowExternalInput = true, bool free = true, bool autoFeedback = true, bool isInput = true, bool connectable = true)
+        public FloatInput(bool hasInlineField = true, bool isConnectionOptional = true, bool isDelegateInput = true, bool isInputFixed = true, bool acceptListeners = true, bool isActive = true, bool hideLabel = true, bool exposeAsPortWhenConnected = true, bool isLinked = true, bool allowExternalInput = true, bool free = true, bool autoFeedback = true, bool isInput = true, bool connectable = true, bool canConnect = true, bool exposeField = true, bool autoConnect = true)
         {
-            hasInlineField = hasInlineField && isConnectionOptional && isDelegateInput && isInputFixed && acceptListeners && isActive && hideLabel && exposeAsPortWhenConnected && isLinked && allowExternalInput && free && autoFeedback && isInput && connectable;
+            hasInlineField = hasInlineField && isConnectionOptional && isDelegateInput && isInputFixed && acceptListeners && isActive && hideLabel && exposeAsPortWhenConnected && isLinked && allowExternalInput && free && autoFeedback && isInput && connectable && canConnect && exposeField && autoConnect;
             this.hasInlineField = hasInlineField;
             this.HasInlineField = hasInlineField;
         }

@@ -192,7 +192,7 @@ namespace SymeVex.UIToolkit
         /// defaults to the template name. A window that is not resizable hides its resize handles;
         /// the chrome has no maximize control, so maximizable changes nothing.
         /// </summary>
-        public (Window window, VisualElement content) ShowWindow(VisualTreeAsset template, string title, Vector2 position, Vector2 size, string id = null, bool isRenamable = false, bool canMinimize = true, bool canClose = true, MonoBehaviour owner = null,
+        public (Window window, VisualElement visualElement) ShowWindow(VisualTreeAsset template, string title, Vector2 position, Vector2 size, string id = null, bool isRenamable = false, bool canMinimize = true, bool canClose = true, MonoBehaviour owner = null,
             bool resizable = true, bool maximizable = false)
         {
             id = id ?? template.name;
