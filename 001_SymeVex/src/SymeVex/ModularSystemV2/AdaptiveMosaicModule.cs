@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using SymeVex.UIToolkit;
+using SymeVex.Wrapper;
 using UniRx;
 using UnityEngine;
 using UnityEngine.UIElements;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using SymeVex.SynapseApps;
 using SymeVex.UIToolkit;
+using SymeVex.Wrapper;
 using UniRx;
 using UnityEngine;
 using UnityEngine.UIElements;

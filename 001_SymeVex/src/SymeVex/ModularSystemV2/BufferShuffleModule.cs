@@ -5,6 +5,7 @@ using UnityEngine;
 using UnityEngine.UIElements;
 using SymeVex.ModularSystemV2;
 using SymeVex.UIToolkit;
+using SymeVex.Wrapper;
 
 namespace SymeVex.ModularSystemV2
 {

@@ -4,6 +4,7 @@ using UnityEngine;
 using UnityEngine.UIElements;
 using UniRx;
 using SymeVex.UIToolkit;
+using SymeVex.Wrapper;
 
 namespace SymeVex.ModularSystemV2
 {

@@ -1,6 +1,7 @@
 using System;
 using Newtonsoft.Json;
 using SymeVex.UIToolkit;
+using SymeVex.Wrapper;
 using UniRx;
 using UnityEngine;
 

@@ -38,6 +38,10 @@ namespace SymeVex.ModularSystemV2
             }
         }
 
+        /// <summary>Loads saved data as the derived data type (see PolymorphicModuleData.TryCast).</summary>
+        protected static bool TryCast<T>(PolymorphicModuleData baseData, string rawJson, out T derivedData) where T : PolymorphicModuleData
+            => PolymorphicModuleData.TryCast(baseData, rawJson, out derivedData);
+
         /// <summary>Fresh random seed derived from a new GUID.</summary>
         protected static int NewSeed() => Guid.NewGuid().GetHashCode();
 

@@ -167,6 +167,10 @@ namespace SymeVex.ModularSystemV2
             public static Notice Raw(string text) => new Notice(text, text);
         }
 
+        /// <summary>A script error, prefixed with its line when the engine knows it.</summary>
+        private static Notice Describe(JavaScriptException e) =>
+            e.LineNumber > 0 ? Notice.Of("Line {0}: {1}", e.LineNumber, e.Message) : Notice.Raw(e.Message);
+
         private static string InputPortId(string name) => "in_" + name;
         private static string OutputPortId(string name) => "out_" + name;
 
