@@ -169,7 +169,7 @@ namespace SymeVex.ModularSystemV2
 
         /// <summary>A script error, prefixed with its line when the engine knows it.</summary>
         private static Notice Describe(JavaScriptException e) =>
-            e.LineNumber > 0 ? Notice.Of("Line {0}: {1}", e.LineNumber, e.Message) : Notice.Raw(e.Message);
+            e.Location.Start.Line > 0 ? Notice.Of("Line {0}: {1}", e.Location.Start.Line, e.Message) : Notice.Raw(e.Message);
 
         private static string InputPortId(string name) => "in_" + name;
         private static string OutputPortId(string name) => "out_" + name;
