@@ -280,7 +280,7 @@ namespace SymeVex.ModularSystemV2
                         // The shape's own transform is applied first and the normalization second,
                         // so flattening happens in normalized space.
                         SKMatrix transform = SKMatrix.Concat(normalize, shape.transform);
-                        source.Transform(ref transform, shapePath);
+                        source.Transform(transform, shapePath);
                         flattener.Flatten(shapePath, segments, true);
                     }
                     // 図形の途中では打ち切らない。上限を超えるならこの図形の手前で止める
