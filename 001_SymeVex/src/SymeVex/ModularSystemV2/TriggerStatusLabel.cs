@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using SymeVex.UIToolkit;
 using UnityUI = UnityEngine.UIElements;
 
 namespace SymeVex.ModularSystemV2
