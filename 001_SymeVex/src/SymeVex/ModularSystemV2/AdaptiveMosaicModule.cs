@@ -364,7 +364,7 @@ namespace SymeVex.ModularSystemV2
                 .AddTo(this);
 
             sourcePorts.Add(port);
-            GeneratedNode.AddDynamicPortRow(port.Row, refreshContentOrder: false);
+            GeneratedNode.AddDynamicPortRow(port.Row, isOutput: false);
             // New ports must be registered with the edge system, otherwise connections to them
             // would not be tracked.
             EdgeManager.instance?.RefreshPortSubscriptions();

@@ -370,7 +370,7 @@ namespace SymeVex.ModularSystemV2
                 .AddTo(this);
 
             fxInputPorts.Add(fxInput);
-            GeneratedNode!.AddDynamicPortRow(fxInput.Row, isState: false);
+            GeneratedNode!.AddDynamicPortRow(fxInput.Row, isOutput: false);
 
             // Refresh edges and subscriptions to draw connections for the newly added port
             EdgeManager.instance?.RefreshPortSubscriptions();

@@ -267,19 +267,19 @@ namespace SymeVex.ModularSystemV2
         /// <summary>
         /// MIDI対応スライダーを簡単に追加するヘルパー
         /// </summary>
-        protected Slider AddMidiSlider(VisualElement root, string label, ReactiveProperty<float> target, 
-            float min, float max, string midiKey)
+        protected Slider AddMidiSlider(VisualElement root, string label, ReactiveProperty<float> value, 
+            float min, float max, string midiParamId)
         {
-            var slider = ModuleUIHelper.CreateSlider(target, this, min, max);
+            var slider = ModuleUIHelper.CreateSlider(value, this, min, max);
             slider.label = label;
             slider.showInputField = true;
             root.Add(slider);
             
             // ReactivePropertyをキャプチャ
-            var capturedTarget = target;
+            var capturedTarget = value;
             
             // MIDI登録
-            RegisterMidiControl(midiKey, (float v) =>
+            RegisterMidiControl(midiParamId, (float v) =>
             {
                 // MIDI sends a normalized 0..1 value, which is scaled into the slider range; for
                 // example 0.5 over 0..10 gives 5.

@@ -152,7 +152,7 @@ namespace SymeVex.ModularSystemV2
                         string typeName = port.DataType?.Name ?? "object";
                         string portInfo = $"{portName}({typeName})";
                         
-                        if (port.Direction == Direction.Input)
+                        if (port.Direction == PortDirection.Input)
                             inputPorts.Add(portInfo);
                         else
                             outputPorts.Add(portInfo);

@@ -99,7 +99,7 @@ namespace SymeVex.ModularSystemV2
             GeneratedNode.InitDynamicPortContainers();
 
             outPort = new DynamicPort<PassthroughWrapper>("Out", "Selected", PortDirection.Output);
-            GeneratedNode.AddDynamicPortRow(outPort.Row, leftAlign: true);
+            GeneratedNode.AddDynamicPortRow(outPort.Row, isOutput: true);
             outPort.OnConnected += OnOutConnected;
             outPort.OnDisconnected += _ => DropTypeIfIdle();
 
@@ -139,7 +139,7 @@ namespace SymeVex.ModularSystemV2
             lastValues.Add(null);
 
             slots.Add(slot);
-            GeneratedNode.AddDynamicPortRow(slot.Row, leftAlign: false);
+            GeneratedNode.AddDynamicPortRow(slot.Row, isOutput: false);
             EdgeManager.instance?.RefreshPortSubscriptions();
         }
 

@@ -46,7 +46,7 @@ namespace SymeVex.UIToolkit
             // The name property is the window's own Title, so editing the title and renaming the
             // layer are the same value.
             layerName = Content.window.Title;
-            blendMode = BlendDropdown.Dropdown.ToEnumReactiveProperty().AddTo(this);
+            blendMode = BlendDropdown.Dropdown.ToEnumReactiveProperty<BlendMode>().AddTo(this);
             opacity = OpacitySlider.ToReactiveProperty().AddTo(this);
             aspectRatioRenderTexture = Content.window.Q<AspectRatioRenderTexture>("AspectRatioRenderTexture");
             aspectRatio = aspectRatioRenderTexture.ToReactiveProperty().AddTo(this);

@@ -52,10 +52,10 @@ namespace SymeVex.UIToolkit
         /// <summary>
         /// Register a value-receiving control. Every signal source (MIDI/keyboard/OSC)
         /// updates it through this callback.
-        /// getMappings returns all mappings assigned to this control.
+        /// getCurrentMappings returns all mappings assigned to this control.
         /// </summary>
         public void Register(string targetId, Action<float> callback, VisualElement targetElement,
-            Func<List<MidiMapping>> getMappings = null)
+            Func<List<MidiMapping>> getCurrentMappings = null)
         {
             // Registering an id again replaces its callback and provider, but a new overlay is
             // still added to the element each time.
@@ -65,8 +65,8 @@ namespace SymeVex.UIToolkit
             targetElement.Add(overlay);
             overlays[targetId] = overlay;
 
-            if (getMappings != null)
-                mappingProviders[targetId] = getMappings;
+            if (getCurrentMappings != null)
+                mappingProviders[targetId] = getCurrentMappings;
 
             // A control registered while assign mode is on shows its overlay immediately, matching
             // the ones shown by ToggleAssignMode.
