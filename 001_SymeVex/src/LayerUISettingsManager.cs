@@ -2,7 +2,6 @@ using System;
 using Newtonsoft.Json;
 using SymeVex.FxGroupModuleSystem;
 using UnityEngine;
-using UnityEngine.Diagnostics;
 using UnityEngine.Rendering;
 using UnityEngine.Serialization;
 using UnityEngine.UI;

@@ -262,6 +262,11 @@ namespace UnityEngine
         public static Object FindAnyObjectByType(Type type) => FindFirst<Object>(type, false);
         public static Object FindAnyObjectByType(Type type, FindObjectsInactive findObjectsInactive) => FindFirst<Object>(type, findObjectsInactive == FindObjectsInactive.Include);
 
+        // Every loaded object of the type, inactive ones and assets included.
+        public static Object[] FindObjectsOfTypeAll(Type type) => FindAll<Object>(type, true, false);
+
+        internal static Object FindByInstanceID(int id) => AllObjects(typeof(Object), true).FirstOrDefault(o => o.m_InstanceID == id);
+
         // The earliest created match (Unity orders by instance ID).
         static T FindFirst<T>(Type type, bool includeInactive) where T : class
         {

@@ -96,6 +96,7 @@ namespace UnityEngine.StandIn
         {
             AdoptThread();
             Time.BeginFrame();
+            Input.BeginFrame();
             RunHooks(PlayerStage.Initialization);
             RunHooks(PlayerStage.EarlyUpdate);
             RunStarts();
@@ -484,6 +485,7 @@ namespace UnityEngine.StandIn
             s_QuitRequested = false;
             ExitCode = null;
             Time.Reset();
+            Input.ResetState();
         }
     }
 

@@ -5,7 +5,6 @@ using UniRx;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using Unity.Profiling;
 
 namespace SymeVex.Layer
 {
