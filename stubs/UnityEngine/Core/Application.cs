@@ -36,10 +36,9 @@ namespace UnityEngine
         public static event Func<bool> wantsToQuit;
 
         static Assembly s_Program;
-        static string s_DataPath;
 
-        // The program's assembly: the entry assembly when it is built on the engine, else (under a test host)
-        // the loaded engine-built executable that another engine-built assembly references.
+        // The program's assembly: the entry assembly when it is built on the engine, else (under a test host) the
+        // engine-built executable that another engine-built executable references.
         static Assembly Program
         {
             get
@@ -50,10 +49,19 @@ namespace UnityEngine
                 var entry = Assembly.GetEntryAssembly();
                 if (entry != null && OnEngine(entry)) return s_Program = entry;
                 var exes = AppDomain.CurrentDomain.GetAssemblies().Where(a => OnEngine(a) && a.EntryPoint != null).ToList();
+                foreach (var r in exes.ToList().SelectMany(a => a.GetReferencedAssemblies()))
+                {
+                    if (r.Name.StartsWith("System") || r.Name.StartsWith("Microsoft") || exes.Any(a => a.GetName().Name == r.Name)) continue;
+                    try
+                    {
+                        var a = Assembly.Load(r);
+                        if (OnEngine(a) && a.EntryPoint != null) exes.Add(a);
+                    }
+                    catch (Exception) { }
+                }
                 var found = exes.FirstOrDefault(a => exes.Any(b => b != a && b.GetReferencedAssemblies().Any(r => r.Name == a.GetName().Name)))
                             ?? exes.FirstOrDefault();
-                if (found != null) s_Program = found;
-                return found ?? entry ?? typeof(Application).Assembly;
+                return s_Program = found ?? entry ?? typeof(Application).Assembly;
             }
         }
 
@@ -81,7 +89,7 @@ namespace UnityEngine
         public static int targetFrameRate { get; set; } = 60;
         public static string absoluteURL => "";
 
-        public static string dataPath => s_DataPath ??= Path.Combine(AppContext.BaseDirectory, productName + "_Data");
+        public static string dataPath => Path.Combine(AppContext.BaseDirectory, productName + "_Data");
         public static string streamingAssetsPath => dataPath + "/StreamingAssets";
         public static string persistentDataPath
         {
