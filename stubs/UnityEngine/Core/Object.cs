@@ -26,7 +26,7 @@ namespace UnityEngine
         int m_InstanceID;
         string m_Name = "";
         internal volatile bool m_Destroyed;
-        internal bool m_PendingDestroy;
+        internal bool m_PendingDestroy, m_Destroying;
         internal bool m_DontDestroyOnLoad;
 
         public Object()
@@ -118,7 +118,7 @@ namespace UnityEngine
         {
             m_InstanceID = Interlocked.Increment(ref s_NextInstanceID);
             m_Destroyed = false;
-            m_PendingDestroy = false;
+            m_PendingDestroy = m_Destroying = false;
             m_DontDestroyOnLoad = false;
             lock (s_Assets) s_Assets.Add(new WeakReference<Object>(this));
         }

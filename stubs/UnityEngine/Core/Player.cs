@@ -18,8 +18,13 @@ namespace UnityEngine.StandIn
         //          end of frame, deferred Destroy; the hooks of each stage).
         // Run(maxFrames): frames until Application.Quit (returns its exit code) or maxFrames (-1: no limit).
         // RunUntil(cond, maxFrames): frames until cond() is true; returns cond().
-        // Hook(stage, action): action runs at that stage of every frame.
-        // Post(action): runs on the main thread at the next frame; MainThread: true on the loop's thread.
+        // Hook(stage, action): action runs at that stage of every frame; dispose the result to remove it (hooks
+        //         outlive Reset: they belong to the stand-ins).
+        // Post(action): runs on the main thread at the next frame; MainThread: true on the loop's thread (the thread
+        //         that last called Boot/Frame, which also gets the SynchronizationContext that runs `await`
+        //         continuations there).
+        // ExitCode: the code given to Application.Quit once the quit has run (OnApplicationQuit, quitting, every
+        //         object destroyed); null while the player runs.
         // Reset(): destroys every object and clears the loop's state (between test classes).
     }
 }

@@ -393,7 +393,8 @@ namespace UnityEngine.StandIn
 
         internal static void DestroyNow(Object o)
         {
-            if (o.m_Destroyed) return;
+            if (o.m_Destroyed || o.m_Destroying) return;
+            if (!(o is Transform)) o.m_Destroying = true;
             switch (o)
             {
                 case GameObject go: DestroyGameObject(go); break;

@@ -114,6 +114,7 @@ namespace UnityEngine
                 Debug.LogError("Cannot set the parent of '" + name + "' to itself or to one of its children.");
                 return;
             }
+            if (p == m_Parent) return;
             var go = m_GameObject;
             bool wasActive = go.activeInHierarchy;
             Vector3 wp = default, ws = default;
