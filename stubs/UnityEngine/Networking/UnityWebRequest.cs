@@ -190,6 +190,11 @@ namespace UnityEngine.Networking
             {
                 downloadedBytes = (ulong)body.Length;
                 downloadHandler?.Receive(body);
+                if (result == Result.Success && downloadHandler?.error != null)
+                {
+                    result = Result.DataProcessingError;
+                    error = downloadHandler.error;
+                }
             }
             m_Operation.Complete();
         }
