@@ -67,7 +67,6 @@ namespace UnityEngine
 
         public static string productName => Program.GetCustomAttribute<AssemblyProductAttribute>()?.Product is string p && p.Length > 0 ? p : Program.GetName().Name;
         public static string companyName => Program.GetCustomAttribute<AssemblyCompanyAttribute>()?.Company is string c && c.Length > 0 ? c : "DefaultCompany";
-        public static string identifier => "com." + companyName + "." + productName;
         public static string version
         {
             get
@@ -82,12 +81,9 @@ namespace UnityEngine
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static bool isEditor => false;
         public static bool isPlaying => true;
-        public static bool isBatchMode => false;
         public static bool isFocused => true;
-        public static bool isMobilePlatform => false;
         public static bool runInBackground { get; set; } = true;
         public static int targetFrameRate { get; set; } = 60;
-        public static string absoluteURL => "";
 
         public static string dataPath => Path.Combine(AppContext.BaseDirectory, productName + "_Data");
         public static string streamingAssetsPath => dataPath + "/StreamingAssets";
@@ -171,8 +167,6 @@ namespace UnityEngine
     public static partial class Debug
     {
         static readonly object s_Lock = new object();
-        public static bool isDebugBuild => false;
-        public static bool developerConsoleVisible { get; set; }
 
         static void Write(LogType type, string message, string stackTrace)
         {
@@ -193,10 +187,6 @@ namespace UnityEngine
         public static void LogError(object message, Object context) => Write(LogType.Error, Text(message), Trace(LogType.Error));
         public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args), "");
         public static void LogFormat(Object context, string format, params object[] args) => Write(LogType.Log, string.Format(format, args), "");
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args), "");
-        public static void LogWarningFormat(Object context, string format, params object[] args) => Write(LogType.Warning, string.Format(format, args), "");
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args), Trace(LogType.Error));
-        public static void LogErrorFormat(Object context, string format, params object[] args) => Write(LogType.Error, string.Format(format, args), Trace(LogType.Error));
         public static void LogException(Exception exception) => LogException(exception, null);
         public static void LogException(Exception exception, Object context)
         {
@@ -204,13 +194,10 @@ namespace UnityEngine
             Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.ToString());
             lock (s_Lock) Console.Out.WriteLine(exception.StackTrace);
         }
-        public static void LogAssertion(object message) => Write(LogType.Assert, Text(message), Trace(LogType.Assert));
         public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed", Trace(LogType.Assert)); }
         public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, Text(message), Trace(LogType.Assert)); }
         public static void Assert(bool condition, string message) { if (!condition) Write(LogType.Assert, message, Trace(LogType.Assert)); }
         public static void Assert(bool condition, object message, Object context) { if (!condition) Write(LogType.Assert, Text(message), Trace(LogType.Assert)); }
-        public static void Break() { }
         public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f, bool depthTest = true) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0f, bool depthTest = true) { }
     }
 }

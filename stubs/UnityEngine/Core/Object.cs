@@ -276,4 +276,17 @@ namespace UnityEngine
             return best as T;
         }
     }
+
+    public class UnityException : Exception
+    {
+        public UnityException() { }
+        public UnityException(string message) : base(message) { }
+        public UnityException(string message, Exception inner) : base(message, inner) { }
+    }
+
+    public class MissingReferenceException : Exception
+    {
+        public MissingReferenceException() { }
+        public MissingReferenceException(string message) : base(message) { }
+    }
 }

@@ -425,7 +425,10 @@ namespace UnityEngine.StandIn
                 if (c.m_EnabledState && !c.m_Destroyed) { c.m_EnabledState = false; Messages.Send(c, "OnDisable"); }
             }
             foreach (var c in comps)
+            {
+                (c as MonoBehaviour)?.CancelDestroyToken();
                 if (c.m_Awoken && !c.m_Destroyed) Messages.Send(c, "OnDestroy");
+            }
             if (go.m_Destroyed) return;
             go.m_Transform.Unlink();
             foreach (var c in comps)
@@ -444,6 +447,7 @@ namespace UnityEngine.StandIn
         {
             if (c is MonoBehaviour mb) { Coroutines.Stop(mb, _ => true); Invokes.Cancel(mb, null); }
             if (c.m_EnabledState) { c.m_EnabledState = false; Messages.Send(c, "OnDisable"); }
+            (c as MonoBehaviour)?.CancelDestroyToken();
             if (c.m_Awoken) Messages.Send(c, "OnDestroy");
             c.m_GameObject?.m_Components.Remove(c);
             c.m_Destroyed = true;

@@ -49,7 +49,6 @@ namespace UnityEngine
         }
 
         public static Object[] LoadAll(string path) => LoadAll(path, typeof(Object));
-        public static T[] LoadAll<T>(string path) where T : Object => LoadAll(path, typeof(T)).Cast<T>().ToArray();
         public static Object[] LoadAll(string path, Type systemTypeInstance)
         {
             path = Normalize(path);

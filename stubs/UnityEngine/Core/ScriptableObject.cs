@@ -11,14 +11,6 @@ namespace UnityEngine
         public ScriptableObject() { }
 
         public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(string className)
-        {
-            foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
-                foreach (var t in asm.GetTypes())
-                    if (t.Name == className && typeof(ScriptableObject).IsAssignableFrom(t)) return CreateInstance(t);
-            Debug.LogError("Instance of " + className + " couldn't be created because there is no script with that name.");
-            return null;
-        }
         public static ScriptableObject CreateInstance(Type type)
         {
             var so = CreateUninitialized(type);
@@ -27,8 +19,6 @@ namespace UnityEngine
         }
 
         internal static ScriptableObject CreateUninitialized(Type type) => (ScriptableObject)Activator.CreateInstance(type, true);
-
-        public void SetDirty() { }
     }
 
     public partial class TextAsset
@@ -42,7 +32,6 @@ namespace UnityEngine
 
         public string text => m_Text ??= DecodeText(m_Bytes);
         public byte[] bytes => m_Bytes;
-        public long dataSize => m_Bytes.LongLength;
         public override string ToString() => text;
 
         static string DecodeText(byte[] b)

@@ -18,14 +18,9 @@ namespace UnityEngine.SceneManagement
         internal static Scene DontDestroyOnLoadScene => new Scene(-1);
         internal SceneManager.Entry Info => SceneManager.Get(m_Handle);
 
-        public int handle => m_Handle;
         public string name { get => Info?.name; set { if (Info != null) Info.name = value; } }
-        public string path => Info?.path ?? "";
         public int buildIndex => Info?.buildIndex ?? -1;
-        public bool isLoaded => Info != null;
-        public bool isDirty => false;
         public bool IsValid() => Info != null;
-        public int rootCount => Roots().Count();
         public GameObject[] GetRootGameObjects() => Roots().ToArray();
         public void GetRootGameObjects(List<GameObject> rootGameObjects) { rootGameObjects.Clear(); rootGameObjects.AddRange(Roots()); }
         IEnumerable<GameObject> Roots()
@@ -43,35 +38,27 @@ namespace UnityEngine.SceneManagement
 
     public static partial class SceneManager
     {
-        internal sealed class Entry { public string name; public string path; public int buildIndex; }
+        internal sealed class Entry { public string name; public int buildIndex; }
 
         static readonly Dictionary<int, Entry> s_Scenes = new Dictionary<int, Entry>
         {
-            [-1] = new Entry { name = "DontDestroyOnLoad", path = "", buildIndex = -1 },
-            [1] = new Entry { name = "MainScene", path = "Assets/Scenes/MainScene.unity", buildIndex = 0 },
+            [-1] = new Entry { name = "DontDestroyOnLoad", buildIndex = -1 },
+            [1] = new Entry { name = "MainScene", buildIndex = 0 },
         };
         static int s_Active = 1, s_NextHandle = 2;
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static event UnityAction<Scene> sceneUnloaded;
-        public static event UnityAction<Scene, Scene> activeSceneChanged;
 
         internal static Entry Get(int handle) => s_Scenes.TryGetValue(handle, out var e) ? e : null;
         internal static int ActiveHandle => s_Active;
 
-        public static int sceneCount => s_Scenes.Count - 1;
-        public static int sceneCountInBuildSettings => 1;
         public static Scene GetActiveScene() => new Scene(s_Active);
-        public static Scene GetSceneAt(int index) => new Scene(s_Scenes.Keys.Where(k => k >= 0).OrderBy(k => k).ElementAt(index));
         public static Scene GetSceneByName(string name) => new Scene(s_Scenes.FirstOrDefault(p => p.Key >= 0 && p.Value.name == name).Key);
-        public static Scene GetSceneByBuildIndex(int buildIndex) => new Scene(s_Scenes.FirstOrDefault(p => p.Key >= 0 && p.Value.buildIndex == buildIndex).Key);
 
         public static bool SetActiveScene(Scene scene)
         {
             if (!scene.IsValid() || scene.m_Handle < 0) return false;
-            var old = GetActiveScene();
             s_Active = scene.m_Handle;
-            activeSceneChanged?.Invoke(old, scene);
             return true;
         }
 
@@ -80,11 +67,9 @@ namespace UnityEngine.SceneManagement
             if (s_Scenes.Values.Any(e => e.name == sceneName))
                 throw new ArgumentException("A scene with the name '" + sceneName + "' already exists.");
             int h = s_NextHandle++;
-            s_Scenes[h] = new Entry { name = sceneName, path = "", buildIndex = -1 };
+            s_Scenes[h] = new Entry { name = sceneName, buildIndex = -1 };
             return new Scene(h);
         }
-
-        public static void MoveGameObjectToScene(GameObject go, Scene scene) => go.transform.root.gameObject.m_Scene = scene.m_Handle;
 
         public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) =>
             LoadScene(sceneBuildIndex == 0 ? "MainScene" : "Scene" + sceneBuildIndex, mode);
@@ -97,20 +82,12 @@ namespace UnityEngine.SceneManagement
                     var unloaded = new Scene(h);
                     foreach (var go in unloaded.GetRootGameObjects()) Object.DestroyImmediate(go);
                     s_Scenes.Remove(h);
-                    sceneUnloaded?.Invoke(unloaded);
                 }
             }
             int handle = s_NextHandle++;
-            s_Scenes[handle] = new Entry { name = sceneName, path = "Assets/Scenes/" + sceneName + ".unity", buildIndex = sceneName == "MainScene" ? 0 : -1 };
+            s_Scenes[handle] = new Entry { name = sceneName + sceneName + ".unity", buildIndex = sceneName == "MainScene" ? 0 : -1 };
             if (mode == LoadSceneMode.Single) SetActiveScene(new Scene(handle));
             sceneLoaded?.Invoke(new Scene(handle), mode);
-        }
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
-        {
-            LoadScene(sceneName, mode);
-            var op = new AsyncOperation();
-            op.Complete();
-            return op;
         }
     }
 }
