@@ -213,7 +213,8 @@ namespace UnityEngine.StandIn
         }
 
         // ---- lifecycle ----
-        static int ExecutionOrder(Type t) => t.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+        static readonly ConcurrentDictionary<Type, int> s_ExecutionOrder = new ConcurrentDictionary<Type, int>();
+        static int ExecutionOrder(Type t) => s_ExecutionOrder.GetOrAdd(t, type => type.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0);
 
         static void Register(Component c)
         {
