@@ -206,30 +206,22 @@ namespace UnityEngine
         // ---- Find ----
         internal static IEnumerable<Object> AllObjects(Type type, bool includeInactive)
         {
-            if (typeof(GameObject).IsAssignableFrom(type))
+            bool gameObjects = type.IsAssignableFrom(typeof(GameObject));
+            bool components = typeof(Component).IsAssignableFrom(type) || type.IsAssignableFrom(typeof(Component)) || type.IsInterface;
+            foreach (var go in GameObject.AllInHierarchyOrder())
             {
-                foreach (var go in GameObject.AllInHierarchyOrder())
-                    if (includeInactive || go.activeInHierarchy) yield return go;
-                yield break;
+                if (!includeInactive && !go.activeInHierarchy) continue;
+                if (gameObjects) yield return go;
+                if (!components) continue;
+                foreach (var c in go.m_Components.ToArray())
+                    if (!c.m_Destroyed && type.IsInstanceOfType(c)) yield return c;
             }
-            bool componentish = typeof(Component).IsAssignableFrom(type) || type.IsInterface || type == typeof(Object);
-            if (componentish)
-            {
-                foreach (var go in GameObject.AllInHierarchyOrder())
-                {
-                    if (!includeInactive && !go.activeInHierarchy) continue;
-                    foreach (var c in go.m_Components)
-                        if (!c.m_Destroyed && type.IsInstanceOfType(c)) yield return c;
-                }
-            }
-            if (!typeof(Component).IsAssignableFrom(type))
-            {
-                Object[] assets;
-                lock (s_Assets)
-                    assets = s_Assets.Select(w => w.TryGetTarget(out var o) ? o : null).Where(o => o != null && !o.m_Destroyed).ToArray();
-                foreach (var o in assets)
-                    if (type.IsInstanceOfType(o)) yield return o;
-            }
+            if (typeof(Component).IsAssignableFrom(type) || type == typeof(GameObject)) yield break;
+            Object[] assets;
+            lock (s_Assets)
+                assets = s_Assets.Select(w => w.TryGetTarget(out var o) ? o : null).Where(o => o != null && !o.m_Destroyed).ToArray();
+            foreach (var o in assets)
+                if (type.IsInstanceOfType(o)) yield return o;
         }
 
         static T[] FindAll<T>(Type type, bool includeInactive, bool sort)
