@@ -213,7 +213,7 @@ namespace UnityEngine
                 if (!includeInactive && !go.activeInHierarchy) continue;
                 if (gameObjects) yield return go;
                 if (!components) continue;
-                foreach (var c in go.m_Components.ToArray())
+                foreach (var c in go.m_Components)
                     if (!c.m_Destroyed && type.IsInstanceOfType(c)) yield return c;
             }
             if (typeof(Component).IsAssignableFrom(type) || type == typeof(GameObject)) yield break;
