@@ -27,11 +27,17 @@ namespace UnityEngine
         public static string systemCopyBuffer { get; set; } = "";
     }
 
+    public class GUIStyleState
+    {
+        public Color textColor { get; set; }
+    }
+
     public class GUIStyle
     {
         public GUIStyle() { }
-        public GUIStyle(GUIStyle other) { fontSize = other.fontSize; }
+        public GUIStyle(GUIStyle other) { fontSize = other.fontSize; normal.textColor = other.normal.textColor; }
         public int fontSize { get; set; }
+        public GUIStyleState normal { get; } = new GUIStyleState();
     }
 
     public sealed class GUISkin
