@@ -2,7 +2,6 @@ using System;
 using SymeVex.UIToolkit;
 using SymeVex.Render3D;
 using UniRx;
-using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.UIElements;
 
