@@ -31,6 +31,7 @@ namespace DG.Tweening
         internal float easeOvershootOrAmplitude = DOTween.defaultEaseOvershootOrAmplitude;
         internal float easePeriod = DOTween.defaultEasePeriod;
         internal GameObject link;
+        internal UnityEngine.Object target; // a shortcut's component
         internal TweenCallback onUpdate, onComplete;
 
         internal bool active = true, isComplete, isSequenced, startupDone;
@@ -176,13 +177,19 @@ namespace DG.Tweening
             return tween;
         }
 
+        internal static T AddFor<T>(UnityEngine.Object target, T tween) where T : Tween
+        {
+            tween.target = target;
+            return Add(tween);
+        }
+
         internal static void Remove(Tween tween) => tweens.Remove(tween);
 
         static void Update(float deltaTime)
         {
             foreach (var tween in tweens.ToArray())
             {
-                if (!ReferenceEquals(tween.link, null) && tween.link == null) tween.Kill();
+                if (!ReferenceEquals(tween.link, null) && tween.link == null || !ReferenceEquals(tween.target, null) && tween.target == null) tween.Kill();
                 if (tween.active && !tween.isComplete) tween.GoTo(tween.fullPosition + deltaTime);
             }
             tweens.RemoveAll(t => !t.active);

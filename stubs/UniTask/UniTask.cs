@@ -20,6 +20,8 @@ namespace Cysharp.Threading.Tasks
         public UniTaskStatus Status => StatusOf(task);
         public Awaiter GetAwaiter() => new Awaiter(task);
         public Task AsTask() => task ?? Task.CompletedTask;
+        /// <summary>Awaitable more than once (a Task-backed UniTask already is).</summary>
+        public UniTask Preserve() => this;
 
         internal static UniTaskStatus StatusOf(Task task) =>
             task == null || task.IsCompletedSuccessfully ? UniTaskStatus.Succeeded
