@@ -72,10 +72,8 @@ namespace DG.Tweening
             }
         }
 
-        public void Kill(bool complete = false)
+        public void Kill()
         {
-            if (!active) return;
-            if (complete && !isComplete && loops >= 0) GoTo(FullDuration);
             if (!active) return;
             active = false;
             OnKilled();
@@ -159,9 +157,9 @@ namespace DG.Tweening
 
     public static class DOTween
     {
-        public static Ease defaultEaseType = Ease.OutQuad;
-        public static float defaultEaseOvershootOrAmplitude = 1.70158f;
-        public static float defaultEasePeriod = 0f;
+        internal const Ease defaultEaseType = Ease.OutQuad;
+        internal const float defaultEaseOvershootOrAmplitude = 1.70158f;
+        internal const float defaultEasePeriod = 0f;
 
         static readonly List<Tween> tweens = new List<Tween>();
         static bool hooked;

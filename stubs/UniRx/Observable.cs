@@ -24,33 +24,21 @@ namespace UniRx
         public static IObservable<T> Create<T>(Func<IObserver<T>, IDisposable> subscribe) => Rx.Create(subscribe);
         public static IObservable<T> Return<T>(T value) => Rx.Return(value);
         public static IObservable<T> Empty<T>() => Rx.Empty<T>();
-        public static IObservable<T> Never<T>() => Rx.Never<T>();
-        public static IObservable<T> Throw<T>(Exception error) => Rx.Throw<T>(error);
         public static IObservable<T> Defer<T>(Func<IObservable<T>> observableFactory) => Rx.Defer(observableFactory);
         public static IObservable<long> Interval(TimeSpan period) => Rx.Interval(period, MainThreadScheduler.Instance);
-        public static IObservable<long> Timer(TimeSpan dueTime) => Rx.Timer(dueTime, MainThreadScheduler.Instance);
-        public static IObservable<long> Timer(TimeSpan dueTime, TimeSpan period) => Rx.Timer(dueTime, period, MainThreadScheduler.Instance);
 
         // Filtering and projection
         public static IObservable<T> Where<T>(this IObservable<T> source, Func<T, bool> predicate) => Rx.Where(source, predicate);
         public static IObservable<T> Where<T>(this IObservable<T> source, Func<T, int, bool> predicate) => Rx.Where(source, predicate);
         public static IObservable<TR> Select<T, TR>(this IObservable<T> source, Func<T, TR> selector) => Rx.Select(source, selector);
         public static IObservable<TR> Select<T, TR>(this IObservable<T> source, Func<T, int, TR> selector) => Rx.Select(source, selector);
-        public static IObservable<TR> SelectMany<T, TR>(this IObservable<T> source, Func<T, IObservable<TR>> selector) => Rx.SelectMany(source, selector);
-        public static IObservable<TR> SelectMany<T, TR>(this IObservable<T> source, IObservable<TR> other) => Rx.SelectMany(source, other);
         public static IObservable<T> Skip<T>(this IObservable<T> source, int count) => Rx.Skip(source, count);
         public static IObservable<T> Take<T>(this IObservable<T> source, int count) => Rx.Take(source, count);
         public static IObservable<T> Take<T>(this IObservable<T> source, TimeSpan duration) => Rx.Take(source, duration, MainThreadScheduler.Instance);
-        public static IObservable<T> TakeUntil<T, TOther>(this IObservable<T> source, IObservable<TOther> other) => Rx.TakeUntil(source, other);
-        public static IObservable<T> TakeWhile<T>(this IObservable<T> source, Func<T, bool> predicate) => Rx.TakeWhile(source, predicate);
         public static IObservable<T> DistinctUntilChanged<T>(this IObservable<T> source) => Rx.DistinctUntilChanged(source);
-        public static IObservable<T> DistinctUntilChanged<T, TKey>(this IObservable<T> source, Func<T, TKey> keySelector) => Rx.DistinctUntilChanged(source, keySelector);
-        public static IObservable<T> First<T>(this IObservable<T> source) => Rx.FirstAsync(source);
-        public static IObservable<T> First<T>(this IObservable<T> source, Func<T, bool> predicate) => Rx.FirstAsync(source, predicate);
         public static IObservable<T> StartWith<T>(this IObservable<T> source, T value) => Rx.StartWith(source, value);
         public static IObservable<TAcc> Scan<T, TAcc>(this IObservable<T> source, TAcc seed, Func<TAcc, T, TAcc> accumulator) => Rx.Scan(source, seed, accumulator);
         public static IObservable<T> Scan<T>(this IObservable<T> source, Func<T, T, T> accumulator) => Rx.Scan(source, accumulator);
-        public static IObservable<T> Do<T>(this IObservable<T> source, Action<T> onNext) => Rx.Do(source, onNext);
         public static IObservable<T> AsObservable<T>(this IObservable<T> source) => Rx.AsObservable(source);
         public static IObservable<Unit> AsUnitObservable<T>(this IObservable<T> source) => Rx.Select(source, _ => Unit.Default);
 
@@ -60,11 +48,7 @@ namespace UniRx
         // Combining
         public static IObservable<T> Merge<T>(params IObservable<T>[] sources) => Rx.Merge(sources);
         public static IObservable<T> Merge<T>(this IObservable<T> first, params IObservable<T>[] seconds) => Rx.Merge(Prepend(first, seconds));
-        public static IObservable<T> Merge<T>(this IEnumerable<IObservable<T>> sources) => Rx.Merge(sources);
-        public static IObservable<T> Merge<T>(this IObservable<IObservable<T>> sources) => Rx.Merge(sources);
         public static IObservable<T> Concat<T>(this IObservable<T> first, params IObservable<T>[] seconds) => Rx.Concat(Prepend(first, seconds));
-        public static IObservable<T> Switch<T>(this IObservable<IObservable<T>> sources) => Rx.Switch(sources);
-        public static IObservable<IList<T>> CombineLatest<T>(params IObservable<T>[] sources) => Rx.CombineLatest(sources);
         public static IObservable<TR> CombineLatest<T1, T2, TR>(this IObservable<T1> s1, IObservable<T2> s2, Func<T1, T2, TR> selector) =>
             Rx.CombineLatest(s1, s2, selector);
         public static IObservable<TR> CombineLatest<T1, T2, T3, TR>(this IObservable<T1> s1, IObservable<T2> s2, IObservable<T3> s3,
@@ -74,9 +58,7 @@ namespace UniRx
         public static IObservable<TR> CombineLatest<T1, T2, T3, T4, T5, TR>(this IObservable<T1> s1, IObservable<T2> s2, IObservable<T3> s3,
             IObservable<T4> s4, IObservable<T5> s5, Func<T1, T2, T3, T4, T5, TR> selector) => Rx.CombineLatest(s1, s2, s3, s4, s5, selector);
 
-        // Multicast, repeat
-        public static IObservable<T> Share<T>(this IObservable<T> source) => Rx.RefCount(Rx.Publish(source));
-        public static IObservable<T> Repeat<T>(this IObservable<T> source) => Rx.Repeat(source);
+        // Repeat
 
         // Repeats the source while each round yields at least one value; an empty round ends the repetition.
         public static IObservable<T> RepeatSafe<T>(this IObservable<T> source) => Rx.Create<T>(observer =>
@@ -98,7 +80,6 @@ namespace UniRx
         // Time (on the main thread)
         public static IObservable<T> Delay<T>(this IObservable<T> source, TimeSpan dueTime) => Rx.Delay(source, dueTime, MainThreadScheduler.Instance);
         public static IObservable<T> Throttle<T>(this IObservable<T> source, TimeSpan dueTime) => Rx.Throttle(source, dueTime, MainThreadScheduler.Instance);
-        public static IObservable<T> Sample<T>(this IObservable<T> source, TimeSpan interval) => Rx.Sample(source, interval, MainThreadScheduler.Instance);
 
         static IEnumerable<IObservable<T>> Prepend<T>(IObservable<T> first, IObservable<T>[] rest)
         {

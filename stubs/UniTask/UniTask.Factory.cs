@@ -26,16 +26,11 @@ namespace Cysharp.Threading.Tasks
         public static readonly UniTask CompletedTask = default;
 
         public static UniTask<T> FromResult<T>(T value) => new UniTask<T>(value);
-        public static UniTask FromException(Exception ex) => new UniTask(Task.FromException(ex));
-        public static UniTask<T> FromException<T>(Exception ex) => new UniTask<T>(Task.FromException<T>(ex));
-        public static UniTask FromCanceled(CancellationToken cancellationToken = default) =>
-            new UniTask(Task.FromCanceled(cancellationToken.IsCancellationRequested ? cancellationToken : new CancellationToken(true)));
-        public static UniTask Never(CancellationToken cancellationToken) => new UniTask(Task.Delay(Timeout.Infinite, cancellationToken));
 
         // Completes at a pass of the timing's stage: the first pass for which done() is true; checked again every pass.
         static UniTask OnLoop(PlayerLoopTiming timing, CancellationToken token, Func<bool> done)
         {
-            if (token.IsCancellationRequested) return FromCanceled(token);
+            if (token.IsCancellationRequested) return new UniTask(Task.FromCanceled(token));
             var source = new TaskCompletionSource<bool>();
             PlayerLoopRunner.Add(PlayerLoopRunner.ToStage(timing), () =>
             {
@@ -58,9 +53,6 @@ namespace Cysharp.Threading.Tasks
             int frame = Time.frameCount;
             return OnLoop(timing, cancellationToken, () => Time.frameCount != frame);
         }
-
-        public static UniTask WaitForEndOfFrame(CancellationToken cancellationToken = default) =>
-            Yield(PlayerLoopTiming.LastPostLateUpdate, cancellationToken);
 
         /// <summary>Completes in the timing's stage of the frame delayFrameCount frames after the current one.</summary>
         public static UniTask DelayFrame(int delayFrameCount, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update, CancellationToken cancellationToken = default)
@@ -101,8 +93,6 @@ namespace Cysharp.Threading.Tasks
 
         public static UniTask WaitUntil(Func<bool> predicate, PlayerLoopTiming timing = PlayerLoopTiming.Update, CancellationToken cancellationToken = default) =>
             OnLoop(timing, cancellationToken, predicate);
-        public static UniTask WaitWhile(Func<bool> predicate, PlayerLoopTiming timing = PlayerLoopTiming.Update, CancellationToken cancellationToken = default) =>
-            OnLoop(timing, cancellationToken, () => !predicate());
 
         // Threads
         public static SwitchToMainThreadAwaitable SwitchToMainThread(CancellationToken cancellationToken = default) => default;
@@ -132,20 +122,9 @@ namespace Cysharp.Threading.Tasks
             finally { if (configureAwait) await Yield(); }
         }
 
-        public static async UniTask<T> RunOnThreadPool<T>(Func<UniTask<T>> func, bool configureAwait = true, CancellationToken cancellationToken = default)
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            await SwitchToThreadPool();
-            try { return await func(); }
-            finally { if (configureAwait) await Yield(); }
-        }
-
         // WhenAll / WhenAny
-        public static UniTask WhenAll(params UniTask[] tasks) => new UniTask(Task.WhenAll(tasks.Select(t => t.AsTask())));
         public static UniTask WhenAll(IEnumerable<UniTask> tasks) => new UniTask(Task.WhenAll(tasks.Select(t => t.AsTask())));
         public static UniTask WhenAll(IEnumerable<Task> tasks) => new UniTask(Task.WhenAll(tasks));
-        public static UniTask<T[]> WhenAll<T>(params UniTask<T>[] tasks) => new UniTask<T[]>(Task.WhenAll(tasks.Select(t => t.AsTask())));
-        public static UniTask<T[]> WhenAll<T>(IEnumerable<UniTask<T>> tasks) => new UniTask<T[]>(Task.WhenAll(tasks.Select(t => t.AsTask())));
 
         /// <summary>Completes with the index of the first task that completes.</summary>
         public static async UniTask<int> WhenAny(params UniTask[] tasks)

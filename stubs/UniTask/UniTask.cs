@@ -8,8 +8,6 @@ using System.Threading.Tasks;
 
 namespace Cysharp.Threading.Tasks
 {
-    public enum UniTaskStatus { Pending = 0, Succeeded = 1, Faulted = 2, Canceled = 3 }
-
     [AsyncMethodBuilder(typeof(CompilerServices.AsyncUniTaskMethodBuilder))]
     public readonly partial struct UniTask
     {
@@ -17,17 +15,10 @@ namespace Cysharp.Threading.Tasks
 
         public UniTask(Task task) { this.task = task; }
 
-        public UniTaskStatus Status => StatusOf(task);
         public Awaiter GetAwaiter() => new Awaiter(task);
         public Task AsTask() => task ?? Task.CompletedTask;
         /// <summary>Awaitable more than once (a Task-backed UniTask already is).</summary>
         public UniTask Preserve() => this;
-
-        internal static UniTaskStatus StatusOf(Task task) =>
-            task == null || task.IsCompletedSuccessfully ? UniTaskStatus.Succeeded
-            : task.IsCanceled ? UniTaskStatus.Canceled
-            : task.IsFaulted ? UniTaskStatus.Faulted
-            : UniTaskStatus.Pending;
 
         public readonly struct Awaiter : ICriticalNotifyCompletion
         {
@@ -54,7 +45,6 @@ namespace Cysharp.Threading.Tasks
         public UniTask(T result) { this.result = result; task = null; }
         public UniTask(Task<T> task) { this.task = task; result = default; }
 
-        public UniTaskStatus Status => UniTask.StatusOf(task);
         public Awaiter GetAwaiter() => new Awaiter(this);
         public Task<T> AsTask() => task ?? Task.FromResult(result);
         public UniTask AsUniTask() => new UniTask(task);
