@@ -6,7 +6,6 @@ using UnityEngine.Diagnostics;
 using UnityEngine.Rendering;
 using UnityEngine.Serialization;
 using UnityEngine.UI;
-using uWindowCapture;
 using Cysharp.Threading.Tasks;
 
 /// <summary>

@@ -1,6 +1,5 @@
 using UnityEngine;
 using LibVLCSharp;
-using LibVLCSharp.Unity;
 
 namespace SymeVex
 {

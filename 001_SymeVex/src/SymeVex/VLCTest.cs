@@ -1,5 +1,4 @@
 using UnityEngine;
-using uWindowCapture;
 using LibVLCSharp;
 
 namespace SymeVex

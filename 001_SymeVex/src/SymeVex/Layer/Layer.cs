@@ -11,7 +11,6 @@ using System.IO;
 using SymeVex.ModularSystemV2;
 using UnityEngine.Video;
 using UnityEngine.UI;
-using Coffee.UIExtensions;
 using Newtonsoft.Json;
 using SymeVex.UIToolkit;
 

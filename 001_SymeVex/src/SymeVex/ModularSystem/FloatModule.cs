@@ -5,7 +5,6 @@ using SymeVex.Command;
 using UniRx;
 using UnityEngine;
 using TMPro;
-using RtMidiDll;
 using UnityEngine.EventSystems;
 
 namespace SymeVex.ModularSystem

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using UnityEngine.Video;
-using SFB;
 using UnityEngine.UI;
 using Cysharp.Threading.Tasks;
 using UniRx;

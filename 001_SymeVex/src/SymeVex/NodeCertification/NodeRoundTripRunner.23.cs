@@ -5,7 +5,6 @@ using Klak.Ndi;
 using Klak.Spout;
 using Klak.Syphon;
 using Newtonsoft.Json.Linq;
-using RtMidi.LowLevel;
 using SkiaSharp;
 using SymeVex.AudioSystemV2;
 using SymeVex.ModularSystemV2;
@@ -15,7 +14,6 @@ using SymeVex.SyphonSystem;
 using SymeVex.UIToolkit;
 using Unity.InferenceEngine;
 using UnityEngine;
-using Runtime.SystemOSC;
 using Image = UnityEngine.UI.Image;
 namespace SymeVex.NodeCertification
 {
