@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Serialization;
 using UnityEngine.UI;
-using uWindowCapture;
 using Cysharp.Threading.Tasks;
 
 /// <summary>
