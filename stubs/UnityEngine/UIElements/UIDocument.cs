@@ -1,0 +1,137 @@
+// Stand-in for Unity UI Toolkit (UnityEngine.UIElements): UIDocument and PanelSettings. Documents with the same
+// PanelSettings share one panel (a document without settings gets a panel of its own); the root element of a
+// document fills its panel, whose size is the screen (UIElementsRuntime.screenSize) or the target texture, divided
+// by the settings' scale.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.UIElements
+{
+    public class PanelSettings : ScriptableObject
+    {
+        internal RuntimePanel m_Panel;
+        internal Func<Vector2, Vector2> screenToPanelSpace;
+
+        public ThemeStyleSheet themeStyleSheet { get; set; }
+        public PanelTextSettings textSettings { get; set; }
+        public RenderTexture targetTexture { get; set; }
+        public PanelScaleMode scaleMode { get; set; } = PanelScaleMode.ConstantPhysicalSize;
+        public float scale { get; set; } = 1f;
+        public float referenceDpi { get; set; } = 96f;
+        public float fallbackDpi { get; set; } = 96f;
+        public Vector2Int referenceResolution { get; set; } = new Vector2Int(1200, 800);
+        public PanelScreenMatchMode screenMatchMode { get; set; } = PanelScreenMatchMode.MatchWidthOrHeight;
+        public float match { get; set; }
+        public float sortingOrder { get; set; }
+        public int targetDisplay { get; set; }
+        public bool clearColor { get; set; }
+        public Color colorClearValue { get; set; } = new Color(0, 0, 0, 0);
+        public bool clearDepthStencil { get; set; } = true;
+
+        public void SetScreenToPanelSpaceFunction(Func<Vector2, Vector2> screentoPanelSpaceFunction) => screenToPanelSpace = screentoPanelSpaceFunction;
+
+        internal RuntimePanel Panel => m_Panel ??= new RuntimePanel(this);
+    }
+
+    public class PanelTextSettings : ScriptableObject { }
+
+    public sealed class UIDocument : MonoBehaviour
+    {
+        [SerializeField] PanelSettings m_PanelSettings;
+        [SerializeField] VisualTreeAsset sourceAsset;
+        [SerializeField] float m_SortingOrder;
+
+        TemplateContainer m_Root;
+        RuntimePanel m_OwnPanel;
+        bool m_Attached;
+
+        public PanelSettings panelSettings
+        {
+            get => m_PanelSettings;
+            set
+            {
+                if (m_PanelSettings == value) return;
+                bool attached = m_Attached;
+                Detach();
+                m_PanelSettings = value;
+                if (attached) Attach();
+            }
+        }
+
+        public VisualTreeAsset visualTreeAsset
+        {
+            get => sourceAsset;
+            set
+            {
+                sourceAsset = value;
+                if (m_Root == null) return;
+                m_Root.Clear();
+                sourceAsset?.CloneTree(m_Root);
+            }
+        }
+
+        public float sortingOrder
+        {
+            get => m_SortingOrder;
+            set { m_SortingOrder = value; if (m_Attached) { Detach(); Attach(); } }
+        }
+
+        /// <summary>The document's root, made (with the asset's tree) on first use and put in the panel.</summary>
+        public VisualElement rootVisualElement
+        {
+            get
+            {
+                if (m_Root == null)
+                {
+                    m_Root = new TemplateContainer(name + "-container");
+                    m_Root.name = name + "-container";
+                    m_Root.AddToClassList("unity-ui-document__root");
+                    m_Root.StretchToParentSize();
+                    m_Root.pickingMode = PickingMode.Ignore;
+                    sourceAsset?.CloneTree(m_Root);
+                    Attach();
+                }
+                return m_Root;
+            }
+        }
+
+        public IPanel runtimePanel => m_Attached ? (IPanel)m_Root.elementPanel : null;
+
+        RuntimePanel TargetPanel => m_PanelSettings != null ? m_PanelSettings.Panel : m_OwnPanel ??= new RuntimePanel(null);
+
+        void OnEnable()
+        {
+            if (m_Root == null) _ = rootVisualElement; else Attach();
+        }
+
+        void OnDisable() => Detach();
+
+        void OnDestroy()
+        {
+            Detach();
+            m_OwnPanel?.Dispose();
+        }
+
+        static readonly Dictionary<VisualElement, UIDocument> s_Documents = new Dictionary<VisualElement, UIDocument>();
+
+        void Attach()
+        {
+            if (m_Attached || m_Root == null) return;
+            var tree = TargetPanel.visualTree;
+            int index = 0;
+            // documents are ordered by sortingOrder, later ones drawn (and picked) above
+            while (index < tree.hierarchy.childCount && s_Documents.TryGetValue(tree.hierarchy[index], out var other) && other.m_SortingOrder <= m_SortingOrder) index++;
+            tree.hierarchy.Insert(index, m_Root);
+            s_Documents[m_Root] = this;
+            m_Attached = true;
+        }
+
+        void Detach()
+        {
+            if (!m_Attached) return;
+            m_Attached = false;
+            s_Documents.Remove(m_Root);
+            m_Root.RemoveFromHierarchy();
+        }
+    }
+}
