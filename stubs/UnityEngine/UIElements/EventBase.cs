@@ -146,7 +146,8 @@ namespace UnityEngine.UIElements
             {
                 if (r.phase != phase || r.eventType != type) continue;
                 if (!m_Callbacks.Contains(r)) continue; // unregistered by an earlier callback
-                r.invoke(evt);
+                try { r.invoke(evt); }
+                catch (Exception e) { Debug.LogException(e); } // as Unity does, a failing callback does not stop the dispatch
                 if (evt.isImmediatePropagationStopped) return;
             }
         }

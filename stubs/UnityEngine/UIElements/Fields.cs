@@ -110,6 +110,7 @@ namespace UnityEngine.UIElements
             m_TextElement = new TextElement { pickingMode = PickingMode.Ignore };
             visualInput.Add(m_TextElement);
             visualInput.RegisterCallback<KeyDownEvent>(OnKeyDown);
+            visualInput.RegisterCallback<FocusInEvent>(_ => { if (selectAllOnFocus) SelectAll(); else m_Cursor = m_Select = m_Text.Length; });
             visualInput.RegisterCallback<FocusOutEvent>(_ => Commit());
             visualInput.RegisterCallback<ExecuteCommandEvent>(OnCommand);
         }

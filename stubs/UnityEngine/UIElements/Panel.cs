@@ -198,6 +198,7 @@ namespace UnityEngine.UIElements
         }
 
         internal static void Unregister(RuntimePanel p) => s_Panels.Remove(p);
+        internal static bool IsLive(RuntimePanel p) => p != null && s_Panels.Contains(p);
 
         /// <summary>One UI update: scheduled items, then layout (raising GeometryChangedEvent), then repaint.</summary>
         public static void Update()

@@ -57,7 +57,7 @@ namespace UnityEngine.UIElements
             long now = NowMs;
             foreach (var item in s_Items.ToArray())
             {
-                if (!item.isActive || item.element?.panel == null || now < item.nextRun) continue;
+                if (!item.isActive || !UIElementsRuntime.IsLive(item.element?.elementPanel) || now < item.nextRun) continue;
                 if (item.until != null && item.until()) { item.Pause(); continue; }
                 if (item.duration > 0 && now - item.startTime > item.duration) { item.Pause(); continue; }
                 var state = new TimerState { start = item.lastRun, now = now };

@@ -106,11 +106,7 @@ namespace UnityEngine.UIElements
 
         void OnDisable() => Detach();
 
-        void OnDestroy()
-        {
-            Detach();
-            m_OwnPanel?.Dispose();
-        }
+        void OnDestroy() => Detach();
 
         static readonly Dictionary<VisualElement, UIDocument> s_Documents = new Dictionary<VisualElement, UIDocument>();
 
@@ -131,7 +127,15 @@ namespace UnityEngine.UIElements
             if (!m_Attached) return;
             m_Attached = false;
             s_Documents.Remove(m_Root);
+            var panel = m_Root.elementPanel;
             m_Root.RemoveFromHierarchy();
+            if (panel != null && panel.visualTree.hierarchy.childCount == 0)
+            {
+                // an empty panel is let go; the next document with these settings gets a new one
+                panel.Dispose();
+                if (panel.settings != null && panel.settings.m_Panel == panel) panel.settings.m_Panel = null;
+                if (panel == m_OwnPanel) m_OwnPanel = null;
+            }
         }
     }
 }

@@ -193,8 +193,8 @@ namespace UnityEngine.UIElements
         internal override T Convert(string s, T def) => Enum.TryParse<T>(s?.Replace("-", ""), true, out var v) ? v : def;
     }
 
-    /// <summary>An asset attribute: a path (relative to the UXML file, "/Assets/...", or "project://database/Assets/...").
-    /// VisualTreeAsset (.uxml) and StyleSheet (.uss) load here; other assets go through VisualTreeAsset.assetLoader.</summary>
+    /// <summary>An asset attribute: a path (relative to the UXML file, "/Assets/...", or "project://database/Assets/..."),
+    /// loaded by the asset type's own file loader.</summary>
     public class UxmlAssetAttributeDescription<T> : TypedUxmlAttributeDescription<T> where T : Object
     {
         public UxmlAssetAttributeDescription() { type = "string"; }

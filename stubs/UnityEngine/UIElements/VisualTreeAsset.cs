@@ -8,7 +8,8 @@
 // Stand-in hooks (not Unity API):
 //   VisualTreeAsset.LoadFromFile(path)       loads a .uxml file (Template/Instance and Style src resolve from it).
 //   VisualTreeAsset.FromUxml(text, path)     the same from text.
-//   VisualTreeAsset.assetLoader              loads other assets named by attributes (textures...); null: none.
+// Resources.Load finds .uxml/.uss/.tss files through the LoadResourceFile methods here; other assets named by UXML
+// attributes (textures...) load through their own type's LoadResourceFile, as Resources does.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -22,14 +23,25 @@ namespace UnityEngine.UIElements
     public class StyleSheet : ScriptableObject
     {
         internal string sourcePath;
+
+        internal static T FromFile<T>(string path) where T : StyleSheet
+        {
+            var sheet = CreateInstance<T>();
+            sheet.sourcePath = path;
+            sheet.name = Path.GetFileNameWithoutExtension(path);
+            return sheet;
+        }
+
+        static Object LoadResourceFile(string file) => Path.GetExtension(file).ToLowerInvariant() == ".uss" ? FromFile<StyleSheet>(file) : null;
     }
 
-    public class ThemeStyleSheet : StyleSheet { }
+    public class ThemeStyleSheet : StyleSheet
+    {
+        static Object LoadResourceFile(string file) => Path.GetExtension(file).ToLowerInvariant() == ".tss" ? FromFile<ThemeStyleSheet>(file) : null;
+    }
 
     public class VisualTreeAsset : ScriptableObject
     {
-        public static Func<string, Type, Object> assetLoader;
-
         XElement m_Root;
         string m_Path;
         readonly Dictionary<string, string> m_Templates = new Dictionary<string, string>();
@@ -56,6 +68,8 @@ namespace UnityEngine.UIElements
             }
             return asset;
         }
+
+        static Object LoadResourceFile(string file) => Path.GetExtension(file).ToLowerInvariant() == ".uxml" ? LoadFromFile(file) : null;
 
         public TemplateContainer Instantiate()
         {
@@ -286,14 +300,16 @@ namespace UnityEngine.UIElements
             if (string.IsNullOrEmpty(src)) return null;
             var path = ResolvePath(src, from?.m_Path);
             if (type == typeof(VisualTreeAsset)) return File.Exists(path) ? LoadFromFile(path) : null;
-            if (typeof(StyleSheet).IsAssignableFrom(type))
+            if (type == typeof(ThemeStyleSheet)) return StyleSheet.FromFile<ThemeStyleSheet>(path);
+            if (type == typeof(StyleSheet)) return StyleSheet.FromFile<StyleSheet>(path);
+            if (!File.Exists(path)) return null;
+            // the asset type's own file loader (the one Resources.Load uses), e.g. Texture2D for images
+            for (var t = type; t != null && t != typeof(Object); t = t.BaseType)
             {
-                var sheet = (StyleSheet)(type == typeof(ThemeStyleSheet) ? CreateInstance<ThemeStyleSheet>() : CreateInstance<StyleSheet>());
-                sheet.sourcePath = path;
-                sheet.name = Path.GetFileNameWithoutExtension(path);
-                return sheet;
+                var m = t.GetMethod("LoadResourceFile", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, new[] { typeof(string) }, null);
+                if (m != null && m.Invoke(null, new object[] { path }) is Object o && type.IsInstanceOfType(o)) return o;
             }
-            return assetLoader?.Invoke(path, type);
+            return null;
         }
     }
 }
