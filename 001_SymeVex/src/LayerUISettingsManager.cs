@@ -2,11 +2,9 @@ using System;
 using Newtonsoft.Json;
 using SymeVex.FxGroupModuleSystem;
 using UnityEngine;
-using UnityEngine.Diagnostics;
 using UnityEngine.Rendering;
 using UnityEngine.Serialization;
 using UnityEngine.UI;
-using uWindowCapture;
 using Cysharp.Threading.Tasks;
 
 /// <summary>

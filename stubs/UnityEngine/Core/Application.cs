@@ -36,10 +36,9 @@ namespace UnityEngine
         public static event Func<bool> wantsToQuit;
 
         static Assembly s_Program;
-        static string s_DataPath;
 
-        // The program's assembly: the entry assembly when it is built on the engine, else (under a test host)
-        // the loaded engine-built executable that another engine-built assembly references.
+        // The program's assembly: the entry assembly when it is built on the engine, else (under a test host) the
+        // engine-built executable that another engine-built executable references.
         static Assembly Program
         {
             get
@@ -50,16 +49,24 @@ namespace UnityEngine
                 var entry = Assembly.GetEntryAssembly();
                 if (entry != null && OnEngine(entry)) return s_Program = entry;
                 var exes = AppDomain.CurrentDomain.GetAssemblies().Where(a => OnEngine(a) && a.EntryPoint != null).ToList();
+                foreach (var r in exes.ToList().SelectMany(a => a.GetReferencedAssemblies()))
+                {
+                    if (r.Name.StartsWith("System") || r.Name.StartsWith("Microsoft") || exes.Any(a => a.GetName().Name == r.Name)) continue;
+                    try
+                    {
+                        var a = Assembly.Load(r);
+                        if (OnEngine(a) && a.EntryPoint != null) exes.Add(a);
+                    }
+                    catch (Exception) { }
+                }
                 var found = exes.FirstOrDefault(a => exes.Any(b => b != a && b.GetReferencedAssemblies().Any(r => r.Name == a.GetName().Name)))
                             ?? exes.FirstOrDefault();
-                if (found != null) s_Program = found;
-                return found ?? entry ?? typeof(Application).Assembly;
+                return s_Program = found ?? entry ?? typeof(Application).Assembly;
             }
         }
 
         public static string productName => Program.GetCustomAttribute<AssemblyProductAttribute>()?.Product is string p && p.Length > 0 ? p : Program.GetName().Name;
         public static string companyName => Program.GetCustomAttribute<AssemblyCompanyAttribute>()?.Company is string c && c.Length > 0 ? c : "DefaultCompany";
-        public static string identifier => "com." + companyName + "." + productName;
         public static string version
         {
             get
@@ -74,14 +81,11 @@ namespace UnityEngine
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static bool isEditor => false;
         public static bool isPlaying => true;
-        public static bool isBatchMode => false;
         public static bool isFocused => true;
-        public static bool isMobilePlatform => false;
         public static bool runInBackground { get; set; } = true;
         public static int targetFrameRate { get; set; } = 60;
-        public static string absoluteURL => "";
 
-        public static string dataPath => s_DataPath ??= Path.Combine(AppContext.BaseDirectory, productName + "_Data");
+        public static string dataPath => Path.Combine(AppContext.BaseDirectory, productName + "_Data");
         public static string streamingAssetsPath => dataPath + "/StreamingAssets";
         public static string persistentDataPath
         {
@@ -163,8 +167,6 @@ namespace UnityEngine
     public static partial class Debug
     {
         static readonly object s_Lock = new object();
-        public static bool isDebugBuild => false;
-        public static bool developerConsoleVisible { get; set; }
 
         static void Write(LogType type, string message, string stackTrace)
         {
@@ -185,10 +187,6 @@ namespace UnityEngine
         public static void LogError(object message, Object context) => Write(LogType.Error, Text(message), Trace(LogType.Error));
         public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args), "");
         public static void LogFormat(Object context, string format, params object[] args) => Write(LogType.Log, string.Format(format, args), "");
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args), "");
-        public static void LogWarningFormat(Object context, string format, params object[] args) => Write(LogType.Warning, string.Format(format, args), "");
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args), Trace(LogType.Error));
-        public static void LogErrorFormat(Object context, string format, params object[] args) => Write(LogType.Error, string.Format(format, args), Trace(LogType.Error));
         public static void LogException(Exception exception) => LogException(exception, null);
         public static void LogException(Exception exception, Object context)
         {
@@ -196,13 +194,10 @@ namespace UnityEngine
             Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.ToString());
             lock (s_Lock) Console.Out.WriteLine(exception.StackTrace);
         }
-        public static void LogAssertion(object message) => Write(LogType.Assert, Text(message), Trace(LogType.Assert));
         public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed", Trace(LogType.Assert)); }
         public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, Text(message), Trace(LogType.Assert)); }
         public static void Assert(bool condition, string message) { if (!condition) Write(LogType.Assert, message, Trace(LogType.Assert)); }
         public static void Assert(bool condition, object message, Object context) { if (!condition) Write(LogType.Assert, Text(message), Trace(LogType.Assert)); }
-        public static void Break() { }
         public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f, bool depthTest = true) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0f, bool depthTest = true) { }
     }
 }

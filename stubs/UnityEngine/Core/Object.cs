@@ -26,7 +26,7 @@ namespace UnityEngine
         int m_InstanceID;
         string m_Name = "";
         internal volatile bool m_Destroyed;
-        internal bool m_PendingDestroy;
+        internal bool m_PendingDestroy, m_Destroying;
         internal bool m_DontDestroyOnLoad;
 
         public Object()
@@ -118,7 +118,7 @@ namespace UnityEngine
         {
             m_InstanceID = Interlocked.Increment(ref s_NextInstanceID);
             m_Destroyed = false;
-            m_PendingDestroy = false;
+            m_PendingDestroy = m_Destroying = false;
             m_DontDestroyOnLoad = false;
             lock (s_Assets) s_Assets.Add(new WeakReference<Object>(this));
         }
@@ -206,30 +206,22 @@ namespace UnityEngine
         // ---- Find ----
         internal static IEnumerable<Object> AllObjects(Type type, bool includeInactive)
         {
-            if (typeof(GameObject).IsAssignableFrom(type))
+            bool gameObjects = type.IsAssignableFrom(typeof(GameObject));
+            bool components = typeof(Component).IsAssignableFrom(type) || type.IsAssignableFrom(typeof(Component)) || type.IsInterface;
+            foreach (var go in GameObject.AllInHierarchyOrder())
             {
-                foreach (var go in GameObject.AllInHierarchyOrder())
-                    if (includeInactive || go.activeInHierarchy) yield return go;
-                yield break;
+                if (!includeInactive && !go.activeInHierarchy) continue;
+                if (gameObjects) yield return go;
+                if (!components) continue;
+                foreach (var c in go.m_Components)
+                    if (!c.m_Destroyed && type.IsInstanceOfType(c)) yield return c;
             }
-            bool componentish = typeof(Component).IsAssignableFrom(type) || type.IsInterface || type == typeof(Object);
-            if (componentish)
-            {
-                foreach (var go in GameObject.AllInHierarchyOrder())
-                {
-                    if (!includeInactive && !go.activeInHierarchy) continue;
-                    foreach (var c in go.m_Components)
-                        if (!c.m_Destroyed && type.IsInstanceOfType(c)) yield return c;
-                }
-            }
-            if (!typeof(Component).IsAssignableFrom(type))
-            {
-                Object[] assets;
-                lock (s_Assets)
-                    assets = s_Assets.Select(w => w.TryGetTarget(out var o) ? o : null).Where(o => o != null && !o.m_Destroyed).ToArray();
-                foreach (var o in assets)
-                    if (type.IsInstanceOfType(o)) yield return o;
-            }
+            if (typeof(Component).IsAssignableFrom(type) || type == typeof(GameObject)) yield break;
+            Object[] assets;
+            lock (s_Assets)
+                assets = s_Assets.Select(w => w.TryGetTarget(out var o) ? o : null).Where(o => o != null && !o.m_Destroyed).ToArray();
+            foreach (var o in assets)
+                if (type.IsInstanceOfType(o)) yield return o;
         }
 
         static T[] FindAll<T>(Type type, bool includeInactive, bool sort)
@@ -262,6 +254,11 @@ namespace UnityEngine
         public static Object FindAnyObjectByType(Type type) => FindFirst<Object>(type, false);
         public static Object FindAnyObjectByType(Type type, FindObjectsInactive findObjectsInactive) => FindFirst<Object>(type, findObjectsInactive == FindObjectsInactive.Include);
 
+        // Every loaded object of the type, inactive ones and assets included.
+        public static Object[] FindObjectsOfTypeAll(Type type) => FindAll<Object>(type, true, false);
+
+        internal static Object FindByInstanceID(int id) => AllObjects(typeof(Object), true).FirstOrDefault(o => o.m_InstanceID == id);
+
         // The earliest created match (Unity orders by instance ID).
         static T FindFirst<T>(Type type, bool includeInactive) where T : class
         {
@@ -270,5 +267,18 @@ namespace UnityEngine
                 if (best is null || o.m_InstanceID < best.m_InstanceID) best = o;
             return best as T;
         }
+    }
+
+    public class UnityException : Exception
+    {
+        public UnityException() { }
+        public UnityException(string message) : base(message) { }
+        public UnityException(string message, Exception inner) : base(message, inner) { }
+    }
+
+    public class MissingReferenceException : Exception
+    {
+        public MissingReferenceException() { }
+        public MissingReferenceException(string message) : base(message) { }
     }
 }
