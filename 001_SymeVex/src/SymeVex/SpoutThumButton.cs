@@ -5,7 +5,6 @@ using UniRx;
 using TMPro;
 using SymeVex.Content;
 using SymeVex.Layer;
-using SymeVex.Util;
 
 namespace SymeVex
 {

@@ -4,7 +4,6 @@ using UnityEngine.Video;
 using TMPro;
 using DG.Tweening;
 using UniRx;
-using SymeVex.Texture;
 using Cysharp.Threading.Tasks;
 
 namespace SymeVex {

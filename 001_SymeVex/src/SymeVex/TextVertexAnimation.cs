@@ -5,7 +5,6 @@ using TMPro;
 using DG.Tweening;
 using UniRx;
 using System;
-using SymeVex.Texture;
 using Cysharp.Threading.Tasks;
 
 namespace SymeVex {

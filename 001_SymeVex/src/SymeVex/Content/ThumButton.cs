@@ -9,7 +9,6 @@ using System.IO;
 using Crosstales.Common.Util;
 using SymeVex.Content;
 using SymeVex.Layer;
-using SymeVex.Data;
 using SymeVex.Content.FFmpeg;
 
 namespace SymeVex.Content

@@ -2,7 +2,6 @@ using TMPro;
 using UniRx;
 using UnityEngine;
 using UnityEngine.UI;
-using Utility;
 
 namespace SymeVex.Content
 {

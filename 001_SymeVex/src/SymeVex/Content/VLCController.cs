@@ -5,7 +5,6 @@ using LibVLCSharp;
 using UniRx;
 using UnityEngine;
 using UnityEngine.UI;
-using Utility;
 
 namespace SymeVex.Content
 {

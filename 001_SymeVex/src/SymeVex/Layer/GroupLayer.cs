@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using SymeVex.Content;
 using SymeVex.Layer;
-using SymeVex.Util;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,5 +1,5 @@
 using System;
-using SymeVex.Serialize.SystemSettings;
+using static SymeVex.Serialize.SystemSettings;
 using SymeVex.UIToolkit.NativeWindow;
 using UnityEngine;
 using UnityEngine.Rendering;

@@ -1,5 +1,5 @@
 using SymeVex.Mapper;
-using SymeVex.Serialize.SystemSettings;
+using static SymeVex.Serialize.SystemSettings;
 
 namespace SymeVex.Output
 {

@@ -9,7 +9,6 @@ using SymeVex.UIToolkit;
 using UnityEngine.UIElements;
 using SymeVex.Layer;
 using SymeVex.UIToolkit.NativeWindow;
-using SymeVex.Eventer;
 using SymeVex.Content;
 using SymeVex.ModularSystemV2;
 using SymeVex.Mapper;
