@@ -516,7 +516,7 @@ namespace SymeVex.Serialize
 
         public GlobalSettingViewUIToolkit.SettingsData globalSettingData;
         public LayerStructureInfomation layerStructureInfomation;
-        public List<NodeProjectInformation> nodeProjectInformationList = new List<NodeProjectInformation>();
+        public List<UIToolkit.NodeProjectInformation> nodeProjectInformationList = new List<UIToolkit.NodeProjectInformation>();
         public List<ContentsBrowserPreset> contentsBrowserPresets = new List<ContentsBrowserPreset>();
         public List<Window.WindowData> windowDatas = new List<Window.WindowData>();
         /// <summary>

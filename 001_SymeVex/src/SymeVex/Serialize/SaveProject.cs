@@ -61,7 +61,7 @@ namespace SymeVex.Serialize
 
             // Lists are rebuilt on every call; reusing the old ones would append duplicates across
             // repeated saves.
-            projectInformation.nodeProjectInformationList = new List<NodeProjectInformation>();
+            projectInformation.nodeProjectInformationList = new List<UIToolkit.NodeProjectInformation>();
             foreach (var project in edgeManager.ProjectManager.Projects)
             {
                 if (project == null)
