@@ -19,6 +19,7 @@ namespace SymeVex.License
         private const string InstallIdKey = "SymeVex_InstallId";
         private const LicenseEdition BuildEdition = LicenseEdition.Online;
         private const int ExpiringSoonDays = 7;
+        private static readonly DateTime PixivSunsetLastDay = new DateTime(2026, 9, 30);
 
         public static LicenseManager Instance { get; private set; }
 
@@ -42,8 +43,8 @@ namespace SymeVex.License
         /// <summary>起動時にログインダイアログを出すか（Online 版で未認証、かつ Demo で続けると決めていない）。</summary>
         public bool NeedsLicenseDialog => !IsOfflineEdition && !IsFullVersion && !cache.isDemoSkip;
         public int LastAccountRefreshSeats { get; private set; }
-        /// <summary>pixiv ブリッジの卒業期限を過ぎたか。このビルドには期限が無い。</summary>
-        public bool IsPixivSunset => false;
+        /// <summary>pixiv ブリッジの卒業期限（2026/9/30 まで。ライセンスダイアログの表示と同じ）を過ぎたか。</summary>
+        public bool IsPixivSunset => DateTime.Now.Date > PixivSunsetLastDay;
 
         private LicenseCache cache = new LicenseCache();
         private DateTime? expiresUtc;
