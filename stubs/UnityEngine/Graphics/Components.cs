@@ -30,6 +30,28 @@ namespace UnityEngine
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
+        public float fieldOfView { get; set; } = 60f;
+
+        public int pixelWidth => (int)((targetTexture != null ? targetTexture.width : Screen.width) * rect.width);
+        public int pixelHeight => (int)((targetTexture != null ? targetTexture.height : Screen.height) * rect.height);
+        public float aspect => pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f;
+
+        // position: pixels on the screen, z the distance in front of the camera (which looks along its local +z).
+        public Vector3 ScreenToWorldPoint(Vector3 position)
+        {
+            float nx = pixelWidth > 0 ? position.x / pixelWidth * 2f - 1f : 0f;
+            float ny = pixelHeight > 0 ? position.y / pixelHeight * 2f - 1f : 0f;
+            float halfHeight = orthographic ? orthographicSize : position.z * Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            return transform.TransformPoint(new Vector3(nx * halfHeight * aspect, ny * halfHeight, position.z));
+        }
+
+        // From the camera (perspective) or the near plane (orthographic) through the screen point.
+        public Ray ScreenPointToRay(Vector3 pos)
+        {
+            var far = ScreenToWorldPoint(new Vector3(pos.x, pos.y, farClipPlane));
+            var origin = orthographic ? ScreenToWorldPoint(new Vector3(pos.x, pos.y, nearClipPlane)) : transform.position;
+            return new Ray(origin, far - origin);
+        }
     }
 
     public class Renderer : Component { }
