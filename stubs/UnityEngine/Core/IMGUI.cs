@@ -35,8 +35,9 @@ namespace UnityEngine
     public class GUIStyle
     {
         public GUIStyle() { }
-        public GUIStyle(GUIStyle other) { fontSize = other.fontSize; normal.textColor = other.normal.textColor; }
+        public GUIStyle(GUIStyle other) { fontSize = other.fontSize; normal.textColor = other.normal.textColor; fontStyle = other.fontStyle; }
         public int fontSize { get; set; }
+        public FontStyle fontStyle { get; set; }
         public GUIStyleState normal { get; } = new GUIStyleState();
     }
 
