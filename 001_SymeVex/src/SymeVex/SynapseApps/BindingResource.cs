@@ -81,7 +81,7 @@ namespace SymeVex.SynapseApps
             {
                 // Tagged with source "binding" so the value can be told apart from writes made by
                 // other callers.
-                controlContext.SetControlValue(controlId, new JValue(value), source: "binding");
+                controlContext.SetControlValue(controlId, new JValue(value), origin: "binding");
                 return;
             }
             setter.SetFloat(module, value);

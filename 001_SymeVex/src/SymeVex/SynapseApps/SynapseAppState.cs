@@ -1,0 +1,12 @@
+namespace SymeVex.SynapseApps
+{
+    /// <summary>Lifecycle state of a running app instance.</summary>
+    public enum SynapseAppState
+    {
+        Stopped,
+        Starting,
+        Running,
+        Reloading,
+        Failed
+    }
+}
