@@ -1,20 +1,10 @@
-// Stand-in for Unity UI Toolkit (UnityEngine.UIElements): basic controls as data plus their events: BindableElement,
-// TextElement, Label, Button, RepeatButton, Image, Box, GroupBox, TemplateContainer, Foldout, ProgressBar.
+// Stand-in for Unity UI Toolkit (UnityEngine.UIElements): basic controls as data plus their events: TextElement,
+// Label, Button, Image, TemplateContainer, Foldout, ProgressBar; INotifyValueChanged and ChangeEvent sending.
 using System;
 using System.Text.RegularExpressions;
 
 namespace UnityEngine.UIElements
 {
-    public interface IBindable
-    {
-        string bindingPath { get; set; }
-    }
-
-    public class BindableElement : VisualElement, IBindable
-    {
-        public string bindingPath { get; set; }
-    }
-
     public interface INotifyValueChanged<T>
     {
         T value { get; set; }
@@ -27,13 +17,6 @@ namespace UnityEngine.UIElements
         {
             if (control is not CallbackEventHandler handler) return false;
             handler.RegisterCallback(callback);
-            return true;
-        }
-
-        public static bool UnregisterValueChangedCallback<T>(this INotifyValueChanged<T> control, EventCallback<ChangeEvent<T>> callback)
-        {
-            if (control is not CallbackEventHandler handler) return false;
-            handler.UnregisterCallback(callback);
             return true;
         }
     }
@@ -54,7 +37,7 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public class TextElement : BindableElement, INotifyValueChanged<string>
+    public class TextElement : VisualElement, INotifyValueChanged<string>
     {
         public static readonly string ussClassName = "unity-text-element";
         string m_Text = string.Empty;
@@ -75,9 +58,6 @@ namespace UnityEngine.UIElements
         }
 
         public bool enableRichText { get; set; } = true;
-        public bool parseEscapeSequences { get; set; }
-        public bool displayTooltipWhenElided { get; set; } = true;
-        public bool isElided { get; internal set; }
 
         string INotifyValueChanged<string>.value
         {
@@ -89,16 +69,11 @@ namespace UnityEngine.UIElements
 
         internal string PlainText => enableRichText ? Regex.Replace(text ?? "", "<[^>]*>", "") : text ?? "";
 
-        /// <summary>Text size with a fixed average glyph width (0.55 em) and a line height of 1.3 em.</summary>
-        public Vector2 MeasureTextSize(string textToMeasure, float width, MeasureMode widthMode, float height, MeasureMode heightMode) =>
-            TextMetrics.Measure(textToMeasure, resolvedStyle.fontSize, resolvedStyle.whiteSpace != WhiteSpace.NoWrap && widthMode != MeasureMode.Undefined ? width : float.NaN);
-
         internal override Vector2 MeasureContent(float width, float height) =>
             TextMetrics.Measure(PlainText, resolvedStyle.fontSize, resolvedStyle.whiteSpace == WhiteSpace.NoWrap || resolvedStyle.whiteSpace == WhiteSpace.Pre ? float.NaN : width);
-
-        public enum MeasureMode { Undefined, Exactly, AtMost }
     }
 
+    /// <summary>Text size with a fixed average glyph width (0.55 em) and a line height of 1.3 em.</summary>
     internal static class TextMetrics
     {
         internal static Vector2 Measure(string s, float fontSize, float wrapWidth)
@@ -160,88 +135,30 @@ namespace UnityEngine.UIElements
             add { if (m_Clickable == null) clickable = new Clickable(value); else m_Clickable.clicked += value; }
             remove { if (m_Clickable != null) m_Clickable.clicked -= value; }
         }
-
-        public Texture2D iconImage { get; set; }
-    }
-
-    public class RepeatButton : TextElement
-    {
-        public new static readonly string ussClassName = "unity-repeat-button";
-        Clickable m_Clickable;
-        public RepeatButton() { AddToClassList(ussClassName); }
-        public RepeatButton(Action clickEvent, long delay, long interval) : this() { SetAction(clickEvent, delay, interval); }
-
-        public void SetAction(Action clickEvent, long delay, long interval)
-        {
-            if (m_Clickable != null) this.RemoveManipulator(m_Clickable);
-            m_Clickable = new Clickable(clickEvent, delay, interval);
-            this.AddManipulator(m_Clickable);
-        }
     }
 
     public class Image : VisualElement
     {
         public static readonly string ussClassName = "unity-image";
         Texture m_Image;
-        Sprite m_Sprite;
 
         public Image() { AddToClassList(ussClassName); }
 
-        public Texture image { get => m_Image; set { m_Image = value; if (value != null) { m_Sprite = null; vectorImage = null; } elementPanel?.MarkLayoutDirty(); MarkDirtyRepaint(); } }
-        public Sprite sprite { get => m_Sprite; set { m_Sprite = value; if (value != null) { m_Image = null; vectorImage = null; } elementPanel?.MarkLayoutDirty(); MarkDirtyRepaint(); } }
-        public VectorImage vectorImage { get; set; }
-        public Rect sourceRect { get; set; }
-        public Rect uv { get; set; } = new Rect(0, 0, 1, 1);
+        public Texture image { get => m_Image; set { m_Image = value; elementPanel?.MarkLayoutDirty(); MarkDirtyRepaint(); } }
         public ScaleMode scaleMode { get; set; } = ScaleMode.ScaleToFit;
-        public Color tintColor { get; set; } = Color.white;
 
-        internal override Vector2 MeasureContent(float width, float height)
-        {
-            if (m_Image != null) return new Vector2(m_Image.width, m_Image.height);
-            if (m_Sprite != null) return new Vector2(m_Sprite.rect.width, m_Sprite.rect.height);
-            return default;
-        }
+        // an image without a set size takes its texture's size
+        internal override Vector2 MeasureContent(float width, float height) => m_Image != null ? new Vector2(m_Image.width, m_Image.height) : default;
     }
 
-    public class Box : VisualElement
+    public class TemplateContainer : VisualElement
     {
-        public static readonly string ussClassName = "unity-box";
-        public Box() { AddToClassList(ussClassName); }
-    }
-
-    public class GroupBox : BindableElement
-    {
-        public static readonly string ussClassName = "unity-group-box";
-        readonly Label m_TitleLabel;
-        public GroupBox() : this(null) { }
-        public GroupBox(string text)
-        {
-            AddToClassList(ussClassName);
-            m_TitleLabel = new Label(text ?? string.Empty);
-            m_TitleLabel.AddToClassList(ussClassName + "__label");
-            hierarchy.Add(m_TitleLabel);
-            m_TitleLabel.style.display = string.IsNullOrEmpty(text) ? DisplayStyle.None : DisplayStyle.Flex;
-        }
-
-        public string text
-        {
-            get => m_TitleLabel.text;
-            set { m_TitleLabel.text = value; m_TitleLabel.style.display = string.IsNullOrEmpty(value) ? DisplayStyle.None : DisplayStyle.Flex; }
-        }
-    }
-
-    public class TemplateContainer : BindableElement
-    {
-        VisualElement m_ContentContainer;
         public TemplateContainer() : this(null) { }
-        public TemplateContainer(string templateId) { this.templateId = templateId; m_ContentContainer = this; }
-        public string templateId { get; private set; }
-        public VisualTreeAsset templateSource { get; internal set; }
-        public override VisualElement contentContainer => m_ContentContainer;
-        internal void SetContentContainer(VisualElement e) => m_ContentContainer = e ?? this;
+        public TemplateContainer(string templateId) { this.templateId = templateId; }
+        public string templateId { get; }
     }
 
-    public class Foldout : BindableElement, INotifyValueChanged<bool>
+    public class Foldout : VisualElement, INotifyValueChanged<bool>
     {
         public static readonly string ussClassName = "unity-foldout";
         public static readonly string toggleUssClassName = ussClassName + "__toggle";
@@ -262,7 +179,6 @@ namespace UnityEngine.UIElements
             hierarchy.Add(m_Container);
         }
 
-        public Toggle toggle => m_Toggle;
         public override VisualElement contentContainer => m_Container;
         public string text { get => m_Toggle.text; set => m_Toggle.text = value; }
 
@@ -280,7 +196,7 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public class ProgressBar : BindableElement, INotifyValueChanged<float>
+    public class ProgressBar : VisualElement, INotifyValueChanged<float>
     {
         public static readonly string ussClassName = "unity-progress-bar";
         readonly Label m_Title;

@@ -5,7 +5,6 @@ namespace UnityEngine.UIElements
     public enum FlexDirection { Column, ColumnReverse, Row, RowReverse }
     public enum Position { Relative, Absolute }
     public enum Overflow { Visible, Hidden }
-    public enum OverflowClipBox { PaddingBox, ContentBox }
     public enum PickingMode { Position, Ignore }
     public enum WhiteSpace { Normal, NoWrap, Pre, PreWrap }
     public enum Align { Auto, FlexStart, Center, FlexEnd, Stretch }
@@ -13,7 +12,6 @@ namespace UnityEngine.UIElements
     public enum Wrap { NoWrap, Wrap, WrapReverse }
     public enum Visibility { Visible, Hidden }
     public enum TextOverflow { Clip, Ellipsis }
-    public enum TextOverflowPosition { End, Start, Middle }
     public enum StyleKeyword { Undefined, Null, Auto, None, Initial }
     public enum LengthUnit { Pixel, Percent }
     public enum AngleUnit { Degree, Gradian, Radian, Turn }
@@ -25,8 +23,6 @@ namespace UnityEngine.UIElements
     public enum CollectionVirtualizationMethod { FixedHeight, DynamicHeight }
     public enum SliderDirection { Horizontal, Vertical }
     public enum PanelScaleMode { ConstantPixelSize, ConstantPhysicalSize, ScaleWithScreenSize }
-    public enum PanelScreenMatchMode { MatchWidthOrHeight, Shrink, Expand }
-    public enum ContextType { Player = 0, Editor = 1 }
     public enum MouseButton { LeftMouse = 0, RightMouse = 1, MiddleMouse = 2 }
     public enum LineCap { Butt, Round }
     public enum LineJoin { Miter, Bevel, Round }
@@ -34,7 +30,6 @@ namespace UnityEngine.UIElements
     public enum BackgroundSizeType { Length, Cover, Contain }
     public enum BackgroundPositionKeyword { Center, Top, Bottom, Left, Right }
     public enum Repeat { NoRepeat, Space, Round, Repeat }
-    public enum EasingMode { Ease, EaseIn, EaseOut, EaseInOut, Linear }
 
     public static class PointerType
     {

@@ -1,5 +1,5 @@
 // Stand-in for Unity UI Toolkit (UnityEngine.UIElements): the event types (pointer, mouse, keyboard, focus, change,
-// panel, geometry, navigation, command, tooltip, contextual menu).
+// panel, geometry, navigation, command).
 using System;
 
 namespace UnityEngine.UIElements
@@ -8,22 +8,13 @@ namespace UnityEngine.UIElements
     public interface IPointerEvent
     {
         int pointerId { get; }
-        string pointerType { get; }
-        bool isPrimary { get; }
         int button { get; }
         int pressedButtons { get; }
         Vector3 position { get; }
         Vector3 localPosition { get; }
         Vector3 deltaPosition { get; }
-        float deltaTime { get; }
         int clickCount { get; }
-        float pressure { get; }
         EventModifiers modifiers { get; }
-        bool shiftKey { get; }
-        bool ctrlKey { get; }
-        bool commandKey { get; }
-        bool altKey { get; }
-        bool actionKey { get; }
     }
 
     public abstract class PointerEventBase<T> : EventBase<T>, IPointerEvent where T : PointerEventBase<T>, new()
@@ -36,9 +27,7 @@ namespace UnityEngine.UIElements
         public Vector3 position { get; protected set; }
         public Vector3 localPosition { get => currentTarget is VisualElement ve ? (Vector3)ve.WorldToLocal(position) : position; private set { } } // follows currentTarget
         public Vector3 deltaPosition { get; protected set; }
-        public float deltaTime { get; protected set; }
         public int clickCount { get; protected set; }
-        public float pressure { get; protected set; }
         public EventModifiers modifiers { get; protected set; }
         public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
         public bool ctrlKey => (modifiers & EventModifiers.Control) != 0;
@@ -51,23 +40,13 @@ namespace UnityEngine.UIElements
             base.Init();
             propagation = EventPropagation.Bubbles | EventPropagation.TricklesDown | EventPropagation.SkipDisabled;
             pointerId = 0; pointerType = PointerType.mouse; isPrimary = true; button = -1; pressedButtons = 0;
-            position = default; deltaPosition = default; deltaTime = 0; clickCount = 0; pressure = 0; modifiers = EventModifiers.None;
-        }
-
-        public static T GetPooled(IPointerEvent src)
-        {
-            var e = GetPooled();
-            e.Set(src.pointerId, src.pointerType, src.button, src.pressedButtons, src.position, src.deltaPosition, src.clickCount, src.modifiers);
-            e.pressure = src.pressure;
-            e.deltaTime = src.deltaTime;
-            return e;
+            position = default; deltaPosition = default; clickCount = 0; modifiers = EventModifiers.None;
         }
 
         internal void Set(int id, string type, int btn, int pressed, Vector3 pos, Vector3 delta, int clicks, EventModifiers mods)
         {
             pointerId = id; pointerType = type; isPrimary = true; button = btn; pressedButtons = pressed;
             position = pos; deltaPosition = delta; clickCount = clicks; modifiers = mods;
-            pressure = pressed != 0 ? 0.5f : 0f;
             originalMousePosition = pos;
         }
     }
@@ -76,9 +55,6 @@ namespace UnityEngine.UIElements
     public sealed class PointerMoveEvent : PointerEventBase<PointerMoveEvent> { }
     public sealed class PointerUpEvent : PointerEventBase<PointerUpEvent> { }
     public sealed class PointerCancelEvent : PointerEventBase<PointerCancelEvent> { }
-    public sealed class PointerStationaryEvent : PointerEventBase<PointerStationaryEvent> { }
-    public sealed class PointerOverEvent : PointerEventBase<PointerOverEvent> { }
-    public sealed class PointerOutEvent : PointerEventBase<PointerOutEvent> { }
     public sealed class ClickEvent : PointerEventBase<ClickEvent> { }
 
     public sealed class PointerEnterEvent : PointerEventBase<PointerEnterEvent>
@@ -91,9 +67,7 @@ namespace UnityEngine.UIElements
         protected override void Init() { base.Init(); propagation = EventPropagation.TricklesDown | EventPropagation.SkipDisabled; }
     }
 
-    public interface IPointerCaptureEvent { }
-
-    public abstract class PointerCaptureEventBase<T> : EventBase<T>, IPointerCaptureEvent where T : PointerCaptureEventBase<T>, new()
+    public abstract class PointerCaptureEventBase<T> : EventBase<T> where T : PointerCaptureEventBase<T>, new()
     {
         public IEventHandler relatedTarget { get; private set; }
         public int pointerId { get; private set; }
@@ -116,27 +90,10 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public sealed class PointerCaptureEvent : PointerCaptureEventBase<PointerCaptureEvent> { }
     public sealed class PointerCaptureOutEvent : PointerCaptureEventBase<PointerCaptureOutEvent> { }
 
     // ------------------------------------------------------------------ mouse
-    public interface IMouseEvent
-    {
-        EventModifiers modifiers { get; }
-        Vector2 mousePosition { get; }
-        Vector2 localMousePosition { get; }
-        Vector2 mouseDelta { get; }
-        int clickCount { get; }
-        int button { get; }
-        int pressedButtons { get; }
-        bool shiftKey { get; }
-        bool ctrlKey { get; }
-        bool commandKey { get; }
-        bool altKey { get; }
-        bool actionKey { get; }
-    }
-
-    public abstract class MouseEventBase<T> : EventBase<T>, IMouseEvent where T : MouseEventBase<T>, new()
+    public abstract class MouseEventBase<T> : EventBase<T> where T : MouseEventBase<T>, new()
     {
         public EventModifiers modifiers { get; protected set; }
         public Vector2 mousePosition { get; protected set; }
@@ -158,20 +115,6 @@ namespace UnityEngine.UIElements
             modifiers = EventModifiers.None; mousePosition = default; mouseDelta = default; clickCount = 0; button = 0; pressedButtons = 0;
         }
 
-        public static T GetPooled(IPointerEvent src)
-        {
-            var e = GetPooled();
-            e.Set(src.button, src.pressedButtons, src.position, src.deltaPosition, src.clickCount, src.modifiers);
-            return e;
-        }
-
-        public static T GetPooled(IMouseEvent src)
-        {
-            var e = GetPooled();
-            e.Set(src.button, src.pressedButtons, src.mousePosition, src.mouseDelta, src.clickCount, src.modifiers);
-            return e;
-        }
-
         public static T GetPooled(Event systemEvent)
         {
             var e = GetPooled();
@@ -187,11 +130,7 @@ namespace UnityEngine.UIElements
     }
 
     public sealed class MouseDownEvent : MouseEventBase<MouseDownEvent> { }
-    public sealed class MouseUpEvent : MouseEventBase<MouseUpEvent> { }
     public sealed class MouseMoveEvent : MouseEventBase<MouseMoveEvent> { }
-    public sealed class MouseOverEvent : MouseEventBase<MouseOverEvent> { }
-    public sealed class MouseOutEvent : MouseEventBase<MouseOutEvent> { }
-    public sealed class ContextClickEvent : MouseEventBase<ContextClickEvent> { }
 
     public sealed class MouseEnterEvent : MouseEventBase<MouseEnterEvent>
     {
@@ -225,19 +164,7 @@ namespace UnityEngine.UIElements
     }
 
     // ------------------------------------------------------------------ keyboard
-    public interface IKeyboardEvent
-    {
-        EventModifiers modifiers { get; }
-        char character { get; }
-        KeyCode keyCode { get; }
-        bool shiftKey { get; }
-        bool ctrlKey { get; }
-        bool commandKey { get; }
-        bool altKey { get; }
-        bool actionKey { get; }
-    }
-
-    public abstract class KeyboardEventBase<T> : EventBase<T>, IKeyboardEvent where T : KeyboardEventBase<T>, new()
+    public abstract class KeyboardEventBase<T> : EventBase<T> where T : KeyboardEventBase<T>, new()
     {
         public EventModifiers modifiers { get; protected set; }
         public char character { get; protected set; }
@@ -274,12 +201,7 @@ namespace UnityEngine.UIElements
     public sealed class KeyUpEvent : KeyboardEventBase<KeyUpEvent> { }
 
     // ------------------------------------------------------------------ focus
-    public interface IFocusEvent
-    {
-        Focusable relatedTarget { get; }
-    }
-
-    public abstract class FocusEventBase<T> : EventBase<T>, IFocusEvent where T : FocusEventBase<T>, new()
+    public abstract class FocusEventBase<T> : EventBase<T> where T : FocusEventBase<T>, new()
     {
         public Focusable relatedTarget { get; private set; }
         protected override void Init() { base.Init(); propagation = EventPropagation.TricklesDown; relatedTarget = null; }
@@ -293,9 +215,6 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public sealed class FocusEvent : FocusEventBase<FocusEvent> { }
-    public sealed class BlurEvent : FocusEventBase<BlurEvent> { }
-
     public sealed class FocusInEvent : FocusEventBase<FocusInEvent>
     {
         protected override void Init() { base.Init(); propagation = EventPropagation.TricklesDown | EventPropagation.Bubbles; }
@@ -307,9 +226,7 @@ namespace UnityEngine.UIElements
     }
 
     // ------------------------------------------------------------------ values
-    public interface IChangeEvent { }
-
-    public class ChangeEvent<T> : EventBase<ChangeEvent<T>>, IChangeEvent
+    public class ChangeEvent<T> : EventBase<ChangeEvent<T>>
     {
         public T previousValue { get; protected set; }
         public T newValue { get; protected set; }
@@ -330,30 +247,8 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public class InputEvent : EventBase<InputEvent>
-    {
-        public string previousData { get; protected set; }
-        public string newData { get; protected set; }
-
-        protected override void Init() { base.Init(); propagation = EventPropagation.Bubbles | EventPropagation.TricklesDown; previousData = null; newData = null; }
-
-        public static InputEvent GetPooled(string previousData, string newData)
-        {
-            var e = GetPooled();
-            e.previousData = previousData;
-            e.newData = newData;
-            return e;
-        }
-    }
-
     // ------------------------------------------------------------------ panel and layout
-    public interface IPanelChangedEvent
-    {
-        IPanel originPanel { get; }
-        IPanel destinationPanel { get; }
-    }
-
-    public abstract class PanelChangedEventBase<T> : EventBase<T>, IPanelChangedEvent where T : PanelChangedEventBase<T>, new()
+    public abstract class PanelChangedEventBase<T> : EventBase<T> where T : PanelChangedEventBase<T>, new()
     {
         public IPanel originPanel { get; private set; }
         public IPanel destinationPanel { get; private set; }
@@ -420,8 +315,6 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public sealed class NavigationSubmitEvent : NavigationEventBase<NavigationSubmitEvent> { }
-    public sealed class NavigationCancelEvent : NavigationEventBase<NavigationCancelEvent> { }
 
     public abstract class CommandEventBase<T> : EventBase<T> where T : CommandEventBase<T>, new()
     {
@@ -441,10 +334,4 @@ namespace UnityEngine.UIElements
     public sealed class ExecuteCommandEvent : CommandEventBase<ExecuteCommandEvent> { }
     public sealed class ValidateCommandEvent : CommandEventBase<ValidateCommandEvent> { }
 
-    public sealed class TooltipEvent : EventBase<TooltipEvent>
-    {
-        public string tooltip { get; set; }
-        public Rect rect { get; set; }
-        protected override void Init() { base.Init(); propagation = EventPropagation.Bubbles | EventPropagation.TricklesDown; tooltip = null; rect = default; }
-    }
 }

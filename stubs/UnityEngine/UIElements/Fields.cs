@@ -1,12 +1,12 @@
 // Stand-in for Unity UI Toolkit (UnityEngine.UIElements): value fields as data plus their events: BaseField<T>,
-// text input (TextField, IntegerField, FloatField, LongField, DoubleField) with key editing, Toggle, sliders.
+// text input (TextField, IntegerField, FloatField) with key editing, Toggle, sliders.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 
 namespace UnityEngine.UIElements
 {
-    public abstract class BaseField<TValueType> : BindableElement, INotifyValueChanged<TValueType>
+    public abstract class BaseField<TValueType> : VisualElement, INotifyValueChanged<TValueType>
     {
         public static readonly string ussClassName = "unity-base-field";
         public static readonly string labelUssClassName = ussClassName + "__label";
@@ -50,8 +50,6 @@ namespace UnityEngine.UIElements
             }
         }
 
-        public bool showMixedValue { get; set; }
-
         public virtual TValueType value
         {
             get => m_Value;
@@ -69,26 +67,11 @@ namespace UnityEngine.UIElements
 
     public interface ITextEdition
     {
-        bool multiline { get; set; }
-        int maxLength { get; set; }
-        bool isDelayed { get; set; }
-        bool isReadOnly { get; set; }
         string placeholder { get; set; }
-        bool hidePlaceholderOnFocus { get; set; }
-    }
-
-    public interface ITextSelection
-    {
-        int cursorIndex { get; set; }
-        int selectIndex { get; set; }
-        void SelectAll();
-        void SelectNone();
-        void SelectRange(int cursorIndex, int selectionIndex);
-        bool HasSelection();
     }
 
     /// <summary>A text field's editor: the inner element named "unity-text-input" that takes the focus and the keys.</summary>
-    public abstract class TextInputBaseField<TValueType> : BaseField<TValueType>, ITextEdition, ITextSelection
+    public abstract class TextInputBaseField<TValueType> : BaseField<TValueType>, ITextEdition
     {
         public new static readonly string ussClassName = "unity-base-text-field";
         public new static readonly string labelUssClassName = ussClassName + "__label";
@@ -99,14 +82,13 @@ namespace UnityEngine.UIElements
         string m_Text = string.Empty;
         int m_Cursor, m_Select;
 
-        protected TextInputBaseField(string label, int maxLength, char maskChar) : base(label, new VisualElement { name = textInputUssName })
+        protected TextInputBaseField(string label, int maxLength) : base(label, new VisualElement { name = textInputUssName })
         {
             AddToClassList(ussClassName);
             visualInput.AddToClassList(inputUssClassName);
             visualInput.focusable = true;
             delegatesFocus = true;
             this.maxLength = maxLength;
-            this.maskChar = maskChar;
             m_TextElement = new TextElement { pickingMode = PickingMode.Ignore };
             visualInput.Add(m_TextElement);
             visualInput.RegisterCallback<KeyDownEvent>(OnKeyDown);
@@ -116,8 +98,6 @@ namespace UnityEngine.UIElements
         }
 
         public ITextEdition textEdition => this;
-        public ITextSelection textSelection => this;
-        internal VisualElement textInput => visualInput;
 
         public string text
         {
@@ -129,7 +109,7 @@ namespace UnityEngine.UIElements
                 if (m_Text == value) return;
                 m_Text = value;
                 m_Cursor = m_Select = Math.Min(m_Cursor, m_Text.Length);
-                m_TextElement.text = isPasswordField ? new string(maskChar, value.Length) : value;
+                m_TextElement.text = value;
             }
         }
 
@@ -137,20 +117,13 @@ namespace UnityEngine.UIElements
         public int maxLength { get; set; } = -1;
         public bool isDelayed { get; set; }
         public bool isReadOnly { get; set; }
-        public bool isPasswordField { get; set; }
-        public char maskChar { get; set; } = '*';
         public string placeholder { get; set; }
-        public bool hidePlaceholderOnFocus { get; set; }
         public ScrollerVisibility verticalScrollerVisibility { get; set; }
         public bool selectAllOnFocus { get; set; } = true;
-        public bool selectAllOnMouseUp { get; set; } = true;
 
-        public int cursorIndex { get => m_Cursor; set => m_Cursor = Math.Clamp(value, 0, m_Text.Length); }
-        public int selectIndex { get => m_Select; set => m_Select = Math.Clamp(value, 0, m_Text.Length); }
         public void SelectAll() { m_Select = 0; m_Cursor = m_Text.Length; }
-        public void SelectNone() { m_Select = m_Cursor; }
-        public void SelectRange(int cursorIndex, int selectionIndex) { this.cursorIndex = cursorIndex; selectIndex = selectionIndex; }
-        public bool HasSelection() => m_Cursor != m_Select;
+        public void SelectRange(int cursorIndex, int selectionIndex) { m_Cursor = Math.Clamp(cursorIndex, 0, m_Text.Length); m_Select = Math.Clamp(selectionIndex, 0, m_Text.Length); }
+        bool HasSelection() => m_Cursor != m_Select;
 
         /// <summary>Text to value (numbers parse; a text that does not parse keeps the value).</summary>
         internal abstract bool TryParse(string s, out TValueType v);
@@ -255,15 +228,11 @@ namespace UnityEngine.UIElements
         public new static readonly string inputUssClassName = ussClassName + "__input";
 
         public TextField() : this(null) { }
-        public TextField(string label) : this(label, -1, false, false, '*') { }
-        public TextField(int maxLength, bool multiline, bool isPasswordField, char maskChar) : this(null, maxLength, multiline, isPasswordField, maskChar) { }
 
-        public TextField(string label, int maxLength, bool multiline, bool isPasswordField, char maskChar) : base(label, maxLength, maskChar)
+        public TextField(string label) : base(label, -1)
         {
             AddToClassList(ussClassName);
             visualInput.AddToClassList(inputUssClassName);
-            this.multiline = multiline;
-            this.isPasswordField = isPasswordField;
             m_Value = string.Empty;
         }
 
@@ -279,46 +248,25 @@ namespace UnityEngine.UIElements
 
     public abstract class TextValueField<TValueType> : TextInputBaseField<TValueType>
     {
-        protected TextValueField(string label, int maxLength) : base(label, maxLength, '*') { }
-        public string formatString { get; set; }
+        protected TextValueField(string label, int maxLength) : base(label, maxLength) { }
     }
 
     public class IntegerField : TextValueField<int>
     {
         public new static readonly string ussClassName = "unity-integer-field";
         public IntegerField() : this(null) { }
-        public IntegerField(int maxLength) : this(null, maxLength) { }
         public IntegerField(string label, int maxLength = 1000) : base(label, maxLength) { AddToClassList(ussClassName); text = "0"; }
         internal override bool TryParse(string s, out int v) => int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out v);
-        internal override string Format(int v) => v.ToString(formatString, CultureInfo.InvariantCulture);
-    }
-
-    public class LongField : TextValueField<long>
-    {
-        public new static readonly string ussClassName = "unity-long-field";
-        public LongField() : this(null) { }
-        public LongField(string label, int maxLength = 1000) : base(label, maxLength) { AddToClassList(ussClassName); text = "0"; }
-        internal override bool TryParse(string s, out long v) => long.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out v);
-        internal override string Format(long v) => v.ToString(formatString, CultureInfo.InvariantCulture);
+        internal override string Format(int v) => v.ToString(CultureInfo.InvariantCulture);
     }
 
     public class FloatField : TextValueField<float>
     {
         public new static readonly string ussClassName = "unity-float-field";
         public FloatField() : this(null) { }
-        public FloatField(int maxLength) : this(null, maxLength) { }
         public FloatField(string label, int maxLength = 1000) : base(label, maxLength) { AddToClassList(ussClassName); text = "0"; }
         internal override bool TryParse(string s, out float v) => float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v);
-        internal override string Format(float v) => v.ToString(formatString ?? "0.#######", CultureInfo.InvariantCulture);
-    }
-
-    public class DoubleField : TextValueField<double>
-    {
-        public new static readonly string ussClassName = "unity-double-field";
-        public DoubleField() : this(null) { }
-        public DoubleField(string label, int maxLength = 1000) : base(label, maxLength) { AddToClassList(ussClassName); text = "0"; }
-        internal override bool TryParse(string s, out double v) => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v);
-        internal override string Format(double v) => v.ToString(formatString ?? "0.###############", CultureInfo.InvariantCulture);
+        internal override string Format(float v) => v.ToString("0.#######", CultureInfo.InvariantCulture);
     }
 
     /// <summary>Toggle: a click flips the value.</summary>
@@ -339,7 +287,6 @@ namespace UnityEngine.UIElements
             m_Checkmark.AddToClassList(checkmarkUssClassName);
             visualInput.Add(m_Checkmark);
             this.AddManipulator(new Clickable(() => { if (enabledInHierarchy) value = !value; }));
-            RegisterCallback<NavigationSubmitEvent>(_ => value = !value);
         }
 
         public string text
@@ -356,8 +303,6 @@ namespace UnityEngine.UIElements
                 m_TextLabel.text = value;
             }
         }
-
-        public bool toggleOnLabelClick { get; set; } = true;
 
         public override void SetValueWithoutNotify(bool newValue)
         {
@@ -379,12 +324,11 @@ namespace UnityEngine.UIElements
         TextField m_InputField;
         bool m_Dragging;
 
-        internal BaseSlider(string label, TValueType start, TValueType end, SliderDirection direction, float pageSize) : base(label, new VisualElement())
+        internal BaseSlider(string label, TValueType start, TValueType end, SliderDirection direction) : base(label, new VisualElement())
         {
             AddToClassList(ussClassName);
             m_Low = start; m_High = end;
             this.direction = direction;
-            this.pageSize = pageSize;
             m_DragContainer = new VisualElement { name = "unity-drag-container" };
             m_DragContainer.style.flexGrow = 1;
             m_Tracker = new VisualElement { name = "unity-tracker", pickingMode = PickingMode.Ignore };
@@ -406,11 +350,7 @@ namespace UnityEngine.UIElements
 
         public TValueType lowValue { get => m_Low; set { m_Low = value; SetValueWithoutNotify(this.value); } }
         public TValueType highValue { get => m_High; set { m_High = value; SetValueWithoutNotify(this.value); } }
-        public TValueType range => SliderRange();
-        public float pageSize { get; set; }
         public SliderDirection direction { get; set; }
-        public bool inverted { get; set; }
-        public VisualElement dragContainer => m_DragContainer;
 
         public bool showInputField
         {
@@ -431,7 +371,6 @@ namespace UnityEngine.UIElements
 
         internal abstract TValueType SliderLerp(TValueType a, TValueType b, float t);
         internal abstract float SliderNormalize(TValueType v, TValueType a, TValueType b);
-        internal abstract TValueType SliderRange();
         internal abstract string ToText(TValueType v);
         internal abstract bool FromText(string s, out TValueType v);
 
@@ -461,7 +400,6 @@ namespace UnityEngine.UIElements
         {
             if (m_Dragger == null) return;
             float t = SliderNormalize(m_Value, m_Low, m_High);
-            if (inverted) t = 1 - t;
             if (direction == SliderDirection.Horizontal) m_Dragger.style.left = Length.Percent(t * 100f);
             else m_Dragger.style.top = Length.Percent((1 - t) * 100f);
         }
@@ -473,7 +411,6 @@ namespace UnityEngine.UIElements
                 ? (r.width > 0 ? local.x / r.width : 0)
                 : (r.height > 0 ? 1 - local.y / r.height : 0);
             t = Mathf.Clamp01(t);
-            if (inverted) t = 1 - t;
             value = SliderLerp(m_Low, m_High, t);
         }
 
@@ -506,7 +443,7 @@ namespace UnityEngine.UIElements
         public Slider(float start, float end, SliderDirection direction = SliderDirection.Horizontal, float pageSize = 0) : this(null, start, end, direction, pageSize) { }
 
         public Slider(string label, float start = 0, float end = 10, SliderDirection direction = SliderDirection.Horizontal, float pageSize = 0)
-            : base(label, start, end, direction, pageSize)
+            : base(label, start, end, direction)
         {
             AddToClassList(ussClassName);
             SetValueWithoutNotify(start);
@@ -514,7 +451,6 @@ namespace UnityEngine.UIElements
 
         internal override float SliderLerp(float a, float b, float t) => a + (b - a) * t;
         internal override float SliderNormalize(float v, float a, float b) => b == a ? 0 : Mathf.Clamp01((v - a) / (b - a));
-        internal override float SliderRange() => Math.Abs(highValue - lowValue);
         internal override string ToText(float v) => v.ToString(CultureInfo.InvariantCulture);
         internal override bool FromText(string s, out float v) => float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v);
     }
@@ -526,7 +462,7 @@ namespace UnityEngine.UIElements
         public SliderInt(int start, int end, SliderDirection direction = SliderDirection.Horizontal, float pageSize = 0) : this(null, start, end, direction, pageSize) { }
 
         public SliderInt(string label, int start = 0, int end = 10, SliderDirection direction = SliderDirection.Horizontal, float pageSize = 0)
-            : base(label, start, end, direction, pageSize)
+            : base(label, start, end, direction)
         {
             AddToClassList(ussClassName);
             SetValueWithoutNotify(start);
@@ -534,7 +470,6 @@ namespace UnityEngine.UIElements
 
         internal override int SliderLerp(int a, int b, float t) => (int)Math.Round(a + (b - a) * t);
         internal override float SliderNormalize(int v, int a, int b) => b == a ? 0 : Mathf.Clamp01((float)(v - a) / (b - a));
-        internal override int SliderRange() => Math.Abs(highValue - lowValue);
         internal override string ToText(int v) => v.ToString(CultureInfo.InvariantCulture);
         internal override bool FromText(string s, out int v) => int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out v);
     }

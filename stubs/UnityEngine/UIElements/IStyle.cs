@@ -3,7 +3,6 @@ namespace UnityEngine.UIElements
 {
     public partial interface IStyle
     {
-        StyleEnum<Align> alignContent { get; set; }
         StyleEnum<Align> alignItems { get; set; }
         StyleEnum<Align> alignSelf { get; set; }
         StyleColor backgroundColor { get; set; }
@@ -26,7 +25,6 @@ namespace UnityEngine.UIElements
         StyleFloat borderTopWidth { get; set; }
         StyleLength bottom { get; set; }
         StyleColor color { get; set; }
-        StyleCursor cursor { get; set; }
         StyleEnum<DisplayStyle> display { get; set; }
         StyleLength flexBasis { get; set; }
         StyleEnum<FlexDirection> flexDirection { get; set; }
@@ -37,7 +35,6 @@ namespace UnityEngine.UIElements
         StyleLength height { get; set; }
         StyleEnum<Justify> justifyContent { get; set; }
         StyleLength left { get; set; }
-        StyleLength letterSpacing { get; set; }
         StyleLength marginBottom { get; set; }
         StyleLength marginLeft { get; set; }
         StyleLength marginRight { get; set; }
@@ -59,29 +56,14 @@ namespace UnityEngine.UIElements
         StyleEnum<TextOverflow> textOverflow { get; set; }
         StyleLength top { get; set; }
         StyleTransformOrigin transformOrigin { get; set; }
-        StyleList<TimeValue> transitionDelay { get; set; }
-        StyleList<TimeValue> transitionDuration { get; set; }
-        StyleList<StylePropertyName> transitionProperty { get; set; }
-        StyleList<EasingFunction> transitionTimingFunction { get; set; }
         StyleTranslate translate { get; set; }
         StyleColor unityBackgroundImageTintColor { get; set; }
         StyleEnum<ScaleMode> unityBackgroundScaleMode { get; set; }
-        StyleFont unityFont { get; set; }
         StyleEnum<FontStyle> unityFontStyleAndWeight { get; set; }
-        StyleEnum<OverflowClipBox> unityOverflowClipBox { get; set; }
-        StyleLength unityParagraphSpacing { get; set; }
-        StyleInt unitySliceBottom { get; set; }
-        StyleInt unitySliceLeft { get; set; }
-        StyleInt unitySliceRight { get; set; }
-        StyleInt unitySliceTop { get; set; }
         StyleEnum<TextAnchor> unityTextAlign { get; set; }
-        StyleColor unityTextOutlineColor { get; set; }
-        StyleFloat unityTextOutlineWidth { get; set; }
-        StyleEnum<TextOverflowPosition> unityTextOverflowPosition { get; set; }
         StyleEnum<Visibility> visibility { get; set; }
         StyleEnum<WhiteSpace> whiteSpace { get; set; }
         StyleLength width { get; set; }
-        StyleLength wordSpacing { get; set; }
     }
 
     /// <summary>The values set in code (or by a UXML style attribute); an unset property reads as StyleKeyword.Null.
@@ -90,8 +72,6 @@ namespace UnityEngine.UIElements
     {
         readonly VisualElement owner;
         internal InlineStyle(VisualElement owner) { this.owner = owner; }
-        internal StyleEnum<Align> _alignContent = new StyleEnum<Align>(StyleKeyword.Null);
-        public StyleEnum<Align> alignContent { get => _alignContent; set { if (_alignContent == value) return; _alignContent = value; owner.OnStyleChanged(); } }
         internal StyleEnum<Align> _alignItems = new StyleEnum<Align>(StyleKeyword.Null);
         public StyleEnum<Align> alignItems { get => _alignItems; set { if (_alignItems == value) return; _alignItems = value; owner.OnStyleChanged(); } }
         internal StyleEnum<Align> _alignSelf = new StyleEnum<Align>(StyleKeyword.Null);
@@ -136,8 +116,6 @@ namespace UnityEngine.UIElements
         public StyleLength bottom { get => _bottom; set { if (_bottom == value) return; _bottom = value; owner.OnStyleChanged(); } }
         internal StyleColor _color = new StyleColor(StyleKeyword.Null);
         public StyleColor color { get => _color; set { if (_color == value) return; _color = value; owner.OnStyleChanged(); } }
-        internal StyleCursor _cursor = new StyleCursor(StyleKeyword.Null);
-        public StyleCursor cursor { get => _cursor; set { if (_cursor == value) return; _cursor = value; owner.OnStyleChanged(); } }
         internal StyleEnum<DisplayStyle> _display = new StyleEnum<DisplayStyle>(StyleKeyword.Null);
         public StyleEnum<DisplayStyle> display { get => _display; set { if (_display == value) return; _display = value; owner.OnStyleChanged(); } }
         internal StyleLength _flexBasis = new StyleLength(StyleKeyword.Null);
@@ -158,8 +136,6 @@ namespace UnityEngine.UIElements
         public StyleEnum<Justify> justifyContent { get => _justifyContent; set { if (_justifyContent == value) return; _justifyContent = value; owner.OnStyleChanged(); } }
         internal StyleLength _left = new StyleLength(StyleKeyword.Null);
         public StyleLength left { get => _left; set { if (_left == value) return; _left = value; owner.OnStyleChanged(); } }
-        internal StyleLength _letterSpacing = new StyleLength(StyleKeyword.Null);
-        public StyleLength letterSpacing { get => _letterSpacing; set { if (_letterSpacing == value) return; _letterSpacing = value; owner.OnStyleChanged(); } }
         internal StyleLength _marginBottom = new StyleLength(StyleKeyword.Null);
         public StyleLength marginBottom { get => _marginBottom; set { if (_marginBottom == value) return; _marginBottom = value; owner.OnStyleChanged(); } }
         internal StyleLength _marginLeft = new StyleLength(StyleKeyword.Null);
@@ -202,51 +178,21 @@ namespace UnityEngine.UIElements
         public StyleLength top { get => _top; set { if (_top == value) return; _top = value; owner.OnStyleChanged(); } }
         internal StyleTransformOrigin _transformOrigin = new StyleTransformOrigin(StyleKeyword.Null);
         public StyleTransformOrigin transformOrigin { get => _transformOrigin; set { if (_transformOrigin == value) return; _transformOrigin = value; owner.OnStyleChanged(); } }
-        internal StyleList<TimeValue> _transitionDelay = new StyleList<TimeValue>(StyleKeyword.Null);
-        public StyleList<TimeValue> transitionDelay { get => _transitionDelay; set { if (_transitionDelay == value) return; _transitionDelay = value; owner.OnStyleChanged(); } }
-        internal StyleList<TimeValue> _transitionDuration = new StyleList<TimeValue>(StyleKeyword.Null);
-        public StyleList<TimeValue> transitionDuration { get => _transitionDuration; set { if (_transitionDuration == value) return; _transitionDuration = value; owner.OnStyleChanged(); } }
-        internal StyleList<StylePropertyName> _transitionProperty = new StyleList<StylePropertyName>(StyleKeyword.Null);
-        public StyleList<StylePropertyName> transitionProperty { get => _transitionProperty; set { if (_transitionProperty == value) return; _transitionProperty = value; owner.OnStyleChanged(); } }
-        internal StyleList<EasingFunction> _transitionTimingFunction = new StyleList<EasingFunction>(StyleKeyword.Null);
-        public StyleList<EasingFunction> transitionTimingFunction { get => _transitionTimingFunction; set { if (_transitionTimingFunction == value) return; _transitionTimingFunction = value; owner.OnStyleChanged(); } }
         internal StyleTranslate _translate = new StyleTranslate(StyleKeyword.Null);
         public StyleTranslate translate { get => _translate; set { if (_translate == value) return; _translate = value; owner.OnStyleChanged(); } }
         internal StyleColor _unityBackgroundImageTintColor = new StyleColor(StyleKeyword.Null);
         public StyleColor unityBackgroundImageTintColor { get => _unityBackgroundImageTintColor; set { if (_unityBackgroundImageTintColor == value) return; _unityBackgroundImageTintColor = value; owner.OnStyleChanged(); } }
         internal StyleEnum<ScaleMode> _unityBackgroundScaleMode = new StyleEnum<ScaleMode>(StyleKeyword.Null);
         public StyleEnum<ScaleMode> unityBackgroundScaleMode { get => _unityBackgroundScaleMode; set { if (_unityBackgroundScaleMode == value) return; _unityBackgroundScaleMode = value; owner.OnStyleChanged(); } }
-        internal StyleFont _unityFont = new StyleFont(StyleKeyword.Null);
-        public StyleFont unityFont { get => _unityFont; set { if (_unityFont == value) return; _unityFont = value; owner.OnStyleChanged(); } }
         internal StyleEnum<FontStyle> _unityFontStyleAndWeight = new StyleEnum<FontStyle>(StyleKeyword.Null);
         public StyleEnum<FontStyle> unityFontStyleAndWeight { get => _unityFontStyleAndWeight; set { if (_unityFontStyleAndWeight == value) return; _unityFontStyleAndWeight = value; owner.OnStyleChanged(); } }
-        internal StyleEnum<OverflowClipBox> _unityOverflowClipBox = new StyleEnum<OverflowClipBox>(StyleKeyword.Null);
-        public StyleEnum<OverflowClipBox> unityOverflowClipBox { get => _unityOverflowClipBox; set { if (_unityOverflowClipBox == value) return; _unityOverflowClipBox = value; owner.OnStyleChanged(); } }
-        internal StyleLength _unityParagraphSpacing = new StyleLength(StyleKeyword.Null);
-        public StyleLength unityParagraphSpacing { get => _unityParagraphSpacing; set { if (_unityParagraphSpacing == value) return; _unityParagraphSpacing = value; owner.OnStyleChanged(); } }
-        internal StyleInt _unitySliceBottom = new StyleInt(StyleKeyword.Null);
-        public StyleInt unitySliceBottom { get => _unitySliceBottom; set { if (_unitySliceBottom == value) return; _unitySliceBottom = value; owner.OnStyleChanged(); } }
-        internal StyleInt _unitySliceLeft = new StyleInt(StyleKeyword.Null);
-        public StyleInt unitySliceLeft { get => _unitySliceLeft; set { if (_unitySliceLeft == value) return; _unitySliceLeft = value; owner.OnStyleChanged(); } }
-        internal StyleInt _unitySliceRight = new StyleInt(StyleKeyword.Null);
-        public StyleInt unitySliceRight { get => _unitySliceRight; set { if (_unitySliceRight == value) return; _unitySliceRight = value; owner.OnStyleChanged(); } }
-        internal StyleInt _unitySliceTop = new StyleInt(StyleKeyword.Null);
-        public StyleInt unitySliceTop { get => _unitySliceTop; set { if (_unitySliceTop == value) return; _unitySliceTop = value; owner.OnStyleChanged(); } }
         internal StyleEnum<TextAnchor> _unityTextAlign = new StyleEnum<TextAnchor>(StyleKeyword.Null);
         public StyleEnum<TextAnchor> unityTextAlign { get => _unityTextAlign; set { if (_unityTextAlign == value) return; _unityTextAlign = value; owner.OnStyleChanged(); } }
-        internal StyleColor _unityTextOutlineColor = new StyleColor(StyleKeyword.Null);
-        public StyleColor unityTextOutlineColor { get => _unityTextOutlineColor; set { if (_unityTextOutlineColor == value) return; _unityTextOutlineColor = value; owner.OnStyleChanged(); } }
-        internal StyleFloat _unityTextOutlineWidth = new StyleFloat(StyleKeyword.Null);
-        public StyleFloat unityTextOutlineWidth { get => _unityTextOutlineWidth; set { if (_unityTextOutlineWidth == value) return; _unityTextOutlineWidth = value; owner.OnStyleChanged(); } }
-        internal StyleEnum<TextOverflowPosition> _unityTextOverflowPosition = new StyleEnum<TextOverflowPosition>(StyleKeyword.Null);
-        public StyleEnum<TextOverflowPosition> unityTextOverflowPosition { get => _unityTextOverflowPosition; set { if (_unityTextOverflowPosition == value) return; _unityTextOverflowPosition = value; owner.OnStyleChanged(); } }
         internal StyleEnum<Visibility> _visibility = new StyleEnum<Visibility>(StyleKeyword.Null);
         public StyleEnum<Visibility> visibility { get => _visibility; set { if (_visibility == value) return; _visibility = value; owner.OnStyleChanged(); } }
         internal StyleEnum<WhiteSpace> _whiteSpace = new StyleEnum<WhiteSpace>(StyleKeyword.Null);
         public StyleEnum<WhiteSpace> whiteSpace { get => _whiteSpace; set { if (_whiteSpace == value) return; _whiteSpace = value; owner.OnStyleChanged(); } }
         internal StyleLength _width = new StyleLength(StyleKeyword.Null);
         public StyleLength width { get => _width; set { if (_width == value) return; _width = value; owner.OnStyleChanged(); } }
-        internal StyleLength _wordSpacing = new StyleLength(StyleKeyword.Null);
-        public StyleLength wordSpacing { get => _wordSpacing; set { if (_wordSpacing == value) return; _wordSpacing = value; owner.OnStyleChanged(); } }
     }
 }

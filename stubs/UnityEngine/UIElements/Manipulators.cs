@@ -1,5 +1,5 @@
 // Stand-in for Unity UI Toolkit (UnityEngine.UIElements): manipulators (Manipulator, PointerManipulator,
-// MouseManipulator, ManipulatorActivationFilter) and Clickable, which turns a press and release into a click.
+// ManipulatorActivationFilter) and Clickable, which turns a press and release over its element into a click.
 using System;
 using System.Collections.Generic;
 
@@ -34,38 +34,21 @@ namespace UnityEngine.UIElements
         public EventModifiers modifiers { get; set; }
         public int clickCount { get; set; }
 
-        bool HasModifiers(EventModifiers m)
+        public bool Matches(IPointerEvent e)
         {
             const EventModifiers keys = EventModifiers.Alt | EventModifiers.Shift | EventModifiers.Control | EventModifiers.Command;
-            return (modifiers & keys) == (m & keys);
+            return e != null && (int)button == e.button && (modifiers & keys) == (e.modifiers & keys) && (clickCount == 0 || e.clickCount >= clickCount);
         }
-
-        public bool Matches(IMouseEvent e) => e != null && (int)button == e.button && HasModifiers(e.modifiers) && (clickCount == 0 || e.clickCount >= clickCount);
-        public bool Matches(IPointerEvent e) => e != null && (int)button == e.button && HasModifiers(e.modifiers) && (clickCount == 0 || e.clickCount >= clickCount);
 
         public bool Equals(ManipulatorActivationFilter o) => button == o.button && modifiers == o.modifiers && clickCount == o.clickCount;
         public override bool Equals(object obj) => obj is ManipulatorActivationFilter f && Equals(f);
         public override int GetHashCode() => HashCode.Combine(button, modifiers, clickCount);
     }
 
-    public abstract class MouseManipulator : Manipulator
+    public abstract class PointerManipulator : Manipulator
     {
         ManipulatorActivationFilter m_Current;
         public List<ManipulatorActivationFilter> activators { get; } = new List<ManipulatorActivationFilter>();
-
-        protected bool CanStartManipulation(IMouseEvent e)
-        {
-            foreach (var a in activators)
-                if (a.Matches(e)) { m_Current = a; return true; }
-            return false;
-        }
-
-        protected bool CanStopManipulation(IMouseEvent e) => e != null && (int)m_Current.button == e.button;
-    }
-
-    public abstract class PointerManipulator : MouseManipulator
-    {
-        ManipulatorActivationFilter m_Current;
 
         protected bool CanStartManipulation(IPointerEvent e)
         {
@@ -74,33 +57,21 @@ namespace UnityEngine.UIElements
             return false;
         }
 
-        protected bool CanStopManipulation(IPointerEvent e) => e != null && (e.button == (int)m_Current.button || e.button == -1 && e.pressedButtons == 0);
+        protected bool CanStopManipulation(IPointerEvent e) => e != null && e.button == (int)m_Current.button;
     }
 
     public class Clickable : PointerManipulator
     {
-        readonly long m_Delay, m_Interval;
-        IVisualElementScheduledItem m_Repeater;
+        bool m_Active;
         int m_PointerId = PointerId.invalidPointerId;
 
-        public event Action<EventBase> clickedWithEventInfo;
         public event Action clicked;
 
-        public Clickable(Action handler) { clicked = handler; AddDefaultActivators(); }
-        public Clickable(Action<EventBase> handler) { clickedWithEventInfo = handler; AddDefaultActivators(); }
-
-        public Clickable(Action handler, long delay, long interval) : this(handler)
+        public Clickable(Action handler)
         {
-            m_Delay = delay;
-            m_Interval = interval;
-        }
-
-        void AddDefaultActivators()
-        {
+            clicked = handler;
             activators.Add(new ManipulatorActivationFilter { button = MouseButton.LeftMouse });
         }
-
-        public bool active { get; private set; }
 
         protected override void RegisterCallbacksOnTarget()
         {
@@ -108,7 +79,6 @@ namespace UnityEngine.UIElements
             target.RegisterCallback<PointerUpEvent>(OnPointerUp);
             target.RegisterCallback<PointerCancelEvent>(OnPointerCancel);
             target.RegisterCallback<PointerCaptureOutEvent>(OnCaptureOut);
-            target.RegisterCallback<NavigationSubmitEvent>(OnSubmit);
         }
 
         protected override void UnregisterCallbacksFromTarget()
@@ -117,55 +87,33 @@ namespace UnityEngine.UIElements
             target.UnregisterCallback<PointerUpEvent>(OnPointerUp);
             target.UnregisterCallback<PointerCancelEvent>(OnPointerCancel);
             target.UnregisterCallback<PointerCaptureOutEvent>(OnCaptureOut);
-            target.UnregisterCallback<NavigationSubmitEvent>(OnSubmit);
-        }
-
-        void Invoke(EventBase evt)
-        {
-            clicked?.Invoke();
-            clickedWithEventInfo?.Invoke(evt);
         }
 
         void OnPointerDown(PointerDownEvent evt)
         {
-            if (active || !CanStartManipulation(evt)) return;
-            active = true;
+            if (m_Active || !CanStartManipulation(evt)) return;
+            m_Active = true;
             m_PointerId = evt.pointerId;
             target.CapturePointer(evt.pointerId);
-            if (m_Interval > 0)
-            {
-                Invoke(evt);
-                m_Repeater = target.schedule.Execute(() => { if (active) Invoke(null); }).Every(m_Interval).StartingIn(m_Delay);
-            }
-            evt.StopImmediatePropagation();
+            evt.StopPropagation();
         }
 
         void OnPointerUp(PointerUpEvent evt)
         {
-            if (!active || evt.pointerId != m_PointerId || !CanStopManipulation(evt)) return;
-            active = false;
-            m_Repeater?.Pause();
-            m_Repeater = null;
+            if (!m_Active || evt.pointerId != m_PointerId || !CanStopManipulation(evt)) return;
+            m_Active = false;
             target.ReleasePointer(evt.pointerId);
-            if (m_Interval <= 0 && target.ContainsPoint(evt.localPosition) && target.enabledInHierarchy) Invoke(evt);
+            if (target.ContainsPoint(evt.localPosition) && target.enabledInHierarchy) clicked?.Invoke();
             evt.StopPropagation();
         }
 
         void OnPointerCancel(PointerCancelEvent evt) => Stop();
-        void OnCaptureOut(PointerCaptureOutEvent evt) { if (active) Stop(); }
+        void OnCaptureOut(PointerCaptureOutEvent evt) { if (m_Active) Stop(); }
 
         void Stop()
         {
-            active = false;
-            m_Repeater?.Pause();
-            m_Repeater = null;
+            m_Active = false;
             target?.ReleasePointer(m_PointerId);
-        }
-
-        void OnSubmit(NavigationSubmitEvent evt)
-        {
-            Invoke(evt);
-            evt.StopPropagation();
         }
     }
 }

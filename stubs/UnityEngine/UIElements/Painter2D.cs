@@ -11,7 +11,7 @@ namespace UnityEngine.UIElements
         public Painter2D painter2D { get; } = new Painter2D();
     }
 
-    public class Painter2D : System.IDisposable
+    public class Painter2D
     {
         /// <summary>Path commands recorded since the last Clear ("MoveTo x y", "Stroke", ...).</summary>
         public readonly List<string> commands = new List<string>();
@@ -21,7 +21,6 @@ namespace UnityEngine.UIElements
         public Color fillColor { get; set; } = Color.white;
         public LineJoin lineJoin { get; set; } = LineJoin.Miter;
         public LineCap lineCap { get; set; } = LineCap.Butt;
-        public float miterLimit { get; set; } = 10f;
 
         void Add(string c) => commands.Add(c);
         public void Clear() => commands.Clear();
@@ -29,13 +28,10 @@ namespace UnityEngine.UIElements
         public void ClosePath() => Add("ClosePath");
         public void MoveTo(Vector2 pos) => Add($"MoveTo {pos.x} {pos.y}");
         public void LineTo(Vector2 pos) => Add($"LineTo {pos.x} {pos.y}");
-        public void ArcTo(Vector2 p1, Vector2 p2, float radius) => Add($"ArcTo {p1.x} {p1.y} {p2.x} {p2.y} {radius}");
         public void Arc(Vector2 center, float radius, Angle startAngle, Angle endAngle, ArcDirection direction = ArcDirection.Clockwise) =>
             Add($"Arc {center.x} {center.y} {radius} {startAngle.ToDegrees()} {endAngle.ToDegrees()} {direction}");
         public void BezierCurveTo(Vector2 p1, Vector2 p2, Vector2 p3) => Add($"BezierCurveTo {p1.x} {p1.y} {p2.x} {p2.y} {p3.x} {p3.y}");
-        public void QuadraticCurveTo(Vector2 p1, Vector2 p2) => Add($"QuadraticCurveTo {p1.x} {p1.y} {p2.x} {p2.y}");
         public void Stroke() => Add("Stroke");
         public void Fill() => Add("Fill");
-        public void Dispose() { }
     }
 }

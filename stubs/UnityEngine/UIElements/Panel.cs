@@ -14,7 +14,6 @@ namespace UnityEngine.UIElements
     public interface IPanel : IDisposable
     {
         VisualElement visualTree { get; }
-        ContextType contextType { get; }
         FocusController focusController { get; }
         VisualElement Pick(Vector2 point);
         VisualElement PickAll(Vector2 point, List<VisualElement> picked);
@@ -34,13 +33,12 @@ namespace UnityEngine.UIElements
         {
             this.settings = settings;
             m_Focus = new FocusController(this);
-            m_Root = new VisualElement { name = "PanelRoot" };
+            m_Root = new VisualElement { name = "PanelRoot", pickingMode = PickingMode.Ignore };
             m_Root.elementPanel = this;
             UIElementsRuntime.Register(this);
         }
 
         public VisualElement visualTree => m_Root;
-        public ContextType contextType => ContextType.Player;
         public FocusController focusController => m_Focus;
         public void Dispose() => UIElementsRuntime.Unregister(this);
 
@@ -63,17 +61,9 @@ namespace UnityEngine.UIElements
         {
             if (settings == null) return 1f;
             float s = settings.scale <= 0 ? 1f : settings.scale;
-            if (settings.scaleMode == PanelScaleMode.ScaleWithScreenSize && settings.referenceResolution.x > 0 && settings.referenceResolution.y > 0)
-            {
-                float rw = w / settings.referenceResolution.x, rh = h / settings.referenceResolution.y;
-                float f = settings.screenMatchMode switch
-                {
-                    PanelScreenMatchMode.Shrink => Math.Min(rw, rh),
-                    PanelScreenMatchMode.Expand => Math.Max(rw, rh),
-                    _ => MathF.Pow(2, (1 - settings.match) * MathF.Log2(rw) + settings.match * MathF.Log2(rh)),
-                };
-                s *= f;
-            }
+            // scale with screen size, matching the width (Unity's default match)
+            if (settings.scaleMode == PanelScaleMode.ScaleWithScreenSize && settings.referenceResolution.x > 0)
+                s *= w / settings.referenceResolution.x;
             return s;
         }
 
@@ -133,8 +123,6 @@ namespace UnityEngine.UIElements
             if (element == null) m_Capture.Remove(pointerId); else m_Capture[pointerId] = element;
             if (old != null)
                 using (var e = PointerCaptureOutEvent.GetPooled(old, element, pointerId)) old.SendEvent(e);
-            if (element != null)
-                using (var e = PointerCaptureEvent.GetPooled(element, old, pointerId)) element.SendEvent(e);
         }
 
         /// <summary>An element leaves this panel: it loses capture, focus and pending repaint.</summary>
@@ -274,16 +262,14 @@ namespace UnityEngine.UIElements
         public void IgnoreEvent(EventBase evt) => m_Ignored = evt;
         internal bool IsIgnored(EventBase evt) => evt != null && ReferenceEquals(m_Ignored, evt);
 
-        /// <summary>FocusOut, FocusIn, Blur, then Focus, as Unity sends them.</summary>
+        /// <summary>FocusOut to the old element, then FocusIn to the new one, as Unity sends them.</summary>
         internal void SwitchFocus(Focusable newFocus)
         {
             var old = m_Focused;
             if (old == newFocus) return;
+            m_Focused = newFocus;
             if (old != null) using (var e = FocusOutEvent.GetPooled(old, newFocus)) old.SendEvent(e);
             if (newFocus != null) using (var e = FocusInEvent.GetPooled(newFocus, old)) newFocus.SendEvent(e);
-            m_Focused = newFocus;
-            if (old != null) using (var e = BlurEvent.GetPooled(old, newFocus)) old.SendEvent(e);
-            if (newFocus != null) using (var e = FocusEvent.GetPooled(newFocus, old)) newFocus.SendEvent(e);
         }
     }
 

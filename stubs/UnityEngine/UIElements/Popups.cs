@@ -29,7 +29,6 @@ namespace UnityEngine.UIElements
             arrow.AddToClassList(arrowUssClassName);
             visualInput.Add(arrow);
             visualInput.RegisterCallback<PointerDownEvent>(e => { if (e.button == 0 && enabledInHierarchy) { ShowMenu(); e.StopPropagation(); } });
-            RegisterCallback<NavigationSubmitEvent>(_ => ShowMenu());
         }
 
         public virtual List<TValueChoice> choices
@@ -38,8 +37,6 @@ namespace UnityEngine.UIElements
             set { m_Choices = value ?? new List<TValueChoice>(); SetValueWithoutNotify(rawValue); }
         }
 
-        public string text => m_TextElement.text;
-        protected TextElement textElement => m_TextElement;
 
         internal abstract string ValueText(TValueType v);
         internal abstract string ChoiceText(TValueChoice c);
@@ -170,9 +167,7 @@ namespace UnityEngine.UIElements
         public EnumField(Enum defaultValue) : this(null, defaultValue) { }
         public EnumField(string label, Enum defaultValue) : this(label) { Init(defaultValue); }
 
-        public void Init(Enum defaultValue) => Init(defaultValue, false);
-
-        public void Init(Enum defaultValue, bool includeObsoleteValues)
+        public void Init(Enum defaultValue)
         {
             if (defaultValue == null) throw new ArgumentNullException(nameof(defaultValue));
             m_EnumType = defaultValue.GetType();
@@ -236,8 +231,6 @@ namespace UnityEngine.UIElements
             m_Container.style.position = Position.Absolute;
             m_Root.Add(m_Container);
         }
-
-        public VisualElement contentContainer => m_Container;
 
         public void AddItem(string itemName, bool isChecked, Action action) => Add(itemName, isChecked, true, action);
         public void AddItem(string itemName, bool isChecked, Action<object> action, object data) => Add(itemName, isChecked, true, () => action?.Invoke(data));

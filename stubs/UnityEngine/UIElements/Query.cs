@@ -25,8 +25,6 @@ namespace UnityEngine.UIElements
 
         public static UQueryBuilder<T> Query<T>(this VisualElement e, string name = null, string className = null) where T : VisualElement =>
             new UQueryBuilder<T>(e).Name(name).Class(className);
-
-        public static UQueryBuilder<VisualElement> Query(this VisualElement e) => new UQueryBuilder<VisualElement>(e);
     }
 
     public struct UQueryBuilder<T> : IEquatable<UQueryBuilder<T>> where T : VisualElement
@@ -55,17 +53,6 @@ namespace UnityEngine.UIElements
         }
 
         public UQueryBuilder<T> Where(Func<T, bool> selectorPredicate) => With(e => e is T t && selectorPredicate(t));
-        public UQueryBuilder<T> Visible() => With(e => e.visible);
-        public UQueryBuilder<T> Enabled() => With(e => e.enabledInHierarchy);
-
-        public UQueryBuilder<T2> OfType<T2>(string name = null, params string[] classes) where T2 : VisualElement
-        {
-            var q = new UQueryBuilder<T2>(m_Root);
-            if (m_Filters != null) foreach (var f in m_Filters) q = q.With(f);
-            return q.Name(name).Classes(classes);
-        }
-
-        public UQueryBuilder<T2> OfType<T2>(string name, string className) where T2 : VisualElement => OfType<T2>(name, new[] { className });
 
         IEnumerable<T> Matches()
         {
@@ -87,36 +74,13 @@ namespace UnityEngine.UIElements
         }
 
         public T First() { foreach (var t in Matches()) return t; return null; }
-        public T Last() { T last = null; foreach (var t in Matches()) last = t; return last; }
-
-        public T AtIndex(int index)
-        {
-            int i = 0;
-            foreach (var t in Matches()) if (i++ == index) return t;
-            return null;
-        }
-
         public List<T> ToList() => new List<T>(Matches());
-        public void ToList(List<T> results) => results.AddRange(Matches());
         public void ForEach(Action<T> funcCall) { foreach (var t in ToList()) funcCall(t); }
         public void ForEach<T2>(List<T2> result, Func<T, T2> funcCall) { foreach (var t in ToList()) result.Add(funcCall(t)); }
         public List<T2> ForEach<T2>(Func<T, T2> funcCall) { var r = new List<T2>(); ForEach(r, funcCall); return r; }
-        public UQueryState<T> Build() => new UQueryState<T>(this);
 
         public bool Equals(UQueryBuilder<T> other) => m_Root == other.m_Root && m_Filters == other.m_Filters;
         public override bool Equals(object obj) => obj is UQueryBuilder<T> b && Equals(b);
         public override int GetHashCode() => HashCode.Combine(m_Root, m_Filters);
-    }
-
-    public struct UQueryState<T> where T : VisualElement
-    {
-        readonly UQueryBuilder<T> m_Builder;
-        internal UQueryState(UQueryBuilder<T> builder) { m_Builder = builder; }
-        public T First() => m_Builder.First();
-        public T Last() => m_Builder.Last();
-        public T AtIndex(int index) => m_Builder.AtIndex(index);
-        public List<T> ToList() => m_Builder.ToList();
-        public void ToList(List<T> results) => m_Builder.ToList(results);
-        public void ForEach(Action<T> funcCall) => m_Builder.ForEach(funcCall);
     }
 }

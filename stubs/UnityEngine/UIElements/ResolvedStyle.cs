@@ -6,7 +6,6 @@ namespace UnityEngine.UIElements
 {
     public partial interface IResolvedStyle
     {
-        Align alignContent { get; }
         Align alignItems { get; }
         Align alignSelf { get; }
         Color backgroundColor { get; }
@@ -57,7 +56,6 @@ namespace UnityEngine.UIElements
         Vector3 transformOrigin { get; }
         Vector3 translate { get; }
         Color unityBackgroundImageTintColor { get; }
-        Font unityFont { get; }
         FontStyle unityFontStyleAndWeight { get; }
         TextAnchor unityTextAlign { get; }
         Visibility visibility { get; }
@@ -83,7 +81,6 @@ namespace UnityEngine.UIElements
         T Inherit<T>(StyleKeyword k, T own, Func<ResolvedStyle, T> fromParent, T initial) =>
             IsSet(k) ? own : k == StyleKeyword.Initial || P == null ? initial : fromParent(P);
 
-        public Align alignContent => E(S._alignContent, Align.FlexStart);
         public Align alignItems => E(S._alignItems, Align.Stretch);
         public Align alignSelf => E(S._alignSelf, Align.Auto);
         public Color backgroundColor => C(S._backgroundColor, Color.clear);
@@ -155,7 +152,6 @@ namespace UnityEngine.UIElements
         }
 
         public Color unityBackgroundImageTintColor => C(S._unityBackgroundImageTintColor, Color.white);
-        public Font unityFont => Inherit(S._unityFont.keyword, S._unityFont.value, p => p.unityFont, null);
         public FontStyle unityFontStyleAndWeight => Inherit(S._unityFontStyleAndWeight.keyword, S._unityFontStyleAndWeight.value, p => p.unityFontStyleAndWeight, FontStyle.Normal);
         public TextAnchor unityTextAlign => Inherit(S._unityTextAlign.keyword, S._unityTextAlign.value, p => p.unityTextAlign, TextAnchor.UpperLeft);
         public Visibility visibility => Inherit(S._visibility.keyword, S._visibility.value, p => p.visibility, Visibility.Visible);

@@ -84,7 +84,6 @@ namespace UnityEngine.UIElements
                 case "flex-wrap": return E<Wrap>(v, x => s.flexWrap = x);
                 case "align-items": return E<Align>(v, x => s.alignItems = x);
                 case "align-self": return E<Align>(v, x => s.alignSelf = x);
-                case "align-content": return E<Align>(v, x => s.alignContent = x);
                 case "justify-content": return E<Justify>(v, x => s.justifyContent = x);
                 case "white-space": return E<WhiteSpace>(v, x => s.whiteSpace = x);
                 case "text-overflow": return E<TextOverflow>(v, x => s.textOverflow = x);

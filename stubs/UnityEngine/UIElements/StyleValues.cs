@@ -1,15 +1,8 @@
 // Stand-in for Unity UI Toolkit (UnityEngine.UIElements): style value types (Length, StyleLength, StyleColor, ...).
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine.UIElements
 {
-    public interface IStyleValue<T>
-    {
-        T value { get; set; }
-        StyleKeyword keyword { get; set; }
-    }
-
     public partial struct Length : IEquatable<Length>
     {
         public float value { get; set; }
@@ -33,7 +26,7 @@ namespace UnityEngine.UIElements
         public override string ToString() => IsAuto() ? "auto" : IsNone() ? "none" : value + (unit == LengthUnit.Percent ? "%" : "px");
     }
 
-    public partial struct StyleLength : IStyleValue<Length>, IEquatable<StyleLength>
+    public partial struct StyleLength : IEquatable<StyleLength>
     {
         public Length value { get; set; }
         public StyleKeyword keyword { get; set; }
@@ -51,7 +44,7 @@ namespace UnityEngine.UIElements
         public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString();
     }
 
-    public partial struct StyleFloat : IStyleValue<float>, IEquatable<StyleFloat>
+    public partial struct StyleFloat : IEquatable<StyleFloat>
     {
         public float value { get; set; }
         public StyleKeyword keyword { get; set; }
@@ -67,22 +60,7 @@ namespace UnityEngine.UIElements
         public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString();
     }
 
-    public partial struct StyleInt : IStyleValue<int>, IEquatable<StyleInt>
-    {
-        public int value { get; set; }
-        public StyleKeyword keyword { get; set; }
-        public StyleInt(int v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleInt(StyleKeyword keyword) { value = 0; this.keyword = keyword; }
-        public static implicit operator StyleInt(StyleKeyword k) => new StyleInt(k);
-        public static implicit operator StyleInt(int v) => new StyleInt(v);
-        public static bool operator ==(StyleInt a, StyleInt b) => a.Equals(b);
-        public static bool operator !=(StyleInt a, StyleInt b) => !a.Equals(b);
-        public bool Equals(StyleInt o) => keyword == o.keyword && value == o.value;
-        public override bool Equals(object obj) => obj is StyleInt s && Equals(s);
-        public override int GetHashCode() => HashCode.Combine(value, keyword);
-    }
-
-    public partial struct StyleColor : IStyleValue<Color>, IEquatable<StyleColor>
+    public partial struct StyleColor : IEquatable<StyleColor>
     {
         public Color value { get; set; }
         public StyleKeyword keyword { get; set; }
@@ -99,7 +77,7 @@ namespace UnityEngine.UIElements
         public override int GetHashCode() => HashCode.Combine(value, keyword);
     }
 
-    public partial struct StyleEnum<T> : IStyleValue<T>, IEquatable<StyleEnum<T>> where T : struct, IConvertible
+    public partial struct StyleEnum<T> : IEquatable<StyleEnum<T>> where T : struct, IConvertible
     {
         public T value { get; set; }
         public StyleKeyword keyword { get; set; }
@@ -109,7 +87,7 @@ namespace UnityEngine.UIElements
         public static implicit operator StyleEnum<T>(T v) => new StyleEnum<T>(v);
         public static bool operator ==(StyleEnum<T> a, StyleEnum<T> b) => a.Equals(b);
         public static bool operator !=(StyleEnum<T> a, StyleEnum<T> b) => !a.Equals(b);
-        public bool Equals(StyleEnum<T> o) => keyword == o.keyword && EqualityComparer<T>.Default.Equals(value, o.value);
+        public bool Equals(StyleEnum<T> o) => keyword == o.keyword && System.Collections.Generic.EqualityComparer<T>.Default.Equals(value, o.value);
         public override bool Equals(object obj) => obj is StyleEnum<T> s && Equals(s);
         public override int GetHashCode() => HashCode.Combine(value, keyword);
         public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString();
@@ -134,7 +112,7 @@ namespace UnityEngine.UIElements
         internal bool IsEmpty => texture is null && sprite is null && renderTexture is null && vectorImage is null;
     }
 
-    public partial struct StyleBackground : IStyleValue<Background>, IEquatable<StyleBackground>
+    public partial struct StyleBackground : IEquatable<StyleBackground>
     {
         public Background value { get; set; }
         public StyleKeyword keyword { get; set; }
@@ -193,7 +171,7 @@ namespace UnityEngine.UIElements
         public override int GetHashCode() => angle.GetHashCode();
     }
 
-    public partial struct StyleRotate : IStyleValue<Rotate>, IEquatable<StyleRotate>
+    public partial struct StyleRotate : IEquatable<StyleRotate>
     {
         public Rotate value { get; set; }
         public StyleKeyword keyword { get; set; }
@@ -221,7 +199,7 @@ namespace UnityEngine.UIElements
         public override int GetHashCode() => value.GetHashCode();
     }
 
-    public partial struct StyleScale : IStyleValue<Scale>, IEquatable<StyleScale>
+    public partial struct StyleScale : IEquatable<StyleScale>
     {
         public Scale value { get; set; }
         public StyleKeyword keyword { get; set; }
@@ -253,7 +231,7 @@ namespace UnityEngine.UIElements
         public override int GetHashCode() => HashCode.Combine(x, y, z);
     }
 
-    public partial struct StyleTranslate : IStyleValue<Translate>, IEquatable<StyleTranslate>
+    public partial struct StyleTranslate : IEquatable<StyleTranslate>
     {
         public Translate value { get; set; }
         public StyleKeyword keyword { get; set; }
@@ -284,7 +262,7 @@ namespace UnityEngine.UIElements
         public override int GetHashCode() => HashCode.Combine(x, y, z);
     }
 
-    public partial struct StyleTransformOrigin : IStyleValue<TransformOrigin>, IEquatable<StyleTransformOrigin>
+    public partial struct StyleTransformOrigin : IEquatable<StyleTransformOrigin>
     {
         public TransformOrigin value { get; set; }
         public StyleKeyword keyword { get; set; }
@@ -296,93 +274,6 @@ namespace UnityEngine.UIElements
         public static bool operator !=(StyleTransformOrigin a, StyleTransformOrigin b) => !a.Equals(b);
         public bool Equals(StyleTransformOrigin o) => keyword == o.keyword && value == o.value;
         public override bool Equals(object obj) => obj is StyleTransformOrigin s && Equals(s);
-        public override int GetHashCode() => HashCode.Combine(value, keyword);
-    }
-
-    public partial struct StyleFont : IStyleValue<Font>, IEquatable<StyleFont>
-    {
-        public Font value { get; set; }
-        public StyleKeyword keyword { get; set; }
-        public StyleFont(Font v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleFont(StyleKeyword keyword) { value = null; this.keyword = keyword; }
-        public static implicit operator StyleFont(StyleKeyword k) => new StyleFont(k);
-        public static implicit operator StyleFont(Font v) => new StyleFont(v);
-        public static bool operator ==(StyleFont a, StyleFont b) => a.Equals(b);
-        public static bool operator !=(StyleFont a, StyleFont b) => !a.Equals(b);
-        public bool Equals(StyleFont o) => keyword == o.keyword && ReferenceEquals(value, o.value);
-        public override bool Equals(object obj) => obj is StyleFont s && Equals(s);
-        public override int GetHashCode() => HashCode.Combine(value, keyword);
-    }
-
-    public partial struct Cursor : IEquatable<Cursor>
-    {
-        public Texture2D texture { get; set; }
-        public Vector2 hotspot { get; set; }
-        public bool Equals(Cursor o) => ReferenceEquals(texture, o.texture) && hotspot == o.hotspot;
-        public override bool Equals(object obj) => obj is Cursor c && Equals(c);
-        public override int GetHashCode() => HashCode.Combine(texture, hotspot);
-        public static bool operator ==(Cursor a, Cursor b) => a.Equals(b);
-        public static bool operator !=(Cursor a, Cursor b) => !a.Equals(b);
-    }
-
-    public partial struct StyleCursor : IStyleValue<Cursor>, IEquatable<StyleCursor>
-    {
-        public Cursor value { get; set; }
-        public StyleKeyword keyword { get; set; }
-        public StyleCursor(Cursor v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleCursor(StyleKeyword keyword) { value = default; this.keyword = keyword; }
-        public static implicit operator StyleCursor(StyleKeyword k) => new StyleCursor(k);
-        public static implicit operator StyleCursor(Cursor v) => new StyleCursor(v);
-        public static bool operator ==(StyleCursor a, StyleCursor b) => a.Equals(b);
-        public static bool operator !=(StyleCursor a, StyleCursor b) => !a.Equals(b);
-        public bool Equals(StyleCursor o) => keyword == o.keyword && value == o.value;
-        public override bool Equals(object obj) => obj is StyleCursor s && Equals(s);
-        public override int GetHashCode() => HashCode.Combine(value, keyword);
-    }
-
-    public partial struct TimeValue : IEquatable<TimeValue>
-    {
-        public float value { get; set; }
-        public TimeValue(float value) { this.value = value; }
-        public static implicit operator TimeValue(float v) => new TimeValue(v);
-        public bool Equals(TimeValue o) => value == o.value;
-        public override bool Equals(object obj) => obj is TimeValue t && Equals(t);
-        public override int GetHashCode() => value.GetHashCode();
-    }
-
-    public partial struct StylePropertyName : IEquatable<StylePropertyName>
-    {
-        readonly string m_Name;
-        public StylePropertyName(string name) { m_Name = name; }
-        public static implicit operator StylePropertyName(string name) => new StylePropertyName(name);
-        public bool Equals(StylePropertyName o) => m_Name == o.m_Name;
-        public override bool Equals(object obj) => obj is StylePropertyName p && Equals(p);
-        public override int GetHashCode() => m_Name?.GetHashCode() ?? 0;
-        public override string ToString() => m_Name;
-    }
-
-    public partial struct EasingFunction : IEquatable<EasingFunction>
-    {
-        public EasingMode mode { get; set; }
-        public EasingFunction(EasingMode mode) { this.mode = mode; }
-        public static implicit operator EasingFunction(EasingMode m) => new EasingFunction(m);
-        public bool Equals(EasingFunction o) => mode == o.mode;
-        public override bool Equals(object obj) => obj is EasingFunction e && Equals(e);
-        public override int GetHashCode() => mode.GetHashCode();
-    }
-
-    public partial struct StyleList<T> : IStyleValue<List<T>>, IEquatable<StyleList<T>>
-    {
-        public List<T> value { get; set; }
-        public StyleKeyword keyword { get; set; }
-        public StyleList(List<T> v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleList(StyleKeyword keyword) { value = null; this.keyword = keyword; }
-        public static implicit operator StyleList<T>(StyleKeyword k) => new StyleList<T>(k);
-        public static implicit operator StyleList<T>(List<T> v) => new StyleList<T>(v);
-        public static bool operator ==(StyleList<T> a, StyleList<T> b) => a.Equals(b);
-        public static bool operator !=(StyleList<T> a, StyleList<T> b) => !a.Equals(b);
-        public bool Equals(StyleList<T> o) => keyword == o.keyword && ReferenceEquals(value, o.value);
-        public override bool Equals(object obj) => obj is StyleList<T> s && Equals(s);
         public override int GetHashCode() => HashCode.Combine(value, keyword);
     }
 
@@ -400,7 +291,7 @@ namespace UnityEngine.UIElements
         public override int GetHashCode() => HashCode.Combine(sizeType, x, y);
     }
 
-    public partial struct StyleBackgroundSize : IStyleValue<BackgroundSize>, IEquatable<StyleBackgroundSize>
+    public partial struct StyleBackgroundSize : IEquatable<StyleBackgroundSize>
     {
         public BackgroundSize value { get; set; }
         public StyleKeyword keyword { get; set; }
@@ -428,7 +319,7 @@ namespace UnityEngine.UIElements
         public override int GetHashCode() => HashCode.Combine(keyword, offset);
     }
 
-    public partial struct StyleBackgroundPosition : IStyleValue<BackgroundPosition>, IEquatable<StyleBackgroundPosition>
+    public partial struct StyleBackgroundPosition : IEquatable<StyleBackgroundPosition>
     {
         public BackgroundPosition value { get; set; }
         public StyleKeyword keyword { get; set; }
@@ -455,7 +346,7 @@ namespace UnityEngine.UIElements
         public override int GetHashCode() => HashCode.Combine(x, y);
     }
 
-    public partial struct StyleBackgroundRepeat : IStyleValue<BackgroundRepeat>, IEquatable<StyleBackgroundRepeat>
+    public partial struct StyleBackgroundRepeat : IEquatable<StyleBackgroundRepeat>
     {
         public BackgroundRepeat value { get; set; }
         public StyleKeyword keyword { get; set; }

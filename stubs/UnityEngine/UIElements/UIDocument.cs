@@ -12,28 +12,18 @@ namespace UnityEngine.UIElements
         internal RuntimePanel m_Panel;
         internal Func<Vector2, Vector2> screenToPanelSpace;
 
-        public ThemeStyleSheet themeStyleSheet { get; set; }
-        public PanelTextSettings textSettings { get; set; }
         public RenderTexture targetTexture { get; set; }
         public PanelScaleMode scaleMode { get; set; } = PanelScaleMode.ConstantPhysicalSize;
         public float scale { get; set; } = 1f;
-        public float referenceDpi { get; set; } = 96f;
-        public float fallbackDpi { get; set; } = 96f;
         public Vector2Int referenceResolution { get; set; } = new Vector2Int(1200, 800);
-        public PanelScreenMatchMode screenMatchMode { get; set; } = PanelScreenMatchMode.MatchWidthOrHeight;
-        public float match { get; set; }
         public float sortingOrder { get; set; }
-        public int targetDisplay { get; set; }
         public bool clearColor { get; set; }
         public Color colorClearValue { get; set; } = new Color(0, 0, 0, 0);
-        public bool clearDepthStencil { get; set; } = true;
 
         public void SetScreenToPanelSpaceFunction(Func<Vector2, Vector2> screentoPanelSpaceFunction) => screenToPanelSpace = screentoPanelSpaceFunction;
 
         internal RuntimePanel Panel => m_Panel ??= new RuntimePanel(this);
     }
-
-    public class PanelTextSettings : ScriptableObject { }
 
     public sealed class UIDocument : MonoBehaviour
     {
@@ -94,8 +84,6 @@ namespace UnityEngine.UIElements
                 return m_Root;
             }
         }
-
-        public IPanel runtimePanel => m_Attached ? (IPanel)m_Root.elementPanel : null;
 
         RuntimePanel TargetPanel => m_PanelSettings != null ? m_PanelSettings.Panel : m_OwnPanel ??= new RuntimePanel(null);
 

@@ -5,9 +5,9 @@
 //   UIElementsInput.Wheel(panel, position, delta)
 //   UIElementsInput.KeyDown/KeyUp/Key(panel, keyCode, character, modifiers), Type(panel, text)
 // Pointer events go to the capturing element, else to the picked element (topmost visible pickable element whose
-// bounds hold the point), else to the panel root; mouse events follow each pointer event as in Unity, enter/leave
-// and over/out are raised as the hovered element changes, a press moves the focus, and a press and release on one
-// element raise ClickEvent. Key events go to the focused element, else to the panel root.
+// bounds hold the point), else to the panel root; MouseDown/MouseMove follow the pointer events as in Unity, enter
+// and leave events are raised as the hovered element changes, a press moves the focus, and a press and release on
+// one element raise ClickEvent. Key events go to the focused element, else to the panel root.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -51,8 +51,29 @@ namespace UnityEngine.UIElements
             target.SendEvent(e);
         }
 
-        public static void KeyDown(IPanel panel, KeyCode keyCode, char character = '\0', EventModifiers modifiers = EventModifiers.None) =>
-            KeyTarget(panel)?.SendEvent(Keyed(KeyDownEvent.GetPooled(character, keyCode, modifiers), panel));
+        /// <summary>A key press; arrows and Tab then raise NavigationMoveEvent as a runtime panel does.</summary>
+        public static void KeyDown(IPanel panel, KeyCode keyCode, char character = '\0', EventModifiers modifiers = EventModifiers.None)
+        {
+            var target = KeyTarget(panel);
+            if (target == null) return;
+            var e = Keyed(KeyDownEvent.GetPooled(character, keyCode, modifiers), panel);
+            target.SendEvent(e);
+            if (e.isDefaultPrevented) return;
+            var dir = keyCode switch
+            {
+                KeyCode.LeftArrow => NavigationMoveEvent.Direction.Left,
+                KeyCode.RightArrow => NavigationMoveEvent.Direction.Right,
+                KeyCode.UpArrow => NavigationMoveEvent.Direction.Up,
+                KeyCode.DownArrow => NavigationMoveEvent.Direction.Down,
+                KeyCode.Tab => (modifiers & EventModifiers.Shift) != 0 ? NavigationMoveEvent.Direction.Previous : NavigationMoveEvent.Direction.Next,
+                _ => NavigationMoveEvent.Direction.None,
+            };
+            if (dir == NavigationMoveEvent.Direction.None) return;
+            var nav = NavigationMoveEvent.GetPooled(dir, modifiers);
+            target = KeyTarget(panel);
+            nav.target = target;
+            target.SendEvent(nav);
+        }
 
         public static void KeyUp(IPanel panel, KeyCode keyCode, char character = '\0', EventModifiers modifiers = EventModifiers.None) =>
             KeyTarget(panel)?.SendEvent(Keyed(KeyUpEvent.GetPooled(character, keyCode, modifiers), panel));
@@ -111,9 +132,9 @@ namespace UnityEngine.UIElements
             pe.target = target;
             target.SendEvent(pe);
 
-            if (!pe.isDefaultPrevented)
+            if (!pe.isDefaultPrevented && kind != 2)
             {
-                EventBase me = kind switch { 1 => MouseDownEvent.GetPooled(), 2 => MouseUpEvent.GetPooled(), _ => MouseMoveEvent.GetPooled() };
+                EventBase me = kind == 1 ? MouseDownEvent.GetPooled() : MouseMoveEvent.GetPooled();
                 SetMouse(me, button, st.pressedButtons, position, delta, clicks, modifiers);
                 var mt = Target(p, position);
                 me.target = mt;
@@ -137,14 +158,6 @@ namespace UnityEngine.UIElements
                     ce.target = picked;
                     picked.SendEvent(ce);
                 }
-                if (button == (int)MouseButton.RightMouse)
-                {
-                    var cc = ContextClickEvent.GetPooled();
-                    SetMouse(cc, button, st.pressedButtons, position, delta, clicks, modifiers);
-                    var ct = Target(p, position);
-                    cc.target = ct;
-                    ct.SendEvent(cc);
-                }
                 if (st.pressedButtons == 0) st.downTarget = null;
             }
         }
@@ -159,8 +172,6 @@ namespace UnityEngine.UIElements
                 case ClickEvent c: c.Set(PointerId.mousePointerId, PointerType.mouse, button, pressed, pos, delta, clicks, mods); break;
                 case PointerEnterEvent en: en.Set(PointerId.mousePointerId, PointerType.mouse, -1, pressed, pos, delta, 0, mods); break;
                 case PointerLeaveEvent lv: lv.Set(PointerId.mousePointerId, PointerType.mouse, -1, pressed, pos, delta, 0, mods); break;
-                case PointerOverEvent ov: ov.Set(PointerId.mousePointerId, PointerType.mouse, -1, pressed, pos, delta, 0, mods); break;
-                case PointerOutEvent ou: ou.Set(PointerId.mousePointerId, PointerType.mouse, -1, pressed, pos, delta, 0, mods); break;
             }
         }
 
@@ -169,18 +180,14 @@ namespace UnityEngine.UIElements
             switch (e)
             {
                 case MouseDownEvent d: d.Set(button, pressed, pos, delta, clicks, mods); break;
-                case MouseUpEvent u: u.Set(button, pressed, pos, delta, clicks, mods); break;
                 case MouseMoveEvent m: m.Set(button, pressed, pos, delta, clicks, mods); break;
-                case ContextClickEvent c: c.Set(button, pressed, pos, delta, clicks, mods); break;
                 case MouseEnterEvent en: en.Set(0, pressed, pos, delta, 0, mods); break;
                 case MouseLeaveEvent lv: lv.Set(0, pressed, pos, delta, 0, mods); break;
-                case MouseOverEvent ov: ov.Set(0, pressed, pos, delta, 0, mods); break;
-                case MouseOutEvent ou: ou.Set(0, pressed, pos, delta, 0, mods); break;
             }
         }
 
         /// <summary>Leave events for the elements the pointer left (innermost first), enter events for the ones it
-        /// entered (outermost first); out/over for the previous and new topmost element.</summary>
+        /// entered (outermost first).</summary>
         static void UpdateHover(RuntimePanel p, VisualElement picked, EventModifiers mods)
         {
             var st = p.pointer;
@@ -192,10 +199,8 @@ namespace UnityEngine.UIElements
             st.hover.Clear();
             st.hover.AddRange(chain);
 
-            if (oldTop != null) Send(oldTop, PointerOutEvent.GetPooled(), MouseOutEvent.GetPooled(), st, mods);
             foreach (var e in old)
                 if (!chain.Contains(e)) Send(e, PointerLeaveEvent.GetPooled(), MouseLeaveEvent.GetPooled(), st, mods);
-            if (picked != null) Send(picked, PointerOverEvent.GetPooled(), MouseOverEvent.GetPooled(), st, mods);
             for (int i = chain.Count - 1; i >= 0; i--)
                 if (!old.Contains(chain[i])) Send(chain[i], PointerEnterEvent.GetPooled(), MouseEnterEvent.GetPooled(), st, mods);
         }

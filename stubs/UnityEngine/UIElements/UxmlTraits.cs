@@ -13,7 +13,6 @@ namespace UnityEngine.UIElements
 
     public struct CreationContext : IEquatable<CreationContext>
     {
-        public static readonly CreationContext Default = new CreationContext();
         public VisualElement target { get; internal set; }
         public VisualTreeAsset visualTreeAsset { get; internal set; }
         public bool Equals(CreationContext o) => target == o.target && visualTreeAsset == o.visualTreeAsset;
@@ -23,33 +22,18 @@ namespace UnityEngine.UIElements
 
     public interface IUxmlFactory
     {
-        string uxmlName { get; }
-        string uxmlNamespace { get; }
-        string uxmlQualifiedName { get; }
         Type uxmlType { get; }
         VisualElement Create(IUxmlAttributes bag, CreationContext cc);
     }
 
     public abstract class UxmlTraits
     {
-        public bool canHaveAnyAttribute { get; protected set; }
-        public virtual IEnumerable<UxmlChildElementDescription> uxmlChildElementsDescription { get { yield break; } }
         public virtual void Init(VisualElement ve, IUxmlAttributes bag, CreationContext cc) { }
-    }
-
-    public class UxmlChildElementDescription
-    {
-        public UxmlChildElementDescription(Type t) { elementName = t.Name; elementNamespace = t.Namespace; }
-        public string elementName { get; }
-        public string elementNamespace { get; }
     }
 
     public class UxmlFactory<TCreatedType, TTraits> : IUxmlFactory where TCreatedType : VisualElement, new() where TTraits : UxmlTraits, new()
     {
         internal readonly TTraits m_Traits = new TTraits();
-        public virtual string uxmlName => typeof(TCreatedType).Name;
-        public virtual string uxmlNamespace => typeof(TCreatedType).Namespace ?? string.Empty;
-        public virtual string uxmlQualifiedName => (string.IsNullOrEmpty(uxmlNamespace) ? "" : uxmlNamespace + ".") + uxmlName;
         public virtual Type uxmlType => typeof(TCreatedType);
 
         public virtual VisualElement Create(IUxmlAttributes bag, CreationContext cc)
@@ -66,24 +50,20 @@ namespace UnityEngine.UIElements
     {
         public class UxmlFactory : UxmlFactory<VisualElement, UxmlTraits> { }
 
-        /// <summary>The attributes every element takes: name, view-data-key, picking-mode, tooltip, focusable, tabindex.</summary>
+        /// <summary>The attributes every element takes: name, picking-mode, tooltip, focusable, tabindex.</summary>
         public class UxmlTraits : UnityEngine.UIElements.UxmlTraits
         {
             readonly UxmlStringAttributeDescription m_Name = new UxmlStringAttributeDescription { name = "name" };
-            readonly UxmlStringAttributeDescription m_ViewDataKey = new UxmlStringAttributeDescription { name = "view-data-key" };
-            readonly UxmlEnumAttributeDescription<PickingMode> m_PickingMode = new UxmlEnumAttributeDescription<PickingMode> { name = "picking-mode", obsoleteNames = new[] { "pickingMode" } };
+            readonly UxmlEnumAttributeDescription<PickingMode> m_PickingMode = new UxmlEnumAttributeDescription<PickingMode> { name = "picking-mode" };
             readonly UxmlStringAttributeDescription m_Tooltip = new UxmlStringAttributeDescription { name = "tooltip" };
             readonly UxmlIntAttributeDescription m_TabIndex = new UxmlIntAttributeDescription { name = "tabindex", defaultValue = 0 };
             readonly UxmlBoolAttributeDescription m_Focusable = new UxmlBoolAttributeDescription { name = "focusable" };
-
-            public UxmlTraits() { canHaveAnyAttribute = true; }
 
             public override void Init(VisualElement ve, IUxmlAttributes bag, CreationContext cc)
             {
                 base.Init(ve, bag, cc);
                 if (ve == null) throw new ArgumentNullException(nameof(ve));
                 if (m_Name.TryGetValueFromBag(bag, cc, out var n)) ve.name = n;
-                if (m_ViewDataKey.TryGetValueFromBag(bag, cc, out var k)) ve.viewDataKey = k;
                 if (m_PickingMode.TryGetValueFromBag(bag, cc, out var pm)) ve.pickingMode = pm;
                 if (m_Tooltip.TryGetValueFromBag(bag, cc, out var t)) ve.tooltip = t;
                 if (m_TabIndex.TryGetValueFromBag(bag, cc, out var ti)) ve.tabIndex = ti;
@@ -94,19 +74,12 @@ namespace UnityEngine.UIElements
 
     public abstract class UxmlAttributeDescription
     {
-        public enum Use { None, Optional, Prohibited, Required }
-
         public string name { get; set; }
-        public IEnumerable<string> obsoleteNames { get; set; }
-        public string type { get; protected set; }
-        public string typeNamespace { get; protected set; } = "http://www.w3.org/2001/XMLSchema";
-        public abstract string defaultValueAsString { get; }
-        public Use use { get; set; } = Use.Optional;
 
         protected bool TryGetValueFromBag<T>(IUxmlAttributes bag, CreationContext cc, Func<string, T, T> converterFunc, T defaultValue, ref T value)
         {
             if (bag == null || converterFunc == null) return false;
-            if (bag.TryGetAttributeValue(name, out var s) || TryObsolete(bag, out s))
+            if (bag.TryGetAttributeValue(name, out var s))
             {
                 value = converterFunc(s, defaultValue);
                 return true;
@@ -120,21 +93,11 @@ namespace UnityEngine.UIElements
             TryGetValueFromBag(bag, cc, converterFunc, defaultValue, ref v);
             return v;
         }
-
-        bool TryObsolete(IUxmlAttributes bag, out string s)
-        {
-            s = null;
-            if (obsoleteNames != null)
-                foreach (var n in obsoleteNames)
-                    if (bag.TryGetAttributeValue(n, out s)) return true;
-            return false;
-        }
     }
 
     public abstract class TypedUxmlAttributeDescription<T> : UxmlAttributeDescription
     {
         public T defaultValue { get; set; }
-        public override string defaultValueAsString => defaultValue?.ToString() ?? string.Empty;
         internal abstract T Convert(string s, T def);
         public T GetValueFromBag(IUxmlAttributes bag, CreationContext cc) => GetValueFromBag(bag, cc, Convert, defaultValue);
 
@@ -147,49 +110,33 @@ namespace UnityEngine.UIElements
 
     public class UxmlStringAttributeDescription : TypedUxmlAttributeDescription<string>
     {
-        public UxmlStringAttributeDescription() { type = "string"; defaultValue = string.Empty; }
+        public UxmlStringAttributeDescription() { defaultValue = string.Empty; }
         internal override string Convert(string s, string def) => s;
     }
 
     public class UxmlBoolAttributeDescription : TypedUxmlAttributeDescription<bool>
     {
-        public UxmlBoolAttributeDescription() { type = "boolean"; }
         internal override bool Convert(string s, bool def) => bool.TryParse(s, out var v) ? v : def;
     }
 
     public class UxmlIntAttributeDescription : TypedUxmlAttributeDescription<int>
     {
-        public UxmlIntAttributeDescription() { type = "int"; }
         internal override int Convert(string s, int def) => int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? v : def;
-    }
-
-    public class UxmlLongAttributeDescription : TypedUxmlAttributeDescription<long>
-    {
-        public UxmlLongAttributeDescription() { type = "long"; }
-        internal override long Convert(string s, long def) => long.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? v : def;
     }
 
     public class UxmlFloatAttributeDescription : TypedUxmlAttributeDescription<float>
     {
-        public UxmlFloatAttributeDescription() { type = "float"; }
         internal override float Convert(string s, float def) => float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : def;
-    }
-
-    public class UxmlDoubleAttributeDescription : TypedUxmlAttributeDescription<double>
-    {
-        public UxmlDoubleAttributeDescription() { type = "double"; }
-        internal override double Convert(string s, double def) => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : def;
     }
 
     public class UxmlColorAttributeDescription : TypedUxmlAttributeDescription<Color>
     {
-        public UxmlColorAttributeDescription() { type = "string"; defaultValue = new Color(0, 0, 0, 1); }
+        public UxmlColorAttributeDescription() { defaultValue = new Color(0, 0, 0, 1); }
         internal override Color Convert(string s, Color def) => StyleParser.TryParseColor(s, out var c) ? c : def;
     }
 
     public class UxmlEnumAttributeDescription<T> : TypedUxmlAttributeDescription<T> where T : struct, IConvertible
     {
-        public UxmlEnumAttributeDescription() { type = "string"; }
         internal override T Convert(string s, T def) => Enum.TryParse<T>(s?.Replace("-", ""), true, out var v) ? v : def;
     }
 
@@ -197,7 +144,6 @@ namespace UnityEngine.UIElements
     /// loaded by the asset type's own file loader.</summary>
     public class UxmlAssetAttributeDescription<T> : TypedUxmlAttributeDescription<T> where T : Object
     {
-        public UxmlAssetAttributeDescription() { type = "string"; }
         CreationContext m_Context;
 
         public new T GetValueFromBag(IUxmlAttributes bag, CreationContext cc) { m_Context = cc; return base.GetValueFromBag(bag, cc); }

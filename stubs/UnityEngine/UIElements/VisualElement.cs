@@ -38,7 +38,6 @@ namespace UnityEngine.UIElements
         public object userData { get; set; }
         public string tooltip { get; set; } = string.Empty;
         public PickingMode pickingMode { get; set; } = PickingMode.Position;
-        public string viewDataKey { get; set; }
 
         // ---------------------------------------------------------------- hierarchy
         public VisualElement parent => m_Parent;
@@ -83,7 +82,6 @@ namespace UnityEngine.UIElements
         public int childCount => contentContainer == this ? m_Children.Count : contentContainer?.childCount ?? 0;
         public int IndexOf(VisualElement element) => contentContainer == this ? m_Children.IndexOf(element) : contentContainer?.IndexOf(element) ?? -1;
         public IEnumerable<VisualElement> Children() => contentContainer == this ? m_Children.ToArray() : contentContainer?.Children() ?? Array.Empty<VisualElement>();
-        public void Sort(Comparison<VisualElement> comp) { if (contentContainer == this) hierarchy.Sort(comp); else contentContainer?.Sort(comp); }
 
         public void RemoveFromHierarchy() => m_Parent?.hierarchy.Remove(this);
 
@@ -103,29 +101,11 @@ namespace UnityEngine.UIElements
             elementPanel?.MarkLayoutDirty();
         }
 
-        public void PlaceBehind(VisualElement sibling) => PlaceNextTo(sibling, 0);
-        public void PlaceInFront(VisualElement sibling) => PlaceNextTo(sibling, 1);
-
-        void PlaceNextTo(VisualElement sibling, int offset)
-        {
-            if (sibling == null || sibling.m_Parent == null || sibling == this) return;
-            if (m_Parent != sibling.m_Parent) throw new ArgumentException("Cannot place an element next to an element that has a different parent");
-            m_Parent.m_Children.Remove(this);
-            m_Parent.m_Children.Insert(m_Parent.m_Children.IndexOf(sibling) + offset, this);
-            elementPanel?.MarkLayoutDirty();
-        }
-
         /// <summary>True when child is this element or one of its descendants.</summary>
         public bool Contains(VisualElement child)
         {
             for (var e = child; e != null; e = e.m_Parent) if (e == this) return true;
             return false;
-        }
-
-        public VisualElement FindCommonAncestor(VisualElement other)
-        {
-            for (var a = this; a != null; a = a.m_Parent) if (a.Contains(other)) return a;
-            return null;
         }
 
         public T GetFirstAncestorOfType<T>() where T : class
@@ -134,8 +114,6 @@ namespace UnityEngine.UIElements
             return null;
         }
 
-        public T GetFirstOfType<T>() where T : class => this is T t ? t : GetFirstAncestorOfType<T>();
-
         public struct Hierarchy
         {
             readonly VisualElement owner;
@@ -143,9 +121,6 @@ namespace UnityEngine.UIElements
             public VisualElement parent => owner.m_Parent;
             public int childCount => owner.m_Children.Count;
             public VisualElement this[int key] => owner.m_Children[key];
-            public VisualElement ElementAt(int index) => owner.m_Children[index];
-            public int IndexOf(VisualElement e) => owner.m_Children.IndexOf(e);
-            public IEnumerable<VisualElement> Children() => owner.m_Children.ToArray();
             public void Add(VisualElement child) => Insert(owner.m_Children.Count, child);
 
             public void Insert(int index, VisualElement child)
@@ -189,12 +164,6 @@ namespace UnityEngine.UIElements
             {
                 while (owner.m_Children.Count > 0) RemoveAt(owner.m_Children.Count - 1);
             }
-
-            public void Sort(Comparison<VisualElement> comp)
-            {
-                owner.m_Children.Sort(comp);
-                owner.elementPanel?.MarkLayoutDirty();
-            }
         }
 
         /// <summary>Moves this subtree to another panel (or none), raising DetachFromPanelEvent before and
@@ -236,11 +205,8 @@ namespace UnityEngine.UIElements
         }
 
         public void RemoveFromClassList(string className) => m_ClassList.Remove(className);
-        public void ToggleInClassList(string className) { if (!m_ClassList.Remove(className)) AddToClassList(className); }
         public void EnableInClassList(string className, bool enable) { if (enable) AddToClassList(className); else RemoveFromClassList(className); }
         public bool ClassListContains(string cls) => m_ClassList.Contains(cls);
-        public IEnumerable<string> GetClasses() => m_ClassList.ToArray();
-        public void ClearClassList() => m_ClassList.Clear();
 
         public VisualElementStyleSheetSet styleSheets => m_StyleSheets ??= new VisualElementStyleSheetSet();
 
@@ -253,12 +219,6 @@ namespace UnityEngine.UIElements
             if (m_EnabledSelf == value) return;
             m_EnabledSelf = value;
             EnableInClassList(disabledUssClassName, !value);
-        }
-
-        public bool visible
-        {
-            get => resolvedStyle.visibility == Visibility.Visible;
-            set => style.visibility = value ? Visibility.Visible : Visibility.Hidden;
         }
 
         // ---------------------------------------------------------------- styles
@@ -287,17 +247,6 @@ namespace UnityEngine.UIElements
             }
         }
 
-        public Rect paddingRect
-        {
-            get
-            {
-                var rs = resolvedStyle;
-                return new Rect(rs.borderLeftWidth, rs.borderTopWidth,
-                    Math.Max(0, LayoutWidth - rs.borderLeftWidth - rs.borderRightWidth),
-                    Math.Max(0, LayoutHeight - rs.borderTopWidth - rs.borderBottomWidth));
-            }
-        }
-
         public Rect worldBound => WorldMatrix.TransformRect(rect);
         public Rect localBound => LocalMatrix.TransformRect(rect);
 
@@ -320,7 +269,6 @@ namespace UnityEngine.UIElements
         internal static float Resolve(Length l, float size) => l.IsAuto() || l.IsNone() ? 0 : l.unit == LengthUnit.Percent ? l.value * size / 100f : l.value;
 
         public virtual bool ContainsPoint(Vector2 localPoint) => rect.Contains(localPoint);
-        public virtual bool Overlaps(Rect rectangle) => rect.Overlaps(rectangle);
 
         // ---------------------------------------------------------------- ITransform (the translate, rotate and scale styles)
         public ITransform transform => this;
@@ -408,7 +356,6 @@ namespace UnityEngine.UIElements
         public static Vector2 LocalToWorld(this VisualElement ele, Vector2 p) => ele.WorldMatrix.TransformPoint(p);
         public static Rect WorldToLocal(this VisualElement ele, Rect r) => ele.WorldMatrix.Inverse().TransformRect(r);
         public static Rect LocalToWorld(this VisualElement ele, Rect r) => ele.WorldMatrix.TransformRect(r);
-        public static Vector2 ChangeCoordinatesTo(this VisualElement src, VisualElement dest, Vector2 point) => dest.WorldToLocal(src.LocalToWorld(point));
         public static Rect ChangeCoordinatesTo(this VisualElement src, VisualElement dest, Rect rect) => dest.WorldToLocal(src.LocalToWorld(rect));
 
         public static void StretchToParentSize(this VisualElement elem)

@@ -73,27 +73,14 @@ namespace UnityEngine.UIElements
 
         public TemplateContainer Instantiate()
         {
-            var tc = new TemplateContainer(name) { templateSource = this };
+            var tc = new TemplateContainer(name);
             CloneTree(tc);
             return tc;
         }
 
-        public TemplateContainer Instantiate(string bindingPath)
-        {
-            var tc = Instantiate();
-            tc.bindingPath = bindingPath;
-            return tc;
-        }
-
-        public TemplateContainer CloneTree() => Instantiate();
-
-        public void CloneTree(VisualElement target) => CloneTree(target, out _, out _);
-
-        public void CloneTree(VisualElement target, out int firstElementIndex, out int elementAddedCount)
+        public void CloneTree(VisualElement target)
         {
             if (target == null) throw new ArgumentNullException(nameof(target));
-            firstElementIndex = target.childCount;
-            elementAddedCount = 0;
             if (m_Root == null) return;
             var cc = new CreationContext { target = target, visualTreeAsset = this };
             foreach (var x in m_Root.Elements())
@@ -104,9 +91,7 @@ namespace UnityEngine.UIElements
                     case "Style": target.styleSheets.Add(LoadStyleSheet(x)); continue;
                 }
                 var ve = Create(x, cc);
-                if (ve == null) continue;
-                target.Add(ve);
-                elementAddedCount++;
+                if (ve != null) target.Add(ve);
             }
         }
 
@@ -123,9 +108,7 @@ namespace UnityEngine.UIElements
                 var tc = new TemplateContainer(templateName);
                 if (templateName != null && m_Templates.TryGetValue(templateName, out var src))
                 {
-                    var sub = LoadFromFile(src);
-                    tc.templateSource = sub;
-                    sub.CloneTree(tc);
+                    LoadFromFile(src).CloneTree(tc);
                 }
                 else Debug.LogWarning($"UXML: template '{templateName}' not found in {m_Path}");
                 ve = tc;
@@ -206,7 +189,7 @@ namespace UnityEngine.UIElements
         }
 
         // ---------------------------------------------------------------- attributes
-        static readonly HashSet<string> s_TraitAttributes = new HashSet<string> { "name", "view-data-key", "picking-mode", "pickingMode", "tooltip", "tabindex", "focusable", "class", "style", "template" };
+        static readonly HashSet<string> s_TraitAttributes = new HashSet<string> { "name", "picking-mode", "tooltip", "tabindex", "focusable", "class", "style", "template" };
 
         /// <summary>class, style, then the attributes that name a settable property that UI Toolkit's own controls
         /// declare (text, label, value, low-value, ...), converted to the property's type.</summary>
