@@ -145,9 +145,11 @@ namespace UnityEngine.UIElements
         {
             if (!isDelayed && TryParse(m_Text, out var v))
             {
-                var keep = m_Text;
+                // the typed text stays as typed ("1." while a float is being entered); the value follows it
+                var (keep, cursor, select) = (m_Text, m_Cursor, m_Select);
                 value = v;
                 text = keep;
+                (m_Cursor, m_Select) = (cursor, select);
             }
         }
 

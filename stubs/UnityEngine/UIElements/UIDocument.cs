@@ -9,8 +9,8 @@ namespace UnityEngine.UIElements
 {
     public class PanelSettings : ScriptableObject
     {
-        internal RuntimePanel m_Panel;
-        internal Func<Vector2, Vector2> screenToPanelSpace;
+        [NonSerialized] internal RuntimePanel m_Panel;
+        [NonSerialized] internal Func<Vector2, Vector2> screenToPanelSpace;
 
         public RenderTexture targetTexture { get; set; }
         public PanelScaleMode scaleMode { get; set; } = PanelScaleMode.ConstantPhysicalSize;
@@ -31,9 +31,10 @@ namespace UnityEngine.UIElements
         [SerializeField] VisualTreeAsset sourceAsset;
         [SerializeField] float m_SortingOrder;
 
-        TemplateContainer m_Root;
-        RuntimePanel m_OwnPanel;
-        bool m_Attached;
+        // the live tree and panel are not copied when the object is instantiated
+        [NonSerialized] TemplateContainer m_Root;
+        [NonSerialized] RuntimePanel m_OwnPanel;
+        [NonSerialized] bool m_Attached;
 
         public PanelSettings panelSettings
         {

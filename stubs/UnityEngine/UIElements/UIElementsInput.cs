@@ -136,9 +136,10 @@ namespace UnityEngine.UIElements
             {
                 EventBase me = kind == 1 ? MouseDownEvent.GetPooled() : MouseMoveEvent.GetPooled();
                 SetMouse(me, button, st.pressedButtons, position, delta, clicks, modifiers);
-                var mt = Target(p, position);
-                me.target = mt;
-                mt.SendEvent(me);
+                // the compatibility mouse event goes where the pointer event went (a capture taken meanwhile applies
+                // from the next event on)
+                me.target = target;
+                target.SendEvent(me);
             }
 
             if (kind == 1 && !p.focusController.IsIgnored(pe))
