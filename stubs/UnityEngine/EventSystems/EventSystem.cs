@@ -16,7 +16,14 @@ namespace UnityEngine.EventSystems
     {
         private static readonly List<EventSystem> s_Systems = new List<EventSystem>();
 
-        public static EventSystem current => s_Systems.Count > 0 ? s_Systems[0] : null;
+        public static EventSystem current
+        {
+            get
+            {
+                s_Systems.RemoveAll(s => s == null);
+                return s_Systems.Count > 0 ? s_Systems[0] : null;
+            }
+        }
 
         protected override void OnEnable() { base.OnEnable(); s_Systems.Add(this); }
         protected override void OnDisable() { s_Systems.Remove(this); base.OnDisable(); }
