@@ -6,7 +6,6 @@ using UnityEngine;
 using UnityEngine.UIElements;
 using VJUITK;
 using SymeVex.UIToolkit;
-using static VJUITK.Utility;
 using UniRx;
 
 namespace SymeVex.ModularSystemV2
@@ -38,6 +37,10 @@ namespace SymeVex.ModularSystemV2
                 }
             }
         }
+
+        /// <summary>Loads saved data as the derived data type (see PolymorphicModuleData.TryCast).</summary>
+        protected static bool TryCast<T>(PolymorphicModuleData baseData, string rawJson, out T derivedData) where T : PolymorphicModuleData
+            => PolymorphicModuleData.TryCast(baseData, rawJson, out derivedData);
 
         /// <summary>Fresh random seed derived from a new GUID.</summary>
         protected static int NewSeed() => Guid.NewGuid().GetHashCode();
@@ -93,6 +96,9 @@ namespace SymeVex.ModularSystemV2
             if (_moduleData != null) NotifyLabelChanged();
         }
         
+        /// <summary>New module of the given type id (no saved data): same as Init(null, null, moduleTypeStr).</summary>
+        public void Init(string moduleTypeStr) => Init(null, null, moduleTypeStr);
+
         public PolymorphicModuleData GetModuleData()
         {
             // Position is taken from the node view just before the derived class adds its fields.
@@ -261,19 +267,19 @@ namespace SymeVex.ModularSystemV2
         /// <summary>
         /// MIDI対応スライダーを簡単に追加するヘルパー
         /// </summary>
-        protected Slider AddMidiSlider(VisualElement root, string label, ReactiveProperty<float> target, 
-            float min, float max, string midiKey)
+        protected Slider AddMidiSlider(VisualElement root, string label, ReactiveProperty<float> value, 
+            float min, float max, string midiParamId)
         {
-            var slider = ModuleUIHelper.CreateSlider(target, this, min, max);
+            var slider = ModuleUIHelper.CreateSlider(value, this, min, max);
             slider.label = label;
             slider.showInputField = true;
             root.Add(slider);
             
             // ReactivePropertyをキャプチャ
-            var capturedTarget = target;
+            var capturedTarget = value;
             
             // MIDI登録
-            RegisterMidiControl(midiKey, (float v) =>
+            RegisterMidiControl(midiParamId, (float v) =>
             {
                 // MIDI sends a normalized 0..1 value, which is scaled into the slider range; for
                 // example 0.5 over 0..10 gives 5.

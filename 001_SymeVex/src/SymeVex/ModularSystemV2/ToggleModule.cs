@@ -7,7 +7,6 @@ using UniRx;
 using System.Reflection;
 using UnityEngine.UIElements;
 using SymeVex.UIToolkit;
-using SymeVex.ModularSystem;
 
 namespace SymeVex.ModularSystemV2
 {
