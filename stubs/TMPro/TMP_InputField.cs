@@ -90,7 +90,7 @@ namespace TMPro
         public void RefreshShownValue()
         {
             if (m_CaptionText != null)
-                m_CaptionText.text = m_Value >= 0 && m_Value < m_Options.Count ? m_Options[m_Value].text ?? string.Empty : string.Empty;
+                m_CaptionText.text = m_Options.Count > 0 && m_Value >= 0 ? m_Options[Mathf.Min(m_Value, m_Options.Count - 1)].text ?? string.Empty : string.Empty;
         }
     }
 }
