@@ -6,7 +6,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Video;
 using UnityEngine.Serialization;
-using FxPro;
 
 namespace SymeVex.Content
 {
