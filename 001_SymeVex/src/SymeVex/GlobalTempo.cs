@@ -3,7 +3,6 @@ using UnityEngine;
 using UniRx;
 using System.Collections.Generic;
 using SymeVex.UIToolkit;
-using SymeVex.Wrapper;
 
 namespace SymeVex {
 

@@ -261,7 +261,7 @@ namespace SymeVex.Mapper
         private void DrawCornerHandles(Painter2D painter, MapQuadData quad)
         {
             painter.fillColor = selectedColor;
-            for (int i = 0; i < quad.corners.Length; i++)
+            for (int i = 0; i < quad.corners.Count; i++)
             {
                 Vector2 p = MasterToLocal(quad.corners[i]);
                 painter.BeginPath();
@@ -601,7 +601,7 @@ namespace SymeVex.Mapper
                 {
                     continue;
                 }
-                for (int i = 0; i < other.corners.Length; i++)
+                for (int i = 0; i < other.corners.Count; i++)
                 {
                     Vector2 c = other.corners[i];
                     snapPoints.Add(c);

@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace SymeVex.Wrapper
+namespace SymeVex
 {
     public class GlobalTempoWrapper : MonoBehaviour
     {
