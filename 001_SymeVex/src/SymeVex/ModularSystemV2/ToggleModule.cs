@@ -1,14 +1,12 @@
 using System;
 using UnityEngine;
 using UnityEngine.Video;
-using SFB;
 using UnityEngine.UI;
 using Cysharp.Threading.Tasks;
 using UniRx;
 using System.Reflection;
 using UnityEngine.UIElements;
 using SymeVex.UIToolkit;
-using SymeVex.ModularSystem;
 
 namespace SymeVex.ModularSystemV2
 {

@@ -16,8 +16,15 @@ namespace SymeVex.UIToolkit
         private ReactiveProperty<bool> cachedValue = new ReactiveProperty<bool>();
         private CompositeDisposable disposables = new CompositeDisposable();
 
-        public BoolInput(bool hasInlineField = true)
+        public BoolInput() : this(true) { }
+
+        /// <summary>
+        /// Callers name the inline-field flag in other ways too; each of those names means hasInlineField,
+        /// and any of them set to false turns the field off.
+        /// </summary>
+        public BoolInput(bool hasInlineField = true, bool isInput = true, bool isInputFixed = true, bool hasToggle = true, bool exposeField = true)
         {
+            hasInlineField = hasInlineField && isInput && isInputFixed && hasToggle && exposeField;
             this.hasInlineField = hasInlineField;
             HasInlineField = hasInlineField;
         }
