@@ -4,7 +4,6 @@
 // Stand-in hooks (not Unity API):
 //   UIElementsRuntime.Update()          runs one UI update of every panel (the player loop calls it each frame).
 //   UIElementsRuntime.ValidateLayout()  runs the layout pass now where something changed.
-//   UIElementsRuntime.screenSize        the screen size panels without a target texture scale from (1920x1080).
 using System;
 using System.Collections.Generic;
 using UnityEngine.StandIn;
@@ -49,7 +48,7 @@ namespace UnityEngine.UIElements
         {
             get
             {
-                float w = UIElementsRuntime.screenSize.x, h = UIElementsRuntime.screenSize.y;
+                float w = Screen.width, h = Screen.height;
                 var tex = settings != null ? settings.targetTexture : null;
                 if (tex != null) { w = tex.width; h = tex.height; }
                 float s = Scale(w, h);
@@ -71,8 +70,7 @@ namespace UnityEngine.UIElements
         {
             var f = settings?.screenToPanelSpace;
             if (f != null) return f(screen);
-            var size = UIElementsRuntime.screenSize;
-            float s = Scale(size.x, size.y);
+            float s = Scale(Screen.width, Screen.height);
             return new Vector2(screen.x / s, screen.y / s);
         }
 
@@ -175,7 +173,6 @@ namespace UnityEngine.UIElements
     {
         static readonly List<RuntimePanel> s_Panels = new List<RuntimePanel>();
         static bool s_Hooked;
-        public static Vector2 screenSize = new Vector2(1920, 1080);
 
         internal static void Register(RuntimePanel p)
         {

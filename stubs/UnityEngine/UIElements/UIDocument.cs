@@ -1,6 +1,6 @@
 // Stand-in for Unity UI Toolkit (UnityEngine.UIElements): UIDocument and PanelSettings. Documents with the same
 // PanelSettings share one panel (a document without settings gets a panel of its own); the root element of a
-// document fills its panel, whose size is the screen (UIElementsRuntime.screenSize) or the target texture, divided
+// document fills its panel, whose size is the screen or the target texture, divided
 // by the settings' scale.
 using System;
 using System.Collections.Generic;

@@ -200,8 +200,8 @@ namespace UnityEngine.UIElements
             if (bag.TryGetAttributeValue("style", out var style)) StyleParser.ApplyInline(ve.style, style);
 
             var ownAssembly = typeof(VisualElement).Assembly;
-            // choices first so that a value or index given with them is accepted
-            foreach (var attr in bag.Names.OrderBy(n => n == "choices" ? 0 : 1))
+            // ranges and choices first, the value or index last, so that the value is taken within them
+            foreach (var attr in bag.Names.OrderBy(n => n == "choices" || n == "low-value" || n == "high-value" ? 0 : n == "value" || n == "index" ? 2 : 1))
             {
                 if (s_TraitAttributes.Contains(attr)) continue;
                 var prop = FindProperty(ve.GetType(), ToCamel(attr));
