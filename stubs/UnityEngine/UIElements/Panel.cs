@@ -142,7 +142,6 @@ namespace UnityEngine.UIElements
             m_Repaint.Clear();
             foreach (var e in list)
             {
-                e.m_RepaintDirty = false;
                 if (e.generateVisualContent == null || e.elementPanel != this || !IsDisplayed(e)) continue;
                 try { e.generateVisualContent(new MeshGenerationContext(e)); }
                 catch (Exception ex) { Debug.LogException(ex); }
@@ -209,7 +208,11 @@ namespace UnityEngine.UIElements
                 p.layoutDirty = false;
                 var changed = LayoutEngine.Run(p.visualTree, p.Size);
                 foreach (var (e, oldRect) in changed)
+                {
+                    // an element that changed size is drawn again
+                    if (e.generateVisualContent != null) p.AddRepaint(e);
                     using (var evt = GeometryChangedEvent.GetPooled(oldRect, e.layout)) { evt.target = e; e.SendEvent(evt); }
+                }
             }
         }
     }

@@ -25,7 +25,6 @@ namespace UnityEngine.UIElements
         internal Rect m_Layout = new Rect(0, 0, float.NaN, float.NaN);
         internal bool m_HasLayout;
         bool m_EnabledSelf = true;
-        internal bool m_RepaintDirty;
         VisualElementStyleSheetSet m_StyleSheets;
 
         public VisualElement()
@@ -321,7 +320,6 @@ namespace UnityEngine.UIElements
 
         public void MarkDirtyRepaint()
         {
-            m_RepaintDirty = true;
             elementPanel?.AddRepaint(this);
         }
 
