@@ -16,6 +16,12 @@ namespace DG.Tweening
             DOTween.AddFor(target, new ValueTweener<Vector3>(() => target.localScale, x => target.localScale = x, new Vector3(endValue, endValue, endValue), duration,
                 Vector3.LerpUnclamped));
 
+        public static Tweener DOFade(this CanvasGroup target, float endValue, float duration) =>
+            DOTween.AddFor(target, new ValueTweener<float>(() => target.alpha, x => target.alpha = x, endValue, duration, Mathf.LerpUnclamped));
+
+        public static Tweener DOFade(this TMPro.TMP_Text target, float endValue, float duration) =>
+            DOTween.AddFor(target, new ValueTweener<float>(() => target.alpha, x => target.alpha = x, endValue, duration, Mathf.LerpUnclamped));
+
         public static Tweener DOAnchorPos(this RectTransform target, Vector2 endValue, float duration) =>
             DOTween.AddFor(target, new ValueTweener<Vector2>(() => target.anchoredPosition, x => target.anchoredPosition = x, endValue, duration, Vector2.LerpUnclamped));
     }

@@ -48,6 +48,7 @@ namespace UniRx
         // Combining
         public static IObservable<T> Merge<T>(params IObservable<T>[] sources) => Rx.Merge(sources);
         public static IObservable<T> Merge<T>(this IObservable<T> first, params IObservable<T>[] seconds) => Rx.Merge(Prepend(first, seconds));
+        public static IObservable<T> Merge<T>(this IEnumerable<IObservable<T>> sources) => Rx.Merge(sources);
         public static IObservable<T> Concat<T>(this IObservable<T> first, params IObservable<T>[] seconds) => Rx.Concat(Prepend(first, seconds));
         public static IObservable<TR> CombineLatest<T1, T2, TR>(this IObservable<T1> s1, IObservable<T2> s2, Func<T1, T2, TR> selector) =>
             Rx.CombineLatest(s1, s2, selector);

@@ -1,10 +1,11 @@
-// Stand-in for UniTask's Unity integration (UnityAsyncExtensions, AsyncDestroyTrigger): awaiting an AsyncOperation,
-// and a CancellationToken cancelled when a GameObject is destroyed.
+// Stand-in for UniTask's Unity integration (UnityAsyncExtensions, UnityWebRequestException, AsyncDestroyTrigger):
+// awaiting an AsyncOperation, a web request or a button click; a CancellationToken cancelled when a GameObject is destroyed.
 using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Cysharp.Threading.Tasks.Triggers;
 using UnityEngine;
+using UnityEngine.Networking;
 
 namespace Cysharp.Threading.Tasks
 {
@@ -20,6 +21,30 @@ namespace Cysharp.Threading.Tasks
 
         public static UniTask.Awaiter GetAwaiter(this AsyncOperation asyncOperation) => asyncOperation.ToUniTask().GetAwaiter();
 
+        /// <summary>Awaiting a request gives the request; a connection, protocol or data error throws UnityWebRequestException.</summary>
+        public static UniTask<UnityWebRequest>.Awaiter GetAwaiter(this UnityWebRequestAsyncOperation asyncOperation) =>
+            AwaitRequest(asyncOperation).GetAwaiter();
+
+        static async UniTask<UnityWebRequest> AwaitRequest(UnityWebRequestAsyncOperation asyncOperation)
+        {
+            await ((AsyncOperation)asyncOperation).ToUniTask();
+            var request = asyncOperation.webRequest;
+            if (request.result == UnityWebRequest.Result.ConnectionError || request.result == UnityWebRequest.Result.ProtocolError
+                || request.result == UnityWebRequest.Result.DataProcessingError)
+                throw new UnityWebRequestException(request);
+            return request;
+        }
+
+        /// <summary>Completes at the button's next click.</summary>
+        public static UniTask OnClickAsync(this UnityEngine.UI.Button button)
+        {
+            var source = new TaskCompletionSource<bool>();
+            UnityEngine.Events.UnityAction handler = null;
+            handler = () => { button.onClick.RemoveListener(handler); source.TrySetResult(true); };
+            button.onClick.AddListener(handler);
+            return new UniTask(source.Task);
+        }
+
         public static CancellationToken GetCancellationTokenOnDestroy(this GameObject gameObject)
         {
             if (gameObject == null) return new CancellationToken(true);
@@ -29,6 +54,17 @@ namespace Cysharp.Threading.Tasks
 
         public static CancellationToken GetCancellationTokenOnDestroy(this Component component) =>
             component == null ? new CancellationToken(true) : component.gameObject.GetCancellationTokenOnDestroy();
+    }
+}
+
+namespace Cysharp.Threading.Tasks
+{
+    public class UnityWebRequestException : Exception
+    {
+        public UnityWebRequestException(UnityWebRequest unityWebRequest)
+            : base(unityWebRequest.error + (unityWebRequest.downloadHandler?.text is string text && text.Length > 0 ? Environment.NewLine + text : ""))
+        {
+        }
     }
 }
 
