@@ -10,7 +10,6 @@ namespace UniRx
         readonly System.Reactive.Disposables.CompositeDisposable inner = new System.Reactive.Disposables.CompositeDisposable();
         public int Count => inner.Count;
         public bool IsReadOnly => false;
-        public bool IsDisposed => inner.IsDisposed;
         public void Add(IDisposable item) => inner.Add(item);
         public bool Remove(IDisposable item) => inner.Remove(item);
         public void Clear() => inner.Clear();
@@ -23,7 +22,6 @@ namespace UniRx
 
     public static class Disposable
     {
-        public static readonly IDisposable Empty = System.Reactive.Disposables.Disposable.Empty;
         public static IDisposable Create(Action disposeAction) => System.Reactive.Disposables.Disposable.Create(disposeAction);
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for UniRx (frame operators and AddTo): streams counted in frames of the engine stand-in's loop, and
 // disposables tied to a collection or to a GameObject's destruction.
 using System;
+using Rx = System.Reactive.Linq.Observable;
 using System.Collections.Generic;
 using System.Reactive.Disposables;
 using Cysharp.Threading.Tasks;
@@ -18,7 +19,7 @@ namespace UniRx
             type == FrameCountType.FixedUpdate ? PlayerStage.FixedUpdate : type == FrameCountType.EndOfFrame ? PlayerStage.EndOfFrame : PlayerStage.Update;
 
         /// <summary>The frame count since subscription (0, 1, ...) at each Update from the next one on.</summary>
-        public static IObservable<long> EveryUpdate() => Create<long>(observer =>
+        public static IObservable<long> EveryUpdate() => Rx.Create<long>(observer =>
         {
             long count = 0;
             var cancel = new BooleanDisposable();
@@ -32,7 +33,7 @@ namespace UniRx
         });
 
         /// <summary>0 once dueTimeFrameCount frames after subscription, then completion.</summary>
-        public static IObservable<long> TimerFrame(int dueTimeFrameCount, FrameCountType frameCountType = FrameCountType.Update) => Create<long>(observer =>
+        public static IObservable<long> TimerFrame(int dueTimeFrameCount, FrameCountType frameCountType = FrameCountType.Update) => Rx.Create<long>(observer =>
         {
             int target = Time.frameCount + dueTimeFrameCount;
             var cancel = new BooleanDisposable();
@@ -49,7 +50,7 @@ namespace UniRx
 
         /// <summary>The latest value once frameCount frames have passed without a newer one.</summary>
         public static IObservable<T> ThrottleFrame<T>(this IObservable<T> source, int frameCount, FrameCountType frameCountType = FrameCountType.Update) =>
-            Create<T>(observer =>
+            Rx.Create<T>(observer =>
             {
                 var timer = new SerialDisposable();
                 T latest = default;

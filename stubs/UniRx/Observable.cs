@@ -8,37 +8,23 @@ namespace UniRx
 {
     public static partial class Observable
     {
-        // Subscribe
-        public static IDisposable Subscribe<T>(this IObservable<T> source) =>
-            System.ObservableExtensions.Subscribe(source);
         public static IDisposable Subscribe<T>(this IObservable<T> source, Action<T> onNext) =>
             System.ObservableExtensions.Subscribe(source, onNext);
-        public static IDisposable Subscribe<T>(this IObservable<T> source, Action<T> onNext, Action<Exception> onError) =>
-            System.ObservableExtensions.Subscribe(source, onNext, onError);
-        public static IDisposable Subscribe<T>(this IObservable<T> source, Action<T> onNext, Action onCompleted) =>
-            System.ObservableExtensions.Subscribe(source, onNext, onCompleted);
-        public static IDisposable Subscribe<T>(this IObservable<T> source, Action<T> onNext, Action<Exception> onError, Action onCompleted) =>
-            System.ObservableExtensions.Subscribe(source, onNext, onError, onCompleted);
 
         // Factories
-        public static IObservable<T> Create<T>(Func<IObserver<T>, IDisposable> subscribe) => Rx.Create(subscribe);
-        public static IObservable<T> Return<T>(T value) => Rx.Return(value);
         public static IObservable<T> Empty<T>() => Rx.Empty<T>();
         public static IObservable<T> Defer<T>(Func<IObservable<T>> observableFactory) => Rx.Defer(observableFactory);
         public static IObservable<long> Interval(TimeSpan period) => Rx.Interval(period, MainThreadScheduler.Instance);
 
         // Filtering and projection
         public static IObservable<T> Where<T>(this IObservable<T> source, Func<T, bool> predicate) => Rx.Where(source, predicate);
-        public static IObservable<T> Where<T>(this IObservable<T> source, Func<T, int, bool> predicate) => Rx.Where(source, predicate);
         public static IObservable<TR> Select<T, TR>(this IObservable<T> source, Func<T, TR> selector) => Rx.Select(source, selector);
-        public static IObservable<TR> Select<T, TR>(this IObservable<T> source, Func<T, int, TR> selector) => Rx.Select(source, selector);
         public static IObservable<T> Skip<T>(this IObservable<T> source, int count) => Rx.Skip(source, count);
         public static IObservable<T> Take<T>(this IObservable<T> source, int count) => Rx.Take(source, count);
         public static IObservable<T> Take<T>(this IObservable<T> source, TimeSpan duration) => Rx.Take(source, duration, MainThreadScheduler.Instance);
         public static IObservable<T> DistinctUntilChanged<T>(this IObservable<T> source) => Rx.DistinctUntilChanged(source);
         public static IObservable<T> StartWith<T>(this IObservable<T> source, T value) => Rx.StartWith(source, value);
         public static IObservable<TAcc> Scan<T, TAcc>(this IObservable<T> source, TAcc seed, Func<TAcc, T, TAcc> accumulator) => Rx.Scan(source, seed, accumulator);
-        public static IObservable<T> Scan<T>(this IObservable<T> source, Func<T, T, T> accumulator) => Rx.Scan(source, accumulator);
         public static IObservable<T> AsObservable<T>(this IObservable<T> source) => Rx.AsObservable(source);
         public static IObservable<Unit> AsUnitObservable<T>(this IObservable<T> source) => Rx.Select(source, _ => Unit.Default);
 
@@ -59,7 +45,6 @@ namespace UniRx
         public static IObservable<TR> CombineLatest<T1, T2, T3, T4, T5, TR>(this IObservable<T1> s1, IObservable<T2> s2, IObservable<T3> s3,
             IObservable<T4> s4, IObservable<T5> s5, Func<T1, T2, T3, T4, T5, TR> selector) => Rx.CombineLatest(s1, s2, s3, s4, s5, selector);
 
-        // Repeat
 
         // Repeats the source while each round yields at least one value; an empty round ends the repetition.
         public static IObservable<T> RepeatSafe<T>(this IObservable<T> source) => Rx.Create<T>(observer =>

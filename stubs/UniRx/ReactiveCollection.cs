@@ -9,7 +9,6 @@ namespace UniRx
         public int Index { get; }
         public T Value { get; }
         public CollectionAddEvent(int index, T value) { Index = index; Value = value; }
-        public override string ToString() => $"Index:{Index} Value:{Value}";
     }
 
     public readonly struct CollectionRemoveEvent<T>
@@ -17,11 +16,10 @@ namespace UniRx
         public int Index { get; }
         public T Value { get; }
         public CollectionRemoveEvent(int index, T value) { Index = index; Value = value; }
-        public override string ToString() => $"Index:{Index} Value:{Value}";
     }
 
     [Serializable]
-    public class ReactiveCollection<T> : Collection<T>, IDisposable
+    public class ReactiveCollection<T> : Collection<T>
     {
         [NonSerialized] Subject<CollectionAddEvent<T>> added;
         [NonSerialized] Subject<CollectionRemoveEvent<T>> removed;
@@ -41,11 +39,5 @@ namespace UniRx
 
         public IObservable<CollectionAddEvent<T>> ObserveAdd() => added ??= new Subject<CollectionAddEvent<T>>();
         public IObservable<CollectionRemoveEvent<T>> ObserveRemove() => removed ??= new Subject<CollectionRemoveEvent<T>>();
-
-        public void Dispose()
-        {
-            added?.OnCompleted();
-            removed?.OnCompleted();
-        }
     }
 }

@@ -10,13 +10,8 @@ namespace UniRx
         bool HasValue { get; }
     }
 
-    public interface IReactiveProperty<T> : IReadOnlyReactiveProperty<T>
-    {
-        new T Value { get; set; }
-    }
-
     [Serializable]
-    public class ReactiveProperty<T> : IReactiveProperty<T>, IDisposable
+    public class ReactiveProperty<T> : IReadOnlyReactiveProperty<T>, IDisposable
     {
         T value;
         [NonSerialized] System.Reactive.Subjects.Subject<T> subject;
@@ -43,7 +38,7 @@ namespace UniRx
 
         public IDisposable Subscribe(IObserver<T> observer)
         {
-            if (isDisposed) { observer.OnCompleted(); return Disposable.Empty; }
+            if (isDisposed) { observer.OnCompleted(); return System.Reactive.Disposables.Disposable.Empty; }
             observer.OnNext(value);
             return (subject ??= new System.Reactive.Subjects.Subject<T>()).Subscribe(observer);
         }

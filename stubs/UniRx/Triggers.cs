@@ -1,5 +1,6 @@
 // Stand-in for UniRx (UniRx.Triggers): components that turn a GameObject's messages (OnDestroy, Update) into streams.
 using System;
+using Rx = System.Reactive.Linq.Observable;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Cysharp.Threading.Tasks;
@@ -28,7 +29,7 @@ namespace UniRx.Triggers
 
         public IObservable<Unit> OnDestroyAsObservable()
         {
-            if (this == null || calledDestroy) return Observable.Return(Unit.Default);
+            if (this == null || calledDestroy) return Rx.Return(Unit.Default);
             return onDestroy ??= new Subject<Unit>();
         }
 
@@ -68,13 +69,13 @@ namespace UniRx.Triggers
     {
         public static IObservable<Unit> OnDestroyAsObservable(this GameObject gameObject)
         {
-            if (gameObject == null) return Observable.Return(Unit.Default);
+            if (gameObject == null) return Rx.Return(Unit.Default);
             return GetOrAdd<ObservableDestroyTrigger>(gameObject).OnDestroyAsObservable();
         }
 
         public static IObservable<Unit> OnDestroyAsObservable(this Component component)
         {
-            if (component == null || component.gameObject == null) return Observable.Return(Unit.Default);
+            if (component == null || component.gameObject == null) return Rx.Return(Unit.Default);
             return component.gameObject.OnDestroyAsObservable();
         }
 

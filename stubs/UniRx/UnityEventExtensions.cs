@@ -1,19 +1,20 @@
 // Stand-in for UniRx (UnityEventExtensions): a UnityEvent's invocations as a stream.
 using System;
+using Rx = System.Reactive.Linq.Observable;
 using UnityEngine.Events;
 
 namespace UniRx
 {
     public static class UnityEventExtensions
     {
-        public static IObservable<Unit> AsObservable(this UnityEvent unityEvent) => Observable.Create<Unit>(observer =>
+        public static IObservable<Unit> AsObservable(this UnityEvent unityEvent) => Rx.Create<Unit>(observer =>
         {
             UnityAction handler = () => observer.OnNext(Unit.Default);
             unityEvent.AddListener(handler);
             return Disposable.Create(() => unityEvent.RemoveListener(handler));
         });
 
-        public static IObservable<T> AsObservable<T>(this UnityEvent<T> unityEvent) => Observable.Create<T>(observer =>
+        public static IObservable<T> AsObservable<T>(this UnityEvent<T> unityEvent) => Rx.Create<T>(observer =>
         {
             UnityAction<T> handler = observer.OnNext;
             unityEvent.AddListener(handler);

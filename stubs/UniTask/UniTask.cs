@@ -49,8 +49,6 @@ namespace Cysharp.Threading.Tasks
         public Task<T> AsTask() => task ?? Task.FromResult(result);
         public UniTask AsUniTask() => new UniTask(task);
 
-        public static implicit operator UniTask(UniTask<T> self) => self.AsUniTask();
-
         public readonly struct Awaiter : ICriticalNotifyCompletion
         {
             readonly UniTask<T> self;

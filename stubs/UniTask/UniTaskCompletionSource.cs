@@ -11,8 +11,6 @@ namespace Cysharp.Threading.Tasks
         readonly TaskCompletionSource<bool> source = new TaskCompletionSource<bool>();
         public UniTask Task => new UniTask(source.Task);
         public bool TrySetResult() => source.TrySetResult(true);
-        public bool TrySetException(Exception exception) => source.TrySetException(exception);
-        public bool TrySetCanceled(CancellationToken cancellationToken = default) => source.TrySetCanceled(cancellationToken);
     }
 
     public class UniTaskCompletionSource<T>
@@ -20,20 +18,14 @@ namespace Cysharp.Threading.Tasks
         readonly TaskCompletionSource<T> source = new TaskCompletionSource<T>();
         public UniTask<T> Task => new UniTask<T>(source.Task);
         public bool TrySetResult(T result) => source.TrySetResult(result);
-        public bool TrySetException(Exception exception) => source.TrySetException(exception);
-        public bool TrySetCanceled(CancellationToken cancellationToken = default) => source.TrySetCanceled(cancellationToken);
     }
 
-    public static class UniTaskScheduler
+    internal static class UniTaskScheduler
     {
-        public static event Action<Exception> UnobservedTaskException;
-
-        // As UniTask does by default, a cancellation is not reported; other exceptions go to the handlers, else to the log.
+        // As UniTask does by default, a cancellation is not reported; other exceptions go to the log.
         internal static void PublishUnobservedTaskException(Exception ex)
         {
-            if (ex is OperationCanceledException) return;
-            if (UnobservedTaskException != null) UnobservedTaskException(ex);
-            else PlayerLoopRunner.LogException(ex);
+            if (!(ex is OperationCanceledException)) PlayerLoopRunner.LogException(ex);
         }
     }
 
@@ -59,8 +51,5 @@ namespace Cysharp.Threading.Tasks
             try { await task; return false; }
             catch (OperationCanceledException) { return true; }
         }
-
-        public static UniTask AsUniTask(this Task task) => new UniTask(task);
-        public static UniTask<T> AsUniTask<T>(this Task<T> task) => new UniTask<T>(task);
     }
 }

@@ -19,15 +19,13 @@ namespace Cysharp.Threading.Tasks
             return new UniTask(source.Task);
         }
 
-        public static UniTask.Awaiter GetAwaiter(this AsyncOperation asyncOperation) => asyncOperation.ToUniTask().GetAwaiter();
-
         /// <summary>Awaiting a request gives the request; a connection, protocol or data error throws UnityWebRequestException.</summary>
         public static UniTask<UnityWebRequest>.Awaiter GetAwaiter(this UnityWebRequestAsyncOperation asyncOperation) =>
             AwaitRequest(asyncOperation).GetAwaiter();
 
         static async UniTask<UnityWebRequest> AwaitRequest(UnityWebRequestAsyncOperation asyncOperation)
         {
-            await ((AsyncOperation)asyncOperation).ToUniTask();
+            await asyncOperation.ToUniTask();
             var request = asyncOperation.webRequest;
             if (request.result == UnityWebRequest.Result.ConnectionError || request.result == UnityWebRequest.Result.ProtocolError
                 || request.result == UnityWebRequest.Result.DataProcessingError)
