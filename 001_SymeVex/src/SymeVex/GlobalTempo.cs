@@ -3,6 +3,7 @@ using UnityEngine;
 using UniRx;
 using System.Collections.Generic;
 using SymeVex.UIToolkit;
+using SymeVex.Wrapper;
 
 namespace SymeVex {
 

@@ -1,4 +1,5 @@
 using UnityEngine;
+using SymeVex.Wrapper;
 using UnityEngine.UI;
 using TMPro;
 using UniRx;

@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using SymeVex.Wrapper;
 using UnityRuntimeShader;
 using UniRx;
 using Cysharp.Threading.Tasks;

@@ -1,6 +1,7 @@
 using TMPro;
 using UniRx;
 using UnityEngine;
+using SymeVex.Wrapper;
 using UnityEngine.UI;
 
 namespace SymeVex.Content

@@ -1,5 +1,6 @@
 using UniRx;
 using UnityEngine;
+using SymeVex.Wrapper;
 
 namespace SymeVex.Content
 {

@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace SymeVex
+namespace SymeVex.Wrapper
 {
     public class GlobalTempoWrapper : MonoBehaviour
     {
