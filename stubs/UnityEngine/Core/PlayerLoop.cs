@@ -96,6 +96,7 @@ namespace UnityEngine.StandIn
         {
             AdoptThread();
             Time.BeginFrame();
+            Input.BeginFrame();
             RunHooks(PlayerStage.Initialization);
             RunHooks(PlayerStage.EarlyUpdate);
             RunStarts();
@@ -212,7 +213,8 @@ namespace UnityEngine.StandIn
         }
 
         // ---- lifecycle ----
-        static int ExecutionOrder(Type t) => t.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+        static readonly ConcurrentDictionary<Type, int> s_ExecutionOrder = new ConcurrentDictionary<Type, int>();
+        static int ExecutionOrder(Type t) => s_ExecutionOrder.GetOrAdd(t, type => type.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0);
 
         static void Register(Component c)
         {
@@ -392,7 +394,8 @@ namespace UnityEngine.StandIn
 
         internal static void DestroyNow(Object o)
         {
-            if (o.m_Destroyed) return;
+            if (o.m_Destroyed || o.m_Destroying) return;
+            if (!(o is Transform)) o.m_Destroying = true;
             switch (o)
             {
                 case GameObject go: DestroyGameObject(go); break;
@@ -423,7 +426,10 @@ namespace UnityEngine.StandIn
                 if (c.m_EnabledState && !c.m_Destroyed) { c.m_EnabledState = false; Messages.Send(c, "OnDisable"); }
             }
             foreach (var c in comps)
+            {
+                (c as MonoBehaviour)?.CancelDestroyToken();
                 if (c.m_Awoken && !c.m_Destroyed) Messages.Send(c, "OnDestroy");
+            }
             if (go.m_Destroyed) return;
             go.m_Transform.Unlink();
             foreach (var c in comps)
@@ -442,6 +448,7 @@ namespace UnityEngine.StandIn
         {
             if (c is MonoBehaviour mb) { Coroutines.Stop(mb, _ => true); Invokes.Cancel(mb, null); }
             if (c.m_EnabledState) { c.m_EnabledState = false; Messages.Send(c, "OnDisable"); }
+            (c as MonoBehaviour)?.CancelDestroyToken();
             if (c.m_Awoken) Messages.Send(c, "OnDestroy");
             c.m_GameObject?.m_Components.Remove(c);
             c.m_Destroyed = true;
@@ -484,6 +491,7 @@ namespace UnityEngine.StandIn
             s_QuitRequested = false;
             ExitCode = null;
             Time.Reset();
+            Input.ResetState();
         }
     }
 
