@@ -1,13 +1,13 @@
 // Stand-in for UniRx (frame operators and AddTo): streams counted in frames of the engine stand-in's loop, and
 // disposables tied to a collection or to a GameObject's destruction.
 using System;
-using Rx = System.Reactive.Linq.Observable;
 using System.Collections.Generic;
 using System.Reactive.Disposables;
 using Cysharp.Threading.Tasks;
 using UniRx.Triggers;
 using UnityEngine;
 using UnityEngine.StandIn;
+using Rx = System.Reactive.Linq.Observable;
 
 namespace UniRx
 {

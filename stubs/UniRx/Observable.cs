@@ -32,7 +32,6 @@ namespace UniRx
             Rx.Select(Rx.Where(Rx.Buffer(source, 2, 1), b => b.Count == 2), b => new Pair<T>(b[0], b[1]));
 
         // Combining
-        public static IObservable<T> Merge<T>(params IObservable<T>[] sources) => Rx.Merge(sources);
         public static IObservable<T> Merge<T>(this IObservable<T> first, params IObservable<T>[] seconds) => Rx.Merge(Prepend(first, seconds));
         public static IObservable<T> Merge<T>(this IEnumerable<IObservable<T>> sources) => Rx.Merge(sources);
         public static IObservable<T> Concat<T>(this IObservable<T> first, params IObservable<T>[] seconds) => Rx.Concat(Prepend(first, seconds));
@@ -44,7 +43,6 @@ namespace UniRx
             IObservable<T4> s4, Func<T1, T2, T3, T4, TR> selector) => Rx.CombineLatest(s1, s2, s3, s4, selector);
         public static IObservable<TR> CombineLatest<T1, T2, T3, T4, T5, TR>(this IObservable<T1> s1, IObservable<T2> s2, IObservable<T3> s3,
             IObservable<T4> s4, IObservable<T5> s5, Func<T1, T2, T3, T4, T5, TR> selector) => Rx.CombineLatest(s1, s2, s3, s4, s5, selector);
-
 
         // Repeats the source while each round yields at least one value; an empty round ends the repetition.
         public static IObservable<T> RepeatSafe<T>(this IObservable<T> source) => Rx.Create<T>(observer =>

@@ -1,9 +1,9 @@
 // Stand-in for UniRx (UniRx.Triggers): components that turn a GameObject's messages (OnDestroy, Update) into streams.
 using System;
-using Rx = System.Reactive.Linq.Observable;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Cysharp.Threading.Tasks;
+using Rx = System.Reactive.Linq.Observable;
 
 namespace UniRx.Triggers
 {

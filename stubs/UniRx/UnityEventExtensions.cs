@@ -1,7 +1,7 @@
 // Stand-in for UniRx (UnityEventExtensions): a UnityEvent's invocations as a stream.
 using System;
-using Rx = System.Reactive.Linq.Observable;
 using UnityEngine.Events;
+using Rx = System.Reactive.Linq.Observable;
 
 namespace UniRx
 {
