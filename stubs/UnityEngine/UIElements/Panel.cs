@@ -4,7 +4,6 @@
 // Stand-in hooks (not Unity API):
 //   UIElementsRuntime.Update()          runs one UI update of every panel (the player loop calls it each frame).
 //   UIElementsRuntime.ValidateLayout()  runs the layout pass now where something changed.
-//   UIElementsRuntime.screenSize        the screen size panels without a target texture scale from (1920x1080).
 using System;
 using System.Collections.Generic;
 using UnityEngine.StandIn;
@@ -14,7 +13,6 @@ namespace UnityEngine.UIElements
     public interface IPanel : IDisposable
     {
         VisualElement visualTree { get; }
-        ContextType contextType { get; }
         FocusController focusController { get; }
         VisualElement Pick(Vector2 point);
         VisualElement PickAll(Vector2 point, List<VisualElement> picked);
@@ -34,13 +32,12 @@ namespace UnityEngine.UIElements
         {
             this.settings = settings;
             m_Focus = new FocusController(this);
-            m_Root = new VisualElement { name = "PanelRoot" };
+            m_Root = new VisualElement { name = "PanelRoot", pickingMode = PickingMode.Ignore };
             m_Root.elementPanel = this;
             UIElementsRuntime.Register(this);
         }
 
         public VisualElement visualTree => m_Root;
-        public ContextType contextType => ContextType.Player;
         public FocusController focusController => m_Focus;
         public void Dispose() => UIElementsRuntime.Unregister(this);
 
@@ -51,7 +48,7 @@ namespace UnityEngine.UIElements
         {
             get
             {
-                float w = UIElementsRuntime.screenSize.x, h = UIElementsRuntime.screenSize.y;
+                float w = Screen.width, h = Screen.height;
                 var tex = settings != null ? settings.targetTexture : null;
                 if (tex != null) { w = tex.width; h = tex.height; }
                 float s = Scale(w, h);
@@ -63,17 +60,9 @@ namespace UnityEngine.UIElements
         {
             if (settings == null) return 1f;
             float s = settings.scale <= 0 ? 1f : settings.scale;
-            if (settings.scaleMode == PanelScaleMode.ScaleWithScreenSize && settings.referenceResolution.x > 0 && settings.referenceResolution.y > 0)
-            {
-                float rw = w / settings.referenceResolution.x, rh = h / settings.referenceResolution.y;
-                float f = settings.screenMatchMode switch
-                {
-                    PanelScreenMatchMode.Shrink => Math.Min(rw, rh),
-                    PanelScreenMatchMode.Expand => Math.Max(rw, rh),
-                    _ => MathF.Pow(2, (1 - settings.match) * MathF.Log2(rw) + settings.match * MathF.Log2(rh)),
-                };
-                s *= f;
-            }
+            // scale with screen size, matching the width (Unity's default match)
+            if (settings.scaleMode == PanelScaleMode.ScaleWithScreenSize && settings.referenceResolution.x > 0)
+                s *= w / settings.referenceResolution.x;
             return s;
         }
 
@@ -81,8 +70,7 @@ namespace UnityEngine.UIElements
         {
             var f = settings?.screenToPanelSpace;
             if (f != null) return f(screen);
-            var size = UIElementsRuntime.screenSize;
-            float s = Scale(size.x, size.y);
+            float s = Scale(Screen.width, Screen.height);
             return new Vector2(screen.x / s, screen.y / s);
         }
 
@@ -133,8 +121,6 @@ namespace UnityEngine.UIElements
             if (element == null) m_Capture.Remove(pointerId); else m_Capture[pointerId] = element;
             if (old != null)
                 using (var e = PointerCaptureOutEvent.GetPooled(old, element, pointerId)) old.SendEvent(e);
-            if (element != null)
-                using (var e = PointerCaptureEvent.GetPooled(element, old, pointerId)) element.SendEvent(e);
         }
 
         /// <summary>An element leaves this panel: it loses capture, focus and pending repaint.</summary>
@@ -156,7 +142,6 @@ namespace UnityEngine.UIElements
             m_Repaint.Clear();
             foreach (var e in list)
             {
-                e.m_RepaintDirty = false;
                 if (e.generateVisualContent == null || e.elementPanel != this || !IsDisplayed(e)) continue;
                 try { e.generateVisualContent(new MeshGenerationContext(e)); }
                 catch (Exception ex) { Debug.LogException(ex); }
@@ -187,7 +172,6 @@ namespace UnityEngine.UIElements
     {
         static readonly List<RuntimePanel> s_Panels = new List<RuntimePanel>();
         static bool s_Hooked;
-        public static Vector2 screenSize = new Vector2(1920, 1080);
 
         internal static void Register(RuntimePanel p)
         {
@@ -224,7 +208,11 @@ namespace UnityEngine.UIElements
                 p.layoutDirty = false;
                 var changed = LayoutEngine.Run(p.visualTree, p.Size);
                 foreach (var (e, oldRect) in changed)
+                {
+                    // an element that changed size is drawn again
+                    if (e.generateVisualContent != null) p.AddRepaint(e);
                     using (var evt = GeometryChangedEvent.GetPooled(oldRect, e.layout)) { evt.target = e; e.SendEvent(evt); }
+                }
             }
         }
     }
@@ -274,16 +262,14 @@ namespace UnityEngine.UIElements
         public void IgnoreEvent(EventBase evt) => m_Ignored = evt;
         internal bool IsIgnored(EventBase evt) => evt != null && ReferenceEquals(m_Ignored, evt);
 
-        /// <summary>FocusOut, FocusIn, Blur, then Focus, as Unity sends them.</summary>
+        /// <summary>FocusOut to the old element, then FocusIn to the new one, as Unity sends them.</summary>
         internal void SwitchFocus(Focusable newFocus)
         {
             var old = m_Focused;
             if (old == newFocus) return;
+            m_Focused = newFocus;
             if (old != null) using (var e = FocusOutEvent.GetPooled(old, newFocus)) old.SendEvent(e);
             if (newFocus != null) using (var e = FocusInEvent.GetPooled(newFocus, old)) newFocus.SendEvent(e);
-            m_Focused = newFocus;
-            if (old != null) using (var e = BlurEvent.GetPooled(old, newFocus)) old.SendEvent(e);
-            if (newFocus != null) using (var e = FocusEvent.GetPooled(newFocus, old)) newFocus.SendEvent(e);
         }
     }
 

@@ -1,6 +1,6 @@
 // Stand-in for Unity UI Toolkit (UnityEngine.UIElements): UIDocument and PanelSettings. Documents with the same
 // PanelSettings share one panel (a document without settings gets a panel of its own); the root element of a
-// document fills its panel, whose size is the screen (UIElementsRuntime.screenSize) or the target texture, divided
+// document fills its panel, whose size is the screen or the target texture, divided
 // by the settings' scale.
 using System;
 using System.Collections.Generic;
@@ -9,31 +9,21 @@ namespace UnityEngine.UIElements
 {
     public class PanelSettings : ScriptableObject
     {
-        internal RuntimePanel m_Panel;
-        internal Func<Vector2, Vector2> screenToPanelSpace;
+        [NonSerialized] internal RuntimePanel m_Panel;
+        [NonSerialized] internal Func<Vector2, Vector2> screenToPanelSpace;
 
-        public ThemeStyleSheet themeStyleSheet { get; set; }
-        public PanelTextSettings textSettings { get; set; }
         public RenderTexture targetTexture { get; set; }
         public PanelScaleMode scaleMode { get; set; } = PanelScaleMode.ConstantPhysicalSize;
         public float scale { get; set; } = 1f;
-        public float referenceDpi { get; set; } = 96f;
-        public float fallbackDpi { get; set; } = 96f;
         public Vector2Int referenceResolution { get; set; } = new Vector2Int(1200, 800);
-        public PanelScreenMatchMode screenMatchMode { get; set; } = PanelScreenMatchMode.MatchWidthOrHeight;
-        public float match { get; set; }
         public float sortingOrder { get; set; }
-        public int targetDisplay { get; set; }
         public bool clearColor { get; set; }
         public Color colorClearValue { get; set; } = new Color(0, 0, 0, 0);
-        public bool clearDepthStencil { get; set; } = true;
 
         public void SetScreenToPanelSpaceFunction(Func<Vector2, Vector2> screentoPanelSpaceFunction) => screenToPanelSpace = screentoPanelSpaceFunction;
 
         internal RuntimePanel Panel => m_Panel ??= new RuntimePanel(this);
     }
-
-    public class PanelTextSettings : ScriptableObject { }
 
     public sealed class UIDocument : MonoBehaviour
     {
@@ -41,9 +31,10 @@ namespace UnityEngine.UIElements
         [SerializeField] VisualTreeAsset sourceAsset;
         [SerializeField] float m_SortingOrder;
 
-        TemplateContainer m_Root;
-        RuntimePanel m_OwnPanel;
-        bool m_Attached;
+        // the live tree and panel are not copied when the object is instantiated
+        [NonSerialized] TemplateContainer m_Root;
+        [NonSerialized] RuntimePanel m_OwnPanel;
+        [NonSerialized] bool m_Attached;
 
         public PanelSettings panelSettings
         {
@@ -94,8 +85,6 @@ namespace UnityEngine.UIElements
                 return m_Root;
             }
         }
-
-        public IPanel runtimePanel => m_Attached ? (IPanel)m_Root.elementPanel : null;
 
         RuntimePanel TargetPanel => m_PanelSettings != null ? m_PanelSettings.Panel : m_OwnPanel ??= new RuntimePanel(null);
 
