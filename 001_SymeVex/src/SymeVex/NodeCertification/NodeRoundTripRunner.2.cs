@@ -5,6 +5,7 @@ using Cysharp.Threading.Tasks;
 using SymeVex.ModularSystemV2;
 using SymeVex.UIToolkit;
 using UniRx;
+using SymeVex.Wrapper;
 using UnityEngine;
 using UnityEngine.UIElements;
 

@@ -421,8 +421,8 @@ namespace SymeVex.NodeCertification
             Module toModule,
             string toPortId)
         {
-            BaseGeneratedNode fromNode = fromModule.GeneratedNode;
-            BaseGeneratedNode toNode = toModule.GeneratedNode;
+            Node fromNode = fromModule.GeneratedNode;
+            Node toNode = toModule.GeneratedNode;
             // The true argument looks up an output port and false looks up an input port, so the
             // same ID can name a port on each side.
             Port fromPort = fromNode.FindPort(fromPortId, true);

@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using Cysharp.Threading.Tasks;
 using GaltaLia;
 using SymeVex.ModularSystemV2;
-using SymeVex.ModularSystemV2.Generated;
 using SymeVex.UIToolkit;
 using UnityEngine;
 
@@ -108,7 +107,7 @@ namespace SymeVex.NodeCertification
 
                 floatModule.currentValue.Value = 7.0f;
                 floatModule.UserLabel = "RoundTrip Float";
-                appMediaModule.SetMediaPath(ExpectedAppMediaPath, notifyModeChanged: false);
+                appMediaModule.SetMediaPath(ExpectedAppMediaPath, shouldLoad: false);
                 appMediaModule.UserLabel = "RoundTrip App Media";
                 // An explicit label proves the automatically named web source is persisted.
                 appTextureSourceModule.sourceName.Value = ExpectedAppTextureSourceName;
@@ -128,9 +127,9 @@ namespace SymeVex.NodeCertification
                 RequireGeneratedNode(appTextureSourceModule,
                     "AppTextureSourceModule after fixture setup");
 
-                Port floatOutput = floatModule.GeneratedNode.FindPort(nameof(floatModule.Out), true);
+                Port floatOutput = floatModule.GeneratedNode.FindPort("Out", true);
                 Port focusSource = mosaicModule.GeneratedNode.FindPort(
-                    nameof(mosaicModule.FocusSource), false);
+                    "FocusSource", false);
                 RequireNotNull(floatOutput, "Float output port 'Out' was not found.");
                 RequireNotNull(focusSource, "Adaptive Mosaic input port 'FocusSource' was not found.");
                 Require(connectionManager.CreateConnectionPublic(floatOutput, focusSource, false),

@@ -96,10 +96,10 @@ namespace SymeVex.NodeCertification
                 // no Switch node is added, which would otherwise change the module count checked
                 // before saving.
                 Require(connectionManager.CreateConnectionPublic(
-                            sceneOut, render.GetSceneSlotPort(0), buildSwitchNode: false),
+                            sceneOut, render.GetSceneSlotPort(0)),
                         "Failed to connect CopyToPoints.Scene to Render slot 0.");
                 Require(connectionManager.CreateConnectionPublic(
-                            lightSceneOut, render.GetSceneSlotPort(1), buildSwitchNode: false),
+                            lightSceneOut, render.GetSceneSlotPort(1)),
                         "Failed to connect Light.Scene to Render slot 1.");
                 // Connections take effect over the next frames; CountScenePorts runs afterwards so
                 // any slots added by these connections are counted.

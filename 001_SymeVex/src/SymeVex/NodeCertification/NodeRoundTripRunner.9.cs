@@ -403,7 +403,7 @@ namespace SymeVex.NodeCertification
                     {
                         lineSpacing = 1f,
                         letterSpacing = 0f,
-                        alignment = TextOutlineBuilder.HorizontalAlign.Left,
+                        alignment = (int)Text3DModule.HorizontalAlign.Left,
                         detail = 0.5f
                     };
                     // The layout is built into normalized coordinates; points right of the

@@ -437,5 +437,24 @@ namespace SymeVex.NodeCertification
                 await UniTask.DelayFrame(2);
             }
         }
+
+        /// <summary>
+        /// Main SvgLayer fixture (viewBox 0 0 100 100), three top-level elements in this order:
+        /// "box" (centred 50x50 square in the given colour), "line" (green stroke across the bottom
+        /// band) and "pic" (blue 20x20 embedded PNG in the top-left corner).
+        /// </summary>
+        private static string SvgFixture(string boxColor)
+        {
+            var blue = new Texture2D(2, 2, TextureFormat.RGBA32, false);
+            blue.SetPixels32(Enumerable.Repeat(new Color32(0, 0, 255, 255), 4).ToArray());
+            blue.Apply();
+            string png = Convert.ToBase64String(blue.EncodeToPNG());
+            Destroy(blue);
+            return "<svg xmlns=\"http://www.w3.org/2000/svg\" xmlns:xlink=\"http://www.w3.org/1999/xlink\" viewBox=\"0 0 100 100\">\n" +
+                $"  <rect id=\"box\" x=\"25\" y=\"25\" width=\"50\" height=\"50\" fill=\"{boxColor}\"/>\n" +
+                "  <line id=\"line\" x1=\"10\" y1=\"90\" x2=\"90\" y2=\"90\" stroke=\"#00ff00\" stroke-width=\"12\"/>\n" +
+                $"  <image id=\"pic\" x=\"0\" y=\"0\" width=\"20\" height=\"20\" xlink:href=\"data:image/png;base64,{png}\"/>\n" +
+                "</svg>\n";
+        }
     }
 }

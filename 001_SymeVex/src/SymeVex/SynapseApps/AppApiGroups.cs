@@ -6,7 +6,6 @@ using System.Reflection;
 using Cysharp.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using SymeVex.Content;
-using SymeVex.FilterGraph;
 using SymeVex.Layer;
 using SymeVex.ModularSystemV2;
 using Module = SymeVex.ModularSystemV2.Module;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Lasp;
 using SymeVex.ModularSystemV2;
+using SymeVex.Wrapper;
 using UnityEngine;
 
 namespace SymeVex.SynapseApps

@@ -446,7 +446,7 @@ namespace SymeVex.SynapseApps.DevTools
         {
             var from = ResolvePort(wire.From, PortDirection.Output, modules, byGuid);
             var to = ResolvePort(wire.To, PortDirection.Input, modules, byGuid);
-            if (!EdgeManager.instance.CreateConnectionPublic(from, to, showFeedback: false))
+            if (!EdgeManager.instance.CreateConnectionPublic(from, to))
                 throw SynapseAppApiException.InvalidParams("rejected by validation (incompatible port types, or it would create a cycle).");
         }
 
