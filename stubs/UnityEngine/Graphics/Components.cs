@@ -54,7 +54,10 @@ namespace UnityEngine
         }
     }
 
-    public class Renderer : Component { }
+    public class Renderer : Component
+    {
+        public bool enabled { get; set; } = true;
+    }
 
     public class MeshRenderer : Renderer { }
 

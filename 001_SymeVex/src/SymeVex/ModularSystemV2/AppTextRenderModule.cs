@@ -582,7 +582,7 @@ namespace SymeVex.ModularSystemV2
                 fontSize.Value,
                 MapAlignment(alignment.Value, verticalAlignment.Value),
                 new Vector2(outputRT.width, outputRT.height),
-                wordWrap: true);
+                wrap: true);
             rasterizer.SetText(text.Value);
             TextRasterizer.Placement placement = CurrentPlacement();
             TextRasterizer.Style style = CurrentStyle();

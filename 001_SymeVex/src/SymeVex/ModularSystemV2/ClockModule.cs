@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using SymeVex.UIToolkit;
 using UniRx;
 using UnityEngine;
+using UnityEngine.UIElements;
 
 namespace SymeVex.ModularSystemV2
 {

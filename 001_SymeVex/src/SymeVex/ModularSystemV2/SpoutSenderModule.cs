@@ -4,6 +4,7 @@ using Klak.Syphon;
 using SymeVex.UIToolkit;
 using UniRx;
 using UnityEngine;
+using UnityEngine.UIElements;
 
 namespace SymeVex.ModularSystemV2
 {

@@ -4,7 +4,6 @@ using SymeVex.UIToolkit;
 using TMPro;
 using UniRx;
 using UnityEngine;
-using UnityEngine.Playables;
 using UnityEngine.UIElements;
 
 namespace SymeVex.ModularSystemV2

@@ -1,11 +1,90 @@
+using System;
+using System.IO;
+using System.Reflection;
+using Cysharp.Threading.Tasks;
+using SymeVex.ModularSystemV2;
+using SymeVex.UIToolkit;
+using UnityEngine;
+using UnityEngine.StandIn;
+using UnityEngine.UIElements;
+
 namespace SymeVex.Startup
 {
-    // The start: builds the main scene in code (what the missing scene asset held) and hands over to the player loop.
-    public static class MainScene
+    /// <summary>
+    /// The start: builds the main scene in code, as the scene asset did (its GameObjects, their components, the
+    /// serialized references between them, the views), then hands over to the player loop. Command-line flags
+    /// are read by the program's own [RuntimeInitializeOnLoadMethod] runners.
+    /// </summary>
+    public static partial class MainScene
     {
         public static int Main(string[] args)
         {
-            return 0;
+            Player.Boot();
+            Build();
+            Player.SceneLoaded();
+            return Player.Run();
         }
+
+        /// <summary>The scene's objects, in the order the scene held them; each part is activated when wired.</summary>
+        public static void Build()
+        {
+            BuildNodeEditor();
+        }
+
+        public static UIDocument Document { get; private set; }
+
+        static void BuildNodeEditor()
+        {
+            var ui = Inactive("UI");
+            Document = ui.AddComponent<UIDocument>();
+            Document.visualTreeAsset = View("MainScene");
+            Wire(ui.AddComponent<UIManager>(), ("uiDocument", Document), ("windowAsset", View("Window")),
+                ("windowStyleSheet", ScriptableObject.CreateInstance<StyleSheet>()));
+            ui.SetActive(true);
+
+            var editor = Inactive("NodeEditor");
+            editor.AddComponent<NodeRegistry>();
+            editor.AddComponent<SelectionManager>();
+            var controlPanels = editor.AddComponent<ControlPanelManager>();
+            var widgetPanels = editor.AddComponent<WidgetPanelManager>();
+            var edgeManager = editor.AddComponent<EdgeManager>();
+            Wire(edgeManager, ("uiDocument", Document), ("nodeStyleSheet", ScriptableObject.CreateInstance<StyleSheet>()),
+                ("controlPanelManager", controlPanels), ("widgetPanelManager", widgetPanels));
+            editor.SetActive(true);
+            ReportWhenReady(edgeManager).Forget();
+        }
+
+        static async UniTaskVoid ReportWhenReady(EdgeManager edgeManager)
+        {
+            await edgeManager.WaitForStartupReady;
+            Debug.Log($"[MainScene] Node editor ready; active project: {edgeManager.ProjectManager?.ActiveProject?.ProjectName}");
+        }
+
+        /// <summary>A new inactive GameObject: components added to it wait for activation, so their fields can be
+        /// wired first, as a scene's are before Awake.</summary>
+        static GameObject Inactive(string name)
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            return go;
+        }
+
+        /// <summary>Sets a component's serialized fields by name, as the scene file did.</summary>
+        static T Wire<T>(T component, params (string field, object value)[] fields) where T : Component
+        {
+            foreach (var (field, value) in fields)
+            {
+                FieldInfo info = null;
+                for (var t = component.GetType(); info == null && t != null; t = t.BaseType)
+                    info = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                if (info == null) throw new MissingFieldException(component.GetType().Name, field);
+                info.SetValue(component, value);
+            }
+            return component;
+        }
+
+        /// <summary>A view shipped with the program (001_SymeVex/Assets/UIToolkit/{name}.uxml).</summary>
+        static VisualTreeAsset View(string name) =>
+            VisualTreeAsset.LoadFromFile(Path.Combine(Application.dataPath, "UIToolkit", name + ".uxml"));
     }
 }
