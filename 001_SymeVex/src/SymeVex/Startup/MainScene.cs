@@ -57,7 +57,7 @@ namespace SymeVex.Startup
         static async UniTaskVoid ReportWhenReady(EdgeManager edgeManager)
         {
             await edgeManager.WaitForStartupReady;
-            Debug.Log($"[MainScene] Node editor ready; active project: {edgeManager.ProjectManager?.ActiveProject?.ProjectName}");
+            Debug.Log($"[MainScene] Node editor ready; active project: {edgeManager.ProjectManager?.ActiveProject?.projectName}");
         }
 
         /// <summary>A new inactive GameObject: components added to it wait for activation, so their fields can be

@@ -25,7 +25,6 @@ namespace SymeVex.UIToolkit
 
         public BoxSelectionManipulator(VisualElement target, VisualElement contentLayer)
         {
-            this.target = target;
             this.contentLayer = contentLayer;
 
             selectionBox = new VisualElement();
@@ -42,6 +41,8 @@ namespace SymeVex.UIToolkit
             selectionBox.style.backgroundColor = new Color(0.3f, 0.5f, 1f, 0.1f);
             selectionBox.style.display = DisplayStyle.None;
             selectionBox.pickingMode = PickingMode.Ignore;
+            // Set last: the target's registration adds the selection box, which must exist by then.
+            this.target = target;
         }
 
         protected override void RegisterCallbacksOnTarget()
