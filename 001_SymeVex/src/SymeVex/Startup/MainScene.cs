@@ -25,11 +25,29 @@ namespace SymeVex.Startup
             return Player.Run();
         }
 
-        /// <summary>The scene's objects, in the order the scene held them; each part is activated when wired.</summary>
+        /// <summary>The scene's objects, in the order the scene held them; each part is activated when wired.
+        /// Each area builds its own part (MainScene.{Area}.cs); a later part finds an earlier one's objects.</summary>
         public static void Build()
         {
             BuildNodeEditor();
+            BuildSettingsAndControl();  // settings, licence, dialogs, menu bar, tempo, OSC, MIDI devices
+            BuildMapping();             // MIDI/keyboard/OSC learn and mapping
+            BuildLayersAndContent();    // layers, compositor, master output, content library, output, mapper
+            BuildNodeValues();          // what the value, math, signal and text nodes need
+            BuildNodeTextures();        // what the texture, FX, field, buffer and analysis nodes need
+            BuildNodeSources();         // what the source, 3D, text, layer-control, group, script, DMX nodes need
+            BuildApps();                // HTML apps, MCP server, semantic search
+            BuildProject();             // project save/load, autosave, startup sequence (last: it drives the start)
         }
+
+        static partial void BuildSettingsAndControl();
+        static partial void BuildMapping();
+        static partial void BuildLayersAndContent();
+        static partial void BuildNodeValues();
+        static partial void BuildNodeTextures();
+        static partial void BuildNodeSources();
+        static partial void BuildApps();
+        static partial void BuildProject();
 
         public static UIDocument Document { get; private set; }
 
@@ -62,7 +80,7 @@ namespace SymeVex.Startup
 
         /// <summary>A new inactive GameObject: components added to it wait for activation, so their fields can be
         /// wired first, as a scene's are before Awake.</summary>
-        static GameObject Inactive(string name)
+        internal static GameObject Inactive(string name)
         {
             var go = new GameObject(name);
             go.SetActive(false);
@@ -70,7 +88,7 @@ namespace SymeVex.Startup
         }
 
         /// <summary>Sets a component's serialized fields by name, as the scene file did.</summary>
-        static T Wire<T>(T component, params (string field, object value)[] fields) where T : Component
+        internal static T Wire<T>(T component, params (string field, object value)[] fields) where T : Component
         {
             foreach (var (field, value) in fields)
             {
@@ -84,7 +102,7 @@ namespace SymeVex.Startup
         }
 
         /// <summary>A view shipped with the program (001_SymeVex/Assets/UIToolkit/{name}.uxml).</summary>
-        static VisualTreeAsset View(string name) =>
+        internal static VisualTreeAsset View(string name) =>
             VisualTreeAsset.LoadFromFile(Path.Combine(Application.dataPath, "UIToolkit", name + ".uxml"));
     }
 }
