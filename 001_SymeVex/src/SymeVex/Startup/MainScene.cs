@@ -80,7 +80,7 @@ namespace SymeVex.Startup
 
         /// <summary>A new inactive GameObject: components added to it wait for activation, so their fields can be
         /// wired first, as a scene's are before Awake.</summary>
-        internal static GameObject Inactive(string name)
+        static GameObject Inactive(string name)
         {
             var go = new GameObject(name);
             go.SetActive(false);
@@ -88,7 +88,7 @@ namespace SymeVex.Startup
         }
 
         /// <summary>Sets a component's serialized fields by name, as the scene file did.</summary>
-        internal static T Wire<T>(T component, params (string field, object value)[] fields) where T : Component
+        static T Wire<T>(T component, params (string field, object value)[] fields) where T : Component
         {
             foreach (var (field, value) in fields)
             {
@@ -102,7 +102,7 @@ namespace SymeVex.Startup
         }
 
         /// <summary>A view shipped with the program (001_SymeVex/Assets/UIToolkit/{name}.uxml).</summary>
-        internal static VisualTreeAsset View(string name) =>
+        static VisualTreeAsset View(string name) =>
             VisualTreeAsset.LoadFromFile(Path.Combine(Application.dataPath, "UIToolkit", name + ".uxml"));
     }
 }
