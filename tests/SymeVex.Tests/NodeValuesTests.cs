@@ -1,0 +1,203 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using DG.Tweening;
+using SymeVex.ModularSystemV2;
+using SymeVex.UIToolkit;
+using UniRx;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Xunit;
+
+namespace SymeVex.Tests
+{
+    /// <summary>Value, math, logic, signal, time, text and data nodes (issue 5: J14-J17), created from the node
+    /// library, connected, fed and saved as the node editor does it.</summary>
+    public class NodeValuesTests
+    {
+        static Module Create(string id) =>
+            (Module)ModuleFactory.instance.CreateModuleFromNodeInfo(NodeLibrary.GetNodeInfoByID(id), Vector2.zero);
+        static Port In(Module m, string port) => m.GeneratedNode.FindPort(port, false);
+        static Port Out(Module m, string port) => m.GeneratedNode.FindPort(port, true);
+        static object Read(Module m, string port) => Out(m, port).Value.Value;
+        static void Set(Module m, string port, object value) => In(m, port).Value.Value = value;
+        static void Fire(Module m, string port) => In(m, port).FireEvent();
+        static void Connect(Module from, string fromPort, Module to, string toPort) =>
+            Assert.True(EdgeManager.instance.CreateConnectionPublic(Out(from, fromPort), In(to, toPort)));
+
+        /// <summary>Counts the triggers an output sends from now on (its current value is not one).</summary>
+        static Func<int> Count(Module m, string port)
+        {
+            int count = 0;
+            Out(m, port).OnValueChanged.Skip(1).Subscribe(_ => count++);
+            return () => count;
+        }
+
+        /// <summary>Saves the active graph as the project file holds it and loads it back; the loaded nodes by guid.</summary>
+        static Dictionary<string, Module> SaveAndLoad()
+        {
+            var serializer = EdgeManager.instance.NodeProjectSerializer;
+            var json = JsonUtility.ToJson(serializer.SerializeProject(EdgeManager.instance.ProjectManager.ActiveProject));
+            var loading = serializer.LoadProject(JsonUtility.FromJson<NodeProjectInformation>(json)).GetAwaiter();
+            Harness.Until(() => loading.IsCompleted);
+            Harness.Frames(2);
+            return loading.GetResult().modules.ToDictionary(m => m.moduleData.guidStr);
+        }
+
+        static T Loaded<T>(Dictionary<string, Module> loaded, Module before) where T : Module =>
+            Assert.IsType<T>(loaded[before.moduleData.guidStr]);
+
+        [Fact]
+        public void MathAndLogicNodesComputeFromTheirInputsAndKeepThemOverSaveAndLoad()
+        {
+            Harness.Start();
+            var number = Create("float");
+            var add = Create("add");
+            var divide = Create("divide");
+            var counter = Create("Counter");
+            Connect(number, "Out", add, "A");
+            Connect(add, "Result", divide, "A");
+            Set(number, "In", 2f);
+            Set(add, "B", 3f);
+            Assert.Equal(5f, Read(add, "Result"));
+            Set(divide, "B", 2f);
+            Assert.Equal(2.5f, Read(divide, "Result"));
+            Set(divide, "B", 0f);                       // a zero divisor sends nothing: the last quotient stays
+            Assert.Equal(2.5f, Read(divide, "Result"));
+
+            Set(counter, "Max Value", 2);
+            for (int i = 0; i < 3; i++) Fire(counter, "Count Trigger");
+            Assert.Equal(0, Read(counter, "Count Output"));      // 1, 2, then past max back to min
+            Fire(counter, "Count Trigger");
+
+            var loaded = SaveAndLoad();
+            Assert.Equal(2f, Loaded<FloatModule>(loaded, number).currentValue.Value);
+            Assert.Equal(5f, Read(loaded[add.moduleData.guidStr], "Result"));
+            var counterAfter = Loaded<CounterModule>(loaded, counter);
+            Assert.Equal((1, 2), (counterAfter.currentCount.Value, counterAfter.maxValue.Value));
+            Assert.Single(EdgeManager.instance.ProjectManager.ActiveProject.connections,
+                c => c.ToPort.GetModule() == loaded[divide.moduleData.guidStr]);
+        }
+
+        [Fact]
+        public void ValueUiAndColorNodesSendWhatIsPressedPickedAndMixed()
+        {
+            Harness.Start();
+            var button = Create("Button");
+            Harness.Frames(1);
+            var press = button.GeneratedNode.Q<LayerButton>();
+            UIElementsInput.PointerDown(press.panel, press.worldBound.center);
+            Assert.Equal(true, Read(button, "Bool Output"));
+            UIElementsInput.PointerUp(press.panel, press.worldBound.center);
+            Assert.Equal(false, Read(button, "Bool Output"));
+
+            var choice = (EnumModule)Create("Enum");
+            choice.entriesText.Value = "Red\nGreen\nBlue";
+            Fire(choice, "Next");
+            Fire(choice, "Next");
+            Assert.Equal(("Blue", 2, 3), (Read(choice, "Name"), Read(choice, "IndexOut"), Read(choice, "Count")));
+
+            var values = Create("FloatArray");
+            values.GeneratedNode.Query<FloatField>().ToList()[1].value = 2.5f;
+            Set(values, "Index", 3);                     // wraps over the two entries
+            Assert.Equal(2.5f, Read(values, "Value"));
+
+            var color = Create("SymeVex.ModularSystemV2.ColorModule");
+            var adjust = Create("ColorAdjust");
+            var split = Create("ColorSplit");
+            Connect(color, "Color Out", adjust, "Color");
+            Connect(adjust, "Color", split, "Color");
+            Set(color, "Color In", Color.red);
+            Set(adjust, "Hue Shift", 1f / 3f);
+            Assert.Equal((0f, 1f, 0f), ((float)Read(split, "R or H"), (float)Read(split, "G or S"), (float)Read(split, "B or V")));
+
+            var loaded = SaveAndLoad();
+            Assert.Equal("Blue", Read(loaded[choice.moduleData.guidStr], "Name"));
+            Assert.Equal(2.5f, Read(loaded[values.moduleData.guidStr], "Value"));
+            Assert.Equal(1f / 3f, In(loaded[adjust.moduleData.guidStr], "Hue Shift").Value.Value);
+            Assert.Equal(1f, Read(loaded[split.moduleData.guidStr], "G or S"));
+        }
+
+        [Fact]
+        public void EasingAndLfoMoveOverFramesWithTheChosenShapeAndKeepItOverSaveAndLoad()
+        {
+            Harness.Start();
+            var easing = (EasingModule)Create("SymeVex.ModularSystemV2.EasingModule");
+            var completed = Count(easing, "On Complete");
+            easing.currentEase.Value = Ease.OutQuad;
+            Set(easing, "End Value", 10f);
+            Set(easing, "Duration", 0.4f);
+            float start = Time.time;
+            var seen = new List<float>();
+            while (Time.time - start < 0.5f)
+            {
+                Harness.Frames(1);
+                float p = Mathf.Min(1f, (Time.time - start) / 0.4f);
+                Assert.Equal(10f * p * (2f - p), (float)Read(easing, "Easing Value"), 3);
+                seen.Add((float)Read(easing, "Easing Value"));
+            }
+            Assert.Contains(seen, v => v > 5f && v < 9.9f);
+            Assert.Equal(1, completed());
+
+            var lfo = (LFOModule)Create("SymeVex.ModularSystemV2.LFOModule");
+            lfo.currentClock.Value = LFOModule.ClockSource.Free;
+            lfo.currentWaveform.Value = LFOModule.Waveform.Saw;
+            Set(lfo, "FreeRate", 2f);
+            var cycles = Count(lfo, "Cycle Trigger");
+            Harness.Frames(1);
+            float before = (float)Read(lfo, "Value"), at = Time.time;
+            Harness.Frames(40);
+            float expected = (before + 2f * (Time.time - at)) % 1f;
+            Assert.Equal(expected, (float)Read(lfo, "Value"), 3);
+            Assert.Equal(Mathf.FloorToInt(before + 2f * (Time.time - at)), cycles());
+
+            var loaded = SaveAndLoad();
+            Assert.Equal(Ease.OutQuad, Loaded<EasingModule>(loaded, easing).currentEase.Value);
+            var lfoAfter = Loaded<LFOModule>(loaded, lfo);
+            Assert.Equal((LFOModule.Waveform.Saw, LFOModule.ClockSource.Free), (lfoAfter.currentWaveform.Value, lfoAfter.currentClock.Value));
+            Assert.Equal(2f, In(lfoAfter, "FreeRate").Value.Value);
+        }
+
+        [Fact]
+        public void TextAndDataNodesCombinePickAndReportErrorsAndKeepThemOverSaveAndLoad()
+        {
+            Harness.Start();
+            var hello = Create("string");
+            var world = Create("string");
+            var combine = Create("StringCombine");
+            Connect(hello, "Out", combine, "String A");
+            Connect(world, "Out", combine, "String B");
+            Set(hello, "In", "Hello");
+            Set(world, "In", "World");
+            Assert.Equal("Hello World", Read(combine, "Combined String"));
+
+            var json = Create("string");
+            var path = (JsonPathModule)Create("JsonPath");
+            Connect(json, "Out", path, "JSON");
+            Set(json, "In", "{\"a\":{\"b\":[1,2.5]}}");
+            Set(path, "Path", "a.b[1]");
+            Assert.Equal(("2.5", 2.5f, true), (Read(path, "Out"), Read(path, "Number"), Read(path, "Found")));
+            Set(path, "Path", "a.b[");                   // not a path: nothing is found
+            Assert.Equal(("", false), (Read(path, "Out"), Read(path, "Found")));
+            Set(path, "Path", "a.b[0]");
+
+            var http = Create("HttpRequest");
+            var errors = Count(http, "Error");
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            Set(http, "URL", $"http://127.0.0.1:{closedPort}/data.json");
+            Harness.Until(() => errors() > 0);
+            Assert.Equal(0, Read(http, "Status"));
+
+            var loaded = SaveAndLoad();
+            Assert.Equal("a.b[0]", Loaded<JsonPathModule>(loaded, path).currentPath.Value);
+            Assert.Equal("1", Read(loaded[path.moduleData.guidStr], "Out"));
+            Assert.Equal($"http://127.0.0.1:{closedPort}/data.json", Loaded<HttpRequestModule>(loaded, http).currentUrl.Value);
+            Assert.Equal("Hello World", Read(loaded[combine.moduleData.guidStr], "Combined String"));
+        }
+    }
+}
