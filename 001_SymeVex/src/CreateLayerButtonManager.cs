@@ -6,7 +6,7 @@ using UnityEngine;
 /// </summary>
 public class CreateLayerButtonManager : MonoBehaviour
 {
-    [SerializeField] private LayerFactory layerFactory;
+    [SerializeField] private SymeVex.Layer.LayerFactory layerFactory;
     [SerializeField] private LayerInfomation layerInfo;
 
     [SerializeField] private LayerInfomation.LayerType layerType;
@@ -55,6 +55,6 @@ public class CreateLayerButtonManager : MonoBehaviour
     public void CreateLayerFromButton()
     {
         InitLayerInfo();
-        layerFactory.CreateLayer(layerInfo);
+        if (layerInfo.Layer_Type == LayerInfomation.LayerType.Group) layerFactory.CreateNewGroupLayer(); else layerFactory.CreateNewLayer();
     }
 }

@@ -1,5 +1,7 @@
 using UnityEngine;
 
+namespace SymeVex.ModularSystem
+{
 /// <summary>
 /// Scrolls the node canvas when the mouse crosses past the edge markers, faster the further past it
 /// goes.
@@ -98,4 +100,5 @@ public class EdgeManager : MonoBehaviour
         }
         #endregion
     }
+}
 }

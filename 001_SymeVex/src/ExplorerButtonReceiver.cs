@@ -28,7 +28,7 @@ public class ExplorerButtonReceiver : MonoBehaviour
         if(layerUISettingsManager.isSelect == true)
         {
             //Unity
-            if(matInfo.FileType == FileType.Unity)
+            if(matInfo.FileType == FileType.Mp4)
             {
                 layerUISettingsManager.SetUpUnityVideoUI(matInfo);
             }

@@ -1,6 +1,7 @@
 using System;
 using UniRx;
 using UnityEngine;
+using SymeVex.Layer;
 
 public class LayerPresenterCommon : MonoBehaviour
 {

@@ -13,7 +13,7 @@ public class LayerSettingsManager : MonoBehaviour
 	public LayerInfomation layerInfo;
 	public LayerInfomation LayerInfo { get { return layerInfo; } set { layerInfo = value; } }
 	[SerializeField]
-	private LayerFactory layerFactory;
+	private SymeVex.Layer.LayerFactory layerFactory;
 
 	[SerializeField]
 	public int local_x_width;
@@ -83,7 +83,7 @@ public class LayerSettingsManager : MonoBehaviour
 
 		// Looks the factory up by its exact object name, so renaming it in the scene breaks this
 		// lookup.
-		layerFactory = GameObject.Find("LayerFactory").GetComponent<LayerFactory>();
+		layerFactory = GameObject.Find("LayerFactory").GetComponent<SymeVex.Layer.LayerFactory>();
 	}
 
 	private void Start()

@@ -1,6 +1,5 @@
 using System;
 using Newtonsoft.Json;
-using SymeVex.FxGroupModuleSystem;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Serialization;
@@ -17,7 +16,7 @@ public class LayerUISettingsManager : MonoBehaviour
 
     [SerializeField] bool isLayerGroup;
 
-    [SerializeField] LayerFactory layerFactory;
+    [SerializeField] SymeVex.Layer.LayerFactory layerFactory;
 
     #region Layer本体
 
@@ -126,7 +125,7 @@ public class LayerUISettingsManager : MonoBehaviour
 
         // Looked up by name, so a scene object called exactly "LayerFactory" must exist when Start
         // runs, or this throws.
-        layerFactory = GameObject.Find("LayerFactory").GetComponent<LayerFactory>();
+        layerFactory = GameObject.Find("LayerFactory").GetComponent<SymeVex.Layer.LayerFactory>();
 
         #endregion
 

@@ -1,4 +1,3 @@
-using Founder.PowerPoint;
 using TMPro;
 using UnityEngine;
 
@@ -47,7 +46,7 @@ public class MidiInfoToggleContentManager : MonoBehaviour {
       MidiInputManager.MidiChannel midiChannel,
       int midiNum,
       KeyCode keyCode,
-      bool isKeybord) {
+      bool isKeybord = false) {
     // Keyboard links show only the key name; otherwise the label reads channel, "Num", then the
     // number, e.g. a channel enum value followed by "Num36".
     if (isKeybord) {

@@ -1,12 +1,12 @@
 using JetBrains.Annotations;
 using RendaRo;
 using SymeVex.FloatingWindow;
-using SymeVex.FxGroupModuleSystem;
 using SymeVex.ModularSystem;
-using SymeVex.ModularSystem.Nodes.FxGroup;
 using UnityEngine;
 using UnityEngine.EventSystems;
 
+namespace SymeVex.ModularSystem
+{
 /// <summary>
 /// Creates modules under the current node project at the last Tab-press mouse location, then hides
 /// the list window.
@@ -20,7 +20,7 @@ public class ModuleFactory : MonoBehaviour
 	private Vector3 position;
 	[SerializeField] private Vector3 lastMouseWorldPos;
 
-	[SerializeField] private FloatingWindow floatingWindow;
+	[SerializeField] private FloatingWindow.FloatingWindow floatingWindow;
 
 	#region Prefab
 
@@ -104,4 +104,5 @@ public class ModuleFactory : MonoBehaviour
 	{
 		floatingWindow.Minimize();
 	}
+}
 }

@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using SymeVex.FxGroupModuleSystem;
 
 /// <summary>
 /// Mask panel for a layer. It keeps the mask material and a preview of its sprite.

@@ -3,7 +3,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using SymeVex;
-using SynapseIMGUI;
 
 using TMPro;
 
@@ -38,8 +37,8 @@ public class UIInspector : MonoBehaviour, IMidiHandler
         KeybordInputManager.Instance.uIInspectorList.Add(this.gameObject.GetComponent<UIInspector>());
         // The mapping manager is looked up by object name, so the scene needs an object named
         // exactly "MidiMappingManager" with a child "MappingToggleController".
-        var midiMappingManager = GameObject.Find("MidiMappingManager").GetComponent<MidiMappingManager>();
-        uIInspectorGUIManager = midiMappingManager.uIInspectorGUIManager;
+        var midiMappingManager = GameObject.Find("MidiMappingManager");
+        uIInspectorGUIManager = FindObjectOfType<UIInspectorGUIManager>(true);
         mappingToggleController = midiMappingManager.transform.Find("MappingToggleController").GetComponent<MappingToggleController>();
 
         for (int i = 0; i < toggleUIInfoList.Count; i++) 

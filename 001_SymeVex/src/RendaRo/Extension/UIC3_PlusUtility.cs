@@ -1,4 +1,3 @@
-using RendaRo.Runtime;
 using UnityEngine;
 
 namespace RendaRo.Extension 

@@ -1,5 +1,4 @@
 using SymeVex.Layer;
-using SymeVex.Keymap;
 using System.Collections.Generic;
 using UnityEngine;
 using System.Linq;

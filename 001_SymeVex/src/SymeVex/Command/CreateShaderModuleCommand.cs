@@ -1,5 +1,6 @@
 using RendaRo;
 using UnityEngine;
+using SymeVex.ModularSystem;
 
 namespace SymeVex.Command
 {

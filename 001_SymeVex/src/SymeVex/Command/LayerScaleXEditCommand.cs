@@ -1,5 +1,4 @@
 using SymeVex.Layer;
-using SymeVex.SynapseDebug;
 using TMPro;
 using UnityEngine;
 

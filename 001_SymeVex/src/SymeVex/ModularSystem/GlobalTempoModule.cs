@@ -2,6 +2,7 @@ using System;
 using TMPro;
 using UniRx;
 using UnityEngine;
+using SymeVex.Wrapper;
 
 
 namespace SymeVex.ModularSystem

@@ -5,7 +5,6 @@ using System.Linq;
 using UniRx;
 using RendaRo;
 using TMPro;
-using MRAS;
 using Cysharp.Threading.Tasks;
 
 namespace SymeVex.ModularSystem

@@ -7,7 +7,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UniRx;
 using SymeVex.Layer;
-using SymeVex.RenderTexturePreView;
 
 namespace SymeVex.ModularSystem
 {

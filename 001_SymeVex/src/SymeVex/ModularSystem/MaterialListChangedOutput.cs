@@ -4,7 +4,6 @@ using UnityEngine;
 using UniRx;
 using RendaRo;
 using TMPro;
-using MRAS;
 using UnityEngine.UIElements;
 using SymeVex.UIToolkit;
 

@@ -2,7 +2,6 @@ using JetBrains.Annotations;
 using RendaRo;
 using System.Collections.Generic;
 using UnityEngine;
-using static RendaRo.UIC3_ConnectionPoints;
 
 namespace SymeVex.ModularSystem
 {
@@ -58,7 +57,7 @@ namespace SymeVex.ModularSystem
         /// Derived modules pass null for data and json here and restore their own state afterwards;
         /// the point lists are cleared first so a repeated Init does not add duplicates.
         /// </summary>
-        public virtual void Init(PolymorphicModuleData moduleData, [CanBeNull] string rawJson ,string id)
+        public virtual void Init(PolymorphicModuleData _moduleData, [CanBeNull] string rawJson ,string id)
         {
                 // Subscriptions are made before the point lists are rebuilt, and each call adds a
                 // new set.

@@ -5,7 +5,6 @@ using System.Linq;
 using UniRx;
 using RendaRo;
 using TMPro;
-using MRAS;
 
 namespace SymeVex.ModularSystem
 {

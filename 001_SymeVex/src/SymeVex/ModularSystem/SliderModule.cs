@@ -4,7 +4,6 @@ using TMPro;
 using UniRx;
 using UnityEngine;
 using UnityEngine.UI;
-using static RendaRo.UIC3_ConnectionPoints;
 
 namespace SymeVex.ModularSystem
 {

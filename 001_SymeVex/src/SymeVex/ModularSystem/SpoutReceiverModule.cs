@@ -4,7 +4,6 @@ using System.Linq;
 using TMPro;
 using UniRx;
 using UnityEngine;
-using static RendaRo.UIC3_ConnectionPoints;
 using Klak.Spout;
 using Klak.Syphon;
 

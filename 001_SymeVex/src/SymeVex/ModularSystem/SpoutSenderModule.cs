@@ -1,7 +1,6 @@
 using TMPro;
 using UniRx;
 using UnityEngine;
-using static RendaRo.UIC3_ConnectionPoints;
 using Klak.Spout;
 using Klak.Syphon;
 using SymeVex.Command;

@@ -3,7 +3,6 @@ using UnityEngine;
 using UniRx;
 using RendaRo;
 using TMPro;
-using MRAS;
 using UnityEngine.UIElements;
 
 namespace SymeVex.ModularSystem
