@@ -5,7 +5,8 @@ namespace RendaRo
     /// <summary>
     /// The mouse on the node canvas: finds the object under it (the highest Priority wins),
     /// keeps the selection, and drives I_UIC3_Clickable / I_UIC3_Draggable objects through press,
-    /// drag and release. Release raises UIC3EventTypes.OnPointerUp with the pressed object.
+    /// drag and release (an object with DisableClick is neither clicked nor dragged). Release
+    /// raises UIC3EventTypes.OnPointerUp with the pressed object.
     /// </summary>
     public class UIC3_Pointer_DalsaliaCustom : MonoBehaviour
     {
@@ -52,7 +53,8 @@ namespace RendaRo
                     clickable.OnPointerDown();
                 }
             }
-            else if (Input.GetMouseButton(0) && pressedObject is I_UIC3_Draggable draggable && draggable.EnableDrag)
+            else if (Input.GetMouseButton(0) && pressedObject is I_UIC3_Draggable draggable && draggable.EnableDrag
+                     && !(pressedObject is I_UIC3_Clickable pressed && pressed.DisableClick))
             {
                 draggable.OnDrag();
             }
