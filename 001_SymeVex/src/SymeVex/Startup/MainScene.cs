@@ -25,11 +25,29 @@ namespace SymeVex.Startup
             return Player.Run();
         }
 
-        /// <summary>The scene's objects, in the order the scene held them; each part is activated when wired.</summary>
+        /// <summary>The scene's objects, in the order the scene held them; each part is activated when wired.
+        /// Each area builds its own part (MainScene.{Area}.cs); a later part finds an earlier one's objects.</summary>
         public static void Build()
         {
             BuildNodeEditor();
+            BuildSettingsAndControl();  // settings, licence, dialogs, menu bar, tempo, OSC, MIDI devices
+            BuildMapping();             // MIDI/keyboard/OSC learn and mapping
+            BuildLayersAndContent();    // layers, compositor, master output, content library, output, mapper
+            BuildNodeValues();          // what the value, math, signal and text nodes need
+            BuildNodeTextures();        // what the texture, FX, field, buffer and analysis nodes need
+            BuildNodeSources();         // what the source, 3D, text, layer-control, group, script, DMX nodes need
+            BuildApps();                // HTML apps, MCP server, semantic search
+            BuildProject();             // project save/load, autosave, startup sequence (last: it drives the start)
         }
+
+        static partial void BuildSettingsAndControl();
+        static partial void BuildMapping();
+        static partial void BuildLayersAndContent();
+        static partial void BuildNodeValues();
+        static partial void BuildNodeTextures();
+        static partial void BuildNodeSources();
+        static partial void BuildApps();
+        static partial void BuildProject();
 
         public static UIDocument Document { get; private set; }
 
@@ -57,7 +75,7 @@ namespace SymeVex.Startup
         static async UniTaskVoid ReportWhenReady(EdgeManager edgeManager)
         {
             await edgeManager.WaitForStartupReady;
-            Debug.Log($"[MainScene] Node editor ready; active project: {edgeManager.ProjectManager?.ActiveProject?.ProjectName}");
+            Debug.Log($"[MainScene] Node editor ready; active project: {edgeManager.ProjectManager?.ActiveProject?.projectName}");
         }
 
         /// <summary>A new inactive GameObject: components added to it wait for activation, so their fields can be
