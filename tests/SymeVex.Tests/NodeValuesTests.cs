@@ -27,12 +27,31 @@ namespace SymeVex.Tests
         static void Connect(Module from, string fromPort, Module to, string toPort) =>
             Assert.True(EdgeManager.instance.CreateConnectionPublic(Out(from, fromPort), In(to, toPort)));
 
+        /// <summary>A pointer press or release on a Button node's button (sent to it, whatever covers it on screen).</summary>
+        static void Press(Module button, bool down)
+        {
+            var target = button.GeneratedNode.Q<LayerButton>();
+            using EventBase e = down ? PointerDownEvent.GetPooled() : PointerUpEvent.GetPooled();
+            e.target = target;
+            target.SendEvent(e);
+        }
+
         /// <summary>Counts the triggers an output sends from now on (its current value is not one).</summary>
         static Func<int> Count(Module m, string port)
         {
             int count = 0;
             Out(m, port).OnValueChanged.Skip(1).Subscribe(_ => count++);
             return () => count;
+        }
+
+        /// <summary>A port of this machine that nothing listens on.</summary>
+        static int FreeLocalPort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         /// <summary>Saves the active graph as the project file holds it and loads it back; the loaded nodes by guid.</summary>
@@ -86,11 +105,9 @@ namespace SymeVex.Tests
         {
             Harness.Start();
             var button = Create("Button");
-            Harness.Frames(1);
-            var press = button.GeneratedNode.Q<LayerButton>();
-            UIElementsInput.PointerDown(press.panel, press.worldBound.center);
+            Press(button, true);
             Assert.Equal(true, Read(button, "Bool Output"));
-            UIElementsInput.PointerUp(press.panel, press.worldBound.center);
+            Press(button, false);
             Assert.Equal(false, Read(button, "Bool Output"));
 
             var choice = (EnumModule)Create("Enum");
@@ -135,7 +152,7 @@ namespace SymeVex.Tests
             {
                 Harness.Frames(1);
                 float p = Mathf.Min(1f, (Time.time - start) / 0.4f);
-                Assert.Equal(10f * p * (2f - p), (float)Read(easing, "Easing Value"), 3);
+                Assert.Equal(10f * p * (2f - p), (float)Read(easing, "Easing Value"), 1e-3);
                 seen.Add((float)Read(easing, "Easing Value"));
             }
             Assert.Contains(seen, v => v > 5f && v < 9.9f);
@@ -150,7 +167,7 @@ namespace SymeVex.Tests
             float before = (float)Read(lfo, "Value"), at = Time.time;
             Harness.Frames(40);
             float expected = (before + 2f * (Time.time - at)) % 1f;
-            Assert.Equal(expected, (float)Read(lfo, "Value"), 3);
+            Assert.Equal(expected, (float)Read(lfo, "Value"), 1e-3);
             Assert.Equal(Mathf.FloorToInt(before + 2f * (Time.time - at)), cycles());
 
             var loaded = SaveAndLoad();
@@ -185,10 +202,7 @@ namespace SymeVex.Tests
 
             var http = Create("HttpRequest");
             var errors = Count(http, "Error");
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int closedPort = FreeLocalPort();
             Set(http, "URL", $"http://127.0.0.1:{closedPort}/data.json");
             Harness.Until(() => errors() > 0);
             Assert.Equal(0, Read(http, "Status"));
@@ -198,6 +212,137 @@ namespace SymeVex.Tests
             Assert.Equal("1", Read(loaded[path.moduleData.guidStr], "Out"));
             Assert.Equal($"http://127.0.0.1:{closedPort}/data.json", Loaded<HttpRequestModule>(loaded, http).currentUrl.Value);
             Assert.Equal("Hello World", Read(loaded[combine.moduleData.guidStr], "Combined String"));
+        }
+
+        [Fact]
+        public void ButtonPressesCountOnceEachOnTheirRisingEdge()
+        {
+            Harness.Start();
+            var counter = Create("Counter");
+            var button = Create("Button");
+            Connect(button, "Bool Output", counter, "Count Trigger");
+            for (int i = 0; i < 2; i++)
+            {
+                Press(button, true);
+                Harness.Frames(2);                       // held down: still one count
+                Press(button, false);
+            }
+            Assert.Equal(2, Read(counter, "Count Output"));
+        }
+
+        [Fact]
+        public void IfFilterSendsTheInputDownTheBranchItsConditionPicks()
+        {
+            Harness.Start();
+            var filter = (IFFilterModule)Create("IFFilter");
+            Set(filter, "Value B", 2f);
+            var onTrue = Count(filter, "True Trigger");
+            var onFalse = Count(filter, "False Trigger");
+            Set(filter, "Value A", 3f);
+            Assert.Equal((3f, 1, 0), (Read(filter, "True Output"), onTrue(), onFalse()));
+            filter.currentCondition.Value = IFFilterModule.Conditions.LessThan;
+            Assert.Equal((3f, 1, 1), (Read(filter, "False Output"), onTrue(), onFalse()));
+        }
+
+        [Fact]
+        public void SwitchForwardsTheChosenSlotAndKeepsItsSlotEdgesOverSaveAndLoad()
+        {
+            Harness.Start();
+            var sw = (SwitchModule)Create("SignalSwitch");
+            var one = Create("float");
+            var two = Create("float");
+            Set(one, "In", 1f);
+            Set(two, "In", 2f);
+            Assert.True(EdgeManager.instance.CreateConnectionPublic(Out(one, "Out"), sw.SlotPort(0)));
+            Assert.True(EdgeManager.instance.CreateConnectionPublic(Out(two, "Out"), sw.SlotPort(1)));
+            Set(sw, "Index", 1.7f);                      // floored
+            Assert.Equal((2f, 1, 2), (sw.OutPort.Value.Value, Read(sw, "CurrentIndex"), Read(sw, "Count")));
+
+            var loaded = Loaded<SwitchModule>(SaveAndLoad(), sw);
+            Assert.Equal(2f, loaded.OutPort.Value.Value);
+            Set(loaded, "Index", 0f);
+            Assert.Equal(1f, loaded.OutPort.Value.Value);
+        }
+
+        [Fact]
+        public void AdsrHoldsSustainWhileTheGateIsOpenThenReleasesToZero()
+        {
+            Harness.Start();
+            var adsr = Create("ADSR");
+            var ended = Count(adsr, "On Release End");
+            Set(adsr, "Attack", 0.05f);
+            Set(adsr, "Decay", 0.05f);
+            Set(adsr, "Sustain", 0.5f);
+            Set(adsr, "Release", 0.1f);
+            Set(adsr, "Gate", true);
+            float opened = Time.time;
+            Harness.Until(() => Time.time - opened > 0.3f);
+            Assert.Equal((0.5f, 0), (Read(adsr, "Envelope"), ended()));
+            Set(adsr, "Gate", false);
+            float closed = Time.time;
+            Harness.Until(() => Time.time - closed > 0.15f);
+            Assert.Equal((0f, 1), (Read(adsr, "Envelope"), ended()));
+        }
+
+        [Fact]
+        public void EasingInYoyoLoopRunsBackWithTheMirroredEaseAndNeverCompletes()
+        {
+            Harness.Start();
+            var easing = (EasingModule)Create("SymeVex.ModularSystemV2.EasingModule");
+            var completed = Count(easing, "On Complete");
+            easing.currentEase.Value = Ease.InCubic;
+            easing.isLoopA.Value = false;                // Yoyo
+            Set(easing, "Duration", 0.2f);
+            Set(easing, "Is Loop", true);
+            float start = Time.time;
+            while (Time.time - start < 0.5f)
+            {
+                Harness.Frames(1);
+                float position = (Time.time - start) / 0.2f;
+                int loop = Mathf.FloorToInt(position);
+                float t = loop % 2 == 0 ? position - loop : 1f - (position - loop);
+                Assert.Equal(t * t * t, (float)Read(easing, "Easing Value"), 1e-3);
+            }
+            Assert.Equal(0, completed());
+        }
+
+        [Fact]
+        public void HttpRequestBodyFromALocalServerFeedsJsonPath()
+        {
+            Harness.Start();
+            int port = FreeLocalPort();
+            using var server = new HttpListener();
+            server.Prefixes.Add($"http://127.0.0.1:{port}/");
+            server.Start();
+            server.GetContextAsync().ContinueWith(t =>
+            {
+                var body = System.Text.Encoding.UTF8.GetBytes("{\"temp\": 21.5}");
+                t.Result.Response.OutputStream.Write(body, 0, body.Length);
+                t.Result.Response.Close();
+            });
+            var http = Create("HttpRequest");
+            var path = Create("JsonPath");
+            Connect(http, "Body", path, "JSON");
+            Set(path, "Path", "temp");
+            var done = Count(http, "Done");
+            Set(http, "URL", $"http://127.0.0.1:{port}/weather");
+            Harness.Until(() => done() > 0);
+            Assert.Equal((200, 21.5f), (Read(http, "Status"), Read(path, "Number")));
+        }
+
+        [Fact]
+        public void LyricSequenceFollowsTheWiredTime()
+        {
+            Harness.Start();
+            var time = Create("float");
+            var lyrics = Create("SymeVex.ModularSystemV2.LyricSequenceModule");
+            Connect(time, "Out", lyrics, "Time");
+            Set(lyrics, "Text", "[00:01.00]first\n[00:03.00]second\n[00:05.00]third");
+            var changed = Count(lyrics, "Changed");
+            Set(time, "In", 3.5f);
+            Harness.Frames(1);
+            Assert.Equal(("second", "third", 1, 0.25f), (Read(lyrics, "Line"), Read(lyrics, "NextLine"), Read(lyrics, "Index"), Read(lyrics, "Progress")));
+            Assert.Equal(1, changed());
         }
     }
 }
