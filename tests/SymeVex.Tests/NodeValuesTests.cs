@@ -121,6 +121,13 @@ namespace SymeVex.Tests
             Set(values, "Index", 3);                     // wraps over the two entries
             Assert.Equal(2.5f, Read(values, "Value"));
 
+            var slider = Create("Slider");
+            var toggle = Create("Toggle");
+            Set(slider, "Max", 10f);
+            Set(slider, "Value", 7.5f);
+            Set(toggle, "In", true);
+            Assert.Equal((7.5f, true), (Read(slider, "Out"), Read(toggle, "Bool Output")));
+
             var color = Create("SymeVex.ModularSystemV2.ColorModule");
             var adjust = Create("ColorAdjust");
             var split = Create("ColorSplit");
@@ -133,6 +140,7 @@ namespace SymeVex.Tests
             var loaded = SaveAndLoad();
             Assert.Equal("Blue", Read(loaded[choice.moduleData.guidStr], "Name"));
             Assert.Equal(2.5f, Read(loaded[values.moduleData.guidStr], "Value"));
+            Assert.Equal((7.5f, true), (Read(loaded[slider.moduleData.guidStr], "Out"), Read(loaded[toggle.moduleData.guidStr], "Bool Output")));
             Assert.Equal(1f / 3f, In(loaded[adjust.moduleData.guidStr], "Hue Shift").Value.Value);
             Assert.Equal(1f, Read(loaded[split.moduleData.guidStr], "G or S"));
         }
@@ -175,6 +183,45 @@ namespace SymeVex.Tests
             var lfoAfter = Loaded<LFOModule>(loaded, lfo);
             Assert.Equal((LFOModule.Waveform.Saw, LFOModule.ClockSource.Free), (lfoAfter.currentWaveform.Value, lfoAfter.currentClock.Value));
             Assert.Equal(2f, In(lfoAfter, "FreeRate").Value.Value);
+        }
+
+        [Fact]
+        public void ClockTapTempoCountdownAndTriggerNodesFollowTimeAndTriggers()
+        {
+            Harness.Start();
+            var clock = Create("Clock");
+            var countdown = Create("Countdown");
+            var done = Count(countdown, "Done");
+            Set(countdown, "Duration", 0.3f);
+            Set(clock, "BPM", 480f);                     // eight beats a second
+            Fire(clock, "Reset");
+            Fire(countdown, "Start");
+            float start = Time.time;
+            Harness.Until(() => Time.time - start > 0.45f);
+            Assert.Equal(Mathf.FloorToInt((Time.time - start) * 8f), Read(clock, "Count"));
+            Assert.Equal((1, 0f, 1f), (done(), Read(countdown, "Remaining"), Read(countdown, "Progress")));
+
+            var tap = Create("TapTempo");
+            var taps = new List<float>();
+            for (int i = 0; i < 4; i++)
+            {
+                Fire(tap, "Tap Input");
+                taps.Add(Time.time);
+                Harness.Frames(12);
+            }
+            float bpm = Enumerable.Range(1, 3).Average(i => 60f / (taps[i] - taps[i - 1]));
+            Assert.Equal((float)Mathf.RoundToInt(bpm), Read(tap, "BPM Output"));
+
+            var divide = Create("TriggerDivide");
+            var divided = Count(divide, "Out");
+            Set(divide, "Divide", 3);
+            for (int i = 0; i < 7; i++) Fire(divide, "In");
+            Assert.Equal(2, divided());
+
+            var loaded = SaveAndLoad();
+            Assert.Equal(480f, In(loaded[clock.moduleData.guidStr], "BPM").Value.Value);
+            Assert.Equal(0.3f, In(loaded[countdown.moduleData.guidStr], "Duration").Value.Value);
+            Assert.Equal(3, In(loaded[divide.moduleData.guidStr], "Divide").Value.Value);
         }
 
         [Fact]
