@@ -245,6 +245,7 @@ namespace SymeVex.Tests
             Assert.Equal(("2.5", 2.5f, true), (Read(path, "Out"), Read(path, "Number"), Read(path, "Found")));
             Set(path, "Path", "a.b[");                   // not a path: nothing is found
             Assert.Equal(("", false), (Read(path, "Out"), Read(path, "Found")));
+            Assert.Contains(path.GeneratedNode.Query<Label>().ToList(), l => l.text.StartsWith("パス不正"));  // reported as a bad path
             Set(path, "Path", "a.b[0]");
 
             var http = Create("HttpRequest");
@@ -253,6 +254,7 @@ namespace SymeVex.Tests
             Set(http, "URL", $"http://127.0.0.1:{closedPort}/data.json");
             Harness.Until(() => errors() > 0);
             Assert.Equal(0, Read(http, "Status"));
+            Assert.Contains(http.GeneratedNode.Query<Label>().ToList(), l => l.text.StartsWith("失敗"));     // no response: failed
 
             var loaded = SaveAndLoad();
             Assert.Equal("a.b[0]", Loaded<JsonPathModule>(loaded, path).currentPath.Value);
