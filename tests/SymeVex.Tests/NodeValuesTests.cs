@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using DG.Tweening;
 using SymeVex.ModularSystemV2;
+using SymeVex.Render3D;
 using SymeVex.UIToolkit;
 using UniRx;
 using UnityEngine;
@@ -183,6 +184,24 @@ namespace SymeVex.Tests
             var lfoAfter = Loaded<LFOModule>(loaded, lfo);
             Assert.Equal((LFOModule.Waveform.Saw, LFOModule.ClockSource.Free), (lfoAfter.currentWaveform.Value, lfoAfter.currentClock.Value));
             Assert.Equal(2f, In(lfoAfter, "FreeRate").Value.Value);
+        }
+
+        [Fact]
+        public void WaveWritesItsPhaseAlongThePointOrderAsWeight()
+        {
+            Harness.Start();
+            var grid = Create("PointGrid");
+            var wave = (WaveModule)Create("Wave");
+            Connect(grid, "PointCloud", wave, "PointCloud");
+            Set(grid, "CountX", 5);
+            Set(grid, "CountY", 1);
+            Set(grid, "CountZ", 1);
+            wave.currentMode.Value = WaveModule.WaveMode.Wave;
+            Set(wave, "Stagger", 0.25f);
+            Set(wave, "Phase", 0.5f);
+            Harness.Frames(2);
+            var points = (PointCloud)Read(wave, "PointCloud");
+            Assert.Equal(new[] { 1f, 0.5f, 0f, 0.5f, 1f }, points.Weight.Take(points.Count).Select(w => (float)Math.Round(w, 3)));
         }
 
         [Fact]
