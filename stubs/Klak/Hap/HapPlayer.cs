@@ -118,7 +118,8 @@ namespace Klak.Hap
                         break;
                     case "hdlr":
                         r.ReadBytes(8);
-                        track.Video = Encoding.ASCII.GetString(r.ReadBytes(4)) == "vide";
+                        // a QuickTime track also holds a data handler (dhlr/alis) inside minf
+                        if (Encoding.ASCII.GetString(r.ReadBytes(4)) == "vide") track.Video = true;
                         break;
                     case "stsz":
                         r.ReadBytes(8);

@@ -17,6 +17,7 @@ namespace UnityEngine
         internal readonly List<Component> m_Components = new List<Component>();
         internal Transform m_Transform;
         internal bool m_ActiveSelf = true;
+        internal bool m_Prefab;
         internal int m_Scene = SceneManager.ActiveHandle;
         string m_Tag = "Untagged";
 
@@ -53,6 +54,10 @@ namespace UnityEngine
                 return root.m_DontDestroyOnLoad ? Scene.DontDestroyOnLoadScene : new Scene(root.m_Scene);
             }
         }
+
+        /// <summary>Stand-in hook: marks this (inactive) object as a prefab asset, a template the program
+        /// instantiates: it stays inactive itself, and its clones start active as instances of a prefab do.</summary>
+        public void StandInMarkPrefab() => m_Prefab = true;
 
         public bool activeSelf => m_ActiveSelf;
         public bool activeInHierarchy

@@ -150,6 +150,7 @@ namespace UnityEngine
             var map = new Dictionary<Object, Object>();
             GameObject rootClone = CloneHierarchy(sourceGo, map);
             rootClone.name = sourceGo.name + "(Clone)";
+            if (sourceGo.m_Prefab) rootClone.m_ActiveSelf = true;
             foreach (var pair in map)
                 if (pair.Key is Component src && !(src is Transform))
                     SerializedFields.CopyFields(src, pair.Value, map);

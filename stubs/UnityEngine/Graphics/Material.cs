@@ -140,6 +140,9 @@ namespace UnityEngine
         public void SetTexture(int nameID, Texture value) => m_Sheet.Textures[nameID] = value;
         public void SetFloatArray(int nameID, float[] values) => m_Sheet.FloatArrays[nameID] = (float[])values.Clone();
         public void SetVectorArray(int nameID, Vector4[] values) => m_Sheet.VectorArrays[nameID] = (Vector4[])values.Clone();
+        public float GetFloat(int nameID) => m_Sheet.GetFloat(nameID);
+        public Vector4 GetVector(int nameID) => m_Sheet.GetVector(nameID);
+        public Texture GetTexture(int nameID) => m_Sheet.GetTexture(nameID);
     }
 
     public sealed partial class Shader

@@ -1,6 +1,8 @@
 // Stand-in for the Unity engine (CommandBuffer, RenderTargetIdentifier): a command buffer records its commands and
 // Graphics.ExecuteCommandBuffer runs them on the stand-in renderer: blits, copies, render targets, clears and global
 // shader values act on pixels and values; draws and plug-in events do nothing (nothing is rasterized).
+// Driver hook: CommandBuffer.StandInDrawn reports each executed mesh draw (target, vertices, matrices, material,
+// properties), so that what a renderer would have drawn can be read.
 using System;
 using System.Collections.Generic;
 
@@ -19,7 +21,20 @@ namespace UnityEngine.Rendering
     public class CommandBuffer : IDisposable
     {
         // The render target that the commands of one execution draw into.
-        internal sealed class Context { public RenderTexture Target; }
+        internal sealed class Context { public RenderTexture Target; public Matrix4x4 View = Matrix4x4.identity, Projection = Matrix4x4.identity; }
+
+        /// <summary>Stand-in hook: one mesh draw of an executed command buffer.</summary>
+        public sealed class StandInDraw
+        {
+            public RenderTexture Target;
+            public Vector3[] Vertices;
+            public Matrix4x4 Matrix, View, Projection;
+            public Material Material;
+            public MaterialPropertyBlock Properties;
+        }
+
+        /// <summary>Stand-in hook: raised for each mesh draw when its command buffer executes, in order.</summary>
+        public static event Action<StandInDraw> StandInDrawn;
 
         private readonly List<Action<Context>> m_Commands = new List<Action<Context>>();
 
@@ -70,9 +85,21 @@ namespace UnityEngine.Rendering
         }
 
         // Nothing is rasterized by the stand-in renderer.
-        public void SetViewProjectionMatrices(Matrix4x4 view, Matrix4x4 proj) { }
+        public void SetViewProjectionMatrices(Matrix4x4 view, Matrix4x4 proj) => m_Commands.Add(c => { c.View = view; c.Projection = proj; });
         public void SetInvertCulling(bool invertCulling) { }
-        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex = 0, int shaderPass = -1, MaterialPropertyBlock properties = null) { }
+
+        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex = 0, int shaderPass = -1, MaterialPropertyBlock properties = null)
+        {
+            if (StandInDrawn == null) return;
+            var vertices = mesh.vertices;
+            var snapshot = new MaterialPropertyBlock();
+            if (properties != null) snapshot.m_Sheet.CopyFrom(properties.m_Sheet);
+            m_Commands.Add(c => StandInDrawn?.Invoke(new StandInDraw
+            {
+                Target = c.Target, Vertices = vertices, Matrix = matrix, View = c.View, Projection = c.Projection,
+                Material = material, Properties = snapshot
+            }));
+        }
         public void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, int shaderPass, Matrix4x4[] matrices, int count, MaterialPropertyBlock properties) { }
         public void IssuePluginEventAndData(IntPtr callback, int eventID, IntPtr data) { }
     }

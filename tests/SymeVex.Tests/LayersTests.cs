@@ -1,0 +1,98 @@
+using System.Collections.Generic;
+using System.Linq;
+using SymeVex.Command;
+using SymeVex.Layer;
+using SymeVex.UIToolkit;
+using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.UIElements;
+using Xunit;
+using BlendMode = SymeVex.Layer.BlendMode;
+
+namespace SymeVex.Tests
+{
+    /// <summary>J30: layers made, grouped, reordered and deleted through the hierarchy; a layer window's values reach
+    /// the layer and the compositor's draws.</summary>
+    public class LayersTests
+    {
+        static T Find<T>() where T : Object => Object.FindFirstObjectByType<T>();
+
+        static string[] Tree() => Find<LayerHierarchyViewManager>().LayerHierarchyViewUIToolkit
+            .Query<LayerHierarchyElement>().ToList().Select(e => e.LayerName + ":" + e.Depth).ToArray();
+
+        [Fact]
+        public void NewLayersAndGroupAppearInTheTreeReorderAndDelete()
+        {
+            Harness.Start();
+            var factory = Find<LayerFactory>();
+            var a = factory.CreateNewLayer();
+            var b = factory.CreateNewLayer();
+            var g = factory.CreateNewGroupLayer();
+            Harness.Frames(2);
+            Assert.Equal(new[] { "Layer_0:0", "Layer_1:0", "GroupLayer_0:0" }, Tree());
+            Assert.True(UIManager.instance.Windows.ContainsKey(a.guid));
+
+            var commands = Find<LayerStructureManagerCommandHandler>();
+            commands.AddChild(a.guid, g.guid);
+            commands.InsertUp(b.guid, g.guid);
+            Harness.Frames(1);
+            Assert.Equal(new[] { "Layer_1:0", "GroupLayer_0:0", "Layer_0:1" }, Tree());
+
+            // the hierarchy's delete request deletes the group with its child, and their windows
+            var structure = Find<LayerStructureManager>();
+            Find<LayerHierarchyViewManager>().LayerHierarchyViewUIToolkit.layerDeleteRequestSubject.OnNext(structure.FindLayerFromID(g.guid));
+            Harness.Frames(1);
+            Assert.Equal(new[] { "Layer_1:0" }, Tree());
+            Assert.False(UIManager.instance.Windows.ContainsKey(a.guid));
+            Assert.Null(structure.FindLayerFromID(a.guid));
+        }
+
+        [Fact]
+        public void LayerWindowValuesReachTheLayerAndTheCompositorDraws()
+        {
+            Harness.Start();
+            var factory = Find<LayerFactory>();
+            var structure = Find<LayerStructureManager>();
+            var back = (Layer.Layer)structure.FindLayerFromID(factory.CreateNewLayer().guid);
+            var front = (Layer.Layer)structure.FindLayerFromID(factory.CreateNewLayer().guid);
+            Harness.Frames(2);
+
+            var window = UIManager.instance.Windows[front.CurrentGuid];
+            window.Q<OpacitySlider>("OpacitySlider").Value = 0.5f;
+            window.Q<LayerDropdown>("BlendDropdown").Dropdown.value = "Multiply";
+            var properties = window.Q<LayerPropertiesPanel>();
+            properties.PosX.value = 100;
+            properties.PosY.value = 50;
+            properties.RotZ.value = 90;
+            properties.ScaleX.value = 0.5f;
+            properties.ScaleY.value = 2;
+            properties.Left.value = 10;
+            properties.Top.value = 40;
+            Assert.Equal(0.5f, front.currentOpacity.Value);
+            Assert.Equal(BlendMode.Multiply, front.currentBlendMode.Value);
+            Assert.Equal(new Vector3(100, 50, 0), front.currentCanvasPos.Value);
+            Assert.Equal(new Vector4(10, 0, 0, 40), front.currentRectMaskPadding.Value);
+
+            var draws = new List<CommandBuffer.StandInDraw>();
+            CommandBuffer.StandInDrawn += draws.Add;
+            try { Harness.Frames(1); }
+            finally { CommandBuffer.StandInDrawn -= draws.Add; }
+
+            // each layer bakes its content into its own texture; the front one through its transform and mask
+            var bake = draws.Single(d => d.Target == front.OwnedLayerRenderTexture);
+            Assert.Same(front.ContentRenderTexture, bake.Properties.GetTexture(Shader.PropertyToID("_MainTex")));
+            // 1920x1080 quad, scaled (0.5, 2), turned 90 degrees, moved by (100, 50): its first corner
+            Assert.True(Vector3.Distance(new Vector3(1180, -430, 0), bake.Vertices[0]) < 0.01f);
+            Assert.Equal(new Vector4(-950, -540, 960, 500), bake.Properties.GetVector(Shader.PropertyToID("_ClipRect")));
+            // 60 degree perspective with one unit a pixel: the eye 540 / tan 30 from the plane
+            Assert.Equal(-540f / Mathf.Tan(30 * Mathf.Deg2Rad), bake.View.m23, 3);
+
+            // then the master gets the layers in tree order, each through its blend mode's mix material
+            var master = draws.Where(d => d.Target == Find<MasterOutput>().MasterRenderTexture).ToList();
+            Assert.Equal(new Texture[] { back.OwnedLayerRenderTexture, front.OwnedLayerRenderTexture },
+                master.Select(d => d.Properties.GetTexture(Shader.PropertyToID("_MainTex"))));
+            Assert.Equal("SymeVex/LayerMix/Multiply", master[1].Material.shader.name);
+            Assert.Equal(0.5f, master[1].Material.color.a);
+        }
+    }
+}
