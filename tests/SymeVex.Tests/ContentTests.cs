@@ -1,0 +1,198 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using SymeVex.Content;
+using SymeVex.Layer;
+using SymeVex.UIToolkit;
+using SymeVex.VirtualFileSystem;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace SymeVex.Tests
+{
+    /// <summary>J31 and J32: files dropped into the library, the browser, virtual folders, content assigned to a
+    /// layer and played there.</summary>
+    public class ContentTests : IDisposable
+    {
+        /// <summary>The library's parent, set through the code's own Settings.json: the library keeps the folder it
+        /// was first given for the rest of the process, so it is one temp folder for all these tests.</summary>
+        static readonly string Library = Directory.CreateTempSubdirectory("symevex-library-").FullName;
+
+        static ContentTests() => AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Library, true);
+
+        readonly string dir = Directory.CreateTempSubdirectory("symevex-content-").FullName;
+        readonly List<string> errors = new List<string>();
+
+        public ContentTests()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(dir, "config"));
+            Directory.CreateDirectory(Path.Combine(Application.persistentDataPath, "Settings"));
+            File.WriteAllText(Path.Combine(Application.persistentDataPath, "Settings", "Settings.json"),
+                JsonUtility.ToJson(new ContentPathManager.Settings { parentPath = Library }));
+            Directory.CreateDirectory(Path.Combine(dir, "drop"));
+            Application.logMessageReceived += OnLog;
+        }
+
+        public void Dispose()
+        {
+            Application.logMessageReceived -= OnLog;
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+            foreach (var name in Directory.GetFiles(Path.Combine(dir, "drop")).Select(PathToUniqueStr.ToUnique))
+            {
+                File.Delete(ContentPathManager.contentCacheFolder + name + ".json");
+                File.Delete(ContentPathManager.thumbnailFolder + name + ".jpg");
+            }
+            Directory.Delete(dir, true);
+        }
+
+        void OnLog(string message, string stackTrace, LogType type)
+        {
+            if (type == LogType.Error) errors.Add(message);
+        }
+
+        /// <summary>A file in the drop folder, made by ffmpeg.</summary>
+        string Make(string name, string ffmpegInput)
+        {
+            string path = Path.Combine(dir, "drop", name);
+            using var p = Process.Start(new ProcessStartInfo("ffmpeg", $"-hide_banner -loglevel error -y {ffmpegInput} \"{path}\"") { UseShellExecute = false });
+            p.WaitForExit();
+            Assert.True(File.Exists(path));
+            return path;
+        }
+
+        string Png(string name, string color) => Make(name, $"-f lavfi -i color=c={color}:s=32x16 -frames:v 1");
+        string HapClip(string name) => Make(name, "-f lavfi -i testsrc=size=64x48:rate=30 -t 2 -c:v hap");
+
+        static T Find<T>() where T : Object => Object.FindFirstObjectByType<T>();
+
+        static string CachePath(string file) => ContentPathManager.contentCacheFolder + PathToUniqueStr.ToUnique(file) + ".json";
+
+        static string[] Shown(MediaBrowserView browser) =>
+            browser.window.Q<ScrollView>("ThumbnailArea").Query<Label>().ToList().Select(l => l.text).ToArray();
+
+        /// <summary>Drops the files on the library as the OS drop does, and waits until their cache is written.</summary>
+        static void Drop(params string[] files)
+        {
+            Find<ContentsBrowserManager>().ProcessDroppedFiles(files, null);
+            var vfs = Find<VirtualFileSystemManager>();
+            Harness.Until(() => files.Where(f => !f.EndsWith("broken.mp4")).All(f => vfs.GetContent(PathToUniqueStr.ToUnique(f)) != null));
+        }
+
+        [Fact]
+        public void DroppedFilesAreClassifiedCachedAndShownAndAnUnreadableOneIsReported()
+        {
+            string png = Png("red.png", "red"), clip = HapClip("clip.mov");
+            string broken = Path.Combine(dir, "drop", "broken.mp4");
+            File.WriteAllText(broken, "not a video");
+            Harness.Start();
+            var browser = Find<ContentsBrowserFactory>().Create();
+            Drop(png, clip, broken);
+            Harness.Frames(5);
+
+            var image = JsonUtility.FromJson<ImageContent>(File.ReadAllText(CachePath(png)));
+            var video = JsonUtility.FromJson<HapContent>(File.ReadAllText(CachePath(clip)));
+            Assert.Equal(ContentType.Image, image.contentType);
+            Assert.Equal(ContentType.Hap, video.contentType);
+            Assert.Equal((64, 48, 2000), (video.width, video.height, video.durationMs));
+            Assert.True(File.Exists(ContentPathManager.thumbnailFolder + video.thumbnailPath));
+            Assert.False(File.Exists(CachePath(broken)));
+            Assert.Contains(errors, e => e.Contains("broken.mp4"));
+            Assert.Contains("red", Shown(browser));
+            Assert.Contains("clip", Shown(browser));
+
+            // the next start loads the cache, and makes the image's missing thumbnail
+            Harness.Start();
+            Assert.Contains(Find<ContentDataStorage>().RawHapContents, c => c.uniqueName == video.uniqueName);
+            Assert.Contains(Find<ContentDataStorage>().RawImageContents, c => c.uniqueName == image.uniqueName);
+            Assert.True(File.Exists(ContentPathManager.thumbnailFolder + image.uniqueName + ".jpg"));
+        }
+
+        [Fact]
+        public void VirtualFoldersAreCreatedRenamedSortedAndDeleted()
+        {
+            string b10 = Png("b10.png", "blue"), b2 = Png("b2.png", "green");
+            Harness.Start();
+            var browser = Find<ContentsBrowserFactory>().Create();
+            Drop(b10, b2);
+            var vfs = Find<VirtualFileSystemManager>();
+
+            var folder = vfs.CreateFolder("Stills");
+            vfs.RenameFolder(folder, "Loops");
+            foreach (var file in new[] { b10, b2 })
+                vfs.MoveContent(PathToUniqueStr.ToUnique(file), vfs.FindFolderByName("drop"), folder);
+            vfs.SetFolderSortMode(folder, FolderSortMode.Name);
+            browser.RefreshView();
+            browser.SelectFolderByName("Loops");
+            Harness.Frames(2);
+            Assert.Equal(new[] { "b2", "b10" }, Shown(browser).Where(t => t.StartsWith("b")));
+            // saved and read back (the autosave does the same on the program's main thread)
+            vfs.SaveVFS();
+            vfs.LoadVFS();
+            Assert.Equal(FolderSortMode.Name, vfs.FindFolderByName("Loops").sortMode);
+            Assert.Equal(2, vfs.GetFolderContents(vfs.FindFolderByName("Loops")).Count);
+
+            vfs.DeleteFolder(vfs.FindFolderByName("Loops"), new HashSet<string>());
+            Assert.Null(vfs.FindFolderByName("Loops"));
+            Assert.False(File.Exists(CachePath(b2)));
+        }
+
+        [Fact]
+        public void AnImageAssignedFromTheBrowserPutsItsPixelsInTheLayer()
+        {
+            string png = Png("red.png", "red");
+            Harness.Start();
+            var browser = Find<ContentsBrowserFactory>().Create();
+            Drop(png);
+            var layer = (Layer.Layer)Find<LayerStructureManager>().FindLayerFromID(Find<LayerFactory>().CreateNewLayer().guid);
+            layer.isPreviewSelect.Value = true;
+
+            browser.layerSelector.OnThumbnailClicked(Find<VirtualFileSystemManager>().GetContent(PathToUniqueStr.ToUnique(png)));
+            Harness.Frames(3);
+
+            var texture = layer.ContentRenderTexture;
+            RenderTexture.active = texture;
+            var read = new Texture2D(texture.width, texture.height);
+            read.ReadPixels(new Rect(0, 0, texture.width, texture.height), 0, 0);
+            Assert.Equal((32, 16), (texture.width, texture.height));
+            Assert.All(read.GetPixels32(), p => Assert.True(p.r > 250 && p.g < 5 && p.b < 5));
+            Assert.False(layer.isPreviewSelect.Value);
+        }
+
+        [Fact]
+        public void LoopRangeAndHotCuesActOnTheVideoPosition()
+        {
+            string clip = HapClip("clip.mov");
+            Harness.Start();
+            Drop(clip);
+            var layer = (Layer.Layer)Find<LayerStructureManager>().FindLayerFromID(Find<LayerFactory>().CreateNewLayer().guid);
+            ((IContentAssignTarget)layer).AssignContent(Find<VirtualFileSystemManager>().GetContent(PathToUniqueStr.ToUnique(clip)));
+            var player = layer.ContentPlayer;
+            Harness.Until(() => player.GetDuration() > 0);
+            Assert.Equal(2f, player.GetDuration());
+
+            player.Play();
+            player.SetLoopRange(0.25f, 0.5f);
+            player.SeekTo(0.3f);
+            float last = 0;
+            for (int frame = 0; frame < 120; frame++)
+            {
+                Harness.Frames(1);
+                Assert.InRange(player.GetPlaybackPosition(), 0.2f, 0.6f);
+                last = Math.Max(last, player.GetPlaybackPosition());
+            }
+            Assert.True(last > 0.45f, "the position moves through the range");
+
+            player.ClearLoopRange();
+            player.SetHotCue(3, 0.8f);
+            Assert.True(player.FireHotCue(3));
+            Harness.Frames(1);
+            Assert.InRange(player.GetPlaybackPosition(), 0.8f, 0.85f);
+            var saved = JsonUtility.FromJson<HapContent>(File.ReadAllText(CachePath(clip)));
+            Assert.Equal(0.8f, saved.HotCues[3].position);
+        }
+    }
+}
