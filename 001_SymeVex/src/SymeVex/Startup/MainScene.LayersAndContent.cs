@@ -155,7 +155,7 @@ namespace SymeVex.Startup
                 var contentImage = Child(axis.gameObject, "Content").AddComponent<RawImage>();
                 var player = root.AddComponent<ContentPlayer>();
                 var hap = root.AddComponent<HapController>();
-                var video = Wire(root.AddComponent<UnityVideoController>(), ("videoPlayer", root.AddComponent<VideoPlayer>()));
+                var video = Wire(root.AddComponent<Content.UnityVideoController>(), ("videoPlayer", root.AddComponent<VideoPlayer>()));
                 var vlc = root.AddComponent<VLCController>();
                 var mix = Shader.Find("SymeVex/CrossfadeMix");
                 var controllers = new Dictionary<string, Component>
