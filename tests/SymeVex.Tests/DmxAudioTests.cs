@@ -1,0 +1,73 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Cysharp.Threading.Tasks;
+using SymeVex.Audio.LipSync;
+using SymeVex.DMX;
+using SymeVex.UIToolkit;
+using UnityEngine;
+using Xunit;
+
+namespace SymeVex.Tests
+{
+    /// <summary>J34: the DMX simulator and its window; the lip-sync analyzer's fingerprint database.</summary>
+    public class DmxAudioTests : IDisposable
+    {
+        readonly string dir = Directory.CreateTempSubdirectory("symevex-audio-").FullName;
+
+        public void Dispose() => Directory.Delete(dir, true);
+
+        const string RgbPar = @"{""name"":""Par"",""availableChannels"":{
+            ""Dimmer"":{""capability"":{""type"":""Intensity""}},
+            ""Red"":{""capability"":{""type"":""ColorIntensity"",""color"":""Red""}},
+            ""Green"":{""capability"":{""type"":""ColorIntensity"",""color"":""Green""}},
+            ""Blue"":{""capability"":{""type"":""ColorIntensity"",""color"":""Blue""}}},
+            ""modes"":[{""name"":""4ch"",""channels"":[""Dimmer"",""Red"",""Green"",""Blue""]}]}";
+
+        [Fact]
+        public void SimulatedFixtureReadsItsChannelsFromTheBroadcastFrame()
+        {
+            Harness.Start();
+            Assert.Contains(UIManager.instance.Windows.Values, w => w.Title.Value == "DMX Simulation");
+            var simulator = DMXSimulatorManager.Instance;
+            simulator.CreateLight("par", new FixtureLightData { fixtureJson = RgbPar, startAddress = 10 });
+            var frame = new byte[512];
+            frame[9] = 51; frame[10] = 255; frame[12] = 102;
+            simulator.BroadcastDMX(frame);
+
+            var light = simulator.GetComponentsInChildren<SimulatedFixtureLight>().Single();
+            Assert.Equal(0.2f, light.dimmer, 3);
+            Assert.Equal(new Color(1, 0, 0.4f, 1), light.color);
+        }
+
+        [Fact]
+        public void LipSyncAnalyzerFingerprintsATrackAndKeepsItsDatabase()
+        {
+            Harness.Start();
+            string track = Path.Combine(dir, "song.wav");
+            using (var p = Process.Start(new ProcessStartInfo("ffmpeg",
+                       $"-hide_banner -loglevel error -y -f lavfi -i \"sine=f=440:d=4,volume=0.5\" -f lavfi -i \"sine=f=1250:d=4\" -filter_complex amix=inputs=2 \"{track}\"") { UseShellExecute = false }))
+                p.WaitForExit();
+            string db = Path.Combine(dir, "fingerprints.json");
+            var analyzer = new LipSyncAnalyzer(db);
+            Run(analyzer.AnalyzeSingleFile(track));
+            var info = analyzer.Database.GetAllTracks().Single();
+            Assert.Equal(track, info.FilePath);
+            Assert.InRange(info.DurationSeconds, 3.9f, 4.1f);
+            Assert.True(analyzer.Database.TotalHashes > 0);
+
+            Run(analyzer.SaveDatabaseAsync());
+            var reloaded = new LipSyncAnalyzer(db);
+            Run(reloaded.LoadDatabaseAsync());
+            Assert.Equal(analyzer.Database.TotalHashes, reloaded.Database.TotalHashes);
+        }
+
+        static void Run(UniTask task)
+        {
+            var awaiter = task.GetAwaiter();
+            Harness.Until(() => awaiter.IsCompleted);
+            awaiter.GetResult();
+        }
+    }
+}
