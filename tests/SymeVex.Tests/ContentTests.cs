@@ -111,6 +111,17 @@ namespace SymeVex.Tests
             Assert.True(File.Exists(ContentPathManager.thumbnailFolder + image.uniqueName + ".jpg"));
         }
 
+        [Theory]
+        [InlineData("libx264", ContentType.Video)]
+        [InlineData("mpeg4", ContentType.VLC)]
+        public void ADroppedVideoIsClassifiedByItsCodec(string encoder, ContentType expected)
+        {
+            string clip = Make("clip.mp4", $"-f lavfi -i testsrc=size=64x48:rate=30 -t 1 -pix_fmt yuv420p -c:v {encoder}");
+            Harness.Start();
+            Drop(clip);
+            Assert.Equal(expected, Find<VirtualFileSystemManager>().GetContent(PathToUniqueStr.ToUnique(clip)).contentType);
+        }
+
         [Fact]
         public void VirtualFoldersAreCreatedRenamedSortedAndDeleted()
         {
@@ -135,9 +146,13 @@ namespace SymeVex.Tests
             Assert.Equal(FolderSortMode.Name, vfs.FindFolderByName("Loops").sortMode);
             Assert.Equal(2, vfs.GetFolderContents(vfs.FindFolderByName("Loops")).Count);
 
-            vfs.DeleteFolder(vfs.FindFolderByName("Loops"), new HashSet<string>());
+            // deleting it keeps a content in use (moved to Uncategorized) and deletes the other from the library
+            vfs.DeleteFolder(vfs.FindFolderByName("Loops"), new HashSet<string> { PathToUniqueStr.ToUnique(b10) });
             Assert.Null(vfs.FindFolderByName("Loops"));
+            Assert.Contains(PathToUniqueStr.ToUnique(b10), vfs.FindFolderByName(VirtualFileSystemManager.UncategorizedFolderName).contentGuids);
+            Assert.True(File.Exists(CachePath(b10)));
             Assert.False(File.Exists(CachePath(b2)));
+            Assert.Null(vfs.GetContent(PathToUniqueStr.ToUnique(b2)));
         }
 
         [Fact]
@@ -160,6 +175,12 @@ namespace SymeVex.Tests
             Assert.Equal((32, 16), (texture.width, texture.height));
             Assert.All(read.GetPixels32(), p => Assert.True(p.r > 250 && p.g < 5 && p.b < 5));
             Assert.False(layer.isPreviewSelect.Value);
+
+            // an image has no timeline: loop range and cues are refused
+            layer.ContentPlayer.SetLoopRange(0.2f, 0.6f);
+            layer.ContentPlayer.SetHotCue(0, 0.5f);
+            Assert.Equal(new Vector2(-1, -1), layer.ContentPlayer.LoopRange.Value);
+            Assert.Equal(-1f, layer.ContentPlayer.GetHotCue(0));
         }
 
         [Fact]

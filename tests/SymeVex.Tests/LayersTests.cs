@@ -94,5 +94,29 @@ namespace SymeVex.Tests
             Assert.Equal("SymeVex/LayerMix/Multiply", master[1].Material.shader.name);
             Assert.Equal(0.5f, master[1].Material.color.a);
         }
+
+        [Theory]
+        [InlineData(0, "1:1", 32, 16)]
+        [InlineData(1, "STR", 1920, 1080)]
+        [InlineData(2, "FIT", 1920, 960)]
+        [InlineData(3, "FILL", 2160, 1080)]
+        public void FitModeSizesTheContentQuadOnTheCanvas(int presses, string label, float width, float height)
+        {
+            string png = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.Guid.NewGuid().ToString("N") + ".png");
+            var image = new Texture2D(32, 16);
+            System.IO.File.WriteAllBytes(png, image.EncodeToPNG());
+            try
+            {
+                Harness.Start();
+                var layer = (Layer.Layer)Find<LayerStructureManager>().FindLayerFromID(Find<LayerFactory>().CreateNewLayer().guid);
+                ((Content.IContentAssignTarget)layer).AssignContent(new Content.ImageContent { uniqueName = "fit", contentType = Content.ContentType.Image, filePath = png });
+                Harness.Frames(2);
+                // a new layer stretches; the window's fit button cycles Fit, Fill, Original
+                for (int i = 0; i < (presses + 3) % 4; i++) layer.CycleFitMode();
+                Assert.Equal(label, UIManager.instance.Windows[layer.CurrentGuid].Q<LayerButton>("FitModeButton").Text);
+                Assert.Equal(new Vector2(width, height), layer.ContentQuadSize(1920, 1080));
+            }
+            finally { System.IO.File.Delete(png); }
+        }
     }
 }
