@@ -399,18 +399,21 @@ namespace SymeVex.Tests
         }
 
         [Fact]
-        public void LyricSequenceFollowsTheWiredTime()
+        public void LyricSequenceReadsALyricFileAndFollowsTheWiredTime()
         {
             Harness.Start();
             var time = Create("float");
             var lyrics = Create("SymeVex.ModularSystemV2.LyricSequenceModule");
             Connect(time, "Out", lyrics, "Time");
-            Set(lyrics, "Text", "[00:01.00]first\n[00:03.00]second\n[00:05.00]third");
+            var file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"lyrics-{Guid.NewGuid():N}.lrc");
+            System.IO.File.WriteAllText(file, "[00:01.00]first\n[00:03.00]second\n[00:05.00]third");
+            Set(lyrics, "Text", file);                   // a lyric file's path: the file is read
             var changed = Count(lyrics, "Changed");
             Set(time, "In", 3.5f);
             Harness.Frames(1);
             Assert.Equal(("second", "third", 1, 0.25f), (Read(lyrics, "Line"), Read(lyrics, "NextLine"), Read(lyrics, "Index"), Read(lyrics, "Progress")));
             Assert.Equal(1, changed());
+            System.IO.File.Delete(file);
         }
     }
 }
