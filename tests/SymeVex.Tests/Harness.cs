@@ -9,8 +9,13 @@ namespace SymeVex.Tests
     /// node editor is ready. Every job test begins here.</summary>
     public static class Harness
     {
+        /// <summary>The player's persistent data of this test run: never the user's own folder.</summary>
+        static readonly string ConfigHome = System.IO.Directory.CreateTempSubdirectory("symevex-tests-").FullName;
+
         public static void Start()
         {
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")))
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
             Player.Reset();
             Player.Boot();
             MainScene.Build();
