@@ -18,21 +18,11 @@ namespace SymeVex.Tests
     /// layer and played there.</summary>
     public class ContentTests : IDisposable
     {
-        /// <summary>The library's parent, set through the code's own Settings.json: the library keeps the folder it
-        /// was first given for the rest of the process, so it is one temp folder for all these tests.</summary>
-        static readonly string Library = Directory.CreateTempSubdirectory("symevex-library-").FullName;
-
-        static ContentTests() => AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Library, true);
-
         readonly string dir = Directory.CreateTempSubdirectory("symevex-content-").FullName;
         readonly List<string> errors = new List<string>();
 
         public ContentTests()
         {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(dir, "config"));
-            Directory.CreateDirectory(Path.Combine(Application.persistentDataPath, "Settings"));
-            File.WriteAllText(Path.Combine(Application.persistentDataPath, "Settings", "Settings.json"),
-                JsonUtility.ToJson(new ContentPathManager.Settings { parentPath = Library }));
             Directory.CreateDirectory(Path.Combine(dir, "drop"));
             Application.logMessageReceived += OnLog;
         }
@@ -40,7 +30,6 @@ namespace SymeVex.Tests
         public void Dispose()
         {
             Application.logMessageReceived -= OnLog;
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
             foreach (var name in Directory.GetFiles(Path.Combine(dir, "drop")).Select(PathToUniqueStr.ToUnique))
             {
                 File.Delete(ContentPathManager.contentCacheFolder + name + ".json");

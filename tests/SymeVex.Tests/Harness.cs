@@ -1,4 +1,7 @@
 using System;
+using System.IO;
+using SymeVex.Content;
+using UnityEngine;
 using SymeVex.Startup;
 using SymeVex.UIToolkit;
 using UnityEngine.StandIn;
@@ -9,13 +12,22 @@ namespace SymeVex.Tests
     /// node editor is ready. Every job test begins here.</summary>
     public static class Harness
     {
-        /// <summary>The player's persistent data of this test run: never the user's own folder.</summary>
-        static readonly string ConfigHome = System.IO.Directory.CreateTempSubdirectory("symevex-tests-").FullName;
+        /// <summary>The player's persistent data and the media library of this test run, never the user's own
+        /// folders; the library is set through the program's own Settings.json (it keeps its first folder for the
+        /// whole process).</summary>
+        static readonly string ConfigHome = Directory.CreateTempSubdirectory("symevex-tests-").FullName;
 
         public static void Start()
         {
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")))
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
+            string settings = Path.Combine(Application.persistentDataPath, "Settings", "Settings.json");
+            if (!File.Exists(settings))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(settings));
+                string library = Directory.CreateDirectory(Path.Combine(ConfigHome, "library")).FullName;
+                File.WriteAllText(settings, JsonUtility.ToJson(new ContentPathManager.Settings { parentPath = library }));
+            }
             Player.Reset();
             Player.Boot();
             MainScene.Build();
