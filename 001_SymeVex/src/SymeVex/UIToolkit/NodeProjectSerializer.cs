@@ -993,11 +993,11 @@ namespace SymeVex.UIToolkit
 
         void OnOpenFilesComplete(bool selected, string singleFile, string[] files)
         {
+            FileBrowser.Instance.OnOpenFilesComplete -= OnOpenFilesComplete;
             string path = FileBrowser.Instance.CurrentOpenSingleFile;
             if (string.IsNullOrEmpty(path))
             {
                 Debug.Log("[NodeProjectSerializer] Load cancelled");
-                FileBrowser.Instance.OnOpenFilesComplete -= OnOpenFilesComplete;
                 return;
             }
 
@@ -1008,8 +1008,6 @@ namespace SymeVex.UIToolkit
 
             string fileProjectName = Path.GetFileNameWithoutExtension(path);
             LoadProjectAsync(projectData, fileProjectName).Forget();
-
-            FileBrowser.Instance.OnOpenFilesComplete -= OnOpenFilesComplete;
         }
         async UniTask LoadProjectAsync(NodeProjectInformation projectData, string projectName)
         {
