@@ -285,7 +285,8 @@ namespace UnityEngine.UIElements
         public Toggle(string label) : base(label, new VisualElement())
         {
             AddToClassList(ussClassName);
-            m_Checkmark = new VisualElement { name = "unity-checkmark", pickingMode = PickingMode.Ignore };
+            // 16 px square, as the default theme draws the box
+            m_Checkmark = new VisualElement { name = "unity-checkmark", pickingMode = PickingMode.Ignore, style = { width = 16, height = 16 } };
             m_Checkmark.AddToClassList(checkmarkUssClassName);
             visualInput.Add(m_Checkmark);
             this.AddManipulator(new Clickable(() => { if (enabledInHierarchy) value = !value; }));
