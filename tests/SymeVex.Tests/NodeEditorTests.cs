@@ -100,10 +100,14 @@ namespace SymeVex.Tests
 
             Drag(Out(number).worldBound.center, In(add, 0).worldBound.center);
             Drag(Out(text).worldBound.center, In(add, 1).worldBound.center);
-            number.currentValue.Value = 3.5f;
-            add.currentValueB.Value = 1f;
-
             Assert.Equal(new[] { "FloatModule.Out>AddFloatModule.A" }, Edges());
+
+            // an int output is converted for a float input
+            var whole = Place<IntModule>(20, 600);
+            Harness.Frames(1);
+            Drag(Out(whole).worldBound.center, In(add, 1).worldBound.center);
+            number.currentValue.Value = 3.5f;
+            whole.currentValue.Value = 1;
             Assert.Equal(4.5f, (float)Out(add).Value.Value);
 
             // a click on the cable's middle mutes it: values stop until it is clicked again
@@ -371,6 +375,47 @@ namespace SymeVex.Tests
             Assert.Equal(new[] { "AddFloatModule", "FloatModule" }, inside.modules.Select(m => m.GetType().Name).OrderBy(s => s));
             Assert.Single(inside.connections);
             Assert.DoesNotContain(inside.modules, m => m.moduleData.guidStr == number.moduleData.guidStr);
+        }
+
+        [Fact]
+        public void CustomNodeIsSharedPlacedAndViewedReadOnly()
+        {
+            Start();
+            var number = Place<FloatModule>(20, 20);
+            var add = Place<AddFloatModule>(400, 20);
+            Edge.CreateConnectionPublic(Out(number), In(add));
+            var grouping = GroupSelectionCommand.ExecuteFor(new List<Module> { add }, "Adder").GetAwaiter();
+            Harness.Until(() => grouping.IsCompleted);
+            var group = Active.modules.OfType<GroupModule>().Single();
+            Assert.True(group.TryConvertToCustomNode(false, out _));
+            var entry = CustomNodeLibrary.Find(group.DefinitionId);
+            try
+            {
+                var shared = Path.Combine(dir, "Adder.srnode");
+                FileBrowser.NextAnswers.Enqueue(shared);
+                Edge.NodeProjectSerializer.ShareCustomNode(entry);
+                Harness.Frames(2);
+                Assert.True(File.Exists(shared));
+
+                var placing = Edge.NodeProjectSerializer.PlaceCustomNodeAsync(entry.id, new Vector2(300, 400)).GetAwaiter();
+                Harness.Until(() => placing.IsCompleted);
+                var placed = placing.GetResult();
+                Assert.True(placed.IsCustomNode);
+                Assert.Contains(placed.GetChildProject().modules, m => m is AddFloatModule);
+
+                // inside an instance the canvas is read-only: a banner says so and no node can be added
+                placed.EnterGroup();
+                Harness.Frames(1);
+                Assert.Contains(Edge.Content.window.Query<Label>().ToList(), l => l.text == "Viewing \"Adder\" (read-only)");
+                UIElementsInput.Click(Panel, Canvas(300, 300), 1);
+                Assert.Null(Edge.nodeCreator);
+                Assert.Null(ModuleFactory.instance.CreateModuleFromNodeInfo(NodeLibrary.GetNodeInfoByType(typeof(FloatModule))));
+                Assert.DoesNotContain(Active.modules, m => m is FloatModule);
+            }
+            finally
+            {
+                File.Delete(entry.path);
+            }
         }
     }
 }
