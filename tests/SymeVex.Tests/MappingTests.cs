@@ -1,4 +1,7 @@
+using System;
+using System.IO;
 using System.Linq;
+using Crosstales.FB;
 using SymeVex.ModularSystemV2;
 using SymeVex.UIToolkit;
 using UnityEngine;
@@ -83,6 +86,40 @@ namespace SymeVex.Tests
             Harness.Frames(1);
             Assert.Equal(0f, slider.sliderValue.Value);
             Assert.Equal(SignalSourceType.Keyboard, slider.moduleData.midiMappings.Single().sourceType);
+        }
+
+        [Fact]
+        public void SavedKeyMappingWithoutSourceFieldIsRestoredAsKeyboard()
+        {
+            var slider = StartWithSlider();
+            SelectForLearn(slider);
+            Input.StandInPress(KeyCode.K);
+            Harness.Frames(3);
+            Mapping.ToggleAssignMode();
+            var file = Path.Combine(Path.GetTempPath(), "symevex-mapping-" + Guid.NewGuid().ToString("N") + ".node");
+            FileBrowser.NextAnswers.Enqueue(file);
+            EdgeManager.instance.NodeProjectSerializer.SaveProject();
+            Harness.Frames(2);
+            // a graph saved before mappings named their source: the field is absent, so it reads as MIDI (0)
+            var saved = File.ReadAllText(file);
+            Assert.Contains("\\\"sourceType\\\":1,", saved); // module JSON sits escaped in the file
+            File.WriteAllText(file, saved.Replace("\\\"sourceType\\\":1,", ""));
+
+            try
+            {
+                Harness.Start();
+                FileBrowser.NextAnswers.Enqueue(file);
+                EdgeManager.instance.NodeProjectSerializer.LoadProject();
+                Harness.Until(() => EdgeManager.instance.ProjectManager.ActiveProject.modules.OfType<SliderModule>().Any());
+                var loaded = EdgeManager.instance.ProjectManager.ActiveProject.modules.OfType<SliderModule>().Single();
+                Input.StandInPress(KeyCode.K);
+                Harness.Frames(1);
+                Assert.Equal(1f, loaded.sliderValue.Value);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
     }
 }
