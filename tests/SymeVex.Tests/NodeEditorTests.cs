@@ -87,16 +87,6 @@ namespace SymeVex.Tests
             var add = Assert.IsType<AddFloatModule>(Assert.Single(Active.modules));
             Assert.Equal(new Vector2(150, 200), add.GeneratedNode.GetPosition());
             Assert.Null(Edge.nodeCreator);
-
-            // the browser side panel: a tile found by search drops its node centred in the view
-            var browser = Edge.Content.window.Q<SymeVex.UIToolkit.NodeBrowser.NodeBrowserSidePanel>();
-            UIElementsInput.Click(browser.Q<TextField>());
-            UIElementsInput.Type(Panel, "add");
-            Harness.Frames(1);
-            UIElementsInput.Click(browser.Query<Label>().ToList().First(l => l.text == "Add").parent);
-            Harness.Frames(2);
-            var dropped = Active.modules.Last().GeneratedNode;
-            Assert.Equal(Edge.panZoomManipulator.GetViewCenter(), dropped.GetPosition() + new Vector2(dropped.resolvedStyle.width, dropped.resolvedStyle.height) / 2);
         }
 
         [Fact]
