@@ -29,6 +29,7 @@ namespace SymeVex.Tests
         /// <summary>Assign mode on (the inspector opens), then a click on the control's overlay selects it.</summary>
         static void SelectForLearn(SliderModule slider)
         {
+            EdgeManager.instance.Content.window.parent.BringToFront(); // above the scene's other windows
             Mapping.ToggleAssignMode();
             UIElementsInput.Click(slider.GeneratedNode.Q<MidiAssignOverlay>());
             Harness.Frames(1);

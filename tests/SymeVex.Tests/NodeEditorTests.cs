@@ -27,6 +27,8 @@ namespace SymeVex.Tests
         static void Start()
         {
             Harness.Start();
+            Harness.Frames(2); // the scene's other windows open in the first frames
+            Edge.Content.window.parent.BringToFront(); // above them, as a click on it would
             Edge.Content.window.style.width = 1400;
             Edge.Content.window.style.height = 900;
             Harness.Frames(1);

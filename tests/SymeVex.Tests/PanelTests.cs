@@ -21,6 +21,8 @@ namespace SymeVex.Tests
 
         static T Place<T>(float x, float y) where T : Module
         {
+            Harness.Frames(2); // the scene's other windows open in the first frames
+            Edge.Content.window.parent.BringToFront(); // above them, as a click on it would
             Edge.Content.window.style.width = 600;
             Edge.Content.window.style.height = 500;
             var module = ModuleFactory.instance.CreateModule<T>();
