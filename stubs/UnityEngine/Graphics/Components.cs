@@ -45,6 +45,16 @@ namespace UnityEngine
             return transform.TransformPoint(new Vector3(nx * halfHeight * aspect, ny * halfHeight, position.z));
         }
 
+        // The inverse of ScreenToWorldPoint: pixels on the screen, z the distance in front of the camera.
+        public Vector3 WorldToScreenPoint(Vector3 position)
+        {
+            var p = transform.InverseTransformPoint(position);
+            float halfHeight = orthographic ? orthographicSize : p.z * Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            float nx = halfHeight != 0f ? p.x / (halfHeight * aspect) : 0f;
+            float ny = halfHeight != 0f ? p.y / halfHeight : 0f;
+            return new Vector3((nx + 1f) * 0.5f * pixelWidth, (ny + 1f) * 0.5f * pixelHeight, p.z);
+        }
+
         // From the camera (perspective) or the near plane (orthographic) through the screen point.
         public Ray ScreenPointToRay(Vector3 pos)
         {
