@@ -10,7 +10,7 @@ namespace SymeVex.License
 {
     /// <summary>
     /// ライセンスの状態を持つ。版（<see cref="Edition"/>）はビルドで決まり、Enterprise は Studio、Standard は Standard に固定。
-    /// Online 版は Demo で始まり、アカウント・Discord（署名・発行元・期限を検証したトークン）または pixiv の確認で段階が上がる。
+    /// Online 版は Demo で始まり、アカウント・Discord・pixiv の確認で受け取ったトークンの署名・発行元・期限を検証できたときだけ段階が上がる。
     /// 記録は PlayerPrefs "SymeVex_License"。保存したトークンも読み込むたびに検証し直す。
     /// </summary>
     public class LicenseManager : MonoBehaviour
@@ -112,11 +112,11 @@ namespace SymeVex.License
             OnLicenseChanged?.Invoke(type);
         }
 
-        /// <summary>検証済みトークンを記録し、その段階にする。</summary>
-        private void GrantFromToken(string token, LicenseSource source, string sourceName)
+        /// <summary>検証済みトークンを記録し、その段階にする。検証できなければ何も与えず false。</summary>
+        private bool GrantFromToken(string token, LicenseSource source, string sourceName)
         {
             LicenseClaims claims = LicenseTokenVerifier.VerifyAndParse(token);
-            if (claims == null) return;
+            if (claims == null) return false;
             cache.signedToken = token;
             cache.source = sourceName;
             cache.tier = claims.tier;
@@ -126,6 +126,7 @@ namespace SymeVex.License
             cache.isDemoSkip = false;
             SaveCache();
             SetLicense(TierOf(claims.tier), source, LicenseTokenVerifier.UnixToUtc(claims.exp));
+            return true;
         }
 
         private static LicenseType TierOf(string tier)
@@ -213,8 +214,8 @@ namespace SymeVex.License
             catch (OperationCanceledException) { return LicenseVerifyResult.NetworkError; }
             if (!http.Reachable) return LicenseVerifyResult.NetworkError;
 
-            LicenseVerifyResponse response;
-            try { response = JsonUtility.FromJson<LicenseVerifyResponse>(http.Text); }
+            PixivVerifyResponse response;
+            try { response = JsonUtility.FromJson<PixivVerifyResponse>(http.Text); }
             catch (ArgumentException) { return LicenseVerifyResult.NotFound; }
             if (response == null || !response.valid)
             {
@@ -226,14 +227,10 @@ namespace SymeVex.License
                 }
             }
 
-            cache.source = "pixiv";
-            cache.expires = response.expires;
+            // "valid" だけでは段階を与えない。署名・発行元・期限を検証したトークンがあるときだけ。
+            if (!GrantFromToken(response.token, LicenseSource.Pixiv, "pixiv")) return LicenseVerifyResult.NotFound;
             cache.isTrial = response.plan == "trial";
-            cache.lastVerified = DateTime.UtcNow.ToString("o");
-            cache.isDemoSkip = false;
             SaveCache();
-            SetLicense(LicenseType.Pro, LicenseSource.Pixiv,
-                DateTime.TryParse(response.expires, null, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out var exp) ? exp : (DateTime?)null);
             return cache.isTrial ? LicenseVerifyResult.TrialValid : LicenseVerifyResult.Valid;
         }
 
@@ -284,6 +281,13 @@ namespace SymeVex.License
                 : $"{CurrentLicense} ({CurrentSource})";
             if (expiresUtc != null) text += " " + Loc.T("until {0}", expiresUtc.Value.ToLocalTime().ToString("yyyy-MM-dd"));
             return text;
+        }
+
+        /// <summary>pixiv 確認の応答。段階はサーバーが署名した token からだけ決まる。</summary>
+        [Serializable]
+        private class PixivVerifyResponse : LicenseVerifyResponse
+        {
+            public string token;
         }
 
         [Serializable]
