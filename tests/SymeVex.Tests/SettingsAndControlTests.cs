@@ -1,0 +1,144 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using SymeVex.UIToolkit;
+using SymeVex.Startup;
+using UniRx;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace SymeVex.Tests
+{
+    /// <summary>Each test runs with its own persistent data folder (settings.json, PlayerPrefs, autosaves).</summary>
+    public abstract class OwnConfigFolder : IDisposable
+    {
+        readonly string previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        protected readonly string Folder = Path.Combine(Path.GetTempPath(), "symevex-test-" + Guid.NewGuid().ToString("N"));
+
+        protected OwnConfigFolder() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Folder);
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous);
+            try { Directory.Delete(Folder, true); } catch (IOException) { }
+        }
+
+        protected static VisualElement Root => MainScene.Document.rootVisualElement;
+
+        /// <summary>The start, then "Continue in Demo" in the licence dialog that an online edition opens.</summary>
+        protected static void StartInDemo()
+        {
+            Harness.Start();
+            Click(ButtonNamed("Continue in Demo"));
+        }
+
+        protected static bool Shown(VisualElement element)
+        {
+            for (var e = element; e != null; e = e.parent)
+                if (e.resolvedStyle.display == DisplayStyle.None) return false;
+            return element != null;
+        }
+
+        /// <summary>The shown button with this text (and class), as a user would find it.</summary>
+        protected static Button ButtonNamed(string text, string className = null) =>
+            Root.Query<Button>(className: className).ToList().LastOrDefault(b => b.text == text && Shown(b));
+
+        protected static void Click(VisualElement element)
+        {
+            Assert.NotNull(element);
+            UIElementsInput.Click(element);
+            Harness.Frames(1);
+        }
+
+        /// <summary>Opens a menu of the menu bar and picks one of its items.</summary>
+        protected static void ChooseMenu(string menu, string item)
+        {
+            Click(ButtonNamed(menu, "menu-button"));
+            Click(ButtonNamed(item, "menu-item"));
+        }
+
+        protected static string DialogText() =>
+            Root.Query<Label>(className: "dialog-message").ToList().Select(l => l.text).LastOrDefault();
+
+        protected static int FreeUdpPort()
+        {
+            using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            return ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+        }
+    }
+
+    public class SettingsAndControlTests : OwnConfigFolder
+    {
+        [Fact]
+        public void TempoAdvancesBeatsAtTheBpmSetInItsWindowAndTapSetsIt()
+        {
+            StartInDemo();
+            var tempo = Object.FindFirstObjectByType<GlobalTempo>();
+            var view = Object.FindFirstObjectByType<GlobalTempoViewUIToolkit>();
+            Harness.Until(() => view.bpmInputField != null);
+            view.CenterWindow();
+
+            view.BpmInputFieldElement.value = 120;
+            Harness.Frames(1);
+            Assert.Equal(120f, tempo.bpm.Value);
+            double beat0 = tempo.BeatPosition, time0 = Time.timeAsDouble;
+            Harness.Frames(20);
+            Assert.Equal((Time.timeAsDouble - time0) * 2d, tempo.BeatPosition - beat0, 4);
+
+            Click(view.MultiplyButtonElement);
+            Assert.Equal(240f, tempo.bpm.Value);
+            Click(view.DivideButtonElement);
+            Click(view.DivideButtonElement);
+            Assert.Equal(60f, tempo.bpm.Value);
+            Click(view.ResetButtonElement);
+            Assert.True(tempo.BeatPosition < 0.1d);
+
+            for (int i = 0; i < 4; i++)
+            {
+                if (i > 0) Thread.Sleep(400);
+                Click(view.TapTempoButtonElement);
+            }
+            Assert.InRange(tempo.bpm.Value, 130f, 155f);
+        }
+
+        [Fact]
+        public void OscReachesTheManagerAndItsMonitorAndTheProgramSendsToThisMachine()
+        {
+            int inPort = FreeUdpPort(), outPort = FreeUdpPort();
+            var settings = Serialize.SystemSettings.Values;
+            settings.oscInputEnabled = settings.oscOutputEnabled = true;
+            settings.oscInputPort = inPort;
+            settings.oscOutputPort = outPort;
+            settings.oscOutputAddress = "127.0.0.1";
+            Harness.Start();
+            var osc = Object.FindFirstObjectByType<OSCManager>();
+            string received = null;
+            using var subscription = osc.OnDataReceived.Subscribe(m => received = m.address + " " + m.values[0]);
+
+            using (var sender = new UdpClient())
+            {
+                // "/layer/opacity" ,i 42 as OSC 1.0 puts it on the wire
+                var packet = Encoding.ASCII.GetBytes("/layer/opacity\0\0,i\0\0").Concat(new byte[] { 0, 0, 0, 42 }).ToArray();
+                sender.Send(packet, packet.Length, new IPEndPoint(IPAddress.Loopback, inPort));
+            }
+            Harness.Until(() => received != null, 300);
+            Assert.Equal("/layer/opacity 42", received);
+            var monitor = Object.FindFirstObjectByType<OSCMonitorViewManager>();
+            Assert.Equal("/layer/opacity: 42 type:int", monitor.oscText.text);
+
+            using var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, outPort));
+            listener.Client.ReceiveTimeout = 5000;
+            osc.SendOSCMessage("/tempo/bpm", 128f);
+            var remote = new IPEndPoint(IPAddress.Any, 0);
+            var bytes = listener.Receive(ref remote);
+            Assert.Equal("/tempo/bpm\0\0,f\0\0", Encoding.ASCII.GetString(bytes, 0, 16));
+            Assert.Equal(128f, BitConverter.ToSingle(bytes.Skip(16).Take(4).Reverse().ToArray(), 0));
+        }
+    }
+}
