@@ -75,6 +75,43 @@ namespace SymeVex.Tests
 
     public class SettingsAndControlTests : OwnConfigFolder
     {
+        /// <summary>The language chosen in the settings takes effect at the next start: Loc then reads
+        /// StreamingAssets/Localization/ja.json, translates what the pack holds and falls back to English for the
+        /// rest.</summary>
+        [Fact]
+        public void LanguageChosenInTheSettingsIsLoadedAtTheNextStart()
+        {
+            string previous = Localization.Loc.LanguagePreference;
+            try
+            {
+                StartInDemo();
+                var language = Root.Query<DropdownField>().ToList().Single(d => d.choices.Contains("日本語"));
+                language.index = 2;
+                Assert.Equal("ja", Localization.Loc.LanguagePreference);
+
+                RestartLocalization();
+                Harness.Start();
+                Assert.Equal("ja", Localization.Loc.CurrentLanguage);
+                Assert.Equal("はい", Localization.Loc.T("Yes"));
+                Assert.Equal("Not in the pack {0}", Localization.Loc.T("Not in the pack {0}"));
+                Assert.Equal("ファイルを開けませんでした:\nx.synapse", Localization.Loc.T("Could not open file:\n{0}", "x.synapse"));
+                Assert.Contains(Root.Query<DropdownField>().ToList(), d => d.choices.Contains("テンプレート"));
+            }
+            finally
+            {
+                Localization.Loc.LanguagePreference = previous;
+                RestartLocalization();
+            }
+        }
+
+        /// <summary>Loc reads its pack once a process, as the player does at its start; this starts it afresh.</summary>
+        static void RestartLocalization()
+        {
+            foreach (var (field, value) in new (string, object)[] { ("_initialized", false), ("_table", null), ("_nodeAliases", null) })
+                typeof(Localization.Loc).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                    .SetValue(null, value);
+        }
+
         [Fact]
         public void TempoAdvancesBeatsAtTheBpmSetInItsWindowAndTapSetsIt()
         {
