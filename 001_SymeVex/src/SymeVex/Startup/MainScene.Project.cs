@@ -15,8 +15,10 @@ namespace SymeVex.Startup
 {
     public static partial class MainScene
     {
-        /// <summary>The template the scene held for a start without template files: an empty project.</summary>
-        const string EmbeddedTemplate = "{\"layerStructureInfomation\":{\"layerDataJsonList\":[]}}";
+        /// <summary>The template the scene held for a start without template files: no layers, the tempo window where
+        /// it opens.</summary>
+        const string EmbeddedTemplate = "{\"layerStructureInfomation\":{\"layerDataJsonList\":[]},\"globalTempoWindowInfomation\":" +
+            "{\"bpm\":128,\"beatsPerBar\":4,\"windowData\":{\"title\":\"Global Tempo\",\"position\":{\"x\":100,\"y\":100},\"size\":{\"x\":340,\"y\":190}}}}";
 
         /// <summary>Project save/load wired to the objects the other parts created, autosave, the menu bar's items,
         /// then the startup driver, which loads the first project.</summary>
