@@ -49,9 +49,17 @@ namespace SymeVex.Tests
         protected static Button ButtonNamed(string text, string className = null) =>
             Root.Query<Button>(className: className).ToList().LastOrDefault(b => b.text == text && Shown(b));
 
+        /// <summary>Clicks the element once it is the one under the pointer (a loading screen may cover it first).</summary>
         protected static void Click(VisualElement element)
         {
             Assert.NotNull(element);
+            Harness.Until(() =>
+            {
+                UIElementsRuntime.ValidateLayout();
+                for (var e = element.panel.Pick(element.worldBound.center); e != null; e = e.parent)
+                    if (e == element) return true;
+                return false;
+            });
             UIElementsInput.Click(element);
             Harness.Frames(1);
         }
