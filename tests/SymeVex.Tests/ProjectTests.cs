@@ -39,7 +39,7 @@ namespace SymeVex.Tests
             string before = Object.FindFirstObjectByType<SaveProject>().BuildProjectJson(true);
 
             ChooseMenu("File", "New Project");
-            Click(ButtonNamed(Localization.Loc.T("Yes")));
+            Answer(Localization.Loc.T("Yes"));
             Harness.Until(() => Layers.LayerTree.Count == 0);
             Assert.Empty(Object.FindObjectsByType<FloatModule>(FindObjectsSortMode.None));
 
@@ -51,5 +51,84 @@ namespace SymeVex.Tests
             Assert.Equal(140f, Tempo.bpm.Value);
             Assert.Equal(before, Object.FindFirstObjectByType<SaveProject>().BuildProjectJson(true));
         }
+    
+        /// <summary>The startup mode chosen in the settings decides the first project: "Last opened project" reopens
+        /// the file saved last; the template menu is built and autosave is armed once the start is done.</summary>
+        [Fact]
+        public void StartupModeReopensTheLastProjectWithTemplatesAndAutosaveArmed()
+        {
+            StartInDemo();
+            Assert.Contains(Localization.Loc.T("Template"), ModeChoices());
+            Layers.LayerTree[0].GetLayerName().Value = "Renamed";
+            ChooseMenu("Template", "Four Layers");
+            Answer(Localization.Loc.T("Yes"));
+            Harness.Until(() => Layers.LayerTree.Count == 4 && Layers.LayerTree[0].GetLayerName().Value == "Layer 1" && !Shown(Root.Q("LoadingOverlay")));
+            Tempo.bpm.Value = 150f;
+            Layers.LayerTree[0].GetLayerName().Value = "Reopened";
+            string saved = Path.Combine(Folder, "last.synapse");
+            FileBrowser.NextAnswers.Enqueue(saved);
+            ChooseMenu("File", "Save Project...");
+            Harness.Until(() => File.Exists(saved));
+            StartupModeDropdown().index = 0;
+            Assert.Equal(StartupMode.LastOpened, StartupConfig.Mode);
+
+            StartInDemo();
+            Harness.Until(() => AutoSaveManager.Armed && Layers.LayerTree.Count == 4);
+            Assert.Equal("Reopened", Layers.LayerTree[0].GetLayerName().Value);
+            Assert.Equal(150f, Tempo.bpm.Value);
+        }
+
+        /// <summary>Autosave writes a new generation each time and keeps only the newest few; after a start that
+        /// was not ended, the next start offers the newest one back.</summary>
+        [Fact]
+        public void AutosaveWritesAndPrunesAndTheNextStartOffersItBack()
+        {
+            SystemSettings.Values.autoSaveMaxGenerations = 2;
+            StartupConfig.Mode = StartupMode.AutosaveLatest;
+            StartInDemo();
+            var autosave = Object.FindFirstObjectByType<AutoSaveManager>();
+            for (int i = 0; i < 3; i++)
+            {
+                Tempo.bpm.Value = 100f + i;
+                autosave.PerformAutosave();
+                System.Threading.Thread.Sleep(20);
+            }
+            var files = StartupConfig.GetAutosavePathsNewestFirst();
+            Assert.Equal(2, files.Length);
+            Assert.Contains("\"bpm\":102.0", File.ReadAllText(files[0]));
+
+            StartInDemo(untilProjectLoaded: false);
+            Answer(Localization.Loc.T("Restore from autosave"));
+            Harness.Until(() => Tempo.bpm.Value == 102f && AutoSaveManager.Armed);
+        }
+
+        /// <summary>A project file that is not a project is reported in a dialog, whether opened from the menu or
+        /// at the start, and the program goes on.</summary>
+        [Fact]
+        public void CorruptProjectFileIsReportedNotACrash()
+        {
+            string corrupt = Path.Combine(Folder, "broken.synapse");
+            File.WriteAllText(corrupt, "{\"layerStructureInfomation\": [1, 2");
+            StartInDemo();
+            Harness.Until(() => Layers.LayerTree.Count == 4);
+            FileBrowser.NextAnswers.Enqueue(corrupt);
+            ChooseMenu("File", "Open Project...");
+            Harness.Until(() => DialogText() == Localization.Loc.T("Could not open file:\n{0}", corrupt));
+            Answer(Localization.Loc.T("OK"));
+            Assert.Equal(4, Layers.LayerTree.Count);
+
+            StartupConfig.Mode = StartupMode.SpecificFile;
+            StartupConfig.PinnedPath = corrupt;
+            StartInDemo(untilProjectLoaded: false);
+            Harness.Until(() => DialogText()?.StartsWith(Localization.Loc.T("Could not open the startup project. The file may be corrupted.")) == true);
+            Answer(Localization.Loc.T("Safe start (template)"));
+            Harness.Until(() => Layers.LayerTree.Count == 4);
+            Assert.False(StartupConfig.TryGetCrashedPath(out _));
+        }
+
+        static DropdownField StartupModeDropdown() =>
+            Root.Query<DropdownField>().ToList().Single(d => d.choices.Contains(Localization.Loc.T("Latest autosave")));
+
+        static System.Collections.Generic.List<string> ModeChoices() => StartupModeDropdown().choices;
     }
 }

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using SymeVex.Serialize;
 using SymeVex.UIToolkit;
 using SymeVex.Startup;
 using UniRx;
@@ -21,21 +22,38 @@ namespace SymeVex.Tests
         readonly string previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
         protected readonly string Folder = Path.Combine(Path.GetTempPath(), "symevex-test-" + Guid.NewGuid().ToString("N"));
 
-        protected OwnConfigFolder() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Folder);
+        readonly string settings = JsonUtility.ToJson(SystemSettings.Values);
+
+        /// <summary>Settings and preferences are kept in memory once read: the startup ones are set as a first run
+        /// has them, the system settings are put back afterwards.</summary>
+        protected OwnConfigFolder()
+        {
+            // Work a previous test's start left running (a project still loading) ends in its own scene first.
+            Harness.Frames(60);
+            Directory.CreateDirectory(Folder);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Folder);
+            StartupConfig.Mode = StartupMode.AutosaveLatest;
+            StartupConfig.PinnedPath = StartupConfig.LastOpenedPath = "";
+            StartupConfig.EndLoadGuard();
+            StartupConfig.EndSession();
+        }
 
         public void Dispose()
         {
+            JsonUtility.FromJsonOverwrite(settings, SystemSettings.Values);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous);
             try { Directory.Delete(Folder, true); } catch (IOException) { }
         }
 
         protected static VisualElement Root => MainScene.Document.rootVisualElement;
 
-        /// <summary>The start, then "Continue in Demo" in the licence dialog that an online edition opens.</summary>
-        protected static void StartInDemo()
+        /// <summary>The start, then "Continue in Demo" in the licence dialog that an online edition opens; unless a
+        /// dialog of the start is to be answered, until the first project is loaded and autosave armed.</summary>
+        protected static void StartInDemo(bool untilProjectLoaded = true)
         {
             Harness.Start();
-            Click(ButtonNamed("Continue in Demo"));
+            Answer("Continue in Demo");
+            if (untilProjectLoaded) Harness.Until(() => Serialize.AutoSaveManager.Armed && !Shown(Root.Q("LoadingOverlay")));
         }
 
         protected static bool Shown(VisualElement element)
@@ -64,6 +82,13 @@ namespace SymeVex.Tests
             Harness.Frames(1);
         }
 
+        /// <summary>Clicks the button with this text once a dialog shows it.</summary>
+        protected static void Answer(string text)
+        {
+            Harness.Until(() => ButtonNamed(text) != null);
+            Click(ButtonNamed(text));
+        }
+
         /// <summary>Opens a menu of the menu bar and picks one of its items.</summary>
         protected static void ChooseMenu(string menu, string item)
         {
@@ -72,7 +97,7 @@ namespace SymeVex.Tests
         }
 
         protected static string DialogText() =>
-            Root.Query<Label>(className: "dialog-message").ToList().Select(l => l.text).LastOrDefault();
+            Root.Query<Label>(className: "dialog-message").ToList().Where(Shown).Select(l => l.text).LastOrDefault();
 
         protected static int FreeUdpPort()
         {
@@ -144,19 +169,25 @@ namespace SymeVex.Tests
             Click(view.ResetButtonElement);
             Assert.True(tempo.BeatPosition < 0.1d);
 
+            // Tap tempo: the mean of the intervals between taps; each tap lands between the times read around it.
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            double[] before = new double[4], after = new double[4];
             for (int i = 0; i < 4; i++)
             {
                 if (i > 0) Thread.Sleep(400);
+                before[i] = clock.Elapsed.TotalSeconds;
                 Click(view.TapTempoButtonElement);
+                after[i] = clock.Elapsed.TotalSeconds;
             }
-            Assert.InRange(tempo.bpm.Value, 130f, 155f);
+            double shortest = (before[3] - after[0]) / 3, longest = (after[3] - before[0]) / 3;
+            Assert.InRange(tempo.bpm.Value, 60 / longest - 0.01, 60 / shortest + 0.01);
         }
 
         [Fact]
         public void OscReachesTheManagerAndItsMonitorAndTheProgramSendsToThisMachine()
         {
             int inPort = FreeUdpPort(), outPort = FreeUdpPort();
-            var settings = Serialize.SystemSettings.Values;
+            var settings = SystemSettings.Values;
             settings.oscInputEnabled = settings.oscOutputEnabled = true;
             settings.oscInputPort = inPort;
             settings.oscOutputPort = outPort;
