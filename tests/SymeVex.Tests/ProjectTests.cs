@@ -126,6 +126,41 @@ namespace SymeVex.Tests
             Assert.False(StartupConfig.TryGetCrashedPath(out _));
         }
 
+        /// <summary>The project exports from the File menu as a .synapsepackage (the project and what it uses), and
+        /// opening the package imports it into the library and loads its project.</summary>
+        [Fact]
+        public void PackageExportsAndImports()
+        {
+            StartInDemo();
+            Layers.LayerTree[2].GetLayerName().Value = "Packed";
+            string id = "show-" + System.Guid.NewGuid().ToString("N").Substring(0, 8);
+            string package = Path.Combine(Folder, id + ".synapsepackage");
+            FileBrowser.NextAnswers.Enqueue(package);
+            ChooseMenu("File", "Export Package...");
+            Answer(Localization.Loc.T("Yes"));
+            Harness.Until(() => DialogText() == Localization.Loc.T("Package exported:\n{0}", package));
+            Answer(Localization.Loc.T("OK"));
+            Assert.Contains(id + ".synapse", ZipEntries(package));
+
+            ChooseMenu("File", "New Project");
+            Answer(Localization.Loc.T("Yes"));
+            Harness.Until(() => Layers.LayerTree.Count == 0);
+            FileBrowser.NextAnswers.Enqueue(package);
+            ChooseMenu("File", "Open Project...");
+            Answer(Localization.Loc.T("Yes"));
+            Harness.Until(() => Layers.LayerTree.Count == 4 && !Shown(Root.Q("LoadingOverlay")));
+            Assert.Equal("Packed", Layers.LayerTree[2].GetLayerName().Value);
+            Assert.True(Content.SynapsePackageLibrary.TryGet(id, out var imported));
+            Assert.Equal(imported.EntryPath, StartupConfig.LastOpenedPath);
+            Directory.Delete(Path.GetDirectoryName(imported.EntryPath), true);
+        }
+
+        static string[] ZipEntries(string path)
+        {
+            using var zip = System.IO.Compression.ZipFile.OpenRead(path);
+            return zip.Entries.Select(e => e.FullName).ToArray();
+        }
+
         static DropdownField StartupModeDropdown() =>
             Root.Query<DropdownField>().ToList().Single(d => d.choices.Contains(Localization.Loc.T("Latest autosave")));
 
