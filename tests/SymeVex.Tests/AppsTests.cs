@@ -152,11 +152,16 @@ namespace SymeVex.Tests
         }
 
         [Fact]
-        public void ASavedFileReloadsTheAppAndThePageConsoleReachesTheAppConsole()
+        public void ASavedFileReloadsTheAppAndTheHubConsoleShowsThePageConsole()
         {
             Harness.Start();
             string folder = MakeApp("watched", "<html><body><script src=\"main.js\"></script></body></html>", ("main.js", "let v = 1"));
-            var instance = StartListed(folder);
+            var runtime = SynapseAppRuntime.Ensure();
+            var project = Listed(runtime, folder);
+            var row = HubRow(runtime, project.Name);
+            UIElementsInput.Click(ButtonIn(row, "Open"));
+            SynapseAppInstance instance = null;
+            Harness.Until(() => (instance = runtime.GetInstance(project.Id))?.State.Value == SynapseAppState.Running);
             var page = Page(instance);
 
             File.WriteAllText(Path.Combine(folder, "main.js"), "let v = 2");
@@ -167,8 +172,14 @@ namespace SymeVex.Tests
             Harness.Until(() => instance.State.Value == SynapseAppState.Running);
 
             page.EmitConsoleMessage(ConsoleMessageLevel.Error, "boom", "main.js", 3);
-            Assert.Contains(instance.Console, e => e.Message == "hot reload: main.js changed");
-            Assert.Contains(instance.Console, e => e.Severity == "error" && e.Message == "boom (main.js:3)");
+            row = HubRow(runtime, project.Name);
+            UIElementsInput.Click(ButtonIn(row, "⋯"));
+            UIElementsInput.Click(ButtonIn(row, "Console"));
+            Window console = null;
+            Harness.Until(() => (console = UIManager.instance.Windows.Values.FirstOrDefault(w => w.Title.Value == "Console - watched")) != null);
+            string text = console.Query<Label>().ToList().Last().text;
+            Assert.Contains("log: hot reload: main.js changed", text);
+            Assert.Contains("error: boom (main.js:3)", text);
         }
 
         [Fact]
@@ -191,15 +202,27 @@ namespace SymeVex.Tests
             Assert.Equal(3, (int)restoreEvent["state"]["scene"]);
         }
 
+        static Window Hub(SynapseAppRuntime runtime)
+        {
+            runtime.OpenAppHub();
+            Window hub = null;
+            Harness.Until(() => (hub = UIManager.instance.Windows.Values.FirstOrDefault(w => w.Title.Value == "AppHub")) != null);
+            return hub;
+        }
+
+        /// <summary>The App Hub's row of the named app (its summary line and fold-out details).</summary>
+        static VisualElement HubRow(SynapseAppRuntime runtime, string appName) =>
+            Hub(runtime).Query<Label>().ToList().First(l => l.text == appName).parent.parent;
+
+        static Button ButtonIn(VisualElement element, string text) => element.Query<Button>().ToList().First(b => b.text == text);
+
         [Fact]
         public void AppHubMakesANewAppFromTheTemplateAndLinksADevFolder()
         {
             Harness.Start();
             var runtime = SynapseAppRuntime.Ensure();
-            runtime.OpenAppHub();
-            Window hub = null;
-            Harness.Until(() => (hub = UIManager.instance.Windows.Values.FirstOrDefault(w => w.Title.Value == "AppHub")) != null);
-            Button ButtonNamed(string text) => hub.Query<Button>().ToList().First(b => b.text == text);
+            var hub = Hub(runtime);
+            Button ButtonNamed(string text) => ButtonIn(hub, text);
 
             string name = "Hub App " + Guid.NewGuid().ToString("N").Substring(0, 8);
             string created = Path.Combine(AppLibrary.AppsFolder, name);
