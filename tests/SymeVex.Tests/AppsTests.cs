@@ -245,8 +245,8 @@ namespace SymeVex.Tests
             Assert.Contains(SynapseAppRuntime.Ensure().Projects, p => p.Id == "dev.app" && p.FolderPath == dev);
         }
 
-        /// <summary>A JSON-RPC call to the running server, answered while the player runs frames.</summary>
-        static JObject Call(AppMcpServer server, string tool, JObject arguments = null)
+        /// <summary>A JSON-RPC tools/call to the running server, answered while the player runs frames.</summary>
+        static HttpResponseMessage Post(AppMcpServer server, string tool, JObject arguments = null, string origin = null)
         {
             using var http = new HttpClient();
             var body = new JObject
@@ -254,11 +254,15 @@ namespace SymeVex.Tests
                 ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = "tools/call",
                 ["params"] = new JObject { ["name"] = tool, ["arguments"] = arguments ?? new JObject() }
             };
-            var post = http.PostAsync(server.Endpoint, new StringContent(body.ToString(), Encoding.UTF8, "application/json"));
+            var request = new HttpRequestMessage(HttpMethod.Post, server.Endpoint) { Content = new StringContent(body.ToString(), Encoding.UTF8, "application/json") };
+            if (origin != null) request.Headers.Add("Origin", origin);
+            var post = http.SendAsync(request);
             Harness.Until(() => post.IsCompleted);
-            var text = post.Result.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-            return (JObject)JObject.Parse(text)["result"];
+            return post.Result;
         }
+
+        static JObject Call(AppMcpServer server, string tool, JObject arguments = null) =>
+            (JObject)JObject.Parse(Post(server, tool, arguments).Content.ReadAsStringAsync().GetAwaiter().GetResult())["result"];
 
         static int FreePort()
         {
@@ -282,6 +286,7 @@ namespace SymeVex.Tests
                 var state = Call(server, "graph_state");
                 Assert.False((bool)state["isError"]);
                 Assert.Equal("Default", (string)JObject.Parse((string)state["content"][0]["text"])["projectName"]);
+                Assert.Equal(System.Net.HttpStatusCode.Forbidden, Post(server, "graph_state", origin: "http://page.example").StatusCode);
 
                 SystemSettings.Values.mcpAccessLevel = (int)AppMcpServer.AccessLevel.ReadOnly;
                 var refused = Call(server, "graph_create_node", new JObject { ["type"] = "Float" });
