@@ -17,25 +17,16 @@ using Xunit;
 
 namespace SymeVex.Tests
 {
-    /// <summary>HTML apps (J42) and the MCP dev server (J43), from the start. Each test has its own persistent
-    /// data folder and removes the app folders it made.</summary>
+    /// <summary>HTML apps (J42) and the MCP dev server (J43), from the start. Each test removes the app folders it
+    /// made.</summary>
     public sealed class AppsTests : IDisposable
     {
         static readonly FieldInfo PageField = typeof(SynapseAppWindow).GetField("webViewPrefab", BindingFlags.Instance | BindingFlags.NonPublic);
-        readonly string home = Path.Combine(Path.GetTempPath(), "symevex-apps-" + Guid.NewGuid().ToString("N"));
-        readonly string previousConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
         readonly List<string> madeFolders = new List<string>();
-
-        public AppsTests()
-        {
-            Directory.CreateDirectory(home);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
-        }
 
         public void Dispose()
         {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previousConfigHome);
-            foreach (var folder in madeFolders.Append(home))
+            foreach (var folder in madeFolders)
                 if (Directory.Exists(folder)) Directory.Delete(folder, true);
         }
 
@@ -234,8 +225,8 @@ namespace SymeVex.Tests
             Assert.Equal("local.hub-app-" + name.Substring(8).ToLowerInvariant(), project.Id);
             Assert.Contains("window.synapse.app.ready()", File.ReadAllText(Path.Combine(created, "main.js")));
 
-            string dev = Path.Combine(home, "dev-app");
-            Directory.CreateDirectory(dev);
+            string dev = Directory.CreateTempSubdirectory("dev-app-").FullName;
+            madeFolders.Add(dev);
             File.WriteAllText(Path.Combine(dev, SynapseAppProject.ManifestFileName), "{\"id\":\"dev.app\",\"name\":\"Dev App\"}");
             Crosstales.FB.FileBrowser.NextAnswers.Enqueue(dev);
             UIElementsInput.Click(ButtonNamed("Add"));

@@ -2,12 +2,16 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using SymeVex.Content;
 using SymeVex.SemanticSearch;
+using SymeVex.UIToolkit;
+using SymeVex.VirtualFileSystem;
 using Xunit;
 
 namespace SymeVex.Tests
 {
-    /// <summary>Semantic search (J44) on data the test gives: the tokenizer, the embedding store.</summary>
+    /// <summary>Semantic search (J44) on data the test gives: recommendations from the start, the tokenizer, the
+    /// embedding store. No model is loaded here, so the embedding parts stay off.</summary>
     public sealed class SemanticTests : IDisposable
     {
         readonly string folder = Path.Combine(Path.GetTempPath(), "symevex-semantic-" + Guid.NewGuid().ToString("N"));
@@ -15,6 +19,52 @@ namespace SymeVex.Tests
         public SemanticTests() => Directory.CreateDirectory(folder);
 
         public void Dispose() => Directory.Delete(folder, true);
+
+        static float[] Unit(float x, float y)
+        {
+            var v = new float[SemanticModelPaths.EmbeddingDim];
+            float length = (float)Math.Sqrt(x * x + y * y);
+            v[0] = x / length;
+            v[1] = y / length;
+            return v;
+        }
+
+        [Fact]
+        public void ForYouAndDiscoverRecommendFromGivenEmbeddingsAndUsageWithoutAModel()
+        {
+            Harness.Start();
+            var index = SemanticIndexManager.Instance;
+            Assert.False(index.IsAvailable);
+            var query = index.QueryTextAsync("a red car").AsTask();
+            Harness.Until(() => query.IsCompleted);
+            Assert.Empty(query.Result);
+
+            string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+            string seed = "seed-" + tag, near = "near-" + tag, far = "far-" + tag;
+            var contents = UnityEngine.Object.FindFirstObjectByType<VirtualFileSystemManager>().VFS.contents;
+            var vectors = new[] { (seed, Unit(1, 0)), (near, Unit(0.95f, 0.3f)), (far, Unit(0, 1)) };
+            try
+            {
+                foreach (var (name, vector) in vectors)
+                {
+                    contents[name] = new ImageContent { uniqueName = name };
+                    index.Store.Upsert(name, vector, 1);
+                }
+                for (int i = 0; i < 3; i++) index.Usage.Record(seed);
+
+                IExternalSourceProvider Row(string folder) => index.EnabledRecommendationProviders.Single(p => p.FolderName == folder);
+                Assert.Equal(new[] { near }, Row("★ For You").GetContents().Select(c => c.uniqueName).Where(n => n.EndsWith(tag)));
+                Assert.Equal(new[] { near }, Row("◎ Discover").GetSourceNames().Where(n => n.EndsWith(tag)));
+            }
+            finally
+            {
+                foreach (var (name, _) in vectors)
+                {
+                    contents.Remove(name);
+                    index.Store.Remove(name);
+                }
+            }
+        }
 
         /// <summary>A tokenizer file ("SRTK" v1): max length 8, eos 1, pad 0; pieces ▁=5 c=6 a=7 t=8; merges
         /// a+t=9, c+at=10, ▁+cat=11 by rank; byte b falls back to id 100+b.</summary>
