@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine (CommandBuffer, RenderTargetIdentifier): a command buffer records its commands and
 // Graphics.ExecuteCommandBuffer runs them on the stand-in renderer: blits, copies, render targets, clears and global
-// shader values act on pixels and values; draws and plug-in events do nothing (nothing is rasterized).
+// shader values act on pixels and values; plug-in events call the plug-in's render-event function (a native
+// `void fn(int eventId, void* data)`) in their turn; draws do nothing (nothing is rasterized).
 using System;
 using System.Collections.Generic;
 
@@ -74,6 +75,10 @@ namespace UnityEngine.Rendering
         public void SetInvertCulling(bool invertCulling) { }
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex = 0, int shaderPass = -1, MaterialPropertyBlock properties = null) { }
         public void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, int shaderPass, Matrix4x4[] matrices, int count, MaterialPropertyBlock properties) { }
-        public void IssuePluginEventAndData(IntPtr callback, int eventID, IntPtr data) { }
+
+        public unsafe void IssuePluginEventAndData(IntPtr callback, int eventID, IntPtr data)
+        {
+            if (callback != IntPtr.Zero) m_Commands.Add(c => ((delegate* unmanaged[Cdecl]<int, IntPtr, void>)callback)(eventID, data));
+        }
     }
 }
