@@ -52,6 +52,17 @@ namespace SymeVex.Tests
             var output = bloom.renderOutput.RenderTexture;
             Assert.Equal((160, 120, RenderTextureFormat.ARGBHalf), (output.width, output.height, output.format));
             Assert.Equal(Color.white, Pixel(output, 40, 30));
+
+            var fade = Create<CrossFadeModule>();
+            Assert.True(EdgeManager.instance.CreateConnectionPublic(bloom.renderOutput.Port, fade.inputA.Port));
+            fade.inputB.Value = image;
+            fade.mixInput.Value = 1.4f;
+            Harness.Frames(2);
+            var blend = Private<Material>(fade, "blendMaterial");
+            Assert.Equal(1f, blend.GetFloat("_Mix"));
+            Assert.Same(image, blend.GetTexture(Shader.PropertyToID("_TexB")));
+            Assert.Same(output, blend.mainTexture);
+            Assert.Equal((160, 120), (fade.renderTextureOutput.RenderTexture.width, fade.renderTextureOutput.RenderTexture.height));
         }
 
         [Fact]
