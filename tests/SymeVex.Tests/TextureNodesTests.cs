@@ -133,7 +133,7 @@ namespace SymeVex.Tests
             Harness.Frames(3);
 
             var field = noise.flowOutput.Value;
-            Assert.Equal((480, 270), (field.Width, field.Height));
+            Assert.Equal((480, 270, RenderTextureFormat.RGHalf), (field.Width, field.Height, field.Texture.format));
             var material = Private<Material>(smear, "material");
             Assert.Same(field.Texture, material.GetTexture(Shader.PropertyToID("_FlowTex")));
             Assert.Equal(2.5f, material.GetFloat("_Strength"));

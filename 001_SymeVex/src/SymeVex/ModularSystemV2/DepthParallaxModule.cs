@@ -182,7 +182,7 @@ namespace SymeVex.ModularSystemV2
             }
 
             ReleaseOutput();
-            outputTexture = new RenderTexture(width, height, 0, RenderTextureFormat.ARGB32)
+            outputTexture = new RenderTexture(width, height, 0, RenderTextureFormat.ARGBHalf)
             {
                 name = "Depth Parallax Output",
                 filterMode = FilterMode.Bilinear,

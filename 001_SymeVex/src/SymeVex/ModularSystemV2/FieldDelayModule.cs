@@ -202,7 +202,7 @@ namespace SymeVex.ModularSystemV2
 
         static RenderTexture CreateFieldTexture(int width, int height, string name)
         {
-            var texture = new RenderTexture(width, height, 0, RenderTextureFormat.ARGBHalf)
+            var texture = new RenderTexture(width, height, 0, RenderTextureFormat.RGHalf)
             {
                 filterMode = FilterMode.Bilinear,
                 wrapMode = TextureWrapMode.Clamp,

@@ -147,7 +147,7 @@ namespace SymeVex.ModularSystemV2
 			// The old texture is freed before a new one is made whenever the global size changes,
 			// and downstream modules get the new field through OnNext.
 			ReleaseOutput();
-			outputTexture = new RenderTexture(width, height, 0, RenderTextureFormat.ARGBHalf)
+			outputTexture = new RenderTexture(width, height, 0, RenderTextureFormat.RGHalf)
 			{
 				filterMode = FilterMode.Bilinear,
 				wrapMode = TextureWrapMode.Clamp,

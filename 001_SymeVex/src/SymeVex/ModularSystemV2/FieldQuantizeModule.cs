@@ -141,7 +141,7 @@ namespace SymeVex.ModularSystemV2
 				return;
 			}
 			ReleaseOutput();
-			outputTexture = new RenderTexture(width, height, 0, RenderTextureFormat.ARGBHalf)
+			outputTexture = new RenderTexture(width, height, 0, RenderTextureFormat.RGHalf)
 			{
 				filterMode = FilterMode.Bilinear,
 				wrapMode = TextureWrapMode.Clamp,

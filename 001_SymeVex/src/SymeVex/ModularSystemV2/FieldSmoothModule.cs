@@ -210,7 +210,7 @@ namespace SymeVex.ModularSystemV2
         private static RenderTexture CreateFieldTexture(int width, int height, string name)
         {
             // Half-float keeps negative flow values, which the signed blur relies on.
-            var texture = new RenderTexture(width, height, 0, RenderTextureFormat.ARGBHalf)
+            var texture = new RenderTexture(width, height, 0, RenderTextureFormat.RGHalf)
             {
                 filterMode = FilterMode.Bilinear,
                 wrapMode = TextureWrapMode.Clamp,

@@ -169,7 +169,7 @@ namespace SymeVex.ModularSystemV2
 
             // Half-float output keeps signed flow values through the gate.
             ReleaseOutput();
-            outputTexture = new RenderTexture(width, height, 0, RenderTextureFormat.ARGBHalf)
+            outputTexture = new RenderTexture(width, height, 0, RenderTextureFormat.RGHalf)
             {
                 filterMode = FilterMode.Bilinear,
                 wrapMode = TextureWrapMode.Clamp,
