@@ -126,7 +126,7 @@ namespace UnityEngine
             return top + (bottom - top) * ty;
         }
 
-        // Copies a region texel by texel; formats may differ.
+        // Copies a region: row by row where the storage matches, else texel by texel (formats may differ).
         internal static void CopyRegion(Texture src, int srcSlice, int srcX, int srcY, int w, int h,
                                         Texture dst, int dstSlice, int dstX, int dstY)
         {
@@ -137,17 +137,20 @@ namespace UnityEngine
             {
                 int sy = srcY + y, dy = dstY + y;
                 if (sy < 0 || sy >= src.m_Height || dy < 0 || dy >= dst.m_Height) continue;
+                if (sameRep && src.HasPixels)
+                {
+                    // One row at a time: the clipped span of the row in a single copy.
+                    int x0 = Math.Max(0, Math.Max(-srcX, -dstX)), x1 = Math.Min(w, Math.Min(src.m_Width - srcX, dst.m_Width - dstX));
+                    if (x1 > x0) Array.Copy(src.m_Floats ?? (Array)src.m_Bytes, (so + sy * src.m_Width + srcX + x0) * 4,
+                        dst.m_Floats ?? (Array)dst.m_Bytes, (d0 + dy * dst.m_Width + dstX + x0) * 4, (x1 - x0) * 4);
+                    continue;
+                }
                 for (int x = 0; x < w; x++)
                 {
                     int sx = srcX + x, dx = dstX + x;
                     if (sx < 0 || sx >= src.m_Width || dx < 0 || dx >= dst.m_Width) continue;
                     int si = so + sy * src.m_Width + sx, di = d0 + dy * dst.m_Width + dx;
-                    if (sameRep && src.HasPixels)
-                    {
-                        if (src.m_Floats != null) Array.Copy(src.m_Floats, si * 4, dst.m_Floats, di * 4, 4);
-                        else Array.Copy(src.m_Bytes, si * 4, dst.m_Bytes, di * 4, 4);
-                    }
-                    else dst.SetTexel(di, src.GetTexel(si));
+                    dst.SetTexel(di, src.GetTexel(si));
                 }
             }
         }
@@ -162,7 +165,8 @@ namespace UnityEngine
             }
             dst.EnsureStorage();
             int d0 = dstSlice * dst.m_Width * dst.m_Height;
-            for (int y = 0; y < dst.m_Height; y++)
+            // Rows are independent (each writes only its own texels), so they are filled in parallel.
+            System.Threading.Tasks.Parallel.For(0, dst.m_Height, y =>
             {
                 float v = (y + 0.5f) / dst.m_Height * scale.y + offset.y;
                 for (int x = 0; x < dst.m_Width; x++)
@@ -170,7 +174,7 @@ namespace UnityEngine
                     float u = (x + 0.5f) / dst.m_Width * scale.x + offset.x;
                     dst.SetTexel(d0 + y * dst.m_Width + x, src.Sample(u, v, srcSlice));
                 }
-            }
+            });
         }
 
         // Pixels of one slice in a memory layout (row 0 first, as Unity's raw data and readbacks give them).

@@ -291,10 +291,11 @@ namespace SymeVex.NodeCertification
                 await UniTask.DelayFrame(2);
 
                 int changedCount = 0;
-                // Counts Changed events only while the file is rewritten; disposing the
-                // subscription keeps later reloads out of the count.
+                // Counts Changed pulses (Unit) only while the file is rewritten, not the value the
+                // port replays on subscribe; disposing the subscription keeps later reloads out of
+                // the count.
                 using (layer.changedOutput.Port.OnValueChanged.Subscribe(
-                    _ => System.Threading.Interlocked.Increment(ref changedCount)))
+                    value => { if (value is UniRx.Unit) System.Threading.Interlocked.Increment(ref changedCount); }))
                 {
                     File.WriteAllText(svgFile, SvgFixture("#0000ff"));
                     // Reload is driven by polling, so the wait is in real time, not frames. The
