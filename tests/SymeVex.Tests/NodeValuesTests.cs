@@ -6,7 +6,9 @@ using System.Net.Sockets;
 using DG.Tweening;
 using SymeVex.ModularSystemV2;
 using SymeVex.Render3D;
+using SymeVex.Startup;
 using SymeVex.UIToolkit;
+using SymeVex.Wrapper;
 using UniRx;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -18,6 +20,15 @@ namespace SymeVex.Tests
     /// library, connected, fed and saved as the node editor does it.</summary>
     public class NodeValuesTests
     {
+        /// <summary>The start, until its first project is loaded (the startup sequence loads one after the node
+        /// editor is ready) and autosave armed: nodes made then stay in the graph that is shown.</summary>
+        static void Start()
+        {
+            Harness.Start();
+            var loading = MainScene.Document.rootVisualElement.Q("LoadingOverlay");
+            Harness.Until(() => Serialize.AutoSaveManager.Armed && (loading == null || loading.resolvedStyle.display == DisplayStyle.None));
+        }
+
         static Module Create(string id) =>
             (Module)ModuleFactory.instance.CreateModuleFromNodeInfo(NodeLibrary.GetNodeInfoByID(id), Vector2.zero);
         static Port In(Module m, string port) => m.GeneratedNode.FindPort(port, false);
@@ -56,10 +67,11 @@ namespace SymeVex.Tests
         }
 
         /// <summary>Saves the active graph as the project file holds it and loads it back; the loaded nodes by guid.</summary>
-        static Dictionary<string, Module> SaveAndLoad()
+        static Dictionary<string, Module> SaveAndLoad(Action betweenSaveAndLoad = null)
         {
             var serializer = EdgeManager.instance.NodeProjectSerializer;
             var json = JsonUtility.ToJson(serializer.SerializeProject(EdgeManager.instance.ProjectManager.ActiveProject));
+            betweenSaveAndLoad?.Invoke();
             var loading = serializer.LoadProject(JsonUtility.FromJson<NodeProjectInformation>(json)).GetAwaiter();
             Harness.Until(() => loading.IsCompleted);
             Harness.Frames(2);
@@ -72,7 +84,7 @@ namespace SymeVex.Tests
         [Fact]
         public void MathAndLogicNodesComputeFromTheirInputsAndKeepThemOverSaveAndLoad()
         {
-            Harness.Start();
+            Start();
             var number = Create("float");
             var add = Create("add");
             var divide = Create("divide");
@@ -104,7 +116,7 @@ namespace SymeVex.Tests
         [Fact]
         public void ValueUiAndColorNodesSendWhatIsPressedPickedAndMixed()
         {
-            Harness.Start();
+            Start();
             var button = Create("Button");
             Press(button, true);
             Assert.Equal(true, Read(button, "Bool Output"));
@@ -149,7 +161,7 @@ namespace SymeVex.Tests
         [Fact]
         public void EasingAndLfoMoveOverFramesWithTheChosenShapeAndKeepItOverSaveAndLoad()
         {
-            Harness.Start();
+            Start();
             var easing = (EasingModule)Create("SymeVex.ModularSystemV2.EasingModule");
             var completed = Count(easing, "On Complete");
             easing.currentEase.Value = Ease.OutQuad;
@@ -187,9 +199,37 @@ namespace SymeVex.Tests
         }
 
         [Fact]
+        public void GlobalTempoNodeDrivesTheSharedTempoThatBeatQuantizeAndClockFollow()
+        {
+            Start();
+            var tempo = GlobalTempoWrapper.Instance.globalTempo;
+            var global = Create("GlobalTempo");
+            Set(global, "In", 240f);
+            Assert.Equal((240f, 240f), (tempo.bpm.Value, Read(global, "Out")));
+
+            var quantize = (BeatQuantizeModule)Create("BeatQuantize");
+            var released = Count(quantize, "Out");
+            Harness.Until(() => tempo.BeatPhase > 0.3f && tempo.BeatPhase < 0.6f);
+            double firedAt = tempo.BeatPosition;
+            Fire(quantize, "In");
+            Assert.Equal((true, 0), (quantize.IsPending.Value, released()));
+            Harness.Until(() => released() > 0);
+            Assert.Equal(Math.Floor(firedAt) + 1, Math.Floor(tempo.BeatPosition));   // held to the next beat
+
+            var clock = (ClockModule)Create("Clock");
+            Connect(global, "BeatPosition", clock, "BeatPosition");
+            Harness.Frames(3);
+            Assert.True(clock.UsingExternalBeat);
+            Assert.Equal((float)tempo.BeatPosition, (float)clock.CurrentBeatPosition, 1e-3);
+
+            SaveAndLoad(() => tempo.bpm.Value = 100f);
+            Assert.Equal(240f, tempo.bpm.Value);         // the loaded graph's tempo node sets it back
+        }
+
+        [Fact]
         public void WaveWritesItsPhaseAlongThePointOrderAsWeight()
         {
-            Harness.Start();
+            Start();
             var grid = Create("PointGrid");
             var wave = (WaveModule)Create("Wave");
             Connect(grid, "PointCloud", wave, "PointCloud");
@@ -207,7 +247,7 @@ namespace SymeVex.Tests
         [Fact]
         public void ClockTapTempoCountdownAndTriggerNodesFollowTimeAndTriggers()
         {
-            Harness.Start();
+            Start();
             var clock = Create("Clock");
             var countdown = Create("Countdown");
             var done = Count(countdown, "Done");
@@ -246,7 +286,7 @@ namespace SymeVex.Tests
         [Fact]
         public void TextAndDataNodesCombinePickAndReportErrorsAndKeepThemOverSaveAndLoad()
         {
-            Harness.Start();
+            Start();
             var hello = Create("string");
             var world = Create("string");
             var combine = Create("StringCombine");
@@ -285,7 +325,7 @@ namespace SymeVex.Tests
         [Fact]
         public void ButtonPressesCountOnceEachOnTheirRisingEdge()
         {
-            Harness.Start();
+            Start();
             var counter = Create("Counter");
             var button = Create("Button");
             Connect(button, "Bool Output", counter, "Count Trigger");
@@ -301,7 +341,7 @@ namespace SymeVex.Tests
         [Fact]
         public void IfFilterSendsTheInputDownTheBranchItsConditionPicks()
         {
-            Harness.Start();
+            Start();
             var filter = (IFFilterModule)Create("IFFilter");
             Set(filter, "Value B", 2f);
             var onTrue = Count(filter, "True Trigger");
@@ -315,7 +355,7 @@ namespace SymeVex.Tests
         [Fact]
         public void SwitchForwardsTheChosenSlotAndKeepsItsSlotEdgesOverSaveAndLoad()
         {
-            Harness.Start();
+            Start();
             var sw = (SwitchModule)Create("SignalSwitch");
             var one = Create("float");
             var two = Create("float");
@@ -335,7 +375,7 @@ namespace SymeVex.Tests
         [Fact]
         public void AdsrHoldsSustainWhileTheGateIsOpenThenReleasesToZero()
         {
-            Harness.Start();
+            Start();
             var adsr = Create("ADSR");
             var ended = Count(adsr, "On Release End");
             Set(adsr, "Attack", 0.05f);
@@ -355,7 +395,7 @@ namespace SymeVex.Tests
         [Fact]
         public void EasingInYoyoLoopRunsBackWithTheMirroredEaseAndNeverCompletes()
         {
-            Harness.Start();
+            Start();
             var easing = (EasingModule)Create("SymeVex.ModularSystemV2.EasingModule");
             var completed = Count(easing, "On Complete");
             easing.currentEase.Value = Ease.InCubic;
@@ -377,7 +417,7 @@ namespace SymeVex.Tests
         [Fact]
         public void HttpRequestBodyFromALocalServerFeedsJsonPath()
         {
-            Harness.Start();
+            Start();
             int port = FreeLocalPort();
             using var server = new HttpListener();
             server.Prefixes.Add($"http://127.0.0.1:{port}/");
@@ -401,7 +441,7 @@ namespace SymeVex.Tests
         [Fact]
         public void LyricSequenceReadsALyricFileAndFollowsTheWiredTime()
         {
-            Harness.Start();
+            Start();
             var time = Create("float");
             var lyrics = Create("SymeVex.ModularSystemV2.LyricSequenceModule");
             Connect(time, "Out", lyrics, "Time");
