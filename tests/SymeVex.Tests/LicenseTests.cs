@@ -27,7 +27,7 @@ namespace SymeVex.Tests
             Application.logMessageReceived += onLog;
             try
             {
-                Harness.Start();
+                Harness.Start(continueInDemo: false);
                 var license = LicenseManager.Instance;
                 Assert.Equal(LicenseEdition.Online, LicenseManager.Edition);
                 Assert.Equal(LicenseType.Demo, license.CurrentLicense);
@@ -56,7 +56,7 @@ namespace SymeVex.Tests
         [Fact]
         public async Task LegacyPixivCheckEndsInTheNetworkErrorPathAndGrantsNothing()
         {
-            Harness.Start();
+            Harness.Start(continueInDemo: false);
             var check = LicenseManager.Instance.VerifyLicense("12345678");
             Harness.Until(() => check.IsCompleted, 1200);
             Assert.Equal(LicenseVerifyResult.NetworkError, await check);
@@ -77,7 +77,7 @@ namespace SymeVex.Tests
             PlayerPrefs.SetString("SymeVex_License", JsonUtility.ToJson(new LicenseCache { source = "account", tier = "studio", signedToken = token }));
             try
             {
-                Harness.Start();
+                Harness.Start(continueInDemo: false);
                 Assert.Equal(LicenseType.Demo, LicenseManager.Instance.CurrentLicense);
                 Assert.False(LicenseManager.HasStudio);
             }

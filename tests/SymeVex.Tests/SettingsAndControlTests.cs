@@ -51,9 +51,7 @@ namespace SymeVex.Tests
         /// dialog of the start is to be answered, until the first project is loaded and autosave armed.</summary>
         protected static void StartInDemo(bool untilProjectLoaded = true)
         {
-            Harness.Start();
-            Answer("Continue in Demo");
-            if (untilProjectLoaded) Harness.Until(() => Serialize.AutoSaveManager.Armed && !Shown(Root.Q("LoadingOverlay")));
+            Harness.Start(startup: null, untilStarted: untilProjectLoaded);
         }
 
         protected static bool Shown(VisualElement element)
