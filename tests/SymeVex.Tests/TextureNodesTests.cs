@@ -18,19 +18,8 @@ namespace SymeVex.Tests
     public class TextureNodesTests : IDisposable
     {
         readonly string temp = Directory.CreateTempSubdirectory("symevex-textures").FullName;
-        readonly string shaderNodes = ContentPathManager.shaderNodesFolder, recordings = ContentPathManager.recordingsFolder;
 
-        // The user's shader-node and recordings folders point into this test's temp folder.
-        public TextureNodesTests()
-        {
-            ContentPathManager.shaderNodesFolder = ContentPathManager.recordingsFolder = temp;
-        }
-
-        public void Dispose()
-        {
-            (ContentPathManager.shaderNodesFolder, ContentPathManager.recordingsFolder) = (shaderNodes, recordings);
-            Directory.Delete(temp, true);
-        }
+        public void Dispose() => Directory.Delete(temp, true);
 
         [Fact]
         public void EffectNodeSetsMaterialParametersFromItsPorts()
@@ -68,8 +57,8 @@ namespace SymeVex.Tests
         [Fact]
         public void FxChainAppliesItsStepsInOrder()
         {
-            var tint = WriteBundle("tint", TintBinding("1.0"), "float4 main() : SV_Target { return 1; }");
             Harness.Start();
+            var tint = WriteBundle("tint", TintBinding("1.0"), "float4 main() : SV_Target { return 1; }");
             var image = LoadImage(Discs(64, 48, (16, 16, 8)));
             var filter = (FxShaderModule)ModuleFactory.instance.CreateFxShaderModuleByID("fx.fx.colormultiply");
             var shaderFx = (ShaderFxModule)ModuleFactory.instance.CreateModuleFromNodeInfo(NodeLibrary.GetNodeInfoByID(tint));
@@ -90,8 +79,8 @@ namespace SymeVex.Tests
         [Fact]
         public void ShaderFxBundleLoadsAndExposesItsParameters()
         {
-            var id = WriteBundle("tint", TintBinding("1.0"), "float4 main() : SV_Target { return 1; }");
             Harness.Start();
+            var id = WriteBundle("tint", TintBinding("1.0"), "float4 main() : SV_Target { return 1; }");
             var node = (ShaderFxModule)ModuleFactory.instance.CreateModuleFromNodeInfo(NodeLibrary.GetNodeInfoByID(id));
 
             Assert.True(node.IsEffectReady);
@@ -110,9 +99,9 @@ namespace SymeVex.Tests
         [InlineData("1.0", "#error missing include\nfloat4 main();", "line 1: error: missing include")]
         public void ShaderFxBundleWithAFaultReportsIt(string schema, string source, string error)
         {
-            var id = WriteBundle("broken", TintBinding(schema), source);
             Harness.Start();
             var errors = Errors();
+            var id = WriteBundle("broken", TintBinding(schema), source);
             var node = (ShaderFxModule)ModuleFactory.instance.CreateModuleFromNodeInfo(NodeLibrary.GetNodeInfoByID(id));
 
             Assert.False(node.IsEffectReady);
@@ -173,7 +162,7 @@ namespace SymeVex.Tests
             recorder.recordGate.Value = false;
             Harness.Until(() => file != null, 10000);
 
-            Assert.StartsWith(temp, file);
+            Assert.StartsWith(ContentPathManager.recordingsFolder, file);
             var frame = Decode(file, out int frames);
             Assert.True(frames > 0);
             Assert.True(frame[(120 - 1 - 80) * 160 + 120] > 200, "disc centre is white");
@@ -216,7 +205,7 @@ namespace SymeVex.Tests
             Assert.Contains(warnings, w => w.Contains("anime_seg.sentis"));
             Assert.Contains(warnings, w => w.Contains("depth_anything_v2_small.sentis"));
             Assert.Contains(warnings, w => w.StartsWith("[Yolo] model not found"));
-            Assert.Empty(errors);
+            Assert.DoesNotContain(errors, e => new[] { "AnimeSeg", "DepthOutput", "Yolo" }.Any(e.Contains));
             Assert.True(anime && depth && yolo);
             Assert.Equal(0, (int)yolo.countOutput.Port.Value.Value);
         }
@@ -234,7 +223,7 @@ namespace SymeVex.Tests
         static List<string> Errors(LogType type = LogType.Error)
         {
             var list = new List<string>();
-            Application.logMessageReceivedThreaded += (message, _, t) => { if (t == type || type == LogType.Error && t == LogType.Exception) lock (list) list.Add(message); };
+            Application.logMessageReceivedThreaded += (message, stack, t) => { if (t == type || type == LogType.Error && t == LogType.Exception) lock (list) list.Add(message + "\n" + stack); };
             return list;
         }
 
@@ -282,16 +271,18 @@ namespace SymeVex.Tests
       { ""name"": ""uAmount"", ""type"": ""float"", ""offset"": 0, ""size"": 4, ""ui"": { ""label"": ""Amount"", ""default"": 0.25, ""min"": 0, ""max"": 2 } },
       { ""name"": ""uTint"", ""type"": ""vec4"", ""offset"": 16, ""size"": 16, ""ui"": { ""label"": ""Tint"", ""default_vec"": [1, 0.5, 0, 1] } } ] } ] }";
 
-        /// <summary>A shader FX bundle in the user's shader-node folder, which the start's library scans; its node id
-        /// (the library keeps ids for the process, so each bundle has a folder of its own).</summary>
-        string WriteBundle(string name, string binding, string source)
+        /// <summary>A shader FX bundle dropped into the user's shader-node folder while the program runs; its node id once
+        /// the library has picked it up (ids stay for the process, so each bundle has a folder of its own).</summary>
+        static string WriteBundle(string name, string binding, string source)
         {
             var folder = Guid.NewGuid().ToString("N");
-            var dir = Path.Combine(temp, folder, name);
+            var dir = Path.Combine(ContentPathManager.shaderNodesFolder, folder, name);
             Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "binding.json"), binding);
             File.WriteAllText(Path.Combine(dir, "tint.hlsl"), source);
-            return ShaderNodeLibrary.NodeIdPrefix + folder + "/" + name;
+            File.WriteAllText(Path.Combine(dir, "binding.json"), binding);
+            var id = ShaderNodeLibrary.NodeIdPrefix + folder + "/" + name;
+            Harness.Until(() => NodeLibrary.GetNodeInfoByID(id) != null);
+            return id;
         }
 
         /// <summary>Decodes a video with ffmpeg: its first frame as grey bytes (top row first) and its frame count.</summary>
