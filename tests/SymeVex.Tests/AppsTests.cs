@@ -9,6 +9,7 @@ using Cysharp.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using SymeVex.Serialize;
 using SymeVex.SynapseApps;
+using SymeVex.Startup;
 using SymeVex.SynapseApps.DevTools;
 using SymeVex.UIToolkit;
 using UnityEngine.UIElements;
@@ -63,11 +64,55 @@ namespace SymeVex.Tests
             return project;
         }
 
-        /// <summary>Starts the app of the folder once the library lists it, as its menu item does.</summary>
+        /// <summary>The start, with the Apps menu: its controller bootstraps once a process (a player runs one
+        /// start), so each test's start bootstraps it again. The licence dialog is answered as a demo user would;
+        /// the runtime exists once the Apps menu is filled, and the screen takes clicks once the startup project
+        /// has loaded (its loading overlay hidden).</summary>
+        static SynapseAppRuntime Start()
+        {
+            typeof(AppsMenuController).GetField("bootstrapped", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
+            Harness.Start();
+            Button demo = null;
+            Harness.Until(() => AutoSaveManager.Armed && !Loading() && (demo = MainScene.Document.rootVisualElement.Query<Button>()
+                .ToList().LastOrDefault(b => b.text == "Continue in Demo" && Shown(b))) != null);
+            UIElementsInput.Click(demo);
+            Harness.Until(() => SynapseAppRuntime.Instance != null && !Shown(demo));
+            return SynapseAppRuntime.Instance;
+        }
+
+        static bool Loading() => Shown(MainScene.Document.rootVisualElement.Q("LoadingOverlay"));
+
+        static bool Shown(VisualElement element)
+        {
+            for (var e = element; e != null; e = e.parent)
+                if (e.resolvedStyle.display == DisplayStyle.None) return false;
+            return element != null;
+        }
+
+        /// <summary>The path the next file dialog chooses (an answer left by an earlier test is dropped).</summary>
+        static void Answer(string path)
+        {
+            Crosstales.FB.FileBrowser.NextAnswers.Clear();
+            Crosstales.FB.FileBrowser.NextAnswers.Enqueue(path);
+        }
+
+        /// <summary>Clicks the menu bar's menu, then its item.</summary>
+        static void ClickMenu(string menu, string item)
+        {
+            var menuButton = MainScene.Document.rootVisualElement.Q<MenuBar>().Query<Button>().ToList().First(b => b.text == menu);
+            UIElementsInput.Click(menuButton);
+            UIElementsInput.Click(ButtonIn(menuButton.parent, item));
+        }
+
+        /// <summary>Starts the app of the folder from its Apps menu item once the library lists it.</summary>
         static SynapseAppInstance StartListed(string folder)
         {
-            var runtime = SynapseAppRuntime.Ensure();
-            return Await(runtime.StartProjectAsync(Listed(runtime, folder)));
+            var runtime = SynapseAppRuntime.Instance;
+            var project = Listed(runtime, folder);
+            ClickMenu("Apps", project.Name);
+            SynapseAppInstance instance = null;
+            Harness.Until(() => (instance = runtime.GetInstance(project.Id))?.State.Value == SynapseAppState.Running);
+            return instance;
         }
 
         /// <summary>The web view stand-in that shows the instance's page.</summary>
@@ -87,8 +132,7 @@ namespace SymeVex.Tests
         [Fact]
         public void AppFolderIsListedStartedWithItsFilesInlinedAndAnswersTheBridge()
         {
-            Harness.Start();
-            SynapseAppRuntime.Ensure();
+            Start();
             string folder = MakeApp("hello",
                 "<html><head><link rel=\"stylesheet\" href=\"style.css\"></head><body><script src=\"main.js\"></script></body></html>",
                 ("style.css", "body { color: red }"), ("main.js", "window.started = true"));
@@ -116,7 +160,7 @@ namespace SymeVex.Tests
         [Fact]
         public void StopAndReloadChangeTheStateAndStorageKeepsAValueAcrossARestart()
         {
-            Harness.Start();
+            Start();
             string folder = MakeApp("keeper", "<html><body>one</body></html>");
             var instance = StartListed(folder);
             Assert.True((bool)Ask(Page(instance), "storage.set", new JObject { ["key"] = "volume", ["value"] = 0.5 })["ok"]);
@@ -127,7 +171,7 @@ namespace SymeVex.Tests
             Assert.Null(SynapseAppRuntime.Instance.GetInstance(instance.InstanceId));
             Assert.DoesNotContain(EdgeManager.instance.ProjectManager.Projects, p => p.ownerAppId == instance.InstanceId);
 
-            Harness.Start();
+            Start();
             instance = StartListed(folder);
             var page = Page(instance);
             var stored = Ask(page, "storage.get", new JObject { ["key"] = "volume" });
@@ -145,11 +189,10 @@ namespace SymeVex.Tests
         [Fact]
         public void ASavedFileReloadsTheAppAndTheHubConsoleShowsThePageConsole()
         {
-            Harness.Start();
+            var runtime = Start();
             string folder = MakeApp("watched", "<html><body><script src=\"main.js\"></script></body></html>", ("main.js", "let v = 1"));
-            var runtime = SynapseAppRuntime.Ensure();
             var project = Listed(runtime, folder);
-            var row = HubRow(runtime, project.Name);
+            var row = HubRow(project.Name);
             UIElementsInput.Click(ButtonIn(row, "Open"));
             SynapseAppInstance instance = null;
             Harness.Until(() => (instance = runtime.GetInstance(project.Id))?.State.Value == SynapseAppState.Running);
@@ -163,7 +206,7 @@ namespace SymeVex.Tests
             Harness.Until(() => instance.State.Value == SynapseAppState.Running);
 
             page.EmitConsoleMessage(ConsoleMessageLevel.Error, "boom", "main.js", 3);
-            row = HubRow(runtime, project.Name);
+            row = HubRow(project.Name);
             UIElementsInput.Click(ButtonIn(row, "⋯"));
             UIElementsInput.Click(ButtonIn(row, "Console"));
             Window console = null;
@@ -174,45 +217,49 @@ namespace SymeVex.Tests
         }
 
         [Fact]
-        public void SavedAppIsRestartedAndGetsItsStateBack()
+        public void AppSavedWithTheProjectIsRestartedWithItsStateWhenTheProjectOpens()
         {
-            Harness.Start();
+            Start();
             var instance = StartListed(MakeApp("restored", "<html></html>"));
             Ask(Page(instance), "app.setState", new JObject { ["state"] = new JObject { ["scene"] = 3 } });
-            var saved = SynapseAppRuntime.Instance.SnapshotForSave();
+            string file = Path.Combine(Directory.CreateTempSubdirectory("project-").FullName, "show.synapse");
+            madeFolders.Add(Path.GetDirectoryName(file));
+            Answer(file);
+            ClickMenu("File", "Save Project...");
+            Harness.Until(() => File.Exists(file));
 
-            Harness.Start();
-            var restore = SynapseAppRuntime.Ensure().RestoreFromSave(saved).AsTask();
+            var runtime = Start();
+            Answer(file);
+            ClickMenu("File", "Open Project...");
             SynapseAppInstance restored = null;
-            Harness.Until(() => (restored = SynapseAppRuntime.Instance.GetInstance(instance.InstanceId))?.State.Value == SynapseAppState.Running);
+            Harness.Until(() => (restored = runtime.GetInstance(instance.InstanceId))?.State.Value == SynapseAppState.Running);
             var page = Page(restored);
             Ask(page, "app.ready");
-            Harness.Until(() => restore.IsCompleted);
 
-            var restoreEvent = page.PostedMessages.Select(JObject.Parse).Single(m => (string)m["type"] == "app.restore");
+            JObject restoreEvent = null;
+            Harness.Until(() => (restoreEvent = page.PostedMessages.Select(JObject.Parse).FirstOrDefault(m => (string)m["type"] == "app.restore")) != null);
             Assert.Equal(3, (int)restoreEvent["state"]["scene"]);
         }
 
-        static Window Hub(SynapseAppRuntime runtime)
+        static Window Hub()
         {
-            runtime.OpenAppHub();
+            ClickMenu("Apps", "App Hub…");
             Window hub = null;
             Harness.Until(() => (hub = UIManager.instance.Windows.Values.FirstOrDefault(w => w.Title.Value == "AppHub")) != null);
             return hub;
         }
 
         /// <summary>The App Hub's row of the named app (its summary line and fold-out details).</summary>
-        static VisualElement HubRow(SynapseAppRuntime runtime, string appName) =>
-            Hub(runtime).Query<Label>().ToList().First(l => l.text == appName).parent.parent;
+        static VisualElement HubRow(string appName) =>
+            Hub().Query<Label>().ToList().First(l => l.text == appName).parent.parent;
 
         static Button ButtonIn(VisualElement element, string text) => element.Query<Button>().ToList().First(b => b.text == text);
 
         [Fact]
         public void AppHubMakesANewAppFromTheTemplateAndLinksADevFolder()
         {
-            Harness.Start();
-            var runtime = SynapseAppRuntime.Ensure();
-            var hub = Hub(runtime);
+            var runtime = Start();
+            var hub = Hub();
             Button ButtonNamed(string text) => ButtonIn(hub, text);
 
             string name = "Hub App " + Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -228,12 +275,11 @@ namespace SymeVex.Tests
             string dev = Directory.CreateTempSubdirectory("dev-app-").FullName;
             madeFolders.Add(dev);
             File.WriteAllText(Path.Combine(dev, SynapseAppProject.ManifestFileName), "{\"id\":\"dev.app\",\"name\":\"Dev App\"}");
-            Crosstales.FB.FileBrowser.NextAnswers.Enqueue(dev);
+            Answer(dev);
             UIElementsInput.Click(ButtonNamed("Add"));
             Harness.Until(() => runtime.Projects.Any(p => p.Id == "dev.app"));
 
-            Harness.Start();
-            Assert.Contains(SynapseAppRuntime.Ensure().Projects, p => p.Id == "dev.app" && p.FolderPath == dev);
+            Assert.Contains(Start().Projects, p => p.Id == "dev.app" && p.FolderPath == dev);
         }
 
         /// <summary>A JSON-RPC tools/call to the running server, answered while the player runs frames.</summary>
