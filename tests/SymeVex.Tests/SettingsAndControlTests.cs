@@ -1,0 +1,220 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using SymeVex.Serialize;
+using SymeVex.UIToolkit;
+using SymeVex.Startup;
+using UniRx;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace SymeVex.Tests
+{
+    /// <summary>Each test runs with its own persistent data folder (settings.json, PlayerPrefs, autosaves).</summary>
+    public abstract class OwnConfigFolder : IDisposable
+    {
+        readonly string previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        protected readonly string Folder = Path.Combine(Path.GetTempPath(), "symevex-test-" + Guid.NewGuid().ToString("N"));
+
+        readonly string settings = JsonUtility.ToJson(SystemSettings.Values);
+
+        /// <summary>Settings and preferences are kept in memory once read: the startup ones are set as a first run
+        /// has them, the system settings are put back afterwards.</summary>
+        protected OwnConfigFolder()
+        {
+            // Work a previous test's start left running (a project still loading) ends in its own scene first.
+            Harness.Frames(60);
+            Directory.CreateDirectory(Folder);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Folder);
+            StartupConfig.Mode = StartupMode.AutosaveLatest;
+            StartupConfig.PinnedPath = StartupConfig.LastOpenedPath = "";
+            StartupConfig.EndLoadGuard();
+            StartupConfig.EndSession();
+        }
+
+        public void Dispose()
+        {
+            JsonUtility.FromJsonOverwrite(settings, SystemSettings.Values);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous);
+            try { Directory.Delete(Folder, true); } catch (IOException) { }
+        }
+
+        protected static VisualElement Root => MainScene.Document.rootVisualElement;
+
+        /// <summary>The start, then "Continue in Demo" in the licence dialog that an online edition opens; unless a
+        /// dialog of the start is to be answered, until the first project is loaded and autosave armed.</summary>
+        protected static void StartInDemo(bool untilProjectLoaded = true)
+        {
+            Harness.Start();
+            Answer("Continue in Demo");
+            if (untilProjectLoaded) Harness.Until(() => Serialize.AutoSaveManager.Armed && !Shown(Root.Q("LoadingOverlay")));
+        }
+
+        protected static bool Shown(VisualElement element)
+        {
+            for (var e = element; e != null; e = e.parent)
+                if (e.resolvedStyle.display == DisplayStyle.None) return false;
+            return element != null;
+        }
+
+        /// <summary>The shown button with this text (and class), as a user would find it.</summary>
+        protected static Button ButtonNamed(string text, string className = null) =>
+            Root.Query<Button>(className: className).ToList().LastOrDefault(b => b.text == text && Shown(b));
+
+        /// <summary>Clicks the element once it is the one under the pointer (a loading screen may cover it first).</summary>
+        protected static void Click(VisualElement element)
+        {
+            Assert.NotNull(element);
+            Harness.Until(() =>
+            {
+                UIElementsRuntime.ValidateLayout();
+                for (var e = element.panel.Pick(element.worldBound.center); e != null; e = e.parent)
+                    if (e == element) return true;
+                return false;
+            });
+            UIElementsInput.Click(element);
+            Harness.Frames(1);
+        }
+
+        /// <summary>Clicks the button with this text once a dialog shows it.</summary>
+        protected static void Answer(string text)
+        {
+            Harness.Until(() => ButtonNamed(text) != null);
+            Click(ButtonNamed(text));
+        }
+
+        /// <summary>Opens a menu of the menu bar and picks one of its items.</summary>
+        protected static void ChooseMenu(string menu, string item)
+        {
+            Click(ButtonNamed(menu, "menu-button"));
+            Click(ButtonNamed(item, "menu-item"));
+        }
+
+        protected static string DialogText() =>
+            Root.Query<Label>(className: "dialog-message").ToList().Where(Shown).Select(l => l.text).LastOrDefault();
+
+        protected static int FreeUdpPort()
+        {
+            using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            return ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+        }
+    }
+
+    public class SettingsAndControlTests : OwnConfigFolder
+    {
+        /// <summary>The language chosen in the settings takes effect at the next start: Loc then reads
+        /// StreamingAssets/Localization/ja.json, translates what the pack holds and falls back to English for the
+        /// rest.</summary>
+        [Fact]
+        public void LanguageChosenInTheSettingsIsLoadedAtTheNextStart()
+        {
+            string previous = Localization.Loc.LanguagePreference;
+            try
+            {
+                StartInDemo();
+                var language = Root.Query<DropdownField>().ToList().Single(d => d.choices.Contains("日本語"));
+                language.index = 2;
+                Assert.Equal("ja", Localization.Loc.LanguagePreference);
+
+                RestartLocalization();
+                Harness.Start();
+                Assert.Equal("ja", Localization.Loc.CurrentLanguage);
+                Assert.Equal("はい", Localization.Loc.T("Yes"));
+                Assert.Equal("Not in the pack {0}", Localization.Loc.T("Not in the pack {0}"));
+                Assert.Equal("ファイルを開けませんでした:\nx.synapse", Localization.Loc.T("Could not open file:\n{0}", "x.synapse"));
+                Assert.Contains(Root.Query<DropdownField>().ToList(), d => d.choices.Contains("テンプレート"));
+            }
+            finally
+            {
+                Localization.Loc.LanguagePreference = previous;
+                RestartLocalization();
+            }
+        }
+
+        /// <summary>Loc reads its pack once a process, as the player does at its start; this starts it afresh.</summary>
+        static void RestartLocalization()
+        {
+            foreach (var (field, value) in new (string, object)[] { ("_initialized", false), ("_table", null), ("_nodeAliases", null) })
+                typeof(Localization.Loc).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                    .SetValue(null, value);
+        }
+
+        [Fact]
+        public void TempoAdvancesBeatsAtTheBpmSetInItsWindowAndTapSetsIt()
+        {
+            StartInDemo();
+            var tempo = Object.FindFirstObjectByType<GlobalTempo>();
+            var view = Object.FindFirstObjectByType<GlobalTempoViewUIToolkit>();
+            Harness.Until(() => view.bpmInputField != null);
+            view.CenterWindow();
+
+            view.BpmInputFieldElement.value = 120;
+            Harness.Frames(1);
+            Assert.Equal(120f, tempo.bpm.Value);
+            double beat0 = tempo.BeatPosition, time0 = Time.timeAsDouble;
+            Harness.Frames(20);
+            Assert.Equal((Time.timeAsDouble - time0) * 2d, tempo.BeatPosition - beat0, 4);
+
+            Click(view.MultiplyButtonElement);
+            Assert.Equal(240f, tempo.bpm.Value);
+            Click(view.DivideButtonElement);
+            Click(view.DivideButtonElement);
+            Assert.Equal(60f, tempo.bpm.Value);
+            Click(view.ResetButtonElement);
+            Assert.True(tempo.BeatPosition < 0.1d);
+
+            // Tap tempo: the mean of the intervals between taps; each tap lands between the times read around it.
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            double[] before = new double[4], after = new double[4];
+            for (int i = 0; i < 4; i++)
+            {
+                if (i > 0) Thread.Sleep(400);
+                before[i] = clock.Elapsed.TotalSeconds;
+                Click(view.TapTempoButtonElement);
+                after[i] = clock.Elapsed.TotalSeconds;
+            }
+            double shortest = (before[3] - after[0]) / 3, longest = (after[3] - before[0]) / 3;
+            Assert.InRange(tempo.bpm.Value, 60 / longest - 0.01, 60 / shortest + 0.01);
+        }
+
+        [Fact]
+        public void OscReachesTheManagerAndItsMonitorAndTheProgramSendsToThisMachine()
+        {
+            int inPort = FreeUdpPort(), outPort = FreeUdpPort();
+            var settings = SystemSettings.Values;
+            settings.oscInputEnabled = settings.oscOutputEnabled = true;
+            settings.oscInputPort = inPort;
+            settings.oscOutputPort = outPort;
+            settings.oscOutputAddress = "127.0.0.1";
+            Harness.Start();
+            var osc = Object.FindFirstObjectByType<OSCManager>();
+            string received = null;
+            using var subscription = osc.OnDataReceived.Subscribe(m => received = m.address + " " + m.values[0]);
+
+            using (var sender = new UdpClient())
+            {
+                // "/layer/opacity" ,i 42 as OSC 1.0 puts it on the wire
+                var packet = Encoding.ASCII.GetBytes("/layer/opacity\0\0,i\0\0").Concat(new byte[] { 0, 0, 0, 42 }).ToArray();
+                sender.Send(packet, packet.Length, new IPEndPoint(IPAddress.Loopback, inPort));
+            }
+            Harness.Until(() => received != null, 300);
+            Assert.Equal("/layer/opacity 42", received);
+            var monitor = Object.FindFirstObjectByType<OSCMonitorViewManager>();
+            Assert.Equal("/layer/opacity: 42 type:int", monitor.oscText.text);
+
+            using var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, outPort));
+            listener.Client.ReceiveTimeout = 5000;
+            osc.SendOSCMessage("/tempo/bpm", 128f);
+            var remote = new IPEndPoint(IPAddress.Any, 0);
+            var bytes = listener.Receive(ref remote);
+            Assert.Equal("/tempo/bpm\0\0,f\0\0", Encoding.ASCII.GetString(bytes, 0, 16));
+            Assert.Equal(128f, BitConverter.ToSingle(bytes.Skip(16).Take(4).Reverse().ToArray(), 0));
+        }
+    }
+}
