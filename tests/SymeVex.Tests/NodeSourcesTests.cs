@@ -1,0 +1,325 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using SymeVex.DMX;
+using SymeVex.Layer;
+using SymeVex.ModularSystemV2;
+using SymeVex.Render3D;
+using SymeVex.UIToolkit;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace SymeVex.Tests
+{
+    /// <summary>Nodes placed and joined as the editor does: through ModuleFactory, edges and the nodes' own
+    /// fields.</summary>
+    static class Nodes
+    {
+        public static T Add<T>() where T : NodeBehaviour => ModuleFactory.instance.CreateModule<T>();
+
+        public static Port In(NodeBehaviour node, string id) => node.GeneratedNode.FindPort(id, false);
+        public static Port Out(NodeBehaviour node, string id) => node.GeneratedNode.FindPort(id, true);
+
+        public static void Connect(NodeBehaviour from, string output, NodeBehaviour to, string input) =>
+            Assert.True(EdgeManager.instance.CreateConnectionPublic(Out(from, output), In(to, input)));
+
+        /// <summary>A node as a project file brings it back: its saved data through the node's id.</summary>
+        public static T Load<T>(string id, PolymorphicModuleData data) where T : NodeBehaviour =>
+            (T)ModuleFactory.instance.CreateModuleFromID(id, Vector2.zero, data, JsonUtility.ToJson(data));
+
+        /// <summary>Brings the node editor window to the front, then clicks a part of the element that no other
+        /// element covers.</summary>
+        public static void Click(VisualElement element)
+        {
+            Harness.Frames(1);
+            EdgeManager.instance.Content.window.Show();
+            UIElementsRuntime.ValidateLayout();
+            var r = element.worldBound;
+            for (float fx = 0.05f; fx < 1f; fx += 0.1f)
+            {
+                var p = new Vector2(r.x + r.width * fx, r.center.y);
+                if (element.panel.Pick(p) != element) continue;
+                UIElementsInput.Click(element.panel, p);
+                return;
+            }
+            throw new InvalidOperationException("the element is covered");
+        }
+
+        public static List<string> Errors()
+        {
+            var errors = new List<string>();
+            Application.logMessageReceived += (message, _, type) =>
+            {
+                if (type == LogType.Error || type == LogType.Exception) errors.Add(message);
+            };
+            return errors;
+        }
+    }
+
+    /// <summary>J29: the Script node, Send/Receive channels, groups through save and load.</summary>
+    public class ScriptChannelGroupTests
+    {
+        [Fact]
+        public void ScriptRunsJavaScriptOnItsInputsAndReportsScriptErrors()
+        {
+            Harness.Start();
+            var script = Nodes.Add<ScriptModule>();
+            var value = Nodes.Add<FloatModule>();
+            script.codeProperty.Value = "const a = input.float('a', 0); const twice = output.float('twice');\n" +
+                                        "function run(changed) { twice.set(a.value * 2); }";
+            Nodes.Connect(value, "Out", script, "in_a");
+            value.currentValue.Value = 21;
+            Harness.Frames(1);
+            Assert.Equal(42f, Nodes.Out(script, "out_twice").Value.Value);
+            Assert.False(script.HasError);
+
+            script.codeProperty.Value = "const a = input.float('a', 0); function run(changed) { if (a.value > 30) null.x; }";
+            Assert.False(script.HasError);
+            value.currentValue.Value = 31;
+            Harness.Frames(1);
+            Assert.True(script.HasError);
+            Assert.Contains("null", script.StatusMessage);
+
+            script.codeProperty.Value = "const a = ;";
+            Assert.True(script.HasError);
+            Assert.Contains("Unexpected token", script.StatusMessage);
+        }
+
+        [Fact]
+        public void SendFloatPassesItsValueToReceiveFloatOnTheSameChannelOnly()
+        {
+            Harness.Start();
+            var value = Nodes.Add<FloatModule>();
+            var send = Nodes.Add<SendFloatModule>();
+            var receive = Nodes.Add<ReceiveFloatModule>();
+            var other = Nodes.Add<ReceiveFloatModule>();
+            send.currentChannel.Value = "bpm";
+            receive.currentChannel.Value = "bpm";
+            other.currentChannel.Value = "speed";
+            Nodes.Connect(value, "Out", send, "In");
+            value.currentValue.Value = 3.5f;
+            Harness.Frames(2);
+            Assert.Equal(3.5f, Nodes.Out(receive, "Out").Value.Value);
+            Assert.Equal(0f, other.LastReceived);
+        }
+
+        [Fact]
+        public void GroupKeepsItsInnerGraphThroughSaveAndLoad()
+        {
+            Harness.Start();
+            var value = Nodes.Add<FloatModule>();
+            var abs = Nodes.Add<AbsModule>();
+            Nodes.Connect(value, "Out", abs, "A");
+            var grouping = GroupSelectionCommand.ExecuteFor(new List<Module> { abs }, "Inner").GetAwaiter();
+            Harness.Until(() => grouping.IsCompleted);
+            Assert.NotNull(grouping.GetResult().Group);
+
+            var serializer = EdgeManager.instance.NodeProjectSerializer;
+            var root = EdgeManager.instance.ProjectManager.ActiveProject;
+            string json = JsonUtility.ToJson(serializer.SerializeProject(root));
+            var loading = serializer.LoadProject(JsonUtility.FromJson<NodeProjectInformation>(json)).GetAwaiter();
+            Harness.Until(() => loading.IsCompleted);
+
+            var loaded = loading.GetResult();
+            Assert.NotSame(root, loaded);
+            var group = loaded.modules.OfType<GroupModule>().Single();
+            Assert.Equal("Inner", group.groupName.Value);
+            Assert.Single(loaded.connections);
+            var inner = group.GetChildProject();
+            Assert.Equal(new[] { "AbsModule", "GroupInputModule" }, inner.modules.Select(m => m.GetType().Name).OrderBy(n => n));
+            var edge = inner.connections.Single();
+            Assert.IsType<GroupInputModule>(edge.FromPort.GetModule());
+            Assert.Equal("A", edge.ToPort.PortID);
+        }
+    }
+}
+
+namespace SymeVex.Tests
+{
+    /// <summary>J24: point, path, SVG and text-to-mesh nodes.</summary>
+    public class PointsPathsMeshTests
+    {
+        [Fact]
+        public void PointGridGivesTheCountAndSpacingItsInputsAsk()
+        {
+            Harness.Start();
+            var grid = Nodes.Add<PointGridModule>();
+            Nodes.In(grid, "CountX").Value.Value = 3;
+            Nodes.In(grid, "CountY").Value.Value = 2;
+            Nodes.In(grid, "CountZ").Value.Value = 1;
+            Nodes.In(grid, "Spacing").Value.Value = 2f;
+            Harness.Frames(1);
+            var points = (PointCloud)Nodes.Out(grid, "PointCloud").Value.Value;
+            Assert.Equal(6, points.Count);
+            Assert.Equal(new Vector3(-2, -1, 0), points.Positions[0]);
+            Assert.Equal(new Vector3(2, 1, 0), points.Positions[5]);
+        }
+
+        [Fact]
+        public void SvgFileBecomesPathsThatPathToPointsResamples()
+        {
+            Harness.Start();
+            string file = Path.Combine(Directory.CreateTempSubdirectory("svg-").FullName, "shapes.svg");
+            File.WriteAllText(file, "<svg xmlns='http://www.w3.org/2000/svg' viewBox='0 0 100 100'>" +
+                "<rect x='10' y='10' width='80' height='80'/><circle cx='50' cy='50' r='20'/><path d='M0 0 L100 100'/></svg>");
+            var svg = Nodes.Add<SvgPathModule>();
+            var toPoints = Nodes.Add<PathToPointsModule>();
+            Nodes.Connect(svg, "Path", toPoints, "Path");
+            Nodes.In(svg, "File").Value.Value = file;
+            Nodes.In(toPoints, "Count").Value.Value = 12;
+            Harness.Frames(2);
+
+            var path = (PathData)Nodes.Out(svg, "Path").Value.Value;
+            Assert.Equal(3, Nodes.Out(svg, "Count").Value.Value);
+            Assert.Equal(new[] { true, true, false }, path.closed);
+            Assert.Equal(4, path.polylines[0].Length);
+            Assert.True(path.polylines[1].Length > 8);
+            Assert.Equal(2, path.polylines[2].Length);
+            Assert.Equal(12, ((PointCloud)Nodes.Out(toPoints, "PointCloud").Value.Value).Count);
+        }
+
+        [Fact]
+        public void Text3DMakesAMeshFromText()
+        {
+            Harness.Start();
+            var text = Nodes.Add<Text3DModule>();
+            text.text.Value = "A";
+            Harness.Until(() => Nodes.Out(text, "Mesh").Value.Value is Mesh m && m.vertexCount > 0);
+            var one = (Mesh)Nodes.Out(text, "Mesh").Value.Value;
+            int letterVertices = one.vertexCount;
+            Assert.Equal(0, one.triangles.Length % 3);
+
+            text.text.Value = "AA";
+            Harness.Until(() => ((Mesh)Nodes.Out(text, "Mesh").Value.Value).vertexCount == 2 * letterVertices);
+            var bounds = ((Mesh)Nodes.Out(text, "Mesh").Value.Value).bounds;
+            Assert.True(bounds.size.x > bounds.size.y && bounds.size.z > 0);
+        }
+    }
+}
+
+namespace SymeVex.Tests
+{
+    /// <summary>J18: OFL fixtures, DMX simulation and Art-Net output.</summary>
+    public class DmxNodeTests
+    {
+        const string Fixture = @"{""name"":""Test Spot"",""availableChannels"":{
+            ""Pan"":{""fineChannelAliases"":[""Pan fine""],""capability"":{""type"":""Pan"",""angleStart"":""0deg"",""angleEnd"":""540deg""}},
+            ""Dimmer"":{""capability"":{""type"":""Intensity""}},
+            ""Red"":{""capability"":{""type"":""ColorIntensity"",""color"":""Red""}},
+            ""Green"":{""capability"":{""type"":""ColorIntensity"",""color"":""Green""}},
+            ""Shutter"":{""capabilities"":[{""type"":""ShutterStrobe"",""dmxRange"":[0,9],""shutterEffect"":""Open""},
+                                         {""type"":""ShutterStrobe"",""dmxRange"":[10,99],""shutterEffect"":""Strobe""}]}},
+            ""modes"":[{""name"":""6ch"",""channels"":[""Pan"",""Pan fine"",""Dimmer"",""Red"",""Green"",""Shutter""]}]}";
+
+        static byte[] Frame(OFLFixtureModule fixture) => ((DMXFrame)Nodes.Out(fixture, "DMX Out").Value.Value).data;
+
+        [Fact]
+        public void OflFixtureFileParsesIntoItsChannelsAndABadFileIsReported()
+        {
+            Harness.Start();
+            string dir = Directory.CreateTempSubdirectory("ofl-").FullName;
+            File.WriteAllText(Path.Combine(dir, "spot.json"), Fixture);
+            File.WriteAllText(Path.Combine(dir, "bad.json"), "{ not json");
+            var fixture = Nodes.Add<OFLFixtureModule>();
+            fixture.GeneratedNode.SetPosition(Vector2.zero);
+            var load = fixture.GeneratedNode.Query<Button>().ToList().Single(b => b.text.StartsWith("Load Fixture"));
+
+            Crosstales.FB.FileBrowser.NextAnswers.Enqueue(Path.Combine(dir, "spot.json"));
+            Nodes.Click(load);
+            Harness.Frames(2);
+            Assert.Contains(fixture.GeneratedNode.Query<Label>().ToList(), l => l.text == "Channels: 6");
+            Assert.Equal(new byte[] { 127, 0, 255, 255, 255, 0 }, Frame(fixture).Take(6));
+            Nodes.In(fixture, "Pan").Value.Value = 1f;
+            Nodes.In(fixture, "Color").Value.Value = new Color(1, 0, 0);
+            Nodes.In(fixture, "Strobe").Value.Value = 0.5f;
+            Harness.Frames(1);
+            Assert.Equal(new byte[] { 255, 0, 255, 255, 0, 54 }, Frame(fixture).Take(6));
+
+            var errors = Nodes.Errors();
+            Crosstales.FB.FileBrowser.NextAnswers.Enqueue(Path.Combine(dir, "bad.json"));
+            Nodes.Click(load);
+            Harness.Frames(2);
+            Assert.Contains(errors, e => e.StartsWith("[OFL] Parse error"));
+        }
+
+        [Fact]
+        public void DmxSimulationOutputMovesTheSimulatedFixture()
+        {
+            Harness.Start();
+            var fixture = Nodes.Load<OFLFixtureModule>("ofl_fixture", new OFLFixtureModule.OFLFixtureModuleData
+            {
+                moduleID = "ofl_fixture", fixtureJson = Fixture, startAddress = 10, pan = 1f, dimmer = 0.5f
+            });
+            var simulation = Nodes.Add<DMXSimulationOutputModule>();
+            Nodes.Connect(fixture, "DMX Out", simulation, "DMX In");
+            Harness.Frames(1);
+            var light = Object.FindFirstObjectByType<SimulatedFixtureLight>();
+            Assert.Equal(267.9f, light.pan, 1); // coarse 255, fine 0 of the 540° range
+            Assert.Equal(127f / 255f, light.dimmer, 3);
+            Assert.Equal(new Color(1, 1, 0, 1), light.color); // the fixture has red and green, no blue
+        }
+
+        [Fact]
+        public void ArtNetOutputSendsTheUniverseToItsTarget()
+        {
+            Harness.Start();
+            using var socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            var fixture = Nodes.Load<OFLFixtureModule>("ofl_fixture", new OFLFixtureModule.OFLFixtureModuleData
+            {
+                moduleID = "ofl_fixture", fixtureJson = Fixture, startAddress = 3
+            });
+            var artNet = Nodes.Load<ArtNetOutputModule>("artnet_output", new ArtNetOutputModule.ArtNetOutputModuleData
+            {
+                moduleID = "artnet_output", targetIP = "127.0.0.1", port = ((IPEndPoint)socket.Client.LocalEndPoint).Port, universe = 5
+            });
+            Nodes.Connect(fixture, "DMX Out", artNet, "DMX In");
+            var received = socket.ReceiveAsync();
+            Harness.Until(() => received.IsCompleted);
+            byte[] packet = received.Result.Buffer;
+            Assert.Equal("Art-Net\0", System.Text.Encoding.ASCII.GetString(packet, 0, 8));
+            Assert.Equal(new byte[] { 0x00, 0x50 }, packet[8..10]);
+            Assert.Equal(new byte[] { 5, 0 }, packet[14..16]);
+            Assert.Equal(new byte[] { 0, 0, 127, 0, 255, 255, 255, 0 }, packet[18..26]);
+        }
+    }
+}
+
+namespace SymeVex.Tests
+{
+    /// <summary>J28: layer-control nodes act on the layer chosen on them or sent to them by Layer Select.</summary>
+    public class LayerControlNodeTests
+    {
+        [Fact]
+        public void LayerControlNodesChangeTheChosenLayersProperties()
+        {
+            Harness.Start();
+            var factory = Object.FindFirstObjectByType<LayerFactory>();
+            var structure = Object.FindFirstObjectByType<LayerStructureManager>();
+            var first = (Layer.Layer)structure.FindLayerFromID(factory.CreateNewLayer().guid);
+            var second = (Layer.Layer)structure.FindLayerFromID(factory.CreateNewLayer().guid);
+            Harness.Frames(2);
+
+            var opacity = Nodes.Add<LayerOpacityModule>();
+            var dropdown = opacity.GeneratedNode.Q<DropdownField>();
+            dropdown.value = dropdown.choices[0];
+            Nodes.In(opacity, "Opacity").Value.Value = 0.25f;
+            Harness.Frames(1);
+            Assert.Equal(0.25f, first.currentOpacity.Value);
+            Assert.Equal(0f, second.currentOpacity.Value); // a new layer starts transparent
+
+            var select = Nodes.Add<LayerSelectModule>();
+            var position = Nodes.Add<LayerPositionModule>();
+            Nodes.Connect(select, "Layer", position, "Layer");
+            Nodes.In(select, "Index").Value.Value = 1;
+            Nodes.In(position, "Position X").Value.Value = 120f;
+            Harness.Frames(1);
+            Assert.Equal(120f, second.currentCanvasPos.Value.x);
+            Assert.Equal(0f, first.currentCanvasPos.Value.x);
+        }
+    }
+}
