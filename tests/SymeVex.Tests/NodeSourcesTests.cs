@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using RtMidi;
 using SymeVex.DMX;
 using SymeVex.Layer;
 using SymeVex.ModularSystemV2;
@@ -33,21 +35,21 @@ namespace SymeVex.Tests
             (T)ModuleFactory.instance.CreateModuleFromID(id, Vector2.zero, data, JsonUtility.ToJson(data));
 
         /// <summary>Brings the node editor window to the front, then clicks a part of the element that no other
-        /// element covers.</summary>
+        /// element covers, once one is.</summary>
         public static void Click(VisualElement element)
         {
-            Harness.Frames(1);
-            EdgeManager.instance.Content.window.Show();
-            UIElementsRuntime.ValidateLayout();
-            var r = element.worldBound;
-            for (float fx = 0.05f; fx < 1f; fx += 0.1f)
+            Vector2? point = null;
+            Harness.Until(() =>
             {
-                var p = new Vector2(r.x + r.width * fx, r.center.y);
-                if (element.panel.Pick(p) != element) continue;
-                UIElementsInput.Click(element.panel, p);
-                return;
-            }
-            throw new InvalidOperationException("the element is covered");
+                EdgeManager.instance.Content.window.Show();
+                UIElementsRuntime.ValidateLayout();
+                var r = element.worldBound;
+                for (float fx = 0.05f; fx < 1f && point == null; fx += 0.1f)
+                    if (element.panel.Pick(new Vector2(r.x + r.width * fx, r.center.y)) == element)
+                        point = new Vector2(r.x + r.width * fx, r.center.y);
+                return point != null;
+            });
+            UIElementsInput.Click(element.panel, point.Value);
         }
 
         public static List<string> Errors()
@@ -205,7 +207,7 @@ namespace SymeVex.Tests
 namespace SymeVex.Tests
 {
     /// <summary>J18: OFL fixtures, DMX simulation and Art-Net output.</summary>
-    public class DmxNodeTests
+    public class DmxNodeTests : OwnConfigFolder
     {
         const string Fixture = @"{""name"":""Test Spot"",""availableChannels"":{
             ""Pan"":{""fineChannelAliases"":[""Pan fine""],""capability"":{""type"":""Pan"",""angleStart"":""0deg"",""angleEnd"":""540deg""}},
@@ -221,7 +223,7 @@ namespace SymeVex.Tests
         [Fact]
         public void OflFixtureFileParsesIntoItsChannelsAndABadFileIsReported()
         {
-            Harness.Start();
+            StartInDemo();
             string dir = Directory.CreateTempSubdirectory("ofl-").FullName;
             File.WriteAllText(Path.Combine(dir, "spot.json"), Fixture);
             File.WriteAllText(Path.Combine(dir, "bad.json"), "{ not json");
@@ -320,6 +322,71 @@ namespace SymeVex.Tests
             Harness.Frames(1);
             Assert.Equal(120f, second.currentCanvasPos.Value.x);
             Assert.Equal(0f, first.currentCanvasPos.Value.x);
+        }
+    }
+}
+
+namespace SymeVex.Tests
+{
+    /// <summary>J18: OSC nodes on the ports of the program's OSC settings, MIDI out bytes to a device.</summary>
+    public class OscMidiNodeTests : OwnConfigFolder
+    {
+        [Fact]
+        public void OscOutNodeSendsToTheSettingsPortAndOscInNodeFollowsAMessage()
+        {
+            int inPort = FreeUdpPort(), outPort = FreeUdpPort();
+            var settings = Serialize.SystemSettings.Values;
+            settings.oscInputEnabled = settings.oscOutputEnabled = true;
+            settings.oscInputPort = inPort;
+            settings.oscOutputPort = outPort;
+            settings.oscOutputAddress = "127.0.0.1";
+            Harness.Start();
+            using var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, outPort));
+            listener.Client.ReceiveTimeout = 5000;
+
+            var value = Nodes.Add<FloatModule>();
+            var send = Nodes.Add<OSCFloatOutputModule>();
+            send.currentOSCAddress.Value = "/fader";
+            Nodes.Connect(value, "Out", send, "In");
+            value.currentValue.Value = 0.75f;
+            var remote = new IPEndPoint(IPAddress.Any, 0);
+            byte[] sent = listener.Receive(ref remote); // the edge's first value, 0
+            Assert.Equal("/fader\0\0,f\0\0", Encoding.ASCII.GetString(sent, 0, 12));
+            sent = listener.Receive(ref remote);
+            Assert.Equal(new byte[] { 0x3F, 0x40, 0, 0 }, sent[12..16]);
+
+            var receive = Nodes.Add<OSCFloatInputModule>();
+            receive.currentOSCAddress.Value = "/x";
+            using (var sender = new UdpClient())
+            {
+                byte[] packet = Encoding.ASCII.GetBytes("/x\0\0,f\0\0").Concat(new byte[] { 0x3E, 0x80, 0, 0 }).ToArray();
+                sender.Send(packet, packet.Length, new IPEndPoint(IPAddress.Loopback, inPort));
+            }
+            Harness.Until(() => Nodes.Out(receive, "Float Output").Value.Value is 0.25f);
+        }
+
+        [Fact]
+        public void MidiOutNodeSendsTheMessageBytesToTheChosenDevice()
+        {
+            MidiOut.Ports.Add("Pads");
+            try
+            {
+                Harness.Start();
+                var note = Nodes.Load<MidiOutputModule>("midi_output", new MidiOutputModule.MidiOutputModuleData
+                {
+                    moduleID = "midi_output", deviceName = "Pads", channel = 2, number = 60, messageType = MidiOutputMessageType.NoteOn
+                });
+                var bend = Nodes.Load<MidiOutputModule>("midi_output", new MidiOutputModule.MidiOutputModuleData
+                {
+                    moduleID = "midi_output", deviceName = "Pads", channel = 15, messageType = MidiOutputMessageType.PitchBend
+                });
+                lock (MidiOut.Sent) MidiOut.Sent.Clear();
+                Nodes.In(note, "Val").Value.Value = 1f;
+                Nodes.In(bend, "Val").Value.Value = 0.5f;
+                lock (MidiOut.Sent)
+                    Assert.Equal(new[] { "Pads 92-3C-7F", "Pads EF-00-40" }, MidiOut.Sent.Select(m => m.Port + " " + BitConverter.ToString(m.Bytes)));
+            }
+            finally { MidiOut.Ports.Remove("Pads"); }
         }
     }
 }
