@@ -7,8 +7,10 @@ namespace SymeVex.Startup
     public static partial class MainScene
     {
         /// <summary>What the source, 3D, text, layer-control, group, script and DMX nodes need from the scene: the
-        /// plug-in loader (EdgeManager.Start loads the plug-ins), the bundled font registry, and the off-screen canvas
-        /// pool with the canvas template that the Texture node instantiates from Resources.</summary>
+        /// plug-in loader (EdgeManager.Start loads the plug-ins), the bundled font registry, the off-screen canvas
+        /// pool with the canvas template that the Texture node instantiates from Resources, and the layer template as
+        /// the Offscreen Layer and Headless ContentPlayer prefabs (the media player nodes use its ContentPlayer and
+        /// controllers; its layer parts stay uninitialised).</summary>
         static partial void BuildNodeSources()
         {
             var sources = Inactive("NodeSources");
@@ -23,6 +25,8 @@ namespace SymeVex.Startup
                 ("canvasRect", canvas.transform), ("camera", Child(canvasManager, "Camera").AddComponent<Camera>()),
                 ("customCanvasObj", canvas), ("rawImageparent", Child(canvas, "RawImageParent").transform));
             Resources.StandInAdd("CustomCanvasManager", canvasManager);
+            Resources.StandInAdd("OffscreenLayer", LayerTemplate(false));
+            Resources.StandInAdd("HeadlessContentPlayer", LayerTemplate(false));
         }
     }
 }
