@@ -13,6 +13,7 @@ using SymeVex.Render3D;
 using SymeVex.UIToolkit;
 using UnityEngine;
 using UnityEngine.UIElements;
+using UnityEngine.StandIn;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -34,21 +35,28 @@ namespace SymeVex.Tests
         public static T Load<T>(string id, PolymorphicModuleData data) where T : NodeBehaviour =>
             (T)ModuleFactory.instance.CreateModuleFromID(id, Vector2.zero, data, JsonUtility.ToJson(data));
 
-        /// <summary>Brings the node editor window to the front, then clicks a part of the element that no other
-        /// element covers, once one is.</summary>
+        /// <summary>Brings the node editor window to the front and the element's node to the view's corner, then
+        /// clicks a part of the element that no other element covers, once one is.</summary>
         public static void Click(VisualElement element)
         {
             Vector2? point = null;
-            Harness.Until(() =>
+            VisualElement cover = null;
+            bool visible = Player.RunUntil(() =>
             {
-                EdgeManager.instance.Content.window.Show();
+                var window = EdgeManager.instance.Content.window;
+                window.Show();
+                UIElementsRuntime.ValidateLayout();
+                var node = element.GetFirstAncestorOfType<Node>();
+                node.SetPosition(node.GetPosition() + window.worldBound.position + new Vector2(10, 120) - element.worldBound.position);
                 UIElementsRuntime.ValidateLayout();
                 var r = element.worldBound;
                 for (float fx = 0.05f; fx < 1f && point == null; fx += 0.1f)
                     if (element.panel.Pick(new Vector2(r.x + r.width * fx, r.center.y)) == element)
                         point = new Vector2(r.x + r.width * fx, r.center.y);
+                cover = element.panel.Pick(r.center);
                 return point != null;
-            });
+            }, 300);
+            if (!visible) throw new InvalidOperationException($"{cover?.GetType().Name} '{cover?.name}' under {cover?.parent?.name} covers the element");
             UIElementsInput.Click(element.panel, point.Value);
         }
 
@@ -228,7 +236,6 @@ namespace SymeVex.Tests
             File.WriteAllText(Path.Combine(dir, "spot.json"), Fixture);
             File.WriteAllText(Path.Combine(dir, "bad.json"), "{ not json");
             var fixture = Nodes.Add<OFLFixtureModule>();
-            fixture.GeneratedNode.SetPosition(Vector2.zero);
             var load = fixture.GeneratedNode.Query<Button>().ToList().Single(b => b.text.StartsWith("Load Fixture"));
 
             Crosstales.FB.FileBrowser.NextAnswers.Enqueue(Path.Combine(dir, "spot.json"));
@@ -387,6 +394,65 @@ namespace SymeVex.Tests
                     Assert.Equal(new[] { "Pads 92-3C-7F", "Pads EF-00-40" }, MidiOut.Sent.Select(m => m.Port + " " + BitConverter.ToString(m.Bytes)));
             }
             finally { MidiOut.Ports.Remove("Pads"); }
+        }
+    }
+}
+
+namespace SymeVex.Tests
+{
+    /// <summary>J26, J27: source and output nodes, text rendering fonts.</summary>
+    public class SourceTextNodeTests
+    {
+        [Fact]
+        public void ContentPlayerNodePlaysAFileIntoItsTextureAndMasterResolutionReadsTheOutput()
+        {
+            Harness.Start();
+            string png = Path.Combine(Directory.CreateTempSubdirectory("media-").FullName, "red.png");
+            var image = new Texture2D(4, 2);
+            image.SetPixels32(Enumerable.Repeat(new Color32(255, 0, 0, 255), 8).ToArray());
+            File.WriteAllBytes(png, image.EncodeToPNG());
+
+            var player = Nodes.Add<ContentPlayerModule>();
+            Nodes.In(player, "Media Path").Value.Value = png;
+            Harness.Until(() => Nodes.Out(player, "Resolution X").Value.Value is 4);
+            Assert.Equal(2, Nodes.Out(player, "Resolution Y").Value.Value);
+            var texture = (RenderTexture)Nodes.Out(player, "Render Texture").Value.Value;
+            RenderTexture.active = texture;
+            var read = new Texture2D(texture.width, texture.height);
+            read.ReadPixels(new Rect(0, 0, texture.width, texture.height), 0, 0);
+            Assert.All(read.GetPixels32(), p => Assert.Equal(new Color32(255, 0, 0, 255), p));
+
+            var resolution = Nodes.Add<MasterResolutionModule>();
+            Assert.Equal(1920, Nodes.Out(resolution, "Resolution X").Value.Value);
+            Assert.Equal(1080, Nodes.Out(resolution, "Resolution Y").Value.Value);
+        }
+    }
+}
+
+namespace SymeVex.Tests
+{
+    /// <summary>J27: fonts for the text rendering nodes.</summary>
+    public class TextRenderFontTests : OwnConfigFolder
+    {
+        [Fact]
+        public void AFontFileInTheFontsFolderIsListedAndUsedByTextRender()
+        {
+            StartInDemo();
+            var render = Nodes.Add<AppTextRenderModule>();
+            var font = (OptionsEndpoint)render.GetControlEndpoints().Single(e => e.Id == "fontname");
+            string face = "Face" + Guid.NewGuid().ToString("N");
+            Assert.DoesNotContain(font.GetOptions(), o => o.Value == face);
+            string system = Directory.EnumerateFiles("/usr/share/fonts", "*.ttf", SearchOption.AllDirectories).First();
+            File.Copy(system, Path.Combine(Content.ContentPathManager.fontsFolder, face + ".ttf"));
+            Nodes.Click(render.GeneratedNode.Query<Button>().ToList().Single(b => b.text == "Refresh Fonts"));
+
+            Assert.Contains(font.GetOptions(), o => o.Value == face);
+            Assert.Contains(font.GetOptions(), o => o.Value == Font.GetOSInstalledFontNames()[0]);
+            font.Value = face;
+            render.text.Value = "Hello";
+            Harness.Frames(2);
+            // a font made from a file populates its atlas from that file; an installed family from the OS
+            Assert.Equal(TMPro.AtlasPopulationMode.Dynamic, render.GetComponentInChildren<TMPro.TMP_Text>(true).font.atlasPopulationMode);
         }
     }
 }
