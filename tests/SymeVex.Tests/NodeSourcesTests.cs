@@ -456,3 +456,76 @@ namespace SymeVex.Tests
         }
     }
 }
+
+namespace SymeVex.Tests
+{
+    /// <summary>J29: group presets, sticky notes and the placeholder of a node type the program lacks.</summary>
+    public class GroupPresetNoteMissingTests : OwnConfigFolder
+    {
+        static NodeProject SaveAndLoad(Func<string, string> edit)
+        {
+            var serializer = EdgeManager.instance.NodeProjectSerializer;
+            string json = edit(JsonUtility.ToJson(serializer.SerializeProject(EdgeManager.instance.ProjectManager.ActiveProject)));
+            var loading = serializer.LoadProject(JsonUtility.FromJson<NodeProjectInformation>(json)).GetAwaiter();
+            Harness.Until(() => loading.IsCompleted);
+            return loading.GetResult();
+        }
+
+        [Fact]
+        public void GroupSavedAsPresetPlacesACopyOfItsInnerGraph()
+        {
+            StartInDemo();
+            var value = Nodes.Add<FloatModule>();
+            var abs = Nodes.Add<AbsModule>();
+            Nodes.Connect(value, "Out", abs, "A");
+            var grouping = GroupSelectionCommand.ExecuteFor(new List<Module> { abs }, "Fold Back " + Guid.NewGuid().ToString("N")).GetAwaiter();
+            Harness.Until(() => grouping.IsCompleted);
+            var group = grouping.GetResult().Group;
+
+            Nodes.Click(group.GeneratedNode.Query<Button>().ToList().Single(b => b.text == "..."));
+            UIElementsInput.Click(Root.panel.visualTree.Q("Save as Preset"));
+            var preset = NodeLibrary.GetNodeInfoByID("preset.presets." + group.groupName.Value.ToLowerInvariant().Replace(' ', '_'));
+            Assert.True(File.Exists(preset.PresetFilePath));
+
+            var project = EdgeManager.instance.ProjectManager.ActiveProject;
+            Assert.Null(ModuleFactory.instance.CreateModuleFromNodeInfo(preset, new Vector2(0, 300)));
+            Harness.Until(() => project.modules.OfType<GroupModule>().Count() == 2
+                && project.modules.OfType<GroupModule>().Last().GetChildProject()?.modules.Count == 2);
+            var placed = project.modules.OfType<GroupModule>().Last().GetChildProject();
+            Assert.Equal(new[] { "AbsModule", "GroupInputModule" }, placed.modules.Select(m => m.GetType().Name).OrderBy(n => n));
+            Assert.Single(placed.connections);
+        }
+
+        [Fact]
+        public void UnknownNodeLoadsAsAPlaceholderThatPassesValuesAndKeepsItsDataAndStickyNoteKeepsItsText()
+        {
+            Harness.Start();
+            var note = Nodes.Add<StickyNoteModule>();
+            note.text.Value = "fog at the drop";
+            note.colorIndex.Value = 3;
+            var source = Nodes.Add<FloatModule>();
+            var abs = Nodes.Add<AbsModule>();
+            var sink = Nodes.Add<FloatModule>();
+            Nodes.Connect(source, "Out", abs, "A");
+            Nodes.Connect(abs, "Result", sink, "In");
+            source.currentValue.Value = 7;
+            Harness.Frames(1);
+
+            var loaded = SaveAndLoad(json => json.Replace("\\\"moduleID\\\":\\\"abs\\\"", "\\\"moduleID\\\":\\\"retired_node\\\""));
+            var loadedNote = loaded.modules.OfType<StickyNoteModule>().Single();
+            Assert.Equal(("fog at the drop", 3), (loadedNote.text.Value, loadedNote.colorIndex.Value));
+            var placeholder = loaded.modules.OfType<MissingNodeModule>().Single();
+            Assert.Equal("retired_node", placeholder.OriginalModuleID);
+            Assert.Equal(2, loaded.connections.Count);
+            var from = loaded.connections.Single(c => c.ToPort.GetModule() == placeholder).FromPort.GetModule() as FloatModule;
+            var to = loaded.connections.Single(c => c.FromPort.GetModule() == placeholder).ToPort.GetModule();
+            from.currentValue.Value = -3;
+            Harness.Frames(1);
+            Assert.Equal(-3f, Nodes.In(to, "In").Value.Value);
+
+            var resaved = JsonUtility.ToJson(EdgeManager.instance.NodeProjectSerializer.SerializeProject(loaded));
+            Assert.Contains("\\\"moduleID\\\":\\\"retired_node\\\"", resaved);
+            Assert.Contains("\\\"valueA\\\":7.0", resaved);
+        }
+    }
+}
