@@ -529,3 +529,52 @@ namespace SymeVex.Tests
         }
     }
 }
+
+namespace SymeVex.Tests
+{
+    /// <summary>J29: node plug-ins loaded from the plug-ins folder at the start.</summary>
+    public class PluginLoaderTests
+    {
+        /// <summary>A plug-in assembly with one node: a subclass of Abs under its own category and id.</summary>
+        static void WritePlugin(string file)
+        {
+            var assembly = new System.Reflection.Emit.PersistedAssemblyBuilder(new System.Reflection.AssemblyName("EchoPlugin"), typeof(object).Assembly);
+            var type = assembly.DefineDynamicModule("EchoPlugin").DefineType("EchoPlugin.EchoNode",
+                System.Reflection.TypeAttributes.Public | System.Reflection.TypeAttributes.Class, typeof(AbsModule));
+            var ctor = typeof(NodeCategoryAttribute).GetConstructors().Single();
+            var args = ctor.GetParameters().Select(p => p.DefaultValue).ToArray();
+            (args[0], args[1], args[4]) = ("Plugins", "Echo", "plugin_echo");
+            type.SetCustomAttribute(new System.Reflection.Emit.CustomAttributeBuilder(ctor, args));
+            type.DefineDefaultConstructor(System.Reflection.MethodAttributes.Public);
+            type.CreateType();
+            assembly.Save(file);
+        }
+
+        [Fact]
+        public void PluginNodesRegisterAtTheStartAndABadPluginIsReported()
+        {
+            Directory.CreateDirectory(Content.ContentPathManager.pluginsFolder);
+            string plugin = Path.Combine(Content.ContentPathManager.pluginsFolder, "EchoPlugin.dll");
+            string broken = Path.Combine(Content.ContentPathManager.pluginsFolder, "Broken.dll");
+            WritePlugin(plugin);
+            File.WriteAllText(broken, "not an assembly");
+            var errors = Nodes.Errors();
+            try
+            {
+                Harness.Start();
+                Assert.Contains(errors, e => e.StartsWith("[PluginLoader] Failed to load") && e.Contains("Broken.dll"));
+                Assert.Contains(NodeLibrary.Categories["Plugins"], n => n.ID == "plugin_echo");
+                var echo = ModuleFactory.instance.CreateModuleFromID("plugin_echo", Vector2.zero, null);
+                Assert.Equal("EchoNode", echo.GetType().Name);
+                Nodes.In(echo, "A").Value.Value = -2f;
+                Harness.Frames(1);
+                Assert.Equal(2f, Nodes.Out(echo, "Result").Value.Value);
+            }
+            finally
+            {
+                File.Delete(plugin);
+                File.Delete(broken);
+            }
+        }
+    }
+}
