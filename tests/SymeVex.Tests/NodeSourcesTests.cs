@@ -459,7 +459,8 @@ namespace SymeVex.Tests
 
 namespace SymeVex.Tests
 {
-    /// <summary>J29: group presets, sticky notes and the placeholder of a node type the program lacks.</summary>
+    /// <summary>J29: group presets, the web nodes' plug-in licence, sticky notes and the placeholder of a node type the
+    /// program lacks.</summary>
     public class GroupPresetNoteMissingTests : OwnConfigFolder
     {
         static NodeProject SaveAndLoad(Func<string, string> edit)
@@ -494,6 +495,18 @@ namespace SymeVex.Tests
             var placed = project.modules.OfType<GroupModule>().Last().GetChildProject();
             Assert.Equal(new[] { "AbsModule", "GroupInputModule" }, placed.modules.Select(m => m.GetType().Name).OrderBy(n => n));
             Assert.Single(placed.connections);
+        }
+
+        [Fact]
+        public void WebNodeWithoutItsPluginLicenceOffersThePurchaseAndIsRemoved()
+        {
+            StartInDemo();
+            var web = Nodes.Add<WebViewModule>();
+            var project = EdgeManager.instance.ProjectManager.ActiveProject;
+            Harness.Until(() => ButtonNamed("No") != null);
+            Assert.Contains("requires the Web Modules plugin", DialogText());
+            Answer("No");
+            Harness.Until(() => !project.modules.Contains(web));
         }
 
         [Fact]
