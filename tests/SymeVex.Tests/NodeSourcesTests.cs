@@ -373,9 +373,10 @@ namespace SymeVex.Tests
         }
 
         [Fact]
-        public void MidiOutNodeSendsTheMessageBytesToTheChosenDevice()
+        public void MidiNodesSendTheirBytesToTheChosenDeviceAndNoteInFollowsItsNote()
         {
             MidiOut.Ports.Add("Pads");
+            MidiIn.Ports.Add("Keys");
             try
             {
                 Harness.Start();
@@ -387,13 +388,31 @@ namespace SymeVex.Tests
                 {
                     moduleID = "midi_output", deviceName = "Pads", channel = 15, messageType = MidiOutputMessageType.PitchBend
                 });
+                var sysEx = Nodes.Add<SysExOutputModule>();
+                sysEx.currentDeviceName.Value = "Pads";
+                sysEx.currentSysExHex.Value = "F0 7E 7F 06 01 F7";
                 lock (MidiOut.Sent) MidiOut.Sent.Clear();
                 Nodes.In(note, "Val").Value.Value = 1f;
                 Nodes.In(bend, "Val").Value.Value = 0.5f;
+                Nodes.In(sysEx, "Trig").FireEvent();
                 lock (MidiOut.Sent)
-                    Assert.Equal(new[] { "Pads 92-3C-7F", "Pads EF-00-40" }, MidiOut.Sent.Select(m => m.Port + " " + BitConverter.ToString(m.Bytes)));
+                    Assert.Equal(new[] { "Pads 92-3C-7F", "Pads EF-00-40", "Pads F0-7E-7F-06-01-F7" },
+                        MidiOut.Sent.Select(m => m.Port + " " + BitConverter.ToString(m.Bytes)));
+
+                var noteIn = Nodes.Add<MidiNoteInModule>();
+                noteIn.currentChannel.Value = 1;
+                noteIn.currentNumber.Value = 40;
+                MidiIn.Receive("Keys", 0x91, 40, 100);
+                MidiIn.Receive("Keys", 0x91, 41, 20);
+                MidiIn.Receive("Keys", 0x90, 40, 20);
+                Harness.Frames(2);
+                Assert.Equal(100f / 127f, (float)Nodes.Out(noteIn, "Velocity").Value.Value, 5);
             }
-            finally { MidiOut.Ports.Remove("Pads"); }
+            finally
+            {
+                MidiOut.Ports.Remove("Pads");
+                MidiIn.Ports.Remove("Keys");
+            }
         }
     }
 }
