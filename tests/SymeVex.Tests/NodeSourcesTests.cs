@@ -194,6 +194,33 @@ namespace SymeVex.Tests
         }
 
         [Fact]
+        public void RenderNodeDrawsTheSceneItsNodesBuildFromItsCamera()
+        {
+            Harness.Start();
+            var primitive = Nodes.Add<PrimitiveModule>();
+            var material = Nodes.Add<LitMaterialModule>();
+            var mesh = Nodes.Add<MeshRendererModule>();
+            var camera = Nodes.Add<CameraModule>();
+            var render = Nodes.Add<RenderModule>();
+            Nodes.Connect(primitive, "Mesh", mesh, "Mesh");
+            Nodes.Connect(material, "Material", mesh, "Material");
+            Nodes.Connect(mesh, "Scene", render, "scene_0");
+            Nodes.Connect(camera, "Camera", render, "Camera");
+            Nodes.In(mesh, "Translate X").Value.Value = 2f;
+            Nodes.In(camera, "PosZ").Value.Value = -10f;
+
+            var target = (RenderTexture)Nodes.Out(render, "Render Texture").Value.Value;
+            var draws = new List<UnityEngine.Rendering.CommandBuffer.StandInDraw>();
+            UnityEngine.Rendering.CommandBuffer.StandInDrawn += draws.Add;
+            try { Harness.Frames(1); }
+            finally { UnityEngine.Rendering.CommandBuffer.StandInDrawn -= draws.Add; }
+            var cube = draws.Single(d => d.Target == target && d.Material.shader.name == "SymeVex/SRLit");
+            Assert.Equal(24, cube.Vertices.Length);
+            Assert.Equal(new Vector4(2, 0, 0, 1), cube.Matrix.GetColumn(3));
+            Assert.Equal(new Vector4(0, 0, -10, 1), cube.View.inverse.GetColumn(3)); // seen from the camera
+        }
+
+        [Fact]
         public void Text3DMakesAMeshFromText()
         {
             Harness.Start();

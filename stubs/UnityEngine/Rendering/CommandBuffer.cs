@@ -101,7 +101,11 @@ namespace UnityEngine.Rendering
                 Material = material, Properties = snapshot
             }));
         }
-        public void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, int shaderPass, Matrix4x4[] matrices, int count, MaterialPropertyBlock properties) { }
+        // Reported as one draw per instance, with the block's values as they were when the draw was recorded.
+        public void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, int shaderPass, Matrix4x4[] matrices, int count, MaterialPropertyBlock properties)
+        {
+            for (int i = 0; i < count; i++) DrawMesh(mesh, matrices[i], material, submeshIndex, shaderPass, properties);
+        }
 
         public unsafe void IssuePluginEventAndData(IntPtr callback, int eventID, IntPtr data)
         {
