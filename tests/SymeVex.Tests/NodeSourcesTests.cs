@@ -301,6 +301,20 @@ namespace SymeVex.Tests
         }
 
         [Fact]
+        public void UniverseMergesFixturesAtTheirAddresses()
+        {
+            Harness.Start();
+            OFLFixtureModule Spot(int address, float dimmer) => Nodes.Load<OFLFixtureModule>("ofl_fixture",
+                new OFLFixtureModule.OFLFixtureModuleData { moduleID = "ofl_fixture", fixtureJson = DmxNodeTests.Fixture, startAddress = address, dimmer = dimmer });
+            var universe = Nodes.Add<DMXUniverseModule>();
+            Nodes.Connect(Spot(1, 1f), "DMX Out", universe, "DMX 1");
+            Nodes.Connect(Spot(7, 0.5f), "DMX Out", universe, "DMX 2");
+            Harness.Frames(2);
+            byte[] merged = ((DMXFrame)Nodes.Out(universe, "DMX Out").Value.Value).data;
+            Assert.Equal(new byte[] { 127, 0, 255, 255, 255, 0, 127, 0, 127, 255, 255, 0, 0 }, merged.Take(13));
+        }
+
+        [Fact]
         public void ArtNetOutputSendsTheUniverseToItsTarget()
         {
             Harness.Start();
@@ -362,7 +376,8 @@ namespace SymeVex.Tests
 
 namespace SymeVex.Tests
 {
-    /// <summary>J18: OSC nodes on the ports of the program's OSC settings, MIDI out bytes to a device.</summary>
+    /// <summary>J18: OSC nodes on the ports of the program's OSC settings, MIDI bytes to and from devices, Ableton
+    /// Link.</summary>
     public class OscMidiNodeTests : OwnConfigFolder
     {
         [Fact]
@@ -397,6 +412,20 @@ namespace SymeVex.Tests
                 sender.Send(packet, packet.Length, new IPEndPoint(IPAddress.Loopback, inPort));
             }
             Harness.Until(() => Nodes.Out(receive, "Float Output").Value.Value is 0.25f);
+        }
+
+        [Fact]
+        public void AbletonLinkNodeSetsTheSessionTempoAndFollowsItsBeat()
+        {
+            Harness.Start();
+            var link = Nodes.Add<AbletonLinkModule>();
+            Nodes.In(link, "Set Tempo").Value.Value = 150f;
+            Nodes.In(link, "Reset Beat").FireEvent();
+            Harness.Frames(1);
+            Assert.Equal(150f, Nodes.Out(link, "Tempo").Value.Value);
+            float start = (float)Nodes.Out(link, "Beat").Value.Value;
+            Assert.InRange(start, 0f, 0.5f);
+            Harness.Until(() => (float)Nodes.Out(link, "Beat").Value.Value > start + 0.1f, 2000);
         }
 
         [Fact]
