@@ -65,22 +65,14 @@ namespace SymeVex.Tests
         }
 
         /// <summary>The start, with the Apps menu: its controller bootstraps once a process (a player runs one
-        /// start), so each test's start bootstraps it again. The licence dialog is answered as a demo user would;
-        /// the runtime exists once the Apps menu is filled, and the screen takes clicks once the startup project
-        /// has loaded (its loading overlay hidden).</summary>
+        /// start), so each test's start bootstraps it again. The runtime exists once the Apps menu is filled.</summary>
         static SynapseAppRuntime Start()
         {
             typeof(AppsMenuController).GetField("bootstrapped", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
             Harness.Start();
-            Button demo = null;
-            Harness.Until(() => AutoSaveManager.Armed && !Loading() && (demo = MainScene.Document.rootVisualElement.Query<Button>()
-                .ToList().LastOrDefault(b => b.text == "Continue in Demo" && Shown(b))) != null);
-            UIElementsInput.Click(demo);
-            Harness.Until(() => SynapseAppRuntime.Instance != null && !Shown(demo));
+            Harness.Until(() => SynapseAppRuntime.Instance != null);
             return SynapseAppRuntime.Instance;
         }
-
-        static bool Loading() => Shown(MainScene.Document.rootVisualElement.Q("LoadingOverlay"));
 
         static bool Shown(VisualElement element)
         {
