@@ -83,8 +83,9 @@ namespace UnityEngine
             int n = m_Width * m_Height * m_Slices;
             if (n == 0) return;
             SetTexel(0, c);
-            if (m_Floats != null) for (int i = 4; i < n * 4; i++) m_Floats[i] = m_Floats[i & 3];
-            else for (int i = 4; i < n * 4; i++) m_Bytes[i] = m_Bytes[i & 3];
+            // The first texel is copied onto the rest in doubling blocks.
+            Array data = (Array)m_Floats ?? m_Bytes;
+            for (int done = 4; done < n * 4; done *= 2) Array.Copy(data, 0, data, done, Math.Min(done, n * 4 - done));
         }
 
         private Color TexelWrapped(int x, int y, int sliceOffset)
