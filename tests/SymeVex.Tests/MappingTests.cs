@@ -1,16 +1,22 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using Crosstales.FB;
 using SymeVex.ModularSystemV2;
+using SymeVex.Serialize;
+using SymeVex.Startup;
 using SymeVex.UIToolkit;
+using UniRx;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
 
 namespace SymeVex.Tests
 {
-    /// <summary>MIDI and keyboard learn and mapping of node controls (J13), from the start.</summary>
+    /// <summary>MIDI, keyboard and OSC learn and mapping of node controls (J13), from the start.</summary>
     public class MappingTests
     {
         static MidiMappingManager Mapping => MidiMappingManager.instance;
@@ -26,11 +32,14 @@ namespace SymeVex.Tests
             return slider;
         }
 
-        /// <summary>Assign mode on (the inspector opens), then a click on the control's overlay selects it.</summary>
+        /// <summary>Assign mode on from the menu bar (the inspector opens), then a click on the control's overlay selects it.</summary>
         static void SelectForLearn(SliderModule slider)
         {
+            var root = MainScene.Document.rootVisualElement;
+            UIElementsInput.Click(root.Query<Button>(className: "menu-button").ToList().Single(b => b.text == "Window"));
+            Harness.Frames(1);
+            UIElementsInput.Click(root.Query<Button>(className: "menu-item").ToList().Single(b => b.text == "MIDI Assign Mode"));
             EdgeManager.instance.Content.window.parent.BringToFront(); // above the scene's other windows
-            Mapping.ToggleAssignMode();
             UIElementsInput.Click(slider.GeneratedNode.Q<MidiAssignOverlay>());
             Harness.Frames(1);
         }
@@ -87,6 +96,53 @@ namespace SymeVex.Tests
             Harness.Frames(1);
             Assert.Equal(0f, slider.sliderValue.Value);
             Assert.Equal(SignalSourceType.Keyboard, slider.moduleData.midiMappings.Single().sourceType);
+        }
+
+        [Fact]
+        public void LearnedOscAddressMovesControlUntilUnmapped()
+        {
+            var settings = SystemSettings.Values;
+            string previous = JsonUtility.ToJson(settings);
+            using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                settings.oscInputPort = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+            settings.oscInputEnabled = true;
+            try
+            {
+                var slider = StartWithSlider();
+                int received = 0;
+                using var counting = UnityEngine.Object.FindFirstObjectByType<OSCManager>().OnDataReceived.Subscribe(_ => received++);
+                void Send(float value)
+                {
+                    // "/fader" ,f value as OSC 1.0 puts it on the wire, to the input port set in the settings
+                    var packet = Encoding.ASCII.GetBytes("/fader\0\0,f\0\0").Concat(BitConverter.GetBytes(value).Reverse()).ToArray();
+                    using var sender = new UdpClient();
+                    sender.Send(packet, packet.Length, new IPEndPoint(IPAddress.Loopback, settings.oscInputPort));
+                    int expected = received + 1;
+                    Harness.Until(() => received == expected, 300);
+                }
+
+                // in assign mode the address that arrives is offered in the inspector; choosing it maps it
+                SelectForLearn(slider);
+                Send(0.25f);
+                var inspector = UIManager.instance.GetWindow("MidiInspector");
+                UIElementsInput.Click(inspector.Query<Button>().ToList().Single(b => b.text.StartsWith("/fader [0]")));
+                Mapping.ToggleAssignMode();
+                Send(0.75f);
+                Assert.Equal(0.75f, slider.sliderValue.Value);
+                Assert.Equal("/fader", Assert.Single(slider.moduleData.midiMappings).oscAddress);
+
+                // unmapped with the inspector's ×, the address moves it no more
+                SelectForLearn(slider);
+                UIElementsInput.Click(inspector.Query<Button>().ToList().Single(b => b.text == "×"));
+                Mapping.ToggleAssignMode();
+                Send(0.1f);
+                Assert.Equal(0.75f, slider.sliderValue.Value);
+                Assert.Empty(slider.moduleData.midiMappings);
+            }
+            finally
+            {
+                JsonUtility.FromJsonOverwrite(previous, settings);
+            }
         }
 
         [Fact]

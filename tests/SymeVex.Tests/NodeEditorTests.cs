@@ -383,7 +383,7 @@ namespace SymeVex.Tests
         }
 
         [Fact]
-        public void CustomNodeIsSharedPlacedAndViewedReadOnly()
+        public void CustomNodeIsSharedPlacedViewedReadOnlyAndFollowsItsFile()
         {
             Start();
             var number = Place<FloatModule>(20, 20);
@@ -416,6 +416,15 @@ namespace SymeVex.Tests
                 Assert.Null(Edge.nodeCreator);
                 Assert.Null(ModuleFactory.instance.CreateModuleFromNodeInfo(NodeLibrary.GetNodeInfoByType(typeof(FloatModule))));
                 Assert.DoesNotContain(Active.modules, m => m is FloatModule);
+
+                // the first group is taken back, edited and written over the definition: the placed node follows the file
+                UIElementsInput.Click(TopBarButton("↑ Up"));
+                group.BackToGroup();
+                Harness.Frames(2);
+                group.GetChildProject().modules.OfType<AddFloatModule>().Single().currentValueB.Value = 5f;
+                Assert.True(group.TryConvertToCustomNode(true, out _));
+                var inner = placed.GetChildProject();
+                Harness.Until(() => inner.modules.OfType<AddFloatModule>().Single().currentValueB.Value == 5f);
             }
             finally
             {

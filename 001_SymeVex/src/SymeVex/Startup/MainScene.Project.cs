@@ -49,6 +49,7 @@ namespace SymeVex.Startup
                 Menu("Window", ("Media Browser", On<ContentsBrowserFactory>(f => f.CreateContentBrowserFromButton)),
                     ("Spout Browser", On<SpoutBrowserFactory>(f => f.CreateSpoutBrowserFromButton)),
                     ("Control Panel", On<ControlPanelManager>(m => m.Create)), ("Widget Panel", On<WidgetPanelManager>(m => m.Create)),
+                    ("MIDI Assign Mode", On<MidiMappingManager>(m => m.ToggleAssignMode)),
                     ("Mapper", On<SynapseMapperWindow>(w => w.Open)), (null, null), ("Close All Windows", UIManager.instance.CloseAllWindows)),
                 Menu("Apps"),
                 Menu("Output"),
