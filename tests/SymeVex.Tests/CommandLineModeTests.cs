@@ -12,33 +12,33 @@ namespace SymeVex.Tests
 {
     /// <summary>The program's check modes, each run from the start as the README starts them: the runners read
     /// their flags from the process's command line, so each mode runs the built program (SymeVex.dll, beside this
-    /// assembly) as a child process with its flag, a temp output folder and its own XDG_CONFIG_HOME. The five
+    /// assembly) as a child process with its flag, a temp output folder and its own XDG_CONFIG_HOME. The
     /// runs start together; each test waits for its own.</summary>
     public class CommandLineModeTests : IClassFixture<CommandLineModeTests.Runs>
     {
-        /// <summary>Checks that read pixels back through a shader or a GPU-only path: the renderer here is a plain
-        /// stand-in (drawing through a shader gives a copy), so they report what it gives; and the one that needs a
-        /// Spout/Syphon sender, which only Windows and macOS have (README, "Check modes"). Matched by the name's start.</summary>
+        /// <summary>Checks that the plain renderer cannot pass (README, "Check modes"): those that read pixels back
+        /// through a shader (drawing through one gives a copy), those that read a shader's declared properties
+        /// (the shaders are not in the repository; their placeholders declare none), and the one that needs a
+        /// Spout/Syphon sender, which only Windows and macOS have. Matched by the name's start.</summary>
         static readonly string[] PlainRendererChecks =
         {
-            "SyphonSender.NameRestored", "Blob.Unhandled", "EyeNodes.Unhandled", "SvgPath.Unhandled", "StackMixer.Unhandled", "LayerMix.Unhandled",
-            "AlphaConvert.Unhandled", "Glow.Unhandled",
+            "FieldChain.Unhandled", "Blob.Unhandled", "EyeNodes.Unhandled", "SvgPath.Unhandled", "StackMixer.Unhandled",
+            "LayerMix.Unhandled", "AlphaConvert.Unhandled", "Glow.Unhandled",
+            "NodePortSuggestion.Color.Filter.Present", "NodePortSuggestion.Color.Generator.Present",
+            "NodePortSuggestion.Texture.Filter.Present", "Record.Unhandled",
+            "SyphonSender.NameRestored",
         };
 
-        /// <summary>Checks that wait on another area's part of the start (issue 11's report names them).</summary>
-        static readonly string[] WaitingOnOtherAreas =
-        {
-            "Pilot.Unhandled", "NodePortSuggestion.Color.", "NodePortSuggestion.Texture.Filter.", "Record.Unhandled",
-            "Note.AutoLayout.ArrangeMovedOtherNodes", "ShaderFxBundleId.Unhandled",
-            "FieldChain.Unhandled", "FieldWave4.Unhandled", "TemporalWarp.Unhandled", "PaletteDepth.Unhandled",
-            "DepthFamily.Unhandled", "DeferredLane.Unhandled", "MlSensor.Unhandled", "Runtime.ErrorLog",
-        };
+        /// <summary>Checks that wait on another area (issue 11's report names them).</summary>
+        static readonly string[] WaitingOnOtherAreas = { "Note.AutoLayout.ArrangeMovedOtherNodes" };
 
         public sealed class Runs
         {
             public readonly Task<Run> NodeRoundTrip = Run.Start(null, "--run-node-roundtrip", "--roundtrip-output", "{out}");
             public readonly Task<Run> CiChecks = Run.Start(null, "--run-ci-checks", "--ci-output", "{out}",
                 "--expected-edition", "Online", "--ci-reset-license-cache");
+            public readonly Task<Run> CiChecksOfAnotherBuild = Run.Start(null, "--run-ci-checks", "--ci-output", "{out}",
+                "--expected-build-id", "another-build");
             public readonly Task<Run> LayerBench = Run.Start(null, "--run-layer-bench", "--bench-output", "{out}",
                 "--bench-counts", "1,2", "--bench-warmup", "2", "--bench-sample", "10");
             public readonly Task<Run> AppSmoke = Run.Start(MakeApp, "--run-app-smoke-validator", "--eval-app", "{out}/app",
@@ -126,14 +126,25 @@ namespace SymeVex.Tests
         {
             var run = await runs.CiChecks;
             var report = run.Report("ci-report.json");
-            Assert.Equal((int)report["failCount"] > 0 ? 1 : 0, run.ExitCode);
+            Assert.True(0 == run.ExitCode, run.Tail());
+            Assert.Equal(0, (int)report["failCount"]);
             Assert.Equal("Online", (string)Check(report, "Edition")["value"]);
             Assert.Equal("Pass", (string)Check(report, "Manifest.Edition.Match")["status"]);
+            // The release manifest, the build version data and the program's own version are one version.
             string version = (string)Check(report, "Manifest.Version")["value"];
+            Assert.Equal(version, (string)Check(report, "AppBuildVersion.Version")["value"]);
             Assert.Equal(version, (string)Check(report, "AppVersion")["value"]);
-            Assert.NotNull(Check(report, "AppBuildVersion") ?? Check(report, "AppBuildVersion.Version"));
-            Assert.NotNull(Check(report, "LicenseManager") ?? Check(report, "License.OnlineStartsAsDemo"));
+            Assert.Equal((string)Check(report, "Manifest.BuildId")["value"], (string)Check(report, "AppBuildVersion.BuildID")["value"]);
+            // The online edition starts as Demo once the licence cache is cleared.
+            Assert.Equal("Pass", (string)Check(report, "License.OnlineStartsAsDemo")["status"]);
             Assert.True(File.Exists(Path.Combine(run.Output, "ci-screenshot.png")));
+
+            // Another build's id fails the manifest and version checks, and the program exits with 1.
+            var other = await runs.CiChecksOfAnotherBuild;
+            var otherReport = other.Report("ci-report.json");
+            Assert.Equal(1, other.ExitCode);
+            Assert.Equal("Fail", (string)Check(otherReport, "BuildId.Match")["status"]);
+            Assert.Equal("Fail", (string)Check(otherReport, "AppBuildVersion.BuildID.Match")["status"]);
         }
 
         [Fact]
