@@ -16,21 +16,23 @@ namespace SymeVex.Tests
     /// runs start together; each test waits for its own.</summary>
     public class CommandLineModeTests : IClassFixture<CommandLineModeTests.Runs>
     {
-        /// <summary>Checks that the plain renderer cannot pass (README, "Check modes"): those that read pixels back
-        /// through a shader (drawing through one gives a copy), those that read a shader's declared properties
-        /// (the shaders are not in the repository; their placeholders declare none), and the one that needs a
-        /// Spout/Syphon sender, which only Windows and macOS have. Matched by the name's start.</summary>
-        static readonly string[] PlainRendererChecks =
+        /// <summary>Checks that the plain renderer cannot pass (README, "Check modes"), each with what its failure
+        /// says: those that read pixels back through a shader (drawing through one gives a copy), those that read a
+        /// shader's declared properties (the shaders are not in the repository; their placeholders declare none),
+        /// and the one that needs a Spout/Syphon sender, which only Windows and macOS have.</summary>
+        static readonly Dictionary<string, string> PlainRendererFailures = new Dictionary<string, string>
         {
-            "FieldChain.Unhandled", "Blob.Unhandled", "EyeNodes.Unhandled", "SvgPath.Unhandled", "StackMixer.Unhandled",
-            "LayerMix.Unhandled", "AlphaConvert.Unhandled", "Glow.Unhandled",
-            "NodePortSuggestion.Color.Filter.Present", "NodePortSuggestion.Color.Generator.Present",
-            "NodePortSuggestion.Texture.Filter.Present", "Record.Unhandled",
-            "SyphonSender.NameRestored",
+            ["FieldChain.Unhandled"] = "BufferSample went black", ["Blob.Unhandled"] = "BlobStamp did not draw",
+            ["EyeNodes.Unhandled"] = "ZoomCrop center is not", ["SvgPath.Unhandled"] = "StrokeRender did not draw",
+            ["StackMixer.Unhandled"] = "StackMixer.TransparentBase: expected", ["Glow.Unhandled"] = "no glow appeared",
+            ["LayerMix.Unhandled"] = "LayerMix.AlphaBlendStraight: expected",
+            ["AlphaConvert.Unhandled"] = "AlphaConvert.Premultiply: expected",
+            ["NodePortSuggestion.Color.Filter.Present"] = "", ["NodePortSuggestion.Color.Generator.Present"] = "",
+            ["NodePortSuggestion.Texture.Filter.Present"] = "", ["Record.Unhandled"] = "MatryoshkaFeedback released property",
+            ["SyphonSender.NameRestored"] = "",
+            // Not the renderer: the node editor's Arrange leaves Tidy's layout as it is (issue 11's report).
+            ["Note.AutoLayout.ArrangeMovedOtherNodes"] = "",
         };
-
-        /// <summary>Checks that wait on another area (issue 11's report names them).</summary>
-        static readonly string[] WaitingOnOtherAreas = { "Note.AutoLayout.ArrangeMovedOtherNodes" };
 
         public sealed class Runs
         {
@@ -115,10 +117,9 @@ namespace SymeVex.Tests
             Assert.Equal((bool)report["success"] ? 0 : 1, run.ExitCode);
             // A family that needs no GPU: save, load and compare, all in the program's own code.
             Assert.True((bool)Check(report, "Signal.ADSR.Attack")["passed"]);
-            var failed = checks.Where(c => !(bool)c["passed"]).Select(c => (string)c["name"])
-                .Where(n => !PlainRendererChecks.Concat(WaitingOnOtherAreas).Any(n.StartsWith)).ToList();
-            Assert.True(failed.Count == 0, "failed: " + string.Join("\n", failed.Select(n =>
-                n + ": " + (string)checks.First(c => (string)c["name"] == n)["details"])));
+            var failed = checks.Where(c => !(bool)c["passed"] && !(PlainRendererFailures.TryGetValue((string)c["name"], out var says)
+                && ((string)c["details"]).Contains(says))).Select(c => c["name"] + ": " + c["details"]).ToList();
+            Assert.True(failed.Count == 0, "failed:\n" + string.Join("\n", failed));
         }
 
         [Fact]
