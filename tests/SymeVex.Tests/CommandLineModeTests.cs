@@ -30,8 +30,6 @@ namespace SymeVex.Tests
             ["NodePortSuggestion.Color.Filter.Present"] = "", ["NodePortSuggestion.Color.Generator.Present"] = "",
             ["NodePortSuggestion.Texture.Filter.Present"] = "", ["Record.Unhandled"] = "MatryoshkaFeedback released property",
             ["SyphonSender.NameRestored"] = "",
-            // Not the renderer: the node editor's Arrange leaves Tidy's layout as it is (issue 11's report).
-            ["Note.AutoLayout.ArrangeMovedOtherNodes"] = "",
         };
 
         public sealed class Runs

@@ -7,8 +7,9 @@ namespace SymeVex.UIToolkit
 {
     /// <summary>
     /// Layout commands of the node editor's top bar. Tidy keeps the user's arrangement and only
-    /// snaps nodes to the grid and pushes overlapping ones apart; Arrange lays the graph out in
-    /// columns by signal flow (sources left, each node right of everything feeding it). Nodes that
+    /// snaps nodes to the grid and pushes overlapping ones apart; Arrange lays the graph out from scratch,
+    /// from the canvas origin, in columns by signal flow (sources left, each node right of everything
+    /// feeding it). Nodes that
     /// opt out (ParticipatesInAutoLayout false, e.g. sticky notes) stay where they are.
     /// </summary>
     public static class NodeAutoLayout
@@ -71,7 +72,7 @@ namespace SymeVex.UIToolkit
                 if (!changed) break;
             }
 
-            var origin = new Vector2(nodes.Min(m => Position(m).x), nodes.Min(m => Position(m).y));
+            var origin = Vector2.zero;
             var row = new Dictionary<Module, float>();
             float x = Snap(origin.x);
             foreach (var group in nodes.GroupBy(m => column[m]).OrderBy(g => g.Key))
