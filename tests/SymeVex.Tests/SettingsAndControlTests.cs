@@ -166,8 +166,10 @@ namespace SymeVex.Tests
             Click(view.DivideButtonElement);
             Click(view.DivideButtonElement);
             Assert.Equal(60f, tempo.bpm.Value);
-            Click(view.ResetButtonElement);
-            Assert.True(tempo.BeatPosition < 0.1d);
+            bool resynced = false;
+            using (tempo.OnResync.Subscribe(_ => resynced = resynced || tempo.BeatPosition == 0d))
+                Click(view.ResetButtonElement);
+            Assert.True(resynced);
 
             // Tap tempo: the mean of the intervals between taps; each tap lands between the times read around it.
             var clock = System.Diagnostics.Stopwatch.StartNew();

@@ -15,6 +15,8 @@ namespace SymeVex.Startup
         static partial void BuildSettingsAndControl()
         {
             var document = Document;
+            // The document's panel settings, which the settings presenter copies to scale the UI.
+            if (document.panelSettings == null) document.panelSettings = ScriptableObject.CreateInstance<PanelSettings>();
             var settings = Inactive("Settings");
             settings.AddComponent<GlobalSettings>();
             settings.AddComponent<SingletonClassFactory>();
