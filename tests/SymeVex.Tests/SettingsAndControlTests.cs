@@ -185,6 +185,82 @@ namespace SymeVex.Tests
             Assert.InRange(tempo.bpm.Value, 60 / longest - 0.01, 60 / shortest + 0.01);
         }
 
+        /// <summary>Settings changed in the settings view (from the File menu) are stored in settings.json; Apply sets
+        /// the master resolution and stores the UI scale, which scales the panel; the frame rate is locked from the
+        /// settings at the start.</summary>
+        [Fact]
+        public void SettingsViewChangesPersistInSettingsJson()
+        {
+            SystemSettings.Values.maxFrameRate = 50;
+            StartInDemo();
+            Assert.Equal(50, Application.targetFrameRate);
+            ChooseMenu("File", "Settings...");
+            Root.Q<IntegerField>("input-port-field").value = 4567;
+            Root.Q<DropdownField>("ui-scale-dropdown").index = 3;
+            Root.Q<IntegerField>("width-field").value = 1280;
+            Root.Q<IntegerField>("height-field").value = 720;
+            Click(Root.Q<Button>("apply-button"));
+
+            var saved = JsonUtility.FromJson<SystemSettings.Data>(File.ReadAllText(Path.Combine(Application.persistentDataPath, "settings.json")));
+            Assert.Equal(4567, saved.oscInputPort);
+            Assert.Equal(3, saved.uiScaleIndex);
+            Assert.Equal(1.5f, MainScene.Document.panelSettings.scale);
+            var master = Object.FindFirstObjectByType<Layer.MasterOutput>();
+            Assert.Equal((1280, 720), (master.MasterResolutionX, master.MasterResolutionY));
+        }
+
+        /// <summary>A MIDI device plugged in before the start is opened; its notes and controls reach the input
+        /// dispatch on the main thread; a note sent out by name and an LED preset colour reach the output device;
+        /// switching the device off in the settings list closes it and is stored in settings.json.</summary>
+        [Fact]
+        public void MidiDevicesDispatchInputSendOutputAndCanBeSwitchedOff()
+        {
+            string presetFile = Path.Combine(Application.streamingAssetsPath, "MidiPresets", "test-pad.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(presetFile));
+            File.WriteAllText(presetFile, "{\"name\":\"Test Pad\",\"colors\":[{\"name\":\"red\",\"rgb\":[1,0,0],\"velocity\":5},{\"name\":\"green\",\"rgb\":[0,1,0],\"velocity\":21}]}");
+            RtMidi.MidiIn.Ports.Add("Test Pad");
+            RtMidi.MidiOut.Ports.Add("Test Pad");
+            var received = new System.Collections.Generic.List<string>();
+            Action<string, MidiInputManager.MidiChannel, int, float> onNote = (d, c, n, v) => received.Add($"{d} {c} note {n} {v}");
+            Action<string, MidiInputManager.MidiChannel, int, float> onKnob = (d, c, n, v) => received.Add($"{d} {c} cc {n} {v}");
+            RtMidiMultiDevice.noteOnDelegate += onNote;
+            RtMidiMultiDevice.knobDelegate += onKnob;
+            try
+            {
+                StartInDemo();
+                var device = RtMidiMultiDevice.instance;
+                Assert.Equal(new[] { "Test Pad" }, device.GetInputDeviceNames());
+                RtMidi.MidiIn.Receive("Test Pad", 0x91, 60, 127);
+                RtMidi.MidiIn.Receive("Test Pad", 0xB0, 7, 0);
+                Harness.Until(() => received.Count == 2);
+                Assert.Equal(new[] { "Test Pad Ch2 note 60 1", "Test Pad Ch1 cc 7 0" }, received);
+
+                MidiLedPresetManager.ReloadPresets();
+                int velocity = MidiLedPresetManager.GetPreset("Test Pad").FindClosestVelocity(new Color(0.9f, 0.2f, 0.1f));
+                device.SendNoteOnByName("Test Pad", 0, 36, velocity);
+                Assert.Equal(new byte[] { 0x90, 36, 5 }, RtMidi.MidiOut.Sent.Last(m => m.Port == "Test Pad").Bytes);
+
+                ChooseMenu("File", "Settings...");
+                Click(Root.Q("settings-nav").Query<Label>().ToList().Single(l => l.text == "MIDI"));
+                Click(Root.Q("midi-device-list").Q<Toggle>());
+                Assert.False(device.IsInputDeviceEnabled("Test Pad"));
+                var saved = JsonUtility.FromJson<SystemSettings.Data>(File.ReadAllText(Path.Combine(Application.persistentDataPath, "settings.json")));
+                Assert.Equal(new[] { "Test Pad" }, saved.disabledMidiInputs);
+                RtMidi.MidiIn.Receive("Test Pad", 0x90, 61, 100);
+                Harness.Frames(3);
+                Assert.Equal(2, received.Count);
+            }
+            finally
+            {
+                RtMidiMultiDevice.noteOnDelegate -= onNote;
+                RtMidiMultiDevice.knobDelegate -= onKnob;
+                RtMidi.MidiIn.Ports.Remove("Test Pad");
+                RtMidi.MidiOut.Ports.Remove("Test Pad");
+                File.Delete(presetFile);
+                MidiLedPresetManager.ReloadPresets();
+            }
+        }
+
         [Fact]
         public void OscReachesTheManagerAndItsMonitorAndTheProgramSendsToThisMachine()
         {

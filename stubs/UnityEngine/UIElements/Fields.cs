@@ -287,6 +287,8 @@ namespace UnityEngine.UIElements
             AddToClassList(ussClassName);
             m_Checkmark = new VisualElement { name = "unity-checkmark", pickingMode = PickingMode.Ignore };
             m_Checkmark.AddToClassList(checkmarkUssClassName);
+            // the default theme's checkmark size, so that a toggle without a label can still be clicked
+            m_Checkmark.style.width = m_Checkmark.style.height = 16;
             visualInput.Add(m_Checkmark);
             this.AddManipulator(new Clickable(() => { if (enabledInHierarchy) value = !value; }));
         }
