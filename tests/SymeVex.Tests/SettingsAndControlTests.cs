@@ -261,6 +261,95 @@ namespace SymeVex.Tests
             }
         }
 
+        /// <summary>The menu bar holds the scene's menus; a window moves by its header and resizes by its grip unless
+        /// locked, minimizes to the Window menu and comes back from it, and closes.</summary>
+        [Fact]
+        public void WindowsMoveResizeLockMinimizeRestoreAndCloseFromTheMenuBar()
+        {
+            StartInDemo();
+            Assert.Equal(new[] { "File", "Window", "Apps", "Output", "Template", "Help" },
+                Root.Query<Button>(className: "menu-button").ToList().Select(b => b.text));
+            var window = Object.FindFirstObjectByType<GlobalTempoViewUIToolkit>().Content.window;
+            UIManager.instance.CenterWindow(window);
+            Harness.Frames(1);
+
+            Vector2 start = Position(window);
+            Drag(window.Q("Header"), new Vector2(100, 50));
+            Assert.Equal(start + new Vector2(100, 50), Position(window));
+            float width = window.resolvedStyle.width;
+            Drag(window.Q(className: "window-resize-handle"), new Vector2(60, 40));
+            Assert.Equal(width + 60, window.resolvedStyle.width);
+            Click(window.Q("LockButton"));
+            Assert.True(window.IsPositionLocked);
+            Drag(window.Q("Header"), new Vector2(-80, 0));
+            Assert.Equal(start + new Vector2(100, 50), Position(window));
+            Click(window.Q("LockButton"));
+
+            Click(window.Q("MinimizeButton"));
+            Assert.True(MinimizedWindowManager.Instance.IsMinimized(window.WindowId));
+            Assert.False(Shown(window));
+            ChooseMenu("Window", "Global Tempo");
+            Assert.True(Shown(window));
+            Assert.False(MinimizedWindowManager.Instance.IsMinimized(window.WindowId));
+
+            Click(window.Q("CloseButton"));
+            Assert.False(Shown(window));
+        }
+
+        static Vector2 Position(Window window) => new Vector2(window.parent.resolvedStyle.left, window.parent.resolvedStyle.top);
+
+        static void Drag(VisualElement element, Vector2 by)
+        {
+            UIElementsRuntime.ValidateLayout();
+            var from = element.worldBound.center;
+            UIElementsInput.PointerDown(element.panel, from);
+            UIElementsInput.PointerMove(element.panel, from + by);
+            UIElementsInput.PointerUp(element.panel, from + by);
+            Harness.Frames(1);
+        }
+
+        /// <summary>The notices of the Help menu end in their offline paths: the update check reports it could not
+        /// check, the announcements show none; the terms show their text until accepted.</summary>
+        [Fact]
+        public void HelpMenuNoticesEndInTheirOfflinePaths()
+        {
+            StartInDemo();
+            ChooseMenu("Help", "Check for Updates");
+            Harness.Until(() => DialogText() == Localization.Loc.T("Could not check for updates."), 900);
+            Answer(Localization.Loc.T("OK"));
+
+            ChooseMenu("Help", "Notifications");
+            Harness.Until(() => ShownText(Localization.Loc.T("No announcements right now.")), 900);
+            Answer(Localization.Loc.T("Close"));
+            Assert.False(ShownText(Localization.Loc.T("No announcements right now.")));
+
+            ChooseMenu("Help", "Terms of Use");
+            Assert.True(ShownText(Resources.Load<TextAsset>("Terms").text));
+            Answer("OK");
+            Assert.False(ShownText(Resources.Load<TextAsset>("Terms").text));
+        }
+
+        /// <summary>Dialogs asked for at once are shown one after the other, each answer going to its own caller.</summary>
+        [Fact]
+        public void DialogsAskedAtOnceAreShownInTurn()
+        {
+            StartInDemo();
+            var dialogs = DialogManager.Instance;
+            var first = dialogs.ShowYesNoAsync("First?", new Vector2(300, 200)).AsTask();
+            var second = dialogs.ShowChoicesAsync("Second?", new Vector2(300, 200), "a", "b", "c").AsTask();
+            Harness.Frames(2);
+            Assert.Equal("First?", DialogText());
+            Answer(Localization.Loc.T("No"));
+            Harness.Until(() => DialogText() == "Second?");
+            Answer("c");
+            Harness.Until(() => second.IsCompleted);
+            Assert.False(first.Result);
+            Assert.Equal(2, second.Result);
+            Assert.Null(DialogText());
+        }
+
+        static bool ShownText(string text) => Root.Query<Label>().ToList().Any(l => l.text == text && Shown(l));
+
         [Fact]
         public void OscReachesTheManagerAndItsMonitorAndTheProgramSendsToThisMachine()
         {
