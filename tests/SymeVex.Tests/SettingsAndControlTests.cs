@@ -25,7 +25,7 @@ namespace SymeVex.Tests
         readonly string settings = JsonUtility.ToJson(SystemSettings.Values);
 
         /// <summary>Settings and preferences are kept in memory once read: the startup ones are set as a first run
-        /// has them, the system settings are put back afterwards.</summary>
+        /// has them, the system settings are put back afterwards; no file-dialog answer is left from before.</summary>
         protected OwnConfigFolder()
         {
             // Work a previous test's start left running (a project still loading) ends in its own scene first.
@@ -36,6 +36,7 @@ namespace SymeVex.Tests
             StartupConfig.PinnedPath = StartupConfig.LastOpenedPath = "";
             StartupConfig.EndLoadGuard();
             StartupConfig.EndSession();
+            Crosstales.FB.FileBrowser.NextAnswers.Clear();
         }
 
         public void Dispose()
