@@ -13,7 +13,7 @@ namespace SymeVex.Tests
 {
     public class LicenseTests : OwnConfigFolder
     {
-        /// <summary>The online edition starts as Demo and asks for a login; an account login, with this test as the
+        /// <summary>The online edition starts as Demo and its licence dialog offers a login; an account login, with this test as the
         /// browser that comes back to the loopback callback, ends in the network-error path since the accounts server
         /// cannot be reached, and no tier is granted.</summary>
         [Fact]
@@ -31,10 +31,11 @@ namespace SymeVex.Tests
                 var license = LicenseManager.Instance;
                 Assert.Equal(LicenseEdition.Online, LicenseManager.Edition);
                 Assert.Equal(LicenseType.Demo, license.CurrentLicense);
-                Assert.True(license.NeedsLicenseDialog);
                 Assert.False(LicenseManager.HasStudio);
 
-                Click(ButtonNamed("Log in with SymeVex account / Subscribe"));
+                // the dialog opens at the start until the user goes on in Demo; then from the Help menu
+                if (!license.NeedsLicenseDialog) ChooseMenu("Help", "License...");
+                Answer("Log in with SymeVex account / Subscribe");
                 Harness.Until(() => opened != null);
                 string returnTo = Uri.UnescapeDataString(Regex.Match(opened, "return_to=([^&]+)").Groups[1].Value);
                 string state = Regex.Match(opened, "state=([^&]+)").Groups[1].Value;

@@ -23,9 +23,10 @@ namespace SymeVex.Tests
         protected readonly string Folder = Path.Combine(Path.GetTempPath(), "symevex-test-" + Guid.NewGuid().ToString("N"));
 
         readonly string settings = JsonUtility.ToJson(SystemSettings.Values);
+        readonly (StartupMode, string, string) startup = (StartupConfig.Mode, StartupConfig.PinnedPath, StartupConfig.LastOpenedPath);
 
         /// <summary>Settings and preferences are kept in memory once read: the startup ones are set as a first run
-        /// has them, the system settings are put back afterwards; no file-dialog answer is left from before.</summary>
+        /// has them, they and the system settings are put back afterwards; no file-dialog answer is left from before.</summary>
         protected OwnConfigFolder()
         {
             // Work a previous test's start left running (a project still loading) ends in its own scene first.
@@ -42,18 +43,19 @@ namespace SymeVex.Tests
         public void Dispose()
         {
             JsonUtility.FromJsonOverwrite(settings, SystemSettings.Values);
+            (StartupConfig.Mode, StartupConfig.PinnedPath, StartupConfig.LastOpenedPath) = startup;
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous);
             try { Directory.Delete(Folder, true); } catch (IOException) { }
         }
 
         protected static VisualElement Root => MainScene.Document.rootVisualElement;
 
-        /// <summary>The start, then "Continue in Demo" in the licence dialog that an online edition opens; unless a
+        /// <summary>The start, then "Continue in Demo" if the licence dialog of an online edition opens; unless a
         /// dialog of the start is to be answered, until the first project is loaded and autosave armed.</summary>
         protected static void StartInDemo(bool untilProjectLoaded = true)
         {
             Harness.Start();
-            Answer("Continue in Demo");
+            if (License.LicenseManager.Instance.NeedsLicenseDialog) Answer("Continue in Demo");
             if (untilProjectLoaded) Harness.Until(() => Serialize.AutoSaveManager.Armed && !Shown(Root.Q("LoadingOverlay")));
         }
 
