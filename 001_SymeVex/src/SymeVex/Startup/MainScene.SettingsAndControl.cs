@@ -33,12 +33,13 @@ namespace SymeVex.Startup
             Wire(oscObject.AddComponent<OSCMonitorPresenter>(), ("oscMonitor", monitor), ("oscMonitorView", monitorView));
 
             var tempoObject = Inactive("GlobalTempo");
+            // The presenter starts first: it builds the tempo window, whose buttons GlobalTempo registers for MIDI.
+            var tempoPresenter = tempoObject.AddComponent<GlobalTempoPresenterUIToolkit>();
             var tempo = tempoObject.AddComponent<GlobalTempo>();
             var tap = Wire(tempoObject.AddComponent<GlobalTapTempo>(), ("globalTempo", tempo));
             var tempoView = Wire(tempoObject.AddComponent<GlobalTempoViewUIToolkit>(), ("globalTempoAssets", View("GlobalTempo")));
             Wire(tempo, ("globalTapTempo", tap), ("tempoView", tempoView));
-            Wire(tempoObject.AddComponent<GlobalTempoPresenterUIToolkit>(),
-                ("globalTempo", tempo), ("globalTapTempo", tap), ("globalTempoView", tempoView));
+            Wire(tempoPresenter, ("globalTempo", tempo), ("globalTapTempo", tap), ("globalTempoView", tempoView));
 
             var license = Inactive("LicenseManager");
             license.AddComponent<LicenseManager>();
