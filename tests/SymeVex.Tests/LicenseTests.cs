@@ -13,7 +13,7 @@ namespace SymeVex.Tests
 {
     public class LicenseTests : OwnConfigFolder
     {
-        /// <summary>The online edition starts as Demo and its licence dialog offers a login; an account login, with this test as the
+        /// <summary>The online edition starts as Demo and asks for a login; an account login, with this test as the
         /// browser that comes back to the loopback callback, ends in the network-error path since the accounts server
         /// cannot be reached, and no tier is granted.</summary>
         [Fact]
@@ -27,14 +27,13 @@ namespace SymeVex.Tests
             Application.logMessageReceived += onLog;
             try
             {
-                Harness.Start();
+                Harness.Start(continueInDemo: false);
                 var license = LicenseManager.Instance;
                 Assert.Equal(LicenseEdition.Online, LicenseManager.Edition);
                 Assert.Equal(LicenseType.Demo, license.CurrentLicense);
                 Assert.False(LicenseManager.HasStudio);
 
-                // the dialog opens at the start until the user goes on in Demo; then from the Help menu
-                if (!license.NeedsLicenseDialog) ChooseMenu("Help", "License...");
+                Assert.True(license.NeedsLicenseDialog);
                 Answer("Log in with SymeVex account / Subscribe");
                 Harness.Until(() => opened != null);
                 string returnTo = Uri.UnescapeDataString(Regex.Match(opened, "return_to=([^&]+)").Groups[1].Value);
@@ -57,7 +56,7 @@ namespace SymeVex.Tests
         [Fact]
         public async Task LegacyPixivCheckEndsInTheNetworkErrorPathAndGrantsNothing()
         {
-            Harness.Start();
+            Harness.Start(continueInDemo: false);
             var check = LicenseManager.Instance.VerifyLicense("12345678");
             Harness.Until(() => check.IsCompleted, 1200);
             Assert.Equal(LicenseVerifyResult.NetworkError, await check);
@@ -78,7 +77,7 @@ namespace SymeVex.Tests
             PlayerPrefs.SetString("SymeVex_License", JsonUtility.ToJson(new LicenseCache { source = "account", tier = "studio", signedToken = token }));
             try
             {
-                Harness.Start();
+                Harness.Start(continueInDemo: false);
                 Assert.Equal(LicenseType.Demo, LicenseManager.Instance.CurrentLicense);
                 Assert.False(LicenseManager.HasStudio);
             }
