@@ -31,10 +31,10 @@ namespace SymeVex.Tests
                 var license = LicenseManager.Instance;
                 Assert.Equal(LicenseEdition.Online, LicenseManager.Edition);
                 Assert.Equal(LicenseType.Demo, license.CurrentLicense);
-                Assert.True(license.NeedsLicenseDialog);
                 Assert.False(LicenseManager.HasStudio);
 
-                Click(ButtonNamed("Log in with SymeVex account / Subscribe"));
+                Assert.True(license.NeedsLicenseDialog);
+                Answer("Log in with SymeVex account / Subscribe");
                 Harness.Until(() => opened != null);
                 string returnTo = Uri.UnescapeDataString(Regex.Match(opened, "return_to=([^&]+)").Groups[1].Value);
                 string state = Regex.Match(opened, "state=([^&]+)").Groups[1].Value;

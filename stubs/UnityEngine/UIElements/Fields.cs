@@ -288,6 +288,8 @@ namespace UnityEngine.UIElements
             // 16 px square, as the default theme draws the box
             m_Checkmark = new VisualElement { name = "unity-checkmark", pickingMode = PickingMode.Ignore, style = { width = 16, height = 16 } };
             m_Checkmark.AddToClassList(checkmarkUssClassName);
+            // the default theme's checkmark size, so that a toggle without a label can still be clicked
+            m_Checkmark.style.width = m_Checkmark.style.height = 16;
             visualInput.Add(m_Checkmark);
             this.AddManipulator(new Clickable(() => { if (enabledInHierarchy) value = !value; }));
         }
