@@ -87,6 +87,18 @@ namespace SymeVex.Tests
             }
         }
 
+        /// <summary>While the licence is Demo the free version's limits hold: a fifth layer is taken back and the
+        /// limit is told.</summary>
+        [Fact]
+        public void DemoKeepsTheFreeVersionsLayerLimit()
+        {
+            Harness.Start();
+            var factory = UnityEngine.Object.FindFirstObjectByType<Layer.LayerFactory>();
+            for (int i = 0; i < 5; i++) factory.CreateNewLayer();
+            Harness.Until(() => DialogText() == Localization.Loc.T("The free version of SymeVex is limited to 4 Layers and 2 Group Layers."));
+            Assert.Equal(4, UnityEngine.Object.FindFirstObjectByType<Layer.LayerStructureManager>().LayerTree.Count);
+        }
+
         static string LicenseDialogTexts() =>
             string.Join("\n", Root.Query<Label>().ToList().ConvertAll(l => l.text));
     }

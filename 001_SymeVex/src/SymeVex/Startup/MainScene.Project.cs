@@ -61,6 +61,12 @@ namespace SymeVex.Startup
                     ("Check for Updates", On<BuildVersionChecker>(c => c.CheckVersionFromButton))),
             }));
 
+            // The free version's limits (4 layers, 2 group layers) are in force while the licence is Demo.
+            var demo = WireFound(project.AddComponent<DemoVersionManager>(), "layerStructureManager", "layerDeleter");
+            var license = License.LicenseManager.Instance;
+            demo.enabled = license.IsDemo;
+            license.OnLicenseChanged += _ => demo.enabled = license.IsDemo;
+
             Wire(project.AddComponent<CreateTemplate>(), ("loadProject", load), ("menuBarController", menuBar),
                 ("cacheUtility", Found<MediaBrowserCacheUtility>()), ("layerStructureManager", Found<Layer.LayerStructureManager>()),
                 ("fourLayerTemplateJSON", EmbeddedTemplate));
