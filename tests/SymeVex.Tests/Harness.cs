@@ -42,6 +42,9 @@ namespace SymeVex.Tests
                 StartupConfig.EndLoadGuard();
                 StartupConfig.EndSession();
             }
+            // Work the previous run left going (frame waits of its async chains) ends in its own scene first: a test
+            // process runs many starts, a user's machine one.
+            for (int i = 0; i < 30 && UnityEngine.Object.FindFirstObjectByType<EdgeManager>() != null; i++) Player.Frame();
             Player.Reset();
             Player.Boot();
             MainScene.Build();
