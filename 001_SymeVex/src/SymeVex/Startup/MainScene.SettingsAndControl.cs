@@ -18,7 +18,6 @@ namespace SymeVex.Startup
             // The document's panel settings, which the settings presenter copies to scale the UI.
             if (document.panelSettings == null) document.panelSettings = ScriptableObject.CreateInstance<PanelSettings>();
             var settings = Inactive("Settings");
-            settings.AddComponent<GlobalSettings>();
             settings.AddComponent<SingletonClassFactory>();
             settings.AddComponent<LockFrameRate>();
 
