@@ -1,12 +1,13 @@
 using TMPro;
 using UnityEngine;
+using VJUI;
 
 /// <summary>
 /// Builds layer info from the name field and selected type and asks the factory to create a layer.
 /// </summary>
 public class CreateLayerButtonManager : MonoBehaviour
 {
-    [SerializeField] private SymeVex.Layer.LayerFactory layerFactory;
+    [SerializeField] private LayerFactory layerFactory;
     [SerializeField] private LayerInfomation layerInfo;
 
     [SerializeField] private LayerInfomation.LayerType layerType;
@@ -55,6 +56,6 @@ public class CreateLayerButtonManager : MonoBehaviour
     public void CreateLayerFromButton()
     {
         InitLayerInfo();
-        if (layerInfo.Layer_Type == LayerInfomation.LayerType.Group) layerFactory.CreateNewGroupLayer(); else layerFactory.CreateNewLayer();
+        layerFactory.CreateLayer(layerInfo);
     }
 }

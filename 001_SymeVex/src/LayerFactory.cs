@@ -7,6 +7,8 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
+namespace VJUI
+{
 public class LayerFactory : MonoBehaviour
 {
     #region LayerInfo
@@ -500,4 +502,5 @@ public class LayerFactory : MonoBehaviour
         masterContent.SetActive(true);
     }
 
+}
 }

@@ -1,4 +1,5 @@
 using UnityEngine;
+using VJUI;
 using TMPro;
 
 /// <summary>
@@ -13,7 +14,7 @@ public class LayerSettingsManager : MonoBehaviour
 	public LayerInfomation layerInfo;
 	public LayerInfomation LayerInfo { get { return layerInfo; } set { layerInfo = value; } }
 	[SerializeField]
-	private SymeVex.Layer.LayerFactory layerFactory;
+	private LayerFactory layerFactory;
 
 	[SerializeField]
 	public int local_x_width;
@@ -83,7 +84,7 @@ public class LayerSettingsManager : MonoBehaviour
 
 		// Looks the factory up by its exact object name, so renaming it in the scene breaks this
 		// lookup.
-		layerFactory = GameObject.Find("LayerFactory").GetComponent<SymeVex.Layer.LayerFactory>();
+		layerFactory = GameObject.Find("LayerFactory").GetComponent<LayerFactory>();
 	}
 
 	private void Start()

@@ -1,6 +1,7 @@
 using System;
 using Newtonsoft.Json;
 using UnityEngine;
+using VJUI;
 using UnityEngine.Rendering;
 using UnityEngine.Serialization;
 using UnityEngine.UI;
@@ -16,7 +17,7 @@ public class LayerUISettingsManager : MonoBehaviour
 
     [SerializeField] bool isLayerGroup;
 
-    [SerializeField] SymeVex.Layer.LayerFactory layerFactory;
+    [SerializeField] LayerFactory layerFactory;
 
     #region Layer本体
 
@@ -125,7 +126,7 @@ public class LayerUISettingsManager : MonoBehaviour
 
         // Looked up by name, so a scene object called exactly "LayerFactory" must exist when Start
         // runs, or this throws.
-        layerFactory = GameObject.Find("LayerFactory").GetComponent<SymeVex.Layer.LayerFactory>();
+        layerFactory = GameObject.Find("LayerFactory").GetComponent<LayerFactory>();
 
         #endregion
 

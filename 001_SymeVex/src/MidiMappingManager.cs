@@ -1,6 +1,8 @@
 using UnityEngine;
 using VJUI;
 
+namespace VJUI
+{
 public class MidiMappingManager : MonoBehaviour {
   /// <summary>
   /// MappingToggleControllerの参照
@@ -88,4 +90,5 @@ public class MidiMappingManager : MonoBehaviour {
 
   void Update() {
   }
+}
 }

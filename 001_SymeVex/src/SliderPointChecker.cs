@@ -1,6 +1,8 @@
 using UnityEngine;
 using UnityEngine.EventSystems;
 
+namespace VJUI
+{
 /// <summary>
 /// Sets the seek-bar flag on both players at once, since either may be the active source.
 /// </summary>
@@ -20,4 +22,5 @@ public class SliderPointChecker : MonoBehaviour,IPointerDownHandler,IPointerUpHa
 	   unityVideoController.isSeekBarUsed = false;
 	   klakHapController.isSeekBarUsed = false;
    }
+}
 }
