@@ -27,15 +27,7 @@ namespace SymeVex.Tests
         /// the start waits for the test's answer).</summary>
         public static void Start(bool continueInDemo = true, StartupMode? startup = StartupMode.Empty, bool untilStarted = true)
         {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")))
-                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
-            string settings = Path.Combine(Application.persistentDataPath, "Settings", "Settings.json");
-            if (!File.Exists(settings))
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(settings));
-                string library = Directory.CreateDirectory(Path.Combine(ConfigHome, "library")).FullName;
-                File.WriteAllText(settings, JsonUtility.ToJson(new ContentPathManager.Settings { parentPath = library }));
-            }
+            UseTestFolders();
             if (startup != null)
             {
                 StartupConfig.Mode = startup.Value;
@@ -56,6 +48,22 @@ namespace SymeVex.Tests
             Until(() => Button(demo) != null);
             Click(Button(demo));
             if (untilStarted) Until(() => AutoSaveManager.Armed && !Shown(MainScene.Document.rootVisualElement.Q("LoadingOverlay")));
+        }
+
+        /// <summary>Set when the test assembly loads, before any test reads a setting: a test that runs first
+        /// must not read or write the user's own settings or library either.</summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void UseTestFolders()
+        {
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")))
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
+            string settings = Path.Combine(Application.persistentDataPath, "Settings", "Settings.json");
+            if (!File.Exists(settings))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(settings));
+                string library = Directory.CreateDirectory(Path.Combine(ConfigHome, "library")).FullName;
+                File.WriteAllText(settings, JsonUtility.ToJson(new ContentPathManager.Settings { parentPath = library }));
+            }
         }
 
         /// <summary>Runs frames until the condition holds; fails the test if it never does.</summary>
