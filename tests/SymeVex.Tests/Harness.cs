@@ -27,7 +27,7 @@ namespace SymeVex.Tests
         /// the start waits for the test's answer).</summary>
         public static void Start(bool continueInDemo = true, StartupMode? startup = StartupMode.Empty, bool untilStarted = true)
         {
-            UseTestFolders();
+            UseTestLibrary();
             if (startup != null)
             {
                 StartupConfig.Mode = startup.Value;
@@ -57,13 +57,17 @@ namespace SymeVex.Tests
         {
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")))
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
+            UseTestLibrary();
+        }
+
+        /// <summary>The test library in the settings of the current config folder (a test may have its own).</summary>
+        static void UseTestLibrary()
+        {
             string settings = Path.Combine(Application.persistentDataPath, "Settings", "Settings.json");
-            if (!File.Exists(settings))
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(settings));
-                string library = Directory.CreateDirectory(Path.Combine(ConfigHome, "library")).FullName;
-                File.WriteAllText(settings, JsonUtility.ToJson(new ContentPathManager.Settings { parentPath = library }));
-            }
+            if (File.Exists(settings)) return;
+            Directory.CreateDirectory(Path.GetDirectoryName(settings));
+            string library = Directory.CreateDirectory(Path.Combine(ConfigHome, "library")).FullName;
+            File.WriteAllText(settings, JsonUtility.ToJson(new ContentPathManager.Settings { parentPath = library }));
         }
 
         /// <summary>Runs frames until the condition holds; fails the test if it never does.</summary>
