@@ -122,7 +122,7 @@ namespace RendaRo
                 float reach = connection.line.width / 2f + connectionHitDistance;
                 for (int i = 1; i < points.Count; i++)
                 {
-                    if (DistanceToSegment(pointer, points[i - 1], points[i]) <= reach) return connection;
+                    if (SymeVex.UIToolkit.ConnectionLineHitBox.DistanceToSegment(pointer, points[i - 1], points[i]) <= reach) return connection;
                 }
             }
             return null;
@@ -162,13 +162,6 @@ namespace RendaRo
             if (group != null && !group.blocksRaycasts) return false;
             var rect = target.transform as RectTransform;
             return rect != null && RectTransformUtility.RectangleContainsScreenPoint(rect, ScreenPointerPosition, uicManager.CanvasCamera);
-        }
-
-        static float DistanceToSegment(Vector2 p, Vector2 a, Vector2 b)
-        {
-            Vector2 ab = b - a;
-            float t = ab.sqrMagnitude > 0f ? Mathf.Clamp01(Vector2.Dot(p - a, ab) / ab.sqrMagnitude) : 0f;
-            return Vector2.Distance(p, a + ab * t);
         }
     }
 }

@@ -137,7 +137,7 @@ namespace SymeVex.UIToolkit
             return u2 * u * p0 + 3f * u2 * t * c1 + 3f * u * t2 * c2 + t2 * t * p3;
         }
 
-        private static float DistanceToSegment(Vector2 p, Vector2 a, Vector2 b)
+        internal static float DistanceToSegment(Vector2 p, Vector2 a, Vector2 b)
         {
             Vector2 ab = b - a;
             float sqLen = ab.sqrMagnitude;
