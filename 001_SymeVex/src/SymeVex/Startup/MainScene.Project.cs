@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using SymeVex.Content;
 using SymeVex.Mapper;
 using SymeVex.ModularSystemV2;
@@ -99,10 +98,7 @@ namespace SymeVex.Startup
         {
             foreach (var field in fields)
             {
-                FieldInfo info = null;
-                for (var t = component.GetType(); info == null && t != null; t = t.BaseType)
-                    info = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                if (info == null) throw new MissingFieldException(component.GetType().Name, field);
+                var info = SerializedField(component, field);
                 var found = Object.FindFirstObjectByType(info.FieldType, FindObjectsInactive.Include);
                 if (found != null) info.SetValue(component, found);
             }

@@ -91,14 +91,17 @@ namespace SymeVex.Startup
         static T Wire<T>(T component, params (string field, object value)[] fields) where T : Component
         {
             foreach (var (field, value) in fields)
-            {
-                FieldInfo info = null;
-                for (var t = component.GetType(); info == null && t != null; t = t.BaseType)
-                    info = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                if (info == null) throw new MissingFieldException(component.GetType().Name, field);
-                info.SetValue(component, value);
-            }
+                SerializedField(component, field).SetValue(component, value);
             return component;
+        }
+
+        /// <summary>A component's field by name, declared on its type or a base type.</summary>
+        static FieldInfo SerializedField(Component component, string field)
+        {
+            FieldInfo info = null;
+            for (var t = component.GetType(); info == null && t != null; t = t.BaseType)
+                info = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            return info ?? throw new MissingFieldException(component.GetType().Name, field);
         }
 
         /// <summary>A view shipped with the program (001_SymeVex/Assets/UIToolkit/{name}.uxml).</summary>
