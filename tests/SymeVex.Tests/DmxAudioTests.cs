@@ -2,11 +2,14 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using Crosstales.FB;
 using Cysharp.Threading.Tasks;
 using SymeVex.Audio.LipSync;
 using SymeVex.DMX;
+using SymeVex.ModularSystemV2;
 using SymeVex.UIToolkit;
 using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
 
 namespace SymeVex.Tests
@@ -39,6 +42,44 @@ namespace SymeVex.Tests
             var light = simulator.GetComponentsInChildren<SimulatedFixtureLight>().Single();
             Assert.Equal(0.2f, light.dimmer, 3);
             Assert.Equal(new Color(1, 0, 0.4f, 1), light.color);
+
+            // two OFL Fixture nodes (Red, Green, Blue at 1 and 4) on one universe: each light follows its own node
+            string file = Path.Combine(dir, "rgb.json"), graph = Path.Combine(dir, "dmx.node");
+            File.WriteAllText(file, RgbPar.Replace("\"Dimmer\",", ""));
+            var fixtures = new[] { (1, "#00FF00"), (4, "#FF0000") }.Select(f =>
+            {
+                var node = Nodes.Add<OFLFixtureModule>();
+                node.GeneratedNode.Q<IntegerField>().value = f.Item1;
+                FileBrowser.NextAnswers.Enqueue(file);
+                Nodes.Click(node.GeneratedNode.Query<Button>().ToList().Single(b => b.text.StartsWith("Load Fixture")));
+                Harness.Frames(2);
+                node.GeneratedNode.Q<SynapseColorPicker>().Q<TextField>().value = f.Item2; // the Color port's picker
+                return node;
+            }).ToArray();
+            var universe = Nodes.Add<DMXUniverseModule>();
+            Nodes.Connect(fixtures[0], "DMX Out", universe, "DMX 1");
+            Nodes.Connect(fixtures[1], "DMX Out", universe, "DMX 2");
+            Nodes.Connect(universe, "DMX Out", Nodes.Add<DMXSimulationOutputModule>(), "DMX In");
+            Harness.Frames(2);
+            string[] guids = fixtures.Select(f => f.moduleData.guidStr).ToArray();
+            Color? Light(string guid) => DMXSimulatorManager.Instance.GetComponentsInChildren<SimulatedFixtureLight>()
+                .SingleOrDefault(l => l.name == "FixtureLight_" + guid)?.color;
+            Assert.Equal(new Color?[] { Color.green, Color.red }, guids.Select(Light));
+
+            FileBrowser.NextAnswers.Enqueue(graph);
+            EdgeManager.instance.NodeProjectSerializer.SaveProject();
+            Nodes.Click(fixtures[1].GeneratedNode.Query<Label>().ToList().First(l => l.text == "Par"));
+            Input.StandInPress(KeyCode.Delete);
+            Harness.Frames(2);
+            Assert.Equal(new Color?[] { Color.green, null }, guids.Select(Light));
+
+            Harness.Start(); // a new session opens the saved graph
+            FileBrowser.NextAnswers.Enqueue(graph);
+            EdgeManager.instance.NodeProjectSerializer.LoadProject();
+            Harness.Until(() => EdgeManager.instance.ProjectManager.ActiveProject.connections.Count == 3);
+            Harness.Frames(2);
+            Assert.Equal(2, DMXSimulatorManager.Instance.GetComponentsInChildren<SimulatedFixtureLight>().Length);
+            Assert.Equal(new Color?[] { Color.green, Color.red }, guids.Select(Light));
         }
 
         [Fact]

@@ -163,11 +163,6 @@ namespace SymeVex.ModularSystemV2
             color.Subscribe(_ => UpdateDMX()).AddTo(this);
             zoom.Subscribe(_ => UpdateDMX()).AddTo(this);
             strobe.Subscribe(_ => UpdateDMX()).AddTo(this);
-
-            // 3D Simulation
-            CreateSimulatorLight();
-            startAddress.Subscribe(_ => UpdateSimulatorLight()).AddTo(this);
-            modeIndex.Subscribe(_ => UpdateSimulatorLight()).AddTo(this);
         }
 
         private void CreateSimulatorLight()
@@ -184,7 +179,7 @@ namespace SymeVex.ModularSystemV2
                 position = moduleDataInternal.lightPosition,
                 rotation = moduleDataInternal.lightRotation
             };
-            DMX.DMXSimulatorManager.Instance.CreateLight(moduleDataInternal.moduleID, data);
+            DMX.DMXSimulatorManager.Instance.CreateLight(moduleDataInternal.guidStr, data);
         }
 
         private void UpdateSimulatorLight()
@@ -205,13 +200,13 @@ namespace SymeVex.ModularSystemV2
                 invertPan = moduleDataInternal.invertPan,
                 invertTilt = moduleDataInternal.invertTilt
             };
-            DMX.DMXSimulatorManager.Instance.UpdateLight(moduleDataInternal.moduleID, data);
+            DMX.DMXSimulatorManager.Instance.UpdateLight(moduleDataInternal.guidStr, data);
         }
 
         private void OnDestroy()
         {
-            // Removal uses the module ID that CreateLight registered the light under.
-            DMX.DMXSimulatorManager.Instance?.RemoveLight(moduleDataInternal.moduleID);
+            // Removal uses the node's guid that CreateLight registered the light under.
+            DMX.DMXSimulatorManager.Instance?.RemoveLight(moduleDataInternal.guidStr);
             base.OnDestroy();
         }
 
@@ -232,6 +227,7 @@ namespace SymeVex.ModularSystemV2
 
             UpdateUI();
             UpdateDMX();
+            UpdateSimulatorLight();
         }
 
         private List<string> ModeNames()
@@ -458,6 +454,12 @@ namespace SymeVex.ModularSystemV2
 
         public override void InitCustomUI()
         {
+            // 3D Simulation: the light is keyed by the node's guid, which Module.Init sets or loads
+            // only after SetupEvent, so it is made here.
+            CreateSimulatorLight();
+            startAddress.Subscribe(_ => UpdateSimulatorLight()).AddTo(this);
+            modeIndex.Subscribe(_ => UpdateSimulatorLight()).AddTo(this);
+
             mainContainer = new VisualElement();
 
             fixtureNameLabel = new Label(fixture?.name ?? "No Fixture");
