@@ -144,18 +144,30 @@ namespace SymeVex.Tests
             Assert.Null(vfs.GetContent(PathToUniqueStr.ToUnique(b2)));
         }
 
-        [Fact]
-        public void AnImageAssignedFromTheBrowserPutsItsPixelsInTheLayer()
+        /// <summary>Makes the layer the browser's target with its window's preview toggle, then clicks the
+        /// content's thumbnail in the browser.</summary>
+        static void AssignByClick(MediaBrowserView browser, Layer.Layer layer, string name)
         {
-            string png = Png("red.png", "red");
+            var toggle = UIManager.instance.Windows[layer.CurrentGuid].Q<Toggle>("PreviewToggle");
+            UIElementsRuntime.ValidateLayout();
+            // at its left edge: the fit button's widened label covers the rest of it
+            UIElementsInput.Click(toggle.panel, new Vector2(toggle.worldBound.x + 2, toggle.worldBound.center.y));
+            Assert.True(layer.isPreviewSelect.Value);
+            UIElementsInput.Click(browser.window.Q<ScrollView>("ThumbnailArea").Query<Label>().ToList().Single(l => l.text == name));
+            Harness.Frames(3);
+        }
+
+        [Fact]
+        public void AnImageAndAHapClipAssignedFromTheBrowserShowInTheLayer()
+        {
+            string png = Png("red.png", "red"), clip = HapClip("clip.mov");
             Harness.Start();
             var browser = Find<ContentsBrowserFactory>().Create();
-            Drop(png);
+            Drop(png, clip);
             var layer = (Layer.Layer)Find<LayerStructureManager>().FindLayerFromID(Find<LayerFactory>().CreateNewLayer().guid);
-            layer.isPreviewSelect.Value = true;
+            Harness.Frames(1);
 
-            browser.layerSelector.OnThumbnailClicked(Find<VirtualFileSystemManager>().GetContent(PathToUniqueStr.ToUnique(png)));
-            Harness.Frames(3);
+            AssignByClick(browser, layer, "red");
 
             var texture = layer.ContentRenderTexture;
             RenderTexture.active = texture;
@@ -170,6 +182,16 @@ namespace SymeVex.Tests
             layer.ContentPlayer.SetHotCue(0, 0.5f);
             Assert.Equal(new Vector2(-1, -1), layer.ContentPlayer.LoopRange.Value);
             Assert.Equal(-1f, layer.ContentPlayer.GetHotCue(0));
+
+            // the clip plays at once at the speed the window's speed bar starts at, 1x
+            AssignByClick(browser, layer, "clip");
+            var player = layer.ContentPlayer;
+            Harness.Until(() => player.GetDuration() > 0);
+            var speed = UIManager.instance.Windows[layer.CurrentGuid].Q<SynapseSlider>("SpeedSlider");
+            Assert.Equal((0f, 5f, 1f), (speed.MinValue, speed.MaxValue, speed.Value));
+            float position = player.GetPlaybackPosition(), time = Time.time;
+            Harness.Frames(20);
+            Assert.Equal((Time.time - time) / 2f, player.GetPlaybackPosition() - position, 3); // the position is a fraction of 2 s
         }
 
         [Fact]

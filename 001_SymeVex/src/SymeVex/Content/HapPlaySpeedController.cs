@@ -27,7 +27,7 @@ namespace SymeVex.Content
         [SerializeField]
         public ReactiveProperty<bool> isLock = new ReactiveProperty<bool>(false);
 
-        public ReactiveProperty<float> barInputSpeed = new ReactiveProperty<float>();
+        public ReactiveProperty<float> barInputSpeed = new ReactiveProperty<float>(1f);
         private ReactiveProperty<float> beatSyncSpeed = new ReactiveProperty<float>();
         
         //これが実際の再生速度

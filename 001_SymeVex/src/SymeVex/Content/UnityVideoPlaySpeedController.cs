@@ -20,7 +20,7 @@ namespace SymeVex.Content
         [SerializeField] public ReactiveProperty<int> beat = new ReactiveProperty<int>(4);
         [SerializeField] public ReactiveProperty<bool> isSync = new ReactiveProperty<bool>(false);
         [SerializeField] public ReactiveProperty<bool> isLock = new ReactiveProperty<bool>(false);
-        public ReactiveProperty<float> barInputSpeed = new ReactiveProperty<float>();
+        public ReactiveProperty<float> barInputSpeed = new ReactiveProperty<float>(1f);
         private ReactiveProperty<float> beatSyncSpeed = new ReactiveProperty<float>();
         public ReactiveProperty<float> currentSpeed = new ReactiveProperty<float>();
 

@@ -10,6 +10,23 @@ namespace SymeVex.UIToolkit
     {
         public new class UxmlFactory : UxmlFactory<SynapseSlider, UxmlTraits> { }
 
+        public new class UxmlTraits : VisualElement.UxmlTraits
+        {
+            UxmlFloatAttributeDescription m_LowValue = new UxmlFloatAttributeDescription { name = "low-value", defaultValue = 0f };
+            UxmlFloatAttributeDescription m_HighValue = new UxmlFloatAttributeDescription { name = "high-value", defaultValue = 1f };
+            UxmlFloatAttributeDescription m_Value = new UxmlFloatAttributeDescription { name = "value", defaultValue = 0f };
+
+            public override void Init(VisualElement ve, IUxmlAttributes bag, CreationContext cc)
+            {
+                base.Init(ve, bag, cc);
+                var slider = (SynapseSlider)ve;
+                // The range first, so that the value is taken within it.
+                slider.MinValue = m_LowValue.GetValueFromBag(bag, cc);
+                slider.MaxValue = m_HighValue.GetValueFromBag(bag, cc);
+                slider.SetValueWithoutNotify(m_Value.GetValueFromBag(bag, cc));
+            }
+        }
+
         private readonly Label label;
         private readonly Slider slider;
 
