@@ -142,6 +142,17 @@ namespace SymeVex.Tests
             Assert.Equal((7.5f, true), (Read(slider, "Out"), Read(toggle, "Bool Output")));
 
             var color = Create("SymeVex.ModularSystemV2.ColorModule");
+            // a hex typed into the node's picker (the last one: its port's inline picker comes first), one key at a
+            // time, is taken when Enter ends the typing
+            var editor = EdgeManager.instance.Content.window;
+            editor.parent.BringToFront();
+            editor.style.width = 1400;
+            editor.style.height = 900;
+            Harness.Frames(1);
+            var hex = color.GeneratedNode.Query<SynapseColorPicker>().ToList().Last().Q<TextField>();
+            UIElementsInput.Click(hex);
+            UIElementsInput.Type(hex.panel, "#FF8000FF\n");
+            Assert.Equal(new Color(1, 128 / 255f, 0, 1), Read(color, "Color Out"));
             var adjust = Create("ColorAdjust");
             var split = Create("ColorSplit");
             Connect(color, "Color Out", adjust, "Color");

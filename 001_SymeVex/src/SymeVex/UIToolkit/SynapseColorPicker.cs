@@ -187,6 +187,7 @@ namespace SymeVex.UIToolkit
             hexField.style.flexGrow = 1;
             hexField.style.marginRight = 8;
             hexField.value = "#FFFFFF";
+            hexField.isDelayed = true;
             hexField.style.minWidth = 80;
             hexField.RegisterValueChangedCallback(OnHexChanged);
             headerRow.Add(hexField);
@@ -620,9 +621,9 @@ namespace SymeVex.UIToolkit
         {
             if (isUpdating) return;
 
-            // Text that does not parse, such as a half-typed value, is ignored and the last good
-            // color stays. On a successful parse, UpdateAllUI rewrites the field as #RRGGBBAA, so
-            // short forms are expanded right away.
+            // The field is delayed: this runs when typing ends (Enter or leaving the field). Text
+            // that does not parse is ignored and the last good color stays. On a successful parse,
+            // UpdateAllUI rewrites the field as #RRGGBBAA, so short forms are expanded.
             if (ColorUtility.TryParseHtmlString(evt.newValue, out Color c))
             {
                 _color = c;
