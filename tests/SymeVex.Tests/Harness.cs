@@ -78,8 +78,15 @@ namespace SymeVex.Tests
 
         public static void Frames(int count) => Player.Run(count);
 
-        static Button Button(string text) =>
-            MainScene.Document.rootVisualElement.Query<Button>().ToList().LastOrDefault(b => b.text == text && Shown(b));
+        /// <summary>Opens a menu of the menu bar and picks one of its items.</summary>
+        public static void ChooseMenu(string menu, string item)
+        {
+            Click(Button(menu, "menu-button"));
+            Click(Button(item, "menu-item"));
+        }
+
+        static Button Button(string text, string className = null) =>
+            MainScene.Document.rootVisualElement.Query<Button>(className: className).ToList().LastOrDefault(b => b.text == text && Shown(b));
 
         static bool Shown(VisualElement element)
         {

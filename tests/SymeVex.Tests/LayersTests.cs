@@ -11,8 +11,8 @@ using BlendMode = SymeVex.Layer.BlendMode;
 
 namespace SymeVex.Tests
 {
-    /// <summary>J30: layers made, grouped, reordered and deleted through the hierarchy; a layer window's values reach
-    /// the layer and the compositor's draws.</summary>
+    /// <summary>J30: layers made from the Layer menu, grouped, reordered and deleted through the hierarchy; a layer
+    /// window's values reach the layer and the compositor's draws.</summary>
     public class LayersTests
     {
         static T Find<T>() where T : Object => Object.FindFirstObjectByType<T>();
@@ -24,27 +24,28 @@ namespace SymeVex.Tests
         public void NewLayersAndGroupAppearInTheTreeReorderAndDelete()
         {
             Harness.Start();
-            var factory = Find<LayerFactory>();
-            var a = factory.CreateNewLayer();
-            var b = factory.CreateNewLayer();
-            var g = factory.CreateNewGroupLayer();
+            Harness.ChooseMenu("Layer", "New Layer");
+            Harness.ChooseMenu("Layer", "New Layer");
+            Harness.ChooseMenu("Layer", "New Group Layer");
             Harness.Frames(2);
             Assert.Equal(new[] { "Layer_0:0", "Layer_1:0", "GroupLayer_0:0" }, Tree());
-            Assert.True(UIManager.instance.Windows.ContainsKey(a.guid));
+            var ids = Find<LayerStructureManager>().LayerTree.Select(l => l.CurrentGuid).ToArray();
+            string a = ids[0], b = ids[1], g = ids[2];
+            Assert.True(UIManager.instance.Windows.ContainsKey(a));
 
             var commands = Find<LayerStructureManagerCommandHandler>();
-            commands.AddChild(a.guid, g.guid);
-            commands.InsertUp(b.guid, g.guid);
+            commands.AddChild(a, g);
+            commands.InsertUp(b, g);
             Harness.Frames(1);
             Assert.Equal(new[] { "Layer_1:0", "GroupLayer_0:0", "Layer_0:1" }, Tree());
 
             // the hierarchy's delete request deletes the group with its child, and their windows
             var structure = Find<LayerStructureManager>();
-            Find<LayerHierarchyViewManager>().LayerHierarchyViewUIToolkit.layerDeleteRequestSubject.OnNext(structure.FindLayerFromID(g.guid));
+            Find<LayerHierarchyViewManager>().LayerHierarchyViewUIToolkit.layerDeleteRequestSubject.OnNext(structure.FindLayerFromID(g));
             Harness.Frames(1);
             Assert.Equal(new[] { "Layer_1:0" }, Tree());
-            Assert.False(UIManager.instance.Windows.ContainsKey(a.guid));
-            Assert.Null(structure.FindLayerFromID(a.guid));
+            Assert.False(UIManager.instance.Windows.ContainsKey(a));
+            Assert.Null(structure.FindLayerFromID(a));
         }
 
         [Fact]

@@ -93,8 +93,7 @@ namespace SymeVex.Tests
         public void DemoKeepsTheFreeVersionsLayerLimit()
         {
             Harness.Start();
-            var factory = UnityEngine.Object.FindFirstObjectByType<Layer.LayerFactory>();
-            for (int i = 0; i < 5; i++) factory.CreateNewLayer();
+            for (int i = 0; i < 5; i++) ChooseMenu("Layer", "New Layer");
             Harness.Until(() => DialogText() == Localization.Loc.T("The free version of SymeVex is limited to 4 Layers and 2 Group Layers."));
             Assert.Equal(4, UnityEngine.Object.FindFirstObjectByType<Layer.LayerStructureManager>().LayerTree.Count);
         }

@@ -2,13 +2,15 @@ using System.Collections.Generic;
 using System.Linq;
 using SymeVex.Layer;
 using SymeVex.Mapper;
+using SymeVex.UIToolkit;
 using UnityEngine;
 using UnityEngine.Rendering;
+using UnityEngine.UIElements;
 using Xunit;
 
 namespace SymeVex.Tests
 {
-    /// <summary>J33: the mapper's quads reach the mapped screen's texture as warped meshes.</summary>
+    /// <summary>J33: the quads added in the mapper window reach the mapped screen's texture as warped meshes.</summary>
     public class OutputTests
     {
         static CommandBuffer.StandInDraw DrawOfOneFrame(RenderTexture target)
@@ -24,9 +26,11 @@ namespace SymeVex.Tests
         public void MapperBuildsAWarpedQuadMeshOnTheMappedScreen()
         {
             Harness.Start();
+            Harness.ChooseMenu("Window", "Mapper");
+            UIElementsInput.Click(UIManager.instance.Windows["synapse-mapper"].Query<Button>().ToList().Single(b => b.text == "Add Quad"));
             var mapper = SynapseMapperManager.instance;
             var screen = mapper.FindScreen(ScreenData.MappingScreenId);
-            var quad = mapper.CreateQuad(screen, SynapseMapperManager.MasterSourceId);
+            var quad = screen.quads.Single();
             quad.corners[1] = new Vector2(400, -200);
             mapper.GenerateGrid(quad, 2, 2);
             var flat = DrawOfOneFrame(mapper.MappedRenderTexture(screen));

@@ -16,10 +16,11 @@ namespace SymeVex.Tests
     {
         static LayerStructureManager Layers => Object.FindFirstObjectByType<LayerStructureManager>();
         static GlobalTempo Tempo => Object.FindFirstObjectByType<GlobalTempo>();
+        static VisualElement MapperWindow => UIManager.instance.Windows["synapse-mapper"];
 
-        /// <summary>The first start opens the template (four layers); a project with changed layers, a node and
-        /// settings is saved from the File menu, a new project clears it, and opening the file brings it back the
-        /// same.</summary>
+        /// <summary>The first start opens the template (four layers); a project with changed layers, a node,
+        /// settings and the mapper window open is saved from the File menu, a new project clears it, and opening the
+        /// file brings it back the same.</summary>
         [Fact]
         public void ProjectSavesToSynapseAndLoadsBackTheSame()
         {
@@ -29,6 +30,7 @@ namespace SymeVex.Tests
             Tempo.bpm.Value = 140f;
             ModuleFactory.instance.CreateModule<FloatModule>();
             Object.FindFirstObjectByType<MasterOutput>().SetMasterResolution(1280, 720);
+            ChooseMenu("Window", "Mapper");
             Harness.Frames(2);
             string saved = Path.Combine(Folder, "show.synapse");
 
@@ -42,6 +44,7 @@ namespace SymeVex.Tests
             Answer(Localization.Loc.T("Yes"));
             Harness.Until(() => Layers.LayerTree.Count == 0);
             Assert.Empty(Object.FindObjectsByType<FloatModule>(FindObjectsSortMode.None));
+            Assert.False(Shown(MapperWindow));
 
             FileBrowser.NextAnswers.Enqueue(saved);
             ChooseMenu("File", "Open Project...");
@@ -49,6 +52,7 @@ namespace SymeVex.Tests
             Harness.Frames(10);
             Assert.Equal(0.5f, Layers.LayerTree[1].GetOpacity().Value);
             Assert.Equal(140f, Tempo.bpm.Value);
+            Assert.True(Shown(MapperWindow));
             Assert.Equal(before, Object.FindFirstObjectByType<SaveProject>().BuildProjectJson(true));
         }
     

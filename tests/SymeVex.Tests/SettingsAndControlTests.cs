@@ -91,11 +91,7 @@ namespace SymeVex.Tests
         }
 
         /// <summary>Opens a menu of the menu bar and picks one of its items.</summary>
-        protected static void ChooseMenu(string menu, string item)
-        {
-            Click(ButtonNamed(menu, "menu-button"));
-            Click(ButtonNamed(item, "menu-item"));
-        }
+        protected static void ChooseMenu(string menu, string item) => Harness.ChooseMenu(menu, item);
 
         protected static string DialogText() =>
             Root.Query<Label>(className: "dialog-message").ToList().Where(Shown).Select(l => l.text).LastOrDefault();
@@ -268,7 +264,7 @@ namespace SymeVex.Tests
         public void WindowsMoveResizeLockMinimizeRestoreAndCloseFromTheMenuBar()
         {
             StartInDemo();
-            Assert.Equal(new[] { "File", "Window", "Apps", "Output", "Template", "Help" },
+            Assert.Equal(new[] { "File", "Layer", "Window", "Apps", "Output", "Template", "Help" },
                 Root.Query<Button>(className: "menu-button").ToList().Select(b => b.text));
             var window = Object.FindFirstObjectByType<GlobalTempoViewUIToolkit>().Content.window;
             UIManager.instance.CenterWindow(window);

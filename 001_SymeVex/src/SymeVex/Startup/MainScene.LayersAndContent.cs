@@ -85,6 +85,7 @@ namespace SymeVex.Startup
 
             var output = Inactive("Output");
             Wire(output.AddComponent<SynapseMapperManager>(), ("layerStructureManager", structure), ("masterOutput", master));
+            output.AddComponent<SynapseMapperWindow>();
             Wire(output.AddComponent<DisplayOutputManager>(), ("masterOutput", master));
             var menuBar = Object.FindFirstObjectByType<MenuBarController>();
             if (menuBar != null) Wire(output.AddComponent<DisplayOutputMenuController>(), ("menuBarController", menuBar));

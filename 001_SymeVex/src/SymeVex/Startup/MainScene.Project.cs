@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using SymeVex.Command;
 using SymeVex.Content;
 using SymeVex.Mapper;
 using SymeVex.ModularSystemV2;
@@ -45,8 +46,9 @@ namespace SymeVex.Startup
                     ("Save Project...", save.SaveProjectFromButton), ("Save Project Without Nodes...", save.SaveWithOutNodeProjectFromButton),
                     (null, null), ("Export Package...", save.ExportPackageFromButton),
                     (null, null), ("Settings...", On<GlobalSettingViewUIToolkit>(v => v.Show))),
+                Menu("Layer", ("New Layer", On<LayerFactoryCommandHandler>(h => h.CreateNewLayer)),
+                    ("New Group Layer", On<LayerFactoryCommandHandler>(h => h.CreateNewGroupLayer))),
                 Menu("Window", ("Media Browser", On<ContentsBrowserFactory>(f => f.CreateContentBrowserFromButton)),
-                    ("Spout Browser", On<SpoutBrowserFactory>(f => f.CreateSpoutBrowserFromButton)),
                     ("Control Panel", On<ControlPanelManager>(m => m.Create)), ("Widget Panel", On<WidgetPanelManager>(m => m.Create)),
                     ("MIDI Assign Mode", On<MidiMappingManager>(m => m.ToggleAssignMode)),
                     ("Mapper", On<SynapseMapperWindow>(w => w.Open)), (null, null), ("Close All Windows", UIManager.instance.CloseAllWindows)),
