@@ -6,6 +6,7 @@ using SymeVex.ModularSystemV2;
 using SymeVex.Serialize;
 using SymeVex.UIToolkit;
 using UnityEngine;
+using UnityEngine.StandIn;
 using UnityEngine.UIElements;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -83,7 +84,7 @@ namespace SymeVex.Tests
         }
 
         /// <summary>Autosave writes a new generation each time and keeps only the newest few; after a start that
-        /// was not ended, the next start offers the newest one back.</summary>
+        /// was not ended, the next start offers the newest one back, after a quit it does not.</summary>
         [Fact]
         public void AutosaveWritesAndPrunesAndTheNextStartOffersItBack()
         {
@@ -104,6 +105,14 @@ namespace SymeVex.Tests
             StartInDemo(untilProjectLoaded: false);
             Answer(Localization.Loc.T("Restore from autosave"));
             Harness.Until(() => Tempo.bpm.Value == 102f && AutoSaveManager.Armed);
+
+            // closing the window and answering Yes ends the session: the next start asks nothing
+            Player.RequestClose();
+            Harness.Until(() => DialogText() == "Exit from the application");
+            Answer(Localization.Loc.T("Yes"));
+            Harness.Until(() => Player.ExitCode == 0);
+            StartInDemo();
+            Assert.Null(DialogText());
         }
 
         /// <summary>A project file that is not a project is reported in a dialog, whether opened from the menu or

@@ -16,7 +16,8 @@ namespace UnityEngine.StandIn
         // SceneLoaded(): runs the AfterSceneLoad phase (the default phase too), after the scene's Awake/OnEnable.
         // Frame(): one frame (Time advanced; Start, Update, coroutines, posted main-thread work, LateUpdate,
         //          end of frame, deferred Destroy; the hooks of each stage).
-        // Run(maxFrames): frames until Application.Quit (returns its exit code) or maxFrames (-1: no limit).
+        // Run(maxFrames): frames until Application.Quit (returns its exit code) or maxFrames (-1: no limit; the
+        //         player's own run, whose window SIGINT and SIGTERM close, see RequestClose).
         // RunUntil(cond, maxFrames): frames until cond() is true; returns cond().
         // Hook(stage, action): action runs at that stage of every frame; dispose the result to remove it (hooks
         //         outlive Reset: they belong to the stand-ins).

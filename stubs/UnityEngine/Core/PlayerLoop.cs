@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace UnityEngine.StandIn
@@ -22,6 +23,8 @@ namespace UnityEngine.StandIn
         static readonly List<(Object obj, float time)> s_DestroyQueue = new List<(Object, float)>();
         static bool s_QuitRequested;
         static int s_QuitCode;
+        static int s_CloseRequests;
+        static PosixSignalRegistration[] s_CloseSignals;
 
         /// <summary>The code given to Application.Quit once the quit has run; null while the player runs.</summary>
         public static int? ExitCode { get; private set; }
@@ -120,6 +123,7 @@ namespace UnityEngine.StandIn
 
         public static int Run(int maxFrames = -1)
         {
+            if (maxFrames < 0) ListenForClose();
             for (int n = 0; ExitCode == null && (maxFrames < 0 || n < maxFrames); n++)
             {
                 double start = Time.RealNow;
@@ -458,13 +462,31 @@ namespace UnityEngine.StandIn
         internal static void RequestQuit(int code) { s_QuitRequested = true; s_QuitCode = code; }
         internal static void CancelQuit() { s_QuitRequested = false; }
 
+        /// <summary>The OS asks the player's window to close (SIGINT and SIGTERM stand for its close button): the
+        /// first request quits as Application.Quit does, on the main thread; a later one is left to the OS, which
+        /// ends the process at once (returns false).</summary>
+        public static bool RequestClose()
+        {
+            if (Interlocked.Increment(ref s_CloseRequests) > 1) return false;
+            Post(() => Application.Quit());
+            return true;
+        }
+
+        static void ListenForClose()
+        {
+            s_CloseSignals ??= new[] { PosixSignal.SIGINT, PosixSignal.SIGTERM }
+                .Select(signal => PosixSignalRegistration.Create(signal, context => context.Cancel = RequestClose())).ToArray();
+        }
+
         static void DoQuit()
         {
-            s_QuitRequested = false;
-            if (!Application.RaiseWantsToQuit()) return;
+            if (!Application.RaiseWantsToQuit()) { s_QuitRequested = false; return; }
             foreach (var go in GameObject.AllInHierarchyOrder())
                 foreach (var c in go.m_Components.ToArray())
                     if (c.m_Awoken && !c.m_Destroyed) Messages.Send(c, "OnApplicationQuit");
+            // CancelQuit during OnApplicationQuit keeps the player running
+            if (!s_QuitRequested) return;
+            s_QuitRequested = false;
             Application.RaiseQuitting();
             DestroyAll();
             ExitCode = s_QuitCode;
@@ -489,6 +511,7 @@ namespace UnityEngine.StandIn
             Coroutines.Clear();
             Invokes.Clear();
             s_QuitRequested = false;
+            s_CloseRequests = 0;
             ExitCode = null;
             Time.Reset();
             Input.ResetState();

@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using SymeVex.License;
 using SymeVex.Serialize;
 using SymeVex.UIToolkit;
@@ -20,6 +22,9 @@ namespace SymeVex.Startup
             var settings = Inactive("Settings");
             settings.AddComponent<SingletonClassFactory>();
             settings.AddComponent<LockFrameRate>();
+            // Closing the window asks before the program quits. A check mode (--run-...) ends with its own exit code,
+            // which the question would hold up with no one at the window.
+            if (!Environment.GetCommandLineArgs().Any(arg => arg.StartsWith("--run-"))) settings.AddComponent<ExitConfirmationDialog>();
 
             var midi = Inactive("RtMidiMultiDevice");
             midi.AddComponent<RtMidiMultiDevice>();
