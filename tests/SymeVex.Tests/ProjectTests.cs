@@ -6,6 +6,7 @@ using SymeVex.ModularSystemV2;
 using SymeVex.Serialize;
 using SymeVex.UIToolkit;
 using UnityEngine;
+using UnityEngine.StandIn;
 using UnityEngine.UIElements;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -16,10 +17,11 @@ namespace SymeVex.Tests
     {
         static LayerStructureManager Layers => Object.FindFirstObjectByType<LayerStructureManager>();
         static GlobalTempo Tempo => Object.FindFirstObjectByType<GlobalTempo>();
+        static VisualElement MapperWindow => UIManager.instance.Windows["synapse-mapper"];
 
-        /// <summary>The first start opens the template (four layers); a project with changed layers, a node and
-        /// settings is saved from the File menu, a new project clears it, and opening the file brings it back the
-        /// same.</summary>
+        /// <summary>The first start opens the template (four layers); a project with changed layers, a node,
+        /// settings and the mapper window open is saved from the File menu, a new project clears it, and opening the
+        /// file brings it back the same.</summary>
         [Fact]
         public void ProjectSavesToSynapseAndLoadsBackTheSame()
         {
@@ -29,6 +31,7 @@ namespace SymeVex.Tests
             Tempo.bpm.Value = 140f;
             ModuleFactory.instance.CreateModule<FloatModule>();
             Object.FindFirstObjectByType<MasterOutput>().SetMasterResolution(1280, 720);
+            ChooseMenu("Window", "Mapper");
             Harness.Frames(2);
             string saved = Path.Combine(Folder, "show.synapse");
 
@@ -42,6 +45,7 @@ namespace SymeVex.Tests
             Answer(Localization.Loc.T("Yes"));
             Harness.Until(() => Layers.LayerTree.Count == 0);
             Assert.Empty(Object.FindObjectsByType<FloatModule>(FindObjectsSortMode.None));
+            Assert.False(Shown(MapperWindow));
 
             FileBrowser.NextAnswers.Enqueue(saved);
             ChooseMenu("File", "Open Project...");
@@ -49,6 +53,7 @@ namespace SymeVex.Tests
             Harness.Frames(10);
             Assert.Equal(0.5f, Layers.LayerTree[1].GetOpacity().Value);
             Assert.Equal(140f, Tempo.bpm.Value);
+            Assert.True(Shown(MapperWindow));
             Assert.Equal(before, Object.FindFirstObjectByType<SaveProject>().BuildProjectJson(true));
         }
     
@@ -79,7 +84,7 @@ namespace SymeVex.Tests
         }
 
         /// <summary>Autosave writes a new generation each time and keeps only the newest few; after a start that
-        /// was not ended, the next start offers the newest one back.</summary>
+        /// was not ended, the next start offers the newest one back, after a quit it does not.</summary>
         [Fact]
         public void AutosaveWritesAndPrunesAndTheNextStartOffersItBack()
         {
@@ -100,6 +105,14 @@ namespace SymeVex.Tests
             StartInDemo(untilProjectLoaded: false);
             Answer(Localization.Loc.T("Restore from autosave"));
             Harness.Until(() => Tempo.bpm.Value == 102f && AutoSaveManager.Armed);
+
+            // closing the window and answering Yes ends the session: the next start asks nothing
+            Player.RequestClose();
+            Harness.Until(() => DialogText() == "Exit from the application");
+            Answer(Localization.Loc.T("Yes"));
+            Harness.Until(() => Player.ExitCode == 0);
+            StartInDemo();
+            Assert.Null(DialogText());
         }
 
         /// <summary>A project file that is not a project is reported in a dialog, whether opened from the menu or
