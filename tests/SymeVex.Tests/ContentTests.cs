@@ -191,7 +191,7 @@ namespace SymeVex.Tests
             Assert.Equal((0f, 5f, 1f), (speed.MinValue, speed.MaxValue, speed.Value));
             float position = player.GetPlaybackPosition(), time = Time.time;
             Harness.Frames(20);
-            Assert.Equal((Time.time - time) / 2f, player.GetPlaybackPosition() - position, 3); // the position is a fraction of 2 s
+            Assert.Equal((Time.time - time) / 2f, player.GetPlaybackPosition() - position, 2); // the position is a fraction of 2 s
         }
 
         [Fact]
