@@ -172,17 +172,42 @@ namespace SymeVex.Tests
             Assert.Equal(-1f, layer.ContentPlayer.GetHotCue(0));
         }
 
-        [Fact]
-        public void LoopRangeAndHotCuesActOnTheVideoPosition()
+        /// <summary>Presses a button of the layer's window, then measures from the start how fast the position
+        /// moves, in clip seconds per second.</summary>
+        static float PressAndMeasureSpeed(Layer.Layer layer, string button)
         {
-            string clip = HapClip("clip.mov");
+            var window = UIManager.instance.Windows[layer.CurrentGuid];
+            window.Show();
+            UIElementsInput.Click(window.Q<LayerButton>(button));
+            var player = layer.ContentPlayer;
+            player.SeekTo(0);
+            Harness.Frames(2);
+            float start = player.GetPlaybackPosition(), time = Time.time;
+            Harness.Frames(30);
+            return (player.GetPlaybackPosition() - start) * player.GetDuration() / (Time.time - time);
+        }
+
+        [Theory]
+        [InlineData("clip.mov", "-c:v hap")]
+        [InlineData("clip.mp4", "-pix_fmt yuv420p -c:v libx264")]
+        public void AVideoFromTheBrowserPlaysAtItsSpeedAndLoopRangeAndHotCuesActOnItsPosition(string name, string codec)
+        {
+            string clip = Make(name, $"-f lavfi -i testsrc=size=64x48:rate=30 -t 4 {codec}");
             Harness.Start();
+            var browser = Find<ContentsBrowserFactory>().Create();
             Drop(clip);
             var layer = (Layer.Layer)Find<LayerStructureManager>().FindLayerFromID(Find<LayerFactory>().CreateNewLayer().guid);
-            ((IContentAssignTarget)layer).AssignContent(Find<VirtualFileSystemManager>().GetContent(PathToUniqueStr.ToUnique(clip)));
+            layer.isPreviewSelect.Value = true;
+            browser.layerSelector.OnThumbnailClicked(Find<VirtualFileSystemManager>().GetContent(PathToUniqueStr.ToUnique(clip)));
             var player = layer.ContentPlayer;
             Harness.Until(() => player.GetDuration() > 0);
-            Assert.Equal(2f, player.GetDuration());
+            Assert.Equal(4f, player.GetDuration());
+            Assert.Equal(new Vector2Int(64, 48), player.GetContentSize());
+
+            // the window's speed buttons: 1x, twice as fast, back to 1x
+            Assert.InRange(PressAndMeasureSpeed(layer, "SpeedResetButton"), 0.8f, 1.2f);
+            Assert.InRange(PressAndMeasureSpeed(layer, "SpeedDoubleButton"), 1.6f, 2.4f);
+            PressAndMeasureSpeed(layer, "SpeedHalfButton");
 
             player.Play();
             player.SetLoopRange(0.25f, 0.5f);
@@ -201,8 +226,13 @@ namespace SymeVex.Tests
             Assert.True(player.FireHotCue(3));
             Harness.Frames(1);
             Assert.InRange(player.GetPlaybackPosition(), 0.8f, 0.85f);
-            var saved = JsonUtility.FromJson<HapContent>(File.ReadAllText(CachePath(clip)));
+            var saved = PolymorphicContentData.FromCacheJson(File.ReadAllText(CachePath(clip)));
             Assert.Equal(0.8f, saved.HotCues[3].position);
+
+            // a clip that can no longer be read is reported when it is given again, not waited for
+            File.WriteAllText(clip, "not a video");
+            ((IContentAssignTarget)layer).AssignContent(Find<VirtualFileSystemManager>().GetContent(PathToUniqueStr.ToUnique(clip)));
+            Harness.Until(() => errors.Any(e => e.Contains(clip)));
         }
     }
 }

@@ -497,6 +497,14 @@ namespace SymeVex.Tests
             read.ReadPixels(new Rect(0, 0, texture.width, texture.height), 0, 0);
             Assert.All(read.GetPixels32(), p => Assert.Equal(new Color32(255, 0, 0, 255), p));
 
+            // an H.264 clip plays through the engine's video player, which reports its frame size
+            string mp4 = Path.Combine(Path.GetDirectoryName(png), "clip.mp4");
+            using (var ffmpeg = System.Diagnostics.Process.Start("ffmpeg", $"-v error -f lavfi -i testsrc=size=64x48:rate=30 -t 1 -pix_fmt yuv420p -c:v libx264 \"{mp4}\""))
+                ffmpeg.WaitForExit();
+            Nodes.In(player, "Media Path").Value.Value = mp4;
+            Harness.Until(() => Nodes.Out(player, "Resolution X").Value.Value is 64);
+            Assert.Equal(48, Nodes.Out(player, "Resolution Y").Value.Value);
+
             var resolution = Nodes.Add<MasterResolutionModule>();
             Assert.Equal(1920, Nodes.Out(resolution, "Resolution X").Value.Value);
             Assert.Equal(1080, Nodes.Out(resolution, "Resolution Y").Value.Value);
