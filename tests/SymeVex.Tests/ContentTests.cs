@@ -146,14 +146,23 @@ namespace SymeVex.Tests
 
         /// <summary>Makes the layer the browser's target with its window's preview toggle, then clicks the
         /// content's thumbnail in the browser.</summary>
-        static void AssignByClick(MediaBrowserView browser, Layer.Layer layer, string name)
+        static void AssignByClick(MediaBrowserView browser, Layer.Layer layer, string file)
         {
             var toggle = UIManager.instance.Windows[layer.CurrentGuid].Q<Toggle>("PreviewToggle");
             UIElementsRuntime.ValidateLayout();
             // at its left edge: the fit button's widened label covers the rest of it
             UIElementsInput.Click(toggle.panel, new Vector2(toggle.worldBound.x + 2, toggle.worldBound.center.y));
             Assert.True(layer.isPreviewSelect.Value);
-            UIElementsInput.Click(browser.window.Q<ScrollView>("ThumbnailArea").Query<Label>().ToList().Single(l => l.text == name));
+            var content = Find<VirtualFileSystemManager>().GetContent(PathToUniqueStr.ToUnique(file));
+            var area = browser.window.Q<ScrollView>("ThumbnailArea");
+            var label = area.Query().ToList().Single(e => e.userData == content).Q<Label>();
+            // the library holds other tests' files too: scroll until the thumbnail's name is in view
+            for (int i = 0; i < 50 && label.worldBound.yMax > area.worldBound.yMax; i++)
+            {
+                UIElementsInput.Wheel(area.panel, area.worldBound.center, new Vector2(0, 1));
+                UIElementsRuntime.ValidateLayout();
+            }
+            UIElementsInput.Click(label);
             Harness.Frames(3);
         }
 
@@ -167,7 +176,7 @@ namespace SymeVex.Tests
             var layer = (Layer.Layer)Find<LayerStructureManager>().FindLayerFromID(Find<LayerFactory>().CreateNewLayer().guid);
             Harness.Frames(1);
 
-            AssignByClick(browser, layer, "red");
+            AssignByClick(browser, layer, png);
 
             var texture = layer.ContentRenderTexture;
             RenderTexture.active = texture;
@@ -184,14 +193,14 @@ namespace SymeVex.Tests
             Assert.Equal(-1f, layer.ContentPlayer.GetHotCue(0));
 
             // the clip plays at once at the speed the window's speed bar starts at, 1x
-            AssignByClick(browser, layer, "clip");
+            AssignByClick(browser, layer, clip);
             var player = layer.ContentPlayer;
             Harness.Until(() => player.GetDuration() > 0);
             var speed = UIManager.instance.Windows[layer.CurrentGuid].Q<SynapseSlider>("SpeedSlider");
             Assert.Equal((0f, 5f, 1f), (speed.MinValue, speed.MaxValue, speed.Value));
             float position = player.GetPlaybackPosition(), time = Time.time;
             Harness.Frames(20);
-            Assert.Equal((Time.time - time) / 2f, player.GetPlaybackPosition() - position, 2); // the position is a fraction of 2 s
+            Assert.InRange((player.GetPlaybackPosition() - position) * 2f / (Time.time - time), 0.9f, 1.1f); // the position is a fraction of 2 s
         }
 
         /// <summary>Presses a button of the layer's window, then measures from the start how fast the position
@@ -219,8 +228,8 @@ namespace SymeVex.Tests
             var browser = Find<ContentsBrowserFactory>().Create();
             Drop(clip);
             var layer = (Layer.Layer)Find<LayerStructureManager>().FindLayerFromID(Find<LayerFactory>().CreateNewLayer().guid);
-            layer.isPreviewSelect.Value = true;
-            browser.layerSelector.OnThumbnailClicked(Find<VirtualFileSystemManager>().GetContent(PathToUniqueStr.ToUnique(clip)));
+            Harness.Frames(1);
+            AssignByClick(browser, layer, clip);
             var player = layer.ContentPlayer;
             Harness.Until(() => player.GetDuration() > 0);
             Assert.Equal(4f, player.GetDuration());

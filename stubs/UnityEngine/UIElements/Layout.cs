@@ -70,19 +70,21 @@ namespace UnityEngine.UIElements
             if (w.HasValue && h.HasValue) return new Vector2(ClampW(e, w.Value, pw), ClampH(e, h.Value, ph));
 
             float cw = w.HasValue ? w.Value - inner.H : float.NaN, ch = h.HasValue ? h.Value - inner.V : float.NaN;
-            Vector2 content = ContentSize(e, cw, ch);
+            // a wrapping box of auto width wraps at the width its parent leaves it
+            float wrapLimit = w.HasValue || float.IsNaN(pw) ? cw : pw - Margin(e, pw).H - inner.H;
+            Vector2 content = ContentSize(e, cw, ch, wrapLimit);
             float mw = w ?? content.x + inner.H;
             float mh = h ?? content.y + inner.V;
             return new Vector2(ClampW(e, mw, pw), ClampH(e, mh, ph));
         }
 
         /// <summary>Size of what the element holds: its own content (text, image) or its flow children.</summary>
-        static Vector2 ContentSize(VisualElement e, float cw, float ch)
+        static Vector2 ContentSize(VisualElement e, float cw, float ch, float wrapLimit)
         {
             var own = e.MeasureContent(cw, ch);
             bool row = IsRow(e), wrap = IsSet(e.m_Style._flexWrap.keyword) && e.m_Style._flexWrap.value != Wrap.NoWrap;
             float main = 0, cross = 0, lineMain = 0, lineCross = 0;
-            float limit = row ? cw : ch;
+            float limit = row ? wrapLimit : ch;
             foreach (var c in e.m_Children)
             {
                 if (!Displayed(c) || Absolute(c)) continue;
