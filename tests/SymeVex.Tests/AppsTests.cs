@@ -88,20 +88,12 @@ namespace SymeVex.Tests
             Crosstales.FB.FileBrowser.NextAnswers.Enqueue(path);
         }
 
-        /// <summary>Clicks the menu bar's menu, then its item.</summary>
-        static void ClickMenu(string menu, string item)
-        {
-            var menuButton = MainScene.Document.rootVisualElement.Q<MenuBar>().Query<Button>().ToList().First(b => b.text == menu);
-            UIElementsInput.Click(menuButton);
-            UIElementsInput.Click(ButtonIn(menuButton.parent, item));
-        }
-
         /// <summary>Starts the app of the folder from its Apps menu item once the library lists it.</summary>
         static SynapseAppInstance StartListed(string folder)
         {
             var runtime = SynapseAppRuntime.Instance;
             var project = Listed(runtime, folder);
-            ClickMenu("Apps", project.Name);
+            Harness.ChooseMenu("Apps", project.Name);
             SynapseAppInstance instance = null;
             Harness.Until(() => (instance = runtime.GetInstance(project.Id))?.State.Value == SynapseAppState.Running);
             return instance;
@@ -217,12 +209,12 @@ namespace SymeVex.Tests
             string file = Path.Combine(Directory.CreateTempSubdirectory("project-").FullName, "show.synapse");
             madeFolders.Add(Path.GetDirectoryName(file));
             Answer(file);
-            ClickMenu("File", "Save Project...");
+            Harness.ChooseMenu("File", "Save Project...");
             Harness.Until(() => File.Exists(file));
 
             var runtime = Start();
             Answer(file);
-            ClickMenu("File", "Open Project...");
+            Harness.ChooseMenu("File", "Open Project...");
             SynapseAppInstance restored = null;
             Harness.Until(() => (restored = runtime.GetInstance(instance.InstanceId))?.State.Value == SynapseAppState.Running);
             var page = Page(restored);
@@ -235,7 +227,7 @@ namespace SymeVex.Tests
 
         static Window Hub()
         {
-            ClickMenu("Apps", "App Hub…");
+            Harness.ChooseMenu("Apps", "App Hub…");
             Window hub = null;
             Harness.Until(() => (hub = UIManager.instance.Windows.Values.FirstOrDefault(w => w.Title.Value == "AppHub")) != null);
             return hub;
