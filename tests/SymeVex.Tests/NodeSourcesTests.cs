@@ -341,9 +341,13 @@ namespace SymeVex.Tests
 
 namespace SymeVex.Tests
 {
-    /// <summary>J28: layer-control nodes act on the layer chosen on them or sent to them by Layer Select.</summary>
+    /// <summary>J28: layer-control nodes act on the layer chosen on them or sent to them by Layer Select; Layer Seek
+    /// seeks its clip.</summary>
     public class LayerControlNodeTests
     {
+        [System.Runtime.InteropServices.DllImport("SynapseDragDrop")]
+        static extern void DD_StandInPost(int type, int windowId, float x, float y, string paths);
+
         [Fact]
         public void LayerControlNodesChangeTheChosenLayersProperties()
         {
@@ -353,6 +357,19 @@ namespace SymeVex.Tests
             var first = (Layer.Layer)structure.FindLayerFromID(factory.CreateNewLayer().guid);
             var second = (Layer.Layer)structure.FindLayerFromID(factory.CreateNewLayer().guid);
             Harness.Frames(2);
+            // a clip dropped on the second layer's row, for Layer Seek
+            string clip = Path.Combine(Directory.CreateTempSubdirectory("seek-").FullName, "clip.mp4");
+            using (var ffmpeg = System.Diagnostics.Process.Start("ffmpeg", $"-v error -f lavfi -i testsrc=size=64x48:rate=30 -t 4 -pix_fmt yuv420p -c:v libx264 \"{clip}\""))
+                ffmpeg.WaitForExit();
+            var row = Startup.MainScene.Document.rootVisualElement.Query(className: LayerDropTarget.TargetClass).ToList()
+                .First(e => LayerDropTarget.TryResolve(e, out var id, out _) && id == second.CurrentGuid);
+            row.GetFirstAncestorOfType<Window>().Show(); // the layer list in front of the windows opened since
+            Harness.Frames(1);
+            var at = row.worldBound.center / RuntimePanelUtils.ScreenToPanel(row.panel, Vector2.one).x;
+            DD_StandInPost(1, 1, at.x, at.y, clip); // enter, over, drop on the main window
+            DD_StandInPost(2, 1, at.x, at.y, null);
+            DD_StandInPost(4, 1, at.x, at.y, null);
+            Harness.Until(() => second.ContentPlayer?.GetDuration() > 0);
 
             var opacity = Nodes.Add<LayerOpacityModule>();
             var dropdown = opacity.GeneratedNode.Q<DropdownField>();
@@ -370,6 +387,28 @@ namespace SymeVex.Tests
             Harness.Frames(1);
             Assert.Equal(120f, second.currentCanvasPos.Value.x);
             Assert.Equal(0f, first.currentCanvasPos.Value.x);
+
+            // Layer Seek: a position waits, while the clip plays on, for a click on the Seek Trigger; with Cont. on,
+            // a position seeks at once
+            var seek = Nodes.Add<LayerSeekModule>();
+            Nodes.Connect(select, "Layer", seek, "Layer");
+            var trigger = seek.GeneratedNode.Query<Button>().ToList().Single(b => b.text == "Trigger");
+            void SeekAfterAWhile(float target)
+            {
+                Harness.Frames(10); // longer than the node's playback poll
+                Nodes.Click(trigger);
+                Harness.Frames(1);
+                Assert.InRange(second.ContentPlayer.GetPlaybackPosition(), target, target + 0.03f);
+            }
+            Nodes.In(seek, "Position").Value.Value = 0.6f;
+            SeekAfterAWhile(0.6f);
+            Nodes.Click(seek.GeneratedNode.Q<FloatField>().Q("unity-text-input")); // the node's Pos field
+            UIElementsInput.Type(trigger.panel, "0.25\n");
+            SeekAfterAWhile(0.25f);
+            Nodes.Click(seek.GeneratedNode.Q<SynapseToggle>("continuous-seek-toggle"));
+            Nodes.In(seek, "Position").Value.Value = 0.8f;
+            Harness.Frames(1);
+            Assert.InRange(second.ContentPlayer.GetPlaybackPosition(), 0.8f, 0.83f);
         }
     }
 }

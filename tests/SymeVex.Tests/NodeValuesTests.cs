@@ -153,6 +153,21 @@ namespace SymeVex.Tests
             UIElementsInput.Click(hex);
             UIElementsInput.Type(hex.panel, "#FF8000FF\n");
             Assert.Equal(new Color(1, 128 / 255f, 0, 1), Read(color, "Color Out"));
+
+            // a Float node's field: Enter applies a number and ends the typing, text that is no number gives the last
+            // value back, and the node editor's shortcuts act at once (Delete on the node, selected by its title)
+            var number = Create("float");
+            var field = number.GeneratedNode.Q<TextField>();
+            Nodes.Click(number.GeneratedNode.Query<Label>().ToList().First(l => l.text == "Float"));
+            foreach (string typed in new[] { "0.5\n", "abc\n" })
+            {
+                Nodes.Click(field.Q("unity-text-input"));
+                UIElementsInput.Type(field.panel, typed);
+            }
+            Assert.Equal(("0.50", 0.5f), (field.value, Read(number, "Out")));
+            UnityEngine.Input.StandInPress(KeyCode.Delete);
+            Harness.Frames(2);
+            Assert.DoesNotContain(number, EdgeManager.instance.ProjectManager.ActiveProject.modules);
             var adjust = Create("ColorAdjust");
             var split = Create("ColorSplit");
             Connect(color, "Color Out", adjust, "Color");

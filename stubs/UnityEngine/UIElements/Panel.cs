@@ -243,8 +243,11 @@ namespace UnityEngine.UIElements
 
         public virtual void Blur()
         {
+            // A focus delegated to an element inside this one ends with it, as in Unity.
             var fc = focusController;
-            if (fc != null && fc.focusedElement == this) fc.SwitchFocus(null);
+            if (fc == null) return;
+            var f = fc.focusedElement;
+            if (f == this || (delegatesFocus && this is VisualElement ve && f is VisualElement fe && ve.Contains(fe))) fc.SwitchFocus(null);
         }
     }
 

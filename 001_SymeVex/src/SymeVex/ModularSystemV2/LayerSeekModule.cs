@@ -34,6 +34,8 @@ namespace SymeVex.ModularSystemV2
         private List<ILayerAPI> layerApis = new List<ILayerAPI>();
         private ILayerAPI targetLayerAPI;
         public ReactiveProperty<float> currentPosition = new ReactiveProperty<float>(0f);
+        // A position given through the port or the Pos field waits here for the seek trigger.
+        private bool seekPending;
 
         [NotAppSettable]
         public ReactiveProperty<int> selectedLayerIndex = new ReactiveProperty<int>(-1);
@@ -91,6 +93,7 @@ namespace SymeVex.ModularSystemV2
                 currentPosition.Value = Mathf.Clamp01(value);
                 // Without continuous mode the position is only stored and waits for the seek
                 // trigger.
+                seekPending = true;
                 if (continuousSeek.Value) ApplySeek();
             }).AddTo(this);
 
@@ -140,6 +143,7 @@ namespace SymeVex.ModularSystemV2
                 // Clamped again because the slider path stores values without clamping.
                 float pos = Mathf.Clamp01(currentPosition.Value);
                 layer.ContentPlayer.SeekTo(pos);
+                seekPending = false;
                 // Echo the applied position so downstream modules see the seek at once, before the
                 // next poll.
                 floatOutput.OnNext(pos);
@@ -243,8 +247,8 @@ namespace SymeVex.ModularSystemV2
                         floatOutput.OnNext(p);
                         // With continuous seek on, incoming positions own currentPosition, so the
                         // poll only reports playback and leaves the stored seek target alone;
-                        // otherwise the field tracks playback.
-                        if (!continuousSeek.Value)
+                        // otherwise the field tracks playback once a pending target has been used.
+                        if (!continuousSeek.Value && !seekPending)
                             currentPosition.Value = p;
                     });
             }
@@ -326,6 +330,7 @@ namespace SymeVex.ModularSystemV2
             posField.RegisterValueChangedCallback(evt =>
             {
                 currentPosition.Value = Mathf.Clamp01(evt.newValue);
+                seekPending = true;
             });
 
             // SetValueWithoutNotify keeps model-to-field updates from looping back into the change
