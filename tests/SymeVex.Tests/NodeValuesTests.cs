@@ -150,7 +150,7 @@ namespace SymeVex.Tests
             editor.style.height = 900;
             Harness.Frames(1);
             var hex = color.GeneratedNode.Query<SynapseColorPicker>().ToList().Last().Q<TextField>();
-            UIElementsInput.Click(hex);
+            Nodes.Click(hex.Q("unity-text-input"));
             UIElementsInput.Type(hex.panel, "#FF8000FF\n");
             Assert.Equal(new Color(1, 128 / 255f, 0, 1), Read(color, "Color Out"));
 
