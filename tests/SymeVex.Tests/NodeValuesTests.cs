@@ -165,7 +165,7 @@ namespace SymeVex.Tests
                 UIElementsInput.Type(field.panel, typed);
             }
             Assert.Equal(("0.50", 0.5f), (field.value, Read(number, "Out")));
-            UnityEngine.Input.StandInPress(KeyCode.Delete);
+            Input.StandInPress(KeyCode.Delete);
             Harness.Frames(2);
             Assert.DoesNotContain(number, EdgeManager.instance.ProjectManager.ActiveProject.modules);
             var adjust = Create("ColorAdjust");
