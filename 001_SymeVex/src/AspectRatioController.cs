@@ -26,9 +26,8 @@ public class AspectRatioController : MonoBehaviour
     {
         
         Vector2 ratioSize = CreateRatioFromX(size.x);
-        // This uses the height as a width too, so for 800x450 it gives 450x253.125 rather than the
-        // box built from height.
-        Vector2 ratioSizeFromY = CreateRatioFromX(size.y);
+        // This builds the box from the height, so for 800x450 it gives 800x450.
+        Vector2 ratioSizeFromY = CreateRatioFromY(size.y);
         // If the width-based box is too large, try again 10 units narrower; if that still does not
         // fit, fall back to the height-based value.
         if (ratioSize.x > rectTransform.sizeDelta.x || ratioSize.y > rectTransform.sizeDelta.y)
