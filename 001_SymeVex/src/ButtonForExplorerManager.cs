@@ -73,8 +73,13 @@ public class ButtonForExplorerManager : MonoBehaviour, IPointerEnterHandler, IPo
             //マテリアル情報を更新
             await matInfoUpdater.UpdateMatInfo(FolderPathManager.jsonFolder + materialInformation.Name + ".json");
             //サムネも更新
+            Texture oldTexture = texture;
             texture = ReadTextureFromJpg(materialInformation.ThumbnailPath, 100, 100);
             this.gameObject.GetComponent<RawImage>().texture = texture;
+            if (oldTexture != null)
+            {
+                Destroy(oldTexture);
+            }
             // 200ミリ秒間メソッドの実行をストップ
             await UniTask.Delay(200);
             //処理が完了したらまた実行できるようにする
@@ -85,7 +90,7 @@ public class ButtonForExplorerManager : MonoBehaviour, IPointerEnterHandler, IPo
     private Texture ReadTextureFromJpg(string path, int width, int height)
     {
         byte[] data = ReadJpgFile(path);
-        // Each reload makes a new texture and does not destroy the old one.
+        // Each reload makes a new texture; the caller destroys the old one.
         Texture2D texture = new Texture2D(width, height);
         texture.LoadImage(data);
         return texture;
