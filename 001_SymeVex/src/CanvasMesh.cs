@@ -48,14 +48,15 @@ public class CanvasMesh : Graphic
         //描画用のループ
         for (int j = 0; j< count;j++)
         {
-            // Triangles start at each step of 1 vertex, so they overlap in a strip: (0,1,2),
-            // (1,2,3), and so on.
+            // Triangles start at each step of 3 vertices, so they are separate: (0,1,2),
+            // (3,4,5), and so on.
             vh.AddTriangle(0 + hoge, 1 + hoge , 2 + hoge);
-            hoge ++;
+            hoge += 3;
         }
         for (int k = 0; k< reminder;k++)
         {
-            vh.AddTriangle(0 + hoge, 1 + hoge , 2 + hoge);
+            if (2 + hoge < vertList.Count)
+                vh.AddTriangle(0 + hoge, 1 + hoge , 2 + hoge);
             hoge ++;
         }
     }
