@@ -88,16 +88,16 @@ public class ExplorerButtonReceiver : MonoBehaviour
     {
         SelectTargetLayer selectTargetLayer = null;
 
-        // Only the last SelectTargetLayer found is kept. It is the one whose toggle gets turned
+        // Only the pointed-at SelectTargetLayer is kept. It is the one whose toggle gets turned
         // off at the end.
         foreach (Transform child in explorerUIsManagerParent.transform)
         {
             if(child.gameObject.TryGetComponent<SelectTargetLayer>(out var component))
             {
-                selectTargetLayer = component;
-                if(selectTargetLayer.isPointerOn == true &&
-                selectTargetLayer.targetToggle != null)
+                if(component.isPointerOn == true &&
+                component.targetToggle != null)
                 {
+                    selectTargetLayer = component;
                     // The target toggle is turned on before the layers are updated so that it
                     // counts as selected, and it is turned back off after.
                     selectTargetLayer.targetToggle.isOn = true;
