@@ -31,6 +31,7 @@ public class ExplorerUIsListTogglesManager : MonoBehaviour
             toggleText.Text.text = targetObj.name;
 
             cloneToggle.group = toggleGroup;
+            cloneToggle.isOn = i == 0;
 
             toggleList.Add(cloneToggle);
             targetObj.SetActive(false);
