@@ -179,6 +179,21 @@ public class LayerEffectsManager : MonoBehaviour
             globalBackBuffer2.Release();
         }
 
+        if (evenTmp != null)
+        {
+            evenTmp.Release();
+        }
+
+        if (oddTmp != null)
+        {
+            oddTmp.Release();
+        }
+
+        if (resultTmp != null)
+        {
+            resultTmp.Release();
+        }
+
         Destroy(normalUIMaterial);
     }
 }
