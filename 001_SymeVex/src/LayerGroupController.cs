@@ -188,10 +188,10 @@ public class LayerGroupController : MonoBehaviour
     //Upのときにリストの並びも変えるぜ
     private void UpAllList(int value)
     {
-        // Only the settings and UI settings lists are reordered here. The UI object list keeps its
-        // old order.
+        // The settings, UI settings and UI object lists are reordered together.
         ListUtil.Replace<LayerSettingsManager>(LayerSettingManagerList,value, value + 1);
         ListUtil.Replace<LayerUISettingsManager>(layerUISettingsManagerList,value, value + 1);
+        ListUtil.Replace<GameObject>(layerUIObjList,value, value + 1);
 
         InitDropdownFetch();
     }
@@ -200,6 +200,7 @@ public class LayerGroupController : MonoBehaviour
     {
         ListUtil.Replace<LayerSettingsManager>(LayerSettingManagerList,value, value - 1);
         ListUtil.Replace<LayerUISettingsManager>(layerUISettingsManagerList,value, value - 1);
+        ListUtil.Replace<GameObject>(layerUIObjList,value, value - 1);
 
         InitDropdownFetch();
     }
@@ -302,13 +303,15 @@ public class LayerGroupController : MonoBehaviour
     public void ReturnToNormalLayerFromButton()
     {
         int i = 0;
+        int returned = 0;
 
         foreach (Transform child in content_Toggle.gameObject.transform)
         {
               if(child.gameObject.GetComponent<Toggle>().isOn == true)
               {
                   Debug.Log(child.gameObject.GetComponent<Toggle>().name);
-                  ReturnToNormalLayer(i);
+                  ReturnToNormalLayer(i - returned);
+                  returned++;
                   //順番変わるごとにもとに戻らなくちゃね
                   child.gameObject.GetComponent<Toggle>().SetIsOnWithoutCallback(false);
               }
