@@ -33,13 +33,13 @@ public class LifeCycles_GameManager : MonoBehaviour
     private UIC3_ConnectionPoint_DalsaliaCustom outConnectionPointDalsaliaCustom;
     #region Remove Only 1 Connection
     /// <summary>
-    /// On pointer-up over a custom connection point, keeps only its newest link. The point must
-    /// have at least one out connection, or Count-1 indexes -1 and throws.
+    /// On pointer-up over a custom connection point, keeps only its newest link. Points with no
+    /// out connection are skipped.
     /// </summary>
     private void GetOutConnectionPoint(I_UIC3_Object uicObject)
     {
         outConnectionPointDalsaliaCustom = uicObject as UIC3_ConnectionPoint_DalsaliaCustom;
-        if ( outConnectionPointDalsaliaCustom )
+        if ( outConnectionPointDalsaliaCustom && outConnectionPointDalsaliaCustom.GetOutConnections().Count > 0 )
         {
             // The opposite point is taken from the newest out connection before anything is
             // removed.
