@@ -112,10 +112,18 @@ public class MatInfoFactory : MonoBehaviour
         unityThumbnailPlayer.audioOutputMode = VideoAudioOutputMode.None;
         unityThumbnailPlayer.source = VideoSource.Url;
         unityThumbnailPlayer.url = url;
+        bool prepareFailed = false;
+        unityThumbnailPlayer.errorReceived += (source, message) => prepareFailed = true;
         unityThumbnailPlayer.Prepare();
         // isPrepared must be true before frameCount and frame can be used.
         while (!unityThumbnailPlayer.isPrepared)
         {
+            if (prepareFailed || (tokenSource != null && tokenSource.IsCancellationRequested))
+            {
+                renderTexture.Release();
+                Destroy(unityThumbnailPlayer);
+                return;
+            }
             await UniTask.Yield(); //preparedの条件！！つまりこれをやらんとダメ！
         }
         unityThumbnailPlayer.Play();
@@ -307,7 +315,7 @@ public class MatInfoFactory : MonoBehaviour
             {
                 return;
             }
-            var extention = Path.GetExtension(unityVideoPath);
+            var extention = Path.GetExtension(unityVideoPath).ToLowerInvariant();
 
             if (extention == ".mp4")
             {
@@ -497,7 +505,11 @@ public class MatInfoFactory : MonoBehaviour
     /// </summary>
     private async UniTaskVoid CallCreateMatInfos()
     {
-        // Each run gets a fresh source, so cancel only reaches the most recent run.
+        // Each run gets a fresh source; a start request while a run is under way is ignored.
+        if (tokenSource != null)
+        {
+            return;
+        }
         tokenSource = new CancellationTokenSource();
 
         try
@@ -509,6 +521,11 @@ public class MatInfoFactory : MonoBehaviour
         catch (OperationCanceledException e)
         {
             MatInfoFactoryUIsObj.gameObject.SetActive(false);
+        }
+        finally
+        {
+            tokenSource.Dispose();
+            tokenSource = null;
         }
     }
     
