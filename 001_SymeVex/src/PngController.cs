@@ -65,6 +65,7 @@ public class PngController : MonoBehaviour
         Texture pngTexture = ReadTexture(pngPath, x_width, y_height);
 
         Graphics.Blit(pngTexture, renderTexture);
+        Destroy(pngTexture);
     }
 
 
