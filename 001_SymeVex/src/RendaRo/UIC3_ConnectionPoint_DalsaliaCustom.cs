@@ -261,6 +261,7 @@ namespace RendaRo
 
             // Cleared so the next drag does not restore the icon of a point from this one.
             lastFoundConnectionPointDalsaliaCustom = null;
+            closestFoundConnectionPointDalsaliaCustom = null;
         }
 
         /// <summary>
