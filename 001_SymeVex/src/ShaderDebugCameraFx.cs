@@ -47,8 +47,8 @@ public class ShaderDebugCameraFx : MonoBehaviour
 
     void OnRenderImage(RenderTexture src, RenderTexture dest)
     {
-       // Draws src through the material with no target given, so dest is not written here.
-       Graphics.Blit(src, mat);
+       // Draws src through the material into dest.
+       Graphics.Blit(src, dest, mat);
     }
 
     void OnGUI()
