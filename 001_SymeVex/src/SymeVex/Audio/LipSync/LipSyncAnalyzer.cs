@@ -648,7 +648,9 @@ namespace SymeVex.Audio.LipSync
             }
             finally
             {
-                _inputStream = null;
+                // A cancelled loop leaves the field alone: StopListening has already cleared it,
+                // or a newer loop now owns it.
+                if (!token.IsCancellationRequested) _inputStream = null;
                 Debug.Log("[LipSync] Listening stopped.");
             }
         }
