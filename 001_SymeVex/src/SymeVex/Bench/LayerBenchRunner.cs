@@ -300,12 +300,19 @@ namespace SymeVex.Bench
 
         private void FinishBench(int exitCode)
         {
-            // An editor run that asked to stop play mode gets no Quit here, so play mode goes on
-            // until something else ends it.
+            // An editor run that asked to stop play mode gets no Quit here; play mode is stopped
+            // and the runner is destroyed instead.
             if (!stopPlayModeWhenDone)
             {
                 // バッチモード（-quit）/ビルド実行
                 Application.Quit(exitCode);
+            }
+            else
+            {
+#if UNITY_EDITOR
+                UnityEditor.EditorApplication.isPlaying = false;
+#endif
+                Destroy(gameObject);
             }
         }
 
