@@ -50,15 +50,11 @@ namespace SymeVex.Command
         }
 
         /// <summary>
-        /// Runs on the garbage-collector thread, where Unity object calls are not allowed.
+        /// Runs on the garbage-collector thread, where Unity object calls are not allowed,
+        /// so the node is left to the scene that owns it.
         /// </summary>
         ~DuplicateModuleCommand()
         {
-            if(uic3Node != null)
-            {
-                Debug.Log("Modudle Insatance Delete");
-                GameObject.Destroy(uic3Node);
-            }
         }
 
 
