@@ -80,12 +80,15 @@ namespace SymeVex.Command
             foreach (var ld in togglePropertyGroup.ActiveLayerHierarchyViewElements)
             {
                 var source = ld.layerAbstract;
-                // With no earlier selection, the first active element is reverted.
+                // With no earlier selection, the toggled element is reverted.
                 if (preLayerAbstract == null)
                 {
-                    //変化前がなかったからすでにグループレイヤーがON！
-                    ld.toggleProperty.Value = !isOn;
-                    return;
+                    if (source.CurrentGuid == layerAbstract.CurrentGuid)
+                    {
+                        //変化前がなかったからすでにグループレイヤーがON！
+                        ld.toggleProperty.Value = !isOn;
+                        return;
+                    }
                 }
                 else if (source.CurrentGuid == preLayerAbstract.CurrentGuid)
                 {
