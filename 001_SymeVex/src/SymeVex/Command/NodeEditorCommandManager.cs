@@ -62,6 +62,7 @@ namespace SymeVex.Command
             command.Invoke();
             // 先行実行済みのコマンドのリストにプッシュ
             currentNodeProject.undoStack.Push(command);
+            currentNodeProject.redoStack.Clear();
             // History keeps at most 30 steps; older entries are trimmed once a push goes past
             // that.
             CommandManager.TrimStackSize(ref currentNodeProject.undoStack, 30);
