@@ -62,12 +62,14 @@ namespace SymeVex.Content
         private CancellationTokenSource tokenSource;
         
         /// <summary>
-        /// Runs the full scan as async void, so exceptions escaping here are not observed by any
-        /// caller; isProgress stays true if one does, leaving the bar shown.
+        /// Runs the full scan as async void, so exceptions are caught and logged here; isProgress is
+        /// cleared and the storage refreshed even if a step fails.
         /// </summary>
         public async void CreateCache()
         {
             isProgress.Value = true;
+            try
+            {
             vlcCacheProgress = 0.0f;
             imageCacheProgress = 0.0f;
             shaderCacheProgress = 0.0f;
@@ -106,6 +108,12 @@ namespace SymeVex.Content
             GetAllShaderFile();
             FilterShaderFiles();
             await CreateShaderCache(tokenSource.Token);
+            }
+            catch (System.Exception e)
+            {
+                Debug.LogError($"Cache creation failed: {e.Message}\n{e.StackTrace}");
+                await UniTask.SwitchToMainThread();
+            }
             
             contentDataStorage.UpdateStorage();
             
