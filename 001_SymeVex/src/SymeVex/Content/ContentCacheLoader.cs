@@ -87,6 +87,7 @@ namespace SymeVex.Content
             int staleSkipCount = 0;
             foreach (var path in jsonPaths)
             {
+                bool parsed = false;
                 try
                 {
                     var rawJson = File.ReadAllText(path);
@@ -96,6 +97,7 @@ namespace SymeVex.Content
                         QuarantineCorruptCache(path, "JSONのパースに失敗（null）");
                         continue;
                     }
+                    parsed = true;
                     // 型はキャッシュJSONの contentType が正源。再分類は
                     // classifierVersion が古い動画キャッシュのみで行う。
                     if (ContentClassifier.IsVideoFamily(content.contentType) &&
@@ -130,9 +132,14 @@ namespace SymeVex.Content
                 }
                 catch (System.Exception e)
                 {
-                    // Any exception from reading, reclassifying or loading one entry moves that
-                    // file aside, so one bad cache never aborts the rest of the scan and is not
-                    // re-parsed next run.
+                    // Any exception from reading or parsing one entry moves that file aside, so
+                    // one bad cache never aborts the rest of the scan and is not re-parsed next
+                    // run. A failure after a successful parse is only logged and retried next load.
+                    if (parsed)
+                    {
+                        Debug.LogWarning($"[ContentCacheLoader] キャッシュの読み込みに失敗: {path} ({e})");
+                        continue;
+                    }
                     QuarantineCorruptCache(path, e.ToString());
                     continue;
                 }
