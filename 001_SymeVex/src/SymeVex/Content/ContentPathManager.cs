@@ -99,6 +99,7 @@ namespace SymeVex.Content
             InitDirectory(pluginsFolder);
             InitDirectory(appsFolder);
             InitDirectory(shaderNodesFolder);
+            InitDirectory(templatesFolder);
             InitDirectory(nodePresetsFolder);
             InitDirectory(customNodeFolder);
             InitDirectory(fontsFolder);
@@ -130,9 +131,9 @@ namespace SymeVex.Content
             foreach (string folder in folders)
             {
                 if (string.IsNullOrEmpty(folder)) continue;
-                // The folder and the argument are joined by plain concatenation with no separator,
-                // so this forms a child path only when the argument already starts with one.
-                string candidate = folder + path;
+                // The folder and the argument are joined with a single separator, whether or not
+                // the argument already starts with one.
+                string candidate = folder + "/" + path.TrimStart('/', '\\');
                 if (File.Exists(candidate)) return candidate;
             }
             // If nothing matches, the input is handed back unchanged rather than null, so callers
