@@ -454,16 +454,16 @@ namespace SymeVex.Content
             var range = LoopRange.Value;
             var position = GetPlaybackPosition();
 
-            // The end is exclusive, so reaching exactly range.y counts as outside and triggers the
-            // jump.
-            if (position >= range.x && position < range.y)
+            // The end is exclusive in forward playback, so reaching exactly range.y counts as
+            // outside and triggers the jump. In reverse playback range.y itself counts as inside.
+            if (position >= range.x && (position < range.y || (GetRate() < 0f && position <= range.y)))
             {
                 return;
             }
 
             // In reverse playback the jump goes to the end, and at a rate of 0 or more it goes to
-            // the start. Jumping to range.y lands on the exclusive end, which the next check
-            // treats as outside again once settling is over.
+            // the start. Jumping to range.y lands on the end, which the check above treats as
+            // inside while the rate stays negative.
             SeekTo(GetRate() < 0f ? range.y : range.x);
             loopSeekSettleCountdown = LoopSeekSettleFrames;
         }
