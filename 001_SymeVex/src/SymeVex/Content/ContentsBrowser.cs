@@ -78,7 +78,6 @@ namespace SymeVex.Content
             // ドロップダウンのイベント
             targetLayerDropdown.onValueChanged.AsObservable()
                 .Where(_ => !isShowingContents && !isReloading)
-                .DistinctUntilChanged()
                 .Subscribe(value => OnDropdownChange(value))
                 .AddTo(this);
 
@@ -192,8 +191,8 @@ namespace SymeVex.Content
             int lastIndex = 0;
             if (targetLayer != null)
             {
-                // If the previous layer is no longer listed, GetLastIndex returns 0, so selection
-                // falls to the first layer, not "None".
+                // If the previous layer is no longer listed, GetLastIndex returns -1, so selection
+                // falls to "None".
                 lastIndex = GetLastIndex(targetLayer.GetGUID());
                 lastIndex++; // "None"を飛ばすために+1
             }
@@ -254,7 +253,7 @@ namespace SymeVex.Content
                 }
                 index++;
             }
-            return 0;
+            return -1;
         }
         
         private void Reload()
@@ -368,6 +367,7 @@ namespace SymeVex.Content
                     
                     // サムボタン親生成
                     GameObject thumButtonParentObj = Instantiate(thumButtonParentPrefab, thumButtonParentParent);
+                    buttonObjects.Add(thumButtonParentObj);
                     thumButtonParentObj.SetActive(false);
                     // The prefab must carry ThumButtonParent; otherwise this throws and is caught
                     // below, leaving a partly built panel.
