@@ -90,6 +90,7 @@ namespace SymeVex.Content
                 // 受信テクスチャ取得
                 if (IsWindows)
                 {
+                    if (receiver == null) return;
                     receivedTexture = receiver.receivedTexture;
                 }
                 
