@@ -402,19 +402,27 @@ namespace SymeVex.Content.FFmpeg
                 thumbnailPath = fileName + ".jpg"
             };
 
-            // 登録成功のみ記録する
-            importResult.RecordProduced(content);
-
             // The thumbnail is rendered only when the cache entry is missing, so existing shader
             // thumbnails are never redone.
             if (IsAlreadyCached(fileName, ContentType.Shader))
             {
+                // 登録成功のみ記録する
+                importResult.RecordProduced(content);
                 importResult.RecordAlreadyCached();
                 return;
             }
 
-            await shaderThumbnailFactory.Create(content);
-            await SaveJsonAsync(content);
+            try
+            {
+                await shaderThumbnailFactory.Create(content);
+                await SaveJsonAsync(content);
+                // 登録成功のみ記録する
+                importResult.RecordProduced(content);
+            }
+            catch (Exception ex)
+            {
+                Debug.LogError($"[DroppedContentProcessor] Shader error: {filePath} - {ex.Message}\n{ex.StackTrace}");
+            }
         }
 
         /// <summary>
