@@ -322,7 +322,7 @@ namespace SymeVex.Content.FFmpeg
                 _results.Add(data);
                 Interlocked.Increment(ref _successCount);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is OperationCanceledException && token.IsCancellationRequested))
             {
                 _errors.Add(new AnalysisError
                 {
