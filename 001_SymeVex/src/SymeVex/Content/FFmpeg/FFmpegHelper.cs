@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -237,9 +238,9 @@ namespace SymeVex.Content.FFmpeg
 				info.CodecName = resolutionMatch.Groups[1].Value;
 				info.Width = int.Parse(resolutionMatch.Groups[2].Value);
 				info.Height = int.Parse(resolutionMatch.Groups[3].Value);
-				// float.Parse uses the current culture, so on a locale with a comma decimal
-				// separator "29.97" parses differently or throws.
-				info.Fps = float.Parse(resolutionMatch.Groups[4].Value);
+				// float.Parse uses the invariant culture, so "29.97" parses the same on a locale
+				// with a comma decimal separator.
+				info.Fps = float.Parse(resolutionMatch.Groups[4].Value, CultureInfo.InvariantCulture);
 			}
 			else
 			{
@@ -258,7 +259,7 @@ namespace SymeVex.Content.FFmpeg
 
 				if (fpsMatch.Success)
 				{
-					info.Fps = float.Parse(fpsMatch.Groups[1].Value);
+					info.Fps = float.Parse(fpsMatch.Groups[1].Value, CultureInfo.InvariantCulture);
 				}
 			}
 
