@@ -168,7 +168,7 @@ namespace SymeVex.Content.FFmpeg
         /// </summary>
         public void ReturnFrame(byte[] frame)
         {
-            if (frame == null || freeBuffers.IsAddingCompleted)
+            if (frame == null || disposed || freeBuffers.IsAddingCompleted)
                 return;
             freeBuffers.Add(frame);
         }
