@@ -209,11 +209,19 @@ namespace SymeVex.Content.FFmpeg
 
         public void ReturnFrame(byte[] frame)
         {
-            if (frame == null || freeBuffers.IsAddingCompleted)
+            if (frame == null)
                 return;
             // The buffer must be one obtained from TryDequeueFrame; anything else enters the pool
             // with an unknown size.
-            freeBuffers.Add(frame);
+            try
+            {
+                if (!freeBuffers.IsAddingCompleted)
+                    freeBuffers.Add(frame);
+            }
+            catch (InvalidOperationException)
+            {
+                // The pool was completed or disposed during shutdown; the buffer is dropped.
+            }
         }
 
         void RelayLoop()
