@@ -187,6 +187,15 @@ namespace SymeVex.Content.FFmpeg
             {
                 // The pipe broke; kept for the error report in FinishAsync.
                 writerFailure = e.Message;
+                // Nothing consumes the queue any more, so further pushes are refused.
+                finishing = true;
+                try
+                {
+                    queue.CompleteAdding();
+                }
+                catch (ObjectDisposedException)
+                {
+                }
             }
             catch (ObjectDisposedException)
             {
