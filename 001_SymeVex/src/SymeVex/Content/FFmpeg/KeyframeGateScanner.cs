@@ -30,6 +30,9 @@ namespace SymeVex.Content.FFmpeg
         bool passNextKeyframe;
         bool firstKeyframeSent;
 
+        // Whether the keyframe picture now being scanned was dropped; its later slices follow it.
+        bool keyframeDropped;
+
         public KeyframeGateScanner(Codec codec)
         {
             this.codec = codec;
@@ -140,12 +143,32 @@ namespace SymeVex.Content.FFmpeg
             if (!IsKeyframeUnit(data, offset, length))
                 return false;
 
+            // Later slices of a keyframe picture follow the decision made for its first slice.
+            if (!IsFirstSliceOfPicture(data, offset, length))
+                return keyframeDropped;
+
             // Passing a keyframe both marks the first as sent and consumes any one-shot request.
             if (KeyframePass || !firstKeyframeSent || Volatile.Read(ref passNextKeyframe))
             {
                 firstKeyframeSent = true;
                 Volatile.Write(ref passNextKeyframe, false);
+                keyframeDropped = false;
                 return false;
+            }
+            keyframeDropped = true;
+            return true;
+        }
+
+        bool IsFirstSliceOfPicture(byte[] data, int offset, int length)
+        {
+            switch (codec)
+            {
+                case Codec.H264:
+                    // first_mb_in_slice == 0 is coded as a single 1 bit.
+                    return length < 5 || (data[offset + 4] & 0x80) != 0;
+                case Codec.Hevc:
+                    // first_slice_segment_in_pic_flag follows the two-byte header.
+                    return length < 6 || (data[offset + 5] & 0x80) != 0;
             }
             return true;
         }
