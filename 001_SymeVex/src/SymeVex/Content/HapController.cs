@@ -60,7 +60,10 @@ namespace SymeVex.Content
             videoSpeed
                 .Subscribe(value =>
                 {
-                    ChangeVideoSpeed(value);
+                    if (isPlayback.Value)
+                    {
+                        ChangeVideoSpeed(value);
+                    }
                 }).AddTo(this);
             isPlayback
                 .Subscribe(value =>
