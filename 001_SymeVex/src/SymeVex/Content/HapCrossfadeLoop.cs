@@ -116,6 +116,22 @@ namespace SymeVex.Content
             
             // The copies take the format of the main target texture and the size of the clip's
             // frames.
+            if (mainRenderTex != null)
+            {
+                if (hapController.HapPlayer.targetTexture == mainRenderTex && destRenderTex != null)
+                {
+                    hapController.HapPlayer.targetTexture = destRenderTex;
+                }
+                mainRenderTex.Release();
+                Destroy(mainRenderTex);
+                mainRenderTex = null;
+            }
+            if (loopRenderTex != null)
+            {
+                loopRenderTex.Release();
+                Destroy(loopRenderTex);
+                loopRenderTex = null;
+            }
             mainRenderTex = new RenderTexture((RenderTexture)hapController.HapPlayer.targetTexture);
             mainRenderTex.Release();
             mainRenderTex.width = hapController.HapPlayer.texture.width;
