@@ -43,8 +43,8 @@ namespace SymeVex.Content
                 })
                 .AddTo(this);
             
-            // This also fires when the bar is set from seekTimeForView, so each position update
-            // from playback is written back to the player as a seek.
+            // The bar is set from seekTimeForView without notify, so only changes made on the bar
+            // seek the player.
             hapPlayerView.seekBar.OnValueChangedAsObservable()
                 .Subscribe(value =>
                 {
@@ -84,7 +84,7 @@ namespace SymeVex.Content
             hapController.seekTimeForView
                 .Subscribe(value =>
                 {
-                    hapPlayerView.seekBar.value = value;
+                    hapPlayerView.seekBar.SetValueWithoutNotify(value);
                     hapPlayerView.timeText.text = value.ToString("F2");
                 }).AddTo(this);
             
