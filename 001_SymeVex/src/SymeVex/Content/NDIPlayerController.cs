@@ -59,11 +59,14 @@ namespace SymeVex.Content
             int waitCount = 0;
             // Polls once per frame for up to 300 frames, about 5 s at 60 fps; longer at lower
             // frame rates.
-            while (receiver.texture == null && waitCount < 300)
+            while (receiver != null && receiver.texture == null && waitCount < 300)
             {
                 await UniTask.DelayFrame(1);
                 waitCount++;
             }
+
+            // Stopped or destroyed while waiting.
+            if (receiver == null) return;
 
             // On timeout the receiver component is left attached and nothing is drawn; Stop still
             // removes it.
