@@ -168,6 +168,9 @@ namespace SymeVex.Content
         private static readonly Dictionary<Type, FieldPlan[]> planByType = new();
         private static readonly FieldPlan[] NoPlan = new FieldPlan[0];
 
+        // 計画を組み立て中の型。ここにある型の計画はまだ決まっていない。
+        private static readonly HashSet<Type> building = new();
+
         // 型名→型の解決結果。見つからなかった名前も null で控え、アセンブリを舐め直さない。
         private static readonly Dictionary<string, Type> typeByName = new(StringComparer.Ordinal);
 
@@ -196,6 +199,7 @@ namespace SymeVex.Content
 
             // 循環に備えて先に空で登録しておく
             planByType[type] = NoPlan;
+            building.Add(type);
 
             var plans = new List<FieldPlan>();
             // 自己参照の容器（同じ型のリストなど）は、計画が決まる前には中身の有無を判定できない。
@@ -223,7 +227,8 @@ namespace SymeVex.Content
                 // is still being built, so it is kept aside.
                 if (elementType == type)
                     containers.Add(field);
-                else if (PlanFor(elementType).Length != 0)
+                // A type whose plan is still being built may yet hold references, so it is kept.
+                else if (building.Contains(elementType) || PlanFor(elementType).Length != 0)
                     plans.Add(new FieldPlan { field = field, role = FieldRole.Container });
             }
             // Self-typed containers are added only when some other field gives the type something
@@ -236,6 +241,7 @@ namespace SymeVex.Content
 
             var result = plans.Count == 0 ? NoPlan : plans.ToArray();
             planByType[type] = result;
+            building.Remove(type);
             return result;
         }
 
