@@ -28,6 +28,8 @@ namespace SymeVex.Content
             shaderThumbnailRender.TargetTexture = renderTexture;
 
             var url = ContentPathManager.shaderFolder + $"{shaderContent.filePath}";
+            // A file outside the shader folder is read from its own path, as Compile does.
+            if (!File.Exists(url)) url = shaderContent.filePath;
             shaderThumbnailRender.ShaderCode = File.ReadAllText(url);
             shaderThumbnailRender.CompileShader(out var message);
 
