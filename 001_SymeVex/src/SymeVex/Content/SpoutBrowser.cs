@@ -83,10 +83,10 @@ namespace SymeVex.Content
             var lastIndex = 0;
             if (targetLayer != null)
             {
-                // If the target layer is not found, GetLastIndex returns the count; after +1 this
-                // is one past the last option.
+                // If the target layer is not found, GetLastIndex returns the count; the index then
+                // falls back to "None".
                 lastIndex = GetLastIndex(targetLayer.GetGUID());
-                lastIndex++;
+                lastIndex = lastIndex < tmpLayerList.Count ? lastIndex + 1 : 0;
             }
 
             targetLayerDropdown.options.Clear();
