@@ -380,6 +380,11 @@ namespace SymeVex.Content
 
         private void OnDestroy()
         {
+            if (isTempContentButton)
+            {
+                Singleton<Crosstales.FB.FileBrowser>.Instance.OnOpenFilesComplete -=
+                    onOpenFilesComplete;
+            }
             Destroy(texture);
             texture = null;
         }
