@@ -136,6 +136,8 @@ namespace SymeVex.Content
                 return;
             }
 
+            Stop();
+
             // クロスフェードを開始するタイミング(動画の全長の10%から)
             startTime = unityVideoController.VideoPlayer.length / 10;
 
@@ -255,9 +257,9 @@ namespace SymeVex.Content
         /// </summary>
         private void Stop()
         {
-            // The original target is restored only when the main player still has textures, so a
-            // cleared player is not given a stale target.
-            if (unityVideoController.VideoPlayer.targetTexture != null && unityVideoController.VideoPlayer.texture != null)
+            // The original target is restored only while the main player renders into the runtime
+            // texture, so a cleared player is not given a stale target.
+            if (mainRenderTex != null && unityVideoController.VideoPlayer.targetTexture == mainRenderTex)
             {
                 if (destRenderTex != null)
                 {
