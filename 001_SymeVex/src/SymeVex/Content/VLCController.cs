@@ -433,6 +433,10 @@ namespace SymeVex.Content
                 _userStopped = false;
                 _errored = false;
                 _mediaPlayer.Play();
+                if (_rateFrozen)
+                {
+                    _mediaPlayer.SetPause(true);
+                }
                 ApplyAudioState();
             }
             catch (Exception exception)
