@@ -34,13 +34,21 @@ namespace SymeVex.Content
             path = File.Exists(path)
                 ? path
                 : videoContent.filePath;
+            var prepareFailed = false;
+            unityThumbnailPlayer.errorReceived += (source, message) => prepareFailed = true;
             unityThumbnailPlayer.url = path;
             unityThumbnailPlayer.Prepare();
 
-            // There is no timeout; an unplayable file keeps this loop yielding forever and the
-            // temporary player is never removed.
+            // There is no timeout; if the player reports an error, the temporary player is
+            // removed and no thumbnail is written.
             while (!unityThumbnailPlayer.isPrepared)
             {
+                if (prepareFailed)
+                {
+                    thumbnailTexture.Release();
+                    Destroy(unityThumbnailPlayer);
+                    return;
+                }
                 await UniTask.Yield();
             }
 
