@@ -151,7 +151,7 @@ namespace SymeVex.DMX.OFL
             {
                 // If a name repeats in a mode, the last index wins, so a fine channel points at
                 // the last occurrence of its coarse channel.
-                nameToIndex[channelNames[i]] = i;
+                if (channelNames[i] != null) nameToIndex[channelNames[i]] = i;
             }
 
             for (int i = 0; i < channelNames.Length; i++)
@@ -162,7 +162,7 @@ namespace SymeVex.DMX.OFL
                 parsed.name = chName;
 
                 // Fine ChannelからCoarse参照か判定
-                if (fineToCoarseMap.TryGetValue(chName, out string coarseKey))
+                if (chName != null && fineToCoarseMap.TryGetValue(chName, out string coarseKey))
                 {
                     parsed.isFine = true;
                     // The coarse channel may be missing from this mode; the fine channel is still
@@ -184,7 +184,7 @@ namespace SymeVex.DMX.OFL
                 else
                 {
                     // 通常のチャンネル
-                    if (availableChannels.TryGetValue(chName, out OFLChannel chDef))
+                    if (chName != null && availableChannels.TryGetValue(chName, out OFLChannel chDef))
                     {
                         // Names not found in availableChannels keep the default enum value, with
                         // no wheel or strobe table.
