@@ -14,6 +14,11 @@ namespace SymeVex.Experimental.Macro
     {
         Button button;
 
+        [System.NonSerialized]
+        MacroData lastPlayed;
+        [System.NonSerialized]
+        float lastTime;
+
         /// <summary>
         /// コンストラクタ
         /// </summary>
@@ -28,9 +33,8 @@ namespace SymeVex.Experimental.Macro
         /// </summary>
         protected override void Init()
         {
-            // Skip(1) drops the first click, so that press is never recorded.
+            // Every click is recorded.
             button.OnClickAsObservable()
-                .Skip(1)
                 .Subscribe(value =>
                 {
                     Record(1);
@@ -47,6 +51,9 @@ namespace SymeVex.Experimental.Macro
             {
                 return;
             }
+            // Time going back (the loop wrapped or the take was scrubbed back) plays the press again.
+            if (time < lastTime) lastPlayed = null;
+            lastTime = time;
             MacroData mdd = null;
             foreach (var md in macroDataList)
             {
@@ -59,8 +66,14 @@ namespace SymeVex.Experimental.Macro
             }
             if (mdd == null)
             {
+                lastPlayed = null;
                 return;
             }
+            if (mdd == lastPlayed)
+            {
+                return;
+            }
+            lastPlayed = mdd;
             // A value of 1 is a recorded press; the 0.9 threshold allows for float error.
             if (mdd.value > 0.9)
             {
