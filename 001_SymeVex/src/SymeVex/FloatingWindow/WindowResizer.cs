@@ -89,7 +89,8 @@ namespace SymeVex.FloatingWindow
                 // height drives the width.
                 if (newSize.x == maxSize.x || newSize.x == minSize.x)
                 {
-                    newSize.y = newSize.x * (aspectRatio.y / aspectRatio.x);
+                    newSize.y = Mathf.Clamp(newSize.x * (aspectRatio.y / aspectRatio.x), minSize.y, maxSize.y);
+                    newSize.x = Mathf.Clamp(newSize.y * (aspectRatio.x / aspectRatio.y), minSize.x, maxSize.x);
                 }
                 else if (newSize.y == maxSize.y || newSize.y == minSize.y)
                 {
