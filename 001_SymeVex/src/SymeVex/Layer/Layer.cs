@@ -258,6 +258,7 @@ namespace SymeVex.Layer
         }
 
         private bool _suppressUsageRecord = false;   // true while restoring saved state — don't count a restore as a new use
+        private int _renderGeneration = 0;           // bumped by each render, node restore or stop; an older render that resumes later does not apply its results
 
         private void RestoreContentFromState(
             bool isPlaySpout, string spoutName,
@@ -293,6 +294,7 @@ namespace SymeVex.Layer
                 currentIsPlayNDI = false;
                 currentNdiName = "";
                 currentContentDataCachePath = "";
+                _renderGeneration++;
                 // Node resolution is forgotten and may finish frames later. Node content is
                 // excluded from usage tracking anyway, so clearing the flag early has no effect
                 // here.
@@ -613,6 +615,7 @@ namespace SymeVex.Layer
         {
             // The name and CurrentContent are set before playback starts, so they already show the
             // new content while it loads.
+            int generation = ++_renderGeneration;
             currentContentUniqueName = contentData.uniqueName;
             CurrentContent = contentData;   // <- record what's loaded
 
@@ -645,6 +648,7 @@ namespace SymeVex.Layer
                 currentResolutionX,
                 currentResolutionY
             );
+            if (generation != _renderGeneration) return;
 
             // Sizing runs after the player has finished, because the player may have resized the
             // texture to the new content.
@@ -733,6 +737,7 @@ namespace SymeVex.Layer
         {
             // Clearing every reference means the next save records an empty layer and a reload
             // does not restore anything.
+            _renderGeneration++;
             currentContentUniqueName = "";
             CurrentContent = null;
             contentPlayer.StopAllContentPlayer(contentRenderTexture);
