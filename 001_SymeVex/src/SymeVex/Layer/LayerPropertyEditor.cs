@@ -137,7 +137,7 @@ namespace SymeVex.Layer
 
         public void UnminiMize()
         {
-            if (targetLayerAbstract == null)
+            if (targetLayerAbstract.Value == null)
             {
                 return;
             }
@@ -145,7 +145,7 @@ namespace SymeVex.Layer
 
         public void SetLayerName(string str)
         {
-            if (targetLayerAbstract == null)
+            if (targetLayerAbstract.Value == null)
             {
                 return;
             }
@@ -156,7 +156,7 @@ namespace SymeVex.Layer
 
         public void SetPositionX(float value)
         {
-            if (targetLayerAbstract == null)
+            if (targetLayerAbstract.Value == null)
             {
                 return;
             }
@@ -173,7 +173,7 @@ namespace SymeVex.Layer
 
         public void SetPositionY(float value)
         {
-            if (targetLayerAbstract == null)
+            if (targetLayerAbstract.Value == null)
             {
                 return;
             }
@@ -185,7 +185,7 @@ namespace SymeVex.Layer
 
         public void SetPositionZ(float value)
         {
-            if (targetLayerAbstract == null)
+            if (targetLayerAbstract.Value == null)
             {
                 return;
             }
@@ -197,7 +197,7 @@ namespace SymeVex.Layer
 
         public void SetRotationX(float value)
         {
-            if (targetLayerAbstract == null)
+            if (targetLayerAbstract.Value == null)
             {
                 return;
             }
@@ -209,7 +209,7 @@ namespace SymeVex.Layer
 
         public void SetRotationY(float value)
         {
-            if (targetLayerAbstract == null)
+            if (targetLayerAbstract.Value == null)
             {
                 return;
             }
@@ -221,7 +221,7 @@ namespace SymeVex.Layer
 
         public void SetRotationZ(float value)
         {
-            if (targetLayerAbstract == null)
+            if (targetLayerAbstract.Value == null)
             {
                 return;
             }
@@ -233,7 +233,7 @@ namespace SymeVex.Layer
 
         public void SetScaleX(float value)
         {
-            if (targetLayerAbstract == null)
+            if (targetLayerAbstract.Value == null)
             {
                 return;
             }
@@ -246,7 +246,7 @@ namespace SymeVex.Layer
 
         public void SetScaleY(float value)
         {
-            if (targetLayerAbstract == null)
+            if (targetLayerAbstract.Value == null)
             {
                 return;
             }
@@ -258,7 +258,7 @@ namespace SymeVex.Layer
 
         public void SetMaskLeft(float value)
         {
-            if (targetLayerAbstract == null)
+            if (targetLayerAbstract.Value == null)
             {
                 return;
             }
@@ -272,7 +272,7 @@ namespace SymeVex.Layer
 
         public void SetMaskRight(float value)
         {
-            if (targetLayerAbstract == null)
+            if (targetLayerAbstract.Value == null)
             {
                 return;
             }
@@ -285,7 +285,7 @@ namespace SymeVex.Layer
 
         public void SetMaskTop(float value)
         {
-            if (targetLayerAbstract == null)
+            if (targetLayerAbstract.Value == null)
             {
                 return;
             }
@@ -298,7 +298,7 @@ namespace SymeVex.Layer
 
         public void SetMaskBottom(float value)
         {
-            if (targetLayerAbstract == null)
+            if (targetLayerAbstract.Value == null)
             {
                 return;
             }
@@ -311,7 +311,7 @@ namespace SymeVex.Layer
 
         public void SetMaskSoftnessX(int value)
         {
-            if (targetLayerAbstract == null)
+            if (targetLayerAbstract.Value == null)
             {
                 return;
             }
@@ -324,7 +324,7 @@ namespace SymeVex.Layer
 
         public void SetMaskSoftnessY(int value)
         {
-            if (targetLayerAbstract == null)
+            if (targetLayerAbstract.Value == null)
             {
                 return;
             }
