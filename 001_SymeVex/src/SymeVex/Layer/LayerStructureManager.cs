@@ -315,13 +315,12 @@ namespace SymeVex.Layer
                 
                 if (layerAbstract.TryGetChildren(out layerAbstracts))
                 {
-                    // Depth counts up per sibling rather than per nesting level: the first child
-                    // is 1, the second 2, regardless of how deep the parent sits.
-                    int depthResult = 1;
+                    // Every child sits one level deeper than its parent, whatever its position
+                    // among its siblings.
+                    int depthResult = depth + 1;
                     foreach (var child in layerAbstracts)
                     {
                         FlattenLayer(child,layerAbstract.CurrentGuid,depthResult);
-                        depthResult++;
                     }
                 }
             }
