@@ -40,6 +40,7 @@ namespace SymeVex.ModularSystem
                 if (PolymorphicModuleData.TryCast(_moduleData, rawJson, out ColorModuleData tmpColorModuleData))
                 {
                     colorModuleData = tmpColorModuleData;
+                    currentColor = colorModuleData.color;
                     picker.CurrentColor = colorModuleData.color;
                     gameObject.transform.localPosition = colorModuleData.position;
                     SetupMidiFromModuleData(colorModuleData);
