@@ -94,15 +94,24 @@ namespace SymeVex.ModularSystem
             // Counts up when max is above min, down when max is below min, and holds when they are
             // equal.
             countTrigger.OnTriggerChanged.Subscribe(_ => {
+                int next = currentCount.Value;
                 if (maxValue.Value > minValue.Value) {
-                    currentCount.Value += 1;
+                    next += 1;
                 } else if (maxValue.Value < minValue.Value) {
-                    currentCount.Value -= 1;
+                    next -= 1;
                 }
                 // With min 0, max 3 and loop on, the count runs 0,1,2,3,0. With max below min, for
                 // example min 5 and max 2, the count is always above max, so each step jumps to
                 // min or max.
-                ClampOrLoop();
+                if (next > maxValue.Value)
+                {
+                    next = loop.Value ? minValue.Value : maxValue.Value;
+                }
+                else if (next < minValue.Value)
+                {
+                    next = loop.Value ? maxValue.Value : minValue.Value;
+                }
+                currentCount.Value = next;
             }).AddTo(this);
             resetTrigger.OnTriggerChanged.Subscribe(_ =>
             {
