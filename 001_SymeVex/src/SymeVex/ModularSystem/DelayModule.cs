@@ -368,17 +368,19 @@ namespace SymeVex.ModularSystem
         {
             // Texture2DArrayの指定スライスに書き込む
             RenderTexture previous = RenderTexture.active;
-            RenderTexture.active = source;
+            RenderTexture scaled = RenderTexture.GetTemporary(delayBuffer.width, delayBuffer.height, 0, RenderTextureFormat.ARGB32);
+            Graphics.Blit(source, scaled);
+            RenderTexture.active = scaled;
 
             Texture2D tempTex = new Texture2D(
-                source.width,
-                source.height,
+                delayBuffer.width,
+                delayBuffer.height,
                 TextureFormat.RGBA32,
                 false
             );
 
-            // ReadPixels reads from RenderTexture.active, so the source must be made active first.
-            tempTex.ReadPixels(new Rect(0, 0, source.width, source.height), 0, 0);
+            // ReadPixels reads from RenderTexture.active, so the scaled copy must be made active first.
+            tempTex.ReadPixels(new Rect(0, 0, delayBuffer.width, delayBuffer.height), 0, 0);
             tempTex.Apply();
 
             // Texture2DArrayの特定スライスに書き込み
@@ -386,6 +388,7 @@ namespace SymeVex.ModularSystem
 
             UnityEngine.Object.DestroyImmediate(tempTex);
             RenderTexture.active = previous;
+            RenderTexture.ReleaseTemporary(scaled);
         }
         /// <summary>
         /// Copies the read slice into a temporary texture and blits it to the output, scaling to
