@@ -162,6 +162,7 @@ namespace SymeVex.ModularSystem
                     if (this.easingModuleData.isLoopA == true)
                     {
                         this.loopMode_dropdownTMP.value = 0;
+                        this.ChangeLoopMode(0);
                     }
                     else
                     {
