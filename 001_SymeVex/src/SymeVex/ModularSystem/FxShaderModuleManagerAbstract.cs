@@ -325,6 +325,7 @@ namespace SymeVex.ModularSystem
             {
                 if (property.ShaderPropertyType != ShaderPropertyType.Color) Debug.LogError("Propertyが違う");
                 fxMaterial.SetColor(property.PropertyID, colList[i]);
+                colors[i] = colList[i];
                 i++;
             }
         }
@@ -336,6 +337,7 @@ namespace SymeVex.ModularSystem
             {
                 if (property.ShaderPropertyType != ShaderPropertyType.Float) Debug.LogError("Propertyが違う");
                 fxMaterial.SetFloat(property.PropertyID, floatList[i]);
+                floats[i] = floatList[i];
                 i++;
             }
         }
@@ -347,6 +349,7 @@ namespace SymeVex.ModularSystem
             {
                 if (property.ShaderPropertyType != ShaderPropertyType.Vector) Debug.LogError("Propertyが違う");
                 fxMaterial.SetVector(property.PropertyID, vec4List[i]);
+                vector4s[i] = vec4List[i];
                 i++;
             }
         }
