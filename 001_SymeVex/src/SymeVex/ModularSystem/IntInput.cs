@@ -67,6 +67,7 @@ namespace SymeVex.ModularSystem
 
         protected override void OnDestroy()
         {
+            foreach (var disposable in disposableList) disposable.Dispose();
             inputIntSubject.Dispose();
         }
     }
