@@ -76,9 +76,9 @@ namespace SymeVex.ModularSystem
 
                     dropdownTMP.value = index;
 
-                    // Passes isOn straight to a call named for disabling, while the bool input
-                    // passes !value, so the two paths disagree in sense.
-                    layerFxInput.ForceDisableEffectManagers(layerFxModuleData.isOn);
+                    // Passes !isOn to a call named for disabling, in the same sense as the bool
+                    // input, which passes !value.
+                    layerFxInput.ForceDisableEffectManagers(!layerFxModuleData.isOn);
 
                     gameObject.transform.localPosition = layerFxModuleData.position;
                     SetupMidiFromModuleData(layerFxModuleData);
