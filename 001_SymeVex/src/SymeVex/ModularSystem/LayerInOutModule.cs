@@ -156,6 +156,11 @@ namespace SymeVex.ModularSystem
             if (targetLayerAPI != null)
             {
                 selectIndex = GetLastIndex(targetLayerAPI.GetGUID());
+                if (selectIndex >= layerApis.Count)
+                {
+                    selectIndex = 0;
+                    targetLayerAPI = null;
+                }
             }
 
             dropdownTMP.options.Clear();
