@@ -58,7 +58,7 @@ namespace SymeVex.ModularSystem
                 // The returned index is unused here; SetupEvent resolves the dropdown index again
                 // from layerGUID.
                 GetLastIndex(this.layerSpeedModuleData.layerGUID);
-                if (targetLayerAPI != null) targetLayerAPI.SetOpacity(this.layerSpeedModuleData.speed);
+                if (targetLayerAPI != null) targetLayerAPI.GetGameObject().GetComponent<SymeVex.Layer.Layer>().SetSpeed(this.layerSpeedModuleData.speed);
                 gameObject.transform.localPosition = this.layerSpeedModuleData.position;
                 SetupMidiFromModuleData(layerSpeedModuleData);
             }
@@ -101,6 +101,7 @@ namespace SymeVex.ModularSystem
             if (targetLayerAPI != null)
             {
                 index = GetLastIndex(targetLayerAPI.GetGUID());
+                if (index >= layerApis.Count) index = 0;
             }
 
             dropdownTMP.options.Clear();
@@ -190,7 +191,7 @@ namespace SymeVex.ModularSystem
         }
 
         /// <summary>
-        /// Saves the guid of the selected layer, and stores the layer's opacity in the speed field.
+        /// Saves the guid of the selected layer, and stores the layer's speed in the speed field.
         /// </summary>
         protected override PolymorphicModuleData GetDerivedModuleData(PolymorphicModuleData md)
         {
@@ -198,7 +199,7 @@ namespace SymeVex.ModularSystem
             if (targetLayerAPI != null)
             {
                 layerSpeedModuleData.layerGUID = targetLayerAPI.GetGUID();
-                layerSpeedModuleData.speed = targetLayerAPI.GetOpacity().Value;
+                layerSpeedModuleData.speed = targetLayerAPI.GetGameObject().GetComponent<SymeVex.Layer.Layer>().GetSpeed().Value;
             }
             md = this.layerSpeedModuleData;
             return md;
