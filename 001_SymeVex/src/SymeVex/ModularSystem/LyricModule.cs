@@ -273,47 +273,47 @@ namespace SymeVex.ModularSystem
 
             fadeInDurationInputField.onValueChanged.AsObservable().Subscribe(value =>
             {
-                // float.Parse throws on partial or empty text, such as a cleared field or a lone
-                // "-" while typing, and uses the current culture's decimal separator. On an
-                // exception the property keeps its old value.
-                currentFadeInDuration.Value = float.Parse(value);
+                // float.TryParse fails on partial or empty text, such as a cleared field or a lone
+                // "-" while typing, and uses the current culture's decimal separator. On a failed
+                // parse the property keeps its old value.
+                if (float.TryParse(value, out float parsed)) currentFadeInDuration.Value = parsed;
             }).AddTo(this);
 
             fadeOutDurationInputField.onValueChanged.AsObservable().Subscribe(value =>
             {
-                currentFadeOutDuration.Value = float.Parse(value);
+                if (float.TryParse(value, out float parsed)) currentFadeOutDuration.Value = parsed;
             }).AddTo(this);
 
             animationDurationInputField.onValueChanged.AsObservable().Subscribe(value =>
             {
-                currentAnimationDuration.Value = float.Parse(value);
+                if (float.TryParse(value, out float parsed)) currentAnimationDuration.Value = parsed;
             }).AddTo(this);
 
             sizeXInputField.onValueChanged.AsObservable().Subscribe(value =>
             {
-                currentSizeX.Value = float.Parse(value);
+                if (float.TryParse(value, out float parsed)) currentSizeX.Value = parsed;
             }).AddTo(this);
 
             sizeYInputField.onValueChanged.AsObservable().Subscribe(value =>
             {
-                currentSizeY.Value = float.Parse(value);
+                if (float.TryParse(value, out float parsed)) currentSizeY.Value = parsed;
             }).AddTo(this);
 
             posXInputField.onValueChanged.AsObservable().Subscribe(value =>
             {
-                currentPosX.Value = float.Parse(value);
+                if (float.TryParse(value, out float parsed)) currentPosX.Value = parsed;
             }).AddTo(this);
 
             posYInputField.onValueChanged.AsObservable().Subscribe(value =>
             {
-                currentPosY.Value = float.Parse(value);
+                if (float.TryParse(value, out float parsed)) currentPosY.Value = parsed;
             }).AddTo(this);
 
             indexInputField.onValueChanged.AsObservable().Subscribe(value =>
             {
-                // The index field is parsed the same way with int.Parse, so the same partial-input
+                // The index field is parsed the same way with int.TryParse, so the same partial-input
                 // case applies.
-                currentAnimationIndex.Value = int.Parse(value);
+                if (int.TryParse(value, out int parsed)) currentAnimationIndex.Value = parsed;
             }).AddTo(this);
 
             // UIの表示を更新
@@ -433,12 +433,12 @@ namespace SymeVex.ModularSystem
 
         /// <summary>
         /// Detaches itself before storing the result, so each click is handled by a single
-        /// completion. The path is assigned even when selected is false.
+        /// completion. The path is assigned only when selected is true.
         /// </summary>
         private void onOpenFilesComplete(bool selected, string singleFile, string[] files)
         {
             FileBrowser.Instance.OnOpenFilesComplete -= onOpenFilesComplete;
-            currentLyricFilePath.Value = singleFile;
+            if (selected) currentLyricFilePath.Value = singleFile;
         }
 
         /// <summary>
