@@ -31,6 +31,7 @@ namespace SymeVex.ModularSystem
         List<IDisposable> disposableList3 = new List<IDisposable>();
         
         [SerializeField] List<Material> inputMatCache = new List<Material>();
+        Dictionary<UIC3_Connection, List<Material>> connectionMatCache = new Dictionary<UIC3_Connection, List<Material>>();
 
         public override bool IsEnableCast(object obj)
         {
@@ -45,12 +46,15 @@ namespace SymeVex.ModularSystem
             {
                 if (uIC_Connection.point0.TryGetComponent<IOutputMaterialListChanged>(out IOutputMaterialListChanged output))
                 {
+                    List<Material> connCache = new List<Material>();
+                    connectionMatCache[uIC_Connection] = connCache;
                     disposableList.Add(output.OnMaterialListAdd.Subscribe(value =>
                     {
                         inputMatListAddSubject.OnNext(value);
-                        // Cache collects every material added so far, duplicates included, so
-                        // disconnect can report them all as removed.
+                        // Cache collects every material added so far, duplicates included; each
+                        // connection also keeps its own list so disconnect can report them as removed.
                         inputMatCache.AddRange(value);
+                        connCache.AddRange(value);
                     }));
 
                     disposableList2.Add(output.OnMaterialListRemove.Subscribe(value =>
@@ -68,11 +72,14 @@ namespace SymeVex.ModularSystem
 
         protected override void OnNodeDisconnect(UIC3_Connection uIC_Connection)
         {
-            // Sends the whole cache as removed, covering every connection, not just the one being
-            // disconnected.
-            inputMatListRemoveSubject.OnNext(inputMatCache);
-            // Cleared after sending; subscribers holding the sent list see it emptied.
-            inputMatCache.Clear();
+            // Sends the materials added through the connection being disconnected as removed.
+            if (connectionMatCache.TryGetValue(uIC_Connection, out List<Material> removedMats))
+            {
+                connectionMatCache.Remove(uIC_Connection);
+                // Those materials are also taken out of the overall cache.
+                foreach (Material m in removedMats) inputMatCache.Remove(m);
+                inputMatListRemoveSubject.OnNext(removedMats);
+            }
             Debug.Log("??f");
             int a = connectionList.IndexOf(uIC_Connection);
             connectionList.RemoveAt(a);
