@@ -64,6 +64,10 @@ namespace SymeVex.ModularSystem
                                 index++;
                             }
                         }
+                        else
+                        {
+                            index++;
+                        }
                     }
                     
                     if(check)
