@@ -275,9 +275,9 @@ namespace SymeVex.ModularSystem{
             layerInput.OnDisconnect.Subscribe(_ => currentInputTexture = null).AddTo(this);
 
             maskInput.OnRenderTextureChanged.Subscribe(value =>  currentMaskTexture = value).AddTo(this);
-            // On mask disconnect the last mask texture is filled white rather than cleared, so
-            // masking stays active through it.
-            maskInput.OnDisconnect.Subscribe(_ => Graphics.Blit(Texture2D.whiteTexture, currentMaskTexture)).AddTo(this);
+            // On mask disconnect the mask reference is cleared, so the fully sorted result is
+            // output.
+            maskInput.OnDisconnect.Subscribe(_ => currentMaskTexture = null).AddTo(this);
             
             isUsingInput.OnBoolChanged.Subscribe(value =>  currentIsUsing.Value = value).AddTo(this);
             directionInput.OnBoolChanged.Subscribe(value =>  currentDirection.Value = value).AddTo(this);
