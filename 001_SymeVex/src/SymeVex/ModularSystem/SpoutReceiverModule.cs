@@ -58,9 +58,12 @@ namespace SymeVex.ModularSystem
                 {
                     spoutReceiverModuleData = derived;
                     int count = 0;
-                    // On load the source list is always read from Spout, even on macOS. If the
+                    // On load the source list is read from Syphon on macOS and from Spout otherwise. If the
                     // saved name is not currently published, no source is selected.
-                    _sourceNames = Klak.Spout.SpoutManager.GetSourceNames().ToList();
+                    _sourceNames = (Application.platform == RuntimePlatform.OSXEditor ||
+                                    Application.platform == RuntimePlatform.OSXPlayer)
+                        ? Klak.Syphon.SyphonServerDirectory.ServerNames.ToList()
+                        : Klak.Spout.SpoutManager.GetSourceNames().ToList();
                     // The rack's own main output is left out so a receiver cannot select it.
                     _sourceNames.Remove("SymeVexMain");
                     bool f = false;
@@ -140,6 +143,11 @@ namespace SymeVex.ModularSystem
                         if (_syphonClient.Texture != null) break;
                     }
                     Texture2D texture = _syphonClient.Texture;
+                    if (texture == null)
+                    {
+                        renderTextureOutput.OnNext(null as RenderTexture);
+                        return;
+                    }
 
                     // Resizing requires a release and recreate, because a created RenderTexture
                     // cannot change size while allocated.
