@@ -128,7 +128,7 @@ namespace SymeVex.ModularSystem
         {
             // A new tempo restarts the beat clock, so the next beat is timed from now at the new
             // rate instead of from the old sync point.
-            floatInput.OnFloatChanged.Subscribe(value => {BPM = value;_lastSyncTime = Time.time;_beatsSinceSync = 0; }).AddTo(this);
+            floatInput.OnFloatChanged.Subscribe(value => {BPM = value;_lastSyncTime = Time.time;_beatsSinceSync = 1; }).AddTo(this);
             startToggle.onValueChanged.AsObservable().Subscribe(value => ToggleTempoStart(value)).AddTo(this);
             // Setting startToggle also raises its own subscription, which writes the same isStart
             // value again.
@@ -246,14 +246,14 @@ namespace SymeVex.ModularSystem
             BPM *= 2;
 
             _lastSyncTime = Time.time;
-            _beatsSinceSync = 0;
+            _beatsSinceSync = 1;
         }
         public void DownBPMFromButton()
         {
             BPM /= 2;
 
             _lastSyncTime = Time.time;
-            _beatsSinceSync = 0;
+            _beatsSinceSync = 1;
         }
 
         /// <summary>
