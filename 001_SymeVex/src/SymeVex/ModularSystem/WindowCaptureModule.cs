@@ -130,10 +130,10 @@ namespace SymeVex.ModularSystem
 		{
 			if (isChange)
 			{
-				await HandleTextureChange();
-				// Cleared only after the resize finishes; an Update during the wait can start the
+				// Cleared before the resize starts, so an Update during the wait does not start the
 				// same resize again.
 				isChange = false;
+				await HandleTextureChange();
 			}
 			UpdateCaptureTexture();
 
@@ -233,6 +233,11 @@ namespace SymeVex.ModularSystem
 		private void OnDestroy()
 		{
 			client?.Dispose();
+			if (captureRenderTexture != null)
+			{
+				captureRenderTexture.Release();
+				Destroy(captureRenderTexture);
+			}
 		}
 	}
 }
