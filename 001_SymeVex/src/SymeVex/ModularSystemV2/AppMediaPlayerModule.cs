@@ -36,6 +36,7 @@ namespace SymeVex.ModularSystemV2
         private bool suppressPathLoad;
         private PolymorphicContentData currentContent;
         private string pendingLiveNodeId;
+        private int loadVersion;
 
         public ContentPlayer ContentPlayer => contentPlayer;
 
@@ -202,6 +203,7 @@ namespace SymeVex.ModularSystemV2
             // Any explicit path change cancels a pending Node lookup, so an older restore cannot
             // override it later.
             pendingLiveNodeId = null;
+            loadVersion++;
             // The flag stops the pathInput change from coming back through OnStringChanged and
             // starting a second load.
             suppressPathLoad = true;
@@ -222,6 +224,7 @@ namespace SymeVex.ModularSystemV2
 
         private async UniTask LoadPath(string path)
         {
+            int version = ++loadVersion;
             EnsureContentPlayer();
             // Always stops and blacks out first, so an empty path leaves a black output with no
             // current content.
@@ -243,8 +246,8 @@ namespace SymeVex.ModularSystemV2
             PolymorphicContentData content = await ContentClassifier.ClassifyAsync(path);
 
             // Unity's overloaded == is true once the module is destroyed while awaiting, so the
-            // rest of the load is skipped.
-            if (this == null)
+            // rest of the load is skipped. A newer load or path change also skips it.
+            if (this == null || version != loadVersion)
             {
                 return;
             }
