@@ -789,6 +789,7 @@ namespace SymeVex.ModularSystemV2
             // The fill's width is the clamped level, so it reveals only the part of the fixed
             // color bars that lies below the level.
             meterFill.style.width = Length.Percent(0);
+            meterFill.style.overflow = Overflow.Hidden;
 
             // 通常時の色（緑）
             var normalBar = new VisualElement();
@@ -837,6 +838,13 @@ namespace SymeVex.ModularSystemV2
             {
                 float normalizedLevel = Mathf.Clamp01(level);
                 meterFill.style.width = Length.Percent(normalizedLevel * 100);
+                // Bar sizes are relative to the fill, so they are scaled to stay aligned with the zones.
+                float scale = normalizedLevel > 0f ? 1f / normalizedLevel : 0f;
+                normalBar.style.width = Length.Percent(70 * scale);
+                warningBar.style.left = Length.Percent(70 * scale);
+                warningBar.style.width = Length.Percent(20 * scale);
+                dangerBar.style.left = Length.Percent(90 * scale);
+                dangerBar.style.width = Length.Percent(10 * scale);
             }).AddTo(this);
 
             // ピークレベルの更新
