@@ -156,6 +156,10 @@ namespace SymeVex.ModularSystemV2
         return;
       }
 
+      // Forward play follows the live oldest frame up, so a slow head never reads a dropped frame.
+      if (deltaFrames >= 0d && absolutePlayhead < source.OldestAbsoluteFrame - 0.5d)
+        absolutePlayhead = source.OldestAbsoluteFrame;
+
       // The half-frame margin matches rounding: the head still shows the last frame until it
       // passes end + 0.5.
       if (deltaFrames >= 0d && absolutePlayhead > loopEndAbsolute + 0.5d)
