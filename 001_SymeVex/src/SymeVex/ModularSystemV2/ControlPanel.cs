@@ -316,6 +316,19 @@ namespace SymeVex.ModularSystemV2
       return module != null && moduleControls.ContainsKey(module);
     }
 
+    private void RemoveControl(DraggableControl control)
+    {
+      foreach (var kvp in moduleControls)
+      {
+        if (kvp.Value.Remove(control))
+        {
+          if (kvp.Value.Count == 0)
+            moduleControls.Remove(kvp.Key);
+          return;
+        }
+      }
+    }
+
     public void RemoveModule(Module module)
     {
       if (module == null)
@@ -828,9 +841,13 @@ namespace SymeVex.ModularSystemV2
         titleLabel.style.unityFontStyleAndWeight = FontStyle.Bold;
         titleBar.Add(titleLabel);
 
-        // This takes the control out of the view only. The panel's moduleControls still holds it,
-        // so a later save writes it again and convert still creates its Node View.
-        var removeButton = new Button(() => RemoveFromHierarchy()) { text = "×" };
+        // This takes the control out of the view and out of the panel's moduleControls, so a later
+        // save or convert no longer includes it.
+        var removeButton = new Button(() =>
+        {
+          GetFirstAncestorOfType<ControlPanel>()?.RemoveControl(this);
+          RemoveFromHierarchy();
+        }) { text = "×" };
         removeButton.style.width = removeButton.style.height = 20;
         removeButton.style.backgroundColor = Color.clear;
         removeButton.style.color = new Color(0.4f, 0.4f, 0.4f);
