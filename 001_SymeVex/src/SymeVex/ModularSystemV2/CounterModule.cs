@@ -124,15 +124,16 @@ namespace SymeVex.ModularSystemV2
             // Only out-of-range values are touched, and only when looping. Past max wraps to min
             // and below min wraps to max, so with min 0, max 3 and loop on, 3 steps to 4 and then
             // back to 0.
-            if (currentCount.Value > maxValue.Value)
+            bool ascending = maxValue.Value >= minValue.Value;
+            if (currentCount.Value > Math.Max(minValue.Value, maxValue.Value))
             {
                 if (loop.Value)
-                    currentCount.Value = minValue.Value;
+                    currentCount.Value = ascending ? minValue.Value : maxValue.Value;
             }
-            else if (currentCount.Value < minValue.Value)
+            else if (currentCount.Value < Math.Min(minValue.Value, maxValue.Value))
             {
                 if (loop.Value)
-                    currentCount.Value = maxValue.Value;
+                    currentCount.Value = ascending ? maxValue.Value : minValue.Value;
             }
         }
 
