@@ -134,8 +134,8 @@ namespace SymeVex.ModularSystemV2
                 Execute();
             }).AddTo(this);
 
-            // Initial output
-            currentCondition.SetValueAndForceNotify(ifFilterModuleData.condition);
+            // Initial condition
+            currentCondition.Value = ifFilterModuleData.condition;
         }
         #endregion
 
