@@ -97,7 +97,13 @@ namespace SymeVex.ModularSystemV2
             JToken root;
             try
             {
-                root = JToken.Parse(json);
+                // Date-like strings stay as plain strings so their original text is kept.
+                using (var reader = new JsonTextReader(new System.IO.StringReader(json)) { DateParseHandling = DateParseHandling.None })
+                {
+                    root = JToken.Load(reader);
+                    while (reader.Read())
+                        if (reader.TokenType != JsonToken.Comment) throw new JsonReaderException("Additional text found in JSON string after parsing content.");
+                }
             }
             catch (JsonReaderException e)
             {
@@ -127,12 +133,12 @@ namespace SymeVex.ModularSystemV2
             }
 
             // Strings are output without quotes, objects and arrays as compact one-line JSON, and
-            // other scalars through their default text.
+            // other scalars through their invariant-culture text.
             string text = token.Type == JTokenType.String
                 ? (token.Value<string>() ?? "")
                 : token.Type == JTokenType.Object || token.Type == JTokenType.Array
                     ? token.ToString(Formatting.None)
-                    : token.ToString();
+                    : token is JValue v ? v.ToString(CultureInfo.InvariantCulture) : token.ToString();
 
             Publish(text, ToNumber(token), true, token.Type.ToString());
         }
