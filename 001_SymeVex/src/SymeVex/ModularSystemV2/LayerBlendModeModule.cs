@@ -268,7 +268,7 @@ namespace SymeVex.ModularSystemV2
                 // same name resolve to the first one.
                 var idx = layerDropdown.choices.IndexOf(evt.newValue);
                 if (idx >= 0)
-                    selectedLayerIndex.Value = idx;
+                    selectedLayerIndex.SetValueAndForceNotify(idx);
             });
             layerDropdown.RegisterCallback<PointerEnterEvent>(_ =>
             {
