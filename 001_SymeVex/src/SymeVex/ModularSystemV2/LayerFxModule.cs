@@ -649,18 +649,13 @@ namespace SymeVex.ModularSystemV2
             // becomes an empty one.
             layerApis = provider.LayerAPIList ?? new List<ILayerAPI>();
 
-            if (provider.MasterOutputCamera != null)
-            {
-                layerFxCameras.Add(provider.MasterOutputCamera);
-            }
+            // Entries are kept even when null so that index N stays aligned with layerApis[N-1].
+            layerFxCameras.Add(provider.MasterOutputCamera!);
 
             foreach (var l in layerApis)
             {
                 var cam = l.GetFxCamera();
-                if (cam != null)
-                {
-                    layerFxCameras.Add(cam);
-                }
+                layerFxCameras.Add(cam!);
             }
         }
 
