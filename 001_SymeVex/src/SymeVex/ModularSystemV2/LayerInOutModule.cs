@@ -216,12 +216,13 @@ namespace SymeVex.ModularSystemV2
             // 配列のインデックスを保存
             oldIndex = value;
             
-            // Inポートの表示制御（レイヤーグループの場合のみ表示）
+            // The In port is shown only for layers that are not groups; a group renders no content
+            // itself.
             var inPort = GeneratedNode?.FindPort("In", false);
             if (inPort != null)
             {
                 bool isGroup = targetLayerAPI.GetIsLayerGroup();
-                inPort.style.display = isGroup ? DisplayStyle.Flex : DisplayStyle.None;
+                inPort.style.display = isGroup ? DisplayStyle.None : DisplayStyle.Flex;
             }
             
             // Uses non-short-circuit '&', so both flags are always evaluated; the result matches
