@@ -298,7 +298,7 @@ namespace SymeVex.ModularSystemV2
                 int index = layerDropdown.choices.IndexOf(evt.newValue);
                 if (index >= 0)
                 {
-                    selectedLayerIndex.Value = index;
+                    selectedLayerIndex.SetValueAndForceNotify(index);
                 }
             });
 
