@@ -197,6 +197,7 @@ namespace SymeVex.ModularSystemV2
             SymeVex.Layer.Layer layer = layerStructureManager.FindLayerFromID(layerId) as SymeVex.Layer.Layer;
             if (layer != null)
             {
+                if (layer != currentLayer) ClearSelectedLayer();
                 currentLayer = layer;
                 targetContentPlayer.Value = layer.ContentPlayer;
                 CheckAndGenerateWaveform();
