@@ -64,8 +64,10 @@ namespace SymeVex.ModularSystemV2
             ))
             {
                 moduleDataInternal = data;
-                currentIndex.Value = moduleDataInternal.index;
+                // The folder goes first: its change resets the index, which the saved one replaces.
                 selectedFolderGuid.Value = moduleDataInternal.folderGuid;
+                currentIndex.Value = moduleDataInternal.index;
+                UpdateOutput();
                 moduleData = moduleDataInternal;
                 return true;
             }
@@ -257,11 +259,11 @@ namespace SymeVex.ModularSystemV2
                 // Choices are looked up by display name, so two folders with the same name both
                 // resolve to the first one.
                 int index = folderDropdown.choices.IndexOf(evt.newValue);
-                // The bound guards against choices refreshed on pointer enter outgrowing the
-                // option list captured when the UI was built.
-                if (index >= 0 && index < folderOptions.Count)
+                var currentOptions = GetFolderOptions();
+                // The bound guards against choices that no longer match the current option list.
+                if (index >= 0 && index < currentOptions.Count)
                 {
-                    selectedFolderGuid.Value = folderOptions[index].guid;
+                    selectedFolderGuid.Value = currentOptions[index].guid;
                 }
             });
 
