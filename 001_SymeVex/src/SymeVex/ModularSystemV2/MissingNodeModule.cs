@@ -54,8 +54,8 @@ namespace SymeVex.ModularSystemV2
             Vector2 p = GeneratedNode != null ? GeneratedNode.GetPosition() : moduleData.position;
             // "R" formatting round-trips the float exactly, so repeated saves do not drift the
             // stored position.
-            string replacement = "\"position\":{\"x\":" + p.x.ToString("R") +
-                                 ",\"y\":" + p.y.ToString("R") + ",\"z\":0.0}";
+            string replacement = "\"position\":{\"x\":" + p.x.ToString("R", System.Globalization.CultureInfo.InvariantCulture) +
+                                 ",\"y\":" + p.y.ToString("R", System.Globalization.CultureInfo.InvariantCulture) + ",\"z\":0.0}";
             // Only the first position object is replaced; this pattern assumes it contains no
             // nested braces, and every other key in the snapshot is kept verbatim.
             return new Regex("\"position\"\\s*:\\s*\\{[^}]*\\}").Replace(
