@@ -212,11 +212,13 @@ namespace SymeVex.ModularSystemV2
         private void ExportDetailedJson()
         {
             var entries = new List<string>();
+            int nodeIndex = 0;
 
             foreach (var category in NodeLibrary.Categories)
             {
                 foreach (var node in category.Value)
                 {
+                    int index = nodeIndex++;
                     if (node.IsPreset) continue;
                     
                     string safeName = SanitizeFilename(node.Name);
@@ -229,7 +231,7 @@ namespace SymeVex.ModularSystemV2
                         $"    \"description\": \"{EscapeJson(node.Description ?? "")}\",\r\n" +
                         $"    \"isFxShader\": {(node.IsFxShader ? "true" : "false")},\r\n" +
                         $"    \"className\": \"{node.NodeType?.Name}\",\r\n" +
-                        $"    \"imagePath\": \"{safeCategoryName}/{safeName}.png\"\r\n" +
+                        $"    \"imagePath\": \"{index:D4}_{safeCategoryName}_{safeName}.png\"\r\n" +
                         "  }";
                     entries.Add(entry);
                 }
