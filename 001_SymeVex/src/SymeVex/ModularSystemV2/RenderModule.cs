@@ -250,9 +250,9 @@ namespace SymeVex.ModularSystemV2
 
             cmd.Clear();
             cmd.SetRenderTarget(colorRT.colorBuffer, depthRT.depthBuffer);
-            // Depth is cleared to the far plane, which is 0 on reversed-Z platforms and 1
-            // otherwise; clearing to the wrong end would make every depth test fail.
-            cmd.ClearRenderTarget(true, true, backgroundInput.Value, SystemInfo.usesReversedZBuffer ? 0f : 1f);
+            // Depth is cleared to the far plane, given as 1 on every platform because the engine
+            // remaps it for reversed-Z; clearing to the wrong end would make every depth test fail.
+            cmd.ClearRenderTarget(true, true, backgroundInput.Value, 1f);
 
             // The gradient quad is drawn with identity matrices before the view and projection are
             // set, so its vertices are taken as clip-space positions and it fills the target
@@ -367,7 +367,7 @@ namespace SymeVex.ModularSystemV2
                             {
                                 cookieUsed = true;
                                 cookieEnabled = 1f;
-                                Matrix4x4 view = Matrix4x4.TRS(light.Position, Quaternion.LookRotation(dir), Vector3.one).inverse;
+                                Matrix4x4 view = Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(light.Position, Quaternion.LookRotation(dir), Vector3.one).inverse;
                                 Matrix4x4 proj = Matrix4x4.Perspective(Mathf.Clamp(light.SpotAngle, 1f, 179f), 1f, 0.1f, Mathf.Max(0.2f, light.Range));
                                 // The bias matrix maps clip space from -1..1 to 0..1 texture
                                 // space. For example, x = -1 becomes 0.5 * -1 + 0.5 = 0.
