@@ -666,7 +666,7 @@ namespace SymeVex.ModularSystemV2
         // IFxChainStep.Blit の実体。Update() のプレビューとチェーンの両方から呼ばれる。
         private void RenderStep(RenderTexture source, RenderTexture destination)
         {
-            if (effect == null)
+            if (!IsEffectReady)
             {
                 Graphics.Blit(source, destination);
                 return;
