@@ -260,7 +260,7 @@ namespace SymeVex.ModularSystemV2
         {
             // Reset sync timing
             _lastSyncTime = Time.time;
-            _beatsSinceSync = 0;
+            _beatsSinceSync = 1;
         }
 
         /// <summary>
