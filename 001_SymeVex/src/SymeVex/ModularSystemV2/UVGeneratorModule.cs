@@ -617,7 +617,7 @@ namespace SymeVex.ModularSystemV2
             widthField.style.width = 60;
             widthField.RegisterValueChangedCallback(evt =>
             {
-                outputResolution.Value = new Vector2Int(evt.newValue, outputResolution.Value.y);
+                outputResolution.Value = new Vector2Int(Mathf.Max(1, evt.newValue), outputResolution.Value.y);
                 UpdateAllTextures(); // This will handle resize and notification
             });
             row.Add(widthField);
@@ -632,7 +632,7 @@ namespace SymeVex.ModularSystemV2
             heightField.style.width = 60;
             heightField.RegisterValueChangedCallback(evt =>
             {
-                outputResolution.Value = new Vector2Int(outputResolution.Value.x, evt.newValue);
+                outputResolution.Value = new Vector2Int(outputResolution.Value.x, Mathf.Max(1, evt.newValue));
                 UpdateAllTextures(); // This will handle resize and notification
             });
             row.Add(heightField);
