@@ -179,8 +179,8 @@ namespace SymeVex.ModularSystemV2
                 return;
             }
             
-            // Any modified chord returns here even when no key name is found, so Ctrl+letter never
-            // falls through as typed text.
+            // Any modified chord returns here, so Ctrl+letter never falls through as typed text;
+            // only Ctrl+Alt (AltGr) with no key name found falls through to the character path.
             if (evt.ctrlKey || evt.commandKey || evt.altKey)
             {
                 KeyModifier modifier = ToKeyModifier(evt);
@@ -194,7 +194,8 @@ namespace SymeVex.ModularSystemV2
                     keyDownUp.KeyUp(modifiedKeyName, modifier);
                     evt.StopPropagation();
                 }
-                return;
+                if (!string.IsNullOrEmpty(modifiedKeyName) || !(evt.ctrlKey && evt.altKey))
+                    return;
             }
             
             // Printable characters go through as text; control characters and '\0' fall through to
