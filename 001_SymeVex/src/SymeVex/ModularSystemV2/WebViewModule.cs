@@ -47,6 +47,7 @@ namespace SymeVex.ModularSystemV2
         
         // State
         private bool isInitialized = false;
+        private bool suppressUrlLoad = false;
         private int scaledWidth;
         private int scaledHeight;
 
@@ -121,7 +122,7 @@ namespace SymeVex.ModularSystemV2
             {
                 // Changes before initialization are not loaded here; the init path loads
                 // currentUrl.Value once ready.
-                if (isInitialized && !string.IsNullOrEmpty(url))
+                if (isInitialized && !suppressUrlLoad && !string.IsNullOrEmpty(url))
                 {
                     canvasWebViewPrefab?.WebView?.LoadUrl(url);
                 }
@@ -390,7 +391,15 @@ namespace SymeVex.ModularSystemV2
             // Update URL bar when WebView navigates
             webViewElement.OnUrlChanged = (newUrl) =>
             {
-                currentUrl.Value = newUrl;
+                suppressUrlLoad = true;
+                try
+                {
+                    currentUrl.Value = newUrl;
+                }
+                finally
+                {
+                    suppressUrlLoad = false;
+                }
             };
             
             root.Add(webViewElement);
