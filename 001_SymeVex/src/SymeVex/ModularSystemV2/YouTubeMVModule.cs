@@ -707,7 +707,7 @@ namespace SymeVex.ModularSystemV2
             seekSlider.RegisterCallback<PointerDownEvent>(evt =>
             {
                 isSeeking = true;
-            });
+            }, TrickleDown.TrickleDown);
             seekSlider.RegisterCallback<PointerUpEvent>(evt =>
             {
                 if (duration.Value > 0)
@@ -716,7 +716,7 @@ namespace SymeVex.ModularSystemV2
                     SeekTo(seekTime);
                 }
                 isSeeking = false;
-            });
+            }, TrickleDown.TrickleDown);
             
             Observable.CombineLatest(currentTime, duration, (current, dur) => new { current, dur })
                 .Where(_ => !isSeeking && duration.Value > 0)
