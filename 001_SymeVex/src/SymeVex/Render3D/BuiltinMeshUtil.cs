@@ -56,7 +56,7 @@ namespace SymeVex.Render3D
 
         /// <summary>
         /// GPU depth規約を適用する。
-        /// reversed-Zなら_ZTestをGreaterEqual、そうでなければLessEqualにする。
+        /// _ZTestをLessEqualにする（reversed-Zでの比較反転はエンジンが行う）。
         /// </summary>
         public static void ApplyDepthConvention(Material material)
         {
@@ -65,9 +65,9 @@ namespace SymeVex.Render3D
                 return;
             }
 
-            // Reversed-Z clears depth to 0 and nearer fragments get larger values, so the
-            // comparison has to flip with the platform for depth testing to keep nearer surfaces.
-            material.SetFloat("_ZTest", (float)(SystemInfo.usesReversedZBuffer ? CompareFunction.GreaterEqual : CompareFunction.LessEqual));
+            // Reversed-Z clears depth to 0 and nearer fragments get larger values; the engine
+            // flips the comparison on such platforms itself, so LessEqual keeps nearer surfaces.
+            material.SetFloat("_ZTest", (float)CompareFunction.LessEqual);
         }
 
         /// <summary>VJ汎用のUV確認用チェッカーマテリアル（SRSprite）を生成する。</summary>
