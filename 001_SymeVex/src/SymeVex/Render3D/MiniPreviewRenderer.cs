@@ -198,8 +198,8 @@ namespace SymeVex.Render3D
 
             foreach (DrawItem item in items)
             {
-                // Items with no matrices are left out of bounds; the draw pass below still visits
-                // them if they have a mesh.
+                // Items with no matrices are left out of bounds; the draw pass below skips them
+                // too.
                 if (item == null || item.Count == 0 || item.Matrices == null)
                 {
                     continue;
@@ -238,7 +238,7 @@ namespace SymeVex.Render3D
             int remainingBudget = MaxPreviewInstances;
             foreach (DrawItem item in items)
             {
-                if (item == null || item.Count == 0 || item.Mesh == null)
+                if (item == null || item.Count == 0 || item.Mesh == null || item.Matrices == null)
                 {
                     continue;
                 }
