@@ -65,6 +65,14 @@ namespace SymeVex.SemanticSearch
                 }
             }
 
+#if UNITY_EDITOR
+            var modelAsset = UnityEditor.AssetDatabase.LoadAssetAtPath<Unity.InferenceEngine.ModelAsset>(assetPath);
+            if (modelAsset != null)
+            {
+                return Unity.InferenceEngine.ModelLoader.Load(modelAsset);
+            }
+#endif
+
             Debug.LogWarning($"[SemanticModelLoader] ({label}) モデルをロードできませんでした。エディタでは .onnx を Models/ に、ビルドでは .sentis を StreamingAssets/SemanticSearch/ に配置してください。");
             return null;
         }
