@@ -67,7 +67,7 @@ namespace SymeVex.Serialize
         {
             FileBrowser.Instance.OnSaveFileComplete -= onLayerPresetFileComplete;
             string path = FileBrowser.Instance.CurrentSaveFile;
-            if (path == null)
+            if (!selected || string.IsNullOrEmpty(path))
             {
                 Debug.Log("SaveCancel");
                 return;
