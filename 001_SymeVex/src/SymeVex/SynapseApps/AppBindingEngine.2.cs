@@ -137,6 +137,7 @@ namespace SymeVex.SynapseApps
             for (int i = bindings.Count - 1; i >= 0; i--)
             {
                 if (bindings[i].Id != id) continue;
+                SynapseAppTargetRegistry.UnregisterBinding(app.InstanceId, bindings[i].Id);
                 bindings[i].Dispose();
                 bindings.RemoveAt(i);
                 return true;
