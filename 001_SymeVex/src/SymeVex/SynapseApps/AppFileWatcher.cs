@@ -242,6 +242,10 @@ namespace SymeVex.SynapseApps
             {
                 files = Directory.GetFiles(folder);
             }
+            catch (UnauthorizedAccessException)
+            {
+                yield break;
+            }
             catch (IOException)
             {
                 // An unreadable folder just contributes no files rather than stopping the scan of
@@ -255,6 +259,10 @@ namespace SymeVex.SynapseApps
             try
             {
                 subdirs = Directory.GetDirectories(folder);
+            }
+            catch (UnauthorizedAccessException)
+            {
+                yield break;
             }
             catch (IOException)
             {
