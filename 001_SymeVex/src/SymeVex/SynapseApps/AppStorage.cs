@@ -39,8 +39,8 @@ namespace SymeVex.SynapseApps
         private void EnsureLoaded()
         {
             if (loaded) return;
-            // Set before reading so a corrupt or missing file is tried only once per instance;
-            // later calls see whatever is in memory.
+            // Set before reading so a corrupt or missing file is tried only once per load;
+            // later calls see whatever is in memory until Set or Delete reload it.
             loaded = true;
             if (!File.Exists(filePath)) return;
 
@@ -61,6 +61,14 @@ namespace SymeVex.SynapseApps
                 values[property.Name] = property.Value;
         }
 
+        private void Reload()
+        {
+            // Re-reads the file so keys written by another instance of the app are kept.
+            loaded = false;
+            values.Clear();
+            EnsureLoaded();
+        }
+
         /// <summary>Null when the key is missing.</summary>
         public JToken Get(string key)
         {
@@ -74,7 +82,7 @@ namespace SymeVex.SynapseApps
         {
             if (string.IsNullOrEmpty(key))
                 throw SynapseAppApiException.InvalidParams("storage key is required");
-            EnsureLoaded();
+            Reload();
             // A null value is stored as an explicit JSON null, so the key still shows up in Keys()
             // and Get returns a null token rather than C# null.
             values[key] = value == null ? JValue.CreateNull() : value;
@@ -85,7 +93,7 @@ namespace SymeVex.SynapseApps
         public bool Delete(string key)
         {
             if (string.IsNullOrEmpty(key)) return false;
-            EnsureLoaded();
+            Reload();
             // Nothing is written when the key was absent, so deleting a missing key never touches
             // the disk.
             if (!values.Remove(key)) return false;
