@@ -124,6 +124,18 @@ namespace SymeVex.SynapseApps
             anchor = CreateAnchorElement(out anchorInPage);
             while (previous.childCount > 0) anchor.Add(previous[0]);
             previous.RemoveFromHierarchy();
+            var manager = MidiMappingManager.instance;
+            if (manager != null)
+            {
+                var kept = new List<MidiMapping>(mappings);
+                manager.Unregister(TargetId);
+                Func<List<MidiMapping>> mappingProvider = () => mappings;
+                manager.Register(TargetId, OnMidiValue, anchor, mappingProvider);
+                foreach (var mapping in kept)
+                {
+                    manager.AddMapping(TargetId, mapping);
+                }
+            }
         }
 
         private VisualElement CreateFallbackAnchor()
