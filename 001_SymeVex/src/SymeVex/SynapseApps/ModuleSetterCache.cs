@@ -110,7 +110,8 @@ namespace SymeVex.SynapseApps
                 memberType = field.FieldType;
                 assignMember = field.SetValue;
             }
-            else if (member is PropertyInfo prop && prop.CanWrite)
+            else if (member is PropertyInfo prop &&
+                     (prop.CanWrite || (prop.CanRead && ResolveValueProperty(prop.PropertyType) != null)))
             {
                 getCurrent = prop.GetValue;
                 memberType = prop.PropertyType;
