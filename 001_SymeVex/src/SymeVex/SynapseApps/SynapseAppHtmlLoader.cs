@@ -64,7 +64,34 @@ namespace SymeVex.SynapseApps
                     {
                         return match.Value;
                     }
-                    return $"<style>\n{File.ReadAllText(assetPath)}\n</style>";
+                    string css = RebaseCssUrls(File.ReadAllText(assetPath), baseDirectory, Path.GetDirectoryName(assetPath));
+                    return $"<style>\n{css}\n</style>";
+                },
+                RegexOptions.IgnoreCase);
+        }
+
+        private static string RebaseCssUrls(string css, string baseDirectory, string stylesheetDirectory)
+        {
+            string prefix = Path.GetRelativePath(string.IsNullOrEmpty(baseDirectory) ? "." : baseDirectory, stylesheetDirectory).Replace('\\', '/');
+            if (prefix == ".")
+            {
+                return css;
+            }
+            return Regex.Replace(
+                css,
+                @"url\(\s*([""']?)([^""')]+)\1\s*\)",
+                (Match match) =>
+                {
+                    string url = match.Groups[2].Value.Trim();
+                    if (url.Length == 0
+                        || url.Contains(":")
+                        || url.StartsWith("/", StringComparison.Ordinal)
+                        || url.StartsWith("#", StringComparison.Ordinal))
+                    {
+                        return match.Value;
+                    }
+                    string quote = match.Groups[1].Value;
+                    return $"url({quote}{prefix}/{url}{quote})";
                 },
                 RegexOptions.IgnoreCase);
         }
