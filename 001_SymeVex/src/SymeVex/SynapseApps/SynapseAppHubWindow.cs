@@ -206,9 +206,9 @@ namespace SymeVex.SynapseApps
             }
 
             runtime = owner;
-            // The handler is removed just above when the owner changes. Calling Open twice with
-            // the same owner subscribes it again, though, and each change event then refreshes the
-            // list once per extra subscription.
+            // The handler is removed just above when the owner changes, and removed here before
+            // subscribing, so calling Open twice with the same owner keeps a single subscription.
+            runtime.InstancesChanged -= OnInstancesChanged;
             runtime.InstancesChanged += OnInstancesChanged;
 
             /* On refocus of an opened window, just bring it forward and refresh the list;
