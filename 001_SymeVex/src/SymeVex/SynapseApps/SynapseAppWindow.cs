@@ -513,6 +513,8 @@ namespace SymeVex.SynapseApps {
             // UpdateSurface, which keeps the old id.
             binding.TextureId = parameters.Value<string>("textureId");
             binding.Type = type;
+            // A reloaded page restarts its layout version counter, so an attach starts a new sequence.
+            binding.LayoutVersion = 0;
             ApplySurfaceLayout(binding, parameters);
             SortSurfaceOverlays();
             UpdateSurfaceTexture(binding);
@@ -2040,7 +2042,7 @@ namespace SymeVex.SynapseApps {
         /// <summary>
         /// State for one overlay image. Type is "layer-preview" or "texture". Layer is used only
         /// for layer previews and TextureId only for textures. LayoutVersion is the highest version
-        /// applied so far.
+        /// applied since the last attach.
         /// </summary>
         private sealed class SurfaceBinding {
             public string SurfaceId;
