@@ -20,8 +20,9 @@ public class TextUVAnimation : ITextAnimation
     {
         // テキストのUV座標を取得
         Vector4[] uvsOrigin = tmpText.textInfo.meshInfo[0].uvs0;
-        // Only x and y are kept from each Vector4 in uvs0; z and w are not written back.
+        // Only x and y are kept from each Vector4 in uvs0; z and w are kept in animatedUVs.
         Vector2[] uvs = uvsOrigin.Select(v => new Vector2(v.x, v.y)).ToArray();
+        Vector4[] animatedUVs = (Vector4[])uvsOrigin.Clone();
 
         // 初期UV座標を保存
         Vector2[] originalUVs = new Vector2[uvs.Length];
@@ -35,11 +36,13 @@ public class TextUVAnimation : ITextAnimation
                 // The offset is scaled by value and then lerped by value again, so it grows as
                 // value squared; at 0.5 the shift is 0.025.
                 uvs[i] = Vector2.Lerp(originalUVs[i], originalUVs[i] + new Vector2(0.1f * value, 0), value);
+                animatedUVs[i].x = uvs[i].x;
+                animatedUVs[i].y = uvs[i].y;
             }
 
-            // Assigning mesh.uv replaces the mesh's first UV channel with the two-component
+            // SetUVs replaces the mesh's first UV channel with the four-component
             // values.
-            tmpText.textInfo.meshInfo[0].mesh.uv = uvs;
+            tmpText.textInfo.meshInfo[0].mesh.SetUVs(0, animatedUVs);
         })
         .SetEase(Ease.InOutSine)
         .SetLink(tmpText.gameObject)

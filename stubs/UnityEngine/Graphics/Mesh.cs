@@ -74,6 +74,7 @@ namespace UnityEngine
         public void SetVertices(Vector3[] inVertices, int start, int length) => m_Vertices = inVertices.AsSpan(start, length).ToArray();
         public void SetNormals(List<Vector3> inNormals) => m_Normals = inNormals.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) m_Uv = uvs.ToArray(); }
+        public void SetUVs(int channel, Vector4[] uvs) { if (channel == 0) m_Uv = Array.ConvertAll(uvs, v => new Vector2(v.x, v.y)); }
         public void SetColors(List<Color> inColors) => m_Colors = inColors.ToArray();
 
         public void GetVertices(List<Vector3> result) { result.Clear(); result.AddRange(m_Vertices); }
