@@ -35,9 +35,9 @@ namespace SymeVex.UIToolkit
             get => port;
             set
             {
+                disposables.Clear();
                 port = value;
-                // A null port skips wiring, so setting the port again adds a second set of
-                // subscriptions on the same disposables.
+                // A null port skips wiring; subscriptions to any earlier port are cleared first.
                 if (port == null) return;
                 
                 port.Direction = PortDirection.Input;
