@@ -70,6 +70,7 @@ namespace SymeVex.UIToolkit
             guidMapping.Clear();
             createdNodes.Clear();
             portGuidRemap.Clear();
+            pendingGroupRestores.Clear();
             
             // Calculate center of copied nodes
             Vector2 center = Vector2.zero;
@@ -370,8 +371,8 @@ namespace SymeVex.UIToolkit
             }
             
             createdNodes.Clear();
-            // The port remap and the pending group list are not cleared here. pendingGroupRestores
-            // is never cleared at all, so a repeated Execute would restore earlier groups again.
+            // The port remap and the pending group list are not cleared here. Execute clears both
+            // before the next paste, so a repeated Execute restores only its own groups.
             guidMapping.Clear();
         }
     }
