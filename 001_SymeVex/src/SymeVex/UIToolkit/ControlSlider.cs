@@ -135,7 +135,7 @@ namespace SymeVex.UIToolkit
 
             sliderContainer.RegisterCallback<ClickEvent>(evt =>
             {
-                if (evt.clickCount == 2)
+                if (evt.clickCount == 2 && !isEditMode)
                 {
                     EnterEditMode();
                 }
