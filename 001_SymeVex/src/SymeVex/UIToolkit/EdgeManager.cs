@@ -246,9 +246,10 @@ namespace SymeVex.UIToolkit
                 return;
             }
             var appPanel = UIManager.instance?.Root?.panel;
-            // When the content sits in the app root panel, HandleKeyboardInput in Update already
-            // handles the keys. Returning here keeps each shortcut from firing twice.
-            if (windowContentArea.panel == appPanel)
+            // When the content sits in the app root panel, or Input also saw the key while the
+            // pointer is over the editor, HandleKeyboardInput in Update already handles it.
+            // Returning here keeps each shortcut from firing twice.
+            if (windowContentArea.panel == appPanel || (IsNodeEditorActive && Input.GetKeyDown(evt.keyCode)))
             {
                 return;
             }
@@ -326,7 +327,7 @@ namespace SymeVex.UIToolkit
                         evt.StopPropagation();
                         return;
                     case KeyCode.A:
-                        foreach (var behaviour in NodeRegistry.instance.GetAllBehaviours())
+                        foreach (var behaviour in projectManager?.ActiveProject?.modules ?? Enumerable.Empty<Module>())
                         {
                             SelectionManager.instance?.Select(behaviour, true);
                         }
@@ -1439,10 +1440,10 @@ namespace SymeVex.UIToolkit
                 SelectionManager.instance?.ClearSelection();
             }
 
-            // Select-all adds every registered behaviour, not just those in the active project.
+            // Select-all adds the modules of the active project only.
             if (modifier && Input.GetKeyDown(KeyCode.A))
             {
-                foreach (var behaviour in NodeRegistry.instance.GetAllBehaviours())
+                foreach (var behaviour in projectManager?.ActiveProject?.modules ?? Enumerable.Empty<Module>())
                 {
                     SelectionManager.instance?.Select(behaviour, addToSelection: true);
                 }
