@@ -44,7 +44,10 @@ namespace SymeVex.UIToolkit
             // the subscription above with the same integer.
             globalTempoView.bpmInputField.Subscribe(value =>
             {
-                globalTempo.bpm.Value = value;
+                if (value != (int)globalTempo.bpm.Value)
+                {
+                    globalTempo.bpm.Value = value;
+                }
             }).AddTo(this);
             
             globalTempoView.tapTempoButton.Subscribe(_ =>
