@@ -16,7 +16,7 @@ namespace SymeVex.UIToolkit {
             Focusable focusedElement = UIManager.instance?.Root?.focusController?.focusedElement;
             if (focusedElement == null) return false;
 
-            if (focusedElement is TextField || focusedElement is TextElement) return true;
+            if (focusedElement is TextField) return true;
 
             string typeName = focusedElement.GetType().Name;
             // Matches by type name so that internal text-input types that are not public still
