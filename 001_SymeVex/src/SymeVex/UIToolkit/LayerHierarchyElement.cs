@@ -30,6 +30,7 @@ namespace SymeVex.UIToolkit
         private const float PreviewSize = 40f;
         private const float ElementHeight = 48f;
         private LayerHierarchyViewUIToolkit _hierarchyViewUIToolkit;
+        private System.IDisposable nameSubscription;
 
         public string ID => id;
         public string ParentID => parentID;
@@ -61,6 +62,13 @@ namespace SymeVex.UIToolkit
             style.flexDirection = FlexDirection.Column;
             
             InitializeUI();
+
+            RegisterCallback<DetachFromPanelEvent>(evt =>
+            {
+                nameSubscription?.Dispose();
+                nameSubscription = null;
+            });
+            RegisterCallback<AttachToPanelEvent>(evt => SubscribeName());
         }
 
         public ReactiveProperty<bool> toggleProperty = new(false);
@@ -171,6 +179,17 @@ namespace SymeVex.UIToolkit
             childrenContainer.style.display = DisplayStyle.None;
             Add(childrenContainer);
         }
+        private void SubscribeName()
+        {
+            nameSubscription?.Dispose();
+            nameSubscription = null;
+            if (layerData == null) return;
+            nameSubscription = layerData.currentLayerName.Subscribe(_ =>
+            {
+                UpdateUI();
+            });
+        }
+
         void OnDeleteButtonClicked()
         {
             _hierarchyViewUIToolkit.layerDeleteRequestSubject.OnNext(layerData);
@@ -207,13 +226,10 @@ namespace SymeVex.UIToolkit
             
             UpdateUI();
             UpdatePreview();
-            // Each Init adds another subscription that is never disposed, and the label follows
+            // Each Init replaces the previous subscription, and the label follows
             // name changes through it; UpdateUI reads the current name itself, so the value passed
             // in is ignored.
-            layerData.currentLayerName.Subscribe(_ =>
-            {
-                UpdateUI();
-            });
+            SubscribeName();
             
             
         }
