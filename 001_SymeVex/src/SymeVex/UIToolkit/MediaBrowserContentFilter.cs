@@ -67,6 +67,11 @@ namespace SymeVex.UIToolkit
         {
             currentSort = mode;
             Refresh();
+            if (!isRandomMode && !string.IsNullOrEmpty(currentSearch) && SemanticIndexManager.Instance?.IsAvailable == true)
+            {
+                int seq = ++searchSequence;
+                RunSemanticSearchAsync(currentSearch, seq).Forget();
+            }
         }
 
         public void SelectFolder(string folderName)
@@ -117,6 +122,7 @@ namespace SymeVex.UIToolkit
                 {
                     // A non-empty query searches every folder. An empty query keeps whatever
                     // folder or source was already chosen.
+                    isRandomMode = false;
                     currentFolder = null; // Override folder filter when searching
                     currentExternalProvider = null; // Clear external provider
                 }
