@@ -673,9 +673,9 @@ namespace SymeVex.UIToolkit
 
         private void OnRootPointerUp(PointerUpEvent evt)
         {
-            // A release that bubbles through root ends both a content drag and a folder drag,
-            // whichever is active.
-            if (isDragging)
+            // A release that bubbles through root ends a folder drag. A content drag is left to the
+            // panel-level handler, which resolves the drop, unless no panel callbacks are registered.
+            if (isDragging && panelRoot == null)
             {
                 // End the content drag directly
                 EndContentDrag();
