@@ -200,7 +200,7 @@ namespace SymeVex.UIToolkit
             // A range needs an anchor. With no earlier click (-1), Shift behaves like a normal
             // click or a Ctrl toggle. The anchor is kept after a range, so repeated Shift-clicks
             // always grow from the same start item.
-            if (shiftHeld && lastClickedIndex >= 0)
+            if (shiftHeld && lastClickedIndex >= 0 && lastClickedIndex < currentContents.Count)
             {
                 // Shift+クリック: 範囲選択
                 int start = Mathf.Min(lastClickedIndex, currentIndex);
