@@ -231,10 +231,15 @@ namespace SymeVex.UIToolkit.NativeWindow
                 UnityEngine.Object.Destroy(old);
             }
 
-            // Only the root is resized. Content sized in SetContent keeps its old width and
-            // height.
+            // The root and the content sized in SetContent are both resized to fill the new
+            // texture.
             Root.style.width = Width;
             Root.style.height = Height;
+            if (_pointerUpContent != null)
+            {
+                _pointerUpContent.style.width = Width;
+                _pointerUpContent.style.height = Height;
+            }
         }
 
         public void ConfigureScreenSpaceInput(Func<Rect> getDisplayRectScreen)
@@ -250,8 +255,8 @@ namespace SymeVex.UIToolkit.NativeWindow
                     return new Vector2(float.NaN, float.NaN);
                 }
 
-                // Screen space has y pointing up, while the rect is in top-down coordinates.
-                // Example: with a 1080-high screen and y=1000, flippedY is 80.
+                // The position comes in with y pointing down, while the rect is in screen space
+                // with y pointing up. Example: with a 1080-high screen and y=1000, flippedY is 80.
                 float flippedY = Screen.height - screenPos.y;
                 float u = (screenPos.x - rect.xMin) / rect.width;
                 float v = (flippedY - rect.yMin) / rect.height;
