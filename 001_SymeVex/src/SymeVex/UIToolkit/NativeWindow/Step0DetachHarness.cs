@@ -66,8 +66,12 @@ namespace SymeVex.UIToolkit.NativeWindow
         {
             if (_canvas == null || !_canvas.gameObject.activeSelf) return;
             // Input is forwarded only while the cursor lies over the visible RawImage; outside it
-            // even a button release is dropped.
-            if (!TryMouseToPanel(out var panelPos)) return;
+            // only a button release is passed on, so a drag still ends.
+            if (!TryMouseToPanel(out var panelPos))
+            {
+                if (Input.GetMouseButtonUp(0)) _surface.InjectPointerUp(panelPos, 0, (EventModifiers)0);
+                return;
+            }
             if (Input.GetMouseButtonDown(0)) _surface.InjectPointerDown(panelPos, 0, (EventModifiers)0);
             // The move is sent every frame with the left-button mask so a drag follows the cursor
             // between the down and the up.
