@@ -21,6 +21,8 @@ namespace SymeVex.UIToolkit
 
         private Vector2 lastKnownPosition;
 
+        private bool pointerCallbacksRegistered;
+
         public const float MinWidth = 250f;
         public const float MaxWidth = 640f;
 
@@ -83,6 +85,9 @@ namespace SymeVex.UIToolkit
 
         private void OnAttachToPanel(AttachToPanelEvent evt)
         {
+            // Callbacks stay on the element across detach, so they are registered only once.
+            if (pointerCallbacksRegistered) return;
+            pointerCallbacksRegistered = true;
             // ノードを押したら最前面に（Group は除外。詳細は BringToFrontOnPointerDown 参照）。
             if (BringToFrontOnPointerDown)
             {
