@@ -23,6 +23,7 @@ namespace SymeVex.UIToolkit
         private NodeProject targetProject;
         private string projectName;
         private bool wasSelected;
+        private NodeBehaviour originalNode;
         
         /// <summary>
         /// Snapshot of one wire touching the deleted node, kept by behaviour reference and port
@@ -40,6 +41,7 @@ namespace SymeVex.UIToolkit
         public DeleteNodeCommand(NodeBehaviour node)
         {
             this.node = node;
+            this.originalNode = node;
             this.nodeType = node.GetType();
             this.targetProject = EdgeManager.instance?.GetActiveProject();
             this.projectName = targetProject?.projectName;
@@ -160,6 +162,13 @@ namespace SymeVex.UIToolkit
                     Debug.LogError($"[DeleteNodeCommand] Failed to restore node of type {nodeType.Name}");
                     return;
                 }
+                
+                foreach (var conn in savedConnections)
+                {
+                    if (ReferenceEquals(conn.fromBehaviour, originalNode)) conn.fromBehaviour = node;
+                    if (ReferenceEquals(conn.toBehaviour, originalNode)) conn.toBehaviour = node;
+                }
+                originalNode = node;
             }
             
             var restoredModule = node as SymeVex.ModularSystemV2.Module;
