@@ -180,7 +180,7 @@ namespace SymeVex.UIToolkit {
         }
 
         private void OnMinimapPointerLeave(PointerLeaveEvent evt) {
-            if (isDragging) {
+            if (isDragging && !this.HasPointerCapture(evt.pointerId)) {
                 isDragging = false;
                 this.ReleasePointer(evt.pointerId);
             }
