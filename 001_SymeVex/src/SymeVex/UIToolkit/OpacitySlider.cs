@@ -108,7 +108,7 @@ namespace SymeVex.UIToolkit
             fillBar.style.height = Length.Percent(percent);
 
             // Update Label
-            valueLabel.text = (value / 100f).ToString("0.00");
+            valueLabel.text = value.ToString("0.00");
         }
 
         public float Value
