@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -5,6 +6,9 @@ namespace SymeVex.UIToolkit
 {
     public static class PopupClamp
     {
+        // The clamp callback currently registered on each popup, so it can be replaced.
+        private static readonly ConditionalWeakTable<VisualElement, EventCallback<GeometryChangedEvent>> s_Handlers =
+            new ConditionalWeakTable<VisualElement, EventCallback<GeometryChangedEvent>>();
         /// <summary>
         /// Positions a popup against its parent but keeps it inside both the parent's
         /// bounds and the panel's visible area, with the given margin.
@@ -73,7 +77,13 @@ namespace SymeVex.UIToolkit
                 box.style.left = Mathf.Clamp(desired.x, minLeft, Mathf.Max(minLeft, maxLeft));
                 box.style.top = Mathf.Clamp(desired.y, minTop, Mathf.Max(minTop, maxTop));
             };
+            if (s_Handlers.TryGetValue(box, out EventCallback<GeometryChangedEvent> previous))
+            {
+                box.UnregisterCallback(previous);
+                s_Handlers.Remove(box);
+            }
             box.RegisterCallback(handler);
+            s_Handlers.Add(box, handler);
         }
     }
 }
