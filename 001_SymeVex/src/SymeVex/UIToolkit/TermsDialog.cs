@@ -26,10 +26,10 @@ namespace SymeVex.UIToolkit
 		private TermsDialogView dialogView;
 
 		/// <summary>
-		/// Initialize runs in Awake so the overlay exists before any Start or UnityEvent calls
-		/// ShowAsync.
+		/// Initialize runs in OnEnable so the overlay exists before any Start or UnityEvent calls
+		/// ShowAsync, and after the document's enable step has built its root.
 		/// </summary>
-		private void Awake()
+		private void OnEnable()
 		{
 			Initialize();
 		}
@@ -43,6 +43,11 @@ namespace SymeVex.UIToolkit
 			}
 
 			var root = uiDocument.rootVisualElement;
+			if (root == null)
+			{
+				Debug.LogError("UIDocument root is not available!");
+				return;
+			}
 
 			// Add StyleSheets
 			if (modalStyleSheet != null)
@@ -64,6 +69,7 @@ namespace SymeVex.UIToolkit
 			}
 
 			// ModalOverlay setup
+			modalOverlay?.RemoveFromHierarchy();
 			modalOverlay = new ModalOverlay();
 			root.Add(modalOverlay);
 		}
