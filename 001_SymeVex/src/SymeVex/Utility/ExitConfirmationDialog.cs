@@ -9,6 +9,20 @@ namespace SymeVex.Utility{
         private void Start()
         {
             isAnswered = false;
+            Application.wantsToQuit += WantsToQuit;
+        }
+
+        private void OnDestroy()
+        {
+            Application.wantsToQuit -= WantsToQuit;
+        }
+
+        private bool WantsToQuit()
+        {
+            if (!isAnswered){
+                OnApplicationQuit();
+            }
+            return isAnswered;
         }
 
         /// <summary>
