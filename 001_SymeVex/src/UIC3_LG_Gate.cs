@@ -90,7 +90,7 @@ public class UIC3_LG_Gate : MonoBehaviour
         }
     }
     /// <summary>
-    /// Returns -1 with no inputs or when a later input is -1. Example: [1,1,0] gives 1, then 1,
+    /// Returns -1 with no inputs or when any input is -1. Example: [1,1,0] gives 1, then 1,
     /// then 0.
     /// </summary>
     public virtual void Solve()
@@ -109,7 +109,7 @@ public class UIC3_LG_Gate : MonoBehaviour
 
         for(int i = 1; i < inputs.Count; i++)
         {
-            if(inputs[i] == -1)
+            if(inputs[i] == -1 || outValue == -1)
             {
                 outValue = -1;
                 return;
