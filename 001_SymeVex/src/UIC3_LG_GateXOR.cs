@@ -53,6 +53,7 @@ public class UIC3_LG_GateXOR : UIC3_LG_Gate
                 bool result = a ^ b;
 
                 outValue = result ? 1 : 0;
+                a = result;
 
             }
         }
