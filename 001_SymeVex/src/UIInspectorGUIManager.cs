@@ -103,11 +103,9 @@ public class UIInspectorGUIManager : MonoBehaviour
                     {
                         foreach (MidiNoteInfomation midiNoteInfo in toggleUIInfo.midiNoteInfoList)
                         {
-                            // Channel and number are checked separately, so a note is skipped
-                            // whenever its channel and its number each already appear somewhere,
-                            // even in different entries; for example Ch1/60 and Ch2/61 already
-                            // listed hide Ch1/61.
-                            if (!noteChannelList.Contains(midiNoteInfo.MidiChannel) || !noteNumList.Contains(midiNoteInfo.noteNum))
+                            // A note is skipped only when the same channel and number pair is
+                            // already listed in one entry.
+                            if (!IsListed(noteChannelList, noteNumList, midiNoteInfo.MidiChannel, midiNoteInfo.noteNum))
                             {
                                 noteChannelList.Add(midiNoteInfo.MidiChannel);
                                 noteNumList.Add(midiNoteInfo.noteNum);
@@ -130,7 +128,7 @@ public class UIInspectorGUIManager : MonoBehaviour
                         foreach (MidiKnobInfomation midiKnobInfo in toggleUIInfo.midiKnobInfoList)
                         {
                             Debug.Log("aiueo" + midiKnobInfo.MidiChannel.ToString() + midiKnobInfo.knobNum.ToString());
-                            if (!knobChannelList.Contains(midiKnobInfo.MidiChannel) || !knobNumList.Contains(midiKnobInfo.knobNum))
+                            if (!IsListed(knobChannelList, knobNumList, midiKnobInfo.MidiChannel, midiKnobInfo.knobNum))
                             {
                                 knobChannelList.Add(midiKnobInfo.MidiChannel);
                                 knobNumList.Add(midiKnobInfo.knobNum);
@@ -185,7 +183,7 @@ public class UIInspectorGUIManager : MonoBehaviour
                     {
                         foreach (MidiNoteInfomation midiNoteInfo in sliderUIInfo.midiNoteInfoList)
                         {
-                            if (noteChannelList.Contains(midiNoteInfo.MidiChannel) && noteNumList.Contains(midiNoteInfo.noteNum))
+                            if (IsListed(noteChannelList, noteNumList, midiNoteInfo.MidiChannel, midiNoteInfo.noteNum))
                             {
                                 Debug.Log("ごりらしいぞ");
                             }
@@ -211,10 +209,10 @@ public class UIInspectorGUIManager : MonoBehaviour
                         // change the source list without breaking this loop.
                         foreach (MidiKnobInfomation midiKnobInfo in sliderUIInfo.midiKnobInfoList.ToArray())
                         {
-                            if (!knobChannelList.Contains(midiKnobInfo.MidiChannel) || !knobNumList.Contains(midiKnobInfo.knobNum))
+                            if (!IsListed(knobChannelList, knobNumList, midiKnobInfo.MidiChannel, midiKnobInfo.knobNum))
                             {
                                 // In add mode a new knob binding gets a new row; in update mode it
-                                // replaces the most recently listed knob row.
+                                // replaces the most recently listed knob row of this slider.
                                 if(isAddMode)
                                 {
                                     knobChannelList.Add(midiKnobInfo.MidiChannel);
@@ -233,14 +231,24 @@ public class UIInspectorGUIManager : MonoBehaviour
                                 }
                                 else
                                 {
-                                    // Marks the last knob row as selected so
-                                    // DeleteMidiInfoContentManager removes that binding. This
-                                    // needs at least one knob row already; with none, the index is
-                                    // -1 and throws.
-                                    knobContentList[knobContentList.Count - 1].GetComponent<Toggle>().isOn = true;
-                                    // This also calls InitInspectorWindow, which clears every list
-                                    // and rebuilds the rows before the code below runs.
-                                    DeleteMidiInfoContentManager();
+                                    // Marks this slider's last knob row as selected so
+                                    // DeleteMidiInfoContentManager removes that binding. With no
+                                    // such row, the binding is only added.
+                                    int lastRow = FindLastKnobRow(sliderUIInfo.midiKnobInfoList);
+                                    if (lastRow >= 0)
+                                    {
+                                        knobContentList[lastRow].GetComponent<Toggle>().isOn = true;
+                                        // This also calls InitInspectorWindow, which clears every list
+                                        // and rebuilds the rows before the code below runs.
+                                        DeleteMidiInfoContentManager();
+                                        // The rebuild put the window into add mode; update mode is kept.
+                                        modeToggle.isOn = false;
+                                    }
+                                    // The rebuild may already have listed this binding.
+                                    if (IsListed(knobChannelList, knobNumList, midiKnobInfo.MidiChannel, midiKnobInfo.knobNum))
+                                    {
+                                        continue;
+                                    }
 
                                     knobChannelList.Add(midiKnobInfo.MidiChannel);
                                     knobNumList.Add(midiKnobInfo.knobNum);
@@ -300,7 +308,7 @@ public class UIInspectorGUIManager : MonoBehaviour
                     {
                         foreach (MidiNoteInfomation midiNoteInfo in buttonUIInfo.midiNoteInfoList)
                         {
-                            if (!noteChannelList.Contains(midiNoteInfo.MidiChannel) || !noteNumList.Contains(midiNoteInfo.noteNum))
+                            if (!IsListed(noteChannelList, noteNumList, midiNoteInfo.MidiChannel, midiNoteInfo.noteNum))
                             {
                                 noteChannelList.Add(midiNoteInfo.MidiChannel);
                                 noteNumList.Add(midiNoteInfo.noteNum);
@@ -320,7 +328,7 @@ public class UIInspectorGUIManager : MonoBehaviour
                         
                         foreach (MidiKnobInfomation midiKnobInfo in buttonUIInfo.midiKnobInfoList)
                         {
-                            if (!knobChannelList.Contains(midiKnobInfo.MidiChannel) || !knobNumList.Contains(midiKnobInfo.knobNum))
+                            if (!IsListed(knobChannelList, knobNumList, midiKnobInfo.MidiChannel, midiKnobInfo.knobNum))
                             {
                                 knobChannelList.Add(midiKnobInfo.MidiChannel);
                                 knobNumList.Add(midiKnobInfo.knobNum);
@@ -373,7 +381,7 @@ public class UIInspectorGUIManager : MonoBehaviour
                     {
                         foreach (MidiNoteInfomation midiNoteInfo in dropdownTMPUIInfo.midiNoteInfoList)
                         {
-                            if (!noteChannelList.Contains(midiNoteInfo.MidiChannel) || !noteNumList.Contains(midiNoteInfo.noteNum))
+                            if (!IsListed(noteChannelList, noteNumList, midiNoteInfo.MidiChannel, midiNoteInfo.noteNum))
                             {
                                 noteChannelList.Add(midiNoteInfo.MidiChannel);
                                 noteNumList.Add(midiNoteInfo.noteNum);
@@ -393,7 +401,7 @@ public class UIInspectorGUIManager : MonoBehaviour
                         
                         foreach (MidiKnobInfomation midiKnobInfo in dropdownTMPUIInfo.midiKnobInfoList)
                         {
-                            if (!knobChannelList.Contains(midiKnobInfo.MidiChannel) || !knobNumList.Contains(midiKnobInfo.knobNum))
+                            if (!IsListed(knobChannelList, knobNumList, midiKnobInfo.MidiChannel, midiKnobInfo.knobNum))
                             {
                                 knobChannelList.Add(midiKnobInfo.MidiChannel);
                                 knobNumList.Add(midiKnobInfo.knobNum);
@@ -492,6 +500,27 @@ public class UIInspectorGUIManager : MonoBehaviour
         // Rebuilding from the mapping data re-indexes the remaining rows.
         InitInspectorWindow();
     }
+    private bool IsListed(List<MidiInputManager.MidiChannel> channelList, List<int> numList, MidiInputManager.MidiChannel channel, int num)
+    {
+        for (int r = 0; r < channelList.Count; r++)
+        {
+            if (channelList[r] == channel && numList[r] == num) return true;
+        }
+        return false;
+    }
+
+    private int FindLastKnobRow(List<MidiKnobInfomation> knobInfoList)
+    {
+        for (int r = knobChannelList.Count - 1; r >= 0; r--)
+        {
+            foreach (MidiKnobInfomation info in knobInfoList)
+            {
+                if (info.MidiChannel == knobChannelList[r] && info.knobNum == knobNumList[r]) return r;
+            }
+        }
+        return -1;
+    }
+
     public void DeleteMidiFromButton()
     {
         DeleteMidiInfoContentManager();
