@@ -253,6 +253,7 @@ namespace GaltaLia
                 Debug.LogWarning($"[FxEffect] Already loaded, call Dispose first");
                 return false;
             }
+            _disposed = false;
 
             // Parse binding
             try
@@ -269,6 +270,14 @@ namespace GaltaLia
 
             ProcessConstantBuffers();
             ProcessTextures();
+
+            // The render event carries 128-byte inline copies of both constant buffers.
+            if (_builtinsSize > 128 || _paramsSize > 128)
+            {
+                _compileError = $"Constant buffer too large (Builtins {_builtinsSize}, Params {_paramsSize}); at most 128 bytes supported";
+                Debug.LogError($"[FxEffect] {_compileError}");
+                return false;
+            }
 
             // Allocate buffers
             _builtinsBuffer = new byte[_builtinsSize];
@@ -483,8 +492,7 @@ namespace GaltaLia
             fixed (float* pdst = &data.paramsData.FixedElementField)
             {
                 // Buffer.MemoryCopy throws when the source size exceeds the 128-byte destination,
-                // so a binding whose Builtins or Params size is above 128 fails here at render
-                // time, not at load.
+                // so Load rejects a binding whose Builtins or Params size is above 128.
                 Buffer.MemoryCopy(builtins, bdst, 128, _builtinsSize);
                 Buffer.MemoryCopy(pms, pdst, 128, _paramsSize);
             }
