@@ -536,6 +536,13 @@ namespace SymeVex.Tests
             read.ReadPixels(new Rect(0, 0, texture.width, texture.height), 0, 0);
             Assert.All(read.GetPixels32(), p => Assert.Equal(new Color32(255, 0, 0, 255), p));
 
+            // a bare file name is found in the library's image folder
+            string name = "tall-" + Guid.NewGuid().ToString("N") + ".png";
+            File.WriteAllBytes(Path.Combine(SymeVex.Content.ContentPathManager.imageFolder, name), new Texture2D(2, 6).EncodeToPNG());
+            Nodes.In(player, "Media Path").Value.Value = name;
+            Harness.Until(() => Nodes.Out(player, "Resolution X").Value.Value is 2);
+            Assert.Equal(6, Nodes.Out(player, "Resolution Y").Value.Value);
+
             // an H.264 clip plays through the engine's video player, which reports its frame size
             string mp4 = Path.Combine(Path.GetDirectoryName(png), "clip.mp4");
             using (var ffmpeg = System.Diagnostics.Process.Start("ffmpeg", $"-v error -f lavfi -i testsrc=size=64x48:rate=30 -t 1 -pix_fmt yuv420p -c:v libx264 \"{mp4}\""))
