@@ -77,9 +77,11 @@ namespace SymeVex.Tests
             string png = Png("red.png", "red"), clip = HapClip("clip.mov");
             string broken = Path.Combine(dir, "drop", "broken.mp4");
             File.WriteAllText(broken, "not a video");
+            string shader = Path.Combine(dir, "drop", "plain.hlsl");
+            File.WriteAllText(shader, "float4 Frag(VsOutput input) : SV_TARGET { return 1; }");
             Harness.Start();
             var browser = Find<ContentsBrowserFactory>().Create();
-            Drop(png, clip, broken);
+            Drop(png, clip, broken, shader);
             Harness.Frames(5);
 
             var image = JsonUtility.FromJson<ImageContent>(File.ReadAllText(CachePath(png)));
@@ -89,6 +91,8 @@ namespace SymeVex.Tests
             Assert.Equal((64, 48, 2000), (video.width, video.height, video.durationMs));
             Assert.True(File.Exists(ContentPathManager.thumbnailFolder + video.thumbnailPath));
             Assert.False(File.Exists(CachePath(broken)));
+            Assert.Equal(ContentType.Shader, JsonUtility.FromJson<ShaderContent>(File.ReadAllText(CachePath(shader))).contentType);
+            Assert.True(File.Exists(ContentPathManager.thumbnailFolder + PathToUniqueStr.ToUnique(shader) + ".jpg"));
             Assert.Contains(errors, e => e.Contains("broken.mp4"));
             Assert.Contains("red", Shown(browser));
             Assert.Contains("clip", Shown(browser));
