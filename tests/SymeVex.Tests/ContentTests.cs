@@ -244,6 +244,16 @@ namespace SymeVex.Tests
             Assert.InRange(PressAndMeasureSpeed(layer, "SpeedDoubleButton"), 1.6f, 2.4f);
             PressAndMeasureSpeed(layer, "SpeedHalfButton");
 
+            // paused, a speed button sets the speed but the clip stays where it is
+            var window = UIManager.instance.Windows[layer.CurrentGuid];
+            UIElementsInput.Click(window.Q<ImageToggle>("PlayToggle"));
+            Assert.False(player.IsPlaying());
+            UIElementsInput.Click(window.Q<LayerButton>("SpeedDoubleButton"));
+            Harness.Frames(2);
+            float paused = player.GetPlaybackPosition();
+            Harness.Frames(10);
+            Assert.Equal(paused, player.GetPlaybackPosition());
+
             player.Play();
             player.SetLoopRange(0.25f, 0.5f);
             player.SeekTo(0.3f);
