@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using SymeVex.Content;
@@ -109,10 +110,15 @@ namespace SymeVex.Tests
         [InlineData("mpeg4", ContentType.VLC)]
         public void ADroppedVideoIsClassifiedByItsCodec(string encoder, ContentType expected)
         {
-            string clip = Make("clip.mp4", $"-f lavfi -i testsrc=size=64x48:rate=30 -t 1 -pix_fmt yuv420p -c:v {encoder}");
+            string clip = Make("clip.mp4", $"-f lavfi -i testsrc=size=64x48:rate=30000/1001 -t 1 -pix_fmt yuv420p -c:v {encoder}");
             Harness.Start();
-            Drop(clip);
+            // on a system whose decimal separator is a comma
+            var (culture, defaultCulture) = (CultureInfo.CurrentCulture, CultureInfo.DefaultThreadCurrentCulture);
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { Drop(clip); }
+            finally { (CultureInfo.CurrentCulture, CultureInfo.DefaultThreadCurrentCulture) = (culture, defaultCulture); }
             Assert.Equal(expected, Find<VirtualFileSystemManager>().GetContent(PathToUniqueStr.ToUnique(clip)).contentType);
+            Assert.Equal(29.97f, JsonUtility.FromJson<VideoContent>(File.ReadAllText(CachePath(clip))).fps);
         }
 
         [Fact]
