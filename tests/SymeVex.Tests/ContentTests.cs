@@ -156,7 +156,7 @@ namespace SymeVex.Tests
 
         /// <summary>Makes the layer the browser's target with its window's preview toggle, then clicks the
         /// content's thumbnail in the browser.</summary>
-        static void AssignByClick(MediaBrowserView browser, Layer.Layer layer, string file)
+        static void AssignByClick(MediaBrowserView browser, Layer.Layer layer, string file, int frames = 3)
         {
             var toggle = UIManager.instance.Windows[layer.CurrentGuid].Q<Toggle>("PreviewToggle");
             UIElementsRuntime.ValidateLayout();
@@ -173,7 +173,7 @@ namespace SymeVex.Tests
                 UIElementsRuntime.ValidateLayout();
             }
             UIElementsInput.Click(label);
-            Harness.Frames(3);
+            Harness.Frames(frames);
         }
 
         [Fact]
@@ -279,6 +279,12 @@ namespace SymeVex.Tests
             Assert.InRange(player.GetPlaybackPosition(), 0.8f, 0.85f);
             var saved = PolymorphicContentData.FromCacheJson(File.ReadAllText(CachePath(clip)));
             Assert.Equal(0.8f, saved.HotCues[3].position);
+
+            // given again, then the reset button while it still loads: the layer stays empty for the next save
+            AssignByClick(browser, layer, clip, 0);
+            UIElementsInput.Click(UIManager.instance.Windows[layer.CurrentGuid].Q<LayerButton>("ContentResetButton"));
+            Harness.Frames(10);
+            Assert.Equal("", ((Layer.Layer.LayerData)layer.GetLayerData()).currentContentDataCachePath);
 
             // a clip that can no longer be read is reported when it is given again, not waited for
             File.WriteAllText(clip, "not a video");
