@@ -49,6 +49,22 @@ namespace SymeVex.Tests
         }
 
         [Fact]
+        public void EveryChildOfAGroupSitsOneLevelBelowIt()
+        {
+            Harness.Start();
+            Harness.ChooseMenu("Layer", "New Layer");
+            Harness.ChooseMenu("Layer", "New Layer");
+            Harness.ChooseMenu("Layer", "New Group Layer");
+            Harness.Frames(2);
+            var ids = Find<LayerStructureManager>().LayerTree.Select(l => l.CurrentGuid).ToArray();
+            var commands = Find<LayerStructureManagerCommandHandler>();
+            commands.AddChild(ids[0], ids[2]);
+            commands.AddChild(ids[1], ids[2]);
+            Harness.Frames(1);
+            Assert.Equal(new[] { "Layer_0:1", "Layer_1:1" }, Tree().Where(row => row.StartsWith("Layer_")).OrderBy(row => row));
+        }
+
+        [Fact]
         public void LayerWindowValuesReachTheLayerAndTheCompositorDraws()
         {
             Harness.Start();
