@@ -42,6 +42,10 @@ namespace SymeVex.Tests
             var light = simulator.GetComponentsInChildren<SimulatedFixtureLight>().Single();
             Assert.Equal(0.2f, light.dimmer, 3);
             Assert.Equal(new Color(1, 0, 0.4f, 1), light.color);
+            // a mode may leave a slot unused (null): the channels after it sit one address later
+            simulator.CreateLight("gap", new FixtureLightData { fixtureJson = RgbPar.Replace("[\"Dimmer\",", "[\"Dimmer\",null,"), startAddress = 10 });
+            Assert.Equal(new Color(0, 0.4f, 0, 1), simulator.GetComponentsInChildren<SimulatedFixtureLight>().Single(l => l.name == "FixtureLight_gap").color);
+            simulator.RemoveLight("gap");
 
             // two OFL Fixture nodes (Red, Green, Blue at 1 and 4) on one universe: each light follows its own node
             string file = Path.Combine(dir, "rgb.json"), graph = Path.Combine(dir, "dmx.node");
