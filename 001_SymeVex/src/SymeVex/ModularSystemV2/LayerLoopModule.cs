@@ -506,7 +506,7 @@ namespace SymeVex.ModularSystemV2
                 int newIndex = layerDropdown.choices.IndexOf(evt.newValue);
                 if (newIndex >= 0)
                 {
-                    selectedLayerIndex.Value = newIndex;
+                    selectedLayerIndex.SetValueAndForceNotify(newIndex);
                 }
             });
 
