@@ -366,7 +366,7 @@ namespace SymeVex.ModularSystemV2
                 // The chosen name is mapped back by position, so two layers with the same name
                 // resolve to the first match.
                 var idx = layerDropdown.choices.IndexOf(evt.newValue);
-                if (idx >= 0) selectedLayerIndex.Value = idx;
+                if (idx >= 0) selectedLayerIndex.SetValueAndForceNotify(idx);
             });
 
             // 포인터가 들어오면 목록 갱신
