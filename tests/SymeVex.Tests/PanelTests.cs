@@ -111,7 +111,12 @@ namespace SymeVex.Tests
 
             SaveThenLoadInNewSession(file);
             var loaded = Edge.ProjectManager.ActiveProject.modules.OfType<SliderModule>().Single();
-            Assert.True(Edge.ControlPanels.controlPanels.Single().HasControlsFor(loaded));
+            var restoredPanel = Edge.ControlPanels.controlPanels.Single();
+            Assert.True(restoredPanel.HasControlsFor(loaded));
+
+            // the control's remove button takes it out of the panel, so it is not saved again
+            UIElementsInput.Click(restoredPanel.Query<Button>().ToList().First(b => b.text == "×"));
+            Assert.False(restoredPanel.HasControlsFor(loaded));
         }
     }
 }
