@@ -331,6 +331,9 @@ namespace SymeVex.Tests
             Set(path, "Path", "a.b[");                   // not a path: nothing is found
             Assert.Equal(("", false), (Read(path, "Out"), Read(path, "Found")));
             Assert.Contains(path.GeneratedNode.Query<Label>().ToList(), l => l.text.StartsWith("パス不正"));  // reported as a bad path
+            Set(json, "In", "{\"a\":{\"b\":[1,2.5]},\"t\":\"2024-05-06T07:08:09Z\"}");
+            Set(path, "Path", "t");                      // a date string keeps its own text
+            Assert.Equal("2024-05-06T07:08:09Z", Read(path, "Out"));
             Set(path, "Path", "a.b[0]");
 
             var http = Create("HttpRequest");
