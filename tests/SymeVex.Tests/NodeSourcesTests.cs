@@ -379,6 +379,13 @@ namespace SymeVex.Tests
             Assert.Equal(0.25f, first.currentOpacity.Value);
             Assert.Equal(0f, second.currentOpacity.Value); // a new layer starts transparent
 
+            // Layer In/Out: a texture on In becomes the chosen layer's content
+            var inOut = Nodes.Add<LayerInOutModule>();
+            var inOutLayers = inOut.GeneratedNode.Q<DropdownField>();
+            inOutLayers.value = inOutLayers.choices[0];
+            Nodes.In(inOut, "RenderTexture Input").Value.Value = new RenderTexture(8, 8, 0);
+            Assert.IsType<Content.CustomContentData>(first.CurrentContent);
+
             var select = Nodes.Add<LayerSelectModule>();
             var position = Nodes.Add<LayerPositionModule>();
             Nodes.Connect(select, "Layer", position, "Layer");
