@@ -139,6 +139,10 @@ namespace SymeVex.Tests
             browser.SelectFolderByName("Loops");
             Harness.Frames(2);
             Assert.Equal(new[] { "b2", "b10" }, Shown(browser).Where(t => t.StartsWith("b")));
+            // a saved Media Browser Index node comes back on its folder and index
+            var index = Nodes.Load<ModularSystemV2.MediaBrowserIndexModule>(typeof(ModularSystemV2.MediaBrowserIndexModule).FullName,
+                new ModularSystemV2.MediaBrowserIndexModule.MediaBrowserIndexModuleData { index = 1, folderGuid = folder.guid });
+            Assert.Equal((1, vfs.GetFolderContents(folder)[1].SourceFilePath), (index.currentIndex.Value, Nodes.Out(index, "File Path").Value.Value));
             // saved and read back (the autosave does the same on the program's main thread)
             vfs.SaveVFS();
             vfs.LoadVFS();
