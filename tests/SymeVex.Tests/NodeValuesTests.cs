@@ -286,6 +286,12 @@ namespace SymeVex.Tests
             Assert.Equal(Mathf.FloorToInt((Time.time - start) * 8f), Read(clock, "Count"));
             Assert.Equal((1, 0f, 1f), (done(), Read(countdown, "Remaining"), Read(countdown, "Progress")));
 
+            var sequencer = ModuleFactory.instance.CreateModule<StepSequencerModule>();
+            Set(sequencer, "BPM", 60f);
+            Set(sequencer, "Toggle Play", true);            // the first step comes a beat after play
+            Harness.Frames(3);
+            Assert.Equal(0, sequencer.currentStep.Value);
+
             var tap = Create("TapTempo");
             var taps = new List<float>();
             for (int i = 0; i < 4; i++)
