@@ -35,6 +35,7 @@ namespace SymeVex.UIToolkit
             get => port;
             set
             {
+                disposables.Clear();
                 port = value;
                 if (port == null)
                 {
