@@ -36,6 +36,7 @@ namespace SymeVex.UIToolkit
             get => port;
             set
             {
+                disposables.Clear();
                 port = value;
                 if (port == null)
                 {
