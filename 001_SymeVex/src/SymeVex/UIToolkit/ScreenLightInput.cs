@@ -32,6 +32,7 @@ namespace SymeVex.UIToolkit
             get => port;
             set
             {
+                disposables.Clear();
                 port = value;
                 if (port == null) return;
 
