@@ -171,6 +171,26 @@ namespace SymeVex.Tests
         }
 
         [Fact]
+        public void TwoSlotsOfAnAppKeepEachOthersStorageKeys()
+        {
+            var runtime = Start();
+            string folder = MakeApp("pair", "<html></html>");
+            File.WriteAllText(Path.Combine(folder, SynapseAppProject.ManifestFileName), "{\"id\":\"pair\",\"name\":\"pair\",\"multiInstance\":true}");
+            Listed(runtime, folder);
+            Harness.ChooseMenu("Apps", "pair — New Slot");
+            Harness.Until(() => runtime.InstancesForApp("pair").Count(i => i.State.Value == SynapseAppState.Running) == 1);
+            Harness.ChooseMenu("Apps", "pair — New Slot");
+            Harness.Until(() => runtime.InstancesForApp("pair").Count(i => i.State.Value == SynapseAppState.Running) == 2);
+            var pages = runtime.InstancesForApp("pair").Select(Page).ToList();
+            Ask(pages[0], "storage.get", new JObject { ["key"] = "a" });
+            Ask(pages[1], "storage.get", new JObject { ["key"] = "b" });
+
+            Ask(pages[0], "storage.set", new JObject { ["key"] = "a", ["value"] = 1 });
+            Ask(pages[1], "storage.set", new JObject { ["key"] = "b", ["value"] = 2 });
+            Assert.Equal(new[] { "a", "b" }, new AppStorage("pair").Keys());
+        }
+
+        [Fact]
         public void ASavedFileReloadsTheAppAndTheHubConsoleShowsThePageConsole()
         {
             var runtime = Start();
