@@ -216,6 +216,26 @@ namespace SymeVex.Tests
         }
 
         [Fact]
+        public void SelectAllAndDeleteInsideAGroupLeaveTheOuterGraph()
+        {
+            Start();
+            Place<FloatModule>(20, 20);
+            var add = Place<AddFloatModule>(400, 100);
+            var grouping = GroupSelectionCommand.ExecuteFor(new List<Module> { add }).GetAwaiter();
+            Harness.Until(() => grouping.IsCompleted);
+            var root = Active;
+            root.modules.OfType<GroupModule>().Single().EnterGroup();
+            Harness.Frames(1);
+
+            UIElementsInput.Click(Panel, Canvas(5, 5)); // an empty spot: nothing selected
+            Input.StandInPress(KeyCode.LeftControl, KeyCode.A);
+            Harness.Frames(2);
+            Input.StandInPress(KeyCode.Delete);
+            Harness.Frames(2);
+            Assert.Equal(new[] { "FloatModule", "GroupModule" }, root.modules.Where(m => m).Select(m => m.GetType().Name).OrderBy(s => s));
+        }
+
+        [Fact]
         public void DeletionIsUndoneAndRedone()
         {
             Start();
