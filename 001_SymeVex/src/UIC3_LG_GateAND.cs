@@ -14,7 +14,7 @@ public class UIC3_LG_GateAND : UIC3_LG_Gate
     }
 
     /// <summary>
-    /// Gives -1 when there are no inputs or a later input is -1. Otherwise it is 1 only if all
+    /// Gives -1 when there are no inputs or any input is -1. Otherwise it is 1 only if all
     /// inputs are 1.
     /// </summary>
     public override void Solve()
@@ -33,7 +33,7 @@ public class UIC3_LG_GateAND : UIC3_LG_Gate
 
         for(int i = 1; i < inputs.Count; i++)
         {
-            if(inputs[i] == -1)
+            if(inputs[i] == -1 || outValue == -1)
             {
                 outValue = -1;
                 return;
