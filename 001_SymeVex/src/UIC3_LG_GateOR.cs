@@ -27,10 +27,10 @@ public class UIC3_LG_GateOR : UIC3_LG_Gate
             return;
         }
 
-        // Returns -1 as soon as a later input is -1, even if a 1 was already seen.
+        // Returns -1 as soon as any input is -1, even if a 1 was already seen.
         for(int i = 1; i < inputs.Count; i++)
         {
-            if(inputs[i] == -1)
+            if(inputs[i] == -1 || outValue == -1)
             {
                 outValue = -1;
                 return;
