@@ -202,6 +202,14 @@ namespace SymeVex.Tests
             var before = view.GetPanOffset();
             UIElementsInput.Click(Panel, Edge.Minimap.worldBound.center); // the minimap moves the view
             Assert.NotEqual(before, view.GetPanOffset());
+            // a drag on the minimap keeps moving the view after the pointer passes its edge
+            var map = Edge.Minimap.worldBound;
+            UIElementsInput.PointerDown(Panel, map.center);
+            UIElementsInput.PointerMove(Panel, new Vector2(map.xMin - 20, map.center.y));
+            before = view.GetPanOffset();
+            UIElementsInput.PointerMove(Panel, new Vector2(map.xMin - 60, map.center.y));
+            UIElementsInput.PointerUp(Panel, new Vector2(map.xMin - 60, map.center.y));
+            Assert.NotEqual(before, view.GetPanOffset());
 
             // a group is entered and left again with "↑ Up"
             var grouping = GroupSelectionCommand.ExecuteFor(new List<Module> { add }).GetAwaiter();
