@@ -76,6 +76,7 @@ namespace SymeVex.Tests
 
             var window = UIManager.instance.Windows[front.CurrentGuid];
             window.Q<OpacitySlider>("OpacitySlider").Value = 0.5f;
+            Assert.Contains("0.50", window.Q<OpacitySlider>("OpacitySlider").Query<Label>().ToList().Select(l => l.text)); // its readout
             window.Q<LayerDropdown>("BlendDropdown").Dropdown.value = "Multiply";
             var properties = window.Q<LayerPropertiesPanel>();
             properties.PosX.value = 100;
