@@ -334,8 +334,8 @@ namespace SymeVex.Render3D
             EnsureResources();
             cmd.Clear();
             cmd.SetRenderTarget(rt);
-            // Depth is cleared to the far value, which is 0 under reversed-Z and 1 otherwise.
-            cmd.ClearRenderTarget(true, true, new Color(0.05f, 0.05f, 0.06f), SystemInfo.usesReversedZBuffer ? 0f : 1f);
+            // Depth is cleared to the far value, given as 1 because the engine remaps it for reversed-Z.
+            cmd.ClearRenderTarget(true, true, new Color(0.05f, 0.05f, 0.06f), 1f);
             Graphics.ExecuteCommandBuffer(cmd);
         }
 
@@ -362,7 +362,7 @@ namespace SymeVex.Render3D
         {
             cmd.Clear();
             cmd.SetRenderTarget(rt);
-            cmd.ClearRenderTarget(true, true, new Color(0.05f, 0.05f, 0.06f), SystemInfo.usesReversedZBuffer ? 0f : 1f);
+            cmd.ClearRenderTarget(true, true, new Color(0.05f, 0.05f, 0.06f), 1f);
             // The projection is converted for rendering into a texture, since the target is rt
             // rather than the screen.
             cmd.SetViewProjectionMatrices(cam.GetViewMatrix(), GL.GetGPUProjectionMatrix(cam.GetProjectionMatrix(NodePreviewUI.Width / (float)NodePreviewUI.Height), true));
