@@ -255,7 +255,7 @@ namespace SymeVex.UIToolkit
             }
             // Keystrokes aimed at text inputs are left to them; the type-name checks also catch
             // input elements that are not TextField subclasses.
-            if (evt.target is TextField || evt.target is TextElement
+            if (evt.target is TextField
                 || (evt.target?.GetType().Name ?? string.Empty).Contains("TextInput")
                 || (evt.target?.GetType().Name ?? string.Empty).Contains("Field"))
             {

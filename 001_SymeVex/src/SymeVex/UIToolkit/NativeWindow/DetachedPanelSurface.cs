@@ -406,7 +406,7 @@ namespace SymeVex.UIToolkit.NativeWindow
 
         private static bool IsTextEditing(VisualElement e)
         {
-            if (e is TextField || e is TextElement) return true;
+            if (e is TextField) return true;
             string typeName = e.GetType().Name;
             // Besides the direct type checks, internal text types are matched by name, since they
             // cannot be named as types here.
