@@ -209,7 +209,7 @@ namespace SymeVex.ModularSystemV2
 
             layerDropdown.RegisterValueChangedCallback(evt =>
             {
-                selectedLayerIndex.Value = layerDropdown.index;
+                selectedLayerIndex.SetValueAndForceNotify(layerDropdown.index);
             });
 
             // Layers can be added or renamed while the node exists, so the cameras and choices are

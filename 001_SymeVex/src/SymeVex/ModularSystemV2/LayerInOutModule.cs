@@ -304,7 +304,7 @@ namespace SymeVex.ModularSystemV2
                 int value = layerDropdown.choices.IndexOf(evt.newValue);
                 if (value >= 0)
                 {
-                    selectedIndex.Value = value;
+                    selectedIndex.SetValueAndForceNotify(value);
                 }
             });
             

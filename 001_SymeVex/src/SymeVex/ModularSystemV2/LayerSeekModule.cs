@@ -301,7 +301,7 @@ namespace SymeVex.ModularSystemV2
                 // one.
                 int idx = layerDropdown.choices.IndexOf(evt.newValue);
                 if (idx >= 0)
-                    selectedLayerIndex.Value = idx;
+                    selectedLayerIndex.SetValueAndForceNotify(idx);
             });
 
             // The layer list is refreshed on hover so layers added or removed since creation show

@@ -250,7 +250,7 @@ namespace SymeVex.ModularSystemV2
             layerDropdown.RegisterValueChangedCallback((evt) =>
             {
                 int index = layerDropdown.choices.IndexOf(evt.newValue);
-                if (index >= 0) selectedLayerIndex.Value = index;
+                if (index >= 0) selectedLayerIndex.SetValueAndForceNotify(index);
             });
 
             layerDropdown.RegisterCallback<PointerEnterEvent>((evt) =>

@@ -303,7 +303,7 @@ namespace SymeVex.ModularSystemV2
                 var index = layerDropdown.choices.IndexOf(evt.newValue);
                 if (index >= 0)
                 {
-                    selectedLayerIndex.Value = index;
+                    selectedLayerIndex.SetValueAndForceNotify(index);
                 }
             });
 

@@ -340,7 +340,7 @@ namespace SymeVex.ModularSystemV2
                 // Picking the "No Layers" placeholder maps to index 0, which OnDropdownChange
                 // ignores while the layer list is empty.
                 int idx = layerDropdown.choices.IndexOf(evt.newValue);
-                if (idx >= 0) selectedLayerIndex.Value = idx;
+                if (idx >= 0) selectedLayerIndex.SetValueAndForceNotify(idx);
             });
             // Refresh dropdown when the pointer enters it so newly-added layers appear.
             layerDropdown.RegisterCallback<PointerEnterEvent>(evt => { UpdateLayerAPIs(); });
