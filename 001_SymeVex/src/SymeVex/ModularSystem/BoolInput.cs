@@ -76,6 +76,7 @@ namespace SymeVex.ModularSystem
 
         protected override void OnDestroy()
         {
+            foreach (var disposable in disposableList) disposable.Dispose();
             inputBoolSubject.Dispose();
         }
     }

@@ -68,6 +68,7 @@ namespace SymeVex.ModularSystem
 
         protected override void OnDestroy()
         {
+            foreach (var disposable in disposableList) disposable.Dispose();
             inputFloatSubject.Dispose();
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UniRx;
 using RendaRo;
@@ -100,6 +101,7 @@ namespace SymeVex.ModularSystem
 
         protected override void OnDestroy()
         {
+            foreach (var disposable in disposableList.Concat(disposableList2).Concat(disposableList3)) disposable.Dispose();
             inputMatListAddSubject.Dispose();
             inputMatListRemoveSubject.Dispose();
             boolSubject.Dispose();

@@ -47,6 +47,7 @@ namespace SymeVex.ModularSystem
 
         protected override void OnDestroy()
         {
+            foreach (var disposable in disposableList) disposable.Dispose();
             inputRenderTextureSubject.Dispose();
         }
     }

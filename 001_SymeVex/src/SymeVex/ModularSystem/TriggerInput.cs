@@ -82,6 +82,7 @@ namespace SymeVex.ModularSystem
 
         protected override void OnDestroy()
         {
+            foreach (var disposable in disposableList) disposable.Dispose();
             inputTriggerSubject.Dispose();
         }
     }

@@ -88,6 +88,7 @@ namespace SymeVex.ModularSystem
 
         protected override void OnDestroy()
         {
+            foreach (var disposable in disposableList) disposable.Dispose();
             inputVector4Subject.Dispose();
         }
     }
