@@ -37,9 +37,9 @@ namespace SymeVex.Content
         private string ResolveFilePath(string filePath, string baseFolder)
         {
             // An absolute or already-valid path wins; only a bare file name falls through to
-            // baseFolder. Plain concatenation means baseFolder must end with a separator.
+            // baseFolder, joined with a single separator.
             if (File.Exists(filePath)) return filePath;
-            string candidate = baseFolder + filePath;
+            string candidate = baseFolder + "/" + filePath.TrimStart('/', '\\');
             return File.Exists(candidate) ? candidate : null;
         }
 
