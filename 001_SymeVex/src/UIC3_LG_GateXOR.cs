@@ -14,8 +14,7 @@ public class UIC3_LG_GateXOR : UIC3_LG_Gate
         GetInputs();
 
         bool a;
-        // With no inputs the output is -1. The first input counts as true only when it is 1, so a
-        // -1 there reads as false.
+        // With no inputs the output is -1. The first input counts as true only when it is 1.
         if (inputs.Count > 0)
         {
             a = inputs[0] switch
@@ -31,11 +30,11 @@ public class UIC3_LG_GateXOR : UIC3_LG_Gate
             outValue = -1;
             return;
         }
-        // A -1 on any later input makes the output -1. With a single input this loop does not run,
+        // A -1 on any input makes the output -1. With a single input this loop does not run,
         // and outValue keeps its previous value.
         for (int i = 1; i < inputs.Count; i++)
         {
-            if (inputs[i] == -1)
+            if (inputs[i] == -1 || inputs[0] == -1)
             {
                 outValue = -1;
                 return;
