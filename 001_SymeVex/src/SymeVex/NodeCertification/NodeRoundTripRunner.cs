@@ -274,7 +274,7 @@ namespace SymeVex.NodeCertification
                 try { RunAlphaConvertShaderChecks(); }
                 catch (Exception ex) { report.AddFailure("AlphaConvert.Unhandled", ex.ToString()); }
 
-                try { await RunFieldWave4RoundTrip(); }
+                try { await RunFieldFlowRoundTrip(); }
                 catch (Exception ex) { report.AddFailure("FieldWave4.Unhandled", ex.ToString()); }
 
                 try { await RunTemporalWarpRoundTrip(); }

@@ -12,7 +12,7 @@ namespace SymeVex.NodeCertification
 {
     public partial class NodeRoundTripRunner : MonoBehaviour
     {
-        private async UniTask RunFieldWave4RoundTrip()
+        private async UniTask RunFieldFlowRoundTrip()
         {
             var edgeManager = EdgeManager.instance;
             var projectManager = edgeManager.projectManager;
