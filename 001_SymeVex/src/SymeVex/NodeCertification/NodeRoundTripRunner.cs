@@ -510,8 +510,7 @@ namespace SymeVex.NodeCertification
                 RequireModuleLabel(loadedAdsr, "RoundTrip ADSR", "Signal.ADSR");
                 RequireModuleLabel(loadedCurve, "RoundTrip Curve", "Signal.Curve");
 
-                ADSRModule loadedADSR = loadedAdsr;
-                Port gatePort = loadedADSR.GeneratedNode.FindPort("Gate", false);
+                Port gatePort = loadedAdsr.GeneratedNode.FindPort("Gate", false);
                 RequireNotNull(gatePort, "ADSR input port 'Gate' was not found.");
                 // The gate is forced true three times; only the first, a false-to-true change, may
                 // set the open time. The two repeat sends keep the value true, so if they move
@@ -519,13 +518,13 @@ namespace SymeVex.NodeCertification
                 // rising edge.
                 gatePort.Value.SetValueAndForceNotify(true);
                 await UniTask.DelayFrame(2);
-                float openedAt = loadedADSR.GateOpenTimeForTest;
+                float openedAt = loadedAdsr.GateOpenTimeForTest;
                 gatePort.Value.SetValueAndForceNotify(true);
                 gatePort.Value.SetValueAndForceNotify(true);
                 await UniTask.DelayFrame(2);
                 // Compared against the time captured after the first send, so any retrigger from
                 // the repeated true values shows up as a different float here.
-                CheckFloat("Signal.ADSR.GateRisingEdgeOnly", openedAt, loadedADSR.GateOpenTimeForTest);
+                CheckFloat("Signal.ADSR.GateRisingEdgeOnly", openedAt, loadedAdsr.GateOpenTimeForTest);
                 // Leaves the gate closed so the loaded ADSR is not left mid-envelope while the
                 // project is torn down.
                 gatePort.Value.SetValueAndForceNotify(false);
