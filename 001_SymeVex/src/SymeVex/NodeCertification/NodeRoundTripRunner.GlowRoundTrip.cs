@@ -390,7 +390,7 @@ namespace SymeVex.NodeCertification
             var source = new Texture2D(size, size, TextureFormat.RGBA32, false);
             // New Color32 entries are all zero, which gives the fully transparent background.
             var pixels = new Color32[size * size];
-            var opaqueWhite = new Color32((byte)255, (byte)255, (byte)255, (byte)255);
+            var opaqueWhite = new Color32(255, 255, 255, 255);
             // Integer division; when size - dotSize is odd, the dot sits half a pixel toward the
             // low corner.
             var start = (size - dotSize) / 2;
