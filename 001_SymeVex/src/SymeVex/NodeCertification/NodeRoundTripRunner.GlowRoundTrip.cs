@@ -59,7 +59,7 @@ namespace SymeVex.NodeCertification
             // change with them.
             const float DotSpan = 0.015625f;
 
-            var ringScale = new Vector2(0.015625f, DotSpan);
+            var ringScale = new Vector2(DotSpan, DotSpan);
             // Gives x = 0.4921875 + 0.015625 + 0.00390625 = 0.51171875, which is pixel 262 at
             // 512px. That is just outside the dot, which ends at pixel 260, so this sample sees
             // only spilled glow.
