@@ -11,7 +11,7 @@ namespace SymeVex.UIToolkit.NativeWindow
     /// SetScreenToPanelSpaceFunction. Drag the test boxes in the texture (primary acceptance),
     /// F9 toggles the display canvas.
     /// </summary>
-    public sealed class Step0DetachHarness : MonoBehaviour
+    public sealed class DetachedPanelTextureHarness : MonoBehaviour
     {
         [SerializeField] private int width = 400;
         [SerializeField] private int height = 300;
