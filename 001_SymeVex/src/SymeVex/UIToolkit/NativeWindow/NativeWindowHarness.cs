@@ -14,7 +14,7 @@ namespace SymeVex.UIToolkit.NativeWindow
     ///
     /// This rides on Unity's own main loop (Update + LateUpdate).
     /// </summary>
-    public sealed class Step1NativeWindowHarness : MonoBehaviour
+    public sealed class NativeWindowHarness : MonoBehaviour
     {
         [SerializeField] private int width = 400;
         [SerializeField] private int height = 300;
