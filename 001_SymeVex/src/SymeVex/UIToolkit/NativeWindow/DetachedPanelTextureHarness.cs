@@ -6,7 +6,7 @@ using UnityEngine.UIElements;
 namespace SymeVex.UIToolkit.NativeWindow
 {
     /// <summary>
-    /// 0a.4 proof on the SYNAPSE-sim (NOT UWC): detach a real UI Toolkit panel to a Unity
+    /// Proof on the SYNAPSE-sim (NOT UWC): detach a real UI Toolkit panel to a Unity
     /// RenderTexture, project it onto a uGUI RawImage, and run it interactively via
     /// SetScreenToPanelSpaceFunction. Drag the test boxes in the texture (primary acceptance),
     /// F9 toggles the display canvas.
@@ -42,7 +42,7 @@ namespace SymeVex.UIToolkit.NativeWindow
 
             if (useInjection)
             {
-                // 0b: synthetic injection; no screen-space → panel-space function at all.
+                // Synthetic injection; no screen-space → panel-space function at all.
                 Debug.Log("[Step0] Ready (INJECTION / 0b). Drag the boxes; synthetic events drive the panel.");
                 return;
             }
@@ -58,7 +58,7 @@ namespace SymeVex.UIToolkit.NativeWindow
             if (useInjection) DriveInjection();
         }
 
-        // 0b: hand-written pointer→event injection (the function that becomes PointerDown/
+        // Hand-written pointer→event injection (the function that becomes PointerDown/
         // Move/Up FORWARDING events when the whole-screen capture goes native). RenderTexture
         // space is PanelSettings' coordinate space here (scaleMode ConstantPixelSize, scale 1),
         // so the panel-space position is just the mouse-over-RawImage u/v scaled to the texture.
