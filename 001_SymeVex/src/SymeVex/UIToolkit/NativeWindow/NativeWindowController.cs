@@ -8,12 +8,12 @@ using UnityEngine.UIElements;
 namespace SymeVex.UIToolkit.NativeWindow
 {
     /// <summary>
-    /// One native OS window hosting a live DetachedPanelSurface (phase-1 UI crossover) —
+    /// One native OS window hosting a live DetachedPanelSurface (the UI crossover) —
     /// the native counterpart of UWC.UWCWindow IpcProvider (the window + surface only).
-    /// Pump() ingests OS input up the crossover (0b); Present() carries the surface down
+    /// Pump() ingests OS input up the crossover; Present() carries the surface down
     /// to the native window: GPU path when the plugin supports it (zero per-frame CPU copy —
     /// the RT native pointer rides into plugin event 1), sync/async readback fallback
-    /// otherwise (uWidgets G7).
+    /// otherwise.
     /// </summary>
     public sealed class NativeWindowController : IDisposable
     {
@@ -71,7 +71,7 @@ namespace SymeVex.UIToolkit.NativeWindow
 
         /// <summary>Move/resize the native window (screen-space pixels, client-area
         /// semantics). No-op when invalid. The plugin move/resize path re-entrancy
-        /// case (uWidgets G2) belongs to 0d — not hit by this product's window set.</summary>
+        /// case is not hit by this product's window set.</summary>
         public void SetNativeRect(RectInt r)
         {
             if (_win != IntPtr.Zero) NativeWindowPlugin.NW_SetWindowRect(_win, r.x, r.y, r.width, r.height);
@@ -107,7 +107,7 @@ namespace SymeVex.UIToolkit.NativeWindow
             {
                 // Zero-copy path: the window owns the swap chain + D3D12 queue; it blits
                 // the Unity RT's native texture pointer (passed per issue — the RT may be
-                // recreated on resize, 0c/uWidgets §1 note 10) directly into a back buffer.
+                // recreated on resize) directly into a back buffer.
                 _gpuCb = new UnityEngine.Rendering.CommandBuffer { name = "NativeWindow GPU Present" };
             }
             else
@@ -220,10 +220,10 @@ namespace SymeVex.UIToolkit.NativeWindow
             if (_async) PresentAsync(); else PresentSync();
         }
 
-        // GPU path (0a-native phase 2b): the window blits the RT's native D3D12 texture
+        // GPU path: the window blits the RT's native D3D12 texture
         // straight into the window back buffer — no GPU→CPU readback, no pinned byte[],
         // no per-frame StretchDIBits. Ordering is free: the plugin waits on the exact
-        // submitted command list (ID3D12Fence, 0a success-criteria item 2).
+        // submitted command list (ID3D12Fence).
         private void PresentGpu()
         {
             var rt = _surface.RenderTexture;
