@@ -69,14 +69,14 @@ namespace SymeVex.UIToolkit.NativeWindow
             // only a button release is passed on, so a drag still ends.
             if (!TryMouseToPanel(out var panelPos))
             {
-                if (Input.GetMouseButtonUp(0)) _surface.InjectPointerUp(panelPos, 0, (EventModifiers)0);
+                if (Input.GetMouseButtonUp(0)) _surface.InjectPointerUp(panelPos, 0, EventModifiers.None);
                 return;
             }
-            if (Input.GetMouseButtonDown(0)) _surface.InjectPointerDown(panelPos, 0, (EventModifiers)0);
+            if (Input.GetMouseButtonDown(0)) _surface.InjectPointerDown(panelPos, 0, EventModifiers.None);
             // The move is sent every frame with the left-button mask so a drag follows the cursor
             // between the down and the up.
-            _surface.InjectPointerMove(panelPos, Input.GetMouseButton(0) ? 1 : 0, (EventModifiers)0);
-            if (Input.GetMouseButtonUp(0)) _surface.InjectPointerUp(panelPos, 0, (EventModifiers)0);
+            _surface.InjectPointerMove(panelPos, Input.GetMouseButton(0) ? 1 : 0, EventModifiers.None);
+            if (Input.GetMouseButtonUp(0)) _surface.InjectPointerUp(panelPos, 0, EventModifiers.None);
         }
 
         private bool TryMouseToPanel(out Vector2 panelPos)
