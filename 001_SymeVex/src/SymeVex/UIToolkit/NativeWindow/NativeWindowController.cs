@@ -207,7 +207,7 @@ namespace SymeVex.UIToolkit.NativeWindow
                     case 5:   // char
                         char c = (char)ev.button;
                         // VK_RETURN arrives here too (IME enabled): suppress the duplicate.
-                        if (c >= 0x20) _surface.InjectKeyDown(c, KeyCode.None, (EventModifiers)0);
+                        if (c >= 0x20) _surface.InjectKeyDown(c, KeyCode.None, EventModifiers.None);
                         break;
                 }
             }
