@@ -7,7 +7,7 @@ using SymeVex.UIToolkit;
 namespace SymeVex.ModularSystemV2
 {
     /// <summary>
-    /// 値を切り替えるトグルパッド（design.md D6）。押すと approximately(value, onValue) で分岐して
+    /// 値を切り替えるトグルパッド。押すと approximately(value, onValue) で分岐して
     /// on/off 値に切り替え、approximately(value, onValue) なら点灯色で表示する。型ごとにコンストラクタが異なる：
     /// FloatEndpoint = data.onValue/offValue（float 比較）、IntEndpoint = data.onValue/offValue を int 化、
     /// ColorEndpoint = data.onColor/offColor（Color 比較）を使う。
