@@ -7,7 +7,7 @@ using SymeVex.UIToolkit;
 
 namespace SymeVex.ModularSystemV2
 {
-    /// <summary>Float スロットの実行時プロキシ。ウィジェットは特定エンドポイント型に依存しない（design.md D4/D7）。</summary>
+    /// <summary>Float スロットの実行時プロキシ。ウィジェットは特定エンドポイント型に依存しない。</summary>
     internal sealed class FloatSlotAccessor
     {
         public Func<float> Get;
@@ -76,7 +76,7 @@ namespace SymeVex.ModularSystemV2
     }
 
     /// <summary>
-    /// 2 軸ジョイスティック（design.md D6・Requirement: XYPad Widget の表示とドラッグ）。
+    /// 2 軸ジョイスティック。
     /// X 値を主スロットの FloatEndpoint / IntEndpoint に bind、
     /// Y 値を extraBindings の "y" スロット（Float / Int どちらも可、未割り当て時はドットが Y 中央固定）に bind する。
     /// </summary>
@@ -239,7 +239,7 @@ namespace SymeVex.ModularSystemV2
         }
 
         /// <summary>
-        /// バネ戻り: X・Y を中点へ（ゲームパッド右スティック的・design.md D6）。
+        /// バネ戻り: X・Y を中点へ（ゲームパッド右スティック的）。
         /// X は setX 経由なので IntEndpoint では中点値が整数化される。
         /// </summary>
         private void SpringReturn()
