@@ -8,7 +8,7 @@ namespace SymeVex.UIToolkit
     /// Empty test component. Start only waits one Update frame, and neither serialized field is
     /// used.
     /// </summary>
-    public class LeyrUITest : MonoBehaviour
+    public class LayerUITest : MonoBehaviour
     {
         [SerializeField]
         VisualTreeAsset layer;
