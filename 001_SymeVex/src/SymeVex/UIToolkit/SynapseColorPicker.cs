@@ -461,7 +461,7 @@ namespace SymeVex.UIToolkit
             {
                 // Dividing by 64 instead of 63 keeps hue below 1, because hue 1 would repeat the
                 // red at hue 0. Row 63 - y is filled, so texture row 63 holds hue 0.
-                float hue = (float)y / 64f;
+                float hue = y / 64f;
                 tex.SetPixel(0, 63 - y, Color.HSVToRGB(hue, 1f, 1f));
             }
             tex.Apply();
@@ -477,7 +477,7 @@ namespace SymeVex.UIToolkit
                 // The overlay is opaque white at x = 0 and clear at x = 63. For example, x = 32
                 // gives sat ≈ 0.51 and alpha ≈ 0.49, so the middle is about half washed out toward
                 // white.
-                float sat = (float)x / 63f;
+                float sat = x / 63f;
                 tex.SetPixel(x, 0, new Color(1f, 1f, 1f, 1f - sat));
             }
             tex.Apply();
@@ -492,7 +492,7 @@ namespace SymeVex.UIToolkit
             {
                 // Texture row 0 is the bottom row, so the black overlay is opaque at the bottom
                 // (value 0) and clear at the top (value 1).
-                float val = (float)y / 63f;
+                float val = y / 63f;
                 tex.SetPixel(0, y, new Color(0f, 0f, 0f, 1f - val));
             }
             tex.Apply();
