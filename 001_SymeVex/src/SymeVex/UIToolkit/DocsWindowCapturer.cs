@@ -127,9 +127,8 @@ namespace SymeVex.UIToolkit
 			}
 			finally
 			{
-				var result = summary;
 				// Runs on early exits as well; an empty summary means nothing was written.
-				onFinished?.Invoke(result);
+				onFinished?.Invoke(summary);
 				Destroy(gameObject);
 			}
 		}
