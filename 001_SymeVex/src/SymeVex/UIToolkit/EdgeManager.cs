@@ -1209,19 +1209,18 @@ namespace SymeVex.UIToolkit
             }
             
             // Insert the node before the connection layer so cables stay drawn above node panels.
-            var project2 = project;
             // New nodes go just before the connection draw layer rather than appended, so they
             // never end up above the cables. If the layer is not in the container, IndexOf returns
             // -1 and the node is appended instead.
-            int connectionLayerIndex = project2.nodeContainer.IndexOf(project2.connectionDrawLayer);
+            int connectionLayerIndex = project.nodeContainer.IndexOf(project.connectionDrawLayer);
             if (connectionLayerIndex >= 0)
-                project2.nodeContainer.Insert(connectionLayerIndex, node);
+                project.nodeContainer.Insert(connectionLayerIndex, node);
             else
-                project2.nodeContainer.Add(node);
+                project.nodeContainer.Add(node);
 
             if (behaviour is Module moduleForProject)
             {
-                project2.modules.Add(moduleForProject);
+                project.modules.Add(moduleForProject);
             }
 
             // Subscribe the new node's ports.
