@@ -44,20 +44,20 @@ public class CanvasMesh : Graphic
         float count = vertList.Count / 3;
         float reminder =  vertList.Count % 3;
 
-        int hoge = 0;
+        int firstVertex = 0;
         //描画用のループ
         for (int j = 0; j< count;j++)
         {
             // Triangles start at each step of 3 vertices, so they are separate: (0,1,2),
             // (3,4,5), and so on.
-            vh.AddTriangle(0 + hoge, 1 + hoge , 2 + hoge);
-            hoge += 3;
+            vh.AddTriangle(0 + firstVertex, 1 + firstVertex , 2 + firstVertex);
+            firstVertex += 3;
         }
         for (int k = 0; k< reminder;k++)
         {
-            if (2 + hoge < vertList.Count)
-                vh.AddTriangle(0 + hoge, 1 + hoge , 2 + hoge);
-            hoge ++;
+            if (2 + firstVertex < vertList.Count)
+                vh.AddTriangle(0 + firstVertex, 1 + firstVertex , 2 + firstVertex);
+            firstVertex ++;
         }
     }
 }
