@@ -85,7 +85,7 @@ public class LayerGroupController : MonoBehaviour
         }
         //ここから
 
-        List<int> hoge = new List<int>(); 
+        List<int> precedingPropertyIndices = new List<int>(); 
 
         int i = 0;
         // This counts the property UIs that come before this group's own property UI. The count is
@@ -98,7 +98,7 @@ public class LayerGroupController : MonoBehaviour
             {
                 break;
             }
-            hoge.Add(i);
+            precedingPropertyIndices.Add(i);
             i++;
         }
         //rawimageのremove
@@ -253,7 +253,7 @@ public class LayerGroupController : MonoBehaviour
     {
         //ここから
 
-        List<int> hoge = new List<int>(); 
+        List<int> precedingPropertyIndices = new List<int>(); 
 
         int i = 0;
         foreach (var item in masterCanvasManager.propertyManager.propertyUIs)
@@ -264,7 +264,7 @@ public class LayerGroupController : MonoBehaviour
             {
                 break;
             }
-            hoge.Add(i);
+            precedingPropertyIndices.Add(i);
             i++;
         }
 
@@ -290,7 +290,7 @@ public class LayerGroupController : MonoBehaviour
         layerUIObjList.RemoveAt(value);
 
         //レイヤーマネージャーのLayerHierarchyなんちゃら
-        masterCanvasManager.propertyManager.UpdateProperty(hoge.Count);
+        masterCanvasManager.propertyManager.UpdateProperty(precedingPropertyIndices.Count);
 
         InitDropdownFetch();
         GetAllChild();
