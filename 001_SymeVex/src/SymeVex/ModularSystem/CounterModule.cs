@@ -45,9 +45,9 @@ namespace SymeVex.ModularSystem
             else//モジュールを読み込んだ場合
             { 
 
-                if (PolymorphicModuleData.TryCast(_moduleData, rawJson, out CounterModuleData tmpColorModuleData))
+                if (PolymorphicModuleData.TryCast(_moduleData, rawJson, out CounterModuleData loadedData))
                 {
-                    counterModuleData = tmpColorModuleData;
+                    counterModuleData = loadedData;
                     // Restored values are assigned without ClampOrLoop, so a saved count outside
                     // the saved range is kept until the next step.
                     currentCount.Value = counterModuleData.currentCount;
