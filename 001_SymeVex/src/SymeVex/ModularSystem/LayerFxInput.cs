@@ -118,18 +118,18 @@ namespace SymeVex.ModularSystem
         /// </summary>
         protected override void OnNodeDisconnect(UIC3_Connection uIC_Connection)
         {
-            int a = connectionList.IndexOf(uIC_Connection);
-            connectionList.RemoveAt(a);
+            int index = connectionList.IndexOf(uIC_Connection);
+            connectionList.RemoveAt(index);
             // Throws if no manager was registered for this connection, since the lists would be
             // shorter than connectionList.
-            var layerEffectsManager = layerEffectsManagers[a];
-            layerEffectsManagers.RemoveAt(a);
+            var layerEffectsManager = layerEffectsManagers[index];
+            layerEffectsManagers.RemoveAt(index);
             // Destroys only the component, not its GameObject.
             Destroy(layerEffectsManager);
             try
             {
-                disposableList[a].Dispose();
-                disposableList.RemoveAt(a);
+                disposableList[index].Dispose();
+                disposableList.RemoveAt(index);
             }
             catch (Exception e)
             {
