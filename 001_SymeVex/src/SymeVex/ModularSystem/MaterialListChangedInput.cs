@@ -82,16 +82,16 @@ namespace SymeVex.ModularSystem
                 inputMatListRemoveSubject.OnNext(removedMats);
             }
             Debug.Log("??f");
-            int a = connectionList.IndexOf(uIC_Connection);
-            connectionList.RemoveAt(a);
+            int index = connectionList.IndexOf(uIC_Connection);
+            connectionList.RemoveAt(index);
             try
             {
-                disposableList[a].Dispose();
-                disposableList.RemoveAt(a);
-                disposableList2[a].Dispose();
-                disposableList2.RemoveAt(a);
-                disposableList3[a].Dispose();
-                disposableList3.RemoveAt(a);
+                disposableList[index].Dispose();
+                disposableList.RemoveAt(index);
+                disposableList2[index].Dispose();
+                disposableList2.RemoveAt(index);
+                disposableList3[index].Dispose();
+                disposableList3.RemoveAt(index);
             }
             catch (Exception e)
             {
