@@ -28,7 +28,7 @@ namespace SymeVex.ModularSystem
         /// Remove and enable subscriptions are kept in their own lists, each index-aligned with
         /// connectionList.
         /// </summary>
-        List<IDisposable> disposableList2 = new List<IDisposable>();
+        List<IDisposable> removeSubscriptions = new List<IDisposable>();
         List<IDisposable> disposableList3 = new List<IDisposable>();
         
         [SerializeField] List<Material> inputMatCache = new List<Material>();
@@ -58,7 +58,7 @@ namespace SymeVex.ModularSystem
                         connCache.AddRange(value);
                     }));
 
-                    disposableList2.Add(output.OnMaterialListRemove.Subscribe(value =>
+                    removeSubscriptions.Add(output.OnMaterialListRemove.Subscribe(value =>
                     {
                         inputMatListRemoveSubject.OnNext(value);
                     }));
@@ -88,8 +88,8 @@ namespace SymeVex.ModularSystem
             {
                 disposableList[index].Dispose();
                 disposableList.RemoveAt(index);
-                disposableList2[index].Dispose();
-                disposableList2.RemoveAt(index);
+                removeSubscriptions[index].Dispose();
+                removeSubscriptions.RemoveAt(index);
                 disposableList3[index].Dispose();
                 disposableList3.RemoveAt(index);
             }
@@ -101,7 +101,7 @@ namespace SymeVex.ModularSystem
 
         protected override void OnDestroy()
         {
-            foreach (var disposable in disposableList.Concat(disposableList2).Concat(disposableList3)) disposable.Dispose();
+            foreach (var disposable in disposableList.Concat(removeSubscriptions).Concat(disposableList3)) disposable.Dispose();
             inputMatListAddSubject.Dispose();
             inputMatListRemoveSubject.Dispose();
             boolSubject.Dispose();
