@@ -29,7 +29,7 @@ namespace SymeVex.ModularSystem
         /// connectionList.
         /// </summary>
         List<IDisposable> removeSubscriptions = new List<IDisposable>();
-        List<IDisposable> disposableList3 = new List<IDisposable>();
+        List<IDisposable> fxEnableSubscriptions = new List<IDisposable>();
         
         [SerializeField] List<Material> inputMatCache = new List<Material>();
         Dictionary<UIC3_Connection, List<Material>> connectionMatCache = new Dictionary<UIC3_Connection, List<Material>>();
@@ -63,7 +63,7 @@ namespace SymeVex.ModularSystem
                         inputMatListRemoveSubject.OnNext(value);
                     }));
 
-                    disposableList3.Add(output.OnFxEnableChanged.Subscribe(value =>
+                    fxEnableSubscriptions.Add(output.OnFxEnableChanged.Subscribe(value =>
                     {
                         boolSubject.OnNext(value);
                     }));
@@ -90,8 +90,8 @@ namespace SymeVex.ModularSystem
                 disposableList.RemoveAt(index);
                 removeSubscriptions[index].Dispose();
                 removeSubscriptions.RemoveAt(index);
-                disposableList3[index].Dispose();
-                disposableList3.RemoveAt(index);
+                fxEnableSubscriptions[index].Dispose();
+                fxEnableSubscriptions.RemoveAt(index);
             }
             catch (Exception e)
             {
@@ -101,7 +101,7 @@ namespace SymeVex.ModularSystem
 
         protected override void OnDestroy()
         {
-            foreach (var disposable in disposableList.Concat(removeSubscriptions).Concat(disposableList3)) disposable.Dispose();
+            foreach (var disposable in disposableList.Concat(removeSubscriptions).Concat(fxEnableSubscriptions)) disposable.Dispose();
             inputMatListAddSubject.Dispose();
             inputMatListRemoveSubject.Dispose();
             boolSubject.Dispose();
