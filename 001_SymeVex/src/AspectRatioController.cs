@@ -8,7 +8,7 @@ public class AspectRatioController : MonoBehaviour
     [SerializeField] private RectTransform rectTransform;
     [SerializeField] private RectTransform targetRectTransform;
 
-    private Vector2 vector2;
+    private Vector2 innerSize;
     private float x,y;
 
     // Update is called once per frame
@@ -18,8 +18,8 @@ public class AspectRatioController : MonoBehaviour
         // 800x450 start.
         x = rectTransform.sizeDelta.x - 10;
         y = rectTransform.sizeDelta.y - 10;
-        vector2 = new Vector2(x,y);
-        targetRectTransform.sizeDelta = AdjustmentRatio(vector2);
+        innerSize = new Vector2(x,y);
+        targetRectTransform.sizeDelta = AdjustmentRatio(innerSize);
     }
 
     private Vector2 AdjustmentRatio(Vector2 size)
