@@ -15,20 +15,20 @@ public class NodeDragModeController : MonoBehaviour, IPointerEnterHandler, IPoin
 
 	private NodesViewManager nodesViewManager;
 
-	private Transform tmpTrans;
+	private Transform ancestor;
 	
 	
 	void Start()
 	{
-		tmpTrans = transform;
+		ancestor = transform;
 
-		// Climbs parents until a UIC3_Node is found. With none above, tmpTrans becomes null at the
+		// Climbs parents until a UIC3_Node is found. With none above, ancestor becomes null at the
 		// root and this throws.
 		while (uic3Node == null)
 		{
-			tmpTrans = tmpTrans.parent;
+			ancestor = ancestor.parent;
 			
-			if(tmpTrans.TryGetComponent<UIC3_Node>(out var uic3Node))
+			if(ancestor.TryGetComponent<UIC3_Node>(out var uic3Node))
 			{
 				this.uic3Node = uic3Node;
 			}
