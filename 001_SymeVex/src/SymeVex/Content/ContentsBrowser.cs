@@ -37,8 +37,8 @@ namespace SymeVex.Content
         private ILayerList layerList;
         private ContentDataStorage contentDataStorage;
         
-        private List<Layer.Layer> tmpLayerList = new List<Layer.Layer>();
-        public List<Layer.Layer> TmpLayerList => tmpLayerList;
+        private List<Layer.Layer> dropdownLayers = new List<Layer.Layer>();
+        public List<Layer.Layer> DropdownLayers => dropdownLayers;
         public LayerAbstract TargetLayer => targetLayer;
 
         private List<System.IDisposable> disposables = new List<System.IDisposable>();
@@ -145,7 +145,7 @@ namespace SymeVex.Content
             
             UpdateLayerList();
             int index = 0;
-            foreach (var layer in tmpLayerList)
+            foreach (var layer in dropdownLayers)
             {
                 if (layer.CurrentGuid == guid)
                 {
@@ -168,7 +168,7 @@ namespace SymeVex.Content
             // below.
             if (isShowingContents || isReloading) return;
             
-            tmpLayerList.Clear();
+            dropdownLayers.Clear();
             var allLayers = layerList.GetLayerList();
             
             foreach (var layer in allLayers)
@@ -176,7 +176,7 @@ namespace SymeVex.Content
                 var isLayer = layer as Layer.Layer;
                 if (isLayer != null)
                 {
-                    tmpLayerList.Add(isLayer);
+                    dropdownLayers.Add(isLayer);
                 }
             }
 
@@ -204,7 +204,7 @@ namespace SymeVex.Content
                 new TMP_Dropdown.OptionData() { text ="None"}
             };
             
-            foreach (var layer in tmpLayerList)
+            foreach (var layer in dropdownLayers)
             {
                 optionData.Add(new TMP_Dropdown.OptionData() { text = layer.CurrentLayerName});
             }
@@ -235,9 +235,9 @@ namespace SymeVex.Content
             }
             
             // Out-of-range values leave targetLayer unchanged rather than clearing it.
-            if (value - 1 < tmpLayerList.Count)
+            if (value - 1 < dropdownLayers.Count)
             {
-                targetLayer = tmpLayerList[value - 1];
+                targetLayer = dropdownLayers[value - 1];
             }
         }
 
@@ -245,7 +245,7 @@ namespace SymeVex.Content
         private int GetLastIndex(string lastGuid)
         {
             int index = 0;
-            foreach (var layer in tmpLayerList)
+            foreach (var layer in dropdownLayers)
             {
                 if (layer.CurrentGuid == lastGuid)
                 {

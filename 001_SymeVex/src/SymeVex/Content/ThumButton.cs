@@ -211,7 +211,7 @@ namespace SymeVex.Content
                     else
                     {
                         //プレビューが選択されているレイヤーに選んだコンテンツを渡し、選択を解除する
-                        foreach (var layer in contentsBrowser.TmpLayerList)
+                        foreach (var layer in contentsBrowser.DropdownLayers)
                         {
                             if (layer != null)
                             {
