@@ -57,7 +57,7 @@ namespace SymeVex
                     lb.RenderContent(contentData);
                 }
                 else{
-                    foreach(Layer.Layer l in spoutBrowser.TmpLayerList){
+                    foreach(Layer.Layer l in spoutBrowser.DropdownLayers){
                         if(l==null) continue;
                         if(l.isPreviewSelect.Value){
                             l.RenderContent(contentData);;

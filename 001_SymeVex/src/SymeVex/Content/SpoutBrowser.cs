@@ -34,7 +34,7 @@ namespace SymeVex.Content
         [SerializeField]
         private List<GameObject> buttonObjects = new List<GameObject>();
 
-        private List<Layer.Layer> tmpLayerList = new List<Layer.Layer>();
+        private List<Layer.Layer> dropdownLayers = new List<Layer.Layer>();
         private LayerAbstract targetLayer;
 
         private List<IDisposable> disposables = new List<IDisposable>();
@@ -42,7 +42,7 @@ namespace SymeVex.Content
         private SpoutBrowserManager spoutBrowserManager;
 
         public RectTransform WindowRect => windowRect;
-        public List<Layer.Layer> TmpLayerList => tmpLayerList;
+        public List<Layer.Layer> DropdownLayers => dropdownLayers;
         public LayerAbstract TargetLayer => targetLayer;
 
         List<string> previousSourceNames = new List<string>();
@@ -67,12 +67,12 @@ namespace SymeVex.Content
         
         private void UpdateLayerList()
         {
-            tmpLayerList.Clear();
+            dropdownLayers.Clear();
             foreach (var layer in layerList.GetLayerList())
             {
                 if (layer is Layer.Layer lr)
                 {
-                    tmpLayerList.Add(lr);
+                    dropdownLayers.Add(lr);
                 }
             }
             UpdateDropdown();
@@ -86,12 +86,12 @@ namespace SymeVex.Content
                 // If the target layer is not found, GetLastIndex returns the count; the index then
                 // falls back to "None".
                 lastIndex = GetLastIndex(targetLayer.GetGUID());
-                lastIndex = lastIndex < tmpLayerList.Count ? lastIndex + 1 : 0;
+                lastIndex = lastIndex < dropdownLayers.Count ? lastIndex + 1 : 0;
             }
 
             targetLayerDropdown.options.Clear();
             targetLayerDropdown.options.Add(new TMPro.TMP_Dropdown.OptionData { text = "None" });
-            foreach (var layer in tmpLayerList)
+            foreach (var layer in dropdownLayers)
             {
                 targetLayerDropdown.options.Add(new TMPro.TMP_Dropdown.OptionData { text = layer.CurrentLayerName });
             }
@@ -120,15 +120,15 @@ namespace SymeVex.Content
                 return;
             }
 
-            // Option 0 is "None", so option n maps to tmpLayerList[n - 1].
-            var layer = tmpLayerList[value - 1];
+            // Option 0 is "None", so option n maps to dropdownLayers[n - 1].
+            var layer = dropdownLayers[value - 1];
             targetLayer = layer;
         }
 
         private int GetLastIndex(string lastGuid)
         {
             var index = 0;
-            foreach (var layer in tmpLayerList)
+            foreach (var layer in dropdownLayers)
             {
                 if (layer.CurrentGuid == lastGuid)
                 {
@@ -234,7 +234,7 @@ namespace SymeVex.Content
             //walk-around
             UpdateLayerList();
             var current = 0;
-            foreach (var layer in tmpLayerList)
+            foreach (var layer in dropdownLayers)
             {
                 if (layer.CurrentGuid == guid)
                 {
