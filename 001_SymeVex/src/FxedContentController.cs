@@ -88,10 +88,10 @@ public class FxedContentController : MonoBehaviour
         fxRenderTexture.Create();
         fxCamera.targetTexture = fxRenderTexture;
 
-        RectTransform rectTransform2 = fxedRawImage.GetComponent<RectTransform>();
+        RectTransform fxedRectTransform = fxedRawImage.GetComponent<RectTransform>();
         Vector2 size2 = rectTransform.sizeDelta;
         size2 = new Vector2(x_width, y_height);
-        rectTransform2.sizeDelta = size2;
+        fxedRectTransform.sizeDelta = size2;
         fxedRawImage.texture = fxRenderTexture;
 
         //Canvasに登録
