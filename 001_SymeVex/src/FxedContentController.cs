@@ -89,9 +89,7 @@ public class FxedContentController : MonoBehaviour
         fxCamera.targetTexture = fxRenderTexture;
 
         RectTransform fxedRectTransform = fxedRawImage.GetComponent<RectTransform>();
-        Vector2 size2 = rectTransform.sizeDelta;
-        size2 = new Vector2(x_width, y_height);
-        fxedRectTransform.sizeDelta = size2;
+        fxedRectTransform.sizeDelta = new Vector2(x_width, y_height);
         fxedRawImage.texture = fxRenderTexture;
 
         //Canvasに登録
