@@ -132,13 +132,13 @@ namespace SymeVex.Content
                 Destroy(loopRenderTex);
                 loopRenderTex = null;
             }
-            mainRenderTex = new RenderTexture((RenderTexture)hapController.HapPlayer.targetTexture);
+            mainRenderTex = new RenderTexture(hapController.HapPlayer.targetTexture);
             mainRenderTex.Release();
             mainRenderTex.width = hapController.HapPlayer.texture.width;
             mainRenderTex.height = hapController.HapPlayer.texture.height;
             mainRenderTex.Create();
 
-            loopRenderTex = new RenderTexture((RenderTexture)hapController.HapPlayer.targetTexture);
+            loopRenderTex = new RenderTexture(hapController.HapPlayer.targetTexture);
             loopRenderTex.Release();
             loopRenderTex.width = hapController.HapPlayer.texture.width;
             loopRenderTex.height = hapController.HapPlayer.texture.height;
@@ -147,7 +147,7 @@ namespace SymeVex.Content
             this.hapPlayer.targetTexture = loopRenderTex;
             // The original output texture is kept as the blend destination and restored in Stop;
             // the main player now renders to a private texture.
-            destRenderTex = (RenderTexture)hapController.HapPlayer.targetTexture;
+            destRenderTex = hapController.HapPlayer.targetTexture;
             hapController.HapPlayer.targetTexture = mainRenderTex;
 
             var resolvedVideoFilePath = hapController.HapPlayer.resolvedFilePath;
