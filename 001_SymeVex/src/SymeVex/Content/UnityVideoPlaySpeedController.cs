@@ -104,7 +104,7 @@ namespace SymeVex.Content
             {
                 // A beat of 0 in stored content would give a zero bar length in CalculateSpeed, so
                 // it falls back to 4.
-                VideoContent videoContent = (VideoContent)unityVideoController.VideoContent;
+                VideoContent videoContent = unityVideoController.VideoContent;
                 if (videoContent == null)
                 {
                     return;
@@ -173,7 +173,7 @@ namespace SymeVex.Content
             double speed = vp.length / barSecond;
             beatSyncSpeed.Value = Mathf.Clamp((float)speed, 0, 5);
 
-            VideoContent videoContent = (VideoContent)unityVideoController.VideoContent;
+            VideoContent videoContent = unityVideoController.VideoContent;
             // The beat is written back to the content cache only when it changed, avoiding a file
             // write on every tempo change.
             if (videoContent == null || videoContent.beat == beat.Value)
