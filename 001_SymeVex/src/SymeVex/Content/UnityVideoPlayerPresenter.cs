@@ -161,13 +161,13 @@ namespace SymeVex.Content
 
             unityVideoPlayerView.beatHalfButton.onButtonAction.AsObservable().Subscribe(_ =>
             {
-                unityVideoPlaySpeedController.beat.Value = Mathf.Clamp((int)(unityVideoPlaySpeedController.beat.Value / 2), 1, 64);
+                unityVideoPlaySpeedController.beat.Value = Mathf.Clamp(unityVideoPlaySpeedController.beat.Value / 2, 1, 64);
 
             }).AddTo(this);
 
             unityVideoPlayerView.beatDoubleButton.onButtonAction.AsObservable().Subscribe(_ =>
             {
-                unityVideoPlaySpeedController.beat.Value = Mathf.Clamp((int)(unityVideoPlaySpeedController.beat.Value * 2), 1, 64);
+                unityVideoPlaySpeedController.beat.Value = Mathf.Clamp(unityVideoPlaySpeedController.beat.Value * 2, 1, 64);
 
             }).AddTo(this);
 
