@@ -173,7 +173,7 @@ namespace SymeVex.Content
 
             // One bar at 120 BPM and 4 beats lasts 60/120*4 = 2 s, so a 4 s clip plays at speed 2
             // to fill one bar; the result is clamped to 0..5.
-            var playTIme = 60.0f / (float)bpm.Value * (float)beat.Value;
+            var playTIme = 60.0f / bpm.Value * beat.Value;
             var speed = duration / playTIme;
             beatSyncSpeed.Value = Mathf.Clamp(speed, 0, 5);
 
