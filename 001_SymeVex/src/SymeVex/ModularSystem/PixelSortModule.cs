@@ -216,7 +216,7 @@ namespace SymeVex.ModularSystem{
 
                 if (PolymorphicModuleData.TryCast<PixelSortModuleData>(_moduleData, rawJson, out var casted))
                 {
-                    pixelSortModuleData = (PixelSortModuleData)casted;
+                    pixelSortModuleData = casted;
                     currentIsUsing.Value = pixelSortModuleData.isUsing;
                     currentDirection.Value = pixelSortModuleData.direction;
                     currentAscending.Value = pixelSortModuleData.ascending;
