@@ -336,7 +336,6 @@ namespace SymeVex.ModularSystemV2
             windowCaptureModuleData = (WindowCaptureModuleData)md;
             windowCaptureModuleData.captureWindowIndex = selectedIndex.Value;
             windowCaptureModuleData.captureWindowName = selectedWindowName.Value;
-            md = (PolymorphicModuleData)windowCaptureModuleData;
             return md;
         }
 
