@@ -36,7 +36,7 @@ namespace SymeVex.Audio.LipSync
             }
 
             int numBins = spectrogram[0].Length;
-            float binToHz = (float)sampleRate / (float)fftSize;
+            float binToHz = (float)sampleRate / fftSize;
 
             // Bin 0 is excluded because Log of 0 Hz is undefined; at 32000/4096 = 7.8125 Hz per
             // bin the range is bins 9 to 1024.
@@ -246,7 +246,7 @@ namespace SymeVex.Audio.LipSync
 
             // With no runner-up the ratio is the vote count itself, so a lone offset with 2 or
             // more votes passes the 1.5 test.
-            float peakRatio = secondCount > 0 ? (float)bestCount / (float)secondCount : bestCount;
+            float peakRatio = secondCount > 0 ? (float)bestCount / secondCount : bestCount;
 
             return new ChromaMatchResult
             {
