@@ -114,7 +114,7 @@ namespace SymeVex.ModularSystemV2
                 uint h = (uint)i * 374761393u + 1442695040u;
                 h = (h ^ (h >> 13)) * 1274126177u;
                 h = (h ^ (h >> 16)) & 0xFFFFFFu;
-                return (float)h / 16777215f;
+                return h / 16777215f;
             }
         }
 
