@@ -176,7 +176,7 @@ namespace SymeVex.ModularSystemV2
 
             // Normalised mean absolute luma change in 0..1; a 16x16 probe (256 samples) with every
             // pixel moving by 51 gives 13056 / (256 * 255) = 0.2.
-            difference = (float)sum / (data.Length * 255f);
+            difference = sum / (data.Length * 255f);
         }
 
         private static byte Luma(Color32 c)
