@@ -567,8 +567,8 @@ namespace SymeVex.Layer
             // For example, on a 1920x1080 canvas with 1000x1000 content, sx is 1.92 and sy is
             // 1.08. Fit takes 1.08 and gives 1080x1080. Fill takes 1.92 and gives 1920x1920,
             // cropped by the canvas. Both keep the 1:1 aspect.
-            float sx = (float)canvasWidth / content.x;
-            float sy = (float)canvasHeight / content.y;
+            float sx = canvasWidth / content.x;
+            float sy = canvasHeight / content.y;
             float k = mode == FitMode.Fit ? Mathf.Min(sx, sy) : Mathf.Max(sx, sy);
             return content * k;
         }
