@@ -72,7 +72,7 @@ namespace SymeVex.SynapseApps.DevTools
         {
             GraphOps.RequireNotGrouping();
             GraphOps.RequireNotApplyingHistory();
-            var scope = ((JToken)args)?.Value<string>("scope") ?? "";
+            var scope = args?.Value<string>("scope") ?? "";
             var project = ResolveScope(scope, createMissing: false, out _);
             var warnings = new List<string>();
             var named = ResolveHandles(project, warnings);
@@ -133,7 +133,7 @@ namespace SymeVex.SynapseApps.DevTools
             GraphOps.RequireNotGrouping();
             GraphOps.RequireNotApplyingHistory();
             // A missing or null dryRun means a real apply.
-            var dryRun = (args?["dryRun"] as JToken)?.Value<bool?>() ?? false;
+            var dryRun = args?["dryRun"]?.Value<bool?>() ?? false;
             var docArgs = args?["doc"] as JObject;
             if (docArgs == null)
                 throw SynapseAppApiException.InvalidParams("'doc' (an object) is required.", "Call graph_read to see the document shape.");
@@ -141,7 +141,7 @@ namespace SymeVex.SynapseApps.DevTools
             // A dry run passes createMissing false, so previewing a Group that has no child
             // project yet attaches nothing; the preview then runs against an empty, detached
             // project and lists every node as a create.
-            var project = ResolveScope(((JToken)docArgs).Value<string>("scope") ?? "", createMissing: !dryRun, out var scopeGroup);
+            var project = ResolveScope(docArgs.Value<string>("scope") ?? "", createMissing: !dryRun, out var scopeGroup);
             GraphOps.RequireEditable(project);
 
             var errors = new List<string>();
@@ -558,7 +558,7 @@ namespace SymeVex.SynapseApps.DevTools
 
                 // A "type" that is present but not a string reads as null and is reported as
                 // missing, not converted.
-                string ReadType() => body["type"]?.Type == JTokenType.String ? ((JToken)body).Value<string>("type") : null;
+                string ReadType() => body["type"]?.Type == JTokenType.String ? body.Value<string>("type") : null;
                 var type = ReadType();
                 if (string.IsNullOrEmpty(type))
                 {
