@@ -145,7 +145,7 @@ namespace SymeVex.ModularSystem
                     Texture2D texture = _syphonClient.Texture;
                     if (texture == null)
                     {
-                        renderTextureOutput.OnNext(null as RenderTexture);
+                        renderTextureOutput.OnNext(null);
                         return;
                     }
 
