@@ -43,8 +43,7 @@ public class ExplorerUIFactory : MonoBehaviour
 
     public async UniTask<ExplorerUIsManager> CreateExplolerUIFromProjectData()
     {
-        ExplorerUIsManager ExplorerUIsManager = await CreateAllExplorerUI();
-        return ExplorerUIsManager;
+        return await CreateAllExplorerUI();
     }
 
 
