@@ -190,8 +190,7 @@ namespace SymeVex.ModularSystem
                     index++;
                 }
             }
-            var indexValue = 0;
-            return indexValue;
+            return 0;
         }
 
         
