@@ -215,13 +215,12 @@ namespace SymeVex.Content
                         {
                             if (layer != null)
                             {
-                                Layer.Layer layer1 = layer;
                                 // Every preview-selected layer receives the content, and its
                                 // selection is cleared afterwards.
-                                if (layer1.isPreviewSelect.Value)
+                                if (layer.isPreviewSelect.Value)
                                 {
-                                    layer1.RenderContent(contentData);
-                                    layer1.isPreviewSelect.Value = false;
+                                    layer.RenderContent(contentData);
+                                    layer.isPreviewSelect.Value = false;
                                 }
                             }
                         }
