@@ -233,7 +233,7 @@ namespace SymeVex.ModularSystemV2
         private float publishedLevel = -1f, publishedBass = -1f, publishedMid = -1f, publishedTreble = -1f;
 
         // オンセット検出用（直前フレームのスペクトラムとフラックス履歴）
-        private readonly float[] prevSpectrum = new float[512];
+        private readonly float[] prevSpectrum = new float[SpectrumResolution];
         private readonly float[] fluxHistory = new float[43];
         private int fluxIndex;
         private float lastOnsetTime;
