@@ -25,8 +25,8 @@ namespace SymeVex.ModularSystemV2
             /// Loaded values are clamped to 2..64 by Apply, so out-of-range saved counts still give
             /// a valid grid.
             /// </summary>
-            public int cols = 16;
-            public int rows = 9;
+            public int cols = DefaultCols;
+            public int rows = DefaultRows;
         }
 
         [SerializeField] private GridStatsModuleData gridData;
