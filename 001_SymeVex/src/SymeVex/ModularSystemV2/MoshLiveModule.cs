@@ -31,9 +31,9 @@ namespace SymeVex.ModularSystemV2
         private const int MaxKeyframeInterval = 300;
         private const int DefaultKeyframeInterval = 30;
 
-        public readonly ReactiveProperty<int> currentFps = new ReactiveProperty<int>(30);
+        public readonly ReactiveProperty<int> currentFps = new ReactiveProperty<int>(DefaultFps);
         public readonly ReactiveProperty<ResolutionScale> currentScale = new ReactiveProperty<ResolutionScale>(ResolutionScale.Half);
-        public readonly ReactiveProperty<int> currentKeyframeInterval = new ReactiveProperty<int>(30);
+        public readonly ReactiveProperty<int> currentKeyframeInterval = new ReactiveProperty<int>(DefaultKeyframeInterval);
         public readonly ReactiveProperty<bool> currentKeyframePass = new ReactiveProperty<bool>();
 
         [InputPort("In", "In", 0)]
