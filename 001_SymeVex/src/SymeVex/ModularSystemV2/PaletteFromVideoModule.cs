@@ -12,7 +12,7 @@ namespace SymeVex.ModularSystemV2
         [System.Serializable]
         public class PaletteFromVideoModuleData : PolymorphicModuleData
         {
-            public int count = 5;
+            public int count = DefaultColors;
         }
 
         [SymeVex.UIToolkit.InputPort("In", "In", 0)]
@@ -21,7 +21,7 @@ namespace SymeVex.ModularSystemV2
         [SymeVex.UIToolkit.InputPort("Count", "Count", 1)]
         public IntInput countInput = new IntInput(true);
 
-        public readonly ReactiveProperty<int> currentCount = new ReactiveProperty<int>(5);
+        public readonly ReactiveProperty<int> currentCount = new ReactiveProperty<int>(DefaultColors);
 
         [SymeVex.UIToolkit.OutputPort("1", "Color 1", 0)]
         public ColorOutput color1Output = new ColorOutput();
