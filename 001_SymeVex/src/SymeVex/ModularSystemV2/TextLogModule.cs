@@ -242,7 +242,7 @@ namespace SymeVex.ModularSystemV2
         {
             public bool onChange;
             public bool newestFirst;
-            public int lines = 8;
+            public int lines = DefaultLines;
             public string text = "";
         }
     }
