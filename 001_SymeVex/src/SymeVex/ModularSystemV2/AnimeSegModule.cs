@@ -22,7 +22,7 @@ namespace SymeVex.ModularSystemV2
             public float maskThreshold = 0.5f;
             public float softness = 0.15f;
             public float detectArea = 0.02f;
-            public float minInterval = 0.2f;
+            public float minInterval = DefaultMinInterval;
 
         }
 
