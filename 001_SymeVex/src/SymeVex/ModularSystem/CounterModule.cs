@@ -103,15 +103,7 @@ namespace SymeVex.ModularSystem
                 // With min 0, max 3 and loop on, the count runs 0,1,2,3,0. With max below min, for
                 // example min 5 and max 2, the count is always above max, so each step jumps to
                 // min or max.
-                if (next > maxValue.Value)
-                {
-                    next = loop.Value ? minValue.Value : maxValue.Value;
-                }
-                else if (next < minValue.Value)
-                {
-                    next = loop.Value ? maxValue.Value : minValue.Value;
-                }
-                currentCount.Value = next;
+                currentCount.Value = ClampOrLoop(next);
             }).AddTo(this);
             resetTrigger.OnTriggerChanged.Subscribe(_ =>
             {
@@ -124,7 +116,7 @@ namespace SymeVex.ModularSystem
                 if (int.TryParse(value, out int result))
                 {
                     currentCount.Value = result;
-                    ClampOrLoop();
+                    currentCount.Value = ClampOrLoop(currentCount.Value);
                 }
             }).AddTo(this);
         }
@@ -133,29 +125,17 @@ namespace SymeVex.ModularSystem
         /// Above max goes to min when looping, otherwise stays at max; below min goes to max when
         /// looping, otherwise stays at min.
         /// </summary>
-        private void ClampOrLoop()
+        private int ClampOrLoop(int value)
         {
-            if(currentCount.Value > maxValue.Value)
+            if (value > maxValue.Value)
             {
-                if (loop.Value)
-                {
-                    currentCount.Value = minValue.Value;
-                }
-                else
-                {
-                    currentCount.Value = maxValue.Value;
-                }
-            }else if(currentCount.Value < minValue.Value)
-            {
-                if (loop.Value)
-                {
-                    currentCount.Value = maxValue.Value;
-                }
-                else
-                {
-                    currentCount.Value = minValue.Value;
-                }
+                return loop.Value ? minValue.Value : maxValue.Value;
             }
+            if (value < minValue.Value)
+            {
+                return loop.Value ? maxValue.Value : minValue.Value;
+            }
+            return value;
         }
 
 
