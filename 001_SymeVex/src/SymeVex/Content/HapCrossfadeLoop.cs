@@ -114,24 +114,14 @@ namespace SymeVex.Content
             this.hapPlayer = gameObject.AddComponent<HapPlayer>();
             this.hapPlayer.loop = true;
             
+            // The textures of an earlier Play are released, the main player's own target restored first.
+            if (mainRenderTex != null && hapController.HapPlayer.targetTexture == mainRenderTex && destRenderTex != null)
+            {
+                hapController.HapPlayer.targetTexture = destRenderTex;
+            }
+            ReleaseLoopTextures();
             // The copies take the format of the main target texture and the size of the clip's
             // frames.
-            if (mainRenderTex != null)
-            {
-                if (hapController.HapPlayer.targetTexture == mainRenderTex && destRenderTex != null)
-                {
-                    hapController.HapPlayer.targetTexture = destRenderTex;
-                }
-                mainRenderTex.Release();
-                Destroy(mainRenderTex);
-                mainRenderTex = null;
-            }
-            if (loopRenderTex != null)
-            {
-                loopRenderTex.Release();
-                Destroy(loopRenderTex);
-                loopRenderTex = null;
-            }
             mainRenderTex = new RenderTexture(hapController.HapPlayer.targetTexture);
             mainRenderTex.Release();
             mainRenderTex.width = hapController.HapPlayer.texture.width;
@@ -214,6 +204,11 @@ namespace SymeVex.Content
                 Destroy(hapPlayer);
             }
 
+            ReleaseLoopTextures();
+        }
+
+        private void ReleaseLoopTextures()
+        {
             if (mainRenderTex != null)
             {
                 mainRenderTex.Release();
