@@ -88,6 +88,12 @@ namespace SymeVex.SynapseApps
             // The handlers are kept in fields so Dispose can unsubscribe the exact same delegates.
             manager.OnMappingCreated += onCreated = OnMappingCreated;
             manager.OnMappingDeleted += onDeleted = OnMappingDeleted;
+            RegisterTarget(manager);
+            registered = true;
+        }
+
+        private void RegisterTarget(MidiMappingManager manager)
+        {
             // The manager reads the live list through this provider, so mappings added later show
             // up without re-registering.
             Func<List<MidiMapping>> mappingProvider = () => mappings;
@@ -98,7 +104,6 @@ namespace SymeVex.SynapseApps
             {
                 manager.AddMapping(TargetId, mapping);
             }
-            registered = true;
         }
 
         /// <summary>
@@ -127,14 +132,8 @@ namespace SymeVex.SynapseApps
             var manager = MidiMappingManager.instance;
             if (manager != null)
             {
-                var kept = new List<MidiMapping>(mappings);
                 manager.Unregister(TargetId);
-                Func<List<MidiMapping>> mappingProvider = () => mappings;
-                manager.Register(TargetId, OnMidiValue, anchor, mappingProvider);
-                foreach (var mapping in kept)
-                {
-                    manager.AddMapping(TargetId, mapping);
-                }
+                RegisterTarget(manager);
             }
         }
 
