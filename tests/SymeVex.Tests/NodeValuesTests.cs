@@ -109,6 +109,9 @@ namespace SymeVex.Tests
             Assert.Equal(5f, Read(loaded[add.moduleData.guidStr], "Result"));
             var counterAfter = Loaded<CounterModule>(loaded, counter);
             Assert.Equal((1, 2), (counterAfter.currentCount.Value, counterAfter.maxValue.Value));
+            counterAfter.loop.Value = false;
+            for (int i = 0; i < 3; i++) Fire(counterAfter, "Count Trigger");
+            Assert.Equal(2, Read(counterAfter, "Count Output"));    // without loop it stops at max
             Assert.Single(EdgeManager.instance.ProjectManager.ActiveProject.connections,
                 c => c.ToPort.GetModule() == loaded[divide.moduleData.guidStr]);
         }

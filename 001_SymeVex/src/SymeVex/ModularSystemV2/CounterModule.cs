@@ -102,8 +102,7 @@ namespace SymeVex.ModularSystemV2
                         currentCount.Value++;
                     else if (maxValue.Value < minValue.Value)
                         currentCount.Value--;
-                    // Without looping the count is not clamped: it steps one past the limit once
-                    // and then only moves further out, as ClampOrLoop leaves it there.
+                    // Without looping the count is clamped and stays at the limit.
                     ClampOrLoop();
                 })
             .AddTo(this);
@@ -121,19 +120,23 @@ namespace SymeVex.ModularSystemV2
 
         private void ClampOrLoop()
         {
-            // Only out-of-range values are touched, and only when looping. Past max wraps to min
-            // and below min wraps to max, so with min 0, max 3 and loop on, 3 steps to 4 and then
-            // back to 0.
+            // Only out-of-range values are touched. When looping, past max wraps to min and below
+            // min wraps to max, so with min 0, max 3 and loop on, 3 steps to 4 and then back to 0.
+            // Otherwise the count is clamped to the range.
             bool ascending = maxValue.Value >= minValue.Value;
             if (currentCount.Value > Math.Max(minValue.Value, maxValue.Value))
             {
                 if (loop.Value)
                     currentCount.Value = ascending ? minValue.Value : maxValue.Value;
+                else
+                    currentCount.Value = Math.Max(minValue.Value, maxValue.Value);
             }
             else if (currentCount.Value < Math.Min(minValue.Value, maxValue.Value))
             {
                 if (loop.Value)
                     currentCount.Value = ascending ? maxValue.Value : minValue.Value;
+                else
+                    currentCount.Value = Math.Min(minValue.Value, maxValue.Value);
             }
         }
 
@@ -146,7 +149,7 @@ namespace SymeVex.ModularSystemV2
             IntegerField countField = new IntegerField("Count", 1000);
             countField.value = currentCount.Value;
             // A typed value goes through the same wrap rule as a pulse, so with loop on and min 0,
-            // max 100, typing 150 becomes 0. With loop off it is kept as typed.
+            // max 100, typing 150 becomes 0. With loop off it becomes 100.
             countField.RegisterValueChangedCallback(evt =>
             {
                 currentCount.Value = evt.newValue;
