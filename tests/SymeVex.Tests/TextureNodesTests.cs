@@ -187,6 +187,16 @@ namespace SymeVex.Tests
             Assert.Equal(80 / 120f, found[1].center.y, 2);
             Assert.Equal(Mathf.PI * 20 * 20 / (160 * 120), found[1].area, 2);
             Assert.Equal(2, (int)detect.countOutput.Port.Value.Value);
+
+            var toPoints = Create<BlobToPointsModule>();
+            var still = new BlobData { Blobs = blobs.Blobs.ToArray(), Count = blobs.Count, Version = blobs.Version };
+            toPoints.blobsInput.Value = still;
+            Harness.Frames(1);
+            toPoints.blobsInput.Value = null;          // the source sends nothing for a moment
+            Harness.Frames(1);
+            toPoints.blobsInput.Value = still;         // then the same, unchanged blobs again
+            Harness.Frames(1);
+            Assert.Equal(2, toPoints.pointsOutput.Value.Count);
         }
 
         [Fact]

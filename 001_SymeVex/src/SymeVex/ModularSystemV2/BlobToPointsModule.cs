@@ -128,10 +128,9 @@ namespace SymeVex.ModularSystemV2
         private void Update()
         {
             BlobData blobs = blobsInput.Value;
-            // With no blob data the cloud is emptied every frame but builtVersion is kept, so
-            // reconnecting the same data with an unchanged version does not rebuild until the
-            // scale changes.
-            if (blobs == null) { points.Count = 0; return; }
+            // With no blob data the cloud is emptied and builtVersion forgotten, so the same data
+            // coming back with an unchanged version is built again.
+            if (blobs == null) { points.Count = 0; builtVersion = -1; return; }
             // Unchanged measurements still need a rebuild if a module parameter changed
             if (!rebuildRequested && blobs.Version == builtVersion) return;
             rebuildRequested = false;
