@@ -55,9 +55,9 @@ namespace SymeVex.ModularSystem
             else if (PolymorphicModuleData.TryCast(_moduleData, rawJson, out LayerSpeedModuleData derivedModuleData))
             {
                 this.layerSpeedModuleData = derivedModuleData;
-                // The returned index is unused here; SetupEvent resolves the dropdown index again
-                // from layerGUID.
-                GetLastIndex(this.layerSpeedModuleData.layerGUID);
+                // SetupEvent already ran from base.Init with fresh data, so the saved layer is
+                // selected here; the dropdown change picks the target layer.
+                dropdownTMP.value = GetLastIndex(this.layerSpeedModuleData.layerGUID);
                 if (targetLayerAPI != null) targetLayerAPI.GetGameObject().GetComponent<SymeVex.Layer.Layer>().SetSpeed(this.layerSpeedModuleData.speed);
                 gameObject.transform.localPosition = this.layerSpeedModuleData.position;
                 SetupMidiFromModuleData(layerSpeedModuleData);
