@@ -23,5 +23,6 @@ namespace UniRx
     public static class Disposable
     {
         public static IDisposable Create(Action disposeAction) => System.Reactive.Disposables.Disposable.Create(disposeAction);
+        public static IDisposable Empty => System.Reactive.Disposables.Disposable.Empty;
     }
 }

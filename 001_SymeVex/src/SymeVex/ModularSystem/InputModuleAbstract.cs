@@ -52,6 +52,9 @@ namespace SymeVex.ModularSystem
 
         protected virtual void OnNodeConnect(UIC3_Connection uIC_Connection)
         {
+            // An earlier connection whose output matched no handled interface added no disposable;
+            // an empty one stands in for it so the two lists stay index-aligned.
+            while (disposableList.Count < connectionList.Count) disposableList.Add(Disposable.Empty);
             connectionList.Add(uIC_Connection);
         }
 
@@ -61,8 +64,8 @@ namespace SymeVex.ModularSystem
             // make RemoveAt throw outside the try.
             int indexOfdList = connectionList.IndexOf(uIC_Connection);
             connectionList.RemoveAt(indexOfdList);
-            // A connection from an output with no matching interface adds no disposable, so the
-            // index can be out of range; the exception is swallowed.
+            // The last connection, if its output matched no handled interface, has no disposable
+            // yet, so the index can be out of range; the exception is swallowed.
             try
             {
                 disposableList[indexOfdList].Dispose();

@@ -43,6 +43,9 @@ namespace SymeVex.ModularSystem
         protected override void OnNodeConnect(UIC3_Connection uIC_Connection)
         {
             base.OnNodeConnect(uIC_Connection);
+            // The other two lists are padded like disposableList, so they stay index-aligned too.
+            while (removeSubscriptions.Count < disposableList.Count) removeSubscriptions.Add(Disposable.Empty);
+            while (fxEnableSubscriptions.Count < disposableList.Count) fxEnableSubscriptions.Add(Disposable.Empty);
 
             {
                 if (uIC_Connection.point0.TryGetComponent<IOutputMaterialListChanged>(out IOutputMaterialListChanged output))
