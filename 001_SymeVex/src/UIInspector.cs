@@ -1046,8 +1046,8 @@ public class UIInspector : MonoBehaviour, IMidiHandler
         {
             foreach (var mapping in toggleUIInfo.mappingToggles)
             {
-                // Only groups whose mapping toggle is on are edited. That is the group the
-                // inspector window was opened for.
+                // Only groups whose mapping toggle is on are edited, once each however many of
+                // their toggles are on. That is the group the inspector window was opened for.
                 if (mapping.isOn)
                 {
                     if(isKeybord)
@@ -1066,6 +1066,7 @@ public class UIInspector : MonoBehaviour, IMidiHandler
                             Debug.Log("Knob�폜");
                         }
                     }
+                    break;
                 }
             }
         }
@@ -1093,6 +1094,7 @@ public class UIInspector : MonoBehaviour, IMidiHandler
                             Debug.Log("Knob�폜");
                         }
                     }
+                    break;
                 }
             }
         }
@@ -1120,6 +1122,7 @@ public class UIInspector : MonoBehaviour, IMidiHandler
                             Debug.Log("Knob�폜");
                         }
                     }
+                    break;
                 }
             }
         }
@@ -1147,6 +1150,7 @@ public class UIInspector : MonoBehaviour, IMidiHandler
                             Debug.Log("Knob�폜");
                         }
                     }
+                    break;
                 }
             }
         }
