@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 
 namespace SymeVex.UIToolkit
@@ -52,7 +53,11 @@ namespace SymeVex.UIToolkit
             // line still draws, and the next connect panics on the stale
             // edgeControl.
             if (fromPort != null && toPort != null)
+            {
                 EdgeManager.instance?.CreateConnectionPublic(fromPort, toPort, false);
+                // Redo must remove the wire made here, not the one that was already removed.
+                connection = fromPort.Connections.LastOrDefault(c => c.ToPort == toPort);
+            }
         }
     }
 }
