@@ -174,6 +174,7 @@ namespace SymeVex.Content
                 string guid = "Spout:" + name;
                 var externalVideoContent = new ExternalVideoContent();
                 externalVideoContent.uniqueName = guid;
+                externalVideoContent.sourceName = name;
                 externalVideoContent.contentType = ContentType.Spout;
                 
                 spoutThumButton.Init(externalVideoContent, this);

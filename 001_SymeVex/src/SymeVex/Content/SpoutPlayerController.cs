@@ -32,6 +32,7 @@ namespace SymeVex.Content
             // Spout受信コンポーネントを追加
             // fromTex の取得
             spoutReceiver = gameObject.AddComponent<SpoutReceiver>();
+            spoutReceiver.sourceName = (contentData as ExternalVideoContent)?.sourceName;
 
             //Spoutの受信を待つ、
             var whileCount = 0;
