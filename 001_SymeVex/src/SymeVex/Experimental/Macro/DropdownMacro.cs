@@ -30,9 +30,8 @@ namespace SymeVex.Experimental.Macro
         /// </summary>
         protected override void Init()
         {
-            // The first value change is skipped and never recorded.
+            // The event sends nothing on subscribing, so every value change is recorded.
             dropdown.onValueChanged.AsObservable()
-                .Skip(1)
                 .Subscribe(value =>
                 {
                     Record(value);
